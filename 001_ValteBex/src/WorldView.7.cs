@@ -1,0 +1,30 @@
+using Godot;
+using ValteBex.Map;
+using ValteBex.Research;
+using ValteBex.Trains;
+using ValteBex.World;
+
+public partial class WorldView
+{
+    /// <summary>
+    /// Godot drops the EventHandler suffix, so this signal is emitted and connected as HexSelected.
+    /// </summary>
+    [Signal]
+    public delegate void HexSelectedEventHandler(int q, int r);
+
+    [Signal]
+    public delegate void HexDraggedEventHandler(int q, int r);
+
+    [Signal]
+    public delegate void HexDragFinishedEventHandler();
+
+    [Signal]
+    public delegate void CancelRequestedEventHandler();
+
+    /// <summary>
+    /// Endpoints are precomputed world positions, letting drawing skip hex-to-pixel conversion each
+    /// frame.
+    /// </summary>
+    private readonly record struct TrackRenderEdge(MapEdge Edge, Vector2 A, Vector2 B, Color Colour, float Width);
+    private readonly record struct RiverRenderSegment(MapEdge Edge, Vector2 A, Vector2 B);
+}

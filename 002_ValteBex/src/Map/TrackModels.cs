@@ -1,0 +1,43 @@
+namespace ValteBex.Map;
+
+public enum EdgeType
+{
+    Plain,
+    Woods,
+    Mountain,
+    River,
+    ExistingBridge,
+    BridgeSite,
+    MountainPass,
+    Blocked
+}
+
+public enum TrackConstructionMode
+{
+    LayTrack,
+    BuildTunnel,
+    BuildBridge,
+    LayDoubleTrack,
+    BuildDoubleTunnel,
+    BuildDoubleBridge,
+    TrackWorks
+}
+
+/// <summary>
+/// None is 0, so an unset structure type reads as None.
+/// </summary>
+public enum TrackStructureType
+{
+    None,
+    Tunnel,
+    MajorBridge
+}
+
+/// <summary>
+/// Single is 0 and is therefore the default capacity.
+/// </summary>
+public enum TrackCapacity
+{
+    Single,
+    Double
+}

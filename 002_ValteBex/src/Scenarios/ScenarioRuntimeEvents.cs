@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using ValteBex.Campaigns;
+using ValteBex.Core;
+using ValteBex.Game;
+using ValteBex.Geography;
+using ValteBex.Lore;
+using ValteBex.Modding;
+using ValteBex.Net;
+using ValteBex.Persistence;
+using ValteBex.Simulation;
+
+namespace ValteBex.Scenarios;
+
+/// <summary>
+/// Record equality compares RegionIds by reference, so notices with equal regions in separate lists
+/// are unequal.
+/// </summary>
+public sealed record ScenarioRegionRevealNotice(
+    string Id,
+    string? Title,
+    string Message,
+    bool PauseOnReveal,
+    bool FocusRevealedRegions,
+    IReadOnlyList<string> RegionIds);
+
+public sealed record ScenarioIncompleteTask(
+    string StageId,
+    string StageTitle,
+    string Text,
+    ScenarioScriptCondition Condition);

@@ -1,0 +1,6 @@
+namespace ValteBex.Scores;
+
+/// <summary>Определение глобальной таблицы.</summary>
+public sealed record GlobalLeaderboardDefinition(
+    string Name,
+    bool CreateIfMissing);
