@@ -1,6 +1,5 @@
 using Godot;
 using ValteBex.Map;
-using ValteBex.Research;
 using ValteBex.Trains;
 using ValteBex.World;
 

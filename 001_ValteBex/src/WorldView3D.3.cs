@@ -1,14 +1,11 @@
 using Godot;
-using ValteBex.Audio;
 using ValteBex.Core;
 using ValteBex.Economy;
 using ValteBex.Localization;
 using ValteBex.Map;
 using ValteBex.Rendering;
 using ValteBex.Requests;
-using ValteBex.RollingStock;
 using ValteBex.Scenarios;
-using ValteBex.Simulation;
 using ValteBex.UI;
 using ValteBex.World;
 using System;

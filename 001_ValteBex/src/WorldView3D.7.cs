@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using ValteBex.Rendering;
-using ValteBex.Saves;
 using ValteBex.World;
 
 public partial class WorldView3D : Node3D

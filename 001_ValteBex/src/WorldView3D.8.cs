@@ -1,12 +1,9 @@
 using Godot;
 using System;
 using System.Collections.Generic;
-using ValteBex.Coal;
 using ValteBex.Core;
 using ValteBex.Economy;
-using ValteBex.Freight;
 using ValteBex.Map;
-using ValteBex.Simulation;
 using ValteBex.Requests;
 using ValteBex.Trains;
 using ValteBex.World;

@@ -7,7 +7,6 @@ using ValteBex.Map;
 using ValteBex.Rendering;
 using ValteBex.Scenarios;
 using ValteBex.UI;
-using ValteBex.Utilities;
 using ValteBex.World;
 
 /// <summary>

@@ -4,7 +4,6 @@ using System.Linq;
 
 using Godot;
 
-using ValteBex.Engine;
 using ValteBex.Localization;
 using ValteBex.Trains;
 

@@ -1,7 +1,6 @@
 using Godot;
 using ResourceLoader = Godot.ResourceLoader;
 using Vector2 = Godot.Vector2;
-using ValteBex.Engine;
 using ValteBex.Localization;
 using ValteBex.Scenarios;
 using ValteBex.Scores;

@@ -1,15 +1,11 @@
 using Godot;
 using ValteBex.Campaign;
-using ValteBex.Challenges;
 using ValteBex.Core;
 using ValteBex.Demo;
 using ValteBex.Localization;
-using ValteBex.Persistence;
-using ValteBex.Persistence.Settings;
 using ValteBex.Scenarios;
 using ValteBex.Scores;
 using ValteBex.Steamworks;
-using ValteBex.UI.CommandConsole;
 using ValteBex.World;
 using System;
 using System.Collections.Generic;

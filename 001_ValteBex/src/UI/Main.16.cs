@@ -4,15 +4,10 @@ using System.IO;
 using System.Linq;
 using Godot;
 using ValteBex.Ai;
-using ValteBex.Camera;
-using ValteBex.Companies;
-using ValteBex.Dlc;
 using ValteBex.Economy;
 using ValteBex.Campaign;
 using ValteBex.Localization;
-using ValteBex.Save;
 using ValteBex.Scenarios;
-using ValteBex.Simulation;
 using ValteBex.Trains;
 using ValteBex.World;
 

@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using ValteBex.Cameras;
 using ValteBex.Economy;
 using ValteBex.Commands;
 using ValteBex.Core;
-using ValteBex.Events;
-using ValteBex.Players;
 using ValteBex.Rendering;
 using ValteBex.Scenarios;
-using ValteBex.Simulation;
 using ValteBex.World;
 using ValteBex.Trains;
 using ValteBex.Localization;

@@ -4,13 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using ValteBex.Bonds;
 using ValteBex.Commands;
 using ValteBex.Core;
 using ValteBex.Localization;
-using ValteBex.Persistence;
 using ValteBex.Trains;
-using ValteBex.Time;
 using ValteBex.World;
 
 namespace ValteBex.UI;

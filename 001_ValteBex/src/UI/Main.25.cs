@@ -1,7 +1,6 @@
 using Godot;
 using ValteBex.Core;
 using ValteBex.Economy;
-using ValteBex.Finance;
 using ValteBex.Map;
 using ValteBex.Scenarios;
 using ValteBex.Trains;

@@ -4,16 +4,11 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using ValteBex.Campaign;
-using ValteBex.Counties;
 using ValteBex.Core;
 using ValteBex.Diagnostics;
 using ValteBex.Economy;
-using ValteBex.Hexes;
-using ValteBex.Ownership;
 using ValteBex.Saving;
-using ValteBex.Towns;
 using ValteBex.Trains;
-using ValteBex.Transport;
 
 namespace ValteBex.UI;
 

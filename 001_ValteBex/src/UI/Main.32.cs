@@ -5,24 +5,15 @@ using System.Text.Json;
 using System.Collections.Generic;
 using ValteBex.Core;
 using ValteBex.Economy;
-using ValteBex.Railways;
-using ValteBex.Rolling;
-using ValteBex.Stations;
 using ValteBex.Trains;
-using ValteBex.Trains.Components;
 using ValteBex.World;
 using ValteBex.Diagnostics;
 using ValteBex.Auctions;
-using ValteBex.Lines;
-using ValteBex.Networking;
-using ValteBex.Engine;
-using ValteBex.Reputation;
 using ValteBex.Localization;
 using MapRasterAssetInfo = ValteBex.UI.Rendering.MapRasterAssetInfo;
 using MapRasterSurface = ValteBex.UI.Rendering.MapRasterSurface;
 using MapFullRenderCollector = ValteBex.UI.Rendering.MapFullRenderCollector;
 using MapRenderStats = ValteBex.UI.Rendering.MapRenderStats;
-using ValteBex.UI.Missions;
 
 namespace ValteBex.UI
 {

@@ -6,10 +6,8 @@ using Godot;
 using ValteBex.Commands;
 using ValteBex.Core;
 using ValteBex.Economy;
-using ValteBex.Engine;
 using ValteBex.Map;
 using ValteBex.Scenarios;
-using ValteBex.Simulation;
 
 namespace ValteBex.UI;
 

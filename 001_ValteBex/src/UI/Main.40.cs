@@ -5,27 +5,17 @@ using ValteBex.Auctions;
 using ValteBex.Campaign;
 using ValteBex.Commands;
 using ValteBex.Economy;
-using ValteBex.Events;
 using ValteBex.Core;
-using ValteBex.Financial;
-using ValteBex.Infrastructure;
 using ValteBex.Localization;
-using ValteBex.Legislation;
-using ValteBex.Licensing;
 using ValteBex.Map;
 using ValteBex.Multiplayer;
-using ValteBex.Operations;
-using ValteBex.Projects;
 using ValteBex.Requests;
-using ValteBex.Research;
-using ValteBex.Rolling;
 using ValteBex.Saving;
 using ValteBex.Scenarios;
 using ValteBex.Scores;
 using ValteBex.Steamworks;
 using ValteBex.Trains;
 using ValteBex.World;
-using ValteBex.AI;
 
 namespace ValteBex.UI;
 

@@ -1,5 +1,4 @@
 using Godot;
-using ValteBex.Engine;
 using System.Text.Json;
 
 namespace ValteBex.UI

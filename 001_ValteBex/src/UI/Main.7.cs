@@ -1,18 +1,11 @@
 using Godot;
 using ValteBex.Core;
 using ValteBex.Economy;
-using ValteBex.Engine;
 using ValteBex.Localization;
 using ValteBex.Multiplayer;
-using ValteBex.Networking;
-using ValteBex.Pathfinding;
 using ValteBex.Rendering;
 using ValteBex.Scenarios;
 using ValteBex.Scores;
-using ValteBex.Teams;
-using ValteBex.Timetables;
-using ValteBex.Traffic;
-using ValteBex.Vehicles;
 using System;
 using System.Linq;
 

@@ -1,15 +1,7 @@
 using Godot;
-using ValteBex.Engine;
 using ValteBex.Localization;
-using ValteBex.Meta;
-using ValteBex.Data.Balance;
 using ValteBex.Economy;
-using ValteBex.Finance;
-using ValteBex.IO;
-using ValteBex.Licences;
 using ValteBex.Ai;
-using ValteBex.Events;
-using ValteBex.Operations;
 using System;
 using System.Linq;
 

@@ -4,27 +4,16 @@ using System.Linq;
 using System.Text.Json;
 using Godot;
 using ValteBex.Auctions;
-using ValteBex.Audio;
 using ValteBex.Commands;
 using ValteBex.Core;
-using ValteBex.Content;
 using ValteBex.Diagnostics;
 using ValteBex.Economy;
-using ValteBex.Economy.Interactions;
-using ValteBex.Ledger;
 using ValteBex.Localization;
-using ValteBex.MapEditor;
 using ValteBex.Multiplayer;
-using ValteBex.Passengers;
-using ValteBex.Progress;
 using ValteBex.Requests;
 using ValteBex.Saving;
 using ValteBex.Scenarios;
-using ValteBex.Strategy;
-using ValteBex.Tracks;
 using ValteBex.Trains;
-using ValteBex.Inventions;
-using ValteBex.Policies;
 using ValteBex.World;
 
 namespace ValteBex.UI

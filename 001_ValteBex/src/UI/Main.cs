@@ -7,10 +7,7 @@ using ValteBex.Economy;
 using ValteBex.Map;
 using ValteBex.World;
 using ValteBex.Localization;
-using ValteBex.Audio;
-using ValteBex.Companies;
 using ValteBex.Campaign;
-using ValteBex.Contracts;
 using System;
 using System.Linq;
 using System.Text.Json;
@@ -18,14 +15,8 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using ValteBex.Engine.Autopilot;
-using ValteBex.Performance;
 using ValteBex.Trains;
-using ValteBex.Services;
-using ValteBex.Named;
-using ValteBex.Missions;
 using ValteBex.Scenarios;
-using ValteBex.Persistence;
 
 namespace ValteBex.UI;
 

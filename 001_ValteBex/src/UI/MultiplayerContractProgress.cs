@@ -1,4 +1,3 @@
-using ValteBex.Engine;
 
 namespace ValteBex.UI;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using Godot;
-using ValteBex.Engine.Simulation;
-using ValteBex.Physical;
 using ValteBex.World;
 
 namespace ValteBex.UI;

@@ -2,7 +2,6 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ValteBex.Companies;
 using ValteBex.Trains;
 using ValteBex.World;
 using static Godot.Control;

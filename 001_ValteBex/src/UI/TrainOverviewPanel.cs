@@ -1,4 +1,3 @@
-using ValteBex.Engine;
 using Godot;
 using System;
 using System.Collections.Concurrent;

@@ -6,8 +6,6 @@ namespace ValteBex.Ai;
 
 public static partial class AiDirector
 {
-    private const int MaxRouteTargetCities = 10;
-
     private static readonly string[] CompanyColors = { "red", "blue", "green", "purple", "orange", "teal", "gold", "white" };
 
     private static City ChooseHeadquarters(Core.GameState state, Player player)

@@ -1,8 +1,5 @@
 using System.Text.Json;
-using ValteBex.Domain;
-using ValteBex.Domain.Enums;
 using ValteBex.Economy;
-using ValteBex.Rail;
 using ValteBex.World;
 using ResourceType = ValteBex.World.ResourceType;
 

@@ -36,11 +36,6 @@ public static partial class AiDirector
     private static readonly ConcurrentDictionary<Guid, int> LastNoPlanDiagnosticYear = new();
     private static readonly ConcurrentDictionary<Guid, int> LastStockMarketConsiderationYear = new();
 
-    private static readonly string[] CompanyColors = new[]
-    {
-        "orange", "purple", "cyan", "magenta", "yellow"
-    };
-
     private const decimal MinimumContractChaseReward = 700m;
     private const decimal FirstRouteReserve = 500m;
     private const decimal AiPersonalCashReserve = 100m;

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ValteBex.Economy;
-using ValteBex.Geography;
-using ValteBex.MonteCarlo;
-using ValteBex.Orders;
-using ValteBex.Rules;
-using ValteBex.Simulation;
 using ValteBex.World;
 
 namespace ValteBex.Ai;

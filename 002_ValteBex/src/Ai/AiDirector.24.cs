@@ -4,10 +4,7 @@ using System.IO.Compression;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using ValteBex.Companies;
 using ValteBex.Map;
-using ValteBex.Security;
-using ValteBex.Simulation;
 using ValteBex.World;
 
 namespace ValteBex.Ai;
@@ -63,14 +60,4 @@ public static partial class AiDirector
                 && fromComponent == toComponent;
         }
     }
-
-    private sealed partial record AiEdgeSnapshot(
-        HexCoordinate A,
-        HexCoordinate B,
-        EdgeType Type,
-        decimal BuildCost,
-        float BuildTimeSeconds,
-        Guid? OwnerCompanyId,
-        Guid? BuildingCompanyId,
-        Guid? QueuedCompanyId);
 }

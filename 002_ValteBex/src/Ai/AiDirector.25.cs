@@ -1,8 +1,6 @@
 using System.Text.Json;
-using ValteBex.Corporate;
 using ValteBex.Economy;
 using ValteBex.Map;
-using ValteBex.Persistence;
 using ValteBex.World;
 using DomainCity = ValteBex.World.City;
 
@@ -72,15 +70,4 @@ public static partial class AiDirector
         public bool IsValid => Edges.Count > 0;
         public List<AiEdgeSnapshot> Edges { get; } = [];
     }
-
-    private sealed record AiSiteStock(
-        Guid Id,
-        string Name,
-        StockTradeMarket Market,
-        decimal Price,
-        decimal FairValue,
-        int PublicUnits,
-        int HeldUnits,
-        decimal? DividendYield,
-        double AgeYears);
 }

@@ -1,9 +1,4 @@
-using ValteBex.Data;
 using ValteBex.Economy;
-using ValteBex.Finance;
-using ValteBex.GeoData;
-using ValteBex.Rail;
-using ValteBex.Simulation;
 
 namespace ValteBex.Ai;
 

@@ -1,6 +1,5 @@
 using ValteBex.Core;
 using ValteBex.Economy;
-using ValteBex.Logistics;
 using ValteBex.Scenarios;
 using ValteBex.World;
 

@@ -1,4 +1,3 @@
-using ValteBex.Content;
 
 namespace ValteBex.Auctions;
 

@@ -1,5 +1,4 @@
 using ValteBex.Map;
-using ValteBex.Simulation;
 using ValteBex.World;
 
 namespace ValteBex.Commands;

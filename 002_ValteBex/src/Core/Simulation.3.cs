@@ -1,18 +1,12 @@
 using ValteBex.Economy;
-using ValteBex.Activities.MapWork;
-using ValteBex.Events;
 using ValteBex.Map;
-using ValteBex.Rates;
 using ValteBex.Requests;
 using System.Text.Json;
 using ValteBex.Trains;
 using ValteBex.World;
-using ValteBex.Geography;
 using ValteBex.Scenarios;
-using ValteBex.Cargo;
 using ValteBex.Campaign;
 using ValteBex.News;
-using ValteBex.Rules;
 using ValteBex.Ai;
 namespace ValteBex.Core;
 

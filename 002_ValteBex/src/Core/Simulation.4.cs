@@ -1,8 +1,5 @@
 using ValteBex.Campaign;
 using ValteBex.Economy;
-using ValteBex.Events;
-using ValteBex.Events.TimeLimited;
-using ValteBex.Rail;
 using ValteBex.Scenarios;
 using ValteBex.Trains;
 using ValteBex.World;

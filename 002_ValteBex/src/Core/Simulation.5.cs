@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ValteBex.Assets;
-using ValteBex.Companies;
 using ValteBex.Economy;
-using ValteBex.Legacy;
-using ValteBex.Lobbies;
 using ValteBex.Scenarios;
 using ValteBex.Trains;
 using ValteBex.World;

@@ -3,9 +3,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using ValteBex.Ai;
-using ValteBex.Data;
 using ValteBex.Economy;
-using ValteBex.Network;
 using ValteBex.Scenarios;
 using ValteBex.World;
 

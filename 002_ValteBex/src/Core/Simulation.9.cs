@@ -2,7 +2,6 @@ using ValteBex.Ai;
 using ValteBex.Campaign;
 using ValteBex.Commands;
 using ValteBex.Economy;
-using ValteBex.Events;
 using ValteBex.Map;
 using ValteBex.Scenarios;
 using ValteBex.Trains;

@@ -333,8 +333,3 @@ public sealed class CargoMarket
         };
     }
 }
-public sealed record CargoMarketPriceChange(
-    ResourceType Resource,
-    decimal OldMultiplier,
-    decimal NewMultiplier,
-    decimal NewUnitPrice);

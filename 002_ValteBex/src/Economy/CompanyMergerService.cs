@@ -1,6 +1,5 @@
 using ValteBex.Campaign;
 using ValteBex.Core;
-using ValteBex.Shareholding;
 using ValteBex.World;
 
 namespace ValteBex.Economy;

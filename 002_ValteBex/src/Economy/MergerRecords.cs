@@ -1,8 +1,5 @@
-using ValteBex.Corporations;
 
 namespace ValteBex.Economy;
-
-public enum MergerVoteChoice { Approve, Separate }
 
 /// <summary>
 /// Omitting DividendAdjustment gives zero, meaning no dividend change.

@@ -39,6 +39,8 @@ public sealed partial class PublicContract
     public int? CompletedYear { get; set; }
     public int? ExpiredYear { get; set; }
     public int? AbandonedYear { get; set; }
+    public bool IsCompleted => CompletedYear.HasValue;
+    public bool IsAbandoned => AbandonedYear.HasValue;
 
     // IsExpired tracks the year only; the month-level decision is IsExpiredAt.
     public bool IsExpired(int currentYear) => !IsCompleted && (ExpiredYear.HasValue || currentYear > ExpiresYear);

@@ -33,7 +33,12 @@ public enum TrackConstructionMode
     /// <summary>
     /// Builds a double-track bridge for river terrain.
     /// </summary>
-    BuildDoubleBridge = 5
+    BuildDoubleBridge = 5,
+
+    /// <summary>
+    /// Selects company track to upgrade or remove.
+    /// </summary>
+    TrackWorks = 6
 }
 
 /// <summary>

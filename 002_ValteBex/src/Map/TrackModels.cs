@@ -12,17 +12,6 @@ public enum EdgeType
     Blocked
 }
 
-public enum TrackConstructionMode
-{
-    LayTrack,
-    BuildTunnel,
-    BuildBridge,
-    LayDoubleTrack,
-    BuildDoubleTunnel,
-    BuildDoubleBridge,
-    TrackWorks
-}
-
 /// <summary>
 /// None is 0, so an unset structure type reads as None.
 /// </summary>

@@ -1,13 +1,5 @@
 using System.Collections.Generic;
-using ValteBex.Campaigns;
 using ValteBex.Core;
-using ValteBex.Game;
-using ValteBex.Geography;
-using ValteBex.Lore;
-using ValteBex.Modding;
-using ValteBex.Net;
-using ValteBex.Persistence;
-using ValteBex.Simulation;
 
 namespace ValteBex.Scenarios;
 

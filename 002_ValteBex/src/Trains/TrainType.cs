@@ -1,4 +1,3 @@
-using ValteBex.Shared;
 
 namespace ValteBex.Trains;
 

@@ -1,4 +1,3 @@
-using ValteBex.Simulation;
 
 namespace ValteBex.World;
 

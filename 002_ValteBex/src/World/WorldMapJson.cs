@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ValteBex.Engine.Systems;
 using ValteBex.Map;
 
 namespace ValteBex.World;

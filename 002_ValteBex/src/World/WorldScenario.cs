@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using ValteBex.Cities;
 using ValteBex.Map;
 
 namespace ValteBex.World;
