@@ -2359,7 +2359,7 @@ public static class RailwayRequestService
                 : CarriageKind.Freight;
         var specialLoad = kind == CarriageKind.Passenger
             ? CarriageLoadType.SpecialPassengers
-            : CarriageLoadType.SpecialFreight;
+            : CarriageLoadType.SpecialCargo;
         var needed = request.Kind == RailwayRequestKind.SpecialFreight
             ? request.Quantity
             : 1;
