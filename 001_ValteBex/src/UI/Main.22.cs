@@ -429,7 +429,7 @@ private void ShowScenarioVictoryDecisionIfNeeded()
 
     // If the winning player cannot be found, no dialog is created. The check runs again next frame
     // because nothing is cached.
-    var winner = _simulation.State.Players.FirstOrDefault(player => player.Id == _simulation.State.ScenarioVictoryDecisionPlayerId);
+    var winner = _simulation.State.Players.FirstOrDefault(player => player.Id == _simulation.State.SecuredScenarioWinnerId);
     if (winner == null)
     {
         return;
@@ -453,14 +453,14 @@ private void ShowScenarioVictoryDecisionIfNeeded()
     dialog.Confirmed += () =>
     {
         resolved = true;
-        _simulation.ResolveScenarioVictoryDecision(true);
+        _simulation.FinishSecuredScenario();
         AddGameMessage(GameLocalization.Format("SCENARIO_VICTORY_FINISH_MESSAGE", winner.Name));
         Refresh();
     };
     dialog.Canceled += () =>
     {
         resolved = true;
-        _simulation.ResolveScenarioVictoryDecision(false);
+        _simulation.ContinueSecuredScenario();
         AddGameMessage(GameLocalization.Format("SCENARIO_VICTORY_CONTINUE_MESSAGE", winner.Name));
         Refresh();
     };

@@ -50,9 +50,9 @@ public partial class Simulation
             // Stops expanding after ring 6, so every candidate lies 3 to 6 rings out.
             if (distance >= 6)
                 continue;
-            foreach (var coordinate in candidate.GetNeighbours())
-                if (!visited.Contains(coordinate))
-                    queue.Enqueue((coordinate, distance + 1));
+            foreach (var neighbour in candidate.GetNeighbours())
+                if (!visited.Contains(neighbour))
+                    queue.Enqueue((neighbour, distance + 1));
         }
 
         // Sorts by closeness to the preferred ring, then by a seeded hash. The same seed, producer

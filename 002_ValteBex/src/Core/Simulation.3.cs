@@ -264,6 +264,9 @@ public partial class Simulation
             RunCargoMarketYearEnd();
             QueueDecadeLegacyDraft();
             RecordFinancialHistory("Year end");
+            // One issue a year, after the year-end sample so the issue compares the year just
+            // closed with the one before.
+            GenerateNewsIssue();
             foreach (var notice in ScenarioRegionalMapService.AdvanceYear(State))
             {
                 ScenarioRegionsRevealed?.Invoke(notice);
@@ -380,10 +383,10 @@ public partial class Simulation
         }
 
         // The lot status is captured before the update. The resolved event fires only for the lot
-        // that was live and became sold or withdrawn during this update.
+        // that was live and became sold or passed during this update.
         bool lotClosed = previousLot is not null &&
                          previousStatus == ValteBex.Auctions.AuctionLotStatus.Live &&
-                         previousLot.Status is ValteBex.Auctions.AuctionLotStatus.Sold or ValteBex.Auctions.AuctionLotStatus.Withdrawn;
+                         previousLot.Status is ValteBex.Auctions.AuctionLotStatus.Sold or ValteBex.Auctions.AuctionLotStatus.Passed;
         if (lotClosed)
         {
             RaiseAuctionLotResolved(previousLot);

@@ -525,7 +525,7 @@ public partial class Simulation
         {
             ScenarioVictoryConditionType.DeliverCargoByYear when victory.Resource is { } resource =>
                 State.Companies
-                    .Where(company => State.CargoDeliveredCounts.GetValueOrDefault(CargoKey(company.Id, resource)) >= target.Value)
+                    .Where(company => State.GetScenarioDelivery(company.Id, resource) >= target.Value)
                     .Select(GetCompanyPresident)
                     .FirstOrDefault(player => player is not null),
             ScenarioVictoryConditionType.ReachPlayerNetWorth => State.Players.FirstOrDefault(player => State.CalculatePlayerNetWorth(player) >= target.Value),
@@ -537,9 +537,9 @@ public partial class Simulation
                 .Where(company => company.LastRevenue >= target.Value)
                 .Select(GetCompanyPresident)
                 .FirstOrDefault(player => player is not null),
-            ScenarioVictoryConditionType.ServiceCities => State.Players.FirstOrDefault(player => GetPlayerServedCityCount(player.Id) >= target.Value),
+            ScenarioVictoryConditionType.ServiceCities => State.Players.FirstOrDefault(player => State.CountPlayerServicedCities(player.Id) >= target.Value),
             ScenarioVictoryConditionType.CompleteContracts => State.Players.FirstOrDefault(player => State.CompletedContractCounts.GetValueOrDefault(player.Id) >= target.Value),
-            ScenarioVictoryConditionType.OwnCompanies => State.Players.FirstOrDefault(player => GetRealCompanyCount(player.Id, victory.MinimumCompanyTreasury!.Value) >= target.Value),
+            ScenarioVictoryConditionType.OwnCompanies => State.Players.FirstOrDefault(player => State.CountQualifiedPlayerCompanies(player.Id, victory.MinimumCompanyTreasury!.Value) >= target.Value),
             _ => null
         };
 

@@ -282,6 +282,50 @@ public partial class Simulation
         DebugMessage?.Invoke($"Company floated: {company.Name}");
     }
 
+    /// <summary>
+    /// The founder pays the headquarters city's charter fee plus the founder units at the command's
+    /// unit price; only the unit money reaches the new company's treasury. For example, a 500 fee
+    /// and 10 units at 75 costs 1,250 and leaves the company 750.
+    /// </summary>
+    private void FoundCompany(FoundCompanyCommand command)
+    {
+        Player founder = State.Players.Single(player => player.Id == command.FounderId);
+        City headquarters = State.World.Cities.Single(city => city.Id == command.HeadquartersCityId);
+        // A player founds only a first company, and only while presiding over none.
+        if (founder.HasFoundedCompany || State.Companies.Any(company => company.PresidentId == founder.Id))
+            throw new InvalidOperationException($"{founder.Name} already has a company.");
+        if (State.Companies.Any(company => company.HeadquartersCityId == headquarters.Id) || State.GetStationAt(headquarters.Location) is not null)
+            throw new InvalidOperationException($"{headquarters.Name} is not available as a headquarters.");
+        if (State.Companies.Any(company => string.Equals(company.Name, command.Name, StringComparison.OrdinalIgnoreCase)))
+            throw new InvalidOperationException($"A company named {command.Name} already exists.");
+
+        decimal founderInvestment = command.UnitPrice * command.FounderUnits;
+        decimal totalCost = headquarters.CharterFee + founderInvestment;
+        if (founder.Cash < totalCost)
+            throw new InvalidOperationException($"{founder.Name} needs {totalCost:C0} to found {command.Name}.");
+
+        Company company = new(command.Name, command.UnitPrice, 100)
+        {
+            HeadquartersCityId = headquarters.Id,
+            Color = command.Color,
+            PresidentId = founder.Id,
+            PresidentSinceYear = State.CurrentYear
+        };
+        // Founder units are issued to the treasury and sold straight to the founder, as for the
+        // opening auction's founder shares.
+        company.IssueUnitsToTreasury(command.FounderUnits);
+        company.SellTreasuryUnits(command.FounderUnits);
+        founder.Cash -= totalCost;
+        company.ReceiveInvestment(founderInvestment);
+        State.Companies.Add(company);
+        State.AddFreeStation(company.Id, headquarters.Location, 1);
+        GetOrCreatePosition(founder.Id, company.Id).AddUnits(command.FounderUnits);
+        founder.HasFoundedCompany = true;
+        if (founder.IsHuman) State.RegisterCampaignCompany(founder, company);
+        RecordRailwayTrade(founder.Id, company, StockTradeAction.Buy, command.FounderUnits, founderInvestment);
+        DebugMessage?.Invoke($"{founder.Name} founded {company.Name} in {headquarters.Name} for {totalCost:C0}.");
+    }
+
     private void BuildStation(BuildStationCommand command)
     {
         Company company = State.Companies.Single(candidate => candidate.Id == command.CompanyId);

@@ -199,7 +199,7 @@ public partial class Simulation
             case SetAuctionPausedCommand pause:
                 // The pause is refused only when no human player exists; any human is enough, and
                 // the issuing player id is not checked.
-                if (!State.Players.Any(player => player.Kind == PlayerKind.Human)) throw new InvalidOperationException("Only a human player can pause the Auction House.");
+                if (!State.Players.Any(player => player.IsHuman)) throw new InvalidOperationException("Only a human player can pause the Auction House.");
                 DebugMessage?.Invoke(AuctionHouseService.SetPaused(State, pause.IsPaused));
                 break;
             case SetAuctionWatchingCommand watching:
@@ -364,9 +364,9 @@ public partial class Simulation
         }
         // Every service on the saved route is rechecked, since a longer route may now exceed a
         // train's range.
-        foreach (TrainService service in State.TrainServices.Where(service => service.RouteId == savedRoute.Id))
+        foreach (TrainService service in State.TrainServices.Where(service => service.TrainRouteId == savedRoute.Id))
         {
-            CompanyTrain train = State.CompanyTrains.FirstOrDefault(train => train.Id == service.TrainId);
+            CompanyTrain train = State.CompanyTrains.FirstOrDefault(train => train.Id == service.CompanyTrainId);
             // Services whose train no longer exists are skipped; a message is raised only when a
             // train was actually stopped.
             if (train is not null && TrainStateMachine.StopIfRouteExceedsTrainRange(State, service, train, savedRoute))

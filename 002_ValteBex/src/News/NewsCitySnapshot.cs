@@ -1,0 +1,3 @@
+namespace ValteBex.News;
+
+public sealed record NewsCitySnapshot(Guid Id, string Name, int Population, int PassengerSupply, int PassengerDemand);
