@@ -185,12 +185,12 @@ public partial class HexTile3D : Node3D
         uvs.Add(CreateUv(c));
     }
 
-    private static Array CreateArrays(
+    private static Godot.Collections.Array CreateArrays(
         List<Vector3> vertices,
         List<Vector3> normals,
         List<Vector2> uvs)
     {
-        var arrays = new Array();
+        var arrays = new Godot.Collections.Array();
         // Slots that are never filled stay null, which the surface arrays accept for unused data.
         arrays.Resize((int)Mesh.ArrayType.Max);
 

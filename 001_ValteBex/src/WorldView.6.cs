@@ -36,6 +36,10 @@ public partial class WorldView : Control
     public Vector2 Direction { get; init; } = Direction;
   }
 
+  /// <summary>
+  /// Endpoints are precomputed world positions, letting drawing skip hex-to-pixel conversion each
+  /// frame.
+  /// </summary>
   private readonly partial record struct TrackRenderEdge(ValteBex.Map.MapEdge Edge, Vector2 A, Vector2 B, Color Colour, float Width)
   {
     public ValteBex.Map.MapEdge Edge { get; init; } = Edge;

@@ -20,10 +20,5 @@ public partial class WorldView
     [Signal]
     public delegate void CancelRequestedEventHandler();
 
-    /// <summary>
-    /// Endpoints are precomputed world positions, letting drawing skip hex-to-pixel conversion each
-    /// frame.
-    /// </summary>
-    private readonly record struct TrackRenderEdge(MapEdge Edge, Vector2 A, Vector2 B, Color Colour, float Width);
     private readonly record struct RiverRenderSegment(MapEdge Edge, Vector2 A, Vector2 B);
 }

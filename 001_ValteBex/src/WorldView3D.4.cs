@@ -9,6 +9,16 @@ using ValteBex.Scenarios;
 
 public partial class WorldView3D : Node3D
 {
+    private enum ExhibitionShotKind
+    {
+        Overview,
+        Scenic,
+        Industry,
+        TrainDrone,
+        TrainChase,
+        TrainFlyby
+    }
+
     public void SetPresentationMoneyMarkersVisible(bool visible)
     {
         _moneyMarkersVisible = visible;

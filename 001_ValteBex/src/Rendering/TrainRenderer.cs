@@ -451,7 +451,7 @@ public partial class TrainRenderer : Node3D
     {
         // Only the bytes after the first "data" chunk header are used. Header format fields are
         // not read, so each file must be 16-bit mono PCM at 44,100 Hz to play correctly.
-        var bytes = FileAccess.GetFileAsBytes(path);
+        var bytes = Godot.FileAccess.GetFileAsBytes(path);
         // 44 bytes is the size of a minimal RIFF/WAVE header, so such a file has no sample data.
         if (bytes.Length <= 44) return null;
         var dataOffset = -1;

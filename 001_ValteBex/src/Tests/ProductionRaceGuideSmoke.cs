@@ -14,8 +14,8 @@ public partial class ProductionRaceGuideSmoke : Node
     {
         try
         {
-            GameScenario scenario = GameScenarioJson.FromJson(FileAccess.GetFileAsString("res://Scenarios/24-last-harbour.json"));
-            ValteBex.World.World map = WorldMapJson.FromJson(FileAccess.GetFileAsString("res://Maps/last-harbour.json"));
+            GameScenario scenario = GameScenarioJson.FromJson(Godot.FileAccess.GetFileAsString("res://Scenarios/24-last-harbour.json"));
+            ValteBex.World.World map = WorldMapJson.FromJson(Godot.FileAccess.GetFileAsString("res://Maps/last-harbour.json"));
             Simulation simulation = new();
             simulation.StartNewGame(map, "Surveyor", scenario);
             ScenarioGuidePanel panel = new();

@@ -9,7 +9,7 @@ namespace ValteBex.UI;
 /// Tooltip for an auction preview: the first line of the tooltip text is the title, the second the
 /// subtitle, and exact matches to the heading set become section headings.
 /// </summary>
-internal class AuctionQueuePreviewPanel : PanelContainer
+internal partial class AuctionQueuePreviewPanel : PanelContainer
 {
     /// <summary>
     /// Matching is ordinal and whole-line, so "Bidding" or "BIDDING " with a trailing space stays

@@ -2,7 +2,7 @@ using Godot;
 
 namespace ValteBex.UI;
 
-internal class BlueprintPaper : Control
+internal partial class BlueprintPaper : Control
 {
     public static readonly Color Ink = new("#D8F3FF");
     private static readonly Color Paper = new("#174F83");

@@ -224,7 +224,7 @@ public partial class Main : Control
         {
             // ProcessMode Always keeps the countdown running while the tree is paused, so a paused
             // game still reverts on timeout.
-            _displayConfirmationTimer = new Timer
+            _displayConfirmationTimer = new Godot.Timer
             {
                 WaitTime = 1,
                 OneShot = false,

@@ -65,7 +65,7 @@ public override void _Ready()
             // feature flag; the policy decides how these combine.
             _isDemoMode = ValteBex.Demo.DemoContentPolicy.IsEnabled(
                 launchArguments,
-                Environment.GetEnvironmentVariable("VALTEBEX_DEMO"),
+                System.Environment.GetEnvironmentVariable("VALTEBEX_DEMO"),
                 _steamPlatform.ConnectedAppId,
                 _configuredDemoAppId,
                 OS.GetExecutablePath(),

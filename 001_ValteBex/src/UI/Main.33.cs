@@ -500,7 +500,7 @@ public partial class Main : Control
             }
             // The CSV header is written even when there are no AI players. The chat message is
             // only added when at least one AI exists.
-            File.WriteAllText(GetAiEngagementCsvPath(), AiStrategicEngagement.CsvHeader + Environment.NewLine);
+            File.WriteAllText(GetAiEngagementCsvPath(), AiStrategicEngagement.CsvHeader + System.Environment.NewLine);
             if (_simulation.State.Players.Any(player => !player.IsHuman))
                 AddGameMessage($"AI debug reports: {directory}");
         }
@@ -526,7 +526,7 @@ public partial class Main : Control
                 File.AppendAllText(GetAiDebugReportPath(player), report);
                 File.AppendAllText(
                     GetAiEngagementCsvPath(),
-                    AiStrategicEngagement.ToCsvRow(_simulation.State, player, engagement) + Environment.NewLine);
+                    AiStrategicEngagement.ToCsvRow(_simulation.State, player, engagement) + System.Environment.NewLine);
             }
         }
         catch (Exception exception)

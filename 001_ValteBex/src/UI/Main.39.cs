@@ -9,11 +9,6 @@ public partial class Main : Control
     private sealed partial record PendingCapitalCelebration
     {
         /// <summary>
-        /// Null when no president was recorded before the event.
-        /// </summary>
-        public Guid? PresidentBefore { get; init; }
-
-        /// <summary>
         /// Tuple-style positional deconstruction into eleven "before" values plus the kind, company
         /// and units. Adding a property means adding an out parameter in the same position, or
         /// existing deconstructing callers will shift.

@@ -6,7 +6,6 @@ namespace ValteBex.UI;
 
 public partial class Main : Control
 {
-    private enum InteractionMode { Inspect, LayTrack, TrackWorks, BuildStation, BuildWarehouse, MapRoute }
     private enum CapitalCelebrationKind
     {
         TradeBuyPublic,

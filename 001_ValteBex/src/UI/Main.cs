@@ -46,6 +46,8 @@ public partial class Main : Control
         LayTrack,
         BuyCity,
         TrackWorks,
+        BuildStation,
+        BuildWarehouse,
         MapRoute,
     }
 
@@ -339,9 +341,13 @@ public partial class Main : Control
     private AudioStreamPlayer _openingAuctionHammerPlayer = null!;
     private AudioStreamPlayer _trainAcquisitionWhistlePlayer = null!;
     private bool _openingAuctionAudioInitialized;
-    private OpeningAuctionPhase _previousOpeningAuctionPhase = OpeningAuctionPhase.WaitingToStart;
+    /// <summary>
+    /// Starts as Complete and -1, so the first auction state read differs from the stored one and
+    /// any change handling runs.
+    /// </summary>
+    private OpeningAuctionPhase _previousOpeningAuctionPhase = OpeningAuctionPhase.Complete;
     private Guid? _previousOpeningAuctionCompanyId;
-    private int _previousOpeningAuctionSecond;
+    private int _previousOpeningAuctionSecond = -1;
     private decimal _previousOpeningAuctionPrice;
     private int _musicPlaylistIndex;
     private string? _lastMusicTrack;
@@ -381,7 +387,7 @@ public partial class Main : Control
     private MainWindowPreference? _displayChangeBaseline;
     private ConfirmationDialog _displayConfirmationDialog = null!;
     private ConfirmationDialog _scenarioVictoryDecisionDialog = null!;
-    private Timer _displayConfirmationTimer = null!;
+    private Godot.Timer _displayConfirmationTimer = null!;
     private int _displayConfirmationSecondsRemaining;
     private bool _revertingDisplayChange;
     /// <summary>

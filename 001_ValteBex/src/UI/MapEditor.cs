@@ -64,7 +64,7 @@ public partial class MapEditor : Control
     private World.World _world = new();
     private HexCoordinate? _selectedHex;
     private HexCoordinate? _edgeStart;
-    private Timer _dragPaintRefreshTimer = null!;
+    private Godot.Timer _dragPaintRefreshTimer = null!;
     private bool _dragPaintDirty;
     private ConfirmationDialog _overwriteMapDialog = null!;
     private string? _pendingOverwritePath;
@@ -139,7 +139,7 @@ public partial class MapEditor : Control
         sidebar.MouseFilter = MouseFilterEnum.Stop;
 
         // One-shot timer that batches static map rebuilds while dragging to paint.
-        _dragPaintRefreshTimer = new Timer { OneShot = true, WaitTime = 0.06 };
+        _dragPaintRefreshTimer = new Godot.Timer { OneShot = true, WaitTime = 0.06 };
         _dragPaintRefreshTimer.Timeout += FlushDragPaintRefresh;
         AddChild(_dragPaintRefreshTimer);
 

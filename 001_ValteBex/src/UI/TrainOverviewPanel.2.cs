@@ -10,11 +10,6 @@ namespace ValteBex.UI;
 
 public partial class TrainOverviewPanel : Window
 {
-	private sealed record ServiceLiveControls(
-		Guid TrainId, Guid RouteId, Label StatusLabel, Label JourneyLabel, Label LoadLabel,
-		Label FinancialLabel, Label RouteCheckLabel, TrainConsistPreview Preview, Button ToggleButton,
-		Button ReturnButton, OptionButton RouteSelect, Button DumpCargoButton, TabContainer Tabs, int TabIndex);
-
 	private sealed record RouteStopOption(
 		TrainScheduleStopKind Kind, Guid Id, string Label, City? City, Warehouse? Warehouse,
 		Factory? Factory);
