@@ -13,12 +13,13 @@ public enum AdvisorTopic
 }
 
 /// <summary>
-/// Urgent has the lowest value, so ascending numeric order puts Urgent first.
+/// Urgent has the lowest value, so ascending numeric order puts Urgent first and Low last.
 /// </summary>
 public enum AdvisorPriority
 {
     Urgent,
     High,
     Medium,
-    Opportunity
+    Opportunity,
+    Low
 }

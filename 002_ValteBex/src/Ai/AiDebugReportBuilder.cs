@@ -135,6 +135,25 @@ public static partial class AiDebugReportBuilder
     }
 
     /// <summary>
+    /// The carried load is the sum over non-empty carriages. Problem, load and traffic messages each
+    /// add a warning line only when set.
+    /// </summary>
+    private static void AppendTrain(GameState state, StringBuilder sb, CompanyTrain train)
+    {
+        var trainType = state.TrainTypes.GetValueOrDefault(train.TrainTypeId);
+        var service = train.AssignedServiceId is Guid serviceId
+            ? state.TrainServices.FirstOrDefault(service => service.Id == serviceId)
+            : null;
+        var loaded = train.LoadsByCarriageId.Values.Where(load => !load.IsEmpty).Sum(load => load.Quantity);
+        sb.AppendLine($"  Train: {GetTrainName(train, trainType)} ({trainType?.Name ?? train.TrainTypeId})");
+        sb.AppendLine($"    Status {train.Status}; run state {train.RunState}; service {service?.Name ?? "-"}");
+        sb.AppendLine($"    Load {loaded}/{train.TotalPassengerCapacity + train.TotalCargoCapacity} (pax cap {train.TotalPassengerCapacity}, cargo cap {train.TotalCargoCapacity}); lifetime revenue {train.LifetimeRevenue:C0}, profit {train.LifetimeProfit:C0}");
+        foreach (var warning in new[] { train.ProblemMessage, train.LastLoadWarning, train.TrafficMessage }
+                     .Where(message => !string.IsNullOrWhiteSpace(message)))
+            sb.AppendLine($"    Warning: {warning}");
+    }
+
+    /// <summary>
     /// A service whose route has been removed still prints its header and train, then stops before
     /// stops and legs.
     /// </summary>

@@ -10,9 +10,10 @@ public static partial class AiDirector
 
     private static City ChooseHeadquarters(Core.GameState state, Player player)
     {
-        // Only cities with a hub edge already unlocked and opened by the current year qualify.
+        // Only free cities qualify, as for a human founder: no company has its headquarters there
+        // and no station stands on it. Opening by the current year is checked next.
         var hubCities = state.World.Cities
-            .Where(city => state.World.Edges.Any(edge => edge.IsHub && edge.HubCityId == city.Id && edge.UnlocksAtYear <= state.CurrentYear && edge.OpensAtYear <= state.CurrentYear))
+            .Where(city => state.Companies.All(company => company.HeadquartersCityId != city.Id) && state.GetStationAt(city.Location) is null)
             .Where(city => IsOpenPlanningCity(state, city))
             .Where(city => !IsHumanTrackConstructionTarget(state, city))
             .ToList();

@@ -212,7 +212,7 @@ public static partial class AiDirector
                         contract.IsSecuredPrivate && contract.SecuredCompanyId == company.Id))
                     .ToList(),
                 freightGoal?.Resource,
-                freightGoal?.Quantity ?? 0,
+                freightGoal?.Target ?? 0,
                 freightGoal is { } scenarioFreightGoal ? state.GetScenarioDelivery(company.Id, scenarioFreightGoal.Resource) : 0,
                 state.VictoryCondition.TargetYear ?? state.EndYear,
                 contractVictory,

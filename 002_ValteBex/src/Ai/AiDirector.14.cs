@@ -9,10 +9,11 @@ public static partial class AiDirector
 {
     private static AiTrackPlan? FindBestMarketFreightConnection(AiRoutePlanningSnapshot snapshot)
     {
-        // Hubs are large cities, large urban centres or termini; they are only used as a starting
-        // point when neither end of a trade lies on the company network.
+        // Hubs are large cities (population 6 or more) or the company's own termini, the places
+        // already on its network; they are only used as a starting point when neither end of a
+        // trade lies on the company network.
         var commodityHubs = snapshot.Cities
-            .Where(city => city.Size >= 6 || city.UrbanCenterSize >= 7 || city.IsTerminus)
+            .Where(city => city.Population >= 6 || IsCompanyNetworkHex(snapshot, city.Location))
             .ToList();
         if (commodityHubs.Count == 0)
             return null;
@@ -95,12 +96,13 @@ public static partial class AiDirector
             .ToList();
 
         var previews = limited
-            .Select(candidate => new { Candidate = candidate, Preview = PreviewTrackRoute(snapshot, candidate.Start.Location, candidate.Target.Location, 8) });
-        // A candidate must be reachable, add at least one new hex, and cost no more than the share
-        // of cash set by TrackCashFraction; among those, the largest flow times margin wins,
-        // regardless of track cost.
+            .Select(candidate => new { Candidate = candidate, Preview = FindTrackRoute(snapshot, candidate.Start.Location, candidate.Target.Location) });
+        // A candidate must be reachable, add at least one new edge, and cost no more than the
+        // track budget for its resource and source; among those, the largest flow times margin
+        // wins, regardless of track cost.
         var connectionBest = previews
-            .Where(item => item.Preview.IsReachable && item.Preview.NewHexes > 0 && item.Preview.TotalCost <= snapshot.Cash * snapshot.Profile.TrackCashFraction)
+            .Where(item => item.Preview.IsValid && item.Preview.Edges.Any(edge => edge.OwnerCompanyId != snapshot.CompanyId)
+                && item.Preview.TotalCost <= GetTrackConstructionBudget(snapshot, item.Candidate.Resource, item.Candidate.Source.Id))
             .OrderByDescending(item => (decimal)item.Candidate.Flow * item.Candidate.UnitGap)
             .FirstOrDefault();
         if (connectionBest is null)
@@ -156,11 +158,12 @@ public static partial class AiDirector
         }
 
         var bestFromCompanyNetwork = candidates
-            .OrderByDescending(candidate => candidate.VictoryAwareFlow)
+            .OrderByDescending(candidate => candidate.Flow)
             .ThenBy(candidate => candidate.EndpointRankingDistance)
             .Take(snapshot.Profile.RouteCandidateLimit)
-            .Select(candidate => new { Candidate = candidate, Preview = PreviewTrackRoute(snapshot, candidate.Start.Location, candidate.Target.Location, 8) })
-            .Where(item => item.Preview.IsReachable && item.Preview.NewHexes > 0 && item.Preview.TotalCost <= snapshot.Cash * snapshot.Profile.TrackCashFraction)
+            .Select(candidate => new { Candidate = candidate, Preview = FindTrackRoute(snapshot, candidate.Start.Location, candidate.Target.Location) })
+            .Where(item => item.Preview.IsValid && item.Preview.Edges.Any(edge => edge.OwnerCompanyId != snapshot.CompanyId)
+                && item.Preview.TotalCost <= GetTrackConstructionBudget(snapshot, resource, item.Candidate.Source.Id))
             .OrderByDescending(item => (decimal)item.Candidate.Flow / Math.Max(1m, item.Preview.TotalCost))
             .FirstOrDefault();
 

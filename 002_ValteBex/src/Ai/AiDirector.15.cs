@@ -75,6 +75,62 @@ public static partial class AiDirector
                 candidates.Contract.ExpiresYear);
     }
 
+    /// <summary>
+    /// Links that would move a contract's cargo, from each network start city (and the source when
+    /// it is already on the network) toward the destination and toward a source still off the
+    /// network. Only the three sources with the most deliverable cargo are tried, and sources
+    /// already joined to the destination by owned track are skipped. Excluded plans, links over
+    /// the project's track budget and links that could not be built before the contract expires
+    /// are left out.
+    /// </summary>
+    private static IEnumerable<AiContractConnectionCandidate> CreateContractConnectionCandidates(
+        AiRoutePlanningSnapshot snapshot,
+        IReadOnlyList<AiCitySnapshot> networkCities,
+        AiContractSnapshot contract,
+        AiCitySnapshot destination)
+    {
+        var sources = snapshot.Cities
+            .Where(city => city.Id != destination.Id && city.Supply.GetValueOrDefault(contract.Resource) > 0)
+            .Where(city => contract.OriginCityId is not { } originCityId
+                || city.Id == originCityId
+                || city.AssociatedCityId == originCityId)
+            .Where(city => !HasOwnedPath(snapshot, city.Location, destination.Location))
+            .OrderByDescending(city => Math.Min(
+                city.Supply.GetValueOrDefault(contract.Resource),
+                destination.Demand.GetValueOrDefault(contract.Resource)))
+            .ThenBy(city => ApproximateDistance(city.Location, destination.Location))
+            .Take(3)
+            .ToList();
+        foreach (var source in sources)
+        {
+            var sourceOnNetwork = IsCompanyNetworkHex(snapshot, source.Location);
+            var targets = sourceOnNetwork ? new[] { destination } : new[] { destination, source };
+            var starts = sourceOnNetwork ? networkCities.Append(source).Distinct() : networkCities;
+            foreach (var target in targets)
+            {
+                foreach (var start in starts.Where(city => city.Id != target.Id))
+                {
+                    if (IsTrackPlanExcluded(snapshot, start.Location, target.Location, contract.Resource, source.Id))
+                        continue;
+
+                    var preview = FindTrackRoute(snapshot, start.Location, target.Location);
+                    if (preview.TotalCost <= GetTrackConstructionBudget(snapshot, contract.Resource, source.Id)
+                        && CanCompleteContractProject(snapshot, contract, preview))
+                    {
+                        yield return new AiContractConnectionCandidate(contract, start, target, source, preview);
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// A preview is useful only when it lays at least one edge the company does not own yet; a path
+    /// made wholly of owned track adds nothing.
+    /// </summary>
+    private static bool HasUsefulConnection(AiRoutePlanningSnapshot snapshot, AiTrackRoutePreview preview)
+        => preview.Edges.Any(edge => edge.OwnerCompanyId != snapshot.CompanyId);
+
     private static AiTrackPlan FindCommittedFreightConnection(
         AiRoutePlanningSnapshot snapshot,
         AiCommittedFreightProject project)

@@ -311,8 +311,8 @@ public static partial class AiDirector
     }
 
     private static int FreightScore(AiCitySnapshot city) =>
-        city.Supply.Where(pair => pair.Key != ResourceType.Local).Sum(pair => pair.Value) * 2
-        + city.Demand.Where(pair => pair.Key != ResourceType.Local).Sum(pair => pair.Value);
+        city.Supply.Where(pair => pair.Key != ResourceType.Passengers).Sum(pair => pair.Value) * 2
+        + city.Demand.Where(pair => pair.Key != ResourceType.Passengers).Sum(pair => pair.Value);
 
     private static int RouteTargetScore(AiCitySnapshot city, AiProfile profile) => profile.Personality switch
     {

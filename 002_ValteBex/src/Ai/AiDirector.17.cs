@@ -90,8 +90,8 @@ public static partial class AiDirector
     private static decimal GetProjectBuildReserve(
         GameState state,
         Company company,
-        ResourceType? resource,
-        Guid? sourceCityId)
+        ResourceType? resource = null,
+        Guid? sourceCityId = null)
     {
         var profile = GetCompanyProfile(state, company);
         var requiresFreight = resource is { } freightResource && IsFreightResource(freightResource);
@@ -261,7 +261,7 @@ public static partial class AiDirector
         }
     }
 
-    private static int GetSimulationId(Core.Simulation simulation)
+    internal static int GetSimulationId(Core.Simulation simulation)
     {
         // This is an identity-based hash that ignores any Equals/GetHashCode override. Distinct
         // simulations are not guaranteed distinct values.

@@ -358,8 +358,7 @@ public static partial class AiDirector
             return;
         }
         var unresolvedPrivateContracts = state.PublicContracts.Count(contract =>
-            contract.AssignedCompanyId == company.Id && contract.IsPrivate
-            && contract.RemainingUnits > 0);
+            contract.SecuredCompanyId == company.Id && contract.IsSecuredPrivate);
         // While a private contract still has units left to deliver, the company takes on no new
         // one. Because of this return, the count below is always zero from here on.
         if (unresolvedPrivateContracts > 0)
@@ -371,9 +370,7 @@ public static partial class AiDirector
         var freeSlots = Math.Max(0,
             company.Operations - Math.Max(unresolvedPrivateContracts, activeServices));
         var privateContracts = state.PublicContracts
-            .Where(contract => !contract.IsPrivate
-                && contract.AssignedCompanyId == null
-                && contract.Status == ContractStatus.Open
+            .Where(contract => contract.IsAvailablePrivate(state.CurrentYear)
                 && (contract.Reward.CompanyRevenue >= profile.MinimumContractReward
                     || state.VictoryCondition.Type == ScenarioVictoryConditionType.CompleteContracts))
             .OrderByDescending(contract => contract.Reward.CompanyRevenue - contract.SecuringCost)
@@ -402,11 +399,11 @@ public static partial class AiDirector
                 continue;
             }
             var destination = state.World.Cities.FirstOrDefault(city =>
-                string.Equals(city.Name, contract.Destination, StringComparison.Ordinal));
+                city.Id == contract.DestinationCityId);
             var sources = GetFreightSupplyEndpoints(state, company, contract.Resource)
                 .Where(source => source.Location != destination?.Location)
-                .Where(source => state.HasCompletedRoute(company.Id, source.Location))
-                .OrderByDescending(source => source.InventoryAmount)
+                .Where(source => state.IsCompanyCompletedNetworkHex(company.Id, source.Location))
+                .OrderByDescending(source => GetFreightSupply(state, company, source, contract.Resource))
                 .ToList();
             if (destination == null || sources.Count == 0)
             {
@@ -428,12 +425,12 @@ public static partial class AiDirector
 
             var hasReadyNetwork = sources.Any(source =>
                 source.Location == destination.Location
-                || state.HasCompletedRoute(company.Id, source.Location, destination.Location));
-            // The complete-contracts victory condition and commercial personalities always pursue.
+                || network.HasPath(source.Location, destination.Location));
+            // The complete-contracts victory condition and contract agents always pursue.
             // Otherwise a network that is already connected adds 15 to the chase chance, capped at
             // 100.
             var chance = state.VictoryCondition.Type == ScenarioVictoryConditionType.CompleteContracts
-                    || profile.Personality == AiPersonality.Commercial
+                    || profile.Personality == AiPersonality.ContractAgent
                 ? 100
                 : hasReadyNetwork
                     ? Math.Min(100, profile.ContractChaseChance + 15)
@@ -482,9 +479,9 @@ public static partial class AiDirector
             .Select(opportunity => opportunity.Contract.Id)
             .ToHashSet();
         foreach (var contract in state.PublicContracts.Where(contract =>
-            contract.Type == ContractType.CommoditySupply
-            && contract.Status == ContractStatus.Open
-            && contract.AssignedCompanyId == null))
+            !contract.IsPrivate
+            && !contract.IsAuctionHaulage
+            && contract.IsActiveAt(state.CurrentYear, state.CurrentMonth)))
         {
             AiStrategicEngagement.RecordContractAssessment(
                 simulation, company.Id, 1,
@@ -504,10 +501,10 @@ public static partial class AiDirector
             }
 
             var destination = state.World.Cities.FirstOrDefault(city =>
-                string.Equals(city.Name, contract.Destination, StringComparison.Ordinal));
+                city.Id == contract.DestinationCityId);
             var sources = GetFreightSupplyEndpoints(state, company, contract.Resource)
                 .Where(source => source.Location != destination?.Location)
-                .Where(source => state.HasCompletedRoute(company.Id, source.Location))
+                .Where(source => state.IsCompanyCompletedNetworkHex(company.Id, source.Location))
                 .ToList();
             if (destination == null || sources.Count == 0)
             {
@@ -519,7 +516,7 @@ public static partial class AiDirector
 
             var hasReadyNetwork = sources.Any(source =>
                 source.Location == destination.Location
-                || state.HasCompletedRoute(company.Id, source.Location, destination.Location));
+                || network.HasPath(source.Location, destination.Location));
             // Once supply exists, the only blockers left are a missing route to the destination,
             // or capacity and fleet when the route is already in place.
             AiStrategicEngagement.RecordContractAssessment(

@@ -126,9 +126,9 @@ public static partial class AiDirector
     private static bool TryStrategicTakeover(Simulation simulation, Player player)
     {
         var state = simulation.State;
-        // Takeovers are limited to Hard or higher difficulty with no loans or arrears, outside
+        // Takeovers are limited to Dispatcher or higher difficulty with no loans or arrears, outside
         // roguelike campaigns.
-        if (player.AiDifficulty < AiDifficulty.Hard || player.OutstandingLoanBalance > 0m
+        if (player.AiDifficulty < AiDifficulty.Dispatcher || player.OutstandingLoanBalance > 0m
             || player.HasLoanArrears || state.IsRoguelikeCampaign) return false;
         // Only cash above the personal solvency reserve may be spent, and never less than zero.
         var budget = Math.Max(0m, player.Cash - GetPersonalSolvencyReserve(player));
@@ -151,7 +151,7 @@ public static partial class AiDirector
     /// qualifying levels 25, everyone else 0.
     /// </summary>
     private static int RaceDividendPolicy(GameState state, Player player, Company company) =>
-        player.AiDifficulty >= AiDifficulty.Hard
+        player.AiDifficulty >= AiDifficulty.Dispatcher
         && player.OutstandingLoanBalance <= 0m
         && state.CountActiveServices(company.Id) >= 2
         && company.PreviousYearOperatingRevenue > company.PreviousYearCargoPurchaseCosts

@@ -5,21 +5,30 @@ namespace ValteBex.Ai;
 public static partial class AiDirector
 {
     /// <summary>
-    /// Pairs a contract with the cities a new connection would join; Source is kept apart from
-    /// Start and Target, so the link built need not touch the contract's own city.
+    /// Pairs a contract with the cities a new connection would join and the track preview between
+    /// them; Source is kept apart from Start and Target, so the link built need not touch the
+    /// contract's own city.
     /// </summary>
     private sealed record AiContractConnectionCandidate(
         AiContractSnapshot Contract,
         AiCitySnapshot Start,
         AiCitySnapshot Target,
-        AiCitySnapshot Source);
+        AiCitySnapshot Source,
+        AiTrackRoutePreview Preview);
 
     private sealed record AiVictoryConnectionCandidate(
         AiCitySnapshot Start,
         AiCitySnapshot Target,
         AiCitySnapshot Source,
         AiCitySnapshot Destination,
-        int Flow);
+        int Flow)
+    {
+        /// <summary>
+        /// Distance between the two ends of the link to build, so among equal flows the shorter
+        /// connection ranks first.
+        /// </summary>
+        public int EndpointRankingDistance => ApproximateDistance(Start.Location, Target.Location);
+    }
 
     private sealed record ContractOpportunity(
         PublicContract Contract,

@@ -175,11 +175,11 @@ public static partial class AiDirector
         // int.MinValue, whose Abs throws.
         var roll = Math.Abs(HashCode.Combine(state.AiDecisionSeed, company.Id, state.CurrentYear, "double-track")) % 100;
         if (roll >= threshold) return;
-        var preview = state.FindTrackRoute(company.Id, arteryLeg.FromStop.Location, arteryLeg.ToStop.Location, includeTerminals: true,
-            mode: TrackConstructionMode.LayDoubleTrack, usePreferredDiscount: false);
+        var preview = state.FindTrackRoute(company.Id, arteryLeg.FromStop.Location, arteryLeg.ToStop.Location, useShortestRoute: true,
+            constructionMode: TrackConstructionMode.LayDoubleTrack);
         // Requires a nonzero cost and at least 500 left in the treasury after the work.
         if (!preview.IsValid || preview.TotalCost <= 0m || company.Treasury - preview.TotalCost < 500m) return;
-        if (state.TryBuildTrackRoute(company.Id, arteryLeg.FromStop.Location, arteryLeg.ToStop.Location, includeTerminals: true,
+        if (state.TryBuildTrackRoute(company.Id, arteryLeg.FromStop.Location, arteryLeg.ToStop.Location, shortestRoute: true,
                 TrackConstructionMode.LayDoubleTrack, out var reason))
         {
             simulation.AddDebugMessage($"{company.Name} began double-tracking a busy corridor for {preview.TotalCost:C0}.");

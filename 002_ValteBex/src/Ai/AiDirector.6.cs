@@ -48,7 +48,7 @@ public static partial class AiDirector
 
         // While any contract still lacks a freight service, this personality holds back one more
         // passenger slot, so a freight route can still be started.
-        if (profile.Personality == AiCompanyPersonality.WorldwideCommuters &&
+        if (profile.Personality == AiPersonality.PassengerMagnate &&
             opportunities.Contracts.Count > 0 &&
             !opportunities.Contracts.Any(opportunity => HasFreightService(
                 simulation.State,

@@ -57,7 +57,7 @@ namespace ValteBex.Ai; public static partial class AiDirector {
  /// The same caps as the endpoint version, using the city's own supply rate.
  /// </summary>
  private static int GetStarterFreightLoadUnits(City source,ResourceType resource,int capacity){if(capacity<=0)return 0;return Math.Min(capacity,Math.Min(Math.Max(1,source.GetSupplyRate(resource)),20));}
- private static bool IsFreightResource(ResourceType resource)=>resource==ResourceType.LooseCargo||resource==ResourceType.Coal||resource==ResourceType.Steel||resource==ResourceType.Oil||resource==ResourceType.Food;
+ private static bool IsFreightResource(ResourceType resource)=>resource==ResourceType.Products||resource==ResourceType.Coal||resource==ResourceType.Steel||resource==ResourceType.Oil||resource==ResourceType.Goods;
  /// <summary>
  /// A project is dropped once the current year passes the year its original contract expired.
  /// Projects are keyed by company, so each company carries at most one.

@@ -160,6 +160,55 @@ public static partial class AiDirector
         return Math.Round(focusBonus, 2, MidpointRounding.AwayFromZero);
     }
 
+    /// <summary>
+    /// Freight carriages keep excess cargo only on legs that load (those naming a load type); on
+    /// the other legs the part a stop will not take is let go rather than carried on, and
+    /// purchases stay capped at the next stop's capacity, so a rejected load does not stop the
+    /// service again.
+    /// </summary>
+    private static void ConfigureAiFreightOverflowPolicy(TrainService service, CompanyTrain train)
+    {
+        var freightCarriageIds = train.Carriages
+            .Where(carriage => carriage.Kind == CarriageKind.Freight)
+            .Select(carriage => carriage.Id)
+            .ToHashSet();
+        foreach (var order in service.OrdersByLegIndex.Values
+                     .SelectMany(orders => orders)
+                     .Where(pair => freightCarriageIds.Contains(pair.Key))
+                     .Select(pair => pair.Value))
+        {
+            order.KeepExcessCargo = order.LoadType is not null;
+            order.LimitPurchasesToNextStopCapacity = true;
+        }
+    }
+
+    /// <summary>
+    /// Drops surplus freight carriages from the back of the consist while the rest still carry the
+    /// target, so the train runs no more capacity than its service can fill. Loaded and locked
+    /// carriages stay, and at least one freight carriage is always kept. Example: three carriages
+    /// of 20 trimmed to 30 keep two.
+    /// </summary>
+    private static void TrimAiFreightConsist(CompanyTrain train, int targetCapacity)
+    {
+        var freightCarriages = train.Carriages.Count(carriage => carriage.Kind == CarriageKind.Freight);
+        var freightCapacity = train.Carriages.Where(carriage => carriage.Kind == CarriageKind.Freight).Sum(carriage => carriage.Capacity);
+        for (var index = train.Carriages.Count - 1; index >= 0 && freightCarriages > 1; index--)
+        {
+            var carriage = train.Carriages[index];
+            if (carriage.Kind != CarriageKind.Freight || carriage.IsLocked
+                || freightCapacity - carriage.Capacity < targetCapacity
+                || train.LoadsByCarriageId.TryGetValue(carriage.Id, out var load) && !load.IsEmpty)
+            {
+                continue;
+            }
+
+            train.Carriages.RemoveAt(index);
+            train.LoadsByCarriageId.Remove(carriage.Id);
+            freightCarriages--;
+            freightCapacity -= carriage.Capacity;
+        }
+    }
+
     private static bool CanCompanyOperateFactory(GameState state, Company company, Factory factory)
     {
         return FactoryInvestmentService.IsOpen(state, factory, state.CurrentYear);
@@ -209,16 +258,83 @@ public static partial class AiDirector
         AiOwnedNetwork network)
     {
         var profile = GetCompanyProfile(state, company);
+        // Public contracts are open to every company; private ones, auction haulage included, only
+        // to the company that secured them.
         return state.PublicContracts
-            .Where(contract => contract.AwardType != ContractAwardType.State)
-            .Where(contract => contract.EligibleCompanyId == null || contract.EligibleCompanyId == company.Id)
-            .Where(contract => (contract.TargetCompanyId ?? contract.EligibleCompanyId) == null
-                || (contract.TargetCompanyId ?? contract.EligibleCompanyId) == company.Id)
+            .Where(contract => !contract.IsPrivate || contract.SecuredCompanyId == company.Id)
             .SelectMany(contract => GetContractOpportunities(state, company, network, profile, contract))
             .OrderByDescending(opportunity => opportunity.Contract.IsSecuredPrivate)
             .ThenByDescending(opportunity => opportunity.Contract.Reward.CompanyRevenue)
             .ThenByDescending(opportunity => GetContractOpportunityPriority(state, company, profile, opportunity))
             .ToList();
+    }
+
+    /// <summary>
+    /// The contract's best source for this company, the one supplying most: an open supply of the
+    /// contract's resource (its fixed origin when it has one) joined to the destination by the
+    /// company's own track. None when the contract is no longer active, the company has already
+    /// delivered the target, the reward is below the profile's floor (outside a complete-contracts
+    /// victory or a contract the company secured) or no source is reachable.
+    /// </summary>
+    private static IEnumerable<ContractOpportunity> GetContractOpportunities(
+        GameState state,
+        Company company,
+        AiOwnedNetwork network,
+        AiProfile profile,
+        PublicContract contract)
+    {
+        if (!contract.IsActiveAt(state.CurrentYear, state.CurrentMonth)
+            || contract.GetProgress(company.Id) >= contract.TargetQuantity)
+        {
+            yield break;
+        }
+        if (!contract.IsSecuredPrivate
+            && contract.Reward.CompanyRevenue < profile.MinimumContractReward
+            && state.VictoryCondition.Type != Scenarios.ScenarioVictoryConditionType.CompleteContracts)
+        {
+            yield break;
+        }
+
+        var destinationCity = state.World.Cities.FirstOrDefault(city => city.Id == contract.DestinationCityId);
+        if (destinationCity == null)
+        {
+            yield break;
+        }
+
+        var destination = CreateFreightEndpoint(destinationCity);
+        List<AiFreightEndpoint> candidates = contract.OriginCityId is { } originCityId
+            ? FindFreightEndpoint(state, originCityId) is { } origin ? [origin] : []
+            : GetFreightSupplyEndpoints(state, company, contract.Resource);
+        var source = candidates
+            .Where(candidate => candidate.Id != destination.Id)
+            .Where(candidate => network.HasPath(candidate.Location, destination.Location))
+            .Select(candidate => new { Endpoint = candidate, Supply = GetFreightSupply(state, company, candidate, contract.Resource) })
+            .Where(candidate => candidate.Supply > 0)
+            .OrderByDescending(candidate => candidate.Supply)
+            .Select(candidate => candidate.Endpoint)
+            .FirstOrDefault();
+        if (source != null)
+        {
+            yield return new ContractOpportunity(contract, source, destination);
+        }
+    }
+
+    /// <summary>
+    /// The units the source can put toward what the company still owes. A contract agent also
+    /// counts the progress already made, so it finishes contracts it has started first.
+    /// </summary>
+    private static int GetContractOpportunityPriority(
+        GameState state,
+        Company company,
+        AiProfile profile,
+        ContractOpportunity opportunity)
+    {
+        var contract = opportunity.Contract;
+        var progress = contract.GetProgress(company.Id);
+        var deliverable = Math.Min(
+            GetFreightSupply(state, company, opportunity.Source, contract.Resource),
+            Math.Max(0, contract.TargetQuantity - progress));
+        return profile.Personality == AiPersonality.ContractAgent ? deliverable + progress : deliverable;
     }
 
     private static List<VictoryFreightOpportunity> GetReachableVictoryFreightOpportunities(
@@ -328,7 +444,7 @@ public static partial class AiDirector
                 || item.Investment.CompanyAllocatedCapital.GetValueOrDefault(company.Id) > 0m
                 || item.Investment.CompanyCapitalInvested.GetValueOrDefault(company.Id) > 0m)
             .Any(item => item.Investment!.Status is FactoryFundingStatus.Funding
-                or FactoryFundingStatus.AwaitingShares
+                or FactoryFundingStatus.Construction
                 || item.Investment.Status == FactoryFundingStatus.Open
                     && CanCompanyOperateFactory(state, company, item.Factory)
                     && !IsFactoryProjectTimedOut(state, company, item.Factory)

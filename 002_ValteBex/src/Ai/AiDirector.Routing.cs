@@ -26,7 +26,7 @@ public static partial class AiDirector
     }
 
     /// <summary>
-    /// Contracts are chased outright for a contract victory, an opportunistic personality or any
+    /// Contracts are chased outright for a contract victory, a contract agent or any
     /// secured private contract; otherwise a seeded roll from 0 to 99 against the chase chance
     /// decides.
     /// </summary>
@@ -35,7 +35,7 @@ public static partial class AiDirector
         if (snapshot.Contracts.Count == 0)
             return false;
         if (snapshot.ContractVictory
-            || snapshot.Profile.Personality == AiCompanyPersonality.Opportunistic
+            || snapshot.Profile.Personality == AiPersonality.ContractAgent
             || snapshot.Contracts.Any(contract => contract.IsSecuredPrivate))
         {
             return true;
@@ -82,8 +82,8 @@ public static partial class AiDirector
 
     private static decimal GetTrackConstructionBudget(
         AiRoutePlanningSnapshot snapshot,
-        ResourceType? resource,
-        Guid? sourceCityId)
+        ResourceType? resource = null,
+        Guid? sourceCityId = null)
     {
         // A freight project uses its own reserve when one is recorded and falls back to the
         // passenger reserve; passenger plans always use the passenger reserve.
@@ -101,8 +101,8 @@ public static partial class AiDirector
         AiRoutePlanningSnapshot snapshot,
         HexCoordinate start,
         HexCoordinate target,
-        ResourceType? resource,
-        Guid? sourceCityId)
+        ResourceType? resource = null,
+        Guid? sourceCityId = null)
     {
         return snapshot.ExcludedPlans.Contains(
             new AiTrackPlanKey(start, target, resource, sourceCityId));

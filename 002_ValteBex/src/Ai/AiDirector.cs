@@ -200,7 +200,7 @@ public static partial class AiDirector
                     treasuryTarget,
                     plan.ExpectedAnnualRevenue,
                     out var fundingSummary,
-                    reserveForProject: true,
+                    allowBootstrapLoan: true,
                     plan.Resource))
                 {
                     break;

@@ -29,6 +29,11 @@ public sealed class FactoryInvestment
     /// Uncapped capital committed during one proposal window.
     /// </summary>
     public Dictionary<Guid, decimal> CompanyCommitments { get; set; } = new();
+    /// <summary>
+    /// The first company to subscribe, which leads the works' operators while it keeps capital in
+    /// it; null until a company subscribes.
+    /// </summary>
+    public Guid? LeadCompanyId { get; set; }
     public Dictionary<Guid, decimal> PlayerCommitments { get; set; } = new();
     public decimal PublicCommitment { get; set; }
     public decimal PublicFundingAppetite { get; set; }

@@ -454,6 +454,9 @@ public static class FactoryInvestmentService
 
         if (requested <= 0) investment.CompanyCommitments.Remove(companyId);
         else investment.CompanyCommitments[companyId] = requested;
+        // The first company to subscribe leads the works; a lead that withdraws gives the title up.
+        if (requested > 0) investment.LeadCompanyId ??= companyId;
+        else if (investment.LeadCompanyId == companyId) investment.LeadCompanyId = null;
     }
 
     public static void SetPersonalCommitment(GameState state, Guid playerId, Guid factoryId, decimal requestedTotal)
@@ -502,6 +505,26 @@ public static class FactoryInvestmentService
 
         var capital = Math.Max(investment.CompanyAllocatedCapital.GetValueOrDefault(companyId), investment.CompanyCapitalInvested.GetValueOrDefault(companyId));
         return GetServiceFactorForCapital(investment, capital);
+    }
+
+    /// <summary>
+    /// The capital a company backs the works with: the larger of its allocated and its invested
+    /// capital, as the service factor reads it before the share ledger exists.
+    /// </summary>
+    public static decimal GetCompanyCapitalSupport(FactoryInvestment investment, Guid companyId)
+        => Math.Max(investment.CompanyAllocatedCapital.GetValueOrDefault(companyId), investment.CompanyCapitalInvested.GetValueOrDefault(companyId));
+
+    /// <summary>
+    /// Shares of an open works held by companies and players, the public's shares aside; 0 for a
+    /// works without an investment, not open, or whose share ledger cannot be set up yet.
+    /// </summary>
+    public static int GetOpenShares(GameState state, Guid factoryId)
+    {
+        var investment = Get(state, factoryId);
+        if (investment is null || investment.Status != FactoryFundingStatus.Open)
+            return 0;
+        EnsureShareLedger(investment);
+        return investment.CompanyShares.Values.Sum() + investment.PlayerShares.Values.Sum();
     }
 
     /// <summary>
@@ -748,6 +771,8 @@ public static class FactoryInvestmentService
             Transfer(investment.CompanyCapitalInvested, fromCompanyId, toCompanyId);
             Transfer(investment.CompanyDividendsPaid, fromCompanyId, toCompanyId);
             Transfer(investment.CompanyShares, fromCompanyId, toCompanyId);
+            if (investment.LeadCompanyId == fromCompanyId)
+                investment.LeadCompanyId = toCompanyId;
             var factory = state.World.Factories.FirstOrDefault(item => item.Id == investment.FactoryId);
             if (factory?.CompanyInventories.Remove(fromCompanyId, out var departingInventory) == true)
             {
