@@ -350,7 +350,7 @@ public partial class CompanyCard : Panel
 			TooltipText = "Collapse company panel",
 			Visible = false,
 		};
-		GameTheme.ApplyBodyFont(_collapseToggle, 13, bold: true);
+		GameTheme.ApplyBodyFont(_collapseToggle, 13, semibold: true);
 		_collapseToggle.AddThemeColorOverride("font_color", GameTheme.BrassBright);
 		_collapseToggle.AddThemeColorOverride("font_hover_color", Colors.White);
 		_collapseToggle.AddThemeColorOverride("font_pressed_color", Colors.White);
@@ -380,7 +380,7 @@ public partial class CompanyCard : Panel
 		badgeMargin.AddThemeConstantOverride("margin_bottom", 1);
 		_majorityBadge.AddChild(badgeMargin);
 		_majorityBadgeLabel = new Label { Text = "51%+", MouseFilter = MouseFilterEnum.Ignore };
-		GameTheme.ApplyBodyFont(_majorityBadgeLabel, 9, bold: true);
+		GameTheme.ApplyBodyFont(_majorityBadgeLabel, 9, semibold: true);
 		_majorityBadgeLabel.AddThemeColorOverride("font_color", GameTheme.BrassBright);
 		badgeMargin.AddChild(_majorityBadgeLabel);
 		_collapsedSharePriceLabel = new Label
@@ -390,7 +390,7 @@ public partial class CompanyCard : Panel
 			MouseFilter = MouseFilterEnum.Ignore,
 			Visible = false,
 		};
-		GameTheme.ApplyBodyFont(_collapsedSharePriceLabel, 10, bold: true);
+		GameTheme.ApplyBodyFont(_collapsedSharePriceLabel, 10, semibold: true);
 		_collapsedSharePriceLabel.AddThemeColorOverride("font_color", GameTheme.BrassBright);
 		identityColumn.AddChild(_collapsedSharePriceLabel);
 		var inlineMetaRow = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
@@ -423,7 +423,7 @@ public partial class CompanyCard : Panel
 		_statusPanel.AddChild(statusMargin);
 		_statusLabel = new Label { Text = "No services", MouseFilter = MouseFilterEnum.Ignore };
 		GameTheme.ApplyLabel(_statusLabel, false, 9);
-		GameTheme.ApplyBodyFont(_statusLabel, 9, bold: true);
+		GameTheme.ApplyBodyFont(_statusLabel, 9, semibold: true);
 		statusMargin.AddChild(_statusLabel);
 
 		_compactMetricsRow = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
@@ -446,7 +446,7 @@ public partial class CompanyCard : Panel
 			MouseFilter = MouseFilterEnum.Ignore,
 		};
 		GameTheme.ApplyLabel(_secondarySummaryLabel, true, 9);
-		GameTheme.ApplyBodyFont(_secondarySummaryLabel, 9, bold: true);
+		GameTheme.ApplyBodyFont(_secondarySummaryLabel, 9, semibold: true);
 		_secondarySummaryLabel.AddThemeColorOverride("font_color", new Color("#D8D2C3"));
 		panel.AddChild(_secondarySummaryLabel);
 		// The admin summary goes right after the stats grid. The grid's index is read after the
@@ -491,11 +491,11 @@ public partial class CompanyCard : Panel
 			SizeFlagsHorizontal = SizeFlags.ExpandFill,
 		};
 		GameTheme.ApplyLabel(name, true, 9);
-		GameTheme.ApplyBodyFont(name, 9, bold: true);
+		GameTheme.ApplyBodyFont(name, 9, semibold: true);
 		row.AddChild(name);
 		valueLabel = new Label { Text = "-", MouseFilter = MouseFilterEnum.Ignore };
 		GameTheme.ApplyLabel(valueLabel, false, 16);
-		GameTheme.ApplyBodyFont(valueLabel, 17, bold: true);
+		GameTheme.ApplyBodyFont(valueLabel, 17, semibold: true);
 		valueLabel.AddThemeColorOverride("font_color", new Color("#F1EEE5"));
 		stack.AddChild(valueLabel);
 		return panel;
@@ -542,38 +542,38 @@ public partial class CompanyCard : Panel
 
 	private void ApplyTypography()
 	{
-		GameTheme.ApplyBodyFont(_companyName, _isSelected ? 21 : 18, bold: true);
+		GameTheme.ApplyBodyFont(_companyName, _isSelected ? 21 : 18, semibold: true);
 		_companyName.AddThemeColorOverride("font_color", new Color("#E9D59B"));
 		_companyName.AddThemeConstantOverride("outline_size", 1);
 		_companyName.AddThemeColorOverride("font_outline_color", new Color("#080A0C"));
 		GameTheme.ApplyBodyFont(_presidentLabel, _isSelected ? 11 : 10);
 		_presidentLabel.AddThemeColorOverride("font_color", new Color("#C7CCCD"));
-		GameTheme.ApplyBodyFont(_statusLabel, 9, bold: true);
-		GameTheme.ApplyBodyFont(_secondarySummaryLabel, 9, bold: true);
-		GameTheme.ApplyBodyFont(_compactTreasuryValue, 17, bold: true);
+		GameTheme.ApplyBodyFont(_statusLabel, 9, semibold: true);
+		GameTheme.ApplyBodyFont(_secondarySummaryLabel, 9, semibold: true);
+		GameTheme.ApplyBodyFont(_compactTreasuryValue, 17, semibold: true);
 		_compactTreasuryValue.AddThemeColorOverride("font_color", new Color("#F3EFE2"));
-		GameTheme.ApplyBodyFont(_compactSharePriceValue, 17, bold: true);
+		GameTheme.ApplyBodyFont(_compactSharePriceValue, 17, semibold: true);
 		_compactSharePriceValue.AddThemeColorOverride("font_color", GameTheme.BrassBright);
 		foreach (var label in _statNameLabels)
 		{
-			GameTheme.ApplyBodyFont(label.Value, 9, bold: true);
+			GameTheme.ApplyBodyFont(label.Value, 9, semibold: true);
 			label.Value.AddThemeColorOverride("font_color", new Color("#C9CDCD"));
 		}
 		foreach (var label in _statValueLabels)
 		{
-			GameTheme.ApplyBodyFont(label.Value, 18, bold: true);
+			GameTheme.ApplyBodyFont(label.Value, 18, semibold: true);
 			if (label.Key == "Share Price")
 				label.Value.AddThemeColorOverride("font_color", GameTheme.BrassBright);
 			else
 				label.Value.AddThemeColorOverride("font_color", new Color("#F3F0E8"));
 		}
 		foreach (var button in new[] { _tradeSharesButton, _layTrackButton, _trainsButton, _infoButton })
-			GameTheme.ApplyBodyFont(button, 11, bold: true);
+			GameTheme.ApplyBodyFont(button, 11, semibold: true);
 		foreach (var content in _stackedButtonContents.Values)
 		{
 			var label = FindFirstLabel(content);
 			if (label != null)
-				GameTheme.ApplyBodyFont(label, 11, bold: true);
+				GameTheme.ApplyBodyFont(label, 11, semibold: true);
 		}
 	}
 
@@ -667,7 +667,7 @@ public partial class CompanyCard : Panel
 		// A smaller size is used so the longer caption fits the narrow stacked button.
 		var labelSize = labelText == "Construction" ? 9 : 10;
 		GameTheme.ApplyLabel(label, false, labelSize);
-		GameTheme.ApplyBodyFont(label, labelSize, bold: true);
+		GameTheme.ApplyBodyFont(label, labelSize, semibold: true);
 		label.AddThemeColorOverride("font_color", new Color("#F0EEE7"));
 		stack.AddChild(label);
 		_stackedButtonContents[button] = content;
@@ -765,7 +765,7 @@ public partial class CompanyCard : Panel
 				MouseFilter = MouseFilterEnum.Ignore,
 			};
 			GameTheme.ApplyLabel(caption, true, 9);
-			GameTheme.ApplyBodyFont(caption, 9, bold: true);
+			GameTheme.ApplyBodyFont(caption, 9, semibold: true);
 			caption.AddThemeColorOverride("font_color", new Color("#C9CDCD"));
 			captionRow.AddChild(caption);
 			_statNameLabels[key] = caption;
@@ -776,7 +776,7 @@ public partial class CompanyCard : Panel
 				MouseFilter = MouseFilterEnum.Ignore,
 			};
 			GameTheme.ApplyLabel(value, false, 18);
-			GameTheme.ApplyBodyFont(value, 18, bold: true);
+			GameTheme.ApplyBodyFont(value, 18, semibold: true);
 			value.AddThemeColorOverride("font_color", new Color("#F3F0E8"));
 			stack.AddChild(value);
 			_statValueLabels[key] = value;
@@ -833,10 +833,10 @@ public partial class CompanyCard : Panel
 		// ApplyTypography sets the name at 21 or 18 by selection, and the next line then overrides
 		// it to 20 or 16 by expansion. The order matters, because the later call wins.
 		ApplyTypography();
-		GameTheme.ApplyBodyFont(_companyName, expanded ? 20 : 16, bold: true);
-		GameTheme.ApplyBodyFont(_collapsedSharePriceLabel, 10, bold: true);
+		GameTheme.ApplyBodyFont(_companyName, expanded ? 20 : 16, semibold: true);
+		GameTheme.ApplyBodyFont(_collapsedSharePriceLabel, 10, semibold: true);
 		_collapsedSharePriceLabel.AddThemeColorOverride("font_color", new Color("#BFAF7D"));
-		GameTheme.ApplyBodyFont(_collapseToggle, 9, bold: true);
+		GameTheme.ApplyBodyFont(_collapseToggle, 9, semibold: true);
 		_colorSwatch.CustomMinimumSize = new Vector2(0, 3);
 	}
 

@@ -57,7 +57,7 @@ internal partial class AuctionQueuePreviewPanel : PanelContainer
             };
             // A line that is both the subtitle and a heading takes the heading style, because the
             // section check comes first.
-            GameTheme.ApplyLabel(row, muted: !title && !section, size: title ? 14 : section ? 10 : 11);
+            GameTheme.ApplyLabel(row, muted: !title && !section, fontSize: title ? 14 : section ? 10 : 11);
             if (title) row.AddThemeColorOverride("font_color", GameTheme.BrassBright);
             else if (section) row.AddThemeColorOverride("font_color", GameTheme.Brass);
             else if (subtitle) row.AddThemeColorOverride("font_color", GameTheme.Text);

@@ -6,6 +6,7 @@ using Godot;
 
 using ValteBex.Localization;
 using ValteBex.Trains;
+using static Godot.Control;
 
 namespace ValteBex.UI;
 
@@ -89,7 +90,7 @@ public partial class CelebrationPanel : Window
             MouseFilter = Control.MouseFilterEnum.Stop,
             MouseDefaultCursorShape = Control.CursorShape.Move
         };
-        GameTheme.ApplyLabel(_eyebrow, size: 13);
+        GameTheme.ApplyLabel(_eyebrow, fontSize: 13);
         _eyebrow.AddThemeColorOverride("font_color", GameTheme.Brass);
         // The label's mouse filter is Stop, and that is what lets this label receive the press at
         // all.
@@ -102,7 +103,7 @@ public partial class CelebrationPanel : Window
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill
         };
-        GameTheme.ApplyLabel(_heading, size: 27);
+        GameTheme.ApplyLabel(_heading, fontSize: 27);
         _heading.AddThemeColorOverride("font_color", GameTheme.BrassBright);
         texts.AddChild(_heading);
 
@@ -112,7 +113,7 @@ public partial class CelebrationPanel : Window
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill
         };
-        GameTheme.ApplyLabel(_message, muted: true, size: 14);
+        GameTheme.ApplyLabel(_message, muted: true, fontSize: 14);
         texts.AddChild(_message);
 
         _trainShowcase = new TrainAcquisitionCanvas

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ValteBex.Economy;
 using ValteBex.Localization;
+using static Godot.Control;
 
 namespace ValteBex.UI;
 

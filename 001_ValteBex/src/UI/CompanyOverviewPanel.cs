@@ -11,6 +11,7 @@ using ValteBex.Map;
 using ValteBex.Trains;
 using ValteBex.UI;
 using ValteBex.World;
+using static Godot.Control;
 
 namespace ValteBex.UI;
 

@@ -726,7 +726,7 @@ public partial class FactoriesOverviewPanel : Window
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill
         };
-        GameTheme.ApplyLabel(label, size: size);
+        GameTheme.ApplyLabel(label, fontSize: size);
         label.AddThemeColorOverride("font_color", color);
         return label;
     }

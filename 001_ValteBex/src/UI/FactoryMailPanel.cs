@@ -331,7 +331,7 @@ public partial class FactoryMailPanel : PanelContainer
                     _ => GameLocalization.Text("REQUEST_STATUS_OFFERED")
                 }
             };
-            GameTheme.ApplyLabel(heading, size: 11);
+            GameTheme.ApplyLabel(heading, fontSize: 11);
             heading.AddThemeColorOverride("font_color", GameTheme.Brass);
             _list.AddChild(heading);
             foreach (var request in group) _list.AddChild(CreateRequestCard(request));
@@ -696,7 +696,7 @@ public partial class FactoryMailPanel : PanelContainer
     private void AddEmpty(string text)
     {
         var label = new Label { Text = text, AutowrapMode = TextServer.AutowrapMode.WordSmart, HorizontalAlignment = HorizontalAlignment.Center };
-        GameTheme.ApplyLabel(label, muted: true, size: 13);
+        GameTheme.ApplyLabel(label, muted: true, fontSize: 13);
         _list.AddChild(label);
     }
 

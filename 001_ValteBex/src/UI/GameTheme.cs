@@ -101,7 +101,20 @@ public static partial class GameTheme
 		button.AddThemeFontSizeOverride("font_size", 14);
 	}
 
-	public static void ApplyButtonPadding(Button button, int horizontal = 12, int vertical = 5)
+	/// <summary>
+	/// The plain button look: raised surface, brass border when selected, brighter border on hover,
+	/// and a dim flat box when disabled.
+	/// </summary>
+	public static StyleBoxFlat ButtonStyle(bool selected, bool hover = false, bool disabled = false)
+	{
+		if (disabled)
+			return Panel(SurfaceInset, Border, 4, 1);
+		Color background = selected ? SurfaceSelected : hover ? new Color("#222B31") : SurfaceRaised;
+		Color border = selected ? Brass : hover ? BorderStrong : Border;
+		return Panel(background, border, 4, 1);
+	}
+
+	public static void ApplyButtonPadding(this Button button, int horizontal = 12, int vertical = 5)
 	{
 		// The content_margin_* keys are set as constant overrides, not on a style box.
 		button.AddThemeConstantOverride("h_separation", horizontal);
@@ -125,9 +138,9 @@ public static partial class GameTheme
 		button.AddThemeFontSizeOverride("font_size", 14);
 	}
 
-	public static void ApplyLabel(Label label, bool muted = false, int fontSize = 14)
+	public static void ApplyLabel(Label label, bool muted = false, int fontSize = 14, bool accent = false)
 	{
-		label.AddThemeColorOverride("font_color", muted ? MutedText : Text);
+		label.AddThemeColorOverride("font_color", accent ? BrassBright : muted ? MutedText : Text);
 		label.AddThemeFontSizeOverride("font_size", fontSize);
 	}
 
@@ -264,7 +277,7 @@ public static partial class GameTheme
 		try { return new Color(normalized); } catch { return new Color("#B8C0C8"); }
 	}
 	public static void ApplyDisplayFont(Control control, int fontSize, bool bold = false) { control.AddThemeFontOverride("font", bold ? DisplayBoldFont : DisplayFont); control.AddThemeFontSizeOverride("font_size", fontSize); }
-	public static void ApplyBodyFont(Control control, int fontSize, bool semibold = false) { control.AddThemeFontOverride("font", semibold ? BodySemiboldFont : BodyFont); control.AddThemeFontSizeOverride("font_size", fontSize); }
+	public static void ApplyBodyFont(this Control control, int fontSize, bool semibold = false) { control.AddThemeFontOverride("font", semibold ? BodySemiboldFont : BodyFont); control.AddThemeFontSizeOverride("font_size", fontSize); }
 
 	/// <summary>
 	/// Runs before the first use of any GameTheme member, after the static field initialisers, so

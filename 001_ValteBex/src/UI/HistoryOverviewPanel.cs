@@ -5,6 +5,7 @@ using Godot;
 using ValteBex.Core;
 using ValteBex.Economy;
 using ValteBex.Localization;
+using static Godot.Control;
 
 namespace ValteBex.UI;
 

@@ -650,7 +650,7 @@ private async void StartGameFromSetup()
             Text = GameLocalization.Text("MAIN_BUILDING_WORLD"),
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        GameTheme.ApplyBodyFont(title, 24, bold: true);
+        GameTheme.ApplyBodyFont(title, 24, semibold: true);
         title.AddThemeColorOverride("font_color", GameTheme.BrassBright);
         content.AddChild(title);
 
@@ -660,7 +660,7 @@ private async void StartGameFromSetup()
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        GameTheme.ApplyLabel(description, secondary: true, size: 13);
+        GameTheme.ApplyLabel(description, muted: true, fontSize: 13);
         content.AddChild(description);
 
         // The bar starts at 3 rather than 0 so some progress shows at once. It is found by name in

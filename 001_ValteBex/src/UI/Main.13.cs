@@ -383,7 +383,7 @@ public partial class Main
                 HorizontalAlignment = HorizontalAlignment.Center,
                 TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis
             };
-            GameTheme.ApplyBodyFont(detail, 11, bold: true);
+            GameTheme.ApplyBodyFont(detail, 11, semibold: true);
             detail.AddThemeColorOverride("font_color", accent.Lightened(0.18f));
             column.AddChild(detail);
             // Cards are added to the row in call order, which is also the reveal order.

@@ -340,7 +340,7 @@ public partial class Main : Control
 				SizeFlagsHorizontal = SizeFlags.ExpandFill
 			};
 			GameTheme.ApplyLabel(rivalMeta, accent: true, fontSize: 11);
-			GameTheme.ApplyBodyFont(rivalMeta, 11, bold: false);
+			GameTheme.ApplyBodyFont(rivalMeta, 11, semibold: false);
 			// The rival details take the node-type accent, lightened so they read on the dark
 			// panel.
 			rivalMeta.AddThemeColorOverride("font_color", CampaignNodeAccent(node.Type).Lightened(0.24f));
@@ -391,7 +391,7 @@ public partial class Main : Control
 			VerticalAlignment = VerticalAlignment.Center
 		};
 		GameTheme.ApplyLabel(rewardText, fontSize: 13);
-		GameTheme.ApplyBodyFont(rewardText, 13, bold: false);
+		GameTheme.ApplyBodyFont(rewardText, 13, semibold: false);
 		rewardRow.AddChild(rewardText);
 		AddCampaignBriefingCard(_campaignNodeDetail, "RAIL FUND REWARD", rewardRow, new Color("#9B762A"), prominent: true);
 	}
@@ -463,7 +463,7 @@ public partial class Main : Control
 			AutowrapMode = TextServer.AutowrapMode.WordSmart
 		};
 		GameTheme.ApplyLabel(bodyLabel, fontSize: 14);
-		GameTheme.ApplyBodyFont(bodyLabel, 14, bold: false);
+		GameTheme.ApplyBodyFont(bodyLabel, 14, semibold: false);
 		AddCampaignBriefingCard(parent, title, bodyLabel, border, prominent);
 	}
 

@@ -280,7 +280,7 @@ public partial class Main
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             VerticalAlignment = VerticalAlignment.Center
         };
-        GameTheme.ApplyLabel(companiesTitle, heading: false, fontSize: 16);
+        GameTheme.ApplyLabel(companiesTitle, accent: false, fontSize: 16);
         companiesTitle.AddThemeColorOverride("font_color", GameTheme.BrassBright);
         companiesTitleRow.AddChild(companiesTitle);
 
@@ -290,7 +290,7 @@ public partial class Main
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        GameTheme.ApplyBodyFont(_companiesHeaderCount, 14, bold: true);
+        GameTheme.ApplyBodyFont(_companiesHeaderCount, 14, semibold: true);
         _companiesHeaderCount.HorizontalAlignment = HorizontalAlignment.Center;
         _companiesHeaderCount.AddThemeColorOverride("font_color", GameTheme.BrassBright);
         PanelContainer countPlaque = new()
@@ -313,7 +313,7 @@ public partial class Main
             Text = "Railways",
             VerticalAlignment = VerticalAlignment.Center
         };
-        GameTheme.ApplyLabel(railwaysLabel, heading: true, fontSize: 10);
+        GameTheme.ApplyLabel(railwaysLabel, accent: true, fontSize: 10);
         companiesTitleRow.AddChild(railwaysLabel);
 
         HBoxContainer headerActions = new()
@@ -516,7 +516,7 @@ public partial class Main
             VerticalAlignment = VerticalAlignment.Center,
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
-        GameTheme.ApplyLabel(_gameplayToastLabel, heading: false, fontSize: 17);
+        GameTheme.ApplyLabel(_gameplayToastLabel, accent: false, fontSize: 17);
         _gameplayToastLabel.AddThemeColorOverride("font_color", GameTheme.BrassBright);
         _gameplayToast.AddChild(_gameplayToastLabel);
         _gameplayToast.GuiInput += input =>

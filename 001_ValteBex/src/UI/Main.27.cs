@@ -218,7 +218,7 @@ namespace ValteBex.UI
                 ClipText = true,
                 TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis
             };
-            GameTheme.ApplyLabel(nameLabel, font: 11);
+            GameTheme.ApplyLabel(nameLabel, fontSize: 11);
             names.AddChild(nameLabel);
             var statusLabel = new Label
             {

@@ -120,7 +120,7 @@ public partial class Main
             HorizontalAlignment = HorizontalAlignment.Center,
             AutowrapMode = TextServer.AutowrapMode.WordSmart
         };
-        GameTheme.ApplyLabel(subtitle, muted: true, size: 14);
+        GameTheme.ApplyLabel(subtitle, muted: true, fontSize: 14);
         box.AddChild(subtitle);
 
         var row = new HBoxContainer
@@ -233,11 +233,11 @@ public partial class Main
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
             SizeFlagsVertical = Control.SizeFlags.ExpandFill
         };
-        GameTheme.ApplyLabel(flavour, muted: true, size: 13);
+        GameTheme.ApplyLabel(flavour, muted: true, fontSize: 13);
         box.AddChild(flavour);
 
         var effect = new Label { Text = choice.Effect, AutowrapMode = TextServer.AutowrapMode.WordSmart };
-        GameTheme.ApplyLabel(effect, size: 15);
+        GameTheme.ApplyLabel(effect, fontSize: 15);
         // Effects with a non-negative percent use the success colour. Negative effects use brass
         // so they stand out as trade-offs.
         effect.AddThemeColorOverride("font_color",

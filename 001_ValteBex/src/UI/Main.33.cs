@@ -360,7 +360,7 @@ public partial class Main : Control
         margin.AddChild(root);
 
         var eyebrow = new Label { Text = title.ToUpperInvariant() };
-        GameTheme.ApplyBodyFont(eyebrow, 12, bold: true);
+        GameTheme.ApplyBodyFont(eyebrow, 12, semibold: true);
         eyebrow.AddThemeColorOverride("font_color", critical ? GameTheme.Danger : new Color("#F0A35B"));
         root.AddChild(eyebrow);
 
@@ -370,7 +370,7 @@ public partial class Main : Control
             ClipText = true,
             TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis,
         };
-        GameTheme.ApplyBodyFont(subjectLabel, 21, bold: true);
+        GameTheme.ApplyBodyFont(subjectLabel, 21, semibold: true);
         subjectLabel.AddThemeColorOverride("font_color", GameTheme.Text);
         root.AddChild(subjectLabel);
 
@@ -394,7 +394,7 @@ public partial class Main : Control
                 VerticalAlignment = VerticalAlignment.Center,
                 CustomMinimumSize = new Vector2(0, 29),
             };
-            GameTheme.ApplyBodyFont(chipLabel, 11, bold: true);
+            GameTheme.ApplyBodyFont(chipLabel, 11, semibold: true);
             chipLabel.AddThemeColorOverride("font_color", critical ? new Color("#FF9A8F") : GameTheme.BrassBright);
             chip.AddChild(chipLabel);
             chips.AddChild(chip);
@@ -410,7 +410,7 @@ public partial class Main : Control
         root.AddChild(consequenceLabel);
 
         var actionTitle = new Label { Text = critical ? "WHAT HAPPENS NOW" : "RECOVERY OPTIONS" };
-        GameTheme.ApplyBodyFont(actionTitle, 11, bold: true);
+        GameTheme.ApplyBodyFont(actionTitle, 11, semibold: true);
         actionTitle.AddThemeColorOverride("font_color", GameTheme.BrassBright);
         root.AddChild(actionTitle);
 

@@ -378,7 +378,7 @@ public partial class Main : Control
             toggleRow.AddThemeConstantOverride("separation", 8);
             labels.AddChild(toggleRow);
             toggle.AddThemeColorOverride("font_color", accented ? GameTheme.BrassBright : GameTheme.Text);
-            GameTheme.ApplyBodyFont(toggle, 15, bold: true);
+            GameTheme.ApplyBodyFont(toggle, 15, semibold: true);
             toggleRow.AddChild(toggle);
             var described = new Label { Text = description, AutowrapMode = TextServer.AutowrapMode.WordSmart };
             GameTheme.ApplyLabel(described, true, 12);

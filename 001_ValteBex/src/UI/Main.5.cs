@@ -11,6 +11,7 @@ using ValteBex.World;
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text.Json;
+using static Godot.BoxContainer;
 
 namespace ValteBex.UI;
 

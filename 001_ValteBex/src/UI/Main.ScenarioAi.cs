@@ -51,12 +51,12 @@ public partial class Main
         }
 
         _scenarioAiLevel.AddItem(Localization.GameLocalization.Text("MAIN_AI_CUSTOM"), CustomAiChoiceId);
-        GameTheme.ApplyButton(_scenarioAiLevel, secondary: false);
+        GameTheme.ApplyButton(_scenarioAiLevel);
         controls.AddChild(_scenarioAiLevel);
         _scenarioAiLevel.ItemSelected += _ => HandleScenarioAiLevelSelected();
 
         _scenarioAiCustomiseButton = new Button { Text = Localization.GameLocalization.Text("MAIN_CUSTOMISE_MAP"), CustomMinimumSize = new Vector2(105, 34) };
-        GameTheme.ApplyButton(_scenarioAiCustomiseButton, secondary: false);
+        GameTheme.ApplyButton(_scenarioAiCustomiseButton);
         _scenarioAiCustomiseButton.Pressed += OpenScenarioAiConfiguration;
         controls.AddChild(_scenarioAiCustomiseButton);
 

@@ -51,14 +51,14 @@ public partial class MergerVotePanel : Window
         root.AddThemeConstantOverride("separation", 14);
         margin.AddChild(root);
         _heading = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(0, 62) };
-        GameTheme.ApplyLabel(_heading, bold: false, size: 22);
+        GameTheme.ApplyLabel(_heading, fontSize: 22);
         _heading.AddThemeColorOverride("font_color", GameTheme.BrassBright);
         root.AddChild(_heading);
         _details = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ExpandFill, VerticalAlignment = VerticalAlignment.Top };
-        GameTheme.ApplyLabel(_details, bold: false, size: 14);
+        GameTheme.ApplyLabel(_details, fontSize: 14);
         root.AddChild(_details);
         _timer = new Label();
-        GameTheme.ApplyLabel(_timer, bold: false, size: 14);
+        GameTheme.ApplyLabel(_timer, fontSize: 14);
         _timer.AddThemeColorOverride("font_color", GameTheme.BrassBright);
         root.AddChild(_timer);
         root.AddChild(new HSeparator());

@@ -254,7 +254,7 @@ public partial class OpeningCompanyAuctionPanel : Control
                 Text = GameLocalization.Format("OPENING_AUCTION_HQ", company.HeadquartersCityName),
                 AutowrapMode = TextServer.AutowrapMode.WordSmart
             };
-            GameTheme.ApplyLabel(hq, secondary: true, fontSize: 11); body.AddChild(hq);
+            GameTheme.ApplyLabel(hq, muted: true, fontSize: 11); body.AddChild(hq);
             var founderPrice = OpeningCompanyAuctionService.GetFounderSharePurchase(company);
             var shares = new Label
             {
@@ -268,7 +268,7 @@ public partial class OpeningCompanyAuctionPanel : Control
                 GameLocalization.ModifierName(company.Bonus)) };
             GameTheme.ApplyLabel(bonus, fontSize: 12); bonus.AddThemeColorOverride("font_color", GameTheme.BrassBright); body.AddChild(bonus);
             var description = new Label { Text = GameLocalization.ModifierDescription(company.Bonus), AutowrapMode = TextServer.AutowrapMode.WordSmart };
-            GameTheme.ApplyLabel(description, secondary: true, fontSize: 11); body.AddChild(description);
+            GameTheme.ApplyLabel(description, muted: true, fontSize: 11); body.AddChild(description);
             // Hidden reserves are only revealed during the Choosing phase.
             var revealedReserve = auction.Phase == OpeningAuctionPhase.Choosing;
             if (revealedReserve)
@@ -367,7 +367,7 @@ public partial class OpeningCompanyAuctionPanel : Control
                     ? GameLocalization.Text("OPENING_AUCTION_CHOOSE_REMAINING")
                     : GameLocalization.Text("OPENING_AUCTION_FINAL_PLAYER_CHOOSING"),
                 AutowrapMode = TextServer.AutowrapMode.WordSmart
-            }; GameTheme.ApplyLabel(status, secondary: !chosen, fontSize: 13);
+            }; GameTheme.ApplyLabel(status, muted: !chosen, fontSize: 13);
             _actions.AddChild(status); return;
         }
 

@@ -7,6 +7,7 @@ using ValteBex.Ai;
 using ValteBex.Economy;
 using ValteBex.Core;
 using ValteBex.Localization;
+using static Godot.Control;
 
 namespace ValteBex.UI;
 
@@ -597,7 +598,7 @@ public partial class PlayerOverviewPanel : Window
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
             SizeFlagsHorizontal = SizeFlags.ExpandFill
         };
-        GameTheme.ApplyLabel(label, size: 14);
+        GameTheme.ApplyLabel(label, fontSize: 14);
         return label;
     }
 

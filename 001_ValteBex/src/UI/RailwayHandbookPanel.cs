@@ -7,6 +7,7 @@ using ValteBex.Core;
 using ValteBex.Economy;
 using ValteBex.Localization;
 using ValteBex.World;
+using static Godot.Control;
 
 namespace ValteBex.UI;
 

@@ -3,6 +3,7 @@ using Godot;
 using ValteBex.Localization;
 using ValteBex.Scenarios;
 using ValteBex.World;
+using static Godot.Control;
 
 namespace ValteBex.UI;
 
@@ -62,7 +63,7 @@ public partial class SandboxAdvancedSetupPanel : Window
             Text = GameLocalization.Text("MAIN_ADVANCED_SETUP_DESCRIPTION"),
             AutowrapMode = TextServer.AutowrapMode.WordSmart
         };
-        GameTheme.ApplyLabel(description, mutedText: true, fontSize: 13);
+        GameTheme.ApplyLabel(description, muted: true, fontSize: 13);
         layout.AddChild(description);
 
         var formPanel = new PanelContainer { SizeFlagsVertical = Control.SizeFlags.ExpandFill };
@@ -306,7 +307,7 @@ public partial class SandboxAdvancedSetupPanel : Window
             VerticalAlignment = VerticalAlignment.Center,
             CustomMinimumSize = new Vector2(210, 0)
         };
-        GameTheme.ApplyLabel(label, mutedText: true, fontSize: 13);
+        GameTheme.ApplyLabel(label, muted: true, fontSize: 13);
         row.AddChild(label);
         row.AddChild(input);
         fields.AddChild(row);

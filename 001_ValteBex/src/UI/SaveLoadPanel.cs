@@ -55,7 +55,7 @@ public partial class SaveLoadPanel : Window
         margin.AddChild(body);
 
         _heading = new Label();
-        GameTheme.ApplyLabel(_heading, emphasized: false, fontSize: 25);
+        GameTheme.ApplyLabel(_heading, accent: false, fontSize: 25);
         _heading.AddThemeColorOverride("font_color", GameTheme.BrassBright);
         body.AddChild(_heading);
 
@@ -68,7 +68,7 @@ public partial class SaveLoadPanel : Window
             CustomMinimumSize = new Vector2(100, 34),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        GameTheme.ApplyLabel(nameLabel, emphasized: true, fontSize: 13);
+        GameTheme.ApplyLabel(nameLabel, accent: true, fontSize: 13);
         _nameRow.AddChild(nameLabel);
 
         _nameInput = new LineEdit
@@ -118,7 +118,7 @@ public partial class SaveLoadPanel : Window
             VerticalAlignment = VerticalAlignment.Center,
             CustomMinimumSize = new Vector2(0, 70),
         };
-        GameTheme.ApplyLabel(_emptyLabel, emphasized: true, fontSize: 15);
+        GameTheme.ApplyLabel(_emptyLabel, accent: true, fontSize: 15);
         body.AddChild(_emptyLabel);
 
         var actions = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.End };

@@ -50,7 +50,7 @@ internal partial class StructuredTooltipButton : Button
             var lbl = new Label { Text = line, CustomMinimumSize = new Vector2(316, 0), AutowrapMode = TextServer.AutowrapMode.WordSmart, MouseFilter = MouseFilterEnum.Ignore };
             // The size 14 passed here does not last, because the font_size override on the next
             // line replaces it for every label.
-            GameTheme.ApplyLabel(lbl, size: 14);
+            GameTheme.ApplyLabel(lbl, fontSize: 14);
             lbl.AddThemeFontSizeOverride("font_size", i == 0 ? 13 : (SectionHeadings.Contains(line) ? 11 : 10));
             lbl.AddThemeColorOverride("font_color", lift ? GameTheme.BrassBright : GameTheme.Text);
             vb.AddChild(lbl);

@@ -466,7 +466,7 @@ public partial class TopNavigationBlind : Control
 		};
 		_handleCue.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
 		_handleCue.OffsetBottom = 2f;
-		GameTheme.ApplyBodyFont(_handleCue, 11, bold: true);
+		GameTheme.ApplyBodyFont(_handleCue, 11, semibold: true);
 		_handleCue.AddThemeColorOverride("font_color", GameTheme.BrassBright);
 		_handleCue.AddThemeColorOverride("font_shadow_color", new Color(0f, 0f, 0f, 0.95f));
 		_handleButton.AddChild(_handleCue);
