@@ -631,7 +631,7 @@ public static class OpeningCompanyAuctionService
             // Only one station per location: a second company headquartered in an occupied city
             // gets no marker.
             if (state.GetStationAt(city.Location) is null)
-                state.AddFreeStation(company.Id, city.Location, marketWindowLevel: 1);
+                state.AddFreeStation(company.Id, city.Location, level: 1);
         }
     }
 

@@ -14,4 +14,8 @@ public sealed class LegacyUpgradeDraft
     public string Source { get; init; } = "";
     public int Year { get; init; }
     public List<LegacyUpgradeChoice> Choices { get; init; } = [];
+    /// <summary>
+    /// Set once a choice from this draft has been applied, so the draft is never applied twice.
+    /// </summary>
+    public bool IsResolved { get; set; }
 }

@@ -1,4 +1,5 @@
 using ValteBex.Scenarios;
+using ValteBex.World;
 
 namespace ValteBex.Campaign;
 
@@ -32,6 +33,10 @@ public sealed class RogueliteCampaignRun
     /// </summary>
     public int LegacyRerolls { get; private set; } = 1;
     public bool IsGuided { get; private set; }
+    /// <summary>
+    /// A developer test run; its results are kept out of the score history.
+    /// </summary>
+    public bool IsDebugRun { get; }
     public bool IsFailed { get; private set; }
 
     // Any completed node at FinalStage → campaign complete. Deriving it from the completed
@@ -42,16 +47,29 @@ public sealed class RogueliteCampaignRun
         ? null
         : Nodes.Single(node => node.Id == CurrentNodeId);
 
-    public RogueliteCampaignRun(int seed, IEnumerable<GameScenario> scenarioTemplates, bool isGuided = false)
+    public RogueliteCampaignRun(int seed, IEnumerable<GameScenario> scenarioTemplates, bool isGuided = false, bool isDebugRun = false)
     {
         // A zero or negative seed is mapped to 1, so the map is generated from a positive seed and
         // a checkpoint stores the adjusted value.
         Seed = seed <= 0 ? 1 : seed;
         IsGuided = isGuided;
+        IsDebugRun = isDebugRun;
         var templates = scenarioTemplates.ToList();
         if (templates.Count == 0) throw new InvalidOperationException("A roguelite campaign needs at least one scenario template.");
         Nodes = RogueliteCampaignGenerator.Generate(Seed, templates);
     }
+
+    private RogueliteCampaignRun(int seed)
+    {
+        Seed = seed;
+        Nodes = [];
+    }
+
+    /// <summary>
+    /// A run not charted yet: it has a fresh seed but no nodes, so it offers nothing and is
+    /// neither complete nor failed until a run built from scenario templates takes its place.
+    /// </summary>
+    public static RogueliteCampaignRun CreateNew() => new(WorldRandomGenerator.CreateSeed());
 
     public IReadOnlyList<RogueliteCampaignNode> GetAvailableNodes()
     {

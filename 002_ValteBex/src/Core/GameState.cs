@@ -406,6 +406,7 @@ public class GameState
             if (!IsRoguelikeCampaign || LegacyCompanyProfile == null) throw new InvalidOperationException("Legacy upgrades are only available in roguelike campaign mode.");
             LegacyCompanyProfile.AddModifier(choice);
         }
+        draft.IsResolved = true;
         PendingLegacyUpgradeDrafts.Remove(draft);
         if (draft.Reason == LegacyUpgradeDraftReason.RequestCampaign)
         {
@@ -1178,7 +1179,7 @@ public class GameState
             {
                 edge.TrackStructure = structureMode == TrackConstructionMode.BuildTunnel
                     ? TrackStructureType.Tunnel
-                    : TrackStructureType.Bridge;
+                    : TrackStructureType.MajorBridge;
                 // Structure time is added only for edges the company does not already own, so
                 // doubling an existing tunnel or bridge does not add its time again.
                 if (!existingEdgeOwnedBySameCompany)
@@ -1513,11 +1514,11 @@ public class GameState
         // Tunnel is checked before bridge, so an edge that needs both becomes a tunnel.
         if (RequiresStructure(edge, TrackConstructionMode.BuildTunnel))
             return doubleTrack
-                ? TrackConstructionMode.BuildDoubleTrackTunnel
+                ? TrackConstructionMode.BuildDoubleTunnel
                 : TrackConstructionMode.BuildTunnel;
         if (RequiresStructure(edge, TrackConstructionMode.BuildBridge))
             return doubleTrack
-                ? TrackConstructionMode.BuildDoubleTrackBridge
+                ? TrackConstructionMode.BuildDoubleBridge
                 : TrackConstructionMode.BuildBridge;
         return requestedMode;
     }

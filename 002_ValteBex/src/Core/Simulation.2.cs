@@ -101,8 +101,8 @@ public partial class Simulation
 
     private static int GetGeneratedIndustryHexDistance(HexCoordinate first, HexCoordinate second)
     {
-        var (q, r, s) = first.ToCube();
-        var (otherQ, otherR, otherS) = second.ToCube();
+        var (q, r, s) = WorldRandomGenerator.ToCube(first);
+        var (otherQ, otherR, otherS) = WorldRandomGenerator.ToCube(second);
         // Cube distance is the largest axis difference. For example, (0,0,0) to (2,-1,-1) is 2.
         return Math.Max(Math.Abs(q - otherQ), Math.Max(Math.Abs(r - otherR), Math.Abs(s - otherS)));
     }

@@ -134,11 +134,10 @@ public partial class Simulation
             // amount is added to retained earnings below instead of being paid out.
             treasuryDividend = perShareDividend * company.TreasuryUnits;
             foreach (var position in State.EquityPositions.Where(position =>
-                position.Market == StockTradeMarket.Railway &&
-                position.StockId == company.Id &&
+                position.CompanyId == company.Id &&
                 position.Units > 0))
             {
-                var holder = State.Players.FirstOrDefault(player => player.Id == position.PlayerId);
+                var holder = State.Players.FirstOrDefault(player => player.Id == position.OwnerId);
                 // A position whose player no longer exists is skipped. Its share of the budget is
                 // neither paid out nor retained.
                 if (holder is null)
@@ -380,10 +379,10 @@ public partial class Simulation
         }
 
         // The lot status is captured before the update. The resolved event fires only for the lot
-        // that was live and became sold or withdrawn during this update.
+        // that was live and became sold or passed during this update.
         bool lotClosed = previousLot is not null &&
                          previousStatus == ValteBex.Auctions.AuctionLotStatus.Live &&
-                         previousLot.Status is ValteBex.Auctions.AuctionLotStatus.Sold or ValteBex.Auctions.AuctionLotStatus.Withdrawn;
+                         previousLot.Status is ValteBex.Auctions.AuctionLotStatus.Sold or ValteBex.Auctions.AuctionLotStatus.Passed;
         if (lotClosed)
         {
             RaiseAuctionLotResolved(previousLot);

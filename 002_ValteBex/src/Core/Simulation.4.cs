@@ -14,7 +14,7 @@ public partial class Simulation
         // breaking the loop.
         foreach (var draft in State.PendingLegacyUpgradeDrafts.Where(candidate => !candidate.IsResolved).ToList())
         {
-            var company = State.Companies.FirstOrDefault(candidate => candidate.SpecialUpgradeDraft?.Id == draft.Id);
+            var company = State.Companies.FirstOrDefault(candidate => candidate.Id == draft.CompanyId);
             if (company?.PresidentId is not { } presidentId)
             {
                 continue;
@@ -462,7 +462,7 @@ public partial class Simulation
             .Where(city => FactoryInvestmentService.IsCityOpen(State, State.World, city, currentYear))
             .Where(city => !IsHeadquartersCity(city.Id))
             .SelectMany(city => ContractResourceTypes
-                .Where(resource => city.Role == CityRole.Producer || city.Demand[resource] > 0)
+                .Where(resource => city.Role == EconomicRole.City || city.Demand[resource] > 0)
                 .Select(resource => new
                 {
                     City = city,

@@ -61,7 +61,7 @@ public partial class Simulation
             .Where(city => FactoryInvestmentService.IsCityOpen(State, State.World, city, currentYear))
             .Where(city => !IsHeadquartersCity(city.Id))
             .SelectMany(city => ContractResourceTypes
-                .Where(resource => city.Role == EconomicRole.Passenger || city.Demand[resource] > 0)
+                .Where(resource => city.Role == EconomicRole.City || city.Demand[resource] > 0)
                 .Select(resource => new
                 {
                     City = city,
@@ -155,7 +155,7 @@ public partial class Simulation
     /// </summary>
     private static int GetContractNeed(City city, ResourceType resource)
     {
-        return city.Role == EconomicRole.Passenger
+        return city.Role == EconomicRole.City
             ? Math.Max(city.Demand[resource], Math.Max(2, city.Population / 2))
             : city.Demand[resource];
     }
@@ -525,20 +525,20 @@ public partial class Simulation
         {
             ScenarioVictoryConditionType.DeliverCargoByYear when victory.Resource is { } resource =>
                 State.Companies
-                    .Where(company => State.CargoDeliveredCounts.GetValueOrDefault(CargoKey(company.Id, resource)) >= target.Value)
+                    .Where(company => State.GetScenarioDelivery(company.Id, resource) >= target.Value)
                     .Select(GetCompanyPresident)
                     .FirstOrDefault(player => player is not null),
             ScenarioVictoryConditionType.ReachPlayerNetWorth => State.Players.FirstOrDefault(player => State.CalculatePlayerNetWorth(player) >= target.Value),
             ScenarioVictoryConditionType.ReachCompanySharePrice => State.Companies
-                .Where(company => company.ShareCalculatedPrice >= target.Value)
+                .Where(company => company.UnitPrice >= target.Value)
                 .Select(GetCompanyPresident)
                 .FirstOrDefault(player => player is not null),
             ScenarioVictoryConditionType.ReachCompanyRevenue => State.Companies
-                .Where(company => company.LastRevenue >= target.Value)
+                .Where(company => company.OperatingRevenue >= target.Value)
                 .Select(GetCompanyPresident)
                 .FirstOrDefault(player => player is not null),
             ScenarioVictoryConditionType.ServiceCities => State.Players.FirstOrDefault(player => GetPlayerServedCityCount(player.Id) >= target.Value),
-            ScenarioVictoryConditionType.CompleteContracts => State.Players.FirstOrDefault(player => State.CompletedContractCounts.GetValueOrDefault(player.Id) >= target.Value),
+            ScenarioVictoryConditionType.CompleteContracts => State.Players.FirstOrDefault(player => State.CountPlayerCompletedContracts(player.Id) >= target.Value),
             ScenarioVictoryConditionType.OwnCompanies => State.Players.FirstOrDefault(player => GetRealCompanyCount(player.Id, victory.MinimumCompanyTreasury!.Value) >= target.Value),
             _ => null
         };

@@ -347,7 +347,7 @@ public partial class Simulation
             ?? throw new InvalidOperationException("Company not found.");
         Factory factory = State.World.Factories.SingleOrDefault(factory => factory.Id == command.FactoryId)
             ?? throw new InvalidOperationException("Factory not found.");
-        if (factory.Kind != FactoryKind.ProcessingWorks || !FactoryInvestmentService.IsOpen(State, factory, State.CurrentYear))
+        if (factory.Kind != FactoryKind.Processor || !FactoryInvestmentService.IsOpen(State, factory, State.CurrentYear))
         {
             throw new InvalidOperationException("Factory operations can only be changed at an open processing works.");
         }

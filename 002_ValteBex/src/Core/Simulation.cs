@@ -57,7 +57,7 @@ public partial class Simulation
         preview.PrepareIndustrialProducers();
         preview.EnsureMinimumOpenProducersAtStart(rules.MinimumOpenProducersAtStart);
         preview.PrepareDynamicIndustryEconomy(scenario);
-        FactoryInvestmentService.Initialize(preview.State, scriptedExpansionEconomyEnabled: true);
+        FactoryInvestmentService.Initialize(preview.State, tryOpenDueProposals: true);
         foreach (var city in world.Cities) city.UpdateMarketAvailability(preview.State.CurrentYear);
         // The same world instance that was passed in is returned, changed in place. The temporary
         // Simulation is discarded.
@@ -169,7 +169,7 @@ public partial class Simulation
         PrepareIndustrialProducers();
         EnsureMinimumOpenProducersAtStart(rules.MinimumOpenProducersAtStart);
         PrepareDynamicIndustryEconomy(scenario);
-        FactoryInvestmentService.Initialize(State, scriptedExpansionEconomyEnabled: true);
+        FactoryInvestmentService.Initialize(State, tryOpenDueProposals: true);
         PortInvestmentService.EnsureListings(State);
         State.Requests ??= new RailwayRequestState();
         // A null generation seed gets a freshly created seed, so AI decisions are only
@@ -286,7 +286,7 @@ public partial class Simulation
                     // The city's own supply is cleared in both branches. This stops the resource
                     // being offered from both the city and the producer.
                     city.ClearSupply(resource);
-                    MoveGeneratedIndustryOffCityHex(existingProducer, moveOriginal: false);
+                    MoveGeneratedIndustryOffCityHex(existingProducer, allowCityHexFallback: true);
                     NormalizeGeneratedProducerSettlement(city, resource, nativeProducerSite);
                 }
                 else
@@ -303,7 +303,7 @@ public partial class Simulation
                 // factory's, ignoring case. Only Industrial or Agriculture settlements qualify.
                 var hq = State.World.Cities.FirstOrDefault(city => city.Role is EconomicRole.Industrial or EconomicRole.Agriculture && (city.Location == factory.Location || city.Name.Equals(factory.Name, StringComparison.OrdinalIgnoreCase)));
                 if (hq is not null) NormalizeGeneratedProcessingSettlement(hq);
-                MoveGeneratedIndustryOffCityHex(factory, moveOriginal: false);
+                MoveGeneratedIndustryOffCityHex(factory, allowCityHexFallback: true);
             }
 
         PrepareGeneratedProducerOpenings();
@@ -394,7 +394,7 @@ public partial class Simulation
                 };
                 producer.InitializeProducerSupply(GetDefaultProducerSupplyRate(city, resource));
                 State.World.Factories.Add(producer);
-                MoveGeneratedIndustryOffCityHex(producer, moveOriginal: true);
+                MoveGeneratedIndustryOffCityHex(producer, allowCityHexFallback: false);
             }
         }
     }

@@ -127,7 +127,7 @@ public sealed class CargoMarket
     public decimal GetProducerAskPrice(City producer, ResourceType resource, int supplyRate)
     {
         // Nothing to sell means no price; callers see zero rather than the 0.01 floor.
-        if (resource == ResourceType.None || supplyRate <= 0)
+        if (resource == ResourceType.Passengers || supplyRate <= 0)
             return 0m;
 
         var baseline = GetUnitPrice(resource) * ProducerReferenceRatio;
@@ -145,7 +145,7 @@ public sealed class CargoMarket
     public decimal GetConsumerBidPrice(City consumer, ResourceType resource)
     {
         // A city that does not demand the good gives zero, so it never appears as a buyer.
-        if (resource == ResourceType.None || consumer.GetDemandRate(resource) <= 0)
+        if (resource == ResourceType.Passengers || consumer.GetDemandRate(resource) <= 0)
             return 0m;
 
         var rawMaterialRatio = consumer.Role == EconomicRole.Port && resource != ResourceType.Products

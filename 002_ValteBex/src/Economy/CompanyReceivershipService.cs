@@ -114,7 +114,7 @@ namespace ValteBex.Economy
             // an absorbed company.
             state.EquityPositions.RemoveAll(position => position.CompanyId == target.Id);
 
-            CompanyMergerService.AbsorbOperatingEstate(state, buyer, target, addSystemAssets: false);
+            CompanyMergerService.AbsorbOperatingEstate(state, buyer, target, includeTreasury: false);
             return $"{buyer.Name} bought {target.Name} at company auction for {bid:C0}. "
                 + $"Creditors received {Math.Min(bid, equityPayment):C0}"
                 + (sellerPayment > 0m ? $" and shareholders shared {sellerPayment:C0}." : ".");

@@ -1128,7 +1128,7 @@ public static class FactoryInvestmentService
             return true;
 
         if (state.Companies.Count > 0 && state.AuctionHouse.CurrentSession?.Status is
-            AuctionSessionStatus.Preparing or AuctionSessionStatus.InProgress)
+            AuctionSessionStatus.Upcoming or AuctionSessionStatus.Live)
         {
             return true;
         }

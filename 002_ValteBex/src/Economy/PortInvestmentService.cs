@@ -54,7 +54,7 @@ public static class PortInvestmentService
                 PortId = port.Id,
                 BookValue = bookValue,
                 SharePrice = Math.Round(SiteShareValuation.EarningsTargetPrice(
-                    bookValue, new[] { initialProfit }, initialProfit), 2),
+                    bookValue, new[] { initialProfit }, initialProfit, PortInvestment.TotalShares), 2),
                 OpenedAtSeconds = state.Clock.ElapsedSeconds,
                 DividendPaymentMonth = 1,
                 NextDividendMonthIndex = firstJanuary,
@@ -80,7 +80,7 @@ public static class PortInvestmentService
         GameState state, City port, ResourceType resource, int quantity, decimal value)
     {
         if (port.Role != EconomicRole.Port || !port.IsMarketOpen
-            || resource == ResourceType.None || quantity <= 0 || value <= 0m) return;
+            || resource == ResourceType.Passengers || quantity <= 0 || value <= 0m) return;
         // Listings are ensured first so a sale at a port opened this year still has an investment
         // to credit.
         EnsureListings(state);
@@ -182,7 +182,7 @@ public static class PortInvestmentService
             investment.SharePrice = SiteShareValuation.Settle(
                 investment.SharePrice,
                 SiteShareValuation.EarningsTargetPrice(
-                    investment.BookValue, investment.ProfitHistory, profit),
+                    investment.BookValue, investment.ProfitHistory, profit, PortInvestment.TotalShares),
                 ageYears);
             // Throughput is copied for display then cleared so next year's profit counts only new
             // freight.
@@ -198,11 +198,11 @@ public static class PortInvestmentService
     }
 
     public static int GetAnnualCapacityUnits(GameState state, City port) =>
-        state.CargoMarket.TradedResources.Where(resource => resource != ResourceType.None)
+        state.CargoMarket.TradedResources.Where(resource => resource != ResourceType.Passengers)
             .Sum(port.GetDemandRate);
 
     public static decimal GetAnnualCapacityValue(GameState state, City port) =>
-        state.CargoMarket.TradedResources.Where(resource => resource != ResourceType.None)
+        state.CargoMarket.TradedResources.Where(resource => resource != ResourceType.Passengers)
             .Sum(resource => state.CargoMarket.GetUnitPrice(resource)
                 * port.GetDemandRate(resource));
 

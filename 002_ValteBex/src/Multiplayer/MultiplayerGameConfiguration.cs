@@ -58,7 +58,7 @@ public sealed class MultiplayerGameConfiguration
             throw new InvalidOperationException("Company auction games require at least £850 starting cash.");
         }
         // A path is required only for file maps; random maps ignore it here.
-        if (Map.Kind == ScenarioMapKind.File && string.IsNullOrWhiteSpace(Map.Path))
+        if (Map.Kind == ScenarioMapKind.Load && string.IsNullOrWhiteSpace(Map.Path))
         {
             throw new InvalidOperationException("Choose a map file or use a seeded random map.");
         }

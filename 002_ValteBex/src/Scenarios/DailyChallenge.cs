@@ -69,7 +69,7 @@ public static class DailyChallenge
                 StartingYear = 1820,
                 EndYear = endYear,
                 StartingPlayerCash = 1500,
-                CompanyStartMode = rulesSeed % 2 == 0 ? CompanyStartMode.StartupFunds : CompanyStartMode.PlayerShareAuction,
+                CompanyStartMode = rulesSeed % 2 == 0 ? CompanyStartMode.Traditional : CompanyStartMode.Auction,
                 PublicContracts = new ScenarioPublicContractRules
                 {
                     MonthlyAppearanceChancePercent = contractChancePercent

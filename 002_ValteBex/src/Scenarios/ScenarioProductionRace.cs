@@ -89,6 +89,24 @@ public static class ScenarioProductionRace
             && (!definition.RequirePassengerService || passengerService));
     }
 
+    /// <summary>
+    /// A player's race progress is the most units exported by one company they preside over. A
+    /// company's exports count only once it meets every other target of the race (production,
+    /// cities served, revenue, passenger service, not in receivership), so a target equal to the
+    /// race quantity is reached exactly when one of the player's companies completes the race.
+    /// </summary>
+    public static int GetProgress(GameState state, ScenarioProductionRaceDefinition definition, Player player) =>
+        state.Companies
+            .Where(company => company.PresidentId == player.Id && !company.IsInReceivership)
+            .Select(company => Progress(state, company))
+            .Where(progress => progress.Produced >= definition.MinimumProduced
+                && progress.CitiesServed >= definition.MinimumCitiesServed
+                && progress.Revenue >= definition.MinimumRevenue
+                && (!definition.RequirePassengerService || progress.PassengerRunning))
+            .Select(progress => progress.Exported)
+            .DefaultIfEmpty(0)
+            .Max();
+
     public static void RecordDelivery(
         GameState state, Company company, City destination,
         ResourceType resource, int quantity)

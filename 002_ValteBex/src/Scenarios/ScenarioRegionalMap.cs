@@ -108,7 +108,7 @@ public static class ScenarioRegionalMapService
             // and factories change demand.
             state.InitializePassengerPools();
             state.World.AssignCharterFees();
-            ValteBex.Economy.FactoryInvestmentService.Initialize(state, writeFeeds: true);
+            ValteBex.Economy.FactoryInvestmentService.Initialize(state, tryOpenDueProposals: true);
             state.World.TouchVisuals();
             state.PendingStationMessages.Add(reveal.Title + ": " + reveal.Message);
             notices.Add(new ScenarioRegionRevealNotice(reveal.Id, reveal.Title, reveal.Message, reveal.PauseOnReveal, reveal.FocusRevealedRegions, reveal.RegionIds));

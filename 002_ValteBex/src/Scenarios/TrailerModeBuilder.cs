@@ -107,7 +107,7 @@ public static class TrailerModeBuilder
             .First();
         return new TrailerWorldShotSetup(TrailerWorldShotKind.Survey, target, null, null, null,
             15.5f, -29f, preview.Slot.X >= 0 ? 72f : -72f, 0.18f, false, 0f, 0.35,
-            company.Id, null, null, new HexCoordinate(preview.Slot.X, preview.Slot.Y), playerId: player.Id);
+            company.Id, null, null, new HexCoordinate(preview.Slot.X, preview.Slot.Y), PlayerId: player.Id);
     }
 
     private static TrailerWorldShotSetup PrepareFactoryFundingShot(GameState state)
@@ -296,7 +296,7 @@ public static class TrailerModeBuilder
             .ToList();
         var targets = state.World.Hexes.Values
             .Where(hex => hex.IsPlayable
-                          && hex.Terrain is not (TerrainType.Hill or TerrainType.Mountain or TerrainType.Water)
+                          && hex.Terrain is not (TerrainType.Hills or TerrainType.Mountains or TerrainType.Water)
                           && !state.IsCompanyNetworkHex(company.Id, hex.Coordinate))
             .OrderBy(hex => CoordinateDistanceFromMapCentre(state.World, hex.Coordinate))
             .ThenBy(hex => hex.Coordinate.Q)
@@ -305,7 +305,7 @@ public static class TrailerModeBuilder
         foreach (var target in targets)
         foreach (var origin in networkHexes.OrderBy(coordinate => CoordinateDistance(coordinate, target.Coordinate)).Take(12))
         {
-            var route = state.FindTrackRoute(company.Id, origin, target.Coordinate, buildMissing: true, TrackConstructionMode.LayTrack);
+            var route = state.FindTrackRoute(company.Id, origin, target.Coordinate, useShortestRoute: true, TrackConstructionMode.LayTrack);
             var newTrackSegments = route.Edges.Count(edge => !edge.HasTrack);
             // Keeps only routes that need 3 to 7 new segments, so the clip shows visible but short
             // construction.
@@ -318,9 +318,9 @@ public static class TrailerModeBuilder
             return new TrailerWorldShotSetup(TrailerWorldShotKind.Construction, midpoint.A, midpoint.Id, null, null,
                 11.5f, -68f, 4f, 0f, false, 0f, 3.5,
                 company.Id,
-                startLocation: origin,
-                destinationLocation: target.Coordinate,
-                routeEdgeIds: route.Edges.Select(edge => edge.Id).ToList());
+                ActionStart: origin,
+                ActionEnd: target.Coordinate,
+                PreviewEdgeIds: route.Edges.Select(edge => edge.Id).ToList());
         }
 
         throw new InvalidOperationException("Vista Mode did not produce a usable construction trailer route.");
@@ -408,7 +408,7 @@ public static class TrailerModeBuilder
 
         return new TrailerWorldShotSetup(kind, focusLocation.Value, null,
             primaryTrainId, null, 16f, -58f, 12f, 0f, false, 0f, 0d, company.Id,
-            routeId, trainTypeId, playerId: playerId, secondaryCompanyId: secondaryCompanyId, closeActionId: actionId);
+            routeId, trainTypeId, PlayerId: playerId, SecondaryCompanyId: secondaryCompanyId, ActionId: actionId);
     }
 
     private static TrailerWorldShotSetup PrepareRiverShot(GameState state)
@@ -742,7 +742,7 @@ public static class TrailerModeBuilder
             0f,
             0.8,
             context.Train.CompanyId,
-            closeActionId: factory.Id
+            ActionId: factory.Id
         );
     }
 
@@ -759,7 +759,7 @@ public static class TrailerModeBuilder
             .OrderBy(item => state.TrainTypes[item.Context.Train.TrainTypeId].Era)
             .ThenByDescending(item => item.Context.Train.Carriages.Count(carriage => carriage.Kind == CarriageKind.Passenger))
             .ThenBy(item => item.Context.Train.Carriages.Count)
-            .ThenByDescending(item => state.World.Hexes[item.Edge.A].Terrain is TerrainType.Open or TerrainType.Urban ? 1 : 0)
+            .ThenByDescending(item => state.World.Hexes[item.Edge.A].Terrain is TerrainType.Plains ? 1 : 0)
             .ThenBy(item => EdgeDistanceFromMapCentre(state.World, item.Edge))
             .ThenBy(item => item.Context.Train.Name)
             .FirstOrDefault() ?? throw new InvalidOperationException("Vista Mode did not produce a scenic route for the train-follow shot.");

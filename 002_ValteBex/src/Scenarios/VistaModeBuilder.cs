@@ -312,8 +312,8 @@ public static class VistaModeBuilder
 
     private static Company CreateCompany(VistaCompanyDefinition definition, Player president, City headquarters) => new(
         definition.Name,
-        defaultIpoPricePerUnit: 120m,
-        totalIssuedUnits: 100)
+        unitPrice: 120m,
+        authorisedUnits: 100)
     {
         HeadquartersCityId = headquarters.Id,
         Color = definition.Colour,

@@ -143,7 +143,7 @@ public sealed class GameScoreHistory
     /// <summary>
     /// Assisted completions count as complete, so they also unlock later campaign steps.
     /// </summary>
-    public bool IsScenarioComplete(string profileName, string scenarioId) => GetScenarioCompletion(profileName, scenarioId) != ScenarioCompletionStatus.NotCompleted;
+    public bool IsScenarioComplete(string profileName, string scenarioId) => GetScenarioCompletion(profileName, scenarioId) != ScenarioCompletionStatus.None;
 
     public bool IsCampaignScenarioUnlocked(string profileName, GameCampaign campaign, string scenarioId)
     {
@@ -169,8 +169,8 @@ public sealed class GameScoreHistory
         }
 
         return profile.AssistedCompletedScenarioIds.Contains(scenarioId)
-            ? ScenarioCompletionStatus.EffectivelySecured
-            : ScenarioCompletionStatus.NotCompleted;
+            ? ScenarioCompletionStatus.Assisted
+            : ScenarioCompletionStatus.None;
     }
 
     public decimal? GetBestScenarioScore(string profileName, string scenarioName) =>

@@ -5,6 +5,11 @@ namespace ValteBex.World;
 public readonly record struct HexCoordinate(int Q, int R)
 {
     /// <summary>
+    /// The six neighbours of this cell, as the static form gives them.
+    /// </summary>
+    public IEnumerable<HexCoordinate> GetNeighbours() => GetNeighbours(this);
+
+    /// <summary>
     /// Yields the six cells lazily with no bounds check, so callers must drop any that fall off the
     /// map.
     /// </summary>

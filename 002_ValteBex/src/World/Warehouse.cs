@@ -88,5 +88,5 @@ public sealed class Warehouse
         return amount;
     }
 
-    public static bool CanStore(ResourceType resource) => resource != ResourceType.None;
+    public static bool CanStore(ResourceType resource) => resource != ResourceType.Passengers;
 }

@@ -1009,6 +1009,14 @@ public static class WorldRandomGenerator
     }
 
     /// <summary>
+    /// Lays extra rivers on a finished map the way generation does, for changes made after a map
+    /// exists; the river lengths are drawn from the seed as unset options would be.
+    /// </summary>
+    internal static void AddRivers(World world, int riverCount, int seed) =>
+        AddRivers(world, ResolveOptions(new WorldRandomGeneratorOptions { Seed = seed, RiverCount = riverCount }),
+            new Random(seed * 397 ^ 0x62D15A9B));
+
+    /// <summary>
     /// Picks a random forest, hills or mountain hex, or any land when none exist.
     /// </summary>
     private static HexCoordinate ChooseRiverStart(World world, Random random)
@@ -1391,7 +1399,7 @@ public static class WorldRandomGenerator
     }
 
     private static bool IsProcessingRole(EconomicRole role) =>
-        role is EconomicRole.Industrial or EconomicRole.Steelworks or EconomicRole.Manufacturing;
+        role is EconomicRole.Industrial or EconomicRole.Steelworks;
 
     /// <summary>
     /// Names use their own stream seeded from the seed and the style. The order is repeatable,
@@ -1680,7 +1688,7 @@ public static class WorldRandomGenerator
     private static void AddIndustryProductionSites(World world)
     {
         var industryHosts = world.Cities
-            .Where(city => city.Role is EconomicRole.Industrial or EconomicRole.Steelworks or EconomicRole.Manufacturing)
+            .Where(city => city.Role is EconomicRole.Industrial or EconomicRole.Steelworks)
             .ToList();
         foreach (var city in industryHosts)
         {
@@ -1701,7 +1709,7 @@ public static class WorldRandomGenerator
                 PrimaryInput = city.Role == EconomicRole.Steelworks ? ResourceType.Passengers : required,
                 SecondaryInput = city.Role == EconomicRole.Steelworks ? ResourceType.Passengers : ResourceType.Oil,
                 OutputResource = produced,
-                Kind = city.Role == EconomicRole.Steelworks ? FactoryKind.Producer : FactoryKind.Processing,
+                Kind = city.Role == EconomicRole.Steelworks ? FactoryKind.Producer : FactoryKind.Processor,
                 AvailableFromYear = 1820
             };
             if (factory.Kind == FactoryKind.Producer)
