@@ -406,6 +406,7 @@ public class GameState
             if (!IsRoguelikeCampaign || LegacyCompanyProfile == null) throw new InvalidOperationException("Legacy upgrades are only available in roguelike campaign mode.");
             LegacyCompanyProfile.AddModifier(choice);
         }
+        draft.IsResolved = true;
         PendingLegacyUpgradeDrafts.Remove(draft);
         if (draft.Reason == LegacyUpgradeDraftReason.RequestCampaign)
         {
