@@ -209,7 +209,7 @@ public partial class Simulation
         State.OpeningCompanyAuction = rules.CompanyStartMode == CompanyStartMode.Auction
             ? OpeningCompanyAuctionService.Create(State, HashCode.Combine(State.World.GenerationSeed ?? 1, rules.StartingYear, State.Players.Count))
             : new OpeningCompanyAuctionState();
-        ResetAiTurnSchedule(recordTurn: true);
+        ResetAiTurnSchedule(useOpeningDelay: true);
         AnnounceTrainLifecycleChanges();
         AnnounceFactoryAvailability();
         QueueStartingLegacyDraft();
