@@ -10,10 +10,6 @@ using ValteBex.World;
 using ValteBex.Diagnostics;
 using ValteBex.Auctions;
 using ValteBex.Localization;
-using MapRasterAssetInfo = ValteBex.UI.Rendering.MapRasterAssetInfo;
-using MapRasterSurface = ValteBex.UI.Rendering.MapRasterSurface;
-using MapFullRenderCollector = ValteBex.UI.Rendering.MapFullRenderCollector;
-using MapRenderStats = ValteBex.UI.Rendering.MapRenderStats;
 
 namespace ValteBex.UI
 {
