@@ -148,7 +148,7 @@ public partial class CompanyCard : Panel
 	}
 
 	public void SetCompany(Company company, string headquartersName = null, bool canTradeShares = false, bool canManage = false, decimal administrationCost = 0m,
-		int activeServices = 0, bool isLayingTrack = false, TrackConstructionMode constructionMode = TrackConstructionMode.SingleTrack,
+		int activeServices = 0, bool isLayingTrack = false, TrackConstructionMode constructionMode = TrackConstructionMode.LayTrack,
 		int activeFacilityType = 0, decimal stationBuildCost = 150m, string summaryLabel = "HQ",
 		string presidentName = null, bool isSelected = false, bool canCollapse = false, bool startCollapsed = false,
 		string takeoverWarning = null, int localPlayerUnits = 0, bool isUnderAuction = false, bool? isFinanciallyDistressed = null)

@@ -182,9 +182,9 @@ public static class ControllerSupport
 				MouseButton.Left => MouseButtonMask.Left,
 				MouseButton.Right => MouseButtonMask.Right,
 				MouseButton.Middle => MouseButtonMask.Middle,
-				_ => MouseButtonMask.None
+				_ => default(MouseButtonMask)
 			}
-			: MouseButtonMask.None;
+			: default(MouseButtonMask);
 		// GlobalPosition is set to the local position because the event is pushed straight into
 		// the target viewport, whose coordinate space is local.
 		target.Viewport.PushInput(new InputEventMouseButton
@@ -218,7 +218,7 @@ public static class ControllerSupport
 		return true;
 	}
 
-	public static void DispatchPointerMotion(PointerTarget target, Vector2 relative, MouseButtonMask buttonMask = MouseButtonMask.None)
+	public static void DispatchPointerMotion(PointerTarget target, Vector2 relative, MouseButtonMask buttonMask = default)
 	{
 		target.Viewport.PushInput(new InputEventMouseMotion
 		{

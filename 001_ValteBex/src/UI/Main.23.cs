@@ -17,9 +17,9 @@ public partial class Main : Control
 			InputEventJoypadMotion { AxisValue: var axisValue } when Math.Abs(axisValue) >= 0.22f => TutorialInputMode.Controller,
 			InputEventPanGesture or InputEventMagnifyGesture => TutorialInputMode.MacTrackpad,
 			InputEventMouseButton { Pressed: true } when !_injectingControllerPointerClick =>
-				GameInputBindings.IsMacOS ? TutorialInputMode.MacTrackpad : TutorialInputMode.KeyboardMouse,
+				GameInputBindings.IsMacOS ? TutorialInputMode.MacTrackpad : TutorialInputMode.MouseAndKeyboard,
 			InputEventKey { Pressed: true, Echo: false } when _tutorialInputMode != TutorialInputMode.Controller || Input.GetConnectedJoypads().Count == 0 =>
-				GameInputBindings.IsMacOS ? TutorialInputMode.MacTrackpad : TutorialInputMode.KeyboardMouse,
+				GameInputBindings.IsMacOS ? TutorialInputMode.MacTrackpad : TutorialInputMode.MouseAndKeyboard,
 			_ => (TutorialInputMode?)null
 		};
 		if (nextMode is null || nextMode.Value == _tutorialInputMode)
@@ -280,7 +280,7 @@ public partial class Main : Control
 			_controllerPointerActive = true;
 			_controllerFocusNavigationActive = false;
 			_controllerMapNavigationActive = false;
-			if (mouseMotion.ButtonMask == MouseButtonMask.None)
+			if (mouseMotion.ButtonMask == default(MouseButtonMask))
 			{
 				ControllerSupport.ReleasePointerModeControlFocus(GetTree().Root);
 			}
@@ -749,7 +749,7 @@ public partial class Main : Control
 		_injectingControllerPointerMotion = true;
 		try
 		{
-			ControllerSupport.DispatchPointerMotion(target, relative, MouseButtonMask.None);
+			ControllerSupport.DispatchPointerMotion(target, relative, default(MouseButtonMask));
 		}
 		finally
 		{

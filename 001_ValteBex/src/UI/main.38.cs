@@ -31,7 +31,7 @@ public partial class Main : Control
     /// macOS starts the tutorial with keyboard and mouse prompts; every other platform starts with
     /// Xbox controller prompts.
     /// </summary>
-    private TutorialInputMode _tutorialInputMode = GameInputBindings.IsMacOS ? TutorialInputMode.KeyboardMouse : TutorialInputMode.Xbox;
+    private TutorialInputMode _tutorialInputMode = GameInputBindings.IsMacOS ? TutorialInputMode.MouseAndKeyboard : TutorialInputMode.Controller;
     /// <summary>
     /// Scenario keys are matched case-insensitively, so keys differing only in letter case refer to
     /// the same AI configuration.
