@@ -184,6 +184,56 @@ public static partial class AiDirector
     }
 
     /// <summary>
+    /// With a single freight train and two different inputs, that train feeds both in turn: once
+    /// the factory holds more batches' worth of the input it carries than of the other, the empty
+    /// feeder is switched to the other input's nearest source. Returns true while this single
+    /// feeder is being managed, so the caller does not start a second input service.
+    /// </summary>
+    static bool TryAlternateSingleRaceFeeder(Simulation simulation, Company company, Factory factory)
+    {
+        var state = simulation.State;
+        if (factory.PrimaryInput == factory.SecondaryInput) return false;
+        var freightTrains = state.CompanyTrains.Where(train => train.CompanyId == company.Id && train.TotalCargoCapacity > 0).ToList();
+        if (freightTrains.Count != 1) return false;
+        var train = freightTrains[0];
+        var service = state.TrainServices.FirstOrDefault(candidate => candidate.CompanyId == company.Id && candidate.CompanyTrainId == train.Id);
+        var route = service is null ? null : state.TrainRoutes.FirstOrDefault(candidate => candidate.Id == service.TrainRouteId);
+        // Without a feeder into this factory yet, the caller starts the first input service.
+        if (service is null || route is null || !route.Stops.Any(stop => stop.FactoryId == factory.Id)) return false;
+        var carried = new[] { factory.PrimaryInput, factory.SecondaryInput }
+            .Where(resource => service.OrdersByLegIndex.Values.Any(orders => orders.Values.Any(order => order.LoadType == GetLoadType(resource))))
+            .ToList();
+        if (carried.Count != 1) return false;
+        var currentInput = carried[0];
+        var otherInput = currentInput == factory.PrimaryInput ? factory.SecondaryInput : factory.PrimaryInput;
+        var inventory = factory.GetInventory(company.Id);
+        // The primary input is used two to one, so its stock counts in batches of two.
+        decimal Batches(ResourceType resource) => resource == factory.PrimaryInput ? inventory.PrimaryInput / 2m : inventory.SecondaryInput;
+        if (factory.GetInputFreeCapacity(company.Id, currentInput) > 0 && Batches(currentInput) <= Batches(otherInput)) return true;
+        // Only an empty train standing at a stop is switched, so no cargo is carried to the wrong place.
+        if (train.LoadsByCarriageId.Values.Any(load => !load.IsEmpty) || train.RunState is TrainRunState.Running or TrainRunState.PositioningToRouteStart) return true;
+        var source = GetFreightSupplyEndpoints(state, company, otherInput)
+            .Where(site => site.Id != factory.Id)
+            .OrderBy(site => ApproximateDistance(site.Location, factory.Location))
+            .FirstOrDefault();
+        if (source is null) return true;
+        var replacement = CreateFreightRoute(company, source, state.TrainRoutes);
+        AddFreightRouteStop(replacement, CreateFreightEndpoint(factory), state.TrainRoutes);
+        if (!TrainRouteValidationService.ValidateForServiceStart(state, train, replacement).CanReachNextDestination) return true;
+        TrainRouteEditingService.ReplaceRoute(state, route, replacement);
+        var loadType = GetLoadType(otherInput);
+        for (var leg = 0; leg < route.Legs.Count; leg++)
+        {
+            var isSourceLeg = route.Legs[leg].FromStopIndex == 0;
+            service.OrdersByLegIndex[leg] = train.Carriages.ToDictionary(carriage => carriage.Id, carriage => carriage.Kind == CarriageKind.Freight
+                ? new CarriageLegOrder { Order = isSourceLeg ? CarriageOrder.Load : CarriageOrder.Unload, LoadType = isSourceLeg ? loadType : null, KeepExcessCargo = isSourceLeg }
+                : new CarriageLegOrder { Order = CarriageOrder.Unload });
+        }
+        simulation.AddDebugMessage($"{company.Name} switched its single feeder to carry {otherInput} to {factory.Name}.");
+        return true;
+    }
+
+    /// <summary>
     /// Turns one completely empty running train whose route touches the factory's city, and which
     /// delivers the race resource, into a factory-to-destination shuttle. Returns false when no
     /// train qualifies.
@@ -193,24 +243,24 @@ public static partial class AiDirector
         var state = simulation.State;
         foreach (var service in state.TrainServices.Where(existing => existing.CompanyId == company.Id && existing.IsEnabled && existing.IsRunning))
         {
-            var train = state.CompanyTrains.FirstOrDefault(candidate => candidate.Instances.Any(instance => instance.Id == service.TrainId));
+            var train = state.CompanyTrains.FirstOrDefault(candidate => candidate.Id == service.CompanyTrainId);
             var route = state.TrainRoutes.FirstOrDefault(candidate => candidate.Id == service.TrainRouteId);
             // Any loaded, sourced or in-transit cargo disqualifies the train, so cargo already on
             // board is never moved onto a new route.
-            if (train is null || route is null || train.LoadsByCarriageId.Values.Any(load => !string.IsNullOrEmpty(load.Source.Type) || load.FullUnits > 0 || load.InTransitUnits > 0)) continue;
-            if (!route.Stops.Any(stop => stop.Reference.CityId == factory.CityId)) continue;
-            if (!service.OrdersByLegIndex.Values.Any(orders => orders.Values.Any(order => order.Resource == resource && order.DeliverUnits > 0))) continue;
+            if (train is null || route is null || train.LoadsByCarriageId.Values.Any(load => !load.IsEmpty)) continue;
+            if (!route.Stops.Any(stop => stop.Location == factory.Location)) continue;
+            if (!service.OrdersByLegIndex.Values.Any(orders => orders.Values.Any(order => order.LoadType == GetLoadType(resource) && order.Order is CarriageOrder.Load or CarriageOrder.UnloadAndLoad))) continue;
 
             var replacement = CreateFreightRoute(company, CreateFreightEndpoint(factory), state.TrainRoutes);
             AddFreightRouteStop(replacement, CreateFreightEndpoint(destination), state.TrainRoutes);
             if (!TrainRouteValidationService.ValidateForServiceStart(state, train, replacement).CanReachNextDestination) continue;
             TrainRouteEditingService.ReplaceRoute(state, route, replacement);
             // The legs counted here come from the route passed to ReplaceRoute. Leg 0 loads the
-            // resource to full carriage capacity; later legs carry no freight orders.
+            // resource to full carriage capacity; later legs carry no freight orders and unload.
             for (var leg = 0; leg < route.Legs.Count; leg++)
                 service.OrdersByLegIndex[leg] = train.Carriages.ToDictionary(carriage => carriage.Id, carriage => leg == 0
-                    ? new CarriageLegOrder { Resource = resource, DeliverUnits = train.CarryCapacity(carriage), PickupUnits = 0, LoadCargo = true, AutoNextLeg = true }
-                    : new CarriageLegOrder { Resource = ResourceType.Passengers, DeliverUnits = 0, PickupUnits = 0, AutoNextLeg = true });
+                    ? new CarriageLegOrder { Order = CarriageOrder.Load, LoadType = GetLoadType(resource) }
+                    : new CarriageLegOrder { Order = CarriageOrder.Unload });
             simulation.AddDebugMessage($"{company.Name} reassigned an empty feeder to export its completed charter batch to {destination.Name}.");
             return true;
         }
@@ -237,7 +287,7 @@ public static partial class AiDirector
         var state = simulation.State;
         foreach (var service in state.TrainServices.Where(existing => existing.CompanyId == company.Id && existing.IsEnabled && existing.IsRunning))
         {
-            var train = state.CompanyTrains.FirstOrDefault(candidate => candidate.Instances.Any(instance => instance.Id == service.TrainId));
+            var train = state.CompanyTrains.FirstOrDefault(candidate => candidate.Id == service.CompanyTrainId);
             var route = state.TrainRoutes.FirstOrDefault(candidate => candidate.Id == service.TrainRouteId);
             if (train is null || route is null || !state.TrainTypes.TryGetValue(train.TrainTypeId, out var type)) continue;
             // A RangeStops of zero means no stop limit; otherwise a full route is skipped.
@@ -251,7 +301,7 @@ public static partial class AiDirector
             TrainRouteBuilderService.AddStop(extended, town, state.TrainRoutes);
             if (!TrainRouteValidationService.ValidateForServiceStart(state, train, extended).CanReachNextDestination) continue;
             TrainRouteEditingService.ReplaceRoute(state, route, extended);
-            foreach (var leg in Enumerable.Range(0, route.Legs.Count)) service.OrdersByLegIndex[leg] = train.Carriages.ToDictionary(carriage => carriage.Id, carriage => new CarriageLegOrder { Resource = ResourceType.Passengers, DeliverUnits = 0, PickupUnits = 0, AutoNextLeg = true });
+            foreach (var leg in Enumerable.Range(0, route.Legs.Count)) service.OrdersByLegIndex[leg] = train.Carriages.ToDictionary(carriage => carriage.Id, carriage => carriage.Kind == CarriageKind.Passenger ? new CarriageLegOrder { Order = CarriageOrder.UnloadAndLoad, LoadType = CarriageLoadType.Passenger } : new CarriageLegOrder { Order = CarriageOrder.Unload });
             simulation.AddDebugMessage($"{company.Name} extended its passenger service to {town.Name}, reserving its next train for factory inputs.");
             return true;
         }

@@ -48,7 +48,7 @@ public static partial class AiDirector
 
         // While any contract still lacks a freight service, this personality holds back one more
         // passenger slot, so a freight route can still be started.
-        if (profile.Personality == AiCompanyPersonality.WorldwideCommuters &&
+        if (profile.Personality == AiPersonality.PassengerMagnate &&
             opportunities.Contracts.Count > 0 &&
             !opportunities.Contracts.Any(opportunity => HasFreightService(
                 simulation.State,
@@ -141,6 +141,31 @@ public static partial class AiDirector
                 {
                     AiStrategicEngagement.RecordCompanyRecoveryAttempt(simulation, company.Id, "rejected_freight", true);
                 }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Sets the freight carriages of a service so rejected overflow cannot strand the train again:
+    /// unloading orders dispose of what the buyer cannot take instead of carrying it on, and
+    /// loading orders buy no more than the next stop can take.
+    /// </summary>
+    private static void ConfigureAiFreightOverflowPolicy(TrainService service, CompanyTrain train)
+    {
+        var freightCarriageIds = train.Carriages
+            .Where(carriage => carriage.Kind == CarriageKind.Freight)
+            .Select(carriage => carriage.Id)
+            .ToHashSet();
+        foreach (var orders in service.OrdersByLegIndex.Values)
+        {
+            foreach (var (carriageId, order) in orders)
+            {
+                if (!freightCarriageIds.Contains(carriageId))
+                    continue;
+                if (order.Order is CarriageOrder.Unload or CarriageOrder.UnloadAndLoad)
+                    order.KeepExcessCargo = false;
+                if (order.Order is CarriageOrder.Load or CarriageOrder.UnloadAndLoad)
+                    order.LimitPurchasesToNextStopCapacity = true;
             }
         }
     }

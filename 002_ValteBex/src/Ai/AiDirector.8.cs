@@ -118,8 +118,7 @@ public static partial class AiDirector
                             simulation.State,
                             company,
                             requestedType.Id,
-                            out string purchaseMessage,
-                            deductCost: true))
+                            out string purchaseMessage))
                     {
                         simulation.AddDebugMessage(purchaseMessage);
                         AiStrategicEngagement.RecordCompanyAction(
@@ -170,7 +169,7 @@ public static partial class AiDirector
                     carriage => needsFreight && carriage.Kind == CarriageKind.Freight
                         ? new CarriageLegOrder
                         {
-                            Order = isSourceLeg ? CarriageOrder.LoadGoods : CarriageOrder.UnloadGoods,
+                            Order = isSourceLeg ? CarriageOrder.Load : CarriageOrder.Unload,
                             LoadType = isSourceLeg ? serviceLoadType : null,
                             KeepExcessCargo = isSourceLeg
                         }
@@ -194,6 +193,27 @@ public static partial class AiDirector
             {
                 simulation.AddDebugMessage(soldMessage);
             }
+        }
+    }
+
+    /// <summary>
+    /// Uncouples empty, unlocked freight carriages from the back of the consist while the freight
+    /// capacity left still covers the wanted load, so the train runs no larger than its freight.
+    /// </summary>
+    private static void TrimAiFreightConsist(CompanyTrain train, int capacity)
+    {
+        var target = Math.Max(0, capacity);
+        for (var index = train.Carriages.Count - 1; index >= 0; index--)
+        {
+            var carriage = train.Carriages[index];
+            if (carriage.Kind != CarriageKind.Freight || carriage.IsLocked)
+                continue;
+            if (train.LoadsByCarriageId.TryGetValue(carriage.Id, out var load) && !load.IsEmpty)
+                continue;
+            if (train.TotalCargoCapacity - carriage.Capacity < target)
+                continue;
+            train.Carriages.RemoveAt(index);
+            train.LoadsByCarriageId.Remove(carriage.Id);
         }
     }
 
@@ -253,7 +273,7 @@ public static partial class AiDirector
                 carriage => carriage.Kind == CarriageKind.Freight
                     ? new CarriageLegOrder
                     {
-                        Order = isSourceLeg ? CarriageOrder.LoadGoods : CarriageOrder.UnloadGoods,
+                        Order = isSourceLeg ? CarriageOrder.Load : CarriageOrder.Unload,
                         LoadType = isSourceLeg ? loadType : null,
                         KeepExcessCargo = isSourceLeg
                     }
@@ -321,7 +341,7 @@ public static partial class AiDirector
                     : carriage.Kind == CarriageKind.Freight && compatibleFreight.HasValue
                         ? new CarriageLegOrder
                         {
-                            Order = isFreightSourceLeg ? CarriageOrder.LoadGoods : CarriageOrder.UnloadGoods,
+                            Order = isFreightSourceLeg ? CarriageOrder.Load : CarriageOrder.Unload,
                             LoadType = isFreightSourceLeg ? GetLoadType(compatibleFreight.Value.resource) : null,
                             KeepExcessCargo = isFreightSourceLeg
                         }

@@ -364,9 +364,9 @@ public partial class Simulation
         }
         // Every service on the saved route is rechecked, since a longer route may now exceed a
         // train's range.
-        foreach (TrainService service in State.TrainServices.Where(service => service.RouteId == savedRoute.Id))
+        foreach (TrainService service in State.TrainServices.Where(service => service.TrainRouteId == savedRoute.Id))
         {
-            CompanyTrain train = State.CompanyTrains.FirstOrDefault(train => train.Id == service.TrainId);
+            CompanyTrain train = State.CompanyTrains.FirstOrDefault(train => train.Id == service.CompanyTrainId);
             // Services whose train no longer exists are skipped; a message is raised only when a
             // train was actually stopped.
             if (train is not null && TrainStateMachine.StopIfRouteExceedsTrainRange(State, service, train, savedRoute))

@@ -59,7 +59,7 @@ public static class CargoPortfolioService
             {
                 // Cargo counts as company-owned only when the carriage load's owner is the train's
                 // own company and the load maps to a tradeable resource.
-                if (load.OwnershipType == CarriageCargoOwnershipType.PlayerCompany &&
+                if (load.OwnershipType == CargoOwnershipType.CompanyOwned &&
                     load.OwnerCompanyId == train.CompanyId &&
                     TryGetResource(load.LoadType!.Value, out var resource))
                 {

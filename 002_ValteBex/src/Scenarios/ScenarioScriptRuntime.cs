@@ -317,7 +317,7 @@ public static class ScenarioScriptRuntime
                 company != null && AuctionLotWon(state, company, condition.Value),
             ScenarioConditionType.BlueprintTrainOwned =>
                 company != null && state.CompanyTrains.Any(train =>
-                    train.CompanyId == company.Id && train.BlueprintId != null),
+                    train.CompanyId == company.Id && train.SourceBlueprintId != null),
             ScenarioConditionType.PassengerOrdersUnloadAndLoad =>
                 company != null && HasPassengerOrders(state, company),
             ScenarioConditionType.PlayerLoanPrincipalAtLeast =>

@@ -19,7 +19,7 @@ public static class TrackRouteFinder
         // Each edge is listed under both endpoints, so track can be walked either way.
         var adjacency = ownedEdges
             .SelectMany(edge => new[] { (edge.A, edge), (edge.B, edge) })
-            .GroupBy(item => item.A)
+            .GroupBy(item => item.Item1)
             .ToDictionary(group => group.Key, group => group.Select(item => item.edge).ToList());
 
         var queue = new Queue<HexCoordinate>();

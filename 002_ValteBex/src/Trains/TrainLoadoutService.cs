@@ -1,5 +1,6 @@
 using System.Linq;
 using ValteBex.Core;
+using ValteBex.Economy;
 using ValteBex.World;
 using ValteBex.Requests;
 

@@ -58,11 +58,16 @@ public enum CarriageOrder
     UnloadAndLoad
 }
 
+/// <summary>
+/// A TrackJunction stop is a waypoint on the company's track with no station: trains run through
+/// it without loading or unloading.
+/// </summary>
 public enum TrainScheduleStopKind
 {
     City,
     Warehouse,
-    Factory
+    Factory,
+    TrackJunction
 }
 
 /// <summary>

@@ -42,9 +42,9 @@ namespace ValteBex.Trains
                 return false;
             }
 
-            // The check is told to consume a legacy allowance, so it runs after the affordability
-            // check to avoid using one on a purchase that fails for lack of funds.
-            if (!TrainFleetRules.CanAcquireTrain(state, company, consumeLegacyAllowance: true))
+            // The fleet check also counts a train this company is leading at auction. It runs
+            // after the affordability check, so a buyer short of funds is told that first.
+            if (!TrainFleetRules.CanAcquireTrain(state, company, includeAuctionReservation: true))
             {
                 message = $"{company.Name} has reached its fleet limit of {TrainFleetRules.GetFleetLimit(company)} trains.";
                 return false;

@@ -27,10 +27,10 @@ public static class TrainRouteBuilderService
 
     private static bool IsFreightLoad(CarriageLoadType loadType)
         => loadType is CarriageLoadType.Coal
-            or CarriageLoadType.Iron
+            or CarriageLoadType.Oil
             or CarriageLoadType.Steel
             or CarriageLoadType.Goods
-            or CarriageLoadType.Machinery;
+            or CarriageLoadType.Products;
 
     public static TrainRoute CreateRoute(Company company, City headquarters, IEnumerable<TrainRoute>? existingRoutes = null)
         => CreateRoute(company, CreateStop(headquarters), existingRoutes);

@@ -1,4 +1,5 @@
 using ValteBex.Core;
+using ValteBex.Map;
 using ValteBex.World;
 
 namespace ValteBex.Trains;
@@ -87,6 +88,52 @@ public static partial class TrainRouteEditingService
             }
             BeginNormalRepositioning(state, route, snapshot.Navigation, train);
         }
+    }
+
+    /// <summary>
+    /// Sends a train whose place on the route was lost back to the new route start. A train that
+    /// was moving first finishes the stretch it was on, from the same spot and in the same
+    /// direction, and heads for the route start from its far end; a standing train positions from
+    /// the stop it stood at once its service runs.
+    /// </summary>
+    private static void BeginNormalRepositioning(GameState state, TrainRoute route, TrainNavigationSnapshot? navigation, CompanyTrain train)
+    {
+        TrainStateMachine.ReleasePlatform(state, train);
+        bool returning = navigation?.IsReturningForTraffic == true;
+        train.IsReturningForTraffic = false;
+        train.IsManuallyReturningToPreviousStop = false;
+        train.CurrentLegIndex = 0;
+        train.CurrentStopIndex = 0;
+        train.HasProcessedCurrentStop = false;
+        train.IsLoadingOrUnloading = false;
+        train.PositioningViaLocation = null;
+        train.PositioningViaArrivalSeconds = 0;
+        train.PositioningDurationSeconds = 0;
+        train.StateElapsedSeconds = 0;
+
+        if (navigation is { RunState: TrainRunState.Running or TrainRunState.PositioningToRouteStart, LegFromLocation: { } legFrom, LegToLocation: { } legTo }
+            && navigation.LegDurationSeconds > 0 && route.Stops.Count > 0)
+        {
+            // Elapsed time always counts from the stretch's start, so a train that was backing
+            // off runs the stretch the other way from the mirrored time.
+            double duration = navigation.LegDurationSeconds;
+            double elapsed = Math.Clamp(navigation.ElapsedSeconds, 0, duration);
+            (HexCoordinate from, HexCoordinate via) = returning ? (legTo, legFrom) : (legFrom, legTo);
+            HexCoordinate routeStart = route.Stops[0].Location;
+            List<MapEdge>? onward = via == routeStart ? [] : TrackRouteFinder.FindPath(state, route.CompanyId, via, routeStart);
+            train.PositioningStartLocation = from;
+            train.PositioningViaLocation = via;
+            train.PositioningViaArrivalSeconds = duration;
+            train.PositioningDurationSeconds = duration + TrainStateMachine.GetLegTravelSecondsForPath(state, train, onward);
+            train.StateElapsedSeconds = returning ? duration - elapsed : elapsed;
+            train.RunState = TrainRunState.PositioningToRouteStart;
+            return;
+        }
+
+        // An idle train has not left its positioning start, so that start is kept.
+        if (navigation is not null && navigation.RunState != TrainRunState.Idle)
+            train.PositioningStartLocation = navigation.CurrentStopLocation;
+        train.RunState = TrainRunState.Idle;
     }
 
     private static ServiceScheduleSnapshot CaptureServiceSchedule(GameState state, TrainRoute route, TrainService service)

@@ -21,10 +21,10 @@ public sealed class TrainScheduleLeg
         return carriage.Kind switch
         {
             CarriageKind.Passenger => loadType == CarriageLoadType.Passenger,
-            CarriageKind.Freight => loadType is CarriageLoadType.Iron
+            CarriageKind.Freight => loadType is CarriageLoadType.Steel
                 or CarriageLoadType.Coal
-                or CarriageLoadType.Plant
-                or CarriageLoadType.Cars
+                or CarriageLoadType.Oil
+                or CarriageLoadType.Goods or CarriageLoadType.Products
                 or CarriageLoadType.Mail,
             _ => false
         };
