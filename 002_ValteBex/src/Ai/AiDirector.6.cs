@@ -145,6 +145,31 @@ public static partial class AiDirector
         }
     }
 
+    /// <summary>
+    /// Sets the freight carriages of a service so rejected overflow cannot strand the train again:
+    /// unloading orders dispose of what the buyer cannot take instead of carrying it on, and
+    /// loading orders buy no more than the next stop can take.
+    /// </summary>
+    private static void ConfigureAiFreightOverflowPolicy(TrainService service, CompanyTrain train)
+    {
+        var freightCarriageIds = train.Carriages
+            .Where(carriage => carriage.Kind == CarriageKind.Freight)
+            .Select(carriage => carriage.Id)
+            .ToHashSet();
+        foreach (var orders in service.OrdersByLegIndex.Values)
+        {
+            foreach (var (carriageId, order) in orders)
+            {
+                if (!freightCarriageIds.Contains(carriageId))
+                    continue;
+                if (order.Order is CarriageOrder.Unload or CarriageOrder.UnloadAndLoad)
+                    order.KeepExcessCargo = false;
+                if (order.Order is CarriageOrder.Load or CarriageOrder.UnloadAndLoad)
+                    order.LimitPurchasesToNextStopCapacity = true;
+            }
+        }
+    }
+
     private static void MakeRoomForPriorityFreightService(
         Simulation simulation,
         Company company,
