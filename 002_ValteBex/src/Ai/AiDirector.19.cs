@@ -75,55 +75,6 @@ public static partial class AiDirector
         return true;
     }
 
-    /// <summary>
-    /// With a two-input factory, a single freight train and no way to run a second feeder (no free
-    /// operations slot or no freight type to buy), that one train takes turns: its service feeds
-    /// the input whose store is emptier, and moves to the other input once it runs empty. Returns
-    /// true while the single feeder is in charge, so no second feeder is attempted; false when the
-    /// company can run one feeder per input or the train serves something else.
-    /// </summary>
-    private static bool TryAlternateSingleRaceFeeder(ValteBex.Core.Simulation simulation, Company company, Factory factory)
-    {
-        GameState state = simulation.State;
-        if (factory.PrimaryInput == factory.SecondaryInput) return false;
-        var freightTrains = state.CompanyTrains.Where(train => train.CompanyId == company.Id && train.TotalCargoCapacity > 0).ToList();
-        if (freightTrains.Count != 1
-            || (state.CanStartService(company) && state.TrainTypes.Values.Any(type => CanBuyRaceFreightType(state, company, type))))
-            return false;
-
-        // The emptier store, by share of its capacity, is fed next; a tie goes to the primary
-        // input, which the recipe uses twice as fast.
-        var inventory = factory.GetInventory(company.Id);
-        var primaryFill = (decimal)inventory.PrimaryInput / Math.Max(1, factory.GetPrimaryCapacity(company.Id));
-        var secondaryFill = (decimal)inventory.SecondaryInput / Math.Max(1, factory.GetSecondaryCapacity(company.Id));
-        var needed = primaryFill <= secondaryFill ? factory.PrimaryInput : factory.SecondaryInput;
-        var other = needed == factory.PrimaryInput ? factory.SecondaryInput : factory.PrimaryInput;
-        var source = GetFreightSupplyEndpoints(state, company, needed)
-            .Where(site => site.Id != factory.Id)
-            .OrderBy(site => ApproximateDistance(site.Location, factory.Location))
-            .FirstOrDefault();
-        if (source is null) return false;
-        if (HasFreightServiceEndingAt(state, company.Id, factory.Id, needed)) return true;
-
-        var train = freightTrains[0];
-        var feeder = state.TrainServices.FirstOrDefault(service => service.Id == train.AssignedServiceId);
-        if (feeder is not null)
-        {
-            // Only a feeder of the other input is moved, and only once it is empty, so no cargo
-            // is dropped on the way.
-            if (!FindCompanyFreightServices(state, company.Id, other).Any(pair => pair.Service.Id == feeder.Id
-                    && pair.Route.Stops.Skip(1).Any(stop => StopMatchesEndpoint(stop, factory.Id))))
-                return false;
-            if (train.LoadsByCarriageId.Values.Any(load => !load.IsEmpty)) return true;
-            if (!TryApplySucceeded(simulation, new RemoveTrainServiceCommand(company.Id, feeder.Id),
-                    $"{company.Name} switched its only feeder at {factory.Name} from {other} to {needed}."))
-                return true;
-        }
-
-        EnsureRaceService(simulation, company, source, CreateFreightEndpoint(factory), needed);
-        return true;
-    }
-
     private static bool CanBuyRaceFreightType(GameState state, Company company, TrainType type) =>
         type.CargoCapacity > 0
         && TrainCatalogue.IsReleasedForCompany(state, company, type)

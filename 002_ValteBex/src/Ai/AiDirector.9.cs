@@ -160,55 +160,6 @@ public static partial class AiDirector
         return Math.Round(focusBonus, 2, MidpointRounding.AwayFromZero);
     }
 
-    /// <summary>
-    /// Freight carriages keep excess cargo only on legs that load (those naming a load type); on
-    /// the other legs the part a stop will not take is let go rather than carried on, and
-    /// purchases stay capped at the next stop's capacity, so a rejected load does not stop the
-    /// service again.
-    /// </summary>
-    private static void ConfigureAiFreightOverflowPolicy(TrainService service, CompanyTrain train)
-    {
-        var freightCarriageIds = train.Carriages
-            .Where(carriage => carriage.Kind == CarriageKind.Freight)
-            .Select(carriage => carriage.Id)
-            .ToHashSet();
-        foreach (var order in service.OrdersByLegIndex.Values
-                     .SelectMany(orders => orders)
-                     .Where(pair => freightCarriageIds.Contains(pair.Key))
-                     .Select(pair => pair.Value))
-        {
-            order.KeepExcessCargo = order.LoadType is not null;
-            order.LimitPurchasesToNextStopCapacity = true;
-        }
-    }
-
-    /// <summary>
-    /// Drops surplus freight carriages from the back of the consist while the rest still carry the
-    /// target, so the train runs no more capacity than its service can fill. Loaded and locked
-    /// carriages stay, and at least one freight carriage is always kept. Example: three carriages
-    /// of 20 trimmed to 30 keep two.
-    /// </summary>
-    private static void TrimAiFreightConsist(CompanyTrain train, int targetCapacity)
-    {
-        var freightCarriages = train.Carriages.Count(carriage => carriage.Kind == CarriageKind.Freight);
-        var freightCapacity = train.Carriages.Where(carriage => carriage.Kind == CarriageKind.Freight).Sum(carriage => carriage.Capacity);
-        for (var index = train.Carriages.Count - 1; index >= 0 && freightCarriages > 1; index--)
-        {
-            var carriage = train.Carriages[index];
-            if (carriage.Kind != CarriageKind.Freight || carriage.IsLocked
-                || freightCapacity - carriage.Capacity < targetCapacity
-                || train.LoadsByCarriageId.TryGetValue(carriage.Id, out var load) && !load.IsEmpty)
-            {
-                continue;
-            }
-
-            train.Carriages.RemoveAt(index);
-            train.LoadsByCarriageId.Remove(carriage.Id);
-            freightCarriages--;
-            freightCapacity -= carriage.Capacity;
-        }
-    }
-
     private static bool CanCompanyOperateFactory(GameState state, Company company, Factory factory)
     {
         return FactoryInvestmentService.IsOpen(state, factory, state.CurrentYear);
