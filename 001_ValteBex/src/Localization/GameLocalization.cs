@@ -114,6 +114,20 @@ namespace ValteBex.Localization
         }
 
         /// <summary>
+        /// Looks the key up in the given language instead of the active one, so a chooser can show
+        /// each caption in the language being pointed at before it is applied. Like Translate, a
+        /// key with no entry (or a language with no catalogue) comes back unchanged. Arguments, when
+        /// given, fill the {0}, {1}, ... placeholders as they are, without DomainText, because that
+        /// would translate them into the active language.
+        /// </summary>
+        public static string Text(string key, string languageCode, params object[] arguments)
+        {
+            string message = TranslationServer.GetTranslationObject(languageCode)?.GetMessage((StringName)key).ToString() ?? "";
+            string text = ApplyConfiguredCurrencySymbol(string.IsNullOrEmpty(message) ? key : message);
+            return arguments.Length == 0 ? text : string.Format(CultureInfo.CurrentCulture, text, arguments);
+        }
+
+        /// <summary>
         /// Translation files store amounts with the default symbol "£", and this swaps every
         /// occurrence for the chosen symbol. The swap is a plain ordinal replace, so any "£" in
         /// translated prose is replaced too. Text that is null or empty is returned as is.
@@ -154,16 +168,16 @@ namespace ValteBex.Localization
         {
             string key = request.CampaignKind switch
             {
-                RailwayRequestCampaignKind.VipIntroduction => "REQUEST_CAMPAIGN_FRONTIER",
-                RailwayRequestCampaignKind.FreightContract => "REQUEST_CAMPAIGN_INDUSTRIAL_COMMISSION",
-                RailwayRequestCampaignKind.PublicWorks => "REQUEST_CAMPAIGN_MUNICIPAL",
-                RailwayRequestCampaignKind.NationalEmergency => "REQUEST_CAMPAIGN_WAR_DEPARTMENT",
-                RailwayRequestCampaignKind.TradeFair => "REQUEST_CAMPAIGN_GREAT_EXHIBITION",
-                RailwayRequestCampaignKind.ExportContract => "REQUEST_CAMPAIGN_PORT_EXPORT",
-                RailwayRequestCampaignKind.GovernmentSurvey => "REQUEST_CAMPAIGN_ROYAL_MAIL",
-                RailwayRequestCampaignKind.Excursion => "REQUEST_CAMPAIGN_PASSENGER_EXCURSION",
+                RailwayRequestCampaignKind.FrontierDevelopment => "REQUEST_CAMPAIGN_FRONTIER",
+                RailwayRequestCampaignKind.IndustrialCommission => "REQUEST_CAMPAIGN_INDUSTRIAL_COMMISSION",
+                RailwayRequestCampaignKind.MunicipalRailwayCampaign => "REQUEST_CAMPAIGN_MUNICIPAL",
+                RailwayRequestCampaignKind.WarDepartmentMobilisation => "REQUEST_CAMPAIGN_WAR_DEPARTMENT",
+                RailwayRequestCampaignKind.GreatExhibition => "REQUEST_CAMPAIGN_GREAT_EXHIBITION",
+                RailwayRequestCampaignKind.PortExportCharter => "REQUEST_CAMPAIGN_PORT_EXPORT",
+                RailwayRequestCampaignKind.RoyalMailFranchise => "REQUEST_CAMPAIGN_ROYAL_MAIL",
+                RailwayRequestCampaignKind.PassengerExcursion => "REQUEST_CAMPAIGN_PASSENGER_EXCURSION",
                 RailwayRequestCampaignKind.IndustrialEmergency => "REQUEST_CAMPAIGN_INDUSTRIAL_EMERGENCY",
-                RailwayRequestCampaignKind.CompanyPromotion => "REQUEST_CAMPAIGN_INVESTOR_TOUR",
+                RailwayRequestCampaignKind.InvestorTour => "REQUEST_CAMPAIGN_INVESTOR_TOUR",
                 _ => ""
             };
             // Campaign kinds that have no key keep the request's stored title untranslated.
@@ -177,18 +191,18 @@ namespace ValteBex.Localization
             if (CurrentLanguageCode == DefaultLanguageCode) return request.Sender;
             string key = request.CampaignKind switch
             {
-                RailwayRequestCampaignKind.VipIntroduction => "REQUEST_SENDER_FRONTIER",
-                RailwayRequestCampaignKind.FreightContract => "REQUEST_SENDER_BOARD_OF_TRADE",
-                RailwayRequestCampaignKind.PublicWorks => "REQUEST_SENDER_MUNICIPAL",
-                RailwayRequestCampaignKind.NationalEmergency => "REQUEST_SENDER_WAR_DEPARTMENT",
-                RailwayRequestCampaignKind.TradeFair => "REQUEST_SENDER_EXHIBITION",
-                RailwayRequestCampaignKind.ExportContract => "REQUEST_SENDER_EXPORT_BOARD",
-                RailwayRequestCampaignKind.GovernmentSurvey => "REQUEST_SENDER_ROYAL_MAIL",
-                RailwayRequestCampaignKind.Excursion => "REQUEST_SENDER_EXCURSION",
+                RailwayRequestCampaignKind.FrontierDevelopment => "REQUEST_SENDER_FRONTIER",
+                RailwayRequestCampaignKind.IndustrialCommission => "REQUEST_SENDER_BOARD_OF_TRADE",
+                RailwayRequestCampaignKind.MunicipalRailwayCampaign => "REQUEST_SENDER_MUNICIPAL",
+                RailwayRequestCampaignKind.WarDepartmentMobilisation => "REQUEST_SENDER_WAR_DEPARTMENT",
+                RailwayRequestCampaignKind.GreatExhibition => "REQUEST_SENDER_EXHIBITION",
+                RailwayRequestCampaignKind.PortExportCharter => "REQUEST_SENDER_EXPORT_BOARD",
+                RailwayRequestCampaignKind.RoyalMailFranchise => "REQUEST_SENDER_ROYAL_MAIL",
+                RailwayRequestCampaignKind.PassengerExcursion => "REQUEST_SENDER_EXCURSION",
                 RailwayRequestCampaignKind.IndustrialEmergency => "REQUEST_SENDER_WORKS_MANAGEMENT",
-                RailwayRequestCampaignKind.CompanyPromotion => "REQUEST_SENDER_RAILWAY_EXCHANGE",
-                _ => request.Kind == RailwayRequestKind.VipLiaison ? "REQUEST_SENDER_LIAISON" :
-                     request.Kind == RailwayRequestKind.StrategicTransport ? "REQUEST_SENDER_WAR_DEPARTMENT" :
+                RailwayRequestCampaignKind.InvestorTour => "REQUEST_SENDER_RAILWAY_EXCHANGE",
+                _ => request.Kind == RailwayRequestKind.VipExpress ? "REQUEST_SENDER_LIAISON" :
+                     request.Kind == RailwayRequestKind.SpecialFreight ? "REQUEST_SENDER_WAR_DEPARTMENT" :
                      "REQUEST_SENDER_LOCAL_COMMITTEE"
             };
             return Text(key);
@@ -230,11 +244,11 @@ namespace ValteBex.Localization
         {
             string objective = kind switch
             {
-                RailwayRequestKind.VipLiaison => "VIP",
-                RailwayRequestKind.StrategicTransport => "FREIGHT",
-                RailwayRequestKind.CivicConnection => "PASSENGER",
-                RailwayRequestKind.IndustrialConnection => "CONNECT",
-                RailwayRequestKind.MarketSurvey => "SURVEY",
+                RailwayRequestKind.VipExpress => "VIP",
+                RailwayRequestKind.SpecialFreight => "FREIGHT",
+                RailwayRequestKind.ConnectLocations => "PASSENGER",
+                RailwayRequestKind.ConnectSite => "CONNECT",
+                RailwayRequestKind.SurveyTerritory => "SURVEY",
                 _ => "PASSENGER"
             };
             // Builds keys such as "REQUEST_OBJECTIVE_VIP_TITLE". Unknown kinds use the passenger
@@ -271,7 +285,7 @@ namespace ValteBex.Localization
                 LegacyModifierKind.LoadingSpeed => "MODIFIER_LOADING_SPEED",
                 LegacyModifierKind.FreightCapacity => "MODIFIER_FREIGHT_CAPACITY",
                 LegacyModifierKind.PassengerCapacity => "MODIFIER_PASSENGER_CAPACITY",
-                LegacyModifierKind.HqPassengerDemand => "MODIFIER_HQ_PASSENGER_DEMAND",
+                LegacyModifierKind.HeadquartersPassengerDemand => "MODIFIER_HQ_PASSENGER_DEMAND",
                 LegacyModifierKind.OperationsUpgradeCost => "MODIFIER_OPERATIONS_UPGRADE_COST",
                 LegacyModifierKind.TrainPurchaseCost => "MODIFIER_TRAIN_PURCHASE_COST",
                 LegacyModifierKind.DividendPriceImpact => "MODIFIER_DIVIDEND_PRICE_IMPACT",

@@ -23,7 +23,7 @@ public partial class FactoryNoticeLayoutSmoke : Node
 			AddChild(panel);
 
 			var prospectus = new FactoryInvestmentNotice(
-				FactoryInvestmentNoticeKind.Prospectus,
+				FactoryInvestmentNoticeKind.Proposal,
 				Guid.NewGuid(),
 				"Lancaster Coal Mine seeks £8,500",
 				"The prospectus offers 100 shares at an indicative £85 each. Subscriptions close in 1824 (min. £6,800).")

@@ -108,13 +108,13 @@ public partial class AdvisorPanel : Window
         topicsLabel.AddThemeColorOverride("font_color", GameTheme.Brass);
         topicColumn.AddChild(topicsLabel);
         AddTopicButton(topicColumn, AdvisorTopic.Overview, "ADVISOR_TOPIC_OVERVIEW");
-        AddTopicButton(topicColumn, AdvisorTopic.Scenario, "ADVISOR_TOPIC_SCENARIO");
-        AddTopicButton(topicColumn, AdvisorTopic.Finance, "ADVISOR_TOPIC_FINANCE");
-        AddTopicButton(topicColumn, AdvisorTopic.Routes, "ADVISOR_TOPIC_ROUTES");
-        AddTopicButton(topicColumn, AdvisorTopic.Services, "ADVISOR_TOPIC_SERVICES");
+        AddTopicButton(topicColumn, AdvisorTopic.ScenarioObjectives, "ADVISOR_TOPIC_SCENARIO");
+        AddTopicButton(topicColumn, AdvisorTopic.CompanyFinance, "ADVISOR_TOPIC_FINANCE");
+        AddTopicButton(topicColumn, AdvisorTopic.NewRoutes, "ADVISOR_TOPIC_ROUTES");
+        AddTopicButton(topicColumn, AdvisorTopic.ServiceOptimisation, "ADVISOR_TOPIC_SERVICES");
         AddTopicButton(topicColumn, AdvisorTopic.Contracts, "ADVISOR_TOPIC_CONTRACTS");
         AddTopicButton(topicColumn, AdvisorTopic.Auctions, "ADVISOR_TOPIC_AUCTIONS");
-        AddTopicButton(topicColumn, AdvisorTopic.StockExchange, "ADVISOR_TOPIC_SHARES");
+        AddTopicButton(topicColumn, AdvisorTopic.ShareOpportunities, "ADVISOR_TOPIC_SHARES");
 
         var reportPanel = new PanelContainer
         {
@@ -122,7 +122,7 @@ public partial class AdvisorPanel : Window
             SizeFlagsVertical = Control.SizeFlags.ExpandFill
         };
         reportPanel.AddThemeStyleboxOverride("panel", GameTheme.Panel(
-            GameTheme.SurfaceInset, new Color("#354149"), cornerRadius: 6));
+            GameTheme.SurfaceInset, new Color("#354149"), radius: 6));
         content.AddChild(reportPanel);
         var reportMargin = new MarginContainer();
         reportMargin.AddThemeConstantOverride("margin_left", 18);
@@ -217,14 +217,14 @@ public partial class AdvisorPanel : Window
         // colour.
         var priorityColor = recommendation.Priority switch
         {
-            AdvisorPriority.Critical => GameTheme.Danger,
-            AdvisorPriority.Important => new Color("#F29A5B"),
+            AdvisorPriority.Urgent => GameTheme.Danger,
+            AdvisorPriority.High => new Color("#F29A5B"),
             AdvisorPriority.Opportunity => GameTheme.BrassBright,
             _ => new Color("#74D99F")
         };
         var cardPanel = new PanelContainer();
         cardPanel.AddThemeStyleboxOverride("panel", GameTheme.Panel(
-            GameTheme.SurfaceRaised, priorityColor, cornerRadius: 5));
+            GameTheme.SurfaceRaised, priorityColor, radius: 5));
         var content = new MarginContainer();
         content.AddThemeConstantOverride("margin_left", 13);
         content.AddThemeConstantOverride("margin_top", 11);
@@ -234,7 +234,7 @@ public partial class AdvisorPanel : Window
         var layout = new VBoxContainer();
         layout.AddThemeConstantOverride("separation", 5);
         content.AddChild(layout);
-        // The label key comes from the enum name, e.g. Critical gives "ADVISOR_PRIORITY_CRITICAL",
+        // The label key comes from the enum name, e.g. Urgent gives "ADVISOR_PRIORITY_URGENT",
         // so renaming a priority needs a matching localisation key.
         var label = new Label
         {

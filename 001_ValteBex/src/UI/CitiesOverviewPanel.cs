@@ -22,11 +22,10 @@ public partial class CitiesOverviewPanel : Window
     private static readonly ResourceType[] ResourceTypes =
     [
         ResourceType.Coal,
-        ResourceType.Iron,
-        ResourceType.Wood,
-        ResourceType.Ore,
+        ResourceType.Oil,
+        ResourceType.Goods,
         ResourceType.Steel,
-        ResourceType.Railroads
+        ResourceType.Products
     ];
 
     private GameState? _state;
@@ -282,7 +281,7 @@ public partial class CitiesOverviewPanel : Window
             // the range minimum.
             var askPrices = _state.World.Cities.Where(city => city.GetSupplyRate(resource) > 0)
                 .Select(city => _state.CargoMarket.GetProducerAskPrice(city, resource))
-                .Concat(_state.World.Factories.Where(factory => factory.Kind == FactoryKind.Extractor &&
+                .Concat(_state.World.Factories.Where(factory => factory.Kind == FactoryKind.Producer &&
                                                                factory.OutputResource == resource &&
                                                                FactoryInvestmentService.IsOpen(_state, factory,
                                                                    _state.CurrentYear))
@@ -364,7 +363,7 @@ public partial class CitiesOverviewPanel : Window
                 : _state.World.Cities.Sum(city => city.Supply[resource]);
             // Extractor output is added only to supply. Extractors are not counted as demand here,
             // matching the matrix, where a factory's demand is always 0.
-            totalSupply += _state.World.Factories.Where(factory => factory.Kind == FactoryKind.Extractor &&
+            totalSupply += _state.World.Factories.Where(factory => factory.Kind == FactoryKind.Producer &&
                                                                   factory.OutputResource == resource &&
                                                                   FactoryInvestmentService.IsOpen(_state,
                                                                       factory,
@@ -545,7 +544,7 @@ public partial class CitiesOverviewPanel : Window
             .Where(city => FactoryInvestmentService.IsCityVisible(_state, _state.World, city, _state.CurrentYear))
             .Select(city => new OverviewSite(city, null))
             .Concat(_state.World.Factories
-                .Where(factory => factory.Kind == FactoryKind.Extractor)
+                .Where(factory => factory.Kind == FactoryKind.Producer)
                 .Where(factory => FactoryInvestmentService.IsOpen(_state, factory, _state.CurrentYear))
                 .Select(factory => new OverviewSite(null, factory)))
             .ToList();

@@ -317,7 +317,7 @@ public partial class FactoriesOverviewPanel : Window
         if (company is null)
             return panel;
 
-        if (factory.Kind == FactoryKind.PrimaryProducer)
+        if (factory.Kind == FactoryKind.Producer)
         {
             ResourceType resource = factory.OutputResource;
             // Under corporate ownership each company has its own supply pool in its inventory;
@@ -453,8 +453,8 @@ public partial class FactoriesOverviewPanel : Window
             $"{capability} ({factory.ProductionCapability})"));
         // Annual supply is shown only for primary producers whose funding round has not yet
         // resolved, before the site's own producer metrics become available.
-        if (factory.Kind == FactoryKind.PrimaryProducer &&
-            investment?.Status is FactoryFundingStatus.AwaitingFundingCommitment or FactoryFundingStatus.RoundOpen)
+        if (factory.Kind == FactoryKind.Producer &&
+            investment?.Status is FactoryFundingStatus.Scheduled or FactoryFundingStatus.Funding)
         {
             metrics.AddChild(CreateMetric(
                 GameLocalization.Text("FACTORIES_ANNUAL_SUPPLY"),
@@ -463,9 +463,9 @@ public partial class FactoriesOverviewPanel : Window
                     factory.ProducerSupplyRate,
                     GameLocalization.ResourceName(factory.OutputResource))));
         }
-        // With no investment record, or one open indefinitely, there is no royalty or share
+        // With no investment record, or one that is neutral, there is no royalty or share
         // structure to show; the text depends only on whether the site is open.
-        if (investment is null || investment.Status == FactoryFundingStatus.OpenIndefinitely)
+        if (investment is null || investment.Status == FactoryFundingStatus.Neutral)
         {
             bool isOpen = FactoryInvestmentService.IsOpen(_state!, factory, _state!.CurrentYear);
             metrics.AddChild(CreateMetric("Ownership", isOpen ? "Neutral public works" : "Proposal pending"));
@@ -482,7 +482,7 @@ public partial class FactoriesOverviewPanel : Window
             $"5 shares ({FactoryInvestmentService.GetMinimumServiceInvestment(investment):C0})"));
         summary.AddChild(metrics);
 
-        if (investment.Status == FactoryFundingStatus.RoundOpen)
+        if (investment.Status == FactoryFundingStatus.Funding)
         {
             ProgressBar progress = new()
             {
@@ -509,8 +509,8 @@ public partial class FactoriesOverviewPanel : Window
             summary.AddChild(CreatePersonalSubscriptionControls(factory, investment));
         }
         else if (investment.Status is
-                 FactoryFundingStatus.UnderConstruction or
-                 FactoryFundingStatus.OperatingUnderGovernment)
+                 FactoryFundingStatus.Construction or
+                 FactoryFundingStatus.Open)
         {
             // The ledger is ensured before CompanyShares and PlayerShares are read below.
             FactoryInvestmentService.EnsureShareLedger(investment);
@@ -685,18 +685,18 @@ public partial class FactoriesOverviewPanel : Window
 
     private static string FormatStatus(Factory factory, FactoryInvestment? investment, bool isOpen)
     {
-        // RoundOpen with earlier failures is matched first to show the second-round wording; the
+        // Funding with earlier failures is matched first to show the second-round wording; the
         // order of those two arms matters.
         return investment?.Status switch
         {
-            FactoryFundingStatus.RoundOpen when investment.FailureCount > 0 =>
+            FactoryFundingStatus.Funding when investment.FailureCount > 0 =>
                 GameLocalization.Format("FACTORIES_SECOND_ROUND_FUNDING_CLOSES", investment.DeadlineYear),
-            FactoryFundingStatus.RoundOpen => GameLocalization.Format("FACTORIES_FUNDING_CLOSES", investment.DeadlineYear),
-            FactoryFundingStatus.UnderConstruction =>
+            FactoryFundingStatus.Funding => GameLocalization.Format("FACTORIES_FUNDING_CLOSES", investment.DeadlineYear),
+            FactoryFundingStatus.Construction =>
                 GameLocalization.Format("FACTORIES_BUILDING_FOR", investment.ConstructionCompletionYear),
-            FactoryFundingStatus.FundingFailed =>
+            FactoryFundingStatus.Failed =>
                 GameLocalization.Format("FACTORIES_FUNDING_FAILED", investment.RetryYear),
-            FactoryFundingStatus.AwaitingFundingCommitment =>
+            FactoryFundingStatus.Scheduled =>
                 GameLocalization.Format(
                     "FACTORIES_PROPOSAL_EXPECTED",
                     $"{GameLocalization.MonthName(investment.ProposalMonth)} {investment.ProposalYear}"),

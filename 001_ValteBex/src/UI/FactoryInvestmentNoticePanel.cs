@@ -83,7 +83,7 @@ namespace ValteBex.UI
             GameTheme.ApplyAccentButton(_viewButton); GameTheme.ApplyButtonPadding(_viewButton, 20, 8);
             // Withdrawn notices relabel this button "Close", so it only hides the window; there is
             // no site to open for a flotation that never happened.
-            _viewButton.Pressed += () => { Hide(); if(_noticeKind!=FactoryInvestmentNoticeKind.ProspectusCancelled)ViewFactoryRequested?.Invoke(_factoryId); };
+            _viewButton.Pressed += () => { Hide(); if(_noticeKind!=FactoryInvestmentNoticeKind.Failed)ViewFactoryRequested?.Invoke(_factoryId); };
             actions.AddChild(_viewButton);
             _fundingButton = new Button { Text = GameLocalization.Text("FACTORY_NOTICE_VIEW_FUNDING"), CustomMinimumSize = new Vector2(190, 42) };
             GameTheme.ApplyAccentButton(_fundingButton); GameTheme.ApplyButtonPadding(_fundingButton, 20, 8);
@@ -99,30 +99,30 @@ namespace ValteBex.UI
             // Button and title texts are looked up again on every show rather than only in the
             // constructor, so a language change made after construction is picked up.
             Title = GameLocalization.Text("Factory Investment");
-            _viewButton.Text = GameLocalization.Text(notice.Kind == FactoryInvestmentNoticeKind.ProspectusCancelled ? "Close" : "FACTORY_NOTICE_VIEW_SITE");
+            _viewButton.Text = GameLocalization.Text(notice.Kind == FactoryInvestmentNoticeKind.Failed ? "Close" : "FACTORY_NOTICE_VIEW_SITE");
             _fundingButton.Text = GameLocalization.Text("FACTORY_NOTICE_VIEW_FUNDING"); _ignoreThisButton.Text = GameLocalization.Text("FACTORY_NOTICE_IGNORE_THIS"); _ignoreAllButton.Text = GameLocalization.Text("FACTORY_NOTICE_IGNORE_ALL");
             // Notices reopened from mail never offer ignore actions, since the player has already
             // received them. Only a new prospectus can be ignored on its own.
-            _ignoreThisButton.Visible = !openedFromMail && notice.Kind == FactoryInvestmentNoticeKind.NewProspectus;
+            _ignoreThisButton.Visible = !openedFromMail && notice.Kind == FactoryInvestmentNoticeKind.Proposal;
             _ignoreAllButton.Visible = !openedFromMail;
             // The whole ignore row is hidden when both buttons are hidden, so no empty band is
             // left above the main actions.
             _ignoreActions.Visible = _ignoreThisButton.Visible || _ignoreAllButton.Visible;
-            _fundingButton.Visible = notice.Kind == FactoryInvestmentNoticeKind.NewProspectus;
+            _fundingButton.Visible = notice.Kind == FactoryInvestmentNoticeKind.Proposal;
             // A proposal needs every prospectus term present. If any term is null, the notice
             // falls back to the plain message text, matching the same test in
             // FormatProspectusSummary.
-            var proposal = notice.Kind == FactoryInvestmentNoticeKind.NewProspectus
+            var proposal = notice.Kind == FactoryInvestmentNoticeKind.Proposal
                 && notice.ProspectusShareCount is not null
                 && notice.ProspectusSharePrice is not null
                 && notice.SubscriptionDeadlineYear is not null
                 && notice.SubscriptionDeadlineMonth is not null;
             _eyebrow.Text = GameLocalization.Text(notice.Kind switch {
-                FactoryInvestmentNoticeKind.NewProspectus => "NEW INDUSTRIAL PROSPECTUS",
-                FactoryInvestmentNoticeKind.ShareAllocated => "SUBSCRIPTION SUCCESSFUL",
-                FactoryInvestmentNoticeKind.ProspectusCancelled => "FLOTATION WITHDRAWN",
-                FactoryInvestmentNoticeKind.FactoryLaunched => "WORKS NOW OPEN",
-                FactoryInvestmentNoticeKind.FactoryExpansion => "INDUSTRIAL EXPANSION",
+                FactoryInvestmentNoticeKind.Proposal => "NEW INDUSTRIAL PROSPECTUS",
+                FactoryInvestmentNoticeKind.Funded => "SUBSCRIPTION SUCCESSFUL",
+                FactoryInvestmentNoticeKind.Failed => "FLOTATION WITHDRAWN",
+                FactoryInvestmentNoticeKind.Opened => "WORKS NOW OPEN",
+                FactoryInvestmentNoticeKind.Upgraded => "INDUSTRIAL EXPANSION",
                 _ => "FACTORY INVESTMENT"
             });
             _heading.Text = GameLocalization.DomainText(notice.Title);
@@ -134,7 +134,7 @@ namespace ValteBex.UI
             // supply. Profit share is appended after the price line so it reads as part of the
             // same paragraph.
             if(notice.ProducerResource is { } producedResource&&notice.AnnualSupplyRate is { } annualOutput){
-                if(notice.Kind==FactoryInvestmentNoticeKind.FactoryLaunched&&notice.InitialUnitPrice is { } openingPrice)
+                if(notice.Kind==FactoryInvestmentNoticeKind.Opened&&notice.InitialUnitPrice is { } openingPrice)
                     _message.Text+="\n\n"+GameLocalization.Format("FACTORY_NOTICE_OPEN_PRODUCER_OUTPUT",annualOutput,GameLocalization.ResourceName(producedResource),openingPrice);
                 else if(proposal&&notice.MonthlyProductionRate is not null){if(notice.InitialUnitPrice is { } initialPrice)_message.Text+="\n\n"+GameLocalization.Format("FACTORIES_PROSPECTUS_INITIAL_PRICE",GameLocalization.ResourceName(producedResource),initialPrice);AppendProfitShare(notice);}
                 else{_message.Text+="\n\n"+GameLocalization.Format("FACTORIES_PROSPECTUS_ANNUAL_SUPPLY",annualOutput,GameLocalization.ResourceName(producedResource));if(notice.InitialUnitPrice is { } initialPrice)_message.Text+="\n"+GameLocalization.Format("FACTORIES_PROSPECTUS_INITIAL_PRICE",GameLocalization.ResourceName(producedResource),initialPrice);AppendProfitShare(notice);}
@@ -166,7 +166,7 @@ namespace ValteBex.UI
         /// </summary>
         public static string FormatProspectusSummary(FactoryInvestmentNotice notice)
         {
-            if (notice.Kind!=FactoryInvestmentNoticeKind.NewProspectus
+            if (notice.Kind!=FactoryInvestmentNoticeKind.Proposal
                 ||notice.ProspectusShareCount is not { } shareCount
                 ||notice.ProspectusSharePrice is not { } sharePrice
                 ||notice.SubscriptionDeadlineYear is not { } year

@@ -147,7 +147,7 @@ public partial class FactoryMailPanel : PanelContainer
         // as known and would otherwise hide the new ones.
         var queuedNoticeArrivals = _hasBound && sameBank
             ? state.FactoryInvestments.PendingNotices
-                .Where(notice => notice.Kind == FactoryInvestmentNoticeKind.ProspectusOffered
+                .Where(notice => notice.Kind == FactoryInvestmentNoticeKind.Proposal
                     && !_knownNoticeIds.Contains(notice.Id))
                 .ToList()
             : [];
@@ -226,9 +226,9 @@ public partial class FactoryMailPanel : PanelContainer
         // await a player action; accepted ones do not.
         UnreadCount = notices.Count(notice => !readIds.Contains(notice.Id)) +
             requests.Count(item =>
-                item.Status is RailwayRequestStatus.Offered or RailwayRequestStatus.RewardChoice or
+                item.Status is RailwayRequestStatus.Offered or RailwayRequestStatus.RewardReady or
                 RailwayRequestStatus.Expired or RailwayRequestStatus.Withdrawn or
-                RailwayRequestStatus.CampaignBonus);
+                RailwayRequestStatus.CampaignBonusReady);
         // Dividend statements not yet seen on the bank tab also count toward the total unread.
         UnreadCount += _unreadDividends;
         _bankTab.Text = GameLocalization.Text("Bank account") + (_unreadDividends > 0 ? $" ({_unreadDividends})" : "");
@@ -324,8 +324,8 @@ public partial class FactoryMailPanel : PanelContainer
                 {
                     RailwayRequestStatus.Offered => GameLocalization.Text("REQUEST_STATUS_OFFERED"),
                     RailwayRequestStatus.Accepted => GameLocalization.Text("REQUEST_STATUS_ACCEPTED"),
-                    RailwayRequestStatus.RewardChoice => GameLocalization.Text("REQUEST_STATUS_REWARD"),
-                    RailwayRequestStatus.CampaignBonus => GameLocalization.Text("REQUEST_STATUS_CAMPAIGN_BONUS"),
+                    RailwayRequestStatus.RewardReady => GameLocalization.Text("REQUEST_STATUS_REWARD"),
+                    RailwayRequestStatus.CampaignBonusReady => GameLocalization.Text("REQUEST_STATUS_CAMPAIGN_BONUS"),
                     RailwayRequestStatus.Expired => GameLocalization.Text("REQUEST_STATUS_EXPIRED"),
                     RailwayRequestStatus.Withdrawn => GameLocalization.Text("REQUEST_STATUS_WITHDRAWN"),
                     _ => GameLocalization.Text("REQUEST_STATUS_OFFERED")
@@ -378,10 +378,10 @@ public partial class FactoryMailPanel : PanelContainer
             senderRow.AddChild(CreateMarkerButton(request));
         AddText(body, GameLocalization.RequestTitle(request), 14, GameTheme.Text, true);
         AddRequestText(body, request, GameLocalization.RequestDescription(request), 12, GameTheme.MutedText);
-        if (request.Kind == RailwayRequestKind.CarryPrivateFreight)
+        if (request.Kind == RailwayRequestKind.SpecialFreight)
             AddText(body, GameLocalization.Format("REQUEST_SPECIAL_FREIGHT_INSTRUCTIONS", request.OriginName), 11, GameTheme.BrassBright, true);
-        else if (request.Kind is RailwayRequestKind.FirstClassPassenger or
-            RailwayRequestKind.SecondClassPassenger)
+        else if (request.Kind is RailwayRequestKind.VipExpress or
+            RailwayRequestKind.ConnectLocations)
             AddText(body, GameLocalization.Format("REQUEST_SPECIAL_PASSENGER_INSTRUCTIONS", request.OriginName), 11, GameTheme.BrassBright, true);
         // An offered grant is announced as paid on acceptance; once accepted, any outstanding
         // grant is shown as a repayment instead.
@@ -436,7 +436,7 @@ public partial class FactoryMailPanel : PanelContainer
                 () => Send(new DismissRailwayRequestCommand(_playerId!.Value, request.CompanyId, request.Id)),
                 selected: false));
         }
-        else if (request.Status == RailwayRequestStatus.RewardChoice)
+        else if (request.Status == RailwayRequestStatus.RewardReady)
         {
             for (var index = 0; index < request.RewardChoices.Count; index++)
             {
@@ -470,9 +470,9 @@ public partial class FactoryMailPanel : PanelContainer
         // The outline star means no marker. The button looks selected while any colour is set, and
         // each press asks for the next colour.
         var button = CreateButton(
-            request.MarkerColour == RailwayRequestMarkerColour.None ? "☆" : "★",
+            request.MarkerColour == RailwayRequestMarkerColour.Off ? "☆" : "★",
             () => Send(new CycleRailwayRequestMarkerCommand(_playerId!.Value, request.CompanyId, request.Id)),
-            request.MarkerColour != RailwayRequestMarkerColour.None);
+            request.MarkerColour != RailwayRequestMarkerColour.Off);
         button.CustomMinimumSize = new Vector2(30, 26);
         button.SizeFlagsHorizontal = SizeFlags.ShrinkEnd;
         button.TooltipText = GameLocalization.Format("REQUEST_MARKER_TOOLTIP", colourName);
@@ -571,8 +571,8 @@ public partial class FactoryMailPanel : PanelContainer
     /// </summary>
     private static int RequestOrder(RailwayRequestStatus status) => status switch
     {
-        RailwayRequestStatus.CampaignBonus => 0,
-        RailwayRequestStatus.RewardChoice => 1,
+        RailwayRequestStatus.CampaignBonusReady => 0,
+        RailwayRequestStatus.RewardReady => 1,
         RailwayRequestStatus.Accepted => 2,
         RailwayRequestStatus.Expired or RailwayRequestStatus.Withdrawn => 3,
         RailwayRequestStatus.Offered => 4,
@@ -593,8 +593,8 @@ public partial class FactoryMailPanel : PanelContainer
         {
             RailwayRequestStatus.Offered => GameLocalization.Format(remaining == 1 ? "REQUEST_TIMING_OFFER_ONE" : "REQUEST_TIMING_OFFER", remaining),
             RailwayRequestStatus.Accepted => GameLocalization.Format(remaining == 1 ? "REQUEST_TIMING_ACCEPTED_ONE" : "REQUEST_TIMING_ACCEPTED", remaining),
-            RailwayRequestStatus.RewardChoice => GameLocalization.Text("REQUEST_TIMING_REWARD"),
-            RailwayRequestStatus.CampaignBonus => GameLocalization.Text("REQUEST_TIMING_CAMPAIGN_BONUS"),
+            RailwayRequestStatus.RewardReady => GameLocalization.Text("REQUEST_TIMING_REWARD"),
+            RailwayRequestStatus.CampaignBonusReady => GameLocalization.Text("REQUEST_TIMING_CAMPAIGN_BONUS"),
             RailwayRequestStatus.Expired => GameLocalization.Text("REQUEST_TIMING_EXPIRED"),
             RailwayRequestStatus.Withdrawn => GameLocalization.Text("REQUEST_TIMING_WITHDRAWN"),
             _ => ""

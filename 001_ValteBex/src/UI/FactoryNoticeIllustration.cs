@@ -11,7 +11,7 @@ namespace ValteBex.UI;
 /// </summary>
 public partial class FactoryNoticeIllustration : Control
 {
-    FactoryInvestmentNoticeKind _kind = FactoryInvestmentNoticeKind.Request;
+    FactoryInvestmentNoticeKind _kind = FactoryInvestmentNoticeKind.Proposal;
 
     public FactoryNoticeIllustration()
     {
@@ -32,8 +32,8 @@ public partial class FactoryNoticeIllustration : Control
         var size = Size;
         // Skips drawing while the control is too small, such as before layout gives it a size.
         if (size.X < 10 || size.Y < 10) return;
-        bool clerk = _kind == FactoryInvestmentNoticeKind.ClerkConcern;
-        bool request = _kind == FactoryInvestmentNoticeKind.Request;
+        bool clerk = _kind == FactoryInvestmentNoticeKind.Failed;
+        bool request = _kind == FactoryInvestmentNoticeKind.Proposal;
         var paper = request ? new Color("#173047") : clerk ? new Color("#26292D") : new Color("#273D43");
         var accent = clerk ? new Color("#4B4B47") : new Color("#526548");
         DrawRect(new Rect2(Vector2.Zero, size), paper);
@@ -72,9 +72,9 @@ public partial class FactoryNoticeIllustration : Control
                 var pos = new Vector2(cx + 108 + i * 8, size.Y * .08f - i * 8);
                 DrawCircle(pos, 10 + i * 2, new Color(.82f, .83f, .79f, .28f - i * .04f));
             }
-        if (_kind == FactoryInvestmentNoticeKind.Urgent)
+        if (_kind == FactoryInvestmentNoticeKind.Funded)
             DrawApprovedStamp(new Vector2(cx - 150, size.Y * .48f));
-        else if (_kind is FactoryInvestmentNoticeKind.Refunded or FactoryInvestmentNoticeKind.PreliminaryBenefits)
+        else if (_kind is FactoryInvestmentNoticeKind.Opened or FactoryInvestmentNoticeKind.Upgraded)
         {
             DrawCircle(new Vector2(cx - 150, size.Y * .34f), 18, new Color("#6FCB78"));
             DrawLine(new Vector2(cx - 158, size.Y * .34f), new Vector2(cx - 151, size.Y * .42f), Colors.White, 4);

@@ -187,7 +187,7 @@ public partial class Main
                         .LastOrDefault(candidate => candidate.FactoryId == factoryInvestmentId);
                     if (notice is not null)
                         _factoryInvestmentNoticePanel.ShowNotice(
-                            notice, markAsRead: true);
+                            notice, openedFromMail: true);
                 }
                 break;
             case TrailerWorldShotKind.ExchangeSurplus:
@@ -496,7 +496,7 @@ public partial class Main
                         .LastOrDefault(candidate => candidate.FactoryId == factoryInvestmentId);
                     if (expanded?.Id == factoryInvestmentId && notice is not null)
                         _factoryInvestmentNoticePanel.ShowNotice(
-                            notice, markAsRead: true);
+                            notice, openedFromMail: true);
                 }
                 break;
             case TrailerWorldShotKind.ExchangeSurplus:

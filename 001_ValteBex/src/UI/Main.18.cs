@@ -464,6 +464,8 @@ public partial class Main
         _advisorButton.Visible = false;
 
         AddTopNavigationCard("History", "history_v3.png", OpenHistoryOverview);
+        // The news card reuses the history artwork.
+        _newsNavigationButton = AddTopNavigationCard("News", "history_v3.png", OpenNewsOverview);
         AddTopNavigationCard("Handbook", "handbook_v3.png", OpenRailwayHandbook).TooltipText =
             GameLocalization.Text("HUD_HANDBOOK_TOOLTIP");
         AddTopNavigationCard(

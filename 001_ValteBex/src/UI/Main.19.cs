@@ -341,6 +341,7 @@ public partial class Main
 		_historyOverviewPanel?.Hide();
 		_historyOverviewPanel?.Shutdown();
 		_historyOverviewPanel = null;
+		_newsOverviewPanel?.Hide(); _newsOverviewPanel = null;
 		_railwayHandbookPanel?.Hide();
 		_railwayHandbookPanel = null;
 		_companyOverviewPanel?.Hide();

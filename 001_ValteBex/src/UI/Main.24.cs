@@ -670,6 +670,7 @@ public partial class Main
             _publicContractsPanel?.RefreshView();
             _railwayExchangePanel?.RefreshView();
             _historyOverviewPanel?.RefreshView();
+            RefreshNewsOverview();
             _gameSettingsPanel?.RefreshView();
         }
         RefreshTutorialPresentation();

@@ -343,6 +343,11 @@ public override void _Ready()
             AddChild(_historyOverviewPanel);
             _historyOverviewPanel.SetTransient(true);
 
+            _newsOverviewPanel = new NewsOverviewPanel();
+            _newsOverviewPanel.IssueRead += RefreshNewsAttention;
+            AddChild(_newsOverviewPanel);
+            _newsOverviewPanel.SetTransient(true);
+
             _railwayHandbookPanel = new RailwayHandbookPanel();
             _railwayHandbookPanel.LinkActivated += HandleGameLink;
             AddChild(_railwayHandbookPanel);
@@ -571,6 +576,7 @@ public override void _Ready()
             _simulation.MoneyMarkerRaised += marker => _worldView3D.ShowMoneyMarker(marker);
             _simulation.SimulationChanged += OnSimulationChanged;
             _simulation.YearEnded += WriteAiYearEndReports;
+            _simulation.NewsIssueGenerated += OnNewsIssueGenerated;
             _simulation.ScenarioRegionsRevealed += OnScenarioRegionsRevealed;
             // Simulation events are subscribed before the AI players are enabled, so no message or
             // insolvency notice is raised unheard.

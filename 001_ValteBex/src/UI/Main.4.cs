@@ -379,13 +379,20 @@ public partial class Main : Control
                 return;
             }
 
-            // The flag is set and the chooser redrawn before SetLanguage runs. This disables the
+            // The flag is set and the chooser redrawn before ApplyLanguage runs. This disables the
             // other choices and shows the feedback text first.
             confirmingLanguage = true;
             UpdateLanguageChooser();
             UpdateControllerFocusVisibility();
 
-            GameLocalization.SetLanguage(selectedLanguageCode);
+            // As in the settings panel: the applied code is saved, which ends the first run, and
+            // the screen already built under the overlay is redrawn in the new language.
+            string appliedLanguageCode = GameLocalization.ApplyLanguage(selectedLanguageCode);
+            MainWindowPreferences.SaveLanguageCode(appliedLanguageCode);
+            _gameSettingsPanel.SetLanguage(appliedLanguageCode);
+            RefreshPersistentHudLocalisation();
+            UpdateStartModeControls();
+            Refresh();
 
             // The field is cleared before QueueFree. The instance check at the top of this method
             // also treats a freed overlay as absent, so a later call can build a new chooser.

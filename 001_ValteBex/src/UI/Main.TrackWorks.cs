@@ -112,6 +112,7 @@ public partial class Main
         _railwayExchangePanel?.Hide();
         _advisorPanel?.Hide();
         _historyOverviewPanel?.Hide();
+        _newsOverviewPanel?.Hide();
         _railwayHandbookPanel?.Hide();
         _companyOverviewPanel?.Hide();
         _shareTradingPanel?.Hide();

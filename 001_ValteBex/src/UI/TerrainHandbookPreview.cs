@@ -107,7 +107,7 @@ public partial class TerrainHandbookPreview : PanelContainer
             }
         }
         foreach (var (coordinate, ring) in distances)
-            world.Hexes[coordinate] = new Hex(coordinate, ring <= 1 ? featuredTerrain : TerrainType.Meadow);
+            world.Hexes[coordinate] = new Hex(coordinate, ring <= 1 ? featuredTerrain : TerrainType.Plains);
         // Edges are generated only after every hex is placed, so each neighbour already exists.
         world.GenerateEdges();
         return world;
