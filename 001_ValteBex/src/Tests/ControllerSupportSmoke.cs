@@ -83,17 +83,17 @@ public partial class ControllerSupportSmoke : Node
                 Mathf.IsEqualApprox((float)RailTimeControlPanel.StepSpeed(2.0, +1), 4f) &&
                 Mathf.IsEqualApprox((float)RailTimeControlPanel.StepSpeed(4.0, +1), 4f),
             "Relative time controls step through the five supported speeds and remain capped at 0.25x and 4x.");
-        Expect(TrainConsistRenderer.GetLocomotiveProfile(TrainEra.Colonial) == TrainLocomotiveProfile.Steam &&
-                TrainConsistRenderer.GetLocomotiveProfile(TrainEra.Industrial) == TrainLocomotiveProfile.Steam &&
-                TrainConsistRenderer.GetLocomotiveProfile(TrainEra.BelleEpoque) == TrainLocomotiveProfile.Steam &&
-                TrainConsistRenderer.GetLocomotiveProfile(TrainEra.InterWar) == TrainLocomotiveProfile.Diesel &&
-                TrainConsistRenderer.GetLocomotiveProfile(TrainEra.ArmsRace) == TrainLocomotiveProfile.Electric,
+        Expect(TrainConsistRenderer.GetLocomotiveProfile(TrainEra.Early) == TrainLocomotiveProfile.Steam &&
+                TrainConsistRenderer.GetLocomotiveProfile(TrainEra.Standard) == TrainLocomotiveProfile.Steam &&
+                TrainConsistRenderer.GetLocomotiveProfile(TrainEra.Modern) == TrainLocomotiveProfile.Steam &&
+                TrainConsistRenderer.GetLocomotiveProfile(TrainEra.Diesel) == TrainLocomotiveProfile.Diesel &&
+                TrainConsistRenderer.GetLocomotiveProfile(TrainEra.Electric) == TrainLocomotiveProfile.Electric,
             "2D train previews select distinct steam, diesel and electric locomotive profiles.");
 
-        // A single MountainsPlus hex at the origin is enough terrain for the footprint and
+        // A single Mountains hex at the origin is enough terrain for the footprint and
         // track-height samples below. Later it also gets track edges and a station.
         ValteBex.World.World topographyWorld = new();
-        topographyWorld.Hexes[new HexCoordinate(0, 0)] = new Hex(new HexCoordinate(0, 0), TerrainType.MountainsPlus, false);
+        topographyWorld.Hexes[new HexCoordinate(0, 0)] = new Hex(new HexCoordinate(0, 0), TerrainType.Mountains, false);
         TerrainHeightSampler topographySampler = new(topographyWorld);
         // The 0.55 by 0.45 footprint is sampled around the origin. On a mountain hex the maximum
         // must exceed the minimum by more than 0.005, which a centre-only sample could not
@@ -116,7 +116,7 @@ public partial class ControllerSupportSmoke : Node
             "The 3D terrain-edge pass renders every authored woods and mountain connector.");
         // Replace the authored edge ownership here just to verify tunnel
         // presentation.
-        MapEdge firstEdge = edgeMap.Edges.First(edge => edge.Type is EdgeType.WoodsConnector);
+        MapEdge firstEdge = edgeMap.Edges.First(edge => edge.Type is EdgeType.Woods);
         // A fresh random owner plus the Tunnel structure turns an untracked connector into owned
         // tunnel track. The edge is re-rendered so the change shows before the tunnel pass reads
         // the same map.
@@ -187,11 +187,11 @@ public partial class ControllerSupportSmoke : Node
         ];
         foreach (HexCoordinate coordinate in bridgeHexes)
         {
-            bridgeWorld.Hexes[coordinate] = new Hex(coordinate, TerrainType.MountainsPlus, false);
+            bridgeWorld.Hexes[coordinate] = new Hex(coordinate, TerrainType.Mountains, false);
         }
         Guid bridgeOwner = Guid.NewGuid();
-        MapEdge firstBridge = new(bridgeHexes[0], bridgeHexes[1]) { OwnerCompanyId = bridgeOwner, TrackStructure = TrackStructureType.Bridge };
-        MapEdge secondBridge = new(bridgeHexes[1], bridgeHexes[2]) { OwnerCompanyId = bridgeOwner, TrackStructure = TrackStructureType.Bridge };
+        MapEdge firstBridge = new(bridgeHexes[0], bridgeHexes[1]) { OwnerCompanyId = bridgeOwner, TrackStructure = TrackStructureType.MajorBridge };
+        MapEdge secondBridge = new(bridgeHexes[1], bridgeHexes[2]) { OwnerCompanyId = bridgeOwner, TrackStructure = TrackStructureType.MajorBridge };
         bridgeWorld.Edges.Add(firstBridge);
         bridgeWorld.Edges.Add(secondBridge);
         TerrainHeightSampler bridgeSampler = new(bridgeWorld);
@@ -220,9 +220,9 @@ public partial class ControllerSupportSmoke : Node
         MapEdge activeVistaBridge = vistaWorld.Edges.Single(edge => edge.HasTrack &&
             ((edge.A == new HexCoordinate(28, 10) && edge.B == sharedBridgeCoordinate) ||
              (edge.B == new HexCoordinate(28, 10) && edge.A == sharedBridgeCoordinate)));
-        // The suppressed bridge is picked out as a BridgeConnector without track that shares a hex
+        // The suppressed bridge is picked out as a BridgeSite without track that shares a hex
         // with the active crossing.
-        MapEdge suppressedVistaBridge = vistaWorld.Edges.Single(edge => !edge.HasTrack && edge.Type == EdgeType.BridgeConnector &&
+        MapEdge suppressedVistaBridge = vistaWorld.Edges.Single(edge => !edge.HasTrack && edge.Type == EdgeType.BridgeSite &&
             ((edge.A == sharedBridgeCoordinate && edge.B == new HexCoordinate(29, 10)) ||
              (edge.B == sharedBridgeCoordinate && edge.A == new HexCoordinate(29, 10))));
         TerrainHeightSampler vistaSampler = new(vistaWorld);
@@ -248,11 +248,11 @@ public partial class ControllerSupportSmoke : Node
         Guid factoryMailPlayer = vistaSimulation.State.Players.FirstOrDefault(player => player.IsHuman)?.Id
             ?? vistaSimulation.State.Players.FirstOrDefault()?.Id ?? Guid.NewGuid();
         int prospectusArrivals = 0;
-        // Only AcceptingSubscriptions notices are counted. A Funded notice raising the event would
+        // Only Proposal (prospectus) notices are counted. A Funded notice raising the event would
         // not change this counter, so the later zero check relies on the event not firing.
         factoryMail.ProspectusArrived += notice =>
         {
-            if (notice.Kind == FactoryInvestmentNoticeKind.AcceptingSubscriptions)
+            if (notice.Kind == FactoryInvestmentNoticeKind.Proposal)
             {
                 prospectusArrivals++;
             }
@@ -271,7 +271,7 @@ public partial class ControllerSupportSmoke : Node
         Expect(prospectusArrivals == 0,
             "Funding results remain silent Mail notices rather than arrival interruptions.");
         vistaSimulation.State.FactoryInvestments.PendingNotices.Add(new FactoryInvestmentNotice(
-            FactoryInvestmentNoticeKind.AcceptingSubscriptions, factoryId, "Prospectus", "Subscriptions invited"));
+            FactoryInvestmentNoticeKind.Proposal, factoryId, "Prospectus", "Subscriptions invited"));
         factoryMail.Rebind(vistaSimulation.State, factoryMailPlayer);
         // Rebind is called twice on purpose. The count must stay at 1, proving an
         // already-delivered prospectus is not announced again.
@@ -1026,7 +1026,7 @@ public partial class ControllerSupportSmoke : Node
             // Detach the train from any service so that it starts idle.
             vistaSimulation.State.TrainServices.RemoveAll(service => service.CompanyTrainId == quickRouteTrain.Id);
             quickRouteTrain.AssignedServiceId = null;
-            quickRouteTrain.RunState = TrainRunState.Stationary;
+            quickRouteTrain.RunState = TrainRunState.Idle;
             trainDepot.Open(vistaSimulation.State, visualRouteCompany, true);
             TabContainer quickTabs = trainDepot.FindChildren("*", "TabContainer").OfType<TabContainer>().FirstOrDefault();
             if (quickTabs is not null)

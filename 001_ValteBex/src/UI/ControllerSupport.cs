@@ -265,7 +265,7 @@ public static class ControllerSupport
 	public static BaseButton? FindHoveredButton(Window root)
 	{
 		var target = ResolvePointerTarget(root, root.GetMousePosition());
-		for (var node = target.Viewport.GuiGetHoveredControl(); node != null; node = node.GetParent())
+		for (Node? node = target.Viewport.GuiGetHoveredControl(); node != null; node = node.GetParent())
 		{
 			if (node is BaseButton button && IsFocusable(button) && !button.Disabled
 				&& button.GetViewport() == target.Viewport && button.GetGlobalRect().HasPoint(target.LocalPosition)
@@ -342,7 +342,7 @@ public static class ControllerSupport
 	{
 		// The hovered control and its ancestors are tried first. If none fits, every button in the
 		// viewport containing the point is scanned, and the highest ZIndex wins.
-		for (var node = target.Viewport.GuiGetHoveredControl(); node != null; node = node.GetParent())
+		for (Node? node = target.Viewport.GuiGetHoveredControl(); node != null; node = node.GetParent())
 		{
 			if (node is BaseButton button && IsFocusable(button) && !button.Disabled
 				&& button.GetViewport() == target.Viewport

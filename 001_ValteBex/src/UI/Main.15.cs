@@ -64,7 +64,7 @@ public partial class Main
 
         return new TrainDeparture(
             train,
-            definition?.Era ?? TrainEra.Steam,
+            definition?.Era ?? TrainEra.Early,
             trainName,
             company.Name,
             GameTheme.CompanyColor(company.Color),
@@ -116,7 +116,7 @@ public partial class Main
             : definition?.Name ?? "New train";
         _celebrationPanel.ShowTrainAcquired(
             train,
-            definition?.Era ?? TrainEra.Steam,
+            definition?.Era ?? TrainEra.Early,
             trainName,
             company.Name,
             GameTheme.CompanyColor(company.Color),

@@ -268,7 +268,7 @@ public partial class Main
 
 	private bool IsAuctionTimeControlActive()
 	{
-		return _simulation.State.AuctionHouse.CurrentSession?.Status is ValteBex.Auctions.AuctionSessionStatus.Open or ValteBex.Auctions.AuctionSessionStatus.NearingEnd;
+		return _simulation.State.AuctionHouse.CurrentSession?.Status is ValteBex.Auctions.AuctionSessionStatus.Live;
 	}
 
 	/// <summary>

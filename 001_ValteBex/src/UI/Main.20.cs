@@ -183,10 +183,10 @@ public partial class Main : Control
                     featurePanel.CustomMinimumSize = new Vector2(0f, short768 ? 50f : short1024 ? 58f : 68f);
         }
 
-        if (setupPage && _selectedStartGameMode == StartGameMode.NewGame && _startModeFields is not null
+        if (setupPage && _selectedStartGameMode == StartGameMode.Sandbox && _startModeFields is not null
             && GodotObject.IsInstanceValid(_startModeFields))
         {
-            // The new-game fields fill the height left after 370 px of surrounding layout, with
+            // The sandbox new-game fields fill the height left after 370 px of surrounding layout, with
             // 560 as the lower limit.
             _startModeFields.CustomMinimumSize = new Vector2(0f, Mathf.Max(560f, viewport.Y - 370f));
         }
@@ -622,7 +622,7 @@ public partial class Main : Control
         // The inspect drawer opens only when the hex holds something beyond terrain and the
         // railcam is not floating.
         if (_mode == InteractionMode.Inspect && !_railcamFloating
-            && BuildSelectionItems(coordinate, hex, city).Any(item => item.Kind != HexSelectionKind.Terrain))
+            && BuildSelectionItems(coordinate, hex, city).Any(item => item.Kind != HexSelectionKind.Hex))
         {
             _leftDrawerHost!.Open(InspectDrawerKey, true);
         }

@@ -102,7 +102,7 @@ public partial class Main
 
         if (_topNavigationBlind is { Expanded: true })
         {
-            _topNavigationBlind.CollapseAndHide(restoreUi: true);
+            _topNavigationBlind.CollapseAndHide();
             return true;
         }
 
@@ -112,7 +112,7 @@ public partial class Main
             return true;
         }
 
-        if (_mode != InteractionMode.Select)
+        if (_mode != InteractionMode.Inspect)
         {
             OnCancelRequested();
             return true;
@@ -562,12 +562,36 @@ public partial class Main
         item.Hide();
     }
 
+    /// <summary>
+    /// Test hotkey: gives the local human another starting purse of personal cash.
+    /// </summary>
     private void ApplyPresidentCashCheat()
     {
+        var human = GetHumanPlayer();
+        if (human is null)
+            return;
+        human.Cash += EconomyRules.StartingPlayerCash;
+        AddGameMessage($"Test cash: {human.Name} received {EconomyRules.StartingPlayerCash:C0}.");
+        Refresh();
     }
 
+    /// <summary>
+    /// Test hotkey: charges the selected company an operating loss, which may take its treasury
+    /// below zero so insolvency handling can be exercised.
+    /// </summary>
     private void ApplySelectedCompanyCashPenaltyCheat()
     {
+        var company = _selectedCompanyId is Guid companyId
+            ? _simulation.State.Companies.FirstOrDefault(candidate => candidate.Id == companyId)
+            : null;
+        if (company is null)
+        {
+            AddGameMessage("Test penalty: select a company first.");
+            return;
+        }
+        company.ApplyOperatingLoss(EconomyRules.StartingPlayerCash);
+        AddGameMessage($"Test penalty: {company.Name} lost {EconomyRules.StartingPlayerCash:C0}.");
+        Refresh();
     }
 
     /// <summary>
@@ -716,6 +740,55 @@ public partial class Main
             return;
         }
         ShowFirstProspectusIntroduction(notice);
+    }
+
+    private void ShowFirstRequestIntroduction()
+    {
+        _firstRequestIntroductionDialog = ShowMailIntroduction(
+            GameLocalization.Text("MAIL_FIRST_REQUEST_TITLE"),
+            GameLocalization.Text("MAIL_FIRST_REQUEST_MESSAGE"),
+            () => _leftDrawerHost?.Open(MailDrawerKey));
+    }
+
+    private void ShowFirstProspectusIntroduction(FactoryInvestmentNotice notice)
+    {
+        _firstProspectusIntroductionDialog = ShowMailIntroduction(
+            GameLocalization.Text("MAIL_FIRST_PROSPECTUS_TITLE"),
+            GameLocalization.Format("MAIL_FIRST_PROSPECTUS_MESSAGE", notice.Title),
+            () =>
+            {
+                _leftDrawerHost?.Open(MailDrawerKey);
+                _factoryMailPanel?.ShowNotices();
+                OpenFactoryMail(notice.Id);
+            });
+    }
+
+    /// <summary>
+    /// A one-off dialog pointing the player at the Mail drawer; accepting runs openMail, and every
+    /// way of closing frees the dialog.
+    /// </summary>
+    private Window ShowMailIntroduction(string title, string message, Action openMail)
+    {
+        var dialog = new RailConfirmationDialog
+        {
+            Title = title,
+            DialogText = message,
+            OkButtonText = GameLocalization.Text("MAIL_OPEN"),
+            CancelButtonText = GameLocalization.Text("COMMON_CLOSE"),
+            MinSize = new Vector2I(520, 240),
+            Exclusive = false
+        };
+        dialog.Confirmed += () =>
+        {
+            dialog.QueueFree();
+            openMail();
+            RefreshTutorialPresentation();
+        };
+        dialog.Canceled += dialog.QueueFree;
+        dialog.CloseRequested += dialog.QueueFree;
+        AddChild(dialog);
+        dialog.PopupCentered();
+        return dialog;
     }
 
     private void OpenFactoryMail(Guid noticeId)

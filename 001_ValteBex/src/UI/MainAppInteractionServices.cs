@@ -667,7 +667,7 @@ public partial class Main
 			_firstRequestIntroductionShown = _simulation.State.Requests.Items.Count > 0;
 			_firstProspectusIntroductionShown =
 				_simulation.State.FactoryInvestments.PendingNotices.Any(notice =>
-				notice.Kind == FactoryInvestmentNoticeKind.ProspectusAccepted);
+				notice.Kind == FactoryInvestmentNoticeKind.Proposal);
 			EstablishPresidencyBaseline();
 			_startScreen.Hide();
 			_gameSettingsPanel.Hide();

@@ -118,7 +118,7 @@ public partial class MultiplayerLobbyNetwork : Node
         _configuration = configuration;
         _speedPreferences.Clear();
         string? hostName = configuration.Players
-            .Find(slot => slot.Control == MultiplayerPlayerControl.Human)?
+            .Find(slot => slot.Control == MultiplayerPlayerControl.Host)?
             .Name;
         // A preference of 0 means Paused, so the host starts out voting to pause until they choose
         // a speed.
@@ -157,7 +157,7 @@ public partial class MultiplayerLobbyNetwork : Node
         StatusChanged?.Invoke("Creating Steam lobby…", false);
         // The lobby is sized for the local human plus every remote seat, the same seats
         // AcceptPlayer fills.
-        int humans = configuration.Players.Count(slot => slot.Control is MultiplayerPlayerControl.Human or MultiplayerPlayerControl.RemoteHuman);
+        int humans = configuration.Players.Count(slot => slot.Control is MultiplayerPlayerControl.Host or MultiplayerPlayerControl.Remote);
         if (steam.CreateSteamLobby(humans, (int)configuration.SteamAccess)) return Error.Ok;
         Close();
         return Error.CantConnect;
@@ -336,7 +336,7 @@ public partial class MultiplayerLobbyNetwork : Node
         // Joining clients read this key and refuse to connect if the protocol does not match.
         _steam.SetSteamLobbyData("valtebex_protocol", ProtocolVersion.ToString());
         _steam.SetSteamLobbyData("valtebex_lobby", _configuration?.LobbyName ?? "ValteBex");
-        _steam.SetSteamLobbyData("valtebex_access", _configuration?.SteamAccess.ToString() ?? nameof(MultiplayerSteamLobbyAccess.FriendsOnly));
+        _steam.SetSteamLobbyData("valtebex_access", _configuration?.SteamAccess.ToString() ?? nameof(SteamLobbyAccess.FriendsOnly));
         StatusChanged?.Invoke("Steam lobby ready. Invite friends from the Steam overlay.", false);
         if (_configuration is not null) LobbyUpdated?.Invoke(_configuration, true);
     }
@@ -392,7 +392,7 @@ public partial class MultiplayerLobbyNetwork : Node
     {
         _speedPreferences.Clear();
         string? hostName = configuration.Players.Find(
-            slot => slot.Control == MultiplayerPlayerControl.Human)?.Name;
+            slot => slot.Control == MultiplayerPlayerControl.Host)?.Name;
         if (!string.IsNullOrWhiteSpace(hostName)) _speedPreferences[hostName] = 0;
     }
 
@@ -527,7 +527,7 @@ public partial class MultiplayerLobbyNetwork : Node
             return;
         }
         MultiplayerPlayerSlot? seat = _configuration.Players.Find(
-            candidate => candidate.Control == MultiplayerPlayerControl.RemoteHuman
+            candidate => candidate.Control == MultiplayerPlayerControl.Remote
                 && string.IsNullOrWhiteSpace(candidate.Name));
         if (seat is null)
         {

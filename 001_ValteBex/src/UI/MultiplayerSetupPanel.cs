@@ -589,11 +589,11 @@ public partial class MultiplayerSetupPanel : Control
         // list changes which victory type gets built.
         var type = _victory.Selected switch
         {
-            1 => ScenarioVictoryConditionType.NetWorth,
-            2 => ScenarioVictoryConditionType.ShareValue,
-            3 => ScenarioVictoryConditionType.CargoDelivery,
-            4 => ScenarioVictoryConditionType.Contracts,
-            _ => ScenarioVictoryConditionType.HighestNetWorth
+            1 => ScenarioVictoryConditionType.ReachPlayerNetWorth,
+            2 => ScenarioVictoryConditionType.ReachCompanySharePrice,
+            3 => ScenarioVictoryConditionType.DeliverCargoByYear,
+            4 => ScenarioVictoryConditionType.CompleteContracts,
+            _ => ScenarioVictoryConditionType.HighestNetWorthAtEndYear
         };
         var resource = _cargo.Selected switch
         {
@@ -608,13 +608,13 @@ public partial class MultiplayerSetupPanel : Control
         {
             EndYear = year,
             AdvisorModeEnabled = _advisorMode.ButtonPressed,
-            SteamAccess = _steamAccess.Selected == 0 ? SteamLobbyAccess.InviteOnly : SteamLobbyAccess.FriendsCanJoin,
+            SteamAccess = _steamAccess.Selected == 0 ? SteamLobbyAccess.InviteOnly : SteamLobbyAccess.FriendsOnly,
             CompanyStartMode = _companyAuction.ButtonPressed
-                ? ValteBex.Auctions.CompanyStartMode.OpeningAuction
-                : ValteBex.Auctions.CompanyStartMode.Offer,
+                ? ValteBex.Auctions.CompanyStartMode.Auction
+                : ValteBex.Auctions.CompanyStartMode.Traditional,
             Map = new MultiplayerMapConfiguration
             {
-                Kind = _mapSource.Selected == 0 ? ScenarioMapKind.Random : ScenarioMapKind.File,
+                Kind = _mapSource.Selected == 0 ? ScenarioMapKind.Random : ScenarioMapKind.Load,
                 Path = _mapPath,
                 Random = new ValteBex.World.WorldRandomGeneratorOptions
                 {
@@ -625,9 +625,9 @@ public partial class MultiplayerSetupPanel : Control
             Victory = new ScenarioVictoryCondition
             {
                 Type = type,
-                TargetAmount = type == ScenarioVictoryConditionType.HighestNetWorth ? null : target,
-                TargetYear = type is ScenarioVictoryConditionType.Contracts or ScenarioVictoryConditionType.CargoDelivery ? year : null,
-                Resource = type == ScenarioVictoryConditionType.CargoDelivery ? resource : null,
+                TargetAmount = type == ScenarioVictoryConditionType.HighestNetWorthAtEndYear ? null : target,
+                TargetYear = type is ScenarioVictoryConditionType.CompleteContracts or ScenarioVictoryConditionType.DeliverCargoByYear ? year : null,
+                Resource = type == ScenarioVictoryConditionType.DeliverCargoByYear ? resource : null,
                 Description = DescribeVictory(type, target, resource, year)
             }
         };
@@ -788,10 +788,10 @@ public partial class MultiplayerSetupPanel : Control
 
     private static string DescribeVictory(ScenarioVictoryConditionType type, decimal target, ValteBex.World.ResourceType resource, int year) => type switch
     {
-        ScenarioVictoryConditionType.NetWorth => $"First player to reach £{target:N0} net worth wins.",
-        ScenarioVictoryConditionType.ShareValue => $"First company to reach a £{target:N0} share price wins.",
-        ScenarioVictoryConditionType.CargoDelivery => $"First to deliver {target:N0} units of {resource.ToString().ToLowerInvariant()} by the end of {year} wins.",
-        ScenarioVictoryConditionType.Contracts => $"First to complete {target:N0} public or private contracts by the end of {year} wins.",
+        ScenarioVictoryConditionType.ReachPlayerNetWorth => $"First player to reach £{target:N0} net worth wins.",
+        ScenarioVictoryConditionType.ReachCompanySharePrice => $"First company to reach a £{target:N0} share price wins.",
+        ScenarioVictoryConditionType.DeliverCargoByYear => $"First to deliver {target:N0} units of {resource.ToString().ToLowerInvariant()} by the end of {year} wins.",
+        ScenarioVictoryConditionType.CompleteContracts => $"First to complete {target:N0} public or private contracts by the end of {year} wins.",
         _ => $"Highest player net worth at the end of {year} wins."
     };
 

@@ -45,7 +45,7 @@ public partial class Main : Control
         "keyboard_rotate_left", "keyboard_rotate_right", "keyboard_tilt_up", "keyboard_tilt_down",
         "keyboard_reset_camera"
     ];
-    private static readonly (string, string)[] TutorialCameraInputActions =
+    private static readonly (string Action, string Signal)[] TutorialCameraInputActions =
     [
         ("keyboard_pan_up", "camera.key.w"),
         ("keyboard_pan_down", "camera.key.s"),
