@@ -99,9 +99,9 @@ public partial class CompanyCard : Panel
 		_trainsButton.Pressed += OnTrainsPressed;
 		_infoButton.Pressed += OnInfoPressed;
 		var popup = _layTrackButton.GetPopup();
-		_trackMenu = CreateTrackTypeSubmenu(popup, "TrackMenu", "Track", TrackConstructionMode.SingleTrack, TrackConstructionMode.DoubleTrack);
-		_tunnelMenu = CreateTrackTypeSubmenu(popup, "TunnelMenu", "Tunnel", TrackConstructionMode.Tunnel, TrackConstructionMode.DoubleTunnel);
-		_bridgeMenu = CreateTrackTypeSubmenu(popup, "BridgeMenu", "Major Bridge", TrackConstructionMode.MajorBridge, TrackConstructionMode.DoubleMajorBridge);
+		_trackMenu = CreateTrackTypeSubmenu(popup, "TrackMenu", "Track", TrackConstructionMode.LayTrack, TrackConstructionMode.LayDoubleTrack);
+		_tunnelMenu = CreateTrackTypeSubmenu(popup, "TunnelMenu", "Tunnel", TrackConstructionMode.BuildTunnel, TrackConstructionMode.BuildDoubleTunnel);
+		_bridgeMenu = CreateTrackTypeSubmenu(popup, "BridgeMenu", "Major Bridge", TrackConstructionMode.BuildBridge, TrackConstructionMode.BuildDoubleBridge);
 		popup.AddCheckItem("Track Works", (int)TrackConstructionMode.TrackWorks);
 		popup.AddSeparator();
 		// The id of 100 is relied on by SetCompany, UpdateConstructionMenuChecks and the IdPressed
@@ -283,17 +283,17 @@ public partial class CompanyCard : Panel
 			101 => $"BUILD WAREHOUSE\nSelect completed company track.\nCost: {1000m:C0}.",
 			_ => constructionMode switch
 			{
-				TrackConstructionMode.Tunnel => $"BUILD TUNNEL\nBuild through mountain terrain.\n" +
+				TrackConstructionMode.BuildTunnel => $"BUILD TUNNEL\nBuild through mountain terrain.\n" +
 					$"Additional cost: {1000m:C0} per edge.",
-				TrackConstructionMode.MajorBridge => $"BUILD BRIDGE\n" +
+				TrackConstructionMode.BuildBridge => $"BUILD BRIDGE\n" +
 					$"Cross up to {4} water edges.\n" +
 					$"Additional cost: {750m:C0} per edge.",
-				TrackConstructionMode.DoubleTrack => "LAY DOUBLE TRACK\nBuild two tracks with left-hand running.\n" +
+				TrackConstructionMode.LayDoubleTrack => "LAY DOUBLE TRACK\nBuild two tracks with left-hand running.\n" +
 					"New construction costs 150% of single track.\n" +
 					"Upgrading completed single track costs an additional 75%.",
-				TrackConstructionMode.DoubleTunnel => "BUILD DOUBLE TUNNEL\nBuild a two-track tunnel through mountains.\n" +
+				TrackConstructionMode.BuildDoubleTunnel => "BUILD DOUBLE TUNNEL\nBuild a two-track tunnel through mountains.\n" +
 					"New construction costs 150%; single-track upgrades cost an additional 75%.",
-				TrackConstructionMode.DoubleMajorBridge => "BUILD DOUBLE BRIDGE\nBuild a two-track major bridge across water.\n" +
+				TrackConstructionMode.BuildDoubleBridge => "BUILD DOUBLE BRIDGE\nBuild a two-track major bridge across water.\n" +
 					"New construction costs 150%; single-track upgrades cost an additional 75%.",
 				TrackConstructionMode.TrackWorks => "TRACK WORKS\nSelect company track to upgrade or remove.",
 				_ => "CONSTRUCTION\nBuild track, tunnels, bridges, stations and warehouses."

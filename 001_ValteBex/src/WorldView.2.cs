@@ -151,7 +151,13 @@ public partial class WorldView : Control
         {
             _trackPreviewOverlay.SetMousePosition(screenPosition);
         }
+        var previousHoverHex = _hoverHex;
         _hoverHex = HexAtScreenPosition(screenPosition);
+        // The hover outline is drawn in _Draw, so moving onto another hex needs a redraw.
+        if (_hoverHex != previousHoverHex)
+        {
+            QueueRedraw();
+        }
     }
 
     private void EmitDraggedHexes(Vector2 from, Vector2 to)
@@ -410,6 +416,10 @@ public partial class WorldView : Control
                 continue;
             }
             DrawCity(city);
+        }
+        if (_hoverHex.HasValue && _world.Hexes.TryGetValue(_hoverHex.Value, out var hoveredHex))
+        {
+            DrawHoveredHex(hoveredHex);
         }
         if (_selectedHex.HasValue && _world.Hexes.TryGetValue(_selectedHex.Value, out var selectedHex))
         {

@@ -49,7 +49,7 @@ public partial class WorldView : Control
     private void DrawSelectedDetailedTrainMarker(Vector2 center, Vector2 direction, float scale, CompanyTrain train)
     {
         // The highlight only needs the car count for its size, so no load types are looked up.
-        var consist = TrainConsistDisplay.CreateCars(train, loadTypesBySlotId: null);
+        var consist = TrainConsistDisplay.CreateCars(train, configuredLoadTypes: null);
         var gap = 2.0f * scale;
         var locomotiveWidth = 15.0f * scale;
         var carWidth = 10.5f * scale;
@@ -88,11 +88,10 @@ public partial class WorldView : Control
             return new Dictionary<Guid, CarriageLoadType>();
         }
 
-        // Orders without a carriage slot are skipped. ToDictionary throws if two orders on a leg
-        // use the same slot.
+        // Orders are keyed by carriage id; orders without a load type are skipped.
         return orders
-            .Where(pair => pair.Value.CarriageSlotId != Guid.Empty)
-            .ToDictionary(pair => pair.Value.CarriageSlotId, pair => pair.Value.LoadType);
+            .Where(pair => pair.Value.LoadType.HasValue)
+            .ToDictionary(pair => pair.Key, pair => pair.Value.LoadType!.Value);
     }
 
     private void DrawOverheadLocomotive(
@@ -116,12 +115,7 @@ public partial class WorldView : Control
     private void DrawOverheadCarriage(Rect2 rect, TrainConsistCar car, Color accent, float scale)
     {
         var isFreight = car.Kind == CarriageKind.Freight;
-        var shell = car.Kind switch
-        {
-            CarriageKind.Coupled => new Color("#B46638"),
-            CarriageKind.Restaurant => new Color("#556A8F"),
-            _ => GetTrainLoadColor(car.LoadType).Darkened(0.58f)
-        };
+        var shell = GetTrainLoadColor(car.LoadType).Darkened(0.58f);
         var trim = isFreight
             ? GetTrainLoadColor(car.LoadType)
             : accent.Lightened(0.12f);
@@ -159,11 +153,9 @@ public partial class WorldView : Control
         return loadType switch
         {
             CarriageLoadType.Coal => new Color("#777A7D"),
-            CarriageLoadType.Ore => new Color("#D18B47"),
-            CarriageLoadType.Grain => new Color("#8F78C8"),
-            CarriageLoadType.Passengers => new Color("#C0C8CE"),
-            CarriageLoadType.Watermelons => new Color("#E8C45B"),
-            CarriageLoadType.Wood => new Color("#7EA1D8"),
+            CarriageLoadType.Oil => new Color("#D18B47"),
+            CarriageLoadType.Goods => new Color("#8F78C8"),
+            CarriageLoadType.Passenger => new Color("#C0C8CE"),
             _ => GameTheme.RailBlue
         };
     }
@@ -176,8 +168,8 @@ public partial class WorldView : Control
         {
             var destination = route.Stops[0].Location;
             // Only positioning (departing HQ to first stop) is pre-departure.
-            // ReturningForTraffic is after service, so it uses normal busy movement.
-            if (train.RunState == TrainRunState.Positioning)
+            // Returning for traffic happens while Running, so it uses normal busy movement.
+            if (train.RunState == TrainRunState.PositioningToRouteStart)
             {
                 var start = TrainStateMachine.GetPositioningStartLocation(_state, train) ?? origin;
                 var duration = TrainStateMachine.GetPositioningTravelSeconds(_state, train, route);
@@ -214,7 +206,7 @@ public partial class WorldView : Control
             }
         }
 
-        if (train.RunState == TrainRunState.ReturningForTraffic && route.Legs.Count > 0)
+        if (train.RunState == TrainRunState.Running && route.Legs.Count > 0)
         {
             var legIndex = Math.Clamp(train.CurrentLegIndex, 0, route.Legs.Count - 1);
             var leg = route.Legs[legIndex];
@@ -353,7 +345,7 @@ public partial class WorldView : Control
             ? direction.Normalized()
             : Vector2.Right;
         var distance = Mathf.Clamp(8.0f * markerScale, 4.0f, 10.0f);
-        return markerIndex % 4 switch
+        return (markerIndex % 4) switch
         {
             1 => normal * distance,
             2 => -normal * distance,
@@ -544,7 +536,7 @@ public partial class WorldView : Control
     private void DrawTrackBed(TrackRenderEdge track)
     {
         var bedWidth = track.Width + Mathf.Max(2.0f, 2.0f * _zoom);
-        if (track.Edge.TrackStructure == TrackStructureType.Bridge)
+        if (track.Edge.TrackStructure == TrackStructureType.MajorBridge)
         {
             // The bridge piers are drawn from end to end of the edge, under the bed and without
             // segmenting.

@@ -51,7 +51,7 @@ public partial class WorldView : Control
 		// Bridges, tunnels and shifted endpoints get a straight two-point path. They never reach
 		// the cache, so rails drawn with different endpoints cannot overwrite the curve stored for
 		// that edge id.
-		if (track.Edge.TrackStructure is TrackStructureType.Bridge or TrackStructureType.Tunnel
+		if (track.Edge.TrackStructure is TrackStructureType.MajorBridge or TrackStructureType.Tunnel
 			|| a != track.A
 			|| b != track.B)
 		{
@@ -151,7 +151,7 @@ public partial class WorldView : Control
 		return offsetPath;
 	}
 
-	private IEnumerable<(Vector2 Start, Vector2 End)> GetVisibleTrackSegments(TrackRenderEdge track)
+	private IEnumerable<(Vector2 From, Vector2 To)> GetVisibleTrackSegments(TrackRenderEdge track)
 	{
 		if (track.Edge.TrackStructure != TrackStructureType.Tunnel)
 		{
@@ -191,7 +191,7 @@ public partial class WorldView : Control
 				if (!HasConnectedTunnelAt(track.Edge, track.Edge.A) || !HasConnectedTunnelAt(track.Edge, track.Edge.B))
 					DrawTunnelPortal(track);
 				break;
-			case TrackStructureType.Bridge:
+			case TrackStructureType.MajorBridge:
 				Vector2 bridgeDirection = (track.B - track.A).Normalized();
 				Vector2 bridgeNormal = new(-bridgeDirection.Y, bridgeDirection.X);
 				// Three ties at 1/4, 2/4 and 3/4 of the edge, drawn across the track.
@@ -242,7 +242,7 @@ public partial class WorldView : Control
 		if (_world == null) return;
 
 		List<RiverRenderSegment> segments = _world.Edges
-			.Where(edge => edge.Type == EdgeType.River || edge.Type == EdgeType.RiverBridge)
+			.Where(edge => edge.HasRiver)
 			.Select(edge =>
 			{
 				try
@@ -255,7 +255,7 @@ public partial class WorldView : Control
 					// A save can contain stale river topology after map changes. Do not fail the
 					// whole view over one impossible edge.
 					GD.PrintErr(exception.Message);
-					return null;
+					return (RiverRenderSegment?)null;
 				}
 			})
 			.OfType<RiverRenderSegment>()
@@ -282,7 +282,7 @@ public partial class WorldView : Control
 		}
 
 		if (_zoom < 0.95f) return;
-		foreach (RiverRenderSegment segment in segments.Where(segment => segment.Edge.Type == EdgeType.RiverBridge))
+		foreach (RiverRenderSegment segment in segments.Where(segment => segment.Edge.Type == EdgeType.ExistingBridge))
 		{
 			DrawBridge(segment.A, segment.B);
 		}
@@ -383,7 +383,7 @@ public partial class WorldView : Control
 	{
 		if (_world == null) return;
 
-		foreach (MapEdge edge in _world.Edges.Where(edge => edge.Type == EdgeType.Woods || edge.Type == EdgeType.Mountains))
+		foreach (MapEdge edge in _world.Edges.Where(edge => edge.Type == EdgeType.Woods || edge.Type == EdgeType.Mountain))
 		{
 			(Vector2 screenA, Vector2 screenB) = GetSharedHexEdgePoints(edge.A, edge.B);
 			if (edge.Type == EdgeType.Woods)
@@ -492,13 +492,10 @@ public partial class WorldView : Control
 	{
 		return role switch
 		{
-			EconomicRole.Agricultural => Colors.White,
-			EconomicRole.Labour => new Color("#D18B47"),
+			EconomicRole.Agriculture => Colors.White,
+			EconomicRole.City => new Color("#D18B47"),
 			EconomicRole.Industrial => new Color("#333333"),
-			EconomicRole.Government => new Color("#5B4A8B"),
-			EconomicRole.Trading => new Color("#3FA7D6"),
 			EconomicRole.Port => new Color("#E0C15A"),
-			EconomicRole.Rail => new Color("#B8C0C8"),
 			_ => Colors.Magenta
 		};
 	}
@@ -507,13 +504,10 @@ public partial class WorldView : Control
 	{
 		return role switch
 		{
-			EconomicRole.Agricultural => "●",
-			EconomicRole.Labour => "■",
+			EconomicRole.Agriculture => "●",
+			EconomicRole.City => "■",
 			EconomicRole.Industrial => "◆",
-			EconomicRole.Government => "◆",
-			EconomicRole.Trading => "▲",
 			EconomicRole.Port => "●",
-			EconomicRole.Rail => "■",
 			_ => "?"
 		};
 	}
@@ -569,8 +563,8 @@ public partial class WorldView : Control
     {
         return terrain switch
         {
-            TerrainType.Plain => new Color("#87A45E"),
-            TerrainType.Woods => new Color("#2E5A40"),
+            TerrainType.Plains => new Color("#87A45E"),
+            TerrainType.Forest => new Color("#2E5A40"),
             TerrainType.Hills => new Color("#967754"),
             TerrainType.Mountains => new Color("#70797E"),
             TerrainType.Water => new Color("#3D82AD"),

@@ -13,7 +13,7 @@ public partial class WorldView : Control
 		_terrainDetailTextures.Clear();
 		_terrainDetailTextures[TerrainType.Forest] = CreateTerrainDetailTexture("<svg xmlns='http://www.w3.org/2000/svg' width='32' height='32' viewBox='0 0 32 32'><g opacity='.55'><path stroke='#163d29' stroke-width='2' d='M8 22v5M16 18v8M24 22v5'/><circle fill='#276b46' cx='8' cy='17' r='6'/><circle fill='#327b52' cx='16' cy='12' r='7'/><circle fill='#215d3c' cx='24' cy='17' r='6'/></g></svg>");
 		_terrainDetailTextures[TerrainType.Hills] = CreateTerrainDetailTexture("<svg xmlns='http://www.w3.org/2000/svg' width='32' height='32' viewBox='0 0 32 32'><g fill='none' stroke-linecap='round'><path stroke='#5f4126' stroke-opacity='.48' stroke-width='2.4' d='M3 23Q10 8 18 23'/><path stroke='#6f4c2b' stroke-opacity='.42' stroke-width='2' d='M14 24Q21 12 29 24'/><path stroke='#f0cf8c' stroke-opacity='.40' stroke-width='1.5' d='M7 20Q11 13 15 19'/></g></svg>");
-		_terrainDetailTextures[TerrainType.Mountain] = CreateTerrainDetailTexture("<svg xmlns='http://www.w3.org/2000/svg' width='32' height='32' viewBox='0 0 32 32'><path fill='#4b565c' fill-opacity='.42' stroke='#273238' stroke-opacity='.62' stroke-width='2' d='M2 26L11 8l5 8 5-10 9 20z'/><path fill='none' stroke='#f1f3ef' stroke-opacity='.58' stroke-width='1.8' d='M8 14l3-6 3 5M18 12l3-6 3 7'/></svg>");
+		_terrainDetailTextures[TerrainType.Mountains] = CreateTerrainDetailTexture("<svg xmlns='http://www.w3.org/2000/svg' width='32' height='32' viewBox='0 0 32 32'><path fill='#4b565c' fill-opacity='.42' stroke='#273238' stroke-opacity='.62' stroke-width='2' d='M2 26L11 8l5 8 5-10 9 20z'/><path fill='none' stroke='#f1f3ef' stroke-opacity='.58' stroke-width='1.8' d='M8 14l3-6 3 5M18 12l3-6 3 7'/></svg>");
 		_terrainDetailTextures[TerrainType.Water] = CreateTerrainDetailTexture("<svg xmlns='http://www.w3.org/2000/svg' width='32' height='32' viewBox='0 0 32 32'><g fill='none' stroke='#c0e9f7' stroke-opacity='.42' stroke-width='2' stroke-linecap='round'><path d='M3 11h12M11 17h18M3 23h14'/></g></svg>");
 		_terrainDetailTextures[TerrainType.Plains] = CreateTerrainDetailTexture("<svg xmlns='http://www.w3.org/2000/svg' width='32' height='32' viewBox='0 0 32 32'><g fill='none' stroke-linecap='round'><path stroke='#183d36' stroke-opacity='.62' stroke-width='2' d='M3 23q6-4 12 0t14 0'/><path stroke='#b09a48' stroke-opacity='.72' stroke-width='1.7' d='M8 23V10m0 4l-3-4m3 7 4-4M21 23V7m0 5-4-4m4 8 4-5'/></g></svg>");
 	}
@@ -108,7 +108,7 @@ public partial class WorldView : Control
 		float scale = Mathf.Max(0.65f, radius / 5.2f);
 		var detail = colour.Lightened(0.42f);
 		switch (role) {
-			case EconomicRole.Capital:
+			case EconomicRole.City:
 				DrawLine(center + new Vector2(-3, 3) * scale, center + new Vector2(-1, -4) * scale, detail, scale, false);
 				DrawLine(center + new Vector2(3, 3) * scale, center + new Vector2(1, -4) * scale, detail, scale, false);
 				DrawLine(center + new Vector2(-2, -2) * scale, center + new Vector2(2, -2) * scale, detail, scale, false);
@@ -117,17 +117,17 @@ public partial class WorldView : Control
 				DrawRect(new Rect2(center + new Vector2(-3, -3) * scale, new Vector2(6, 6) * scale), detail, false, scale);
 				DrawLine(center + new Vector2(-3, -3) * scale, center + new Vector2(3, -3) * scale, detail, scale * 1.5f, false);
 				break;
-			case EconomicRole.Refining:
+			case EconomicRole.Oilfield:
 				DrawRect(new Rect2(center + new Vector2(-4, 0) * scale, new Vector2(8, 3) * scale), detail, true);
 				DrawLine(center + new Vector2(-2, 0) * scale, center + new Vector2(-2, -4) * scale, detail, scale * 1.4f, false);
 				DrawLine(center + new Vector2(2, 0) * scale, center + new Vector2(2, -5) * scale, detail, scale * 1.4f, false);
 				break;
-			case EconomicRole.Mining:
+			case EconomicRole.Coalfield:
 			case EconomicRole.Industrial:
 				DrawRect(new Rect2(center + new Vector2(-4, 0) * scale, new Vector2(8, 3) * scale), detail, true);
 				DrawPolyline(new[] { center + new Vector2(-4, 0) * scale, center + new Vector2(-2, -3) * scale, center + new Vector2(0, 0) * scale, center + new Vector2(2, -3) * scale, center + new Vector2(4, 0) * scale }, detail, scale, false);
 				break;
-			case EconomicRole.Agricultural:
+			case EconomicRole.Agriculture:
 				DrawLine(center + new Vector2(0, -4) * scale, center + new Vector2(0, 3) * scale, detail, scale, false);
 				// The arc runs between 0.2 and Pi − 0.2 radians, which is the lower side of the
 				// circle since Y points down.
@@ -208,13 +208,12 @@ public partial class WorldView : Control
 	{
 		return role switch
 		{
-			EconomicRole.Commercial => "C",
+			EconomicRole.City => "C",
 			EconomicRole.Industrial => "I",
-			EconomicRole.Capital => "Co",
 			EconomicRole.Port => "O",
-			EconomicRole.Agricultural => "P",
-			EconomicRole.Mining => "A",
-			EconomicRole.Refining => "S",
+			EconomicRole.Agriculture => "P",
+			EconomicRole.Coalfield => "A",
+			EconomicRole.Oilfield => "S",
 			_ => "?",
 		};
 	}

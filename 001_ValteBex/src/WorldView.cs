@@ -570,19 +570,16 @@ public partial class WorldView : Control
     private static int TerrainDetailStride(TerrainType terrain) => terrain switch
     {
         TerrainType.Forest   => 4,
-        TerrainType.Desert   => 2,
         TerrainType.Hills    => 2,
-        TerrainType.Mountain => 2,
+        TerrainType.Mountains => 2,
         _                    => 1
     };
 
     private static float TerrainDetailSize(TerrainType terrain) => terrain switch
     {
-        TerrainType.Mountain => 13f,
+        TerrainType.Mountains => 13f,
         TerrainType.Hills    => HexSize,
         TerrainType.Forest   => 11f,
-        TerrainType.River    => 15f,
-        TerrainType.Desert   => HexSize,
         _                    => 13f
     };
 

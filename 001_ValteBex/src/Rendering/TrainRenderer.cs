@@ -142,6 +142,66 @@ public partial class TrainRenderer : Node3D
         foreach (var pair in _visuals)
             if (!_visibleServiceIds.Contains(pair.Key)) { pair.Value.Root.Visible = false; pair.Value.MotiveAudio.Stop(); }
     }
+    /// <summary>
+    /// A visual is kept per service and rebuilt only when its signature changes: another train
+    /// type, other carriages, a different fill band or other orders for the current leg. Vehicle 0
+    /// is the locomotive; the cars follow in consist order.
+    /// </summary>
+    private TrainVisual GetOrCreateVisual(TrainService service, CompanyTrain train)
+    {
+        var signature = CalculateVisualSignature(service, train);
+        if (_visuals.TryGetValue(service.Id, out var existing))
+        {
+            if (existing.Signature == signature) return existing;
+            existing.MotiveAudio.Stop();
+            existing.Root.QueueFree();
+            _visuals.Remove(service.Id);
+        }
+        TrainType? trainType = null;
+        _state?.TrainTypes.TryGetValue(train.TrainTypeId, out trainType);
+        var company = _state?.Companies.FirstOrDefault(candidate => candidate.Id == train.CompanyId);
+        var companyColour = ParseCompanyColour(company?.Color ?? "");
+        var root = new Node3D { Name = $"Train_{service.Id:N}", Visible = false };
+        AddChild(root);
+        var vehicles = new List<Node3D>();
+        var vehicleGeometry = new List<List<GeometryInstance3D>>();
+        var locomotiveGeometry = new List<GeometryInstance3D>();
+        var locomotive = BuildLocomotive(trainType, companyColour, train.IsSpecialEdition,
+            train.SourceBlueprintId.HasValue, locomotiveGeometry);
+        root.AddChild(locomotive);
+        // The driving gear sides are animated on their own, so their parts are batched only
+        // within each side and the side nodes themselves stay separate.
+        var drivingGearSides = locomotive.GetChildren().OfType<Node3D>()
+            .Where(child => child.Name.ToString().StartsWith("DrivingGearSide", StringComparison.Ordinal)).ToList();
+        var exhausts = locomotive.GetChildren().OfType<GpuParticles3D>().ToList();
+        BatchVehicleGeometry(locomotiveGeometry);
+        vehicles.Add(locomotive);
+        vehicleGeometry.Add(locomotiveGeometry);
+        foreach (var car in UI.TrainConsistDisplay.CreateCars(train, GetConfiguredLoads(service, train)))
+        {
+            var carGeometry = new List<GeometryInstance3D>();
+            var carriage = BuildCarriage(car.Kind, car.Capacity, car.LoadType, car.Quantity, companyColour, carGeometry);
+            root.AddChild(carriage);
+            BatchVehicleGeometry(carGeometry);
+            vehicles.Add(carriage);
+            vehicleGeometry.Add(carGeometry);
+        }
+        // The engine loop rides on the locomotive, so it is heard from the lead of the train.
+        var motiveAudio = new AudioStreamPlayer3D
+        {
+            Name = "MotiveAudio", Stream = GetMotiveAudioStream(GetPropulsionSound(trainType)), Bus = "SFX",
+            VolumeDb = -12f, AttenuationModel = AudioStreamPlayer3D.AttenuationModelEnum.InverseSquareDistance,
+            UnitSize = 3f, MaxDistance = 35f
+        };
+        locomotive.AddChild(motiveAudio);
+        var visual = new TrainVisual
+        {
+            Root = root, Vehicles = vehicles, VehicleGeometry = vehicleGeometry, Exhausts = exhausts,
+            DrivingGearSides = drivingGearSides, MotiveAudio = motiveAudio, Signature = signature
+        };
+        _visuals[service.Id] = visual;
+        return visual;
+    }
     private void UpdateVisual(TrainVisual visual, TrainService service, CompanyTrain train, TrainRoute route)
     {
         var pose = GetTrainPose(train, route);
@@ -149,13 +209,13 @@ public partial class TrainRenderer : Node3D
         var motionMemory = GetMotionMemory(service.Id);
         var stopAdvancedForAudio = visual.HasPreviousAudioStopIndex && visual.PreviousAudioStopIndex != train.CurrentStopIndex;
         var previousStateWasMoving = visual.HasPreviousAudioState &&
-            (visual.PreviousAudioState is TrainRunState.MovingToStation or TrainRunState.MovingToDestination);
+            (visual.PreviousAudioState is TrainRunState.PositioningToRouteStart or TrainRunState.Running);
         // Worked out before UpdateMotionMemory and before the Previous* fields are overwritten. It
-        // uses the last frame's state, so it is true only on the first Dwelling frame after moving
-        // or after a stop change.
-        var arrivedAtStation = train.RunState == TrainRunState.Dwelling && (stopAdvancedForAudio || previousStateWasMoving);
+        // uses the last frame's state, so it is true only on the first LoadingUnloading frame after
+        // moving or after a stop change.
+        var arrivedAtStation = train.RunState == TrainRunState.LoadingUnloading && (stopAdvancedForAudio || previousStateWasMoving);
         var arrivalPath = UpdateMotionMemory(service.Id, train.RunState, pose);
-        var blendingArrival = train.RunState == TrainRunState.Dwelling && arrivalPath is not null;
+        var blendingArrival = train.RunState == TrainRunState.LoadingUnloading && arrivalPath is not null;
         var arrivalProgress = 1f;
         var blendingDeparture = false;
         var departureProgress = 1f;
@@ -185,7 +245,7 @@ public partial class TrainRenderer : Node3D
             }
             else pose = targetPlatformPose;
         }
-        else if (train.RunState == TrainRunState.MovingToDestination && motionMemory.LastPlatformPose is { } futurePlatformPose)
+        else if (train.RunState == TrainRunState.Running && motionMemory.LastPlatformPose is { } futurePlatformPose)
         {
             // The remembered platform pose is kept until the departure blend finishes, then
             // dropped. A later departure without a new dwell therefore does not blend.
@@ -314,11 +374,11 @@ public partial class TrainRenderer : Node3D
         UpdateDrivingGear(visual, motionMemory, pose.Position, pose.Direction, vehicleScales[0]);
         foreach (var exhaust in visual.Exhausts)
             exhaust.Emitting = visual.Vehicles[0].Visible && !pose.IsUnderground &&
-                train.RunState is TrainRunState.MovingToDestination or TrainRunState.MovingToStation;
+                train.RunState is TrainRunState.Running or TrainRunState.PositioningToRouteStart;
         // Engine sound runs under the same conditions as the smoke: the lead is visible, above
         // ground and in a moving state.
         var hasMoved = visual.Vehicles[0].Visible && !pose.IsUnderground &&
-            train.RunState is TrainRunState.MovingToDestination or TrainRunState.MovingToStation;
+            train.RunState is TrainRunState.Running or TrainRunState.PositioningToRouteStart;
         if (hasMoved && !visual.MotiveAudio.Playing) visual.MotiveAudio.Play();
         else if (!hasMoved && visual.MotiveAudio.Playing) visual.MotiveAudio.Stop();
         if (arrivedAtStation && !pose.IsUnderground && ShouldRingStationBell(train))
@@ -429,11 +489,9 @@ public partial class TrainRenderer : Node3D
     private enum PropulsionSound { Steam, Diesel, Electric }
     private static PropulsionSound GetPropulsionSound(TrainType? trainType)
     {
-        // A null type falls through to steam. Shunters sound diesel unless they are of the modern
-        // era.
-        if (trainType?.Era == TrainEra.Modern) return PropulsionSound.Electric;
-        if (trainType?.Era == TrainEra.MidTwentieth ||
-            trainType?.Role == TrainRole.Shunter) return PropulsionSound.Diesel;
+        // A null type falls through to steam.
+        if (trainType?.Era == TrainEra.Electric) return PropulsionSound.Electric;
+        if (trainType?.Era == TrainEra.Diesel) return PropulsionSound.Diesel;
         return PropulsionSound.Steam;
     }
     private static AudioStreamWav? GetMotiveAudioStream(PropulsionSound propulsion) => propulsion switch
@@ -477,17 +535,17 @@ public partial class TrainRenderer : Node3D
         TrainRunState currentState, TrainPose pose)
     {
         var memory = GetMotionMemory(serviceId);
-        // Only a travelling pose with a path is remembered. A MovingToStation frame whose segment
-        // gives no path leaves the last travel path untouched.
-        if (currentState is TrainRunState.MovingToStation or TrainRunState.MovingToDestination &&
+        // Only a travelling pose with a path is remembered. A PositioningToRouteStart frame whose
+        // segment gives no path leaves the last travel path untouched.
+        if (currentState is TrainRunState.PositioningToRouteStart or TrainRunState.Running &&
             pose.Path is not null)
         {
             memory.LastTravelPath = pose.Path;
             memory.ArrivalPath = null;
         }
-        else if (currentState == TrainRunState.Dwelling &&
+        else if (currentState == TrainRunState.LoadingUnloading &&
             memory.HasPreviousState &&
-            memory.PreviousState is TrainRunState.MovingToStation or TrainRunState.MovingToDestination)
+            memory.PreviousState is TrainRunState.PositioningToRouteStart or TrainRunState.Running)
         {
             if (memory.LastTravelPath is { } arrivingPath)
             {
@@ -503,7 +561,7 @@ public partial class TrainRenderer : Node3D
             }
             else memory.ArrivalPath = null;
         }
-        else if (currentState != TrainRunState.Dwelling) memory.ArrivalPath = null;
+        else if (currentState != TrainRunState.LoadingUnloading) memory.ArrivalPath = null;
         memory.PreviousState = currentState;
         memory.HasPreviousState = true;
         return memory.ArrivalPath;
@@ -549,12 +607,12 @@ public partial class TrainRenderer : Node3D
     private float GetVisualScale(CompanyTrain train, TrainRoute route, TrainPose pose)
     {
         // A train dwelling at a known platform is always drawn at station scale. Only
-        // MovingToDestination shrinks near stations. MovingToStation and other states use the full
+        // Running shrinks near stations. PositioningToRouteStart and other states use the full
         // scale.
-        if (train.RunState == TrainRunState.Dwelling && train.CurrentStationId.HasValue &&
+        if (train.RunState == TrainRunState.LoadingUnloading && train.CurrentStationId.HasValue &&
             train.CurrentPlatformIndex.HasValue)
             return StationVehicleVisualScale;
-        return train.RunState != TrainRunState.MovingToDestination || route.Legs.Count == 0 ? VehicleVisualScale :
+        return train.RunState != TrainRunState.Running || route.Legs.Count == 0 ? VehicleVisualScale :
             GetRouteProximityVisualScale(route, train.CurrentLegIndex, pose);
     }
     private float GetRouteProximityVisualScale(TrainRoute route, int currentLegIndex,
@@ -594,7 +652,7 @@ public partial class TrainRenderer : Node3D
     {
         pose = default;
         if (_state is null || _heightSampler is null ||
-            train.RunState != TrainRunState.Dwelling ||
+            train.RunState != TrainRunState.LoadingUnloading ||
             train.CurrentStationId is not { } stationId ||
             train.CurrentPlatformIndex is not { } platformIndex)
             return false;
@@ -683,7 +741,7 @@ public partial class TrainRenderer : Node3D
     private TrainPose GetTrainPose(CompanyTrain train, TrainRoute route)
     {
         using var timing = RenderTiming.Measure("LeadPose");
-        if (train.RunState == TrainRunState.MovingToDestination && route.Legs.Count > 0)
+        if (train.RunState == TrainRunState.Running && route.Legs.Count > 0)
         {
             var i = Math.Clamp(train.CurrentLegIndex, 0, route.Legs.Count - 1);
             var leg = route.Legs[i];
@@ -709,7 +767,7 @@ public partial class TrainRenderer : Node3D
                 return SampleLeadPose(path, path.Length * (float)progress);
             }
         }
-        if (train.RunState == TrainRunState.MovingToStation &&
+        if (train.RunState == TrainRunState.PositioningToRouteStart &&
             TrainStateMachine.GetCurrentPositioningSegment(_state!, train, route) is { } positioning)
         {
             var from = positioning.From;
@@ -827,8 +885,8 @@ public partial class TrainRenderer : Node3D
         // whose two hexes are both mountain or both not mountain.
         if (!_world.Hexes.TryGetValue(edge.A, out var hexA) ||
             !_world.Hexes.TryGetValue(edge.B, out var hexB)) return true;
-        var aInMountain = hexA.Terrain == TerrainType.Mountain;
-        var bInMountain = hexB.Terrain == TerrainType.Mountain;
+        var aInMountain = hexA.Terrain == TerrainType.Mountains;
+        var bInMountain = hexB.Terrain == TerrainType.Mountains;
         if (aInMountain == bInMountain) return true;
         var portal = aInMountain ? edge.B : edge.A;
         var inside = aInMountain ? edge.A : edge.B;
@@ -870,23 +928,23 @@ public partial class TrainRenderer : Node3D
     private Node3D BuildLocomotive(TrainType? type, Color companyColour, bool special, bool blueprintBuilt, List<GeometryInstance3D> geometry)
     {
         var root = new Node3D { Name = "Locomotive" };
-        var era = type?.Era ?? TrainEra.EarlyVictorian;
-        // Mid-twentieth and modern eras get the box body without driving gear or billowing smoke.
+        var era = type?.Era ?? TrainEra.Early;
+        // Diesel and electric eras get the box body without driving gear or billowing smoke.
         // Every other era is built as steam.
-        if (era is TrainEra.MidTwentieth or TrainEra.Modern) BuildModernLocomotive(root, era, companyColour, geometry);
+        if (era is TrainEra.Diesel or TrainEra.Electric) BuildModernLocomotive(root, era, companyColour, geometry);
         else BuildSteamLocomotive(root, era, companyColour, geometry);
         AddBox(root, new Vector3(0.44f, 0.075f, 0.74f), new Vector3(0, -0.135f, 0),
             GetMaterial(new Color("#24282A"), LocomotiveLength, 0.1f), geometry);
         AddBox(root, new Vector3(0.42f, 0.026f, 0.77f), new Vector3(0, -0.09f, 0),
             GetMaterial(companyColour.Darkened(0.12f), 0.72f, 0.08f), geometry);
         AddWheels(root, LocomotiveLength, 3, 0.118f, geometry);
-        if (era is not TrainEra.MidTwentieth and not TrainEra.Modern)
+        if (era is not TrainEra.Diesel and not TrainEra.Electric)
             AddDrivingGear(root, companyColour, geometry);
         AddCouplers(root, LocomotiveLength, geometry);
         if (special) AddSpecialEditionLivery(root, blueprintBuilt ? new Color("#D8F3FF") : new Color("#60E0E5"), geometry);
         var exhaust = BuildExhaust(era);
         if (exhaust is not null) root.AddChild(exhaust);
-        if (era is not TrainEra.MidTwentieth and not TrainEra.Modern)
+        if (era is not TrainEra.Diesel and not TrainEra.Electric)
         {
             var billowingExhaust = BuildExhaust(era, true);
             if (billowingExhaust is not null) root.AddChild(billowingExhaust);
@@ -897,12 +955,12 @@ public partial class TrainRenderer : Node3D
     {
         var bodyLength = era switch
         {
-            TrainEra.EarlyVictorian => 0.45f,
-            TrainEra.LateVictorian => 0.51f,
+            TrainEra.Early => 0.45f,
+            TrainEra.Standard => 0.51f,
             _ => 0.56f
         };
-        var bodyRadius = era == TrainEra.EarlyVictorian ? 0.158f : 0.168f;
-        var cabZ = era == TrainEra.EarlyVictorian ? 0.075f : 0.105f;
+        var bodyRadius = era == TrainEra.Early ? 0.158f : 0.168f;
+        var cabZ = era == TrainEra.Early ? 0.075f : 0.105f;
         var boilerZ = cabZ + bodyLength * 0.5f;
         var boiler = GetMaterial(companyColour.Darkened(0.04f), 0.76f, 0.07f);
         var dark = GetMaterial(new Color("#252A2C"), 0.8f, 0.14f);
@@ -940,15 +998,15 @@ public partial class TrainRenderer : Node3D
         AddBox(root, new Vector3(0.34f, 0.17f, 0.23f), new Vector3(0f, 0.205f, -0.22f), band, geometry);
         AddFramedWindowPair(root, -0.25f, brass, geometry);
         AddBox(root, new Vector3(0.412f, 0.028f, 0.58f), new Vector3(0f, -0.055f, -0.02f), brass, geometry);
-        if (era == TrainEra.Modern) AddPantograph(root, geometry);
+        if (era == TrainEra.Electric) AddPantograph(root, geometry);
     }
     private static GpuParticles3D? BuildExhaust(TrainEra era, bool billowing = false)
     {
-        if (era == TrainEra.Modern)
+        if (era == TrainEra.Electric)
             return null;
-        // Modern locomotives have no exhaust. Mid-twentieth ones get dark, textured, billboarded
+        // Electric locomotives have no exhaust. Diesel ones get dark, textured, billboarded
         // quads, and steam gets lit sphere puffs.
-        var diesel = era == TrainEra.MidTwentieth;
+        var diesel = era == TrainEra.Diesel;
         var rgb = diesel ? new Color(0.1f, 0.115f, 0.12f, 0.5f) :
             billowing ? new Color(0.88f, 0.87f, 0.83f, 0.72f) :
             new Color(0.96f, 0.94f, 0.89f, 0.88f);
@@ -1059,12 +1117,6 @@ public partial class TrainRenderer : Node3D
     {
         var chassis = GetMaterial(new Color("#31363A"), 0.78f, 0.35f);
         AddBox(root, new Vector3(0.38f, 0.06f, 0.61f), new Vector3(0, -0.130f, 0), chassis, geometry);
-        if (loadType == CarriageLoadType.Livestock)
-        {
-            BuildBoxVan(root, new Color("#C49A4D"), companyColour, geometry);
-            AddDoorLoadIndicator(root, fill, new Color("#F0CB73"), geometry);
-            return;
-        }
         if (loadType == CarriageLoadType.Goods)
         {
             BuildBoxVan(root, new Color("#6F533A"), companyColour, geometry);
@@ -1077,7 +1129,7 @@ public partial class TrainRenderer : Node3D
             if (fill > 0) AddCoalLoad(root, fill, geometry);
             return;
         }
-        if (loadType == CarriageLoadType.Ore)
+        if (loadType == CarriageLoadType.Oil)
         {
             AddCylinder(root, 0.16f, 0.50f, new Vector3(0f, 0.020f, 0f),
                 GetMaterial(new Color("#51545B"), 0.38f, 0.62f), geometry, true);
@@ -1282,8 +1334,8 @@ public partial class TrainRenderer : Node3D
     }
     private static Color GetLoadColour(CarriageLoadType? type) => type switch
     {
-        CarriageLoadType.Coal => new Color("#292D2F"), CarriageLoadType.Ore => new Color("#6D5B86"),
-        CarriageLoadType.Steel => new Color("#ADB7BD"), CarriageLoadType.Livestock => new Color("#D8B24F"),
+        CarriageLoadType.Coal => new Color("#292D2F"), CarriageLoadType.Oil => new Color("#6D5B86"),
+        CarriageLoadType.Steel => new Color("#ADB7BD"),
         _ => new Color("#9A633A")
     };
     private static Color ParseCompanyColour(string value)

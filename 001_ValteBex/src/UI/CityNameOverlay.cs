@@ -87,7 +87,7 @@ public partial class CityNameOverlay : Control
     {
         // The 9 px minimum keeps the label clear of the site marker when zoomed far out.
         Vector2 screenPosition = WorldToScreen(HexToWorld(factory.Location)) + new Vector2(Mathf.Max(9f, 11f * _zoom), -7f);
-        string status = factory.OpeningMode == FactoryOpeningMode.ConsortiumPlan
+        string status = factory.OpeningMode == FactoryOpeningMode.Prospectus
             ? $"prospectus {factory.ProspectusYear ?? factory.AvailableFromYear}"
             : factory.AvailableFromYear == int.MaxValue
                 ? "awaiting funding"
@@ -163,25 +163,21 @@ public partial class CityNameOverlay : Control
 
     private static Color GetCityRoleColour(EconomicRole role) => role switch
     {
-        EconomicRole.Metropolis => Colors.White,
-        EconomicRole.IndustrialCentre => new Color("#D18B47"),
-        EconomicRole.LogisticsHub => new Color("#333333"),
-        EconomicRole.CapitalCity => new Color("#5B4A8B"),
-        EconomicRole.PortCity => new Color("#3FA7D6"),
-        EconomicRole.ResourceRegion => new Color("#E0C15A"),
-        EconomicRole.AgrarianHeartland => new Color("#B8C0C8"),
+        EconomicRole.City => Colors.White,
+        EconomicRole.Industrial or EconomicRole.Steelworks => new Color("#D18B47"),
+        EconomicRole.Port => new Color("#3FA7D6"),
+        EconomicRole.Coalfield or EconomicRole.Oilfield => new Color("#E0C15A"),
+        EconomicRole.Agriculture => new Color("#B8C0C8"),
         _ => Colors.Magenta,
     };
 
     private static Color GetCityRoleTextColour(EconomicRole role) => role switch
     {
-        EconomicRole.Metropolis => new Color("#F2F1E8"),
-        EconomicRole.IndustrialCentre => new Color("#F2B66F"),
-        EconomicRole.LogisticsHub => new Color("#C4CBD0"),
-        EconomicRole.CapitalCity => new Color("#C7B3ED"),
-        EconomicRole.PortCity => new Color("#8FD7F4"),
-        EconomicRole.ResourceRegion => new Color("#F1D978"),
-        EconomicRole.AgrarianHeartland => new Color("#D3DEE6"),
+        EconomicRole.City => new Color("#F2F1E8"),
+        EconomicRole.Industrial or EconomicRole.Steelworks => new Color("#F2B66F"),
+        EconomicRole.Port => new Color("#8FD7F4"),
+        EconomicRole.Coalfield or EconomicRole.Oilfield => new Color("#F1D978"),
+        EconomicRole.Agriculture => new Color("#D3DEE6"),
         _ => new Color("#FF80FF"),
     };
 }

@@ -48,13 +48,13 @@ public partial class Main : Control
             _startScenarioLeaderboardName,
             StringComparison.Ordinal);
         if (!isCurrentLeaderboard
-            || state is SteamLeaderboardLoadState.Idle or SteamLeaderboardLoadState.Finding or SteamLeaderboardLoadState.Loading)
+            || state is SteamLeaderboardLoadState.Queued or SteamLeaderboardLoadState.Finding or SteamLeaderboardLoadState.Downloading)
         {
             _startGlobalHighScoreValue.Text = GameLocalization.Text("STEAM_GLOBAL_LOADING");
             return;
         }
 
-        if (state is SteamLeaderboardLoadState.Unavailable or SteamLeaderboardLoadState.Failed)
+        if (state is SteamLeaderboardLoadState.Failed)
         {
             _startGlobalHighScoreValue.Text = GameLocalization.Text("STEAM_GLOBAL_UNAVAILABLE");
             return;

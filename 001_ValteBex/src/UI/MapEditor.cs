@@ -256,9 +256,9 @@ public partial class MapEditor : Control
         _factoryPrimaryInputSelect = AddEnumOptions<ResourceType>(panel, "Primary input (2 units)");
         _factorySecondaryInputSelect = AddEnumOptions<ResourceType>(panel, "Secondary input (1 unit)");
         _factoryOutputSelect = AddEnumOptions<ResourceType>(panel, "Output");
-        SelectEnum(_factoryPrimaryInputSelect, ResourceType.RawFood);
-        SelectEnum(_factorySecondaryInputSelect, ResourceType.Fuel);
-        SelectEnum(_factoryOutputSelect, ResourceType.Construction);
+        SelectEnum(_factoryPrimaryInputSelect, ResourceType.Goods);
+        SelectEnum(_factorySecondaryInputSelect, ResourceType.Oil);
+        SelectEnum(_factoryOutputSelect, ResourceType.Products);
         _factoryAvailableYearInput = AddSpinBox(panel, "Public opening year", 1800, 2200, 1, 1800);
         _factoryProspectusYearInput = AddSpinBox(panel, "Prospectus publication year", 1800, 2200, 1, 1820);
         _factoryProspectusMonthInput = AddSpinBox(panel, "Prospectus month", 1, 12, 1, 1);
@@ -698,7 +698,7 @@ public partial class MapEditor : Control
         }
         // These terrains count as unbuildable for factories. Terrain painted later does not remove
         // a factory that is already placed.
-        if (hex.Terrain is TerrainType.River or TerrainType.Marsh or TerrainType.Water)
+        if (hex.Terrain is TerrainType.Marsh or TerrainType.Water)
         {
             SetStatus("Factories require buildable land.");
             return;
@@ -729,11 +729,11 @@ public partial class MapEditor : Control
         existing.SecondaryInput = secondaryInput;
         existing.OutputResource = output;
         existing.AvailableFromYear = (int)_factoryAvailableYearInput.Value;
-        // Prospectus dates only make sense for public funding. Other modes store null, and loading
+        // Prospectus dates only make sense for prospectus funding. Other modes store null, and loading
         // the inputs fills in defaults.
-        existing.ProspectusYear = existing.OpeningMode == FactoryOpeningMode.PublicFunding
+        existing.ProspectusYear = existing.OpeningMode == FactoryOpeningMode.Prospectus
             ? (int)_factoryProspectusYearInput.Value : null;
-        existing.ProspectusMonth = existing.OpeningMode == FactoryOpeningMode.PublicFunding
+        existing.ProspectusMonth = existing.OpeningMode == FactoryOpeningMode.Prospectus
             ? (int)_factoryProspectusMonthInput.Value : null;
         // Zero in the target box means automatic and is stored as null. For example, 0 gives null
         // and 25000 gives £25,000.
@@ -858,7 +858,7 @@ public partial class MapEditor : Control
               $"Kind: {factory.Kind}\n" +
               $"Opening: {factory.OpeningMode}\n" +
               $"Recipe: {factory.FormatRecipe()}\n" +
-              (factory.OpeningMode == FactoryOpeningMode.PublicFunding
+              (factory.OpeningMode == FactoryOpeningMode.Prospectus
                 ? $"Prospectus: {factory.ProspectusMonth ?? 1}/{factory.ProspectusYear ?? factory.AvailableFromYear}\n" +
                   $"Funding: {factory.FundingTarget?.ToString("C0") ?? "automatic"}\n"
                 : $"Opens: {factory.AvailableFromYear}\n") +

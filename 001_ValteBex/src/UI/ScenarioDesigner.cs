@@ -135,7 +135,7 @@ public partial class ScenarioDesigner : Control
         {
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
             SizeFlagsVertical = SizeFlags.ExpandFill,
-            SplitOffsets = new[] { 570 }
+            SplitOffset = 570
         };
         root.AddChild(split);
 
@@ -312,7 +312,7 @@ public partial class ScenarioDesigner : Control
             Description = "Describe the contest and its objective.",
             Map = new ScenarioMapDefinition
             {
-                Kind = ScenarioMapKind.LoadedMap,
+                Kind = ScenarioMapKind.Load,
                 Path = "res://Maps/small.json"
             },
             Rules = new ScenarioRules { StartingYear = 1820, EndYear = 1830 },
