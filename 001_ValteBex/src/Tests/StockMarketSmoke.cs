@@ -36,17 +36,17 @@ public partial class StockMarketSmoke : Node
             var shareholder = new Company("Test Railway", 100m, 100)
             { PresidentId = rival.Id, IssuedUnits = 20, TreasuryUnits = 5, Treasury = 5000m };
             var selected = new Factory { Name = "Test Works", Location = new HexCoordinate(0, 0),
-                PrimaryInput = ResourceType.Coal, SecondaryInput = ResourceType.ManufacturingComponents,
-                OutputResource = ResourceType.FinishedManufactures };
+                PrimaryInput = ResourceType.Coal, SecondaryInput = ResourceType.Steel,
+                OutputResource = ResourceType.Products };
             var investment = new FactoryInvestment { FactoryId = selected.Id, Status = FactoryFundingStatus.Open,
                 FundingTarget = 10000m, PublicAllocatedCapital = 5000m,
                 CompanyAllocatedCapital = new() { [shareholder.Id] = 5000m } };
-            // An industry whose funding is Unavailable. The coal resource filter must still list
+            // An industry whose funding is Abandoned. The coal resource filter must still list
             // it.
-            var offTable = new Factory { Name = "Old Colliery", Location = new HexCoordinate(1, 0), Kind = FactoryKind.RawProducer,
+            var offTable = new Factory { Name = "Old Colliery", Location = new HexCoordinate(1, 0), Kind = FactoryKind.Producer,
                 PrimaryInput = default, SecondaryInput = default, OutputResource = ResourceType.Coal,
                 ProducerSupplyRate = 24,
-                OpeningMode = FactoryOpeningMode.AiFundingRun, AvailableFromYear = state.StartingYear };
+                OpeningMode = FactoryOpeningMode.Prospectus, AvailableFromYear = state.StartingYear };
             state.Players.Add(player); state.Players.Add(rival); state.Companies.Add(shareholder);
             var riverHaulage = new Company("Northern Railway", 100m, 100) { PresidentId = player.Id };
             var westHaulage = new Company("Western Railway", 100m, 100) { PresidentId = player.Id };
@@ -57,7 +57,7 @@ public partial class StockMarketSmoke : Node
             state.World.Factories.Add(offTable);
             state.FactoryInvestments.Investments[selected.Id] = investment;
             state.FactoryInvestments.Investments[offTable.Id] = new FactoryInvestment
-            { FactoryId = offTable.Id, Status = FactoryFundingStatus.Unavailable };
+            { FactoryId = offTable.Id, Status = FactoryFundingStatus.Abandoned };
             // The listing must exist before the share counts below are adjusted.
             FactoryInvestmentService.EnsureMarketListing(state, selected, investment);
             // Each holding taken from the public pool keeps the issued total unchanged. The label
@@ -66,7 +66,7 @@ public partial class StockMarketSmoke : Node
             investment.PlayerShares[rival.Id] = 7; investment.PublicShares -= 7;
             investment.CompanyShares[riverHaulage.Id] = 4; investment.PublicShares -= 4;
             var port = new City("Test Harbour", new HexCoordinate(3, 0), 1000)
-            { Role = EconomicRole.PortHub, IsMarketOpen = true, AvailableFromYear = state.StartingYear };
+            { Role = EconomicRole.Port, IsMarketOpen = true, AvailableFromYear = state.StartingYear };
             state.World.Cities.Add(port);
             // Runs after the port is added to the world cities, so the listing exists before its
             // dividend is recorded.
@@ -171,9 +171,9 @@ public partial class StockMarketSmoke : Node
             state.StockTradingHistory.Add(new StockTrade { PlayerId = player.Id, StockId = shareholder.Id, StockName = "Personal railway trade",
                 Market = StockTradeMarket.Railway, Action = StockTradeAction.Buy, Shares = 2, UnitPrice = 100m, TotalValue = 200m });
             state.StockTradingHistory.Add(new StockTrade { PlayerId = rival.Id, StockId = selected.Id, StockName = "Private rival trade",
-                Market = StockTradeMarket.Factory, Action = StockTradeAction.Sell, Shares = 1, UnitPrice = 50m, TotalValue = 50m });
+                Market = StockTradeMarket.Industry, Action = StockTradeAction.Sell, Shares = 1, UnitPrice = 50m, TotalValue = 50m });
             state.StockTradingHistory.Add(new StockTrade { PlayerId = player.Id, StockId = selected.Id, StockName = "Personal industry trade",
-                Market = StockTradeMarket.Factory, Action = StockTradeAction.Sell, Shares = 1, UnitPrice = 50m, TotalValue = 50m });
+                Market = StockTradeMarket.Industry, Action = StockTradeAction.Sell, Shares = 1, UnitPrice = 50m, TotalValue = 50m });
             state.StockTradingHistory.Add(new StockTrade { PlayerId = player.Id, StockId = port.Id, StockName = "Personal port trade",
                 Market = StockTradeMarket.Port, Shares = 2, UnitPrice = 10m, TotalValue = 20m });
             // The port's dividend is recorded under FactoryId. It is shown as £123.00 in the

@@ -94,10 +94,10 @@ public partial class AuctionResultIllustration : Control
         {
             case AuctionLotKind.Blueprint: DrawBlueprint(middle, brass); break;
             case AuctionLotKind.Cargo:
-            case AuctionLotKind.PassengerContract: DrawCargo(middle, brass); break;
-            case AuctionLotKind.ConcessionPermit: DrawConcessionSeal(middle, brass); break;
-            case AuctionLotKind.RailwayEstate: DrawRailwayEstate(middle, brass); break;
-            // SecondHandTrain and any kind without its own case fall through to the train drawing.
+            case AuctionLotKind.HaulageContract: DrawCargo(middle, brass); break;
+            case AuctionLotKind.GovernmentConcession: DrawConcessionSeal(middle, brass); break;
+            case AuctionLotKind.Receivership: DrawRailwayEstate(middle, brass); break;
+            // UsedTrain and any kind without its own case fall through to the train drawing.
             default: DrawTrain(middle, brass); break;
         }
     }
@@ -158,7 +158,7 @@ public partial class AuctionResultIllustration : Control
     {
         // Only a second-hand train gets the grey body, and every other kind that reaches this
         // method is drawn teal.
-        var bodyColour = _kind == AuctionLotKind.SecondHandTrain
+        var bodyColour = _kind == AuctionLotKind.UsedTrain
             ? new Color("#657077")
             : new Color("#2D8EA5");
         DrawRect(new Rect2(centre - new Vector2(39, 17), new Vector2(62, 30)), bodyColour);

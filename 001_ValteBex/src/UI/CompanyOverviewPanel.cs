@@ -384,12 +384,12 @@ public partial class CompanyOverviewPanel : Window
         if (company.IsInReceivership || isInFinancialDistress)
         {
             // Auction status takes priority in the badge text. Only a receivership lot that is
-            // pending or open counts. Settled or withdrawn lots leave the badge as receivership or
+            // upcoming or live counts. Sold or passed lots leave the badge as receivership or
             // distress.
             bool isInPublicAuction = _state?.AuctionHouse.CurrentSession?.Lots.Any(lot =>
-                lot.Kind == AuctionLotKind.CompanyReceivership
+                lot.Kind == AuctionLotKind.Receivership
                 && lot.ReceivershipCompanyId == company.Id
-                && lot.Status is AuctionLotStatus.Pending or AuctionLotStatus.Open) ?? false;
+                && lot.Status is AuctionLotStatus.Upcoming or AuctionLotStatus.Live) ?? false;
             CompanyFinancialStatusBadge statusBadge = new()
             {
                 CustomMinimumSize = new Vector2(180, 24),
@@ -817,9 +817,9 @@ public partial class CompanyOverviewPanel : Window
             CarriageLoadType.Coal => GameLocalization.ResourceName(ResourceType.Coal),
             CarriageLoadType.Goods => GameLocalization.ResourceName(ResourceType.Goods),
             CarriageLoadType.Oil => GameLocalization.ResourceName(ResourceType.Oil),
-            CarriageLoadType.Passenger => GameLocalization.ResourceName(ResourceType.Passenger),
+            CarriageLoadType.Passenger => GameLocalization.ResourceName(ResourceType.Passengers),
             CarriageLoadType.Steel => GameLocalization.ResourceName(ResourceType.Steel),
-            CarriageLoadType.Special => GameLocalization.Text("TRAIN_SPECIAL_CARGO_OPTION"),
+            CarriageLoadType.SpecialCargo => GameLocalization.Text("TRAIN_SPECIAL_CARGO_OPTION"),
             _ => GameLocalization.DomainText(loadType.ToString())
         };
     }
@@ -1957,8 +1957,8 @@ public partial class CompanyOverviewPanel : Window
         };
         slot.AddThemeConstantOverride("separation", 1);
         freightSlots.AddChild(slot);
-        // Heavy machinery is labelled Product; other resources show their raw enum name.
-        slot.AddChild(CreateSmallLabel(resource == ResourceType.HeavyMachinery ? "Product" : resource.ToString()));
+        // Products are labelled Product; other resources show their raw enum name.
+        slot.AddChild(CreateSmallLabel(resource == ResourceType.Products ? "Product" : resource.ToString()));
         Label inventory = CreateLabel($"{stored:0}/{capacity:0}");
         inventory.AddThemeColorOverride("font_color", stored > 0 ? GameTheme.Text : GameTheme.MutedText);
         slot.AddChild(inventory);
@@ -2025,8 +2025,8 @@ public partial class CompanyOverviewPanel : Window
         return kind switch
         {
             LegacyModifierKind.PassengerRevenue => "Passenger revenue",
-            LegacyModifierKind.GoodsRevenue => "All freight revenue",
-            LegacyModifierKind.SpecialRevenue => "Goods revenue",
+            LegacyModifierKind.CargoRevenue => "All freight revenue",
+            LegacyModifierKind.GoodsRevenue => "Goods revenue",
             LegacyModifierKind.CoalRevenue => "Coal revenue",
             LegacyModifierKind.OilRevenue => "Oil revenue",
             LegacyModifierKind.SteelRevenue => "Steel revenue",
@@ -2035,18 +2035,18 @@ public partial class CompanyOverviewPanel : Window
             LegacyModifierKind.AdministrationCost => "Admin cost",
             LegacyModifierKind.WarehouseMaintenance => "Warehouse maintenance",
             LegacyModifierKind.WarehouseCapacity => "Warehouse capacity",
-            LegacyModifierKind.TrackCost => "Track cost",
+            LegacyModifierKind.TrackBuildCost => "Track cost",
             LegacyModifierKind.ContractReward => "Contract rewards",
-            LegacyModifierKind.TrackConstructionSpeed => "Track construction speed",
-            LegacyModifierKind.BridgeTunnelCost => "Bridge and tunnel cost",
+            LegacyModifierKind.TrackBuildSpeed => "Track construction speed",
+            LegacyModifierKind.CrossingBuildCost => "Bridge and tunnel cost",
             LegacyModifierKind.LoadingSpeed => "Loading speed",
             LegacyModifierKind.FreightCapacity => "Freight capacity",
             LegacyModifierKind.PassengerCapacity => "Passenger capacity",
             LegacyModifierKind.HeadquartersPassengerDemand => "HQ passenger demand",
             LegacyModifierKind.OperationsUpgradeCost => "Operations upgrade cost",
             LegacyModifierKind.TrainPurchaseCost => "Train purchase cost",
-            LegacyModifierKind.EarningsValuationPrestige => "Earnings valuation prestige",
-            LegacyModifierKind.OperatingCosts => "Operating costs",
+            LegacyModifierKind.DividendPriceImpact => "Earnings valuation prestige",
+            LegacyModifierKind.OperatingCost => "Operating costs",
             _ => kind.ToString()
         };
     }

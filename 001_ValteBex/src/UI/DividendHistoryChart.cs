@@ -18,7 +18,7 @@ public partial class DividendHistoryChart : Control
     public override void _Draw()
     {
         DrawStyleBox(GameTheme.Panel(GameTheme.SurfaceInset, GameTheme.Border, 5, 1), new Rect2(Vector2.Zero, Size));
-        DrawString(GameTheme.BodyFont, new Vector2(12, 22), ValteBex.Localization.GameLocalization.Text("Dividends per share · calendar years"), color: GameTheme.MutedText, fontSize: 14);
+        DrawString(GameTheme.BodyFont, new Vector2(12, 22), ValteBex.Localization.GameLocalization.Text("Dividends per share · calendar years"), modulate: GameTheme.MutedText, fontSize: 14);
         // Max throws on an empty array, so values must be non-empty. The floor of 1 prevents
         // division by zero, and amounts under 1 are scaled against 1.
         decimal max = System.Math.Max(1m, _values.Max(item => item.Amount));

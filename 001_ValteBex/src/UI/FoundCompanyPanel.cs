@@ -44,7 +44,7 @@ public partial class FoundCompanyPanel : Window
 		var panel = new PanelContainer();
 		panel.AddThemeStyleboxOverride("panel", GameTheme.Panel(GameTheme.Surface, GameTheme.Brass, 8, 1));
 		AddChild(panel);
-		panel.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect, layoutPresetMode: Control.LayoutPresetMode.Minsize);
+		panel.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect, resizeMode: Control.LayoutPresetMode.Minsize);
 		var margin = new MarginContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ExpandFill };
 		margin.AddThemeConstantOverride("margin_left", 14); margin.AddThemeConstantOverride("margin_top", 14);
 		margin.AddThemeConstantOverride("margin_right", 14); margin.AddThemeConstantOverride("margin_bottom", 14);

@@ -348,6 +348,21 @@ public partial class HistoryOverviewPanel : Window
         return GameTheme.CompanyColor(color);
     }
 
+    /// <summary>
+    /// A company toggle in its own colour: a selected company is tinted and outlined in full
+    /// colour, an unselected one keeps only a dim colour edge, and hover brightens the border.
+    /// </summary>
+    private static StyleBoxFlat CreateCompanyButtonStyle(string color, bool selected, bool hover)
+    {
+        Color companyColor = GetCompanyColor(color);
+        Color background = selected ? GameTheme.SurfaceSelected.Lerp(companyColor, 0.28f) : hover ? new Color("#222B31") : GameTheme.SurfaceRaised;
+        Color border = selected ? companyColor : hover ? companyColor.Lerp(GameTheme.Text, 0.2f) : new Color(companyColor, 0.45f);
+        StyleBoxFlat style = GameTheme.Panel(background, border, 4, selected ? 2 : 1);
+        style.ContentMarginLeft = 8;
+        style.ContentMarginRight = 8;
+        return style;
+    }
+
     private static Label CreateTitleLabel(string text)
     {
         var label = new Label

@@ -96,13 +96,13 @@ public partial class MergerVotePanel : Window
             return;
         }
         // A vote is asked for only when this player has an entry in HumanVotes that is still
-        // Unset. Players with no entry, or who have already voted, never see the prompt.
-        var awaitingVote = proposal.Status == MergerProposalStatus.AwaitingVotes
+        // Pending. Players with no entry, or who have already voted, never see the prompt.
+        var awaitingVote = proposal.Status == MergerProposalStatus.Voting
             && proposal.HumanVotes.TryGetValue(localPlayer.Id, out var storedVote)
-            && storedVote == MergerVoteChoice.Unset;
+            && storedVote == MergerVoteChoice.Pending;
         // Results stay up until this player's acknowledgement entry becomes true. A missing entry
         // dismisses the panel.
-        var awaitingResultAcknowledgement = proposal.Status == MergerProposalStatus.Completed
+        var awaitingResultAcknowledgement = proposal.Status == MergerProposalStatus.Results
             && proposal.HumanResultAcknowledgements.TryGetValue(localPlayer.Id, out var acknowledged)
             && !acknowledged;
         if (!awaitingVote && !awaitingResultAcknowledgement)
@@ -119,7 +119,7 @@ public partial class MergerVotePanel : Window
         }
         // Submit reports this id, so it must be refreshed before the window can be shown.
         _proposalId = proposal.Id;
-        if (proposal.Status == MergerProposalStatus.Completed)
+        if (proposal.Status == MergerProposalStatus.Results)
         {
             _showingResults = true;
             _heading.Text = GameLocalization.Text(proposal.ResultApproved ? "MERGER_RESULT_APPROVED" : "MERGER_RESULT_REJECTED");

@@ -126,7 +126,7 @@ public partial class OpeningCompanyAuctionPanel : Control
         RebuildPlayers(auction, state);
         RebuildCompanies(auction, state, localPlayer);
         // Eligible players are those who are not yet president of any company; this count is the
-        // denominator shown on the Allocation ready button.
+        // denominator shown on the lot preview ready button.
         RebuildActions(auction, localPlayer,
             state.Players.Count(player => state.Companies.All(company => company.PresidentId != player.Id)),
             state.Players.Count);
@@ -183,7 +183,7 @@ public partial class OpeningCompanyAuctionPanel : Control
                     OpeningCompanyAuctionService.GetFounderSharePurchase(company));
                 color = new Color(company.Color);
             }
-            else if (auction.Phase == OpeningAuctionPhase.Choosing && auction.FinalChoosingPlayerId == player.Id)
+            else if (auction.Phase == OpeningAuctionPhase.FinalCompanyChoice && auction.FinalChoosingPlayerId == player.Id)
             {
                 text = GameLocalization.Format("OPENING_AUCTION_PLAYER_CHOOSING", player.Name);
                 color = GameTheme.BrassBright;
@@ -209,13 +209,13 @@ public partial class OpeningCompanyAuctionPanel : Control
     private void RebuildCompanies(OpeningCompanyAuctionState auction, GameState state, Player? localPlayer)
     {
         Clear(_companies);
-        // Planning, review and complete show every company; Choosing shows only unwon companies
+        // Planning, review and countdown show every company; the final choice shows only unwon companies
         // that are available or withdrawn; all other phases show just the current lot, or nothing
         // when there is none.
-        var companies = auction.Phase is OpeningAuctionPhase.Planning or OpeningAuctionPhase.GameStartReview
-            or OpeningAuctionPhase.Complete
+        var companies = auction.Phase is OpeningAuctionPhase.Planning or OpeningAuctionPhase.AllocationReview
+            or OpeningAuctionPhase.Countdown
             ? auction.Companies
-            : auction.Phase == OpeningAuctionPhase.Choosing
+            : auction.Phase == OpeningAuctionPhase.FinalCompanyChoice
                 ? auction.Companies.Where(company => !company.WinningPlayerId.HasValue
                     && company.Status is OpeningCompanyStatus.Available or OpeningCompanyStatus.Withdrawn).ToList()
                 : [.. new[] { auction.CurrentCompany }.OfType<OpeningCompanyCandidate>()];
@@ -269,8 +269,8 @@ public partial class OpeningCompanyAuctionPanel : Control
             GameTheme.ApplyLabel(bonus, fontSize: 12); bonus.AddThemeColorOverride("font_color", GameTheme.BrassBright); body.AddChild(bonus);
             var description = new Label { Text = GameLocalization.ModifierDescription(company.Bonus), AutowrapMode = TextServer.AutowrapMode.WordSmart };
             GameTheme.ApplyLabel(description, muted: true, fontSize: 11); body.AddChild(description);
-            // Hidden reserves are only revealed during the Choosing phase.
-            var revealedReserve = auction.Phase == OpeningAuctionPhase.Choosing;
+            // Hidden reserves are only revealed during the final company choice.
+            var revealedReserve = auction.Phase == OpeningAuctionPhase.FinalCompanyChoice;
             if (revealedReserve)
             {
                 var reserve = new Label
@@ -334,7 +334,7 @@ public partial class OpeningCompanyAuctionPanel : Control
             _actions.AddChild(ready);
             return;
         }
-        if (auction.Phase == OpeningAuctionPhase.GameStartReview)
+        if (auction.Phase == OpeningAuctionPhase.AllocationReview)
         {
             // While the review countdown runs, the begin button is disabled and shows at least 1
             // second, so it never reads 0 before it unlocks.
@@ -358,7 +358,7 @@ public partial class OpeningCompanyAuctionPanel : Control
             _actions.AddChild(begin);
             return;
         }
-        if (auction.Phase == OpeningAuctionPhase.Choosing)
+        if (auction.Phase == OpeningAuctionPhase.FinalCompanyChoice)
         {
             var chosen = auction.FinalChoosingPlayerId == player.Id;
             var status = new Label
@@ -377,7 +377,7 @@ public partial class OpeningCompanyAuctionPanel : Control
         {
             return;
         }
-        if (auction.Phase == OpeningAuctionPhase.Allocation)
+        if (auction.Phase == OpeningAuctionPhase.LotPreview)
         {
             // A player who already won a company only watches the next lots and cannot mark ready.
             var done = auction.Companies.Any(company => company.WinningPlayerId == player.Id);
@@ -401,7 +401,7 @@ public partial class OpeningCompanyAuctionPanel : Control
         // A player holding any company, not only the current one, cannot buy again.
         var won = current.WinningPlayerId == player.Id
                   || auction.Companies.Any(company => company.WinningPlayerId == player.Id);
-        if (auction.Phase is OpeningAuctionPhase.Dutch or OpeningAuctionPhase.SealedBids)
+        if (auction.Phase is OpeningAuctionPhase.DutchAuction or OpeningAuctionPhase.ResolvingPurchase)
         {
             var founderPrice = OpeningCompanyAuctionService.GetFounderSharePurchase(current);
             // Buying costs the current price plus the founder share purchase; for example a price
@@ -458,39 +458,39 @@ public partial class OpeningCompanyAuctionPanel : Control
     private static string FormatPhase(OpeningAuctionPhase phase, OpeningCompanyCandidate? current) => phase switch
     {
         OpeningAuctionPhase.Planning => GameLocalization.Text("OPENING_AUCTION_PHASE_PLANNING"),
-        OpeningAuctionPhase.Allocation => current is null
+        OpeningAuctionPhase.LotPreview => current is null
             ? GameLocalization.Text("OPENING_AUCTION_NEXT_COMPANY")
             : GameLocalization.Format("OPENING_AUCTION_COMING_UP", current.Name),
-        OpeningAuctionPhase.Dutch                 => current is null ? GameLocalization.Text("OPENING_AUCTION_DUTCH")
+        OpeningAuctionPhase.DutchAuction                 => current is null ? GameLocalization.Text("OPENING_AUCTION_DUTCH")
             : GameLocalization.Format("OPENING_AUCTION_DUTCH_COMPANY",
-                current.Name, OpeningCompanyAuctionDurations.DutchOpeningPrice,
-                OpeningCompanyAuctionDurations.DutchClosingPrice),
-        OpeningAuctionPhase.SealedBids => GameLocalization.Text("OPENING_AUCTION_RESOLVING"),
+                current.Name, OpeningCompanyAuctionService.StartingPrice,
+                OpeningCompanyAuctionService.FallbackPrice),
+        OpeningAuctionPhase.ResolvingPurchase => GameLocalization.Text("OPENING_AUCTION_RESOLVING"),
         OpeningAuctionPhase.FinalBid => GameLocalization.Text("OPENING_AUCTION_FINAL_BID"),
-        OpeningAuctionPhase.Sale => current?.Status == OpeningCompanyStatus.Sold
+        OpeningAuctionPhase.Intermission => current?.Status == OpeningCompanyStatus.Sold
             ? GameLocalization.Text("OPENING_AUCTION_SOLD_NEXT")
             : GameLocalization.Text("OPENING_AUCTION_CLOSED_NEXT"),
-        OpeningAuctionPhase.Choosing => GameLocalization.Text("OPENING_AUCTION_FINAL_CHOICE"),
-        OpeningAuctionPhase.GameStartReview => GameLocalization.Text("OPENING_AUCTION_FINAL_ALLOCATION"),
-        OpeningAuctionPhase.Complete => GameLocalization.Text("OPENING_AUCTION_ALL_ALLOCATED"),
+        OpeningAuctionPhase.FinalCompanyChoice => GameLocalization.Text("OPENING_AUCTION_FINAL_CHOICE"),
+        OpeningAuctionPhase.AllocationReview => GameLocalization.Text("OPENING_AUCTION_FINAL_ALLOCATION"),
+        OpeningAuctionPhase.Countdown => GameLocalization.Text("OPENING_AUCTION_ALL_ALLOCATED"),
         _ => GameLocalization.Text("OPENING_AUCTION_TITLE"),
     };
     /// <summary>
-    /// Dutch and sealed-bid phases show the price as currency with no decimals; countdown phases
+    /// Dutch auction and purchase-resolving phases show the price as currency with no decimals; countdown phases
     /// show whole seconds rounded up and never below zero.
     /// </summary>
-    private static string FormatTimer(OpeningCompanyAuctionState auction) => auction.Phase == OpeningAuctionPhase.Dutch
+    private static string FormatTimer(OpeningCompanyAuctionState auction) => auction.Phase == OpeningAuctionPhase.DutchAuction
         ? $"{auction.CurrentPrice:C0}"
-        : auction.Phase == OpeningAuctionPhase.SealedBids ? $"{auction.CurrentPrice:C0}"
-        : auction.Phase == OpeningAuctionPhase.Allocation ? $"{Math.Max(0, (int)Math.Ceiling(auction.SecondsRemaining))}"
-        : auction.Phase == OpeningAuctionPhase.Sale ? $"{Math.Max(0, (int)Math.Ceiling(auction.SecondsRemaining))}"
-        : auction.Phase == OpeningAuctionPhase.Choosing ? GameLocalization.Text("OPENING_AUCTION_RESERVES_REVEALED")
-        : auction.Phase == OpeningAuctionPhase.GameStartReview
+        : auction.Phase == OpeningAuctionPhase.ResolvingPurchase ? $"{auction.CurrentPrice:C0}"
+        : auction.Phase == OpeningAuctionPhase.LotPreview ? $"{Math.Max(0, (int)Math.Ceiling(auction.SecondsRemaining))}"
+        : auction.Phase == OpeningAuctionPhase.Intermission ? $"{Math.Max(0, (int)Math.Ceiling(auction.SecondsRemaining))}"
+        : auction.Phase == OpeningAuctionPhase.FinalCompanyChoice ? GameLocalization.Text("OPENING_AUCTION_RESERVES_REVEALED")
+        : auction.Phase == OpeningAuctionPhase.AllocationReview
             ? auction.SecondsRemaining > 0
                 ? GameLocalization.Format("OPENING_AUCTION_REVIEWING_SHORT",
                     Math.Max(1, (int)Math.Ceiling(auction.SecondsRemaining)))
                 : GameLocalization.Text("OPENING_AUCTION_READY_TO_BEGIN")
-        : auction.Phase == OpeningAuctionPhase.Complete ? $"{Math.Max(1, (int)Math.Ceiling(auction.SecondsRemaining))}…"
+        : auction.Phase == OpeningAuctionPhase.Countdown ? $"{Math.Max(1, (int)Math.Ceiling(auction.SecondsRemaining))}…"
         : GameLocalization.Format("OPENING_AUCTION_SECONDS", Math.Max(0, (int)Math.Ceiling(auction.SecondsRemaining)));
     private static string GetCompanyStatusText(OpeningCompanyStatus status) => GameLocalization.Text(status switch
     {

@@ -1092,6 +1092,20 @@ public partial class StockMarketPanel : Window
         return panel;
     }
 
+    /// <summary>
+    /// An inset card for rows, tickets and metric cells, padded so its content clears the border.
+    /// </summary>
+    private static PanelContainer CreateSurface()
+    {
+        var panel = new PanelContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var style = GameTheme.Panel(GameTheme.SurfaceInset, GameTheme.Border, 6);
+        style.ContentMarginLeft = style.ContentMarginRight = 12;
+        style.ContentMarginTop = style.ContentMarginBottom = 10;
+        style.ShadowSize = 0;
+        panel.AddThemeStyleboxOverride("panel", style);
+        return panel;
+    }
+
     private static void StyleStockButton(Button button, bool selected)
     {
         GameTheme.ApplyButton(button, selected);
@@ -1219,8 +1233,8 @@ public partial class StockMarketPanel : Window
     private bool MatchesCategory(Listing item) => _categoryFilter!.Selected switch
     {
         1 => item.Market == StockTradeMarket.Railway,
-        2 => item.Factory?.Kind == FactoryKind.Mine,
-        3 => item.Factory is not null && item.Factory.Kind != FactoryKind.Mine,
+        2 => item.Factory?.Kind == FactoryKind.Producer,
+        3 => item.Factory is not null && item.Factory.Kind != FactoryKind.Producer,
         4 => item.Market == StockTradeMarket.Port,
         _ => true
     };
@@ -1288,12 +1302,12 @@ public partial class StockMarketPanel : Window
                 _state, factory);
             if (industry is null || !industry.IsPublicListing) continue;
             // An industry is listed only while it is open in the current year, or when it is
-            // suspended so that holders can still find it.
-            if (industry.Status != FactoryFundingStatus.Suspended
+            // abandoned so that holders can still find it.
+            if (industry.Status != FactoryFundingStatus.Abandoned
                 && !FactoryInvestmentService.IsOpen(
                     _state, factory, _state.CurrentYear))
                 continue;
-            var category = factory.Kind == FactoryKind.Mine
+            var category = factory.Kind == FactoryKind.Producer
                 ? factory.OutputResource switch
                 {
                     ResourceType.Coal => "Coal mine",
@@ -1592,7 +1606,7 @@ public partial class StockMarketPanel : Window
             ? 0m
             : (decimal)throughput / capacity;
         var exports = _state.CargoMarket.TradedResources
-            .Where(resource => resource != ResourceType.People
+            .Where(resource => resource != ResourceType.Passengers
                 && port.GetDemandRate(resource) > 0)
             .Select(resource => GameLocalization.Text(resource.ToString()))
             .ToList();
