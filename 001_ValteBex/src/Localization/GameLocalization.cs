@@ -114,6 +114,19 @@ namespace ValteBex.Localization
         }
 
         /// <summary>
+        /// Translates a key in the given language without changing the active one, so a language
+        /// chooser can show its captions in the language being pointed at. A language without a
+        /// catalogue, or a key its catalogue lacks, falls back to the active language's text. Any
+        /// arguments are formatted in as they are, with the current culture.
+        /// </summary>
+        public static string Text(string key, string languageCode, params object[] arguments)
+        {
+            string? message = TranslationServer.GetTranslationObject(languageCode)?.GetMessage(key).ToString();
+            string text = string.IsNullOrEmpty(message) ? Text(key) : ApplyConfiguredCurrencySymbol(message);
+            return arguments.Length == 0 ? text : string.Format(CultureInfo.CurrentCulture, text, arguments);
+        }
+
+        /// <summary>
         /// Translation files store amounts with the default symbol "£", and this swaps every
         /// occurrence for the chosen symbol. The swap is a plain ordinal replace, so any "£" in
         /// translated prose is replaced too. Text that is null or empty is returned as is.

@@ -637,13 +637,13 @@ public partial class CampaignMapView : Control
         if (node.MapModifiers.Count == 0) return "CONTEST";
         return node.MapModifiers[0] switch
         {
-            RogueliteMapModifier.Coal => "COAL BOOM",
-            RogueliteMapModifier.Oil => "OIL RUSH",
-            RogueliteMapModifier.Passengers => "PASSENGERS",
-            RogueliteMapModifier.Mountains => "MOUNTAINS",
-            RogueliteMapModifier.Forests => "FORESTS",
+            RogueliteMapModifier.CoalBoom => "COAL BOOM",
+            RogueliteMapModifier.OilRush => "OIL RUSH",
+            RogueliteMapModifier.PassengerBoom => "PASSENGERS",
+            RogueliteMapModifier.MountainCountry => "MOUNTAINS",
+            RogueliteMapModifier.GreatForests => "FORESTS",
             RogueliteMapModifier.RiverCountry => "RIVER COUNTRY",
-            RogueliteMapModifier.DenseCities => "DENSE CITIES",
+            RogueliteMapModifier.DenseSettlements => "DENSE CITIES",
             _ => "CONTEST",
         };
     }
@@ -683,10 +683,10 @@ public partial class CampaignMapView : Control
         var modifier = node.MapModifiers.FirstOrDefault();
         switch (modifier)
         {
-            case RogueliteMapModifier.Mountains:
+            case RogueliteMapModifier.MountainCountry:
                 DrawPolyline(new[] { center + new Vector2(-7, 5), center + new Vector2(-2, -5), center + new Vector2(1, 1), center + new Vector2(4, -4), center + new Vector2(8, 5) }, colour, 1.5f, true);
                 break;
-            case RogueliteMapModifier.Passengers:
+            case RogueliteMapModifier.PassengerBoom:
                 DrawCircle(center + new Vector2(-4, -2), 2.2f, colour);
                 DrawCircle(center + new Vector2(4, -2), 2.2f, colour);
                 DrawLine(center + new Vector2(-7, 5), center + new Vector2(-4, 1), colour, 1.5f, true);

@@ -107,7 +107,7 @@ public partial class CampaignScenarioPreview : Control
 
         var locations = _world.Cities
             .Where(IsOpenAtStart)
-            .OrderBy(city => city.Role == EconomicRole.CapitalCity)
+            .OrderBy(city => city.Role == EconomicRole.City)
             .ToList();
         // Draw every location open at the start; capitals come last so their
         // markers sit on top of the others.
@@ -121,7 +121,7 @@ public partial class CampaignScenarioPreview : Control
         // the preview has been zoomed in.
         foreach (var city in locations)
         {
-            if (city.Role != EconomicRole.CapitalCity && _zoom < 1.65f) continue;
+            if (city.Role != EconomicRole.City && _zoom < 1.65f) continue;
             var centre = origin + points[city.Location] * scale;
             DrawLocationLabel(city, centre);
         }
@@ -134,14 +134,14 @@ public partial class CampaignScenarioPreview : Control
     private bool IsOpenAtStart(City city)
     {
         if (_world is null || city.AvailableFromYear > _startingYear) return false;
-        if (city.Role == EconomicRole.CapitalCity) return true;
+        if (city.Role == EconomicRole.City) return true;
         var factory = _world.Factories.FirstOrDefault(candidate => candidate.Location == city.Location);
         return factory is null || factory.AvailableFromYear <= _startingYear;
     }
 
     private void DrawLocationLabel(City city, Vector2 centre)
     {
-        bool isCapital = city.Role == EconomicRole.CapitalCity;
+        bool isCapital = city.Role == EconomicRole.City;
         Font font = isCapital ? GameTheme.BodySemiboldFont : GameTheme.BodyFont;
         int fontSize = isCapital ? 12 : 11;
         string text = Localization.GameLocalization.DomainText(city.Name);
@@ -165,31 +165,18 @@ public partial class CampaignScenarioPreview : Control
     private void DrawLocationMarker(City city, Vector2 centre, float scale)
     {
         float radius = Math.Max(3.5f, scale * 0.29f);
-        if (city.Role == EconomicRole.CapitalCity)
+        if (city.Role == EconomicRole.City)
         {
             DrawCircle(centre, radius * 0.72f, new Color("#090B0C"));
             DrawArc(centre, radius, 0, Mathf.Tau, 16, GameTheme.BrassBright, 1.5f, true);
             return;
         }
-        if (city.Role == EconomicRole.DepotLocation)
-        {
-            var diamond = new[]
-            {
-                centre + new Vector2(0, -radius), centre + new Vector2(radius, 0),
-                centre + new Vector2(0, radius), centre + new Vector2(-radius, 0)
-            };
-            DrawColoredPolygon(diamond, GameTheme.RailBlue);
-            for (int index = 0; index < diamond.Length; index++)
-                DrawLine(diamond[index], diamond[(index + 1) % diamond.Length], GameTheme.BrassBright, 1.5f, true);
-            return;
-        }
 
         Color fill = city.Role switch
         {
-            EconomicRole.GrandPortCity => new Color("#252A2C"),
-            EconomicRole.ProvincialCapital => new Color("#A2ADB3"),
-            EconomicRole.LocalIndustrialCentre => new Color("#8D6532"),
-            EconomicRole.MarketCity => new Color("#B78942"),
+            EconomicRole.Port => new Color("#252A2C"),
+            EconomicRole.City => new Color("#A2ADB3"),
+            EconomicRole.Industrial => new Color("#8D6532"),
             _ => new Color("#C76F45")
         };
         var rect = new Rect2(centre - Vector2.One * radius * 0.78f, Vector2.One * radius * 1.56f);
@@ -248,12 +235,12 @@ public partial class CampaignScenarioPreview : Control
 
     private static Color TerrainColor(TerrainType terrain) => terrain switch
     {
-        TerrainType.Plain => new Color("#87A45E"),
+        TerrainType.Plains => new Color("#87A45E"),
         TerrainType.Forest => new Color("#2E5A40"),
-        TerrainType.Hill => new Color("#526747"),
-        TerrainType.Mountain => new Color("#70797E"),
+        TerrainType.Hills => new Color("#526747"),
+        TerrainType.Mountains => new Color("#70797E"),
         TerrainType.Water => new Color("#3D82AD"),
-        TerrainType.Swamp => new Color("#59683D"),
+        TerrainType.Marsh => new Color("#59683D"),
         _ => new Color("#8FB56D")
     };
 }

@@ -38,6 +38,15 @@ internal static class GameContent
     }
 
     /// <summary>
+    /// Turns a content file path into a readable label from its file name alone, so
+    /// "res://Maps/small-britain.json" gives "Small Britain".
+    /// </summary>
+    public static string ToDisplayName(string path) =>
+        string.Join(' ', Path.GetFileNameWithoutExtension(path)
+            .Split(['-', '_', ' '], StringSplitOptions.RemoveEmptyEntries)
+            .Select(word => char.ToUpperInvariant(word[0]) + word[1..]));
+
+    /// <summary>
     /// Godot virtual paths must go through Godot.FileAccess; plain filesystem paths use System.IO.
     /// </summary>
     public static bool FileExists(string path) =>

@@ -34,6 +34,70 @@ public partial class Main : Control
         UpdateStartModeControls();
     }
 
+    /// <summary>
+    /// The random-map source button: the generated source is chosen and any customised map
+    /// settings are dropped, so the world comes from the seed and town names alone. Bumping the
+    /// revision and clearing the preview key regenerate the preview. Returns the options the
+    /// sandbox world is now generated from.
+    /// </summary>
+    private WorldRandomGeneratorOptions CreateSandboxFromRandomMap()
+    {
+        _sandboxMapGenerationSettings = null;
+        _sandboxMapSettingsRevision++;
+        _startSandboxSourceSelect.Select(0);
+        _startMapPreviewKey = null;
+        UpdateStartModeControls();
+        return CreateSandboxWorldOptions();
+    }
+
+    /// <summary>
+    /// Rolls a fresh seed into the start-screen seed input; its change handler refreshes the
+    /// details, the mirrored seed field and the preview.
+    /// </summary>
+    private void GenerateNewSandboxSeed()
+    {
+        _startRandomSeedInput.Value = WorldRandomGenerator.CreateSeed();
+    }
+
+    /// <summary>
+    /// A map picked in the sandbox map list is loaded as the sandbox's saved map, which switches
+    /// the source and redraws the preview. With no maps listed there is nothing to load.
+    /// </summary>
+    private void UpdateSandboxMapPreview()
+    {
+        if (_startMapPaths.Count == 0)
+            return;
+        LoadSandboxMap(GetSelectedMapPath());
+    }
+
+    /// <summary>
+    /// Re-reads the sandbox choices that decide how the game starts, the rival count and the
+    /// company auction, after a mirrored control changed them: a custom rival setup that no
+    /// longer fits the count is dropped, and the setup page is refreshed.
+    /// </summary>
+    private void ApplyStartSelectionModes()
+    {
+        RefreshSandboxAiConfigurationState();
+        UpdateStartModeControls();
+    }
+
+    /// <summary>
+    /// Copies the start-screen values into the sandbox panel's mirrored controls without raising
+    /// their change signals, so the mirrors never echo a change back.
+    /// </summary>
+    private void RefreshSandboxControlSync()
+    {
+        if (_startSandboxSeedDisplay is null)
+            return;
+        _startSandboxSeedDisplay.SetValueNoSignal(_startRandomSeedInput.Value);
+        _startSandboxTownStyleDisplay.Select(_startCityNameStyleSelect.Selected);
+        _startSandboxAiCountDisplay.SetValueNoSignal(_startSandboxAiCountInput.Value);
+        _startSandboxAuctionDisplay.SetPressedNoSignal(
+            _sandboxAdvancedConfiguration.EnableAuctions && _startCompanyAuctionToggle.ButtonPressed);
+        _startSandboxAdvisorDisplay.SetPressedNoSignal(_startAdvisorModeToggle.ButtonPressed);
+        RefreshSandboxAiConfigurationState();
+    }
+
     private void OpenSandboxMapSelection()
     {
         LoadMapChoices();
@@ -146,11 +210,11 @@ public partial class Main : Control
             dominantTerrain.Count() < playableHexes.Count * 0.7f;
         _startSandboxSizeValue.Text = $"{width} × {height}";
         _startSandboxTownsValue.Text = world.Cities.Count(city =>
-            city.Role == EconomicRole.Town).ToString();
+            city.Role == EconomicRole.City).ToString();
         _startSandboxPortsValue.Text = world.Cities.Count(city =>
             city.Role == EconomicRole.Port).ToString();
         _startSandboxIndustriesValue.Text = world.Cities.Count(city =>
-            city.Role != EconomicRole.Town &&
+            city.Role != EconomicRole.City &&
             city.Role != EconomicRole.Port).ToString();
         _startSandboxTerrainValue.Text = mixedTerrain
             ? GameLocalization.Text("MAIN_SANDBOX_TERRAIN_MIXED")
@@ -272,6 +336,12 @@ public partial class Main : Control
     /// active name still resolves to a real profile.
     /// </summary>
     private string ActiveProfileName => string.IsNullOrWhiteSpace(_scoreHistory.ActiveProfileName) ? "Player" : _scoreHistory.ActiveProfileName;
+
+    /// <summary>
+    /// True while the active profile still carries the default "Player" name (compared without
+    /// case, as profile lookups are), so the player is asked to choose a name before starting.
+    /// </summary>
+    private bool IsPlaceholderProfile => string.Equals(ActiveProfileName, "Player", StringComparison.OrdinalIgnoreCase);
 
     private void RefreshProfileChoices()
     {
@@ -479,6 +549,42 @@ public partial class Main : Control
             // the rename.
             _scoreHistory.RenameProfile(ActiveProfileName, newName);
         });
+    }
+
+    /// <summary>
+    /// Asks before deleting the active profile, because its scores and scenario progress go with
+    /// it. Deleting the last profile leaves a fresh "Player" profile, which then asks for a name.
+    /// </summary>
+    private void OpenDeleteProfileDialog()
+    {
+        // The name is read now, so the dialog deletes the profile it names even if the selection
+        // changes while it is open.
+        string profileName = ActiveProfileName;
+        var dialog = new RailConfirmationDialog
+        {
+            Title = "Delete Profile",
+            DialogText = $"Delete the profile \"{profileName}\"?\n\n" +
+                "Its scores, medals and scenario progress are deleted with it.",
+            OkButtonText = "Delete",
+            CancelButtonText = "Cancel",
+            Exclusive = true,
+            Transient = true
+        };
+        AddChild(dialog);
+        // Every way the dialog can close frees it.
+        dialog.Confirmed += () =>
+        {
+            dialog.QueueFree();
+            _scoreHistory.DeleteProfile(profileName);
+            SaveScoreHistory();
+            RefreshProfileChoices();
+            LoadScenarioChoices();
+            RebuildCampaignScenarioChoices();
+            PromptForDefaultProfileRename();
+        };
+        dialog.Canceled += dialog.QueueFree;
+        dialog.CloseRequested += dialog.QueueFree;
+        dialog.PopupCentered();
     }
 
     private void PromptForDefaultProfileRename()

@@ -296,7 +296,7 @@ public partial class Main : Control {
 			_startScenarioDescriptionLabel.Text = seededSandbox ? GameLocalization.Text("MAIN_SEEDED_SANDBOX_DESCRIPTION") : GameLocalization.Text("MAIN_SAVED_MAP_DESCRIPTION");
 			_startScenarioMetaLabel.Text = seededSandbox
 				? GameLocalization.Format("MAIN_SEEDED_SANDBOX_META", (int)_startRandomSeedInput.Value, GameLocalization.Text(SelectedCityNameStyle switch {
-					CityNameStyle.Us => "MAIN_TOWNS_US",
+					CityNameStyle.American => "MAIN_TOWNS_US",
 					CityNameStyle.Australian => "MAIN_TOWNS_AUSTRALIAN",
 					CityNameStyle.German => "MAIN_TOWNS_GERMAN",
 					CityNameStyle.French => "MAIN_TOWNS_FRENCH",
@@ -319,16 +319,16 @@ public partial class Main : Control {
 			return;
 		}
 		if (_selectedStartGameMode == StartGameMode.GameOfTheDay) {
-			GameScenario scenario = GetStartDailyScenario();
-			UpdateStartScenarioArtwork(scenario);
+			GameScenario dailyScenario = GetStartDailyScenario();
+			UpdateStartScenarioArtwork(dailyScenario);
 			_startScenarioDetailPanel.Visible = true;
-			_startScenarioTitleLabel.Text = GameLocalization.DomainText(scenario.Name);
-			_startScenarioDescriptionLabel.Text = GameLocalization.DomainText(scenario.Description);
-			string opponents = string.Join("   |   ", scenario.Players.AiOpponents.Select(opponent => $"{GameLocalization.DomainText(opponent.Name)}: {GameLocalization.AiDifficultyName(opponent.Difficulty)}, {FormatAiPersonality(opponent.Personality)}"));
+			_startScenarioTitleLabel.Text = GameLocalization.DomainText(dailyScenario.Name);
+			_startScenarioDescriptionLabel.Text = GameLocalization.DomainText(dailyScenario.Description);
+			string opponents = string.Join("   |   ", dailyScenario.Players.AiOpponents.Select(opponent => $"{GameLocalization.DomainText(opponent.Name)}: {GameLocalization.AiDifficultyName(opponent.Difficulty)}, {FormatAiPersonality(opponent.Personality)}"));
 			_startScenarioMetaLabel.Text =
-				$"[color=#71D48A]VICTORY[/color]  {GameLocalization.DomainText(scenario.Victory.Description)}\n" +
+				$"[color=#71D48A]VICTORY[/color]  {GameLocalization.DomainText(dailyScenario.Victory.Description)}\n" +
 				$"[color=#D7A943]RIVALS[/color]  {opponents}\n" +
-				$"{scenario.Rules.StartingYear}-{scenario.Rules.EndYear}   |   {scenario.Rules.CompanyStartMode} company start   |   {scenario.Rules.PublicContracts.MonthlyAppearanceChancePercent}% monthly contract chance";
+				$"{dailyScenario.Rules.StartingYear}-{dailyScenario.Rules.EndYear}   |   {dailyScenario.Rules.CompanyStartMode} company start   |   {dailyScenario.Rules.PublicContracts.MonthlyAppearanceChancePercent}% monthly contract chance";
 			UpdateStartMapPreview();
 			return;
 		}
@@ -371,8 +371,8 @@ public partial class Main : Control {
 		_startScenarioDescriptionLabel.Text = campaignDetails + GameLocalization.DomainText(scenario.Description);
 		ScenarioCompletionStatus completion = _scoreHistory.GetScenarioCompletion(ActiveProfileName, scenario.Id);
 		string completionText = completion switch {
-			ScenarioCompletionStatus.Cheated => GameLocalization.Text("SCENARIO_COMPLETED_ASSISTED"),
-			ScenarioCompletionStatus.CompletedFair => GameLocalization.Text("SCENARIO_COMPLETED"),
+			ScenarioCompletionStatus.Assisted => GameLocalization.Text("SCENARIO_COMPLETED_ASSISTED"),
+			ScenarioCompletionStatus.Unassisted => GameLocalization.Text("SCENARIO_COMPLETED"),
 			_ => GameLocalization.Text("SCENARIO_NOT_COMPLETED")
 		};
 		decimal? bestScore = _scoreHistory.GetBestScenarioScore(ActiveProfileName, scenario.Name);

@@ -48,13 +48,14 @@ public partial class Main : Control
             _startScenarioLeaderboardName,
             StringComparison.Ordinal);
         if (!isCurrentLeaderboard
-            || state is SteamLeaderboardLoadState.Idle or SteamLeaderboardLoadState.Finding or SteamLeaderboardLoadState.Loading)
+            || state is SteamLeaderboardLoadState.None or SteamLeaderboardLoadState.Queued
+                or SteamLeaderboardLoadState.Finding or SteamLeaderboardLoadState.Downloading)
         {
             _startGlobalHighScoreValue.Text = GameLocalization.Text("STEAM_GLOBAL_LOADING");
             return;
         }
 
-        if (state is SteamLeaderboardLoadState.Unavailable or SteamLeaderboardLoadState.Failed)
+        if (state is SteamLeaderboardLoadState.Missing or SteamLeaderboardLoadState.Failed)
         {
             _startGlobalHighScoreValue.Text = GameLocalization.Text("STEAM_GLOBAL_UNAVAILABLE");
             return;
@@ -151,12 +152,12 @@ public partial class Main : Control
                     preview = LoadWorldFromPath(mapPath);
                     previewScenario = CreateSandboxScenario(new ScenarioMapDefinition
                     {
-                        Kind = ScenarioMapKind.LoadedMap,
+                        Kind = ScenarioMapKind.Load,
                         Path = mapPath
                     });
                 }
             }
-            else if (_selectedStartGameMode is StartGameMode.Campaign or StartGameMode.Challenges or StartGameMode.IronRoad)
+            else if (_selectedStartGameMode is StartGameMode.Campaign or StartGameMode.Scenario or StartGameMode.Tutorial or StartGameMode.IronRoad)
             {
                 // Locked campaign missions raise an error so the catch block shows the message in
                 // place of the map.
@@ -250,7 +251,7 @@ public partial class Main : Control
         var preview = scenario.Map.Kind switch
         {
             ScenarioMapKind.Random => WorldRandomGenerator.Generate(scenario.Map.Random),
-            ScenarioMapKind.Generated => ScenarioWorldProvider.Create(scenario.Map.Provider),
+            ScenarioMapKind.Provider => ScenarioWorldProvider.Create(scenario.Map.Provider),
             _ => LoadWorldFromPath(scenario.Map.Path)
         };
         ScenarioRegionalMapService.MaskPreview(preview, scenario.Map.RegionalLayout);
@@ -281,7 +282,9 @@ public partial class Main : Control
                 var row = (int)Math.Round(revealed.Average(region =>
                     region.Row * _simulation.State.ScenarioRegionalMap.RegionHeight
                     + (_simulation.State.ScenarioRegionalMap.RegionHeight - 1) / 2d));
-                _worldView3D.FocusHexWithOverviewTransition(new HexCoordinate(column, row), 18f, zoomToClose: false);
+                // The close size equals the overview size (52), so the camera travels to the
+                // revealed regions without zooming in on them.
+                _worldView3D.FocusHexWithOverviewTransition(new HexCoordinate(column, row), 52f);
             }
         }
 
@@ -348,8 +351,8 @@ public partial class Main : Control
             var completion = _scoreHistory.GetScenarioCompletion(ActiveProfileName, scenario.Id);
             var status = completion switch
             {
-                ScenarioCompletionStatus.Completed => "  " + GameLocalization.Text("SCENARIO_ASSISTED"),
-                ScenarioCompletionStatus.CompletedWithAssistance => "",
+                ScenarioCompletionStatus.Assisted => "  " + GameLocalization.Text("SCENARIO_ASSISTED"),
+                ScenarioCompletionStatus.Unassisted => "",
                 _ => ""
             };
             return FormatScenarioStars(scenario.DifficultyRating) + "  " + name + status;
@@ -502,11 +505,11 @@ private async void StartGameFromSetup()
                 return;
             }
 
-            // Campaign is already handled here, so the Campaign-only branch below is never
-            // reached.
-            if (_selectedStartGameMode is StartGameMode.Campaign or StartGameMode.Challenges)
+            // Tutorials and scenarios start from the scenario list; campaign missions start
+            // through their own branch below.
+            if (_selectedStartGameMode is StartGameMode.Scenario or StartGameMode.Tutorial)
             {
-                StartScenarioFromSetup();
+                StartScenarioFromSetup(roguelikeCampaign: false);
                 return;
             }
 
@@ -560,7 +563,7 @@ private async void StartGameFromSetup()
                 world = LoadWorldFromPath(mapPath);
                 map = new ScenarioMapDefinition
                 {
-                    Kind = ScenarioMapKind.LoadedMap,
+                    Kind = ScenarioMapKind.Load,
                     Path = mapPath
                 };
             }
@@ -572,8 +575,7 @@ private async void StartGameFromSetup()
             StartConfiguredGame(
                 world,
                 ActiveProfileName,
-                CreateSandboxScenario(map),
-                singleCityMode: false);
+                CreateSandboxScenario(map));
         }
         catch (Exception error)
         {
@@ -700,7 +702,7 @@ private async void StartGameFromSetup()
         var world = VistaModeBuilder.CreateWorld();
         // A placeholder profile plays as "Visitor" rather than being asked to rename.
         var profileName = IsPlaceholderProfile ? "Visitor" : ActiveProfileName;
-        StartConfiguredGame(world, profileName, scenario, singleCityMode: false, allowScenarioCopyDebt: true);
+        StartConfiguredGame(world, profileName, scenario);
         // Populate runs after StartConfiguredGame because it fills the state of the simulation
         // that call creates. AI players are then turned off so they do not change the showcase.
         VistaModeBuilder.Populate(_simulation.State);

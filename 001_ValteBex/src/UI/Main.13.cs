@@ -38,7 +38,7 @@ public partial class Main
             // the opening frame.
             ClearScenarioBriefingOverlay(null, false);
             TrailerWorldShotSetup setup = TrailerModeBuilder.Prepare(_simulation.State, _trailerCaptureOptions.Shot);
-            if (setup.Kind is TrailerWorldShotKind.StockMarket or TrailerWorldShotKind.StockTrading)
+            if (setup.Kind is TrailerWorldShotKind.StockMarket or TrailerWorldShotKind.StockActivity)
             {
                 // Stock market shots open after a simulated morning of trading.
                 for (int i = 0; i < 36; i++)
@@ -56,13 +56,13 @@ public partial class Main
             bool cleanWorld = _trailerCaptureOptions.CleanWorld
                 && !TrailerModeBuilder.IsUiShot(setup.Kind);
             _worldView3D.SetPresentationOverlaysVisible(!cleanWorld);
-            // RevenueFlow keeps its money markers even in a clean world, because those markers are
-            // what the shot shows.
+            // The revenue shot keeps its money markers even in a clean world, because those markers
+            // are what the shot shows.
             _worldView3D.SetPresentationMoneyMarkersVisible(!cleanWorld
-                || setup.Kind == TrailerWorldShotKind.RevenueFlow);
+                || setup.Kind == TrailerWorldShotKind.Revenue);
             SetPresentationUiHidden(cleanWorld);
-            // The surroundings are applied without a rebuild.
-            ApplyMapSurroundingsMode(MapSurroundingsMode.ExtendedLandscape, rebuild: false);
+            // The surroundings are applied for this capture only, without saving the preference.
+            ApplyMapSurroundingsMode(MapSurroundingsMode.ExtendedLandscape, savePreference: false);
             StartTrailerMusic(_trailerCaptureOptions.PlayMusic);
             // Each shot sets its own simulation speed.
             SetTimeScale(setup.SimulationSpeed);
@@ -121,7 +121,7 @@ public partial class Main
         SelectCompany(companyId);
         switch (shot.Kind)
         {
-            case TrailerWorldShotKind.FactoryConstruction:
+            case TrailerWorldShotKind.FactoryFunding:
                 if (shot.ActionId.HasValue)
                 {
                     Guid factoryId = shot.ActionId.Value;
@@ -142,20 +142,20 @@ public partial class Main
                     }
                 }
                 break;
-            case TrailerWorldShotKind.RivalsGallery:
+            case TrailerWorldShotKind.Rivals:
                 ShowTrailerRivalsGallery();
                 break;
-            case TrailerWorldShotKind.TrackLaying:
+            case TrailerWorldShotKind.Construction:
                 if (shot.ActionStart is HexCoordinate trackStart &&
                     shot.ActionEnd is HexCoordinate trackEnd)
                 {
                     _mode = InteractionMode.LayTrack;
-                    _trackConstructionMode = TrackConstructionMode.BuildTrack;
+                    _trackConstructionMode = TrackConstructionMode.LayTrack;
                     _trackBuildStart = trackStart;
                     _selectedHex = trackStart;
                     GameState.TrackRoutePreview preview = _simulation.State.FindTrackRoute(
                         companyId, trackStart, trackEnd,
-                        allowUnstarted: true, TrackConstructionMode.BuildTrack);
+                        useShortestRoute: true, TrackConstructionMode.LayTrack);
                     _worldView3D.SetTrackRoutePreview(
                         preview.Edges, preview.TotalCost, preview.IsValid,
                         company.Treasury >= preview.TotalCost);
@@ -167,7 +167,7 @@ public partial class Main
                 OpenTrainOverview(companyId);
                 ResizeTrailerWindow(_trainOverviewPanel, new Vector2I(1180, 850));
                 break;
-            case TrailerWorldShotKind.TrainAssignment:
+            case TrailerWorldShotKind.ServiceSetup:
                 if (shot.PrimaryTrainId is Guid trainId &&
                     shot.RouteId is Guid routeId)
                 {
@@ -176,56 +176,47 @@ public partial class Main
                     ResizeTrailerWindow(_trainOverviewPanel, new Vector2I(1180, 850));
                 }
                 break;
-            case TrailerWorldShotKind.RailwayRequest:
+            case TrailerWorldShotKind.Request:
                 _factoryMailPanel.Rebind(_simulation.State, shot.PlayerId);
                 _leftDrawerHost.Open(MailDrawerKey);
                 break;
-            case TrailerWorldShotKind.WelshExpansion:
-                if (shot.ActionId is Guid factoryInvestmentId)
-                {
-                    FactoryInvestmentNotice? notice = _simulation.State.FactoryInvestments.PendingNotices
-                        .LastOrDefault(candidate => candidate.FactoryId == factoryInvestmentId);
-                    if (notice is not null)
-                        _factoryInvestmentNoticePanel.ShowNotice(
-                            notice, markAsRead: true);
-                }
-                break;
-            case TrailerWorldShotKind.ExchangeSurplus:
-                // The surplus shot turns auction result notifications off.
+            case TrailerWorldShotKind.Auction:
+                // The auction shot turns auction result notifications off.
                 _railwayExchangePanel.SetResultNotificationsEnabled(false);
                 _railwayExchangePanel.Open(_simulation.State, shot.PlayerId, emphasiseCredits: false);
                 ResizeTrailerWindow(_railwayExchangePanel, new Vector2I(1320, 850));
                 break;
-            case TrailerWorldShotKind.ExchangeAuction:
-                // The auction shot turns them on, so the buy-now result appears during the shot.
+            case TrailerWorldShotKind.AuctionResult:
+                // The auction result shot turns them on, so the buy-now result appears during the
+                // shot.
                 _auctionResultNotificationsEnabled = true;
                 _railwayExchangePanel.SetResultNotificationsEnabled(true);
                 _railwayExchangePanel.Open(_simulation.State, shot.PlayerId, emphasiseCredits: false);
                 ResizeTrailerWindow(_railwayExchangePanel, new Vector2I(1320, 850));
                 break;
-            case TrailerWorldShotKind.AdvisorFocus:
+            case TrailerWorldShotKind.Navigation:
                 // The blind starts collapsed so the animated expand in TriggerTrailerAction can be
                 // seen.
                 _topNavigationBlind.Collapse(false);
                 break;
             case TrailerWorldShotKind.StockMarket:
-            case TrailerWorldShotKind.StockTrading:
+            case TrailerWorldShotKind.StockActivity:
                 OpenStockMarket();
                 ResizeTrailerWindow(_stockMarketPanel, new Vector2I(1460, 860));
-                if (shot.Kind == TrailerWorldShotKind.StockTrading)
-                    _stockMarketPanel.ShowTradingHistory(emphasise: true);
+                if (shot.Kind == TrailerWorldShotKind.StockActivity)
+                    _stockMarketPanel.ShowTradingHistory();
                 else
                     _stockMarketPanel.ShowRailwayOverview();
                 break;
-            case TrailerWorldShotKind.ShareTrading:
+            case TrailerWorldShotKind.Shares:
                 OnCompanyTradeSharesRequested(companyId);
                 ResizeTrailerWindow(_shareTradingPanel, new Vector2I(760, 590));
                 break;
-            case TrailerWorldShotKind.NationalisationTender:
-                _publicContractsPanel.Open(_simulation.State, shot.PlayerId, emphasiseNationalisation: true);
+            case TrailerWorldShotKind.Contract:
+                _publicContractsPanel.Open(_simulation.State, shot.PlayerId, showPrivate: true);
                 ResizeTrailerWindow(_publicContractsPanel, new Vector2I(1120, 760));
                 break;
-            case TrailerWorldShotKind.MergerVote:
+            case TrailerWorldShotKind.Merger:
                 _mergerVotePanel.UpdateView(_simulation.State, GetHumanPlayer());
                 ResizeTrailerWindow(_mergerVotePanel, new Vector2I(900, 520));
                 break;
@@ -437,13 +428,13 @@ public partial class Main
 
         switch (shot.Kind)
         {
-            case TrailerWorldShotKind.TrackLaying:
+            case TrailerWorldShotKind.Construction:
                 if (shot.ActionStart is HexCoordinate buildStart &&
                     shot.ActionEnd is HexCoordinate buildEnd)
                 {
                     ApplyGameCommand(new BuildTrackRouteCommand(
-                        companyId, buildStart, buildEnd, allowUnstarted: true,
-                        TrackConstructionMode.BuildTrack));
+                        companyId, buildStart, buildEnd, UseShortestRoute: true,
+                        TrackConstructionMode.LayTrack));
                     // The preview is cleared once the route is built, so only the real track
                     // shows.
                     _worldView3D.ClearTrackRoutePreview();
@@ -459,12 +450,12 @@ public partial class Main
                     Refresh();
                 }
                 break;
-            case TrailerWorldShotKind.TrainAssignment:
+            case TrailerWorldShotKind.ServiceSetup:
                 if (shot.PrimaryTrainId is Guid trainId &&
                     shot.RouteId is Guid routeId)
                 {
                     ApplyGameCommand(new AssignTrainServiceCommand(
-                        companyId, trainId, routeId, stopAtAllServices: false));
+                        companyId, trainId, routeId));
                     // The service view is reopened and re-centred after the assignment so it shows
                     // the new state.
                     OpenTrainService(trainId);
@@ -472,7 +463,7 @@ public partial class Main
                     Refresh();
                 }
                 break;
-            case TrailerWorldShotKind.RailwayRequest:
+            case TrailerWorldShotKind.Request:
                 if (shot.PlayerId is Guid playerId && shot.ActionId is Guid requestId)
                 {
                     ApplyGameCommand(new AcceptRailwayRequestCommand(
@@ -481,7 +472,7 @@ public partial class Main
                     _leftDrawerHost.Open(MailDrawerKey);
                 }
                 break;
-            case TrailerWorldShotKind.WelshExpansion:
+            case TrailerWorldShotKind.FactoryFunding:
                 if (shot.ActionId is Guid factoryInvestmentId)
                 {
                     // The next investment is forced through. Its notice is shown only when the
@@ -496,10 +487,10 @@ public partial class Main
                         .LastOrDefault(candidate => candidate.FactoryId == factoryInvestmentId);
                     if (expanded?.Id == factoryInvestmentId && notice is not null)
                         _factoryInvestmentNoticePanel.ShowNotice(
-                            notice, markAsRead: true);
+                            notice, openedFromMail: true);
                 }
                 break;
-            case TrailerWorldShotKind.ExchangeSurplus:
+            case TrailerWorldShotKind.Auction:
                 if (shot.ActionId is Guid lotId)
                 {
                     // When there is no current auction session or the lot is not found, no bid is
@@ -514,20 +505,20 @@ public partial class Main
                     }
                 }
                 break;
-            case TrailerWorldShotKind.ExchangeAuction:
+            case TrailerWorldShotKind.AuctionResult:
                 if (shot.ActionId is Guid purchasedLotId)
                 {
                     ApplyGameCommand(new BuyNowAuctionLotCommand(companyId, purchasedLotId));
                     Refresh();
                 }
                 break;
-            case TrailerWorldShotKind.AdvisorFocus:
+            case TrailerWorldShotKind.Navigation:
                 _topNavigationBlind.Expand(animated: true);
                 break;
             case TrailerWorldShotKind.StockMarket:
                 _stockMarketPanel.ShowRailway(companyId);
                 break;
-            case TrailerWorldShotKind.StockTrading:
+            case TrailerWorldShotKind.StockActivity:
                 // ToList takes a snapshot of the AI players before their turns run, so the turns
                 // do not change the sequence being iterated.
                 foreach (Player ai in _simulation.State.Players.Where(player => player.IsAi).ToList())
@@ -540,7 +531,7 @@ public partial class Main
                 // simulated morning in setup.
                 GD.Print($"TRAILER_STOCK_ACTIVITY trades={_simulation.State.StockTradingHistory.Count}");
                 break;
-            case TrailerWorldShotKind.ShareTrading:
+            case TrailerWorldShotKind.Shares:
                 if (shot.PlayerId is Guid buyerId)
                 {
                     // This buys one share from the public for the shot's player.
@@ -549,21 +540,21 @@ public partial class Main
                     Refresh();
                 }
                 break;
-            case TrailerWorldShotKind.NationalisationTender:
+            case TrailerWorldShotKind.Contract:
                 if (shot.ActionId is Guid offerId)
                 {
                     OnSecurePrivateContractRequested(companyId, offerId);
                     ResizeTrailerWindow(_publicContractsPanel, new Vector2I(1120, 760));
                 }
                 break;
-            case TrailerWorldShotKind.MergerVote:
+            case TrailerWorldShotKind.Merger:
                 if (shot.ActionId is Guid proposalId)
                 {
                     OnCompanyMergerVoteRequested(
                         proposalId, MergerVoteChoice.Approve);
                 }
                 break;
-            case TrailerWorldShotKind.TerritorySurvey:
+            case TrailerWorldShotKind.Survey:
                 if (shot.PlayerId is Guid surveyPlayerId && shot.ActionStart is HexCoordinate surveyHex)
                 {
                     ApplyGameCommand(new SurveyTerritoryCommand(

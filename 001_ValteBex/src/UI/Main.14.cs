@@ -32,11 +32,10 @@ namespace ValteBex.UI
 				return;
 
 			_trailerCaptureElapsed += delta;
-			// The auction and dune reveal shots start their camera orbit at 2 seconds rather than
-			// 3, so their scripted action fires a second earlier.
+			// The auction shot starts its camera orbit at 2 seconds rather than 3, so its scripted
+			// action fires a second earlier.
 			double cameraOrbitStartSeconds =
-				_trailerCaptureOptions.Shot == TrailerWorldShotKind.BulinAuction ||
-				_trailerCaptureOptions.Shot == TrailerWorldShotKind.DuneSweetSpotReveal
+				_trailerCaptureOptions.Shot == TrailerWorldShotKind.Auction
 					? 2.0
 					: 3.0;
 
@@ -44,7 +43,7 @@ namespace ValteBex.UI
 			// it repeating on later frames.
 			if (!_trailerActionTriggered &&
 				(TrailerModeBuilder.IsUiShot(_trailerCaptureOptions.Shot) ||
-				 _trailerCaptureOptions.Shot == TrailerWorldShotKind.BulinAuction) &&
+				 _trailerCaptureOptions.Shot == TrailerWorldShotKind.Auction) &&
 				_trailerCaptureElapsed >= cameraOrbitStartSeconds)
 				TriggerTrailerAction();
 
@@ -167,7 +166,7 @@ namespace ValteBex.UI
 					AdvisorModeEnabled = _startAdvisorModeToggle.ButtonPressed,
 					CompanyStartMode = auctionsEnabled && _startCompanyAuctionToggle.ButtonPressed
 						? CompanyStartMode.Auction
-						: CompanyStartMode.Preset
+						: CompanyStartMode.Traditional
 				},
 				Players = new ScenarioPlayerSetup
 				{
@@ -456,7 +455,7 @@ namespace ValteBex.UI
 			// Single throws unless exactly one slot is human-controlled, and that slot becomes the
 			// local host.
 			MultiplayerPlayerSlot localHost = configuration.Players.Single(slot =>
-				slot.Control == MultiplayerPlayerControl.Human);
+				slot.Control == MultiplayerPlayerControl.Host);
 			World.World selectedWorld = configuration.Map.Kind == ScenarioMapKind.Random
 				? WorldRandomGenerator.Generate(configuration.Map.Random)
 				: LoadWorldFromPath(configuration.Map.Path);
@@ -483,7 +482,7 @@ namespace ValteBex.UI
 			_localMultiplayerPlayerName = localPlayerName;
 			// Empty slots are left out, so they neither count as players nor become opponents.
 			List<MultiplayerPlayerSlot> humanAndAiSlots = configuration.Players
-				.Where(slot => slot.Control != MultiplayerPlayerControl.Empty)
+				.Where(slot => slot.Control != MultiplayerPlayerControl.Closed)
 				.ToList();
 			GameScenario scenario = new()
 			{
@@ -534,7 +533,7 @@ namespace ValteBex.UI
 					candidate => string.Equals(candidate.Name, player.Name, StringComparison.OrdinalIgnoreCase));
 
 				if (slot != null)
-					player.IsHuman = slot.Control != MultiplayerPlayerControl.AI;
+					player.IsHuman = slot.Control != MultiplayerPlayerControl.Ai;
 			}
 
 			Refresh();

@@ -179,14 +179,14 @@ public partial class Main : Control
 		Button abandonButton = CreateGameOverButton(GameLocalization.Text("MAIN_IRON_ROAD_ABANDON"));
 		abandonButton.CustomMinimumSize = new Vector2(126, 42);
 		GameTheme.ApplyBodyFont(abandonButton, 15);
-		DecorateCampaignButton(abandonButton, accent: false);
+		DecorateCampaignButton(abandonButton, prominent: false);
 		abandonButton.Pressed += ConfirmAbandonIronRoad;
 		actionFooter.AddChild(abandonButton);
 
 		Button saveExitButton = CreateGameOverButton(GameLocalization.Text("MAIN_IRON_ROAD_SAVE_EXIT"));
 		saveExitButton.CustomMinimumSize = new Vector2(126, 42);
 		GameTheme.ApplyBodyFont(saveExitButton, 15);
-		DecorateCampaignButton(saveExitButton, accent: false);
+		DecorateCampaignButton(saveExitButton, prominent: false);
 		saveExitButton.Pressed += SaveAndExitIronRoad;
 		actionFooter.AddChild(saveExitButton);
 
@@ -197,7 +197,7 @@ public partial class Main : Control
 		GameTheme.ApplyAccentButton(_campaignStartNodeButton);
 		_campaignStartNodeButton.CustomMinimumSize = new Vector2(150, 42);
 		GameTheme.ApplyBodyFont(_campaignStartNodeButton, 15);
-		DecorateCampaignButton(_campaignStartNodeButton, accent: true);
+		DecorateCampaignButton(_campaignStartNodeButton, prominent: true);
 		// The start button is built for any selected node, including completed or locked ones; it
 		// is enabled only when the node is among the run's currently available nodes.
 		_campaignStartNodeButton.Disabled = !_campaignRun.GetAvailableNodes().Any(candidate => candidate.Id == node.Id);
@@ -234,7 +234,7 @@ public partial class Main : Control
 			: Path.GetFileNameWithoutExtension(scenario.Map.Path);
 		// The expected AI count follows the node type: 3 for a boss, 2 for a rival node, 1
 		// otherwise. It is shown beside the actual opponent list, which may differ.
-		int expectedAi = node.Type switch { RogueliteNodeType.Boss => 3, RogueliteNodeType.Rival => 2, _ => 1 };
+		int expectedAi = node.Type switch { RogueliteNodeType.FinalBoss => 3, RogueliteNodeType.MiniBoss => 2, _ => 1 };
 		IEnumerable<string> rivals = scenario.Players.AiOpponents.Select(opponent =>
 			$"{GameLocalization.DomainText(opponent.Name)} - {FormatAiPersonality(opponent.Personality)}, {GameLocalization.AiDifficultyName(opponent.Difficulty)}" +
 			(opponent.StartingCashBonus > 0 ? $" (+{opponent.StartingCashBonus:C0})" : ""));
@@ -365,8 +365,8 @@ public partial class Main : Control
 		// e.g. a rival node shows "2%".
 		int rewardPercent = node.Type switch
 		{
-			RogueliteNodeType.Boss => 3,
-			RogueliteNodeType.Rival => 2,
+			RogueliteNodeType.FinalBoss => 3,
+			RogueliteNodeType.MiniBoss => 2,
 			_ => 1
 		};
 		HBoxContainer rewardRow = new();
@@ -394,6 +394,72 @@ public partial class Main : Control
 		GameTheme.ApplyBodyFont(rewardText, 13, semibold: false);
 		rewardRow.AddChild(rewardText);
 		AddCampaignBriefingCard(_campaignNodeDetail, "RAIL FUND REWARD", rewardRow, new Color("#9B762A"), prominent: true);
+	}
+
+	/// <summary>
+	/// Lists a Railway Exchange node's stock as a briefing card. Items are bought from the Rail
+	/// Fund while the shop is offered on the route; a bought item shows as sold, and one the fund
+	/// cannot cover stays disabled.
+	/// </summary>
+	private void BuildCampaignShop(RogueliteCampaignNode node)
+	{
+		bool shopOffered = _campaignRun!.GetAvailableNodes().Any(candidate => candidate.Id == node.Id);
+		VBoxContainer itemRows = new();
+		itemRows.AddThemeConstantOverride("separation", 6);
+		foreach (RogueliteShopItem item in node.ShopItems)
+		{
+			// The run records purchases as "nodeId:itemId", so the same item in another shop is
+			// a separate purchase.
+			bool bought = _campaignRun.PurchasedShopItemIds.Contains(node.Id + ":" + item.Id);
+			HBoxContainer itemRow = new();
+			itemRow.AddThemeConstantOverride("separation", 10);
+			Label itemText = new()
+			{
+				Text = GameLocalization.DomainText(item.Name) + "\n" + GameLocalization.DomainText(item.Description),
+				AutowrapMode = TextServer.AutowrapMode.WordSmart,
+				VerticalAlignment = VerticalAlignment.Center,
+				SizeFlagsHorizontal = SizeFlags.ExpandFill
+			};
+			GameTheme.ApplyLabel(itemText, fontSize: 13);
+			GameTheme.ApplyBodyFont(itemText, 13, semibold: false);
+			itemRow.AddChild(itemText);
+			Button buyButton = new()
+			{
+				Text = bought ? "Bought" : item.Cost.ToString("C0"),
+				CustomMinimumSize = new Vector2(104, 36),
+				Disabled = bought || !shopOffered || _campaignRun.BankedFunds < item.Cost,
+				TooltipText = bought ? "Already bought for this run." : $"Buy for {item.Cost:C0} from the Rail Fund."
+			};
+			GameTheme.ApplyButton(buyButton);
+			string itemId = item.Id;
+			buyButton.Pressed += () => PurchaseCampaignShopItem(node.Id, itemId);
+			itemRow.AddChild(buyButton);
+			itemRows.AddChild(itemRow);
+		}
+		AddCampaignBriefingCard(_campaignNodeDetail, "RAILWAY EXCHANGE", itemRows, CampaignNodeAccent(node.Type));
+	}
+
+	/// <summary>
+	/// Buys through the run, which takes the cost from the Rail Fund and adds the reroll or company
+	/// bonus; the checkpoint is then saved quietly so a resumed run keeps the purchase, and the
+	/// panel is rebuilt with the new fund.
+	/// </summary>
+	private void PurchaseCampaignShopItem(string nodeId, string itemId)
+	{
+		if (_campaignRun is null)
+		{
+			return;
+		}
+		try
+		{
+			_campaignRun.Purchase(nodeId, itemId);
+			TrySaveIronRoadCheckpoint(showError: false);
+		}
+		catch (InvalidOperationException exception)
+		{
+			ShowSaveLoadMessage("Railway Exchange", exception.Message);
+		}
+		RefreshCampaignMap();
 	}
 
 	/// <summary>

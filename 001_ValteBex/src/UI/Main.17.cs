@@ -126,9 +126,9 @@ namespace ValteBex.UI
         {
             return type switch
             {
-                RogueliteNodeType.RailwayExchange => new Color("#5AA3E8"),
-                RogueliteNodeType.MiniBossContest => new Color("#E77946"),
-                RogueliteNodeType.FinalBossContest => new Color("#E84855"),
+                RogueliteNodeType.Shop => new Color("#5AA3E8"),
+                RogueliteNodeType.MiniBoss => new Color("#E77946"),
+                RogueliteNodeType.FinalBoss => new Color("#E84855"),
                 _ => new Color("#59C2A6")
             };
         }
@@ -137,9 +137,9 @@ namespace ValteBex.UI
         {
             return type switch
             {
-                RogueliteNodeType.RailwayExchange => "Railway exchange",
-                RogueliteNodeType.MiniBossContest => "Mini-boss",
-                RogueliteNodeType.FinalBossContest => "Final boss",
+                RogueliteNodeType.Shop => "Railway exchange",
+                RogueliteNodeType.MiniBoss => "Mini-boss",
+                RogueliteNodeType.FinalBoss => "Final boss",
                 _ => "Contest"
             };
         }
@@ -152,7 +152,7 @@ namespace ValteBex.UI
                 RogueliteMapModifier.OilRush => "Oil rush",
                 RogueliteMapModifier.PassengerBoom => "Passenger boom",
                 RogueliteMapModifier.MountainCountry => "Mountain country",
-                RogueliteMapModifier.GreatForest => "Great forests",
+                RogueliteMapModifier.GreatForests => "Great forests",
                 RogueliteMapModifier.RiverCountry => "River country",
                 RogueliteMapModifier.DenseSettlements => "Dense settlements",
                 _ => modifier.ToString()
@@ -526,7 +526,7 @@ namespace ValteBex.UI
                 ? GameLocalization.Text("BRIEFING_MAP_SANDBOX")
                 : scenario.Id.EndsWith("-tutorial", StringComparison.OrdinalIgnoreCase)
                     ? GameLocalization.Text("BRIEFING_MAP_TUTORIAL")
-                    : scenario.Map.Kind == ScenarioMapKind.Seeded
+                    : scenario.Map.Kind == ScenarioMapKind.Random
                         ? GameLocalization.Format("BRIEFING_MAP_SEEDED", scenario.Map.Random.Seed)
                         : scenario.Map.Path;
             var rivals = string.Join(", ", _simulation.State.Players.Select(player =>

@@ -7,6 +7,7 @@ using ValteBex.Scores;
 using ValteBex.World;
 using ValteBex.Auctions;
 using ValteBex.Saving;
+using ValteBex.Scenarios;
 using System;
 using System.IO;
 using System.Linq;
@@ -120,8 +121,8 @@ public override void _Ready()
             // The UI scale is applied before the window mode and size so the first layout already
             // uses the saved scale.
             window.ContentScaleFactor = _windowPreference.UiScale;
-            // persist is false because this only restores a saved mode; writing it back at startup
-            // would be redundant.
+            // savePreference is false because this only restores a saved mode; writing it back at
+            // startup would be redundant.
             ApplyWindowMode(_windowPreference.Mode, false);
             if (_windowPreference.Mode == MainWindowMode.Windowed)
             {
@@ -240,8 +241,8 @@ public override void _Ready()
             ApplyMainShellStyles();
             CreateLeftDrawerSystem();
             CreateExhibitionControls();
-            ApplyDepthOfFieldStrength(_depthOfFieldStrength, persist: false);
-            ApplyMapSurroundingsMode(_mapSurroundingsMode, persist: false);
+            ApplyDepthOfFieldStrength(_depthOfFieldStrength, savePreference: false);
+            ApplyMapSurroundingsMode(_mapSurroundingsMode, savePreference: false);
             var trainOverviewWindow = new TrainOverviewPanel();
             trainOverviewWindow.GameQuitRequested += QuitGame;
             trainOverviewWindow.Transient = true;
@@ -393,7 +394,7 @@ public override void _Ready()
                 PortViewRequested = portId =>
                 {
                     _stockMarketPanel!.Hide();
-                    SelectCityOnMap(portId, openOverview: true);
+                    SelectCityOnMap(portId, animated: true);
                 }
             };
             _stockMarketPanel.RailwayTradeRequested += OnCompanyTradeSharesRequested;
@@ -445,10 +446,10 @@ public override void _Ready()
                 // The pending display change is accepted before the new mode is applied and saved,
                 // so an earlier unconfirmed change does not override this one.
                 KeepPendingDisplayChange();
-                ApplyWindowMode(mode, persist: true);
+                ApplyWindowMode(mode, savePreference: true);
             };
             _gameSettingsPanel.DepthOfFieldChanged += value =>
-                ApplyDepthOfFieldStrength(value, persist: true);
+                ApplyDepthOfFieldStrength(value, savePreference: true);
             _gameSettingsPanel.RollingLandscapeChanged += value =>
             {
                 _worldView3D.SetRollingLandscape(value);
@@ -457,11 +458,11 @@ public override void _Ready()
             var rollingLandscape = MainWindowPreferences.LoadRollingLandscape();
             _worldView3D.SetRollingLandscape(rollingLandscape);
             _gameSettingsPanel.SetRollingLandscape(rollingLandscape);
-            _gameSettingsPanel.MapSurroundingsChanged += mode => ApplyMapSurroundingsMode(mode, persist: true);
-            _gameSettingsPanel.MusicVolumeChanged += volume => ApplyMusicVolume(volume, persist: true);
+            _gameSettingsPanel.MapSurroundingsChanged += mode => ApplyMapSurroundingsMode(mode, savePreference: true);
+            _gameSettingsPanel.MusicVolumeChanged += volume => ApplyMusicVolume(volume, savePreference: true);
             _gameSettingsPanel.SoundEffectsVolumeChanged += volume =>
-                ApplySoundEffectsVolume(volume, persist: true);
-            _gameSettingsPanel.TrainBellScopeChanged += scope => ApplyTrainBellScope(scope, persist: true);
+                ApplySoundEffectsVolume(volume, savePreference: true);
+            _gameSettingsPanel.TrainBellScopeChanged += scope => ApplyTrainBellScope(scope, savePreference: true);
             _gameSettingsPanel.LanguageChanged += selectedLanguage =>
             {
                 // These lambdas write to the captured local languageCode, so later handlers read

@@ -358,7 +358,7 @@ public partial class Main : Control
 
                 button.AddThemeStyleboxOverride("normal", style);
                 button.AddThemeStyleboxOverride("flat", style);
-                button.AddThemeStyleboxOverride("focus", GameTheme.ControllerFocusStyle(selected));
+                button.AddThemeStyleboxOverride("focus", GameTheme.ControllerFocusStyle());
                 button.AddThemeColorOverride("font_color", selected ? GameTheme.BrassBright : GameTheme.Text);
             }
 
@@ -379,18 +379,25 @@ public partial class Main : Control
                 return;
             }
 
-            // The flag is set and the chooser redrawn before SetLanguage runs. This disables the
-            // other choices and shows the feedback text first.
+            // The flag is set and the chooser redrawn before the language is applied. This
+            // disables the other choices and shows the feedback text first.
             confirmingLanguage = true;
             UpdateLanguageChooser();
             UpdateControllerFocusVisibility();
 
-            GameLocalization.SetLanguage(selectedLanguageCode);
+            // The applied code is saved, which is what keeps the chooser from opening again on
+            // the next launch, and the settings panel and HUD take up the new language.
+            string appliedLanguageCode = GameLocalization.ApplyLanguage(selectedLanguageCode);
+            MainWindowPreferences.SaveLanguageCode(appliedLanguageCode);
+            _gameSettingsPanel?.SetLanguage(appliedLanguageCode);
+            RefreshPersistentHudLocalisation();
+            UpdateStartModeControls();
 
             // The field is cleared before QueueFree. The instance check at the top of this method
             // also treats a freed overlay as absent, so a later call can build a new chooser.
             _languageChooserOverlay = null;
             overlay.QueueFree();
+            FocusStartPageDefault();
         };
         UpdateLanguageChooser();
 
@@ -561,6 +568,32 @@ public partial class Main : Control
             // Focus moves to the start page only after the splash is gone.
             FocusStartPageDefault();
         }));
+    }
+
+    /// <summary>
+    /// Puts keyboard and controller focus on the given control and switches the controller from map
+    /// navigation to focus navigation, scrolling the control into view.
+    /// </summary>
+    private void ActivateControllerFocusNavigation(Control control)
+    {
+        SetControllerMapNavigationActive(false);
+        control.GrabFocus();
+        _controllerFocusNavigationActive = true;
+        ControllerSupport.RevealFocusedControl(control);
+    }
+
+    /// <summary>
+    /// Keeps the focus outline only where it can be used: outside controller focus navigation, or
+    /// when the focus owner can no longer take focus (hidden, freed or just disabled), focus is
+    /// released so no stale outline is drawn. Text fields keep their focus for typing.
+    /// </summary>
+    private void UpdateControllerFocusVisibility()
+    {
+        if (!_controllerFocusNavigationActive ||
+            ControllerSupport.GetUsableFocusOwner(ControllerSupport.FindActiveViewport(GetTree().Root)) is null)
+        {
+            ControllerSupport.ReleasePointerModeControlFocus(GetTree().Root);
+        }
     }
 
     /// <summary>

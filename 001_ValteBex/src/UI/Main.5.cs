@@ -509,9 +509,9 @@ public partial class Main : Control
     _startMedalGoals.AddChild(medalHeading);
     // Each medal row gets its colour here; the three goal labels are kept so the scenario details
     // can fill them in later.
-    _startBronzeMedalGoalLabel = AddMedalGoalRow(_startMedalGoals, MedalBronze, "BRONZE", new Color("#B9794B"));
-    _startSilverMedalGoalLabel = AddMedalGoalRow(_startMedalGoals, MedalSilver, "SILVER", new Color("#C8D0D8"));
-    _startGoldMedalGoalLabel = AddMedalGoalRow(_startMedalGoals, MedalGold, "GOLD", GameTheme.BrassBright);
+    _startBronzeMedalGoalLabel = AddMedalGoalRow((Container)_startMedalGoals, MedalBronze, "BRONZE", new Color("#B9794B"));
+    _startSilverMedalGoalLabel = AddMedalGoalRow((Container)_startMedalGoals, MedalSilver, "SILVER", new Color("#C8D0D8"));
+    _startGoldMedalGoalLabel = AddMedalGoalRow((Container)_startMedalGoals, MedalGold, "GOLD", GameTheme.BrassBright);
     var scenarioInfoRow = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
     scenarioInfoRow.AddThemeConstantOverride("separation", 18);
     scenarioInfoRow.AddChild(_startMedalGoals);
@@ -580,8 +580,8 @@ public partial class Main : Control
     aiRow.AddChild(_startSandboxAiCountInput);
     _startSandboxAiBulkSettings = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
     _startSandboxAiBulkSettings.AddThemeConstantOverride("separation", 8);
-    AddCompactStartField(_startSandboxAiBulkSettings, "MAIN_AI_LEVEL", _startSandboxAiDifficultySelect, false);
-    AddCompactStartField(_startSandboxAiBulkSettings, "MAIN_AI_STYLE", _startSandboxAiPersonalitySelect, true);
+    AddCompactStartField((HBoxContainer)_startSandboxAiBulkSettings, "MAIN_AI_LEVEL", _startSandboxAiDifficultySelect, false);
+    AddCompactStartField((HBoxContainer)_startSandboxAiBulkSettings, "MAIN_AI_STYLE", _startSandboxAiPersonalitySelect, true);
     aiRow.AddChild(_startSandboxAiBulkSettings);
     _startSandboxAiCustomSummary = new Label { Text = GameLocalization.Text("MAIN_AI_CUSTOM_CONFIGURATION"), Visible = false, VerticalAlignment = VerticalAlignment.Center, SizeFlagsHorizontal = SizeFlags.ExpandFill };
     GameTheme.ApplyLabel(_startSandboxAiCustomSummary, false, 13);

@@ -256,15 +256,15 @@ public partial class Main
         };
         ApplySandboxSpinBoxStyle(_startSandboxSeedDisplay);
         _startSandboxSeedDisplay.GetLineEdit().AddThemeConstantOverride("minimum_character_width", 12);
-        // The start-screen seed is written first, so UpdateSandboxPreview reads the new seed. The
-        // preview only refreshes once this panel is in the scene tree, which skips any value
-        // changes made while the panel is still being built.
+        // The start-screen seed is written first, so UpdateSelectedScenarioDetails reads the new
+        // seed. The preview only refreshes once this panel is in the scene tree, which skips any
+        // value changes made while the panel is still being built.
         _startSandboxSeedDisplay.ValueChanged += value =>
         {
             _startRandomSeedInput.Value = value;
             if (IsInsideTree())
             {
-                UpdateSandboxPreview();
+                UpdateSelectedScenarioDetails();
             }
         };
         seedRow.AddChild(_startSandboxSeedDisplay);
@@ -301,7 +301,7 @@ public partial class Main
             _startCityNameStyleSelect.Selected = (int)index;
             if (IsInsideTree())
             {
-                UpdateSandboxPreview();
+                UpdateSelectedScenarioDetails();
             }
         };
         seedRow.AddChild(_startSandboxTownStyleDisplay);
@@ -549,5 +549,212 @@ public partial class Main
         // entry. For example, index 5 with 3 maps selects index 2, and with no maps the upper
         // bound is Math.Max(0, -1) = 0, which gives 0.
         _startSandboxMapDisplay.Select(Math.Clamp(_startMapSelect.Selected, 0, Math.Max(0, _startSandboxMapDisplay.ItemCount - 1)));
+    }
+
+    /// <summary>
+    /// One of the large framed sections of the sandbox page. It expands both ways, and the stretch
+    /// ratio sets its share of the row or column it sits in.
+    /// </summary>
+    private static PanelContainer CreateSandboxSectionPanel(float stretchRatio)
+    {
+        PanelContainer panel = new()
+        {
+            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsVertical = SizeFlags.ExpandFill,
+            SizeFlagsStretchRatio = stretchRatio
+        };
+        StyleBoxFlat style = GameTheme.Panel(new Color("#0B151A", 0.94f), new Color("#5C4A22"), 7, 1);
+        style.ShadowColor = new Color(0, 0, 0, 0.42f);
+        style.ShadowSize = 8;
+        style.ShadowOffset = new Vector2I(0, 2);
+        panel.AddThemeStyleboxOverride("panel", style);
+        return panel;
+    }
+
+    /// <summary>
+    /// Pads a section panel evenly on every side and returns the column its content goes in.
+    /// </summary>
+    private static VBoxContainer CreateSandboxSectionMargin(PanelContainer panel, int margin)
+    {
+        MarginContainer padding = new();
+        foreach (string side in new[] { "margin_left", "margin_top", "margin_right", "margin_bottom" })
+        {
+            padding.AddThemeConstantOverride(side, margin);
+        }
+        panel.AddChild(padding);
+        VBoxContainer section = new()
+        {
+            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsVertical = SizeFlags.ExpandFill
+        };
+        section.AddThemeConstantOverride("separation", 10);
+        padding.AddChild(section);
+        return section;
+    }
+
+    /// <summary>
+    /// A dark inset panel for content set inside a section, such as the map preview or a value
+    /// card.
+    /// </summary>
+    private static PanelContainer CreateSandboxPanel()
+    {
+        PanelContainer panel = new() { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        panel.AddThemeStyleboxOverride("panel", GameTheme.Panel(new Color("#081116", 0.96f), new Color("#34464E"), 6, 1));
+        return panel;
+    }
+
+    /// <summary>
+    /// A small card with an icon, a title and a value that starts as "-"; the value label is handed
+    /// back so the preview statistics can be written into it.
+    /// </summary>
+    private static PanelContainer CreateSandboxValueCard(string title, string iconPath, out Label value)
+    {
+        PanelContainer card = CreateSandboxPanel();
+        card.CustomMinimumSize = new Vector2(0, 56);
+        MarginContainer margin = new();
+        margin.AddThemeConstantOverride("margin_left", 8);
+        margin.AddThemeConstantOverride("margin_top", 6);
+        margin.AddThemeConstantOverride("margin_right", 8);
+        margin.AddThemeConstantOverride("margin_bottom", 6);
+        card.AddChild(margin);
+        VBoxContainer content = new();
+        content.AddThemeConstantOverride("separation", 2);
+        margin.AddChild(content);
+        HBoxContainer titleRow = new();
+        titleRow.AddThemeConstantOverride("separation", 5);
+        content.AddChild(titleRow);
+        titleRow.AddChild(new TextureRect
+        {
+            Texture = GD.Load<Texture2D>(iconPath),
+            CustomMinimumSize = new Vector2(15, 15),
+            ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+            StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+            Modulate = new Color(1f, 1f, 1f, 0.72f),
+            MouseFilter = Control.MouseFilterEnum.Ignore
+        });
+        Label titleLabel = new()
+        {
+            Text = title,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis,
+            SizeFlagsHorizontal = SizeFlags.ExpandFill
+        };
+        GameTheme.ApplyBodyFont(titleLabel, 10, true);
+        titleLabel.AddThemeColorOverride("font_color", new Color(GameTheme.Brass, 0.86f));
+        titleRow.AddChild(titleLabel);
+        value = new Label
+        {
+            Text = "-",
+            TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis,
+            SizeFlagsHorizontal = SizeFlags.ExpandFill
+        };
+        GameTheme.ApplyBodyFont(value, 14, true);
+        value.AddThemeColorOverride("font_color", GameTheme.Text);
+        content.AddChild(value);
+        return card;
+    }
+
+    /// <summary>
+    /// A framed choice for the rivals section: icon and title, the given control, and a
+    /// description handed back so it can follow the selection.
+    /// </summary>
+    private static PanelContainer CreateSandboxControlPanel(string title, string description, string iconPath,
+        Control control, out Label descriptionLabel)
+    {
+        PanelContainer panel = CreateSandboxPanel();
+        panel.SizeFlagsVertical = SizeFlags.ShrinkBegin;
+        MarginContainer margin = new();
+        margin.AddThemeConstantOverride("margin_left", 10);
+        margin.AddThemeConstantOverride("margin_top", 8);
+        margin.AddThemeConstantOverride("margin_right", 10);
+        margin.AddThemeConstantOverride("margin_bottom", 9);
+        panel.AddChild(margin);
+        VBoxContainer content = new();
+        content.AddThemeConstantOverride("separation", 6);
+        margin.AddChild(content);
+        HBoxContainer titleRow = new();
+        titleRow.AddThemeConstantOverride("separation", 7);
+        content.AddChild(titleRow);
+        titleRow.AddChild(new TextureRect
+        {
+            Texture = GD.Load<Texture2D>(iconPath),
+            CustomMinimumSize = new Vector2(20, 20),
+            ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+            StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+            MouseFilter = Control.MouseFilterEnum.Ignore
+        });
+        Label titleLabel = new()
+        {
+            Text = title,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        GameTheme.ApplyBodyFont(titleLabel, 12, true);
+        titleLabel.AddThemeColorOverride("font_color", GameTheme.BrassBright);
+        titleRow.AddChild(titleLabel);
+        control.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        control.CustomMinimumSize = new Vector2(0, 40);
+        if (control is Button button)
+        {
+            ApplySandboxInputButtonStyle(button);
+        }
+        content.AddChild(control);
+        descriptionLabel = new Label
+        {
+            Text = description,
+            AutowrapMode = TextServer.AutowrapMode.WordSmart,
+            SizeFlagsHorizontal = SizeFlags.ExpandFill
+        };
+        GameTheme.ApplyLabel(descriptionLabel, true, 11);
+        content.AddChild(descriptionLabel);
+        return panel;
+    }
+
+    /// <summary>
+    /// One start option as a small card: a line with the icon and check box, and the description
+    /// beneath it in the card's content column. A prominent card takes a brass border.
+    /// </summary>
+    private static PanelContainer CreateSandboxOptionRow(CheckBox toggle, string description, string iconPath,
+        bool prominent = false)
+    {
+        PanelContainer card = CreateSandboxPanel();
+        if (prominent)
+        {
+            card.AddThemeStyleboxOverride("panel", GameTheme.Panel(new Color("#15140C", 0.96f), new Color("#80652D"), 6, 1));
+        }
+        MarginContainer margin = new();
+        margin.AddThemeConstantOverride("margin_left", 10);
+        margin.AddThemeConstantOverride("margin_top", 8);
+        margin.AddThemeConstantOverride("margin_right", 10);
+        margin.AddThemeConstantOverride("margin_bottom", 9);
+        card.AddChild(margin);
+        VBoxContainer content = new() { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        content.AddThemeConstantOverride("separation", 4);
+        margin.AddChild(content);
+        HBoxContainer toggleRow = new();
+        toggleRow.AddThemeConstantOverride("separation", 9);
+        content.AddChild(toggleRow);
+        toggleRow.AddChild(new TextureRect
+        {
+            Texture = GD.Load<Texture2D>(iconPath),
+            CustomMinimumSize = new Vector2(26, 26),
+            SizeFlagsVertical = SizeFlags.ShrinkCenter,
+            ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+            StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+            MouseFilter = Control.MouseFilterEnum.Ignore
+        });
+        toggle.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        toggle.AddThemeColorOverride("font_color", GameTheme.Text);
+        toggle.AddThemeColorOverride("font_hover_color", GameTheme.BrassBright);
+        GameTheme.ApplyBodyFont(toggle, 14, true);
+        toggleRow.AddChild(toggle);
+        Label descriptionLabel = new()
+        {
+            Text = description,
+            AutowrapMode = TextServer.AutowrapMode.WordSmart,
+            SizeFlagsHorizontal = SizeFlags.ExpandFill
+        };
+        GameTheme.ApplyLabel(descriptionLabel, true, 12);
+        content.AddChild(descriptionLabel);
+        return card;
     }
 }

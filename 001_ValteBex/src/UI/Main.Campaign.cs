@@ -150,12 +150,12 @@ namespace ValteBex.UI
 
         private World.World LoadScenarioWorld(GameScenario scenario)
         {
-            // Empty maps in sandbox mode with no campaign run skip the selected city name style;
-            // every other empty map uses it.
+            // Random maps in sandbox mode with no campaign run skip the selected city name style;
+            // every other random map uses it.
             var world = scenario.Map.Kind switch
             {
-                ScenarioMapKind.Empty when _selectedStartGameMode == StartGameMode.Sandbox && _campaignRun is null => WorldRandomGenerator.Generate(scenario.Map.Random),
-                ScenarioMapKind.Empty => GenerateScenarioWorld(scenario.Map.Random),
+                ScenarioMapKind.Random when _selectedStartGameMode == StartGameMode.Sandbox && _campaignRun is null => WorldRandomGenerator.Generate(scenario.Map.Random),
+                ScenarioMapKind.Random => GenerateScenarioWorld(scenario.Map.Random),
                 ScenarioMapKind.Provider => ScenarioWorldProvider.Create(scenario.Map.Provider),
                 _ => LoadWorldFromPath(scenario.Map.Path)
             };

@@ -6,6 +6,7 @@ using Godot;
 using ValteBex.Auctions;
 using ValteBex.Campaign;
 using ValteBex.Scores;
+using ValteBex.Steamworks;
 using ValteBex.Scenarios;
 using ValteBex.Localization;
 using ValteBex.World;
@@ -165,6 +166,419 @@ public partial class Main
             _startStatusLabel.Text = "Could not replay setup: " + ex.Message;
             _startScreen.Show();
         }
+    }
+
+    /// <summary>
+    /// Opens the high-score table over the start screen: the active profile's scores, every
+    /// profile's scores and the matching global Steam board, filtered by game mode and scenario.
+    /// The filters start on the last recorded game, whose entry is scrolled into view and flashed
+    /// once. Replayable entries offer to start their setup again.
+    /// </summary>
+    private void OpenHighScores()
+    {
+        // Only one table exists at a time; the validity check covers a window already freed.
+        if (_highScoresPanel is not null && IsInstanceValid(_highScoresPanel))
+            _highScoresPanel.QueueFree();
+
+        var window = new Window
+        {
+            Title = GameLocalization.Text("MAIN_HIGH_SCORES"),
+            Size = new Vector2I(1120, 720),
+            MinSize = new Vector2I(860, 520),
+            Transient = true,
+            Exclusive = true
+        };
+        _highScoresPanel = window;
+        AddChild(window);
+
+        var panel = new PanelContainer();
+        panel.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
+        panel.AddThemeStyleboxOverride("panel", GameTheme.Panel(GameTheme.Background, GameTheme.BorderStrong, 7, 1));
+        window.AddChild(panel);
+        var margin = new MarginContainer();
+        foreach (string side in new[] { "margin_left", "margin_top", "margin_right", "margin_bottom" })
+            margin.AddThemeConstantOverride(side, 16);
+        panel.AddChild(margin);
+        var content = new VBoxContainer();
+        content.AddThemeConstantOverride("separation", 10);
+        margin.AddChild(content);
+
+        var heading = new Label { Text = GameLocalization.Text("MAIN_HIGH_SCORES") };
+        GameTheme.ApplyDisplayFont(heading, 24, true);
+        heading.AddThemeColorOverride("font_color", GameTheme.BrassBright);
+        content.AddChild(heading);
+
+        // Index 0 of both filters is null, meaning "all". The known modes come first in a fixed
+        // order; any other mode found in the history follows by name.
+        string[] knownModes = { "Sandbox", "Scenario", "Campaign", "Iron Road", "Game of the Day", "Multiplayer" };
+        var modeValues = new List<string?> { null };
+        modeValues.AddRange(knownModes.Where(mode =>
+            _scoreHistory.Scores.Any(score => string.Equals(score.Mode, mode, StringComparison.OrdinalIgnoreCase))));
+        modeValues.AddRange(_scoreHistory.Scores
+            .Select(score => score.Mode)
+            .Where(mode => !string.IsNullOrWhiteSpace(mode) && !knownModes.Contains(mode, StringComparer.OrdinalIgnoreCase))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .OrderBy(mode => mode, StringComparer.OrdinalIgnoreCase));
+        var modeSelect = new OptionButton { CustomMinimumSize = new Vector2(220, 34) };
+        foreach (string? mode in modeValues)
+            modeSelect.AddItem(mode is null ? "All game modes" : GameLocalization.DomainText(mode));
+        GameTheme.ApplyButton(modeSelect);
+        int preferredMode = modeValues.FindIndex(mode =>
+            string.Equals(mode, _preferredScoreModeFilter, StringComparison.OrdinalIgnoreCase));
+        modeSelect.Select(Math.Max(0, preferredMode));
+
+        var scenarioValues = new List<string?>();
+        var scenarioSelect = new OptionButton { CustomMinimumSize = new Vector2(320, 34) };
+        GameTheme.ApplyButton(scenarioSelect);
+
+        var filters = new HBoxContainer();
+        filters.AddThemeConstantOverride("separation", 10);
+        filters.AddChild(modeSelect);
+        filters.AddChild(scenarioSelect);
+        content.AddChild(filters);
+
+        var tabs = new TabContainer
+        {
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill
+        };
+        content.AddChild(tabs);
+
+        string? SelectedMode() => modeValues[Math.Clamp(modeSelect.Selected, 0, modeValues.Count - 1)];
+        string? SelectedScenario() => scenarioValues.Count == 0
+            ? null
+            : scenarioValues[Math.Clamp(scenarioSelect.Selected, 0, scenarioValues.Count - 1)];
+
+        void RefreshScenarioOptions(string? preferredScenario)
+        {
+            scenarioSelect.Clear();
+            scenarioValues.Clear();
+            scenarioValues.Add(null);
+            string? mode = SelectedMode();
+            // Iron Road runs are pooled across scenarios, so the scenario filter stays on "all".
+            if (string.Equals(mode, "Iron Road", StringComparison.OrdinalIgnoreCase))
+            {
+                scenarioSelect.AddItem("All Iron Road runs");
+                scenarioSelect.Disabled = true;
+                scenarioSelect.Select(0);
+                return;
+            }
+
+            scenarioSelect.Disabled = false;
+            scenarioValues.AddRange(_scoreHistory.FilterScores(mode: mode)
+                .Select(score => score.Scenario)
+                .Where(scenario => !string.IsNullOrWhiteSpace(scenario))
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .OrderBy(scenario => scenario, StringComparer.OrdinalIgnoreCase));
+            scenarioSelect.AddItem("All games and scenarios");
+            foreach (string? scenario in scenarioValues.Skip(1))
+                scenarioSelect.AddItem(GameLocalization.DomainText(scenario));
+            int preferredIndex = scenarioValues.FindIndex(scenario =>
+                string.Equals(scenario, preferredScenario, StringComparison.OrdinalIgnoreCase));
+            scenarioSelect.Select(Math.Max(0, preferredIndex));
+        }
+
+        // The newly recorded entry is flashed only on the first build; later filter changes just
+        // scroll it into view.
+        bool revealAnimationPending = true;
+        Control? globalTab = null;
+
+        void RefreshTabs()
+        {
+            int currentTab = Math.Max(0, tabs.CurrentTab);
+            foreach (Node child in tabs.GetChildren())
+            {
+                tabs.RemoveChild(child);
+                child.QueueFree();
+            }
+
+            string? mode = SelectedMode();
+            string? scenario = SelectedScenario();
+            tabs.AddChild(BuildLocalScoresTab(ActiveProfileName, mode, scenario, revealAnimationPending));
+            tabs.SetTabTitle(0, GameLocalization.DomainText(ActiveProfileName));
+            tabs.AddChild(BuildLocalScoresTab(null, mode, scenario, revealAnimationPending));
+            tabs.SetTabTitle(1, "All Profiles");
+            globalTab = BuildGlobalScoresTab(mode, scenario);
+            tabs.AddChild(globalTab);
+            tabs.SetTabTitle(2, "Global");
+            tabs.CurrentTab = Math.Clamp(currentTab, 0, tabs.GetTabCount() - 1);
+            revealAnimationPending = false;
+        }
+
+        // Steam answers arrive later; the global tab alone is rebuilt when they do, in place, so
+        // the tab order and selection stay as they are.
+        void RefreshGlobalTab()
+        {
+            if (!IsInstanceValid(window) || globalTab is null || !IsInstanceValid(globalTab))
+                return;
+            int index = globalTab.GetIndex();
+            int currentTab = tabs.CurrentTab;
+            tabs.RemoveChild(globalTab);
+            globalTab.QueueFree();
+            globalTab = BuildGlobalScoresTab(SelectedMode(), SelectedScenario());
+            tabs.AddChild(globalTab);
+            tabs.MoveChild(globalTab, index);
+            tabs.SetTabTitle(index, "Global");
+            tabs.CurrentTab = currentTab;
+        }
+
+        modeSelect.ItemSelected += _ =>
+        {
+            RefreshScenarioOptions(null);
+            RefreshTabs();
+        };
+        scenarioSelect.ItemSelected += _ => RefreshTabs();
+        RefreshScenarioOptions(_preferredScoreScenarioFilter);
+        RefreshTabs();
+
+        _steamPlatform.Changed += RefreshGlobalTab;
+        // The handler is detached when the window leaves the tree, so a closed table is not kept
+        // alive by the Steam service.
+        window.TreeExiting += () => _steamPlatform.Changed -= RefreshGlobalTab;
+
+        var actions = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.End };
+        content.AddChild(actions);
+        var closeButton = new Button { Text = GameLocalization.Text("Close"), CustomMinimumSize = new Vector2(110, 36) };
+        GameTheme.ApplyButton(closeButton);
+        actions.AddChild(closeButton);
+
+        void Close()
+        {
+            if (IsInstanceValid(window))
+                window.QueueFree();
+            if (_highScoresPanel == window)
+                _highScoresPanel = null;
+        }
+
+        closeButton.Pressed += Close;
+        window.CloseRequested += Close;
+        window.PopupCentered();
+    }
+
+    /// <summary>
+    /// One local table, best score first: the given profile's scores, or every profile's when
+    /// profileName is null, within the mode and scenario filters. The entry of the game just
+    /// recorded is highlighted and scrolled into view.
+    /// </summary>
+    private Control BuildLocalScoresTab(string? profileName, string? mode, string? scenario, bool animateNewEntry)
+    {
+        var scroll = new ScrollContainer
+        {
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
+            HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled
+        };
+        var scores = _scoreHistory.FilterScores(profileName, mode, scenario)
+            .OrderByDescending(score => score.Score)
+            .ThenBy(score => score.CompletedUtc)
+            .ToList();
+        if (scores.Count == 0)
+        {
+            var empty = new Label
+            {
+                Text = "No scores recorded yet for this selection.",
+                HorizontalAlignment = HorizontalAlignment.Center,
+                SizeFlagsHorizontal = Control.SizeFlags.ExpandFill
+            };
+            GameTheme.ApplyLabel(empty, true, 13);
+            scroll.AddChild(empty);
+            return scroll;
+        }
+
+        var grid = new GridContainer { Columns = 10, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+        grid.AddThemeConstantOverride("h_separation", 14);
+        grid.AddThemeConstantOverride("v_separation", 6);
+        scroll.AddChild(grid);
+        foreach (string title in new[] { "#", "Profile", "Mode", "Scenario", "Year", "Net worth", "Score", "Result", "Medal", "" })
+        {
+            var header = new Label { Text = title };
+            GameTheme.ApplyBodyFont(header, 11, true);
+            header.AddThemeColorOverride("font_color", GameTheme.Brass);
+            grid.AddChild(header);
+        }
+
+        var highlightedCells = new List<Control>();
+        for (int index = 0; index < scores.Count; index++)
+        {
+            GameScoreEntry score = scores[index];
+            bool highlighted = string.Equals(LocalLeaderboardEntryKey(score.Id), _newlyAchievedLeaderboardEntryKey, StringComparison.Ordinal);
+            var cells = new List<Control>();
+            Label AddCell(string text, bool expand = false)
+            {
+                var cell = new Label
+                {
+                    Text = text,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis,
+                    SizeFlagsHorizontal = expand ? Control.SizeFlags.ExpandFill : Control.SizeFlags.Fill
+                };
+                GameTheme.ApplyBodyFont(cell, 12, highlighted);
+                cell.AddThemeColorOverride("font_color", highlighted ? GameTheme.BrassBright : GameTheme.Text);
+                grid.AddChild(cell);
+                cells.Add(cell);
+                return cell;
+            }
+
+            AddCell((index + 1).ToString());
+            AddCell(GameLocalization.DomainText(ScoreDisplayName(score)));
+            AddCell(GameLocalization.DomainText(score.Mode));
+            AddCell(string.Equals(score.Mode, "Iron Road", StringComparison.OrdinalIgnoreCase)
+                ? $"Stage {score.IronRoadStage}"
+                : GameLocalization.DomainText(score.Scenario), expand: true);
+            AddCell(score.FinalYear.ToString());
+            AddCell(score.NetWorth.ToString("C0"));
+            AddCell(score.Score.ToString("N0"));
+            AddCell((score.Won ? "Won" : "Finished") + (score.Assisted ? " · assisted" : ""));
+            // The medal is judged again from the recorded performance and the scenario's
+            // thresholds; a score without both shows no medal.
+            var medal = score.MedalPerformance is not null && score.Replay?.Scenario is not null
+                ? ScenarioMedals.Evaluate(score.MedalPerformance, score.Replay.Scenario.Medals)
+                : ScenarioMedalTier.None;
+            var medalIcon = new TextureRect
+            {
+                Texture = GetMedalIcon(medal),
+                CustomMinimumSize = new Vector2(20, 20),
+                ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+                StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+                TooltipText = medal == ScenarioMedalTier.None ? "" : medal.ToString()
+            };
+            grid.AddChild(medalIcon);
+            cells.Add(medalIcon);
+            if (CanReplayScore(score))
+            {
+                var replayButton = new Button { Text = "Play again", TooltipText = "Start a fresh game with the setup behind this score." };
+                GameTheme.ApplyButton(replayButton);
+                replayButton.Pressed += () => ConfirmReplayScore(score);
+                grid.AddChild(replayButton);
+                cells.Add(replayButton);
+            }
+            else
+            {
+                grid.AddChild(new Control());
+            }
+
+            if (highlighted)
+                highlightedCells.AddRange(cells);
+        }
+
+        // Deferred until the rows have been laid out, as their positions are unknown before then.
+        if (highlightedCells.Count > 0)
+            Callable.From(() => RevealLeaderboardEntry(scroll, highlightedCells, animateNewEntry)).CallDeferred();
+        return scroll;
+    }
+
+    /// <summary>
+    /// The global Steam board for the filters. The board is taken from the best local score that
+    /// maps to one, so a selection this profile has never scored on has no board to show; the
+    /// platform loads one board at a time and the tab reads as loading until it is current.
+    /// </summary>
+    private Control BuildGlobalScoresTab(string? mode, string? scenario)
+    {
+        var column = new VBoxContainer
+        {
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill
+        };
+        column.AddThemeConstantOverride("separation", 8);
+        var status = new Label
+        {
+            AutowrapMode = TextServer.AutowrapMode.WordSmart,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill
+        };
+        GameTheme.ApplyLabel(status, true, 13);
+        column.AddChild(status);
+
+        GlobalLeaderboardDefinition? board = null;
+        bool hasBoard = !string.IsNullOrWhiteSpace(mode) && _scoreHistory.FilterScores(mode: mode, scenario: scenario)
+            .OrderByDescending(score => score.Score)
+            .Any(score => GlobalLeaderboardCatalog.TryGetBoard(score, out board));
+        if (!hasBoard || board is null)
+        {
+            status.Text = string.IsNullOrWhiteSpace(mode)
+                ? "Choose a game mode to see its global leaderboard."
+                : "There is no global leaderboard for this selection yet.";
+            return column;
+        }
+
+        if (!CanUseSteamLeaderboards)
+        {
+            status.Text = GameLocalization.Text("STEAM_GLOBAL_UNAVAILABLE");
+            return column;
+        }
+
+        bool isCurrent = string.Equals(_steamPlatform.CurrentLeaderboardName, board.Name, StringComparison.Ordinal);
+        if (!isCurrent)
+        {
+            // The best local score for the board is queued first, so the loaded board includes it.
+            QueueBestSteamScoreForBoard(board);
+            _steamPlatform.LoadLeaderboard(board);
+        }
+
+        var state = _steamPlatform.GetLeaderboardLoadState(board.Name);
+        if (!isCurrent
+            || state is SteamLeaderboardLoadState.None or SteamLeaderboardLoadState.Queued
+                or SteamLeaderboardLoadState.Finding or SteamLeaderboardLoadState.Downloading)
+        {
+            status.Text = GameLocalization.Text("STEAM_GLOBAL_LOADING");
+            return column;
+        }
+
+        if (state is SteamLeaderboardLoadState.Missing or SteamLeaderboardLoadState.Failed)
+        {
+            status.Text = GameLocalization.Text("STEAM_GLOBAL_UNAVAILABLE");
+            return column;
+        }
+
+        if (_steamPlatform.Entries.Count == 0)
+        {
+            status.Text = GameLocalization.Text("STEAM_GLOBAL_NO_ENTRIES");
+            return column;
+        }
+
+        status.Visible = false;
+        var scroll = new ScrollContainer
+        {
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
+            HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled
+        };
+        column.AddChild(scroll);
+        var grid = new GridContainer { Columns = 3, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+        grid.AddThemeConstantOverride("h_separation", 18);
+        grid.AddThemeConstantOverride("v_separation", 6);
+        scroll.AddChild(grid);
+        foreach (string title in new[] { "Rank", "Player", "Score" })
+        {
+            var header = new Label { Text = title };
+            GameTheme.ApplyBodyFont(header, 11, true);
+            header.AddThemeColorOverride("font_color", GameTheme.Brass);
+            grid.AddChild(header);
+        }
+
+        var ownCells = new List<Control>();
+        foreach (SteamLeaderboardEntry entry in _steamPlatform.Entries.OrderBy(entry => entry.GlobalRank))
+        {
+            // The local player's own row is picked out by Steam id.
+            bool own = entry.SteamId == _steamPlatform.SteamId;
+            foreach ((string text, bool expand) in new[] { (entry.GlobalRank.ToString(), false), (entry.PlayerName, true), (entry.Score.ToString("N0"), false) })
+            {
+                var cell = new Label
+                {
+                    Text = text,
+                    TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis,
+                    SizeFlagsHorizontal = expand ? Control.SizeFlags.ExpandFill : Control.SizeFlags.Fill
+                };
+                GameTheme.ApplyBodyFont(cell, 12, own);
+                cell.AddThemeColorOverride("font_color", own ? GameTheme.BrassBright : GameTheme.Text);
+                grid.AddChild(cell);
+                if (own)
+                    ownCells.Add(cell);
+            }
+        }
+
+        if (ownCells.Count > 0)
+            Callable.From(() => RevealLeaderboardEntry(scroll, ownCells, false)).CallDeferred();
+        return column;
     }
 
     private static string LocalLeaderboardEntryKey(Guid id)

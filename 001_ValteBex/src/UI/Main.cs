@@ -56,7 +56,7 @@ public partial class Main : Control
     private bool _quitScheduled;
     private double _secondsSinceUserActivity;
     private bool _isDemoMode;
-    private TrailerCaptureOptions _trailerCaptureOptions = TrailerCaptureOptions.Default;
+    private TrailerCaptureOptions? _trailerCaptureOptions;
     private double _trailerCaptureElapsed;
     private bool _trailerCaptureStarted;
     private bool _trailerScreenshotSaved;
@@ -283,7 +283,7 @@ public partial class Main : Control
     private SandboxAdvancedSetupPanel _sandboxAdvancedSetupPanel = null!;
     private SandboxMapConfigurationPanel _sandboxMapConfigurationPanel = null!;
     private SandboxMapSelectionPanel _sandboxMapSelectionPanel = null!;
-    private SandboxMapGenerationSettings _sandboxMapGenerationSettings = SandboxMapGenerationSettings.Default;
+    private SandboxMapGenerationSettings? _sandboxMapGenerationSettings;
     private string? _sandboxLoadedMapPath;
     private int _sandboxMapSettingsRevision;
     private Control _startSandboxAiBulkSettings = null!;
@@ -354,13 +354,13 @@ public partial class Main : Control
     private TrainBellScope _trainBellScope;
     private bool _multiplayerSpeedConflict;
     private double _localMultiplayerSpeedRequest = 1.0d;
-    private StartGameMode _selectedStartGameMode = StartGameMode.TutorialSandbox;
+    private StartGameMode _selectedStartGameMode = StartGameMode.Sandbox;
     private string? _selectedCampaignScenarioPath;
     private bool _selectedCampaignScenarioUnlocked;
     private ScrollContainer _startCampaignJourneyScroll = null!;
     private Control? _selectedCampaignJourneyCard;
-    private LegacyCompanyProfile _campaignProfile = LegacyCompanyProfile.Default;
-    private RogueliteCampaignRun _campaignRun = RogueliteCampaignRun.CreateNew();
+    private LegacyCompanyProfile? _campaignProfile;
+    private RogueliteCampaignRun? _campaignRun;
     private string? _selectedCampaignNodeId;
     private decimal _lastCampaignBanked;
     private bool _campaignNodeOutcomeRecorded;

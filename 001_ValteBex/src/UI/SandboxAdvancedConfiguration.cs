@@ -13,15 +13,15 @@ public sealed record SandboxAdvancedConfiguration(
     decimal MinimumCompanyTreasury)
 {
     /// <summary>
-    /// The default goal is HighestNetWorth, so its TargetAmount and Resource only matter once
+    /// The default goal is HighestNetWorthAtEndYear, so its TargetAmount and Resource only matter once
     /// another goal is picked.
     /// </summary>
     public static SandboxAdvancedConfiguration Default { get; } = new(
         StartingYear: 1820,
         EndYear: 1900,
-        VictoryType: ScenarioVictoryConditionType.HighestNetWorth,
+        VictoryType: ScenarioVictoryConditionType.HighestNetWorthAtEndYear,
         TargetAmount: 25_000m,
-        Resource: ResourceType.Passenger,
+        Resource: ResourceType.Passengers,
         MinimumCompanyTreasury: 1_000m);
 
     public bool EnableAuctions { get; init; } = true;
@@ -32,21 +32,21 @@ public sealed record SandboxAdvancedConfiguration(
 
     public ScenarioVictoryCondition CreateVictoryCondition()
     {
-        // Only HighestNetWorth has no target. Every other type copies TargetAmount and uses
+        // Only HighestNetWorthAtEndYear has no target. Every other type copies TargetAmount and uses
         // EndYear as its deadline. Resource and MinimumCompanyTreasury are set only for their own
         // type and stay null otherwise.
-        bool requiresOutcome = VictoryType != ScenarioVictoryConditionType.HighestNetWorth;
+        bool requiresOutcome = VictoryType != ScenarioVictoryConditionType.HighestNetWorthAtEndYear;
         var victory = new ScenarioVictoryCondition
         {
             Type = VictoryType,
             TargetAmount = requiresOutcome ? TargetAmount : null,
             TargetYear = requiresOutcome ? EndYear : null,
-            Resource = VictoryType == ScenarioVictoryConditionType.ResourceDelivery ? Resource : null,
-            MinimumCompanyTreasury = VictoryType == ScenarioVictoryConditionType.CompanyTreasuryCount
+            Resource = VictoryType == ScenarioVictoryConditionType.DeliverCargoByYear ? Resource : null,
+            MinimumCompanyTreasury = VictoryType == ScenarioVictoryConditionType.OwnCompanies
                 ? MinimumCompanyTreasury
-                : null
+                : null,
+            Description = DescribeVictory()
         };
-        victory.Description = DescribeVictory();
         return victory;
     }
 
@@ -56,19 +56,19 @@ public sealed record SandboxAdvancedConfiguration(
     /// </summary>
     public string DescribeVictory() => VictoryType switch
     {
-        ScenarioVictoryConditionType.NetWorthTarget =>
+        ScenarioVictoryConditionType.ReachPlayerNetWorth =>
             $"First player to reach {TargetAmount.ToString("C0", CultureInfo.CurrentCulture)} net worth by the end of {EndYear} wins.",
-        ScenarioVictoryConditionType.CompanyValue =>
+        ScenarioVictoryConditionType.ReachCompanySharePrice =>
             $"First company to reach a {TargetAmount.ToString("C0", CultureInfo.CurrentCulture)} share price by the end of {EndYear} wins.",
-        ScenarioVictoryConditionType.ResourceDelivery =>
+        ScenarioVictoryConditionType.DeliverCargoByYear =>
             $"First to deliver {TargetAmount:N0} units of {Resource.ToString().ToLowerInvariant()} by the end of {EndYear} wins.",
-        ScenarioVictoryConditionType.ContractCount =>
+        ScenarioVictoryConditionType.CompleteContracts =>
             $"First to complete {TargetAmount:N0} public or private contracts by the end of {EndYear} wins.",
-        ScenarioVictoryConditionType.OperatingRevenue =>
+        ScenarioVictoryConditionType.ReachCompanyRevenue =>
             $"First company to earn {TargetAmount.ToString("C0", CultureInfo.CurrentCulture)} operating revenue by the end of {EndYear} wins.",
-        ScenarioVictoryConditionType.ServedCityCount =>
+        ScenarioVictoryConditionType.ServiceCities =>
             $"First player to serve {TargetAmount:N0} cities with active rail services by the end of {EndYear} wins.",
-        ScenarioVictoryConditionType.CompanyTreasuryCount =>
+        ScenarioVictoryConditionType.OwnCompanies =>
             $"First player to preside over {TargetAmount:N0} companies with at least {MinimumCompanyTreasury.ToString("C0", CultureInfo.CurrentCulture)} treasury each wins.",
         _ => $"Highest player net worth at the end of {EndYear} wins."
     };

@@ -96,13 +96,13 @@ public partial class SandboxAdvancedSetupPanel : Window
         AddField(fields, "MAIN_END_YEAR", _endYear);
 
         _victory = new OptionButton { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        AddVictory("MAIN_VICTORY_HIGHEST_NET_WORTH", ScenarioVictoryConditionType.HighestNetWorthAtEnd);
-        AddVictory("MAIN_VICTORY_REACH_NET_WORTH", ScenarioVictoryConditionType.ReachNetWorth);
-        AddVictory("MAIN_VICTORY_REACH_SHARE_PRICE", ScenarioVictoryConditionType.ReachSharePrice);
-        AddVictory("MAIN_VICTORY_DELIVER_CARGO", ScenarioVictoryConditionType.DeliverCargo);
+        AddVictory("MAIN_VICTORY_HIGHEST_NET_WORTH", ScenarioVictoryConditionType.HighestNetWorthAtEndYear);
+        AddVictory("MAIN_VICTORY_REACH_NET_WORTH", ScenarioVictoryConditionType.ReachPlayerNetWorth);
+        AddVictory("MAIN_VICTORY_REACH_SHARE_PRICE", ScenarioVictoryConditionType.ReachCompanySharePrice);
+        AddVictory("MAIN_VICTORY_DELIVER_CARGO", ScenarioVictoryConditionType.DeliverCargoByYear);
         AddVictory("MAIN_VICTORY_COMPLETE_CONTRACTS", ScenarioVictoryConditionType.CompleteContracts);
-        AddVictory("MAIN_VICTORY_REACH_REVENUE", ScenarioVictoryConditionType.ReachRevenue);
-        AddVictory("MAIN_VICTORY_SERVICE_CITIES", ScenarioVictoryConditionType.ServeCities);
+        AddVictory("MAIN_VICTORY_REACH_REVENUE", ScenarioVictoryConditionType.ReachCompanyRevenue);
+        AddVictory("MAIN_VICTORY_SERVICE_CITIES", ScenarioVictoryConditionType.ServiceCities);
         AddVictory("MAIN_VICTORY_OWN_COMPANIES", ScenarioVictoryConditionType.OwnCompanies);
         GameTheme.ApplyButton(_victory);
         AddField(fields, "MAIN_VICTORY_CONDITION", _victory);
@@ -254,13 +254,13 @@ public partial class SandboxAdvancedSetupPanel : Window
         // then read an item id from an invalid index.
         if (_updating || _victory.Selected < 0) return;
         var victory = SelectedVictoryType;
-        _targetField.Visible = victory != ScenarioVictoryConditionType.HighestNetWorthAtEnd;
-        _cargoField.Visible = victory == ScenarioVictoryConditionType.DeliverCargo;
+        _targetField.Visible = victory != ScenarioVictoryConditionType.HighestNetWorthAtEndYear;
+        _cargoField.Visible = victory == ScenarioVictoryConditionType.DeliverCargoByYear;
         _minimumTreasuryField.Visible = victory == ScenarioVictoryConditionType.OwnCompanies;
         // The target's step depends on the victory type: 500 for net worth and revenue, 10 for
         // share price, 1 otherwise. SpinBox is rounded, so typed values snap to whole numbers
         // within this step.
-        _target.Step = victory == ScenarioVictoryConditionType.ReachNetWorth || victory == ScenarioVictoryConditionType.ReachRevenue ? 500 : victory == ScenarioVictoryConditionType.ReachSharePrice ? 10 : 1;
+        _target.Step = victory == ScenarioVictoryConditionType.ReachPlayerNetWorth || victory == ScenarioVictoryConditionType.ReachCompanyRevenue ? 500 : victory == ScenarioVictoryConditionType.ReachCompanySharePrice ? 10 : 1;
         // The end year must be strictly after the start; equal years count as invalid. The end
         // spin's own minimum of 1821 only covers the lowest start year, so this check is still
         // needed once the start is raised.
@@ -277,12 +277,12 @@ public partial class SandboxAdvancedSetupPanel : Window
     {
         int target = type switch
         {
-            ScenarioVictoryConditionType.ReachNetWorth => 25000,
-            ScenarioVictoryConditionType.ReachSharePrice => 250,
-            ScenarioVictoryConditionType.DeliverCargo => 50,
+            ScenarioVictoryConditionType.ReachPlayerNetWorth => 25000,
+            ScenarioVictoryConditionType.ReachCompanySharePrice => 250,
+            ScenarioVictoryConditionType.DeliverCargoByYear => 50,
             ScenarioVictoryConditionType.CompleteContracts => ScenarioVictoryTargets.RecommendedContractTarget((int)_startingYear.Value, (int)_endYear.Value),
-            ScenarioVictoryConditionType.ReachRevenue => 15000,
-            ScenarioVictoryConditionType.ServeCities => 10,
+            ScenarioVictoryConditionType.ReachCompanyRevenue => 15000,
+            ScenarioVictoryConditionType.ServiceCities => 10,
             ScenarioVictoryConditionType.OwnCompanies => 2,
             _ => 25000
         };
