@@ -7,6 +7,7 @@ using ValteBex.Scores;
 using ValteBex.World;
 using ValteBex.Auctions;
 using ValteBex.Saving;
+using ValteBex.Scenarios;
 using System;
 using System.IO;
 using System.Linq;
@@ -120,8 +121,8 @@ public override void _Ready()
             // The UI scale is applied before the window mode and size so the first layout already
             // uses the saved scale.
             window.ContentScaleFactor = _windowPreference.UiScale;
-            // persist is false because this only restores a saved mode; writing it back at startup
-            // would be redundant.
+            // savePreference is false because this only restores a saved mode; writing it back at
+            // startup would be redundant.
             ApplyWindowMode(_windowPreference.Mode, false);
             if (_windowPreference.Mode == MainWindowMode.Windowed)
             {
