@@ -11,7 +11,6 @@ using ValteBex.World;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PlayerColors = ValteBex.Economy.PlayerColors;
 
 namespace ValteBex.UI;
 
@@ -20,27 +19,27 @@ public partial class Main
     private static string FormatModifierKind(LegacyModifierKind kind) => kind switch
     {
         LegacyModifierKind.PassengerRevenue => "Passenger revenue",
-        LegacyModifierKind.FreightRevenue => "All freight revenue",
+        LegacyModifierKind.CargoRevenue => "All freight revenue",
         LegacyModifierKind.GoodsRevenue => "Goods revenue",
         LegacyModifierKind.CoalRevenue => "Coal revenue",
         LegacyModifierKind.OilRevenue => "Oil revenue",
         LegacyModifierKind.SteelRevenue => "Steel revenue",
         LegacyModifierKind.TrainSpeed => "Train speed",
         LegacyModifierKind.TrainMaintenance => "Train maintenance",
-        LegacyModifierKind.AdminCost => "Admin cost",
+        LegacyModifierKind.AdministrationCost => "Admin cost",
         LegacyModifierKind.WarehouseMaintenance => "Warehouse maintenance",
         LegacyModifierKind.WarehouseCapacity => "Warehouse capacity",
-        LegacyModifierKind.TrackCost => "Track cost",
+        LegacyModifierKind.TrackBuildCost => "Track cost",
         LegacyModifierKind.ContractReward => "Contract rewards",
-        LegacyModifierKind.TrackSpeed => "Track construction speed",
-        LegacyModifierKind.BridgeTunnelCost => "Bridge and tunnel cost",
+        LegacyModifierKind.TrackBuildSpeed => "Track construction speed",
+        LegacyModifierKind.CrossingBuildCost => "Bridge and tunnel cost",
         LegacyModifierKind.LoadingSpeed => "Loading speed",
         LegacyModifierKind.FreightCapacity => "Freight capacity",
         LegacyModifierKind.PassengerCapacity => "Passenger capacity",
-        LegacyModifierKind.HqPassengerDemand => "HQ passenger demand",
+        LegacyModifierKind.HeadquartersPassengerDemand => "HQ passenger demand",
         LegacyModifierKind.OperationsUpgradeCost => "Operations upgrade cost",
-        LegacyModifierKind.TrainCost => "Train purchase cost",
-        LegacyModifierKind.EarningsValuationPrestige => "Earnings valuation prestige",
+        LegacyModifierKind.TrainPurchaseCost => "Train purchase cost",
+        LegacyModifierKind.DividendPriceImpact => "Earnings valuation prestige",
         LegacyModifierKind.OperatingCost => "Operating costs",
         _ => kind.ToString()
     };
@@ -84,7 +83,7 @@ public partial class Main
         _messageLog.Clear();
         HideGameOverOverlay();
         _gameOverShown = false;
-        _leftDrawerHost.Close(animated: false);
+        _leftDrawerHost.Close(animate: false);
         ResetTransientGameUiState();
         // The clock starts paused at zero, while the last running speed is set to 1 so the first
         // resume plays at normal speed.
@@ -119,7 +118,7 @@ public partial class Main
         _openingCompanyAuctionWasActive = _simulation.State.OpeningCompanyAuction.IsActive;
         // Territory expansion is created only on randomized grid maps, and only when the rules
         // enable it or the mode is multiplayer. It reuses the map seed and city name style.
-        if (scenario?.Map?.Kind == ScenarioMapKind.RandomizedGrid &&
+        if (scenario?.Map?.Kind == ScenarioMapKind.Random &&
             (scenario.Rules.EnableTerritoryExpansion || string.Equals(_currentScoreMode, "Multiplayer", StringComparison.OrdinalIgnoreCase)))
         {
             _simulation.State.TerritoryExpansion = TerritoryExpansionService.Create(
@@ -172,7 +171,7 @@ public partial class Main
         _selectedPersistentItem = null;
         _trackBuildStart = null;
         _trackWorksEdgeIds.Clear();
-        _trackConstructionMode = TrackConstructionMode.Ground;
+        _trackConstructionMode = TrackConstructionMode.LayTrack;
         _mode = InteractionMode.Inspect;
         _servicePanelRefreshElapsed = 0;
         _lastServicePanelSignature = null;
@@ -246,7 +245,7 @@ public partial class Main
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
-        StyleBoxFlat headerStyle = GameTheme.Panel(GameTheme.Surface, GameTheme.BorderStrong, corner: 5);
+        StyleBoxFlat headerStyle = GameTheme.Panel(GameTheme.Surface, GameTheme.BorderStrong, radius: 5);
         headerStyle.ContentMarginLeft = 10;
         headerStyle.ContentMarginRight = 10;
         headerStyle.ContentMarginTop = 7;
@@ -302,7 +301,7 @@ public partial class Main
         StyleBoxFlat countPlaqueStyle = GameTheme.Panel(
             GameTheme.SurfaceRaised,
             new Color(GameTheme.Brass, 0.65f),
-            corner: 14);
+            radius: 14);
         countPlaqueStyle.ShadowSize = 0;
         countPlaque.AddThemeStyleboxOverride("panel", countPlaqueStyle);
         countPlaque.AddChild(_companiesHeaderCount);
@@ -340,7 +339,7 @@ public partial class Main
         StyleBoxFlat rivalPanelStyle = GameTheme.Panel(
             new Color(GameTheme.Surface, 0.72f),
             GameTheme.BorderStrong,
-            corner: 10);
+            radius: 10);
         rivalPanelStyle.ContentMarginLeft = 6;
         rivalPanelStyle.ContentMarginRight = 6;
         rivalPanelStyle.ContentMarginTop = 6;
@@ -464,6 +463,8 @@ public partial class Main
         _advisorButton.Visible = false;
 
         AddTopNavigationCard("History", "history_v3.png", OpenHistoryOverview);
+        // The news card reuses the history artwork.
+        AddTopNavigationCard("News", "history_v3.png", OpenNewsOverview);
         AddTopNavigationCard("Handbook", "handbook_v3.png", OpenRailwayHandbook).TooltipText =
             GameLocalization.Text("HUD_HANDBOOK_TOOLTIP");
         AddTopNavigationCard(
@@ -506,7 +507,7 @@ public partial class Main
         StyleBoxFlat toastStyle = GameTheme.Panel(
             new Color(GameTheme.SurfaceRaised, 0.96f),
             GameTheme.BrassBright,
-            corner: 7);
+            radius: 7);
         toastStyle.ContentMarginLeft = 18;
         toastStyle.ContentMarginRight = 18;
         _gameplayToast.AddThemeStyleboxOverride("panel", toastStyle);

@@ -121,8 +121,18 @@ public partial class Main : Control
             .Where(edge => _trackWorksEdgeIds.Contains(edge.Id)).ToList();
         // The selected edges are shown through the same route-preview layer used while laying
         // track.
-        _worldView3D.SetTrackRoutePreview(selected, null, true);
+        _worldView3D.SetTrackRoutePreview(selected, null, true, true);
         RefreshTrackWorksActionBar();
+    }
+
+    /// <summary>
+    /// Drops every selected segment and redraws the empty selection. The mode stays TrackWorks, so
+    /// further segments can be picked at once.
+    /// </summary>
+    private void ClearTrackWorksSelection()
+    {
+        _trackWorksEdgeIds.Clear();
+        UpdateTrackWorksPreview();
     }
 
     private void ShowTrackWorksActions()
@@ -196,9 +206,9 @@ public partial class Main : Control
         {
             try
             {
-                // The live selection set is passed in and cleared only after the command succeeds.
-                // On failure, the dialog closes and the hide handler clears it as a cancel.
-                ApplyGameCommand(new UpgradeTrackCommand(companyId, _trackWorksEdgeIds));
+                // A copy of the selection set is passed in; the set is cleared only after the command
+                // succeeds. On failure, the dialog closes and the hide handler clears it as a cancel.
+                ApplyGameCommand(new ModifyTrackCommand(companyId, _trackWorksEdgeIds.ToList(), false));
                 AddGameMessage($"Track upgrade queued for {singleTrackCount} segment(s).");
                 actionCommitted = true;
                 dialog.QueueFree();
@@ -215,7 +225,7 @@ public partial class Main : Control
         {
             try
             {
-                ApplyGameCommand(new RemoveTrackCommand(companyId, _trackWorksEdgeIds));
+                ApplyGameCommand(new ModifyTrackCommand(companyId, _trackWorksEdgeIds.ToList(), true));
                 AddGameMessage("Track removed. Affected services stop automatically at a safe route stop.");
                 actionCommitted = true;
                 dialog.QueueFree();

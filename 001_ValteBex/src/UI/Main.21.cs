@@ -6,6 +6,7 @@ using System.Linq;
 using Godot;
 using ValteBex.Commands;
 using ValteBex.Core;
+using ValteBex.Economy;
 using ValteBex.Localization;
 using ValteBex.Trains;
 using ValteBex.World;
@@ -21,7 +22,7 @@ public partial class Main
     {
         // Surveying is offered only in normal interaction mode, so a click during another mode
         // does not open the dialog over it.
-        if (_mode != InteractionMode.Normal) return;
+        if (_mode != InteractionMode.Inspect) return;
 
         Player? player = GetHumanPlayer();
         // Without a human player there is no payer for the fee, so nothing is shown.
@@ -34,7 +35,7 @@ public partial class Main
             // Single throws InvalidOperationException when no preview matches this slot or when
             // more than one does; either way no dialog is shown.
             preview = TerritoryExpansionService.GetPreviews(_simulation.State)
-                .Single(candidate => candidate.Slot.Column == territoryX && candidate.Slot.Row == territoryY);
+                .Single(candidate => candidate.Slot.X == territoryX && candidate.Slot.Y == territoryY);
         }
         catch (InvalidOperationException)
         {
@@ -183,10 +184,10 @@ public partial class Main
             progressPanel.Visible = true;
 
             ApplyGameCommand(new SurveyTerritoryCommand(player.Id, territoryX, territoryY));
-            // The command may be rejected, so the dialog closes only once the territory map
-            // reports the slot as owned; otherwise it stays open with both buttons disabled and
+            // The command may be rejected, so the dialog closes only once the slot is among the
+            // purchased territory slots; otherwise it stays open with both buttons disabled and
             // the progress panel showing.
-            if (_simulation.State.TerritoryMap.IsOwned(slot) && !dialog.IsQueuedForDeletion())
+            if (_simulation.State.TerritoryExpansion.PurchasedSlots.Contains(slot) && !dialog.IsQueuedForDeletion())
                 dialog.QueueFree();
         };
 

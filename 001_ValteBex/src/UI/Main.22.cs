@@ -324,11 +324,11 @@ var auctionDelta = timeScale > 0d || _simulation.State.ScenarioScriptProgress.Fo
 if (auctionDelta > 0d && AuctionHouseService.ShouldFastForward(_simulation.State))
 {
 // Fast-forward advances the auction house one simulated hour per step. It stops after at most 96
-// steps (four simulated days) per frame, or as soon as the session no longer waits on a company
-// bid or route choice. A paused auction house or a false ShouldFastForward also stops it.
+// steps (four simulated days) per frame, or as soon as the session is no longer live. A paused
+// auction house or a false ShouldFastForward also stops it.
 for (var attempt = 0;
 attempt < 96 &&
-_simulation.State.AuctionHouse.CurrentSession?.Status is AuctionSessionStatus.WaitingForCompanyBid or AuctionSessionStatus.WaitingForManualRouteChoice &&
+_simulation.State.AuctionHouse.CurrentSession?.Status is AuctionSessionStatus.Live &&
 !_simulation.State.AuctionHouse.IsPaused &&
 AuctionHouseService.ShouldFastForward(_simulation.State);
 attempt++)
@@ -401,7 +401,7 @@ _servicePanelRefreshElapsed = 0;
 _auctionPanelRefreshElapsed += delta;
 if (_auctionPanelRefreshElapsed >= 1d)
 {
-var screenplayWorldCameraOwnsTime = _trailerShotSetup?.Kind is TrailerWorldShotKind.ArrivalCamera or TrailerWorldShotKind.ImperialCityCameraTransit;
+var screenplayWorldCameraOwnsTime = _trailerShotSetup?.Kind is TrailerWorldShotKind.IndustryArrival;
 // Trailer shots that drive the world camera own the clock, so the exchange is not shown as paused
 // during them.
 _railwayExchangePanel.SetGamePaused(!screenplayWorldCameraOwnsTime && _timeScale <= 0d && !_simulation.State.ScenarioScriptProgress.ForceGamePaused);
@@ -491,11 +491,11 @@ var displayedSecond = Math.Max(0, (int)Math.Ceiling(auction.SecondsRemaining));
 if (!_openingAuctionAudioInitialized)
 {
 _openingAuctionAudioInitialized = true;
-if (auction.Phase == OpeningAuctionPhase.BlindBid &&
+if (auction.Phase == OpeningAuctionPhase.DutchAuction &&
 auction.CurrentCompany is { } loadedOpeningCompany &&
 _simulation.State.World.Cities.FirstOrDefault(city => city.Id == loadedOpeningCompany.HeadquartersCityId) is { } loadedHeadquartersCity)
 {
-SelectCityOnMap(loadedHeadquartersCity.Id);
+SelectCityOnMap(loadedHeadquartersCity.Id, animated: false);
         _worldView3D.BeginAuctionOrbit(loadedHeadquartersCity.Location);
 }
 _previousOpeningAuctionPhase = auction.Phase;
@@ -506,34 +506,34 @@ return;
 }
 var companyChanged = auction.Phase != _previousOpeningAuctionPhase ||
 auction.CurrentCompanyId != _previousOpeningAuctionCompanyId;
-if (companyChanged && auction.Phase == OpeningAuctionPhase.BlindBid &&
+if (companyChanged && auction.Phase == OpeningAuctionPhase.DutchAuction &&
 auction.CurrentCompany is { } newOpeningCompany &&
 _simulation.State.World.Cities.FirstOrDefault(city => city.Id == newOpeningCompany.HeadquartersCityId) is { } newHeadquartersCity)
 {
-    SelectCityOnMap(newHeadquartersCity.Id);
+    SelectCityOnMap(newHeadquartersCity.Id, animated: false);
     _worldView3D.BeginAuctionOrbit(newHeadquartersCity.Location);
 }
 else if (companyChanged &&
-auction.Phase is not OpeningAuctionPhase.BlindBid and not OpeningAuctionPhase.BlindBidReveal and not OpeningAuctionPhase.BidResolution)
+auction.Phase is not OpeningAuctionPhase.DutchAuction and not OpeningAuctionPhase.ResolvingPurchase and not OpeningAuctionPhase.FinalBid)
 {
 _worldView3D.EndAuctionOrbit();
 }
 // Only one sound plays per frame. The hammer takes priority over a price drop or a tick.
-if (companyChanged && auction.Phase == OpeningAuctionPhase.Sold &&
-auction.CurrentCompany?.Status == OpeningCompanyStatus.Won)
+if (companyChanged && auction.Phase == OpeningAuctionPhase.Intermission &&
+auction.CurrentCompany?.Status == OpeningCompanyStatus.Sold)
 {
 _openingAuctionHammerPlayer.Play();
 }
-else if (!companyChanged && auction.Phase == OpeningAuctionPhase.BlindBid && auction.CurrentPrice < _previousOpeningAuctionPrice)
+else if (!companyChanged && auction.Phase == OpeningAuctionPhase.DutchAuction && auction.CurrentPrice < _previousOpeningAuctionPrice)
 {
 _openingAuctionPriceDropPlayer.Play();
 }
-else if (companyChanged && auction.Phase == OpeningAuctionPhase.LiveBidding)
+else if (companyChanged && auction.Phase == OpeningAuctionPhase.FinalBid)
 {
 _openingAuctionTickPlayer.Play();
 }
 else if (!companyChanged && displayedSecond < _previousOpeningAuctionSecond &&
-auction.Phase is OpeningAuctionPhase.LiveBidding or OpeningAuctionPhase.Sold or OpeningAuctionPhase.LotPause or OpeningAuctionPhase.LotTransition)
+auction.Phase is OpeningAuctionPhase.FinalBid or OpeningAuctionPhase.Intermission or OpeningAuctionPhase.LotPreview)
 {
 _openingAuctionTickPlayer.Play();
 }

@@ -206,9 +206,9 @@ public partial class Main : Control
         flags["train.draft_stops.2"] = _trainOverviewPanel is not null
             && _trainOverviewPanel.DraftStopCount >= 2;
         flags["construction.track"] = _mode == InteractionMode.LayTrack
-            && _trackConstructionMode.StructureMode() == TrackConstructionMode.Track;
+            && _trackConstructionMode.StructureMode() == TrackConstructionMode.LayTrack;
         flags["construction.tunnel"] = _mode == InteractionMode.LayTrack
-            && _trackConstructionMode.StructureMode() == TrackConstructionMode.Tunnel;
+            && _trackConstructionMode.StructureMode() == TrackConstructionMode.BuildTunnel;
         flags["construction.station"] = _mode == InteractionMode.BuildStation;
         flags["game.running"] = GetSimulationTimeScale() > 0;
         if (_shareTradingPanel?.OpenCompanyId is { } openCompanyId)
@@ -273,9 +273,10 @@ public partial class Main : Control
             foreach (var edge in _simulation.State.World.Edges.Where(edge => edge.A == current || edge.B == current))
             {
                 var next = edge.A == current ? edge.B : edge.A;
-                // The destination must also be passable. A city on a river hex is never viable.
+                // The destination must also be passable, and the step must not cross a river. A city
+                // beyond a river is never viable.
                 if (seen.Contains(next) || !_simulation.State.World.Hexes.TryGetValue(next, out var hex) || !hex.IsPlayable
-                    || hex.Terrain is TerrainType.Mountain or TerrainType.Canyon or TerrainType.River)
+                    || hex.Terrain is TerrainType.Mountains || edge.HasRiver)
                 {
                     continue;
                 }

@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using ValteBex.Campaign;
+using ValteBex.Commands;
 using ValteBex.Core;
 using ValteBex.Diagnostics;
 using ValteBex.Economy;
@@ -37,7 +38,7 @@ public partial class Main
         if (train is null || company is null) return;
         // Quantities are summed per load type across carriages. For example, Goods carriages
         // holding 12 and 8.5 show as "Goods 20.5", with at most one decimal place.
-        var cargoSummary = train.LoadsByCarriageId.Values.Where(load => load.HasLoad).GroupBy(load => load.LoadType)
+        var cargoSummary = train.LoadsByCarriageId.Values.Where(load => !load.IsEmpty).GroupBy(load => load.LoadType!.Value)
             .Select(group => $"{FormatCargoWarningLoadType(group.Key)} {group.Sum(load => load.Quantity):0.#}")
             .ToList();
         // Fallback for when no carriage reports a load, so the line is never blank.
@@ -146,7 +147,7 @@ public partial class Main
             if (closed) return;
             PlaytestLog.RecordNotification(_simulation.State, "cargo_buyer_warning", "cargo_warning_dialog", "opened_service_panel", new { train.Id, TrainName = train.Name, CompanyId = company.Id, ResumesNextStop = true }, null);
             CloseAndSuppressIfRequested();
-            OpenCompanyServices(company.Id);
+            OpenTrainService(train.Id);
         };
         stopButton.Pressed += LeaveStopped;
         continueButton.Pressed += () =>
@@ -154,9 +155,9 @@ public partial class Main
             if (closed) return;
             PlaytestLog.RecordNotification(_simulation.State, "cargo_buyer_warning", "cargo_warning_dialog", "continued_to_next_stop", new { train.Id, TrainName = train.Name, CompanyId = company.Id }, null);
             CloseAndSuppressIfRequested();
-            // The continue command is issued as the human player. The panel is refreshed right
-            // after so that it reflects the new run state.
-            AddRuntimeEvents(GameCommand.ContinueNoBuyerService(human.Id, train.Id));
+            // The continue command is issued for the train's company, which the human presides
+            // over. The panel is refreshed right after so that it reflects the new run state.
+            ApplyGameCommand(new ContinueTrainAfterCargoWarningCommand(company.Id, train.Id));
             Refresh();
         };
         // Closing the window with its close button counts as choosing to leave the train stopped.
@@ -173,7 +174,7 @@ public partial class Main
     /// </summary>
     private static string FormatCargoWarningLoadType(CarriageLoadType loadType) => loadType switch
     {
-        CarriageLoadType.Passengers => "Passengers",
+        CarriageLoadType.Passenger => "Passengers",
         CarriageLoadType.Goods => "Goods",
         CarriageLoadType.Products => "Products",
         _ => loadType.ToString()

@@ -336,10 +336,10 @@ namespace ValteBex.UI
                         ? (train.TrafficSpeedMultiplier <= 0.01f ? "Waiting for path" : "Traffic delay")
                         : train.RunState switch
                         {
-                            TrainRunState.ToStation => "Positioning",
-                            TrainRunState.Loading => "Loading",
-                            TrainRunState.InTransit => "Running",
-                            TrainRunState.Blocked => "Problem",
+                            TrainRunState.PositioningToRouteStart => "Positioning",
+                            TrainRunState.LoadingUnloading => "Loading",
+                            TrainRunState.Running => "Running",
+                            TrainRunState.Problem => "Problem",
                             _ => train.RunState.ToString()
                         };
         }
@@ -348,7 +348,7 @@ namespace ValteBex.UI
         {
             return train.HasCargoBuyerWarning
                 ? "Stopped - no cargo buyer"
-                : train.Status == TrainStatus.Idle
+                : train.Status == TrainStatus.Active
                     ? train.RunState.ToString()
                     : $"{train.RunState} | {train.Status}";
         }

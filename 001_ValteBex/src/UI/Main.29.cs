@@ -41,7 +41,7 @@ public partial class Main : Control
         var startMode = ResolveReturnStartMode();
         _gameStarted = false;
         _topNavigationBlind.SetGameplayAvailable(false);
-        ClearScenarioBriefingOverlay(refresh: false);
+        ClearScenarioBriefingOverlay();
         _multiplayerDropoutDialog?.QueueFree();
         _multiplayerDropoutDialog = null;
         _multiplayerLobbyNetwork?.Close();
@@ -69,12 +69,12 @@ public partial class Main : Control
         _scenarioGuidePanel?.DismissForMenu();
         if (_tutorialWindow != null && _tutorialWindow.Visible && _tutorialWindow.IsInsideTree())
             _tutorialWindow.Hide();
-        ClearTutorialGuidance(refreshPresentation: false);
+        ClearTutorialGuidance();
         DestroyOpeningCompanyAuctionPanel();
         // Time stops so the simulation does not advance behind the start screen.
         _timeScale = 0;
         _mode = InteractionMode.Inspect;
-        _trackConstructionMode = TrackConstructionMode.ConnectTwoStations;
+        _trackConstructionMode = TrackConstructionMode.LayTrack;
         _trackBuildStart = null;
         UpdateTrackLayingPresentation();
         _gameOverShown = false;
@@ -226,7 +226,7 @@ public partial class Main : Control
         {
             _selectedHexText.Text = "[b]Selected[/b]\n\nNone";
             _selectionPreview.SetHex(hex);
-            TargetRailcamLocation(hex.Coordinate, pitch: false);
+            TargetRailcamLocation(hex.Coordinate, revealDrawer: false);
             SetFindSelectionVisible(false);
             SetBuildWarehouseState(coordinate);
             SetStationActionState(coordinate);

@@ -286,7 +286,7 @@ public partial class Main : Control
                 var station = _simulation.State.Stations.FirstOrDefault(s => s.Id == stationId);
                 var owner2 = station is null
                     ? null
-                    : _simulation.State.Companies.FirstOrDefault(company => company.Id == station.CompanyId);
+                    : _simulation.State.Companies.FirstOrDefault(company => company.Id == station.OwnerCompanyId);
                 if (station is not null)
                 {
                     _selectionPreview.SetStation(station, owner2, hex, _simulation.State);
@@ -362,18 +362,13 @@ public partial class Main : Control
             city = null;
         }
 
-        // Operator precedence matters here: "&&" binds tighter than "or" patterns are combined
-        // with it, so the factories check applies only together with the LargeSettlement role. Any
-        // of the other listed roles sets showSiteLabel on its own, even with no visible factory.
+        // A settlement with at least one visible factory is shown as a site: its factories are
+        // listed instead of the city entry.
         var showSiteLabel = city is not null &&
-                            city.Role is EconomicRole.ColonialAdministrativeCapital
-                                or EconomicRole.ColonialInternalCenter
-                                or EconomicRole.ColonialSettlement
-                                or EconomicRole.Capital
-                                or EconomicRole.LargeSettlement &&
+                            city.Role is EconomicRole.City &&
                             factories.Count > 0;
 
-        var mines = factories.Where(factory => factory.Kind == FactoryKind.Mine).ToList();
+        var mines = factories.Where(factory => factory.Kind == FactoryKind.Producer).ToList();
         items.AddRange(mines.Select(factory => new HexSelectionItem(
             HexSelectionKind.Factory,
             factory.Id,
@@ -413,7 +408,7 @@ public partial class Main : Control
                 }));
 
         items.AddRange(factories
-            .Where(factory => factory.Kind != FactoryKind.Mine)
+            .Where(factory => factory.Kind != FactoryKind.Producer)
             .Select(factory =>
                 new HexSelectionItem(
                     HexSelectionKind.Factory,
@@ -514,8 +509,8 @@ public partial class Main : Control
         // Shows grain as level labels then rounded amounts, supply before demand, e.g. supply 12.4
         // and demand 30 show as "(12/30)" after the labels.
         var grainText =
-            $"{GetResourceLevelLabel(city.GetSupplyPool(ResourceType.Grain))}/{GetResourceLevelLabel(city.GetDemandPool(ResourceType.Grain))} " +
-            $"({city.GetSupplyPool(ResourceType.Grain):0}/{city.GetDemandPool(ResourceType.Grain):0})";
+            $"{GetResourceLevelLabel(city.GetSupplyPool(ResourceType.Goods))}/{GetResourceLevelLabel(city.GetDemandPool(ResourceType.Goods))} " +
+            $"({city.GetSupplyPool(ResourceType.Goods):0}/{city.GetDemandPool(ResourceType.Goods):0})";
 
         return GameLocalization.Format("SELECTION_CITY",
             GameLocalization.DomainText(city.Name),

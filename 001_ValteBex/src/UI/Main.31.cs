@@ -130,7 +130,7 @@ public partial class Main : Control
 
         // Positioning runs from its start location to the route's first stop. A city at that
         // location supplies the name, and any other spot shows the generic current-position text.
-        if (train.RunState == TrainRunState.Positioning &&
+        if (train.RunState == TrainRunState.PositioningToRouteStart &&
             TrainStateMachine.GetPositioningStartLocation(_simulation.State, train) is { } positioningStart)
         {
             var startName = _simulation.State.World.Cities
@@ -139,7 +139,7 @@ public partial class Main : Control
             return GameLocalization.DomainText(startName) + " -> " + GameLocalization.DomainText(route.Stops[0].Name);
         }
 
-        if (train.RunState != TrainRunState.Moving)
+        if (train.RunState != TrainRunState.Running)
         {
             // The index is clamped so an index beyond the stop list still names a real stop.
             var stopIndex = Math.Clamp(train.CurrentStopIndex, 0, route.Stops.Count - 1);
@@ -176,11 +176,11 @@ public partial class Main : Control
         }
 
         // Headquarters placement applies only when the company's headquarters city resolves.
-        // Otherwise positioning and AtStop trains fall through to the route-based cases below.
+        // Otherwise positioning and idle trains fall through to the route-based cases below.
         if (TryGetTrainHeadquarters(train, out var headquarters))
         {
             var routeStart = route.Stops[0].Location;
-            if (train.RunState == TrainRunState.Positioning)
+            if (train.RunState == TrainRunState.PositioningToRouteStart)
             {
                 var segment = TrainStateMachine.GetCurrentPositioningSegment(_simulation.State, train, route);
                 var from = segment?.From ?? headquarters.Location;
@@ -213,15 +213,15 @@ public partial class Main : Control
                 return progress < 0.5f ? from : to;
             }
 
-            // With a headquarters, an AtStop train is placed at the headquarters city and not at a
-            // route stop.
-            if (train.RunState == TrainRunState.AtStop)
+            // With a headquarters, an idle train, not yet positioning, is placed at the
+            // headquarters city and not at a route stop.
+            if (train.RunState == TrainRunState.Idle)
             {
                 return headquarters.Location;
             }
         }
 
-        if (train.RunState == TrainRunState.Moving && route.Legs.Count > 0)
+        if (train.RunState == TrainRunState.Running && route.Legs.Count > 0)
         {
             // The leg index is clamped so an out-of-range index still picks a real leg.
             var legIndex = Math.Clamp(train.CurrentLegIndex, 0, route.Legs.Count - 1);
@@ -345,15 +345,15 @@ public partial class Main : Control
             .Where(text => text != null)
             .Cast<string>()
             .ToList();
-        // A request without a cargo resource is shown as Food.
+        // A request without a cargo resource is shown as Goods.
         parts.AddRange(_simulation.State.Requests.Items
             .Where(request => request.Status == RailwayRequestStatus.Accepted &&
-                request.Kind == RailwayRequestKind.SpecialGoodsTransport &&
+                request.Kind == RailwayRequestKind.SpecialFreight &&
                 request.OnboardTrainId == train.Id)
-            .Select(request => GameLocalization.Format("TRAIN_SPECIAL_REQUEST_LOAD", request.Quantity, GameLocalization.ResourceName(request.CargoResource ?? ResourceType.Food))));
+            .Select(request => GameLocalization.Format("TRAIN_SPECIAL_REQUEST_LOAD", request.Quantity, GameLocalization.ResourceName(request.CargoResource ?? ResourceType.Goods))));
         parts.AddRange(_simulation.State.Requests.Items
             .Where(request => request.Status == RailwayRequestStatus.Accepted &&
-                request.Kind is RailwayRequestKind.PassengerCharter or RailwayRequestKind.PublicInterestJourney &&
+                request.Kind is RailwayRequestKind.VipExpress or RailwayRequestKind.ConnectLocations &&
                 request.OnboardTrainId == train.Id)
             .Select(request => GameLocalization.Format("TRAIN_SPECIAL_PASSENGER_LOAD", request.VipName ?? GameLocalization.Text("REQUEST_SPECIAL_PASSENGERS"))));
 
@@ -368,11 +368,10 @@ public partial class Main : Control
         return loadType switch
         {
             CarriageLoadType.Passenger => GameLocalization.Text(quantity == 1 ? "Passenger" : "Passengers"),
-            CarriageLoadType.Food => GameLocalization.ResourceName(ResourceType.Food),
-            CarriageLoadType.Timber => GameLocalization.ResourceName(ResourceType.Timber),
+            CarriageLoadType.Goods => GameLocalization.ResourceName(ResourceType.Goods),
             CarriageLoadType.Coal => GameLocalization.ResourceName(ResourceType.Coal),
-            CarriageLoadType.Iron => GameLocalization.ResourceName(ResourceType.Iron),
-            CarriageLoadType.ManufacturedGoods => GameLocalization.Text(quantity == 1 ? "Product" : "Products"),
+            CarriageLoadType.Steel => GameLocalization.ResourceName(ResourceType.Steel),
+            CarriageLoadType.Products => GameLocalization.Text(quantity == 1 ? "Product" : "Products"),
             _ => loadType.ToString()
         };
     }
@@ -413,7 +412,7 @@ public partial class Main : Control
 
     private static string FormatFactoryRecipe(Factory factory)
     {
-        return factory.Kind == FactoryKind.Manufactory
+        return factory.Kind == FactoryKind.Producer
             ? GameLocalization.Format("SELECTION_RECIPE_PRODUCES", GameLocalization.ResourceName(factory.OutputResource))
             : GameLocalization.Format("SELECTION_RECIPE_CONVERTS", GameLocalization.ResourceName(factory.PrimaryInput), GameLocalization.ResourceName(factory.SecondaryInput), GameLocalization.ResourceName(factory.OutputResource));
     }

@@ -196,8 +196,8 @@ namespace ValteBex.UI
             }
 
             AuctionSession? session = _simulation.State.AuctionHouse.CurrentSession;
-            bool live = session?.Status == AuctionSessionStatus.Open;
-            bool upcoming = session?.Status == AuctionSessionStatus.Pending;
+            bool live = session?.Status == AuctionSessionStatus.Live;
+            bool upcoming = session?.Status == AuctionSessionStatus.Upcoming;
             bool paused = live && _simulation.State.AuctionHouse.IsPaused;
             string navigationDestination = GameLocalization.Text("HUD_NAV_AUCTIONS");
             _topNavigationBlind.SetDestinationText(_auctionButton, navigationDestination);
@@ -209,7 +209,7 @@ namespace ValteBex.UI
             else
             {
                 // Here session is not null, because upcoming is true only when a session has
-                // Pending status.
+                // Upcoming status.
                 _auctionButton.TooltipText = upcoming
                     ? GameLocalization.Format("HUD_AUCTION_TOOLTIP_UPCOMING", session.Lots.Count)
                     : GameLocalization.Text("HUD_AUCTION_TOOLTIP_DEFAULT");
@@ -221,7 +221,7 @@ namespace ValteBex.UI
         private void TryAutoOpenLiveAuction(AuctionSession? session)
         {
             AuctionLot? currentLot = session?.CurrentLot;
-            if (currentLot == null || currentLot.Status != AuctionLotStatus.Active)
+            if (currentLot == null || currentLot.Status != AuctionLotStatus.Live)
                 return;
 
             // The lot id is recorded before the popup checks run. Each live lot gets one chance to
@@ -452,10 +452,10 @@ namespace ValteBex.UI
 
         private void QueueAuctionResultNotification(AuctionLotResult result)
         {
-            // Hot railway factory results skip both the notification setting and the ignore list.
+            // Prototype train results skip both the notification setting and the ignore list.
             // Every other kind is dropped when notifications are off or the human player ignores
             // the auction house.
-            bool alwaysShow = result.Kind == AuctionLotKind.HotRailwayFactory;
+            bool alwaysShow = result.Kind == AuctionLotKind.PrototypeTrain;
             Player? humanPlayer = GetHumanPlayer();
             bool ignored = humanPlayer != null && _simulation.State.AuctionHouse.IgnoredPlayerIds.Contains(humanPlayer.Id);
             if (!alwaysShow && (!_auctionResultNotificationsEnabled || ignored))
@@ -471,10 +471,10 @@ namespace ValteBex.UI
 
             if (!enabled)
             {
-                // Hot railway factory results are kept when notifications are switched off, in
+                // Prototype train results are kept when notifications are switched off, in
                 // their original order, because QueueAuctionResultNotification shows that kind
                 // even when notifications are disabled.
-                List<AuctionLotResult> alwaysShow = _pendingAuctionResultNotifications.Where(result => result.Kind == AuctionLotKind.HotRailwayFactory).ToList();
+                List<AuctionLotResult> alwaysShow = _pendingAuctionResultNotifications.Where(result => result.Kind == AuctionLotKind.PrototypeTrain).ToList();
                 _pendingAuctionResultNotifications.Clear();
                 foreach (AuctionLotResult result in alwaysShow)
                     _pendingAuctionResultNotifications.Enqueue(result);
@@ -493,14 +493,14 @@ namespace ValteBex.UI
 
             foreach (AuctionLot lot in session.Lots)
             {
-                if (lot.Status is not (AuctionLotStatus.Won or AuctionLotStatus.Passed))
+                if (lot.Status is not (AuctionLotStatus.Sold or AuctionLotStatus.Passed))
                     continue;
 
-                // A lot is reported when it moved from Active to Won or Passed since the previous
+                // A lot is reported when it moved from Live to Sold or Passed since the previous
                 // snapshot. A lot already settled in that snapshot is skipped, so each result is
                 // queued once.
                 bool settledFromLiveState = previousStatuses.TryGetValue(lot.Id, out AuctionLotStatus previousStatus)
-                    && previousStatus == AuctionLotStatus.Active;
+                    && previousStatus == AuctionLotStatus.Live;
                 // A lot that is absent from the previous snapshot is reported only while it is
                 // still the current lot in the pause before the next lot. This catches a lot that
                 // opened and settled between two snapshots without replaying old results.

@@ -39,7 +39,7 @@ public partial class Main : Control
         var playerWonLot = wonCompany?.PresidentId is { } presidentId &&
             playerCompany is not null &&
             presidentId == playerCompany.Id;
-        var passed = result.Status == AuctionLotStatus.Unsold;
+        var passed = result.Status == AuctionLotStatus.Passed;
         var lotKind = result.Kind switch
         {
             AuctionLotKind.Blueprint => GameLocalization.Text("AUCTION_POPUP_KIND_BLUEPRINT"),
@@ -48,7 +48,7 @@ public partial class Main : Control
                 ? GameLocalization.Format("AUCTION_POPUP_KIND_CARGO", result.CargoQuantity, GameLocalization.ResourceName(cargo))
                 : GameLocalization.Format("AUCTION_POPUP_KIND_CARGO", result.CargoQuantity, "-"),
             AuctionLotKind.GovernmentConcession => GameLocalization.Text("AUCTION_POPUP_KIND_GOVERNMENT_CONCESSION"),
-            AuctionLotKind.HaulageCommission => GameLocalization.Text("AUCTION_POPUP_KIND_HAULAGE_COMMISSION"),
+            AuctionLotKind.HaulageContract => GameLocalization.Text("AUCTION_POPUP_KIND_HAULAGE_COMMISSION"),
             AuctionLotKind.Receivership => GameLocalization.Text("AUCTION_POPUP_KIND_RECEIVERSHIP"),
             _ => GameLocalization.Text("AUCTION_POPUP_KIND_PROTOTYPE"),
         };
@@ -73,7 +73,7 @@ public partial class Main : Control
             AuctionLotKind.UsedTrain => GameLocalization.Text("AUCTION_POPUP_DELIVERY_USED_TRAIN"),
             AuctionLotKind.Cargo => FormatAuctionFreightDelivery(result),
             AuctionLotKind.GovernmentConcession => GameLocalization.Text("AUCTION_POPUP_DELIVERY_GOVERNMENT_CONCESSION"),
-            AuctionLotKind.HaulageCommission => GameLocalization.Text("AUCTION_POPUP_DELIVERY_HAULAGE_COMMISSION"),
+            AuctionLotKind.HaulageContract => GameLocalization.Text("AUCTION_POPUP_DELIVERY_HAULAGE_COMMISSION"),
             AuctionLotKind.Receivership => passed
                 ? GameLocalization.Text("AUCTION_POPUP_DELIVERY_RECEIVERSHIP_PASSED")
                 : GameLocalization.Text("AUCTION_POPUP_DELIVERY_RECEIVERSHIP"),
@@ -187,9 +187,10 @@ public partial class Main : Control
         showPopupsAgain.AddThemeColorOverride("font_color", GameTheme.MutedText);
         showPopupsAgain.AddThemeColorOverride("font_hover_color", GameTheme.Text);
         showPopupsAgain.AddThemeFontSizeOverride("font_size", 12);
-        showPopupsAgain.Toggled += enabled =>
+        // Ticking the box turns result pop-ups off; unticking it turns them back on.
+        showPopupsAgain.Toggled += dontShowAgain =>
         {
-            _simulation.State.ShowAuctionResultNotifications = enabled;
+            SetAuctionResultNotificationsEnabled(!dontShowAgain);
         };
 
         var ok = new Button
@@ -237,19 +238,13 @@ public partial class Main : Control
         ok.Pressed += CloseDialog;
         createRoute.Pressed += () =>
         {
-            // The dialog is closed before navigating, so the Auctions and Actions pages are not
-            // left behind an open pop-up.
-            UIConfirmationSound.Play(this, crisp: true);
+            // The dialog is closed before the train depot opens, so it is not left behind an open
+            // pop-up.
             CloseDialog();
-            _uiShellNavigation.EnsureVisible(_auctionPanel, "Auctions");
-            if (_uiNavigation.ActionsButton is not null)
-                _uiNavigation.SelectPrimaryPage(_uiNavigation.ActionsButton);
-            if (_actionsSectionButton is not null)
-                SelectActionsSection(_actionsSectionButton);
             // The awarded train id is read again here rather than assumed. The button is only
             // visible when it was non-null, but the lambda guards it anyway.
             if (result.AwardedTrainId is { } trainId)
-                ConfigureAuctionHaulageFromTrainButton(trainId);
+                BeginRouteForNewTrain(trainId);
         };
         dialog.CloseRequested += CloseDialog;
         AddChild(dialog);

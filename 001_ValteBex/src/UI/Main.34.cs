@@ -4,6 +4,7 @@ using System.Threading;
 using Godot;
 using ValteBex.Auctions;
 using ValteBex.Economy;
+using ValteBex.Map;
 
 namespace ValteBex.UI;
 
@@ -155,12 +156,12 @@ public partial class Main
             var canLayTrack = !company.IsInReceivership && humanPlayer is not null &&
                 company.PresidentId == humanPlayer.Id;
             var activeAuction = _simulation.State.AuctionHouse.CurrentSession;
-            // Only lots still Listed or Bidding count as an active receivership auction. With no
+            // Only lots still Upcoming or Live count as an active receivership auction. With no
             // current session the result is false.
             var hasActiveReceivershipAuction = activeAuction?.Lots.Any(lot =>
-                lot.Kind == AuctionLotKind.CompanyReceivership
+                lot.Kind == AuctionLotKind.Receivership
                 && lot.ReceivershipCompanyId == company.Id
-                && lot.Status is AuctionLotStatus.Listed or AuctionLotStatus.Bidding) == true;
+                && lot.Status is AuctionLotStatus.Upcoming or AuctionLotStatus.Live) == true;
             var isSelected = _selectedCompanyId == company.Id;
             TakeoverWarningIcon.TryGetWarning(_simulation.State, company, out var takeoverWarningMessage);
             card.SetCompany(
@@ -170,7 +171,7 @@ public partial class Main
                 canLayTrack,
                 _simulation.State.CalculateCompanyAdministrationCost(company),
                 _simulation.State.CountActiveServices(company.Id),
-                _mode != InteractionMode.Select && _selectedCompanyId == company.Id,
+                _mode != InteractionMode.Inspect && _selectedCompanyId == company.Id,
                 _trackConstructionMode,
                 _mode == InteractionMode.BuildStation ? StationConstructionModeId : _mode == InteractionMode.BuildWarehouse ? WarehouseConstructionModeId : 0,
                 _simulation.State.GetStationBuildCost(company),
@@ -304,11 +305,11 @@ public partial class Main
         var company = _simulation.State.Companies.FirstOrDefault(c => c.Id == companyId);
         var modeLabel = _trackConstructionMode switch
         {
-            Map.TrackConstructionMode.Tunnel => "Tunnel construction",
-            Map.TrackConstructionMode.Bridge => "Major bridge construction",
-            Map.TrackConstructionMode.DoubleTrack => "Double-track construction",
-            Map.TrackConstructionMode.DoubleTrackTunnel => "Double-track tunnel construction",
-            Map.TrackConstructionMode.DoubleTrackBridge => "Double-track bridge construction",
+            Map.TrackConstructionMode.BuildTunnel => "Tunnel construction",
+            Map.TrackConstructionMode.BuildBridge => "Major bridge construction",
+            Map.TrackConstructionMode.LayDoubleTrack => "Double-track construction",
+            Map.TrackConstructionMode.BuildDoubleTunnel => "Double-track tunnel construction",
+            Map.TrackConstructionMode.BuildDoubleBridge => "Double-track bridge construction",
             _ => "Lay track",
         };
         AddGameMessage($"{modeLabel} mode: {company?.Name ?? "selected company"}.");
@@ -441,8 +442,8 @@ public partial class Main
         // own cursor, and every other mode uses the plain track-laying cursor.
         var cursor = structureMode switch
         {
-            Map.TrackConstructionMode.Tunnel => _tunnelConstructionCursor ??= CreateTunnelConstructionCursor(),
-            Map.TrackConstructionMode.Bridge => _majorBridgeConstructionCursor ??= CreateMajorBridgeConstructionCursor(),
+            Map.TrackConstructionMode.BuildTunnel => _tunnelConstructionCursor ??= CreateTunnelConstructionCursor(),
+            Map.TrackConstructionMode.BuildBridge => _majorBridgeConstructionCursor ??= CreateMajorBridgeConstructionCursor(),
             _ => _trackLayingCursor ??= CreateTrackLayingCursor(),
         };
         Input.SetCustomMouseCursor(cursor, Input.CursorShape.Arrow, new Vector2(2, 1));

@@ -341,8 +341,7 @@ public partial class Main : Control
                 "rendered_view_not_proof_of_attention",
                 state.Companies.Select(company => ScenarioProductionRace.Progress(
                     state,
-                    company.Id,
-                    company.Gold)).ToArray(),
+                    company)).ToArray(),
                 "race_panel_progress");
         }
         if (dispatchLogOpen)
@@ -415,7 +414,7 @@ public partial class Main : Control
                         train.RunState,
                         loadWarning = train.LastLoadWarning,
                         lifetimeProfit = train.LifetimeProfit,
-                        unassigned = train.AssignedServiceId is null || train.RunState == TrainRunState.Inactive,
+                        unassigned = train.AssignedServiceId is null || train.RunState == TrainRunState.Idle,
                     },
                     "train-status:" + train.Id);
             }

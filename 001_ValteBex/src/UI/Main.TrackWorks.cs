@@ -50,6 +50,23 @@ public partial class Main
         _trackWorksActionBar.SetState(_gameStarted && _mode == InteractionMode.TrackWorks, _trackWorksEdgeIds.Count);
     }
 
+    private void RefreshMapRouteActionBar()
+    {
+        // Refreshing is skipped until the bar exists, and again after the bar has been freed.
+        if (_mapRouteActionBar is null || !GodotObject.IsInstanceValid(_mapRouteActionBar))
+        {
+            return;
+        }
+
+        // The bar is active only once the game has started and map-route mode is on. It follows
+        // the draft's stop count, whether an existing route is being edited, and a stop drag.
+        _mapRouteActionBar.SetState(
+            _gameStarted && _mode == InteractionMode.MapRoute,
+            _trainOverviewPanel?.DraftStopCount ?? 0,
+            _trainOverviewPanel?.IsMapRouteEditingExisting == true,
+            _mapRouteDraggedStopIndex is not null);
+    }
+
     private void CreateMapRouteActionBar(Control centerPanel)
     {
         var overlay = new Control
@@ -91,7 +108,7 @@ public partial class Main
         // Stops can be dragged only while an existing route is being edited. A new draft adds
         // stops by clicking.
         _worldView3D.SetRouteStopDraggingEnabled(_trainOverviewPanel.IsMapRouteEditingExisting);
-        _worldView3D.SetRouteDraftPreview(_trainOverviewPanel.MapRouteLocations);
+        _worldView3D.SetRouteDraftPreview(_trainOverviewPanel.MapRouteLocations, null, false, null);
         RefreshTrackWorksActionBar();
         RefreshMapRouteActionBar();
         UpdateTrackLayingCursor();
@@ -103,7 +120,7 @@ public partial class Main
     private void HideTransientPanelsForMapRouteDraft()
     {
         _topNavigationBlind?.Collapse(animated: true);
-        _leftDrawerHost?.Close(animated: true);
+        _leftDrawerHost?.Close(animate: true);
         _trainOverviewPanel?.Hide();
         _playerOverviewPanel?.Hide();
         _citiesOverviewPanel?.Hide();
@@ -281,7 +298,7 @@ public partial class Main
 
     private void RefreshMapRoutePreview()
     {
-        _worldView3D.SetRouteDraftPreview(_trainOverviewPanel.MapRouteLocations);
+        _worldView3D.SetRouteDraftPreview(_trainOverviewPanel.MapRouteLocations, null, false, null);
     }
 
     private void ShowMapRouteStopPicker(
@@ -453,7 +470,7 @@ public partial class Main
                 mouse.Pressed &&
                 mouse.ButtonIndex == MouseButton.Left)
             {
-                ShowPublicContracts();
+                OpenPublicContractsOverview();
             }
         };
         layout.AddChild(_contractTrackerTitle);
@@ -608,7 +625,7 @@ public partial class Main
     {
         if (key == InspectDrawerKey && !_selectionPreview.HasSelection)
         {
-            _leftDrawerHost.Close(InspectDrawerKey, animated: true);
+            _leftDrawerHost.Close(InspectDrawerKey, animate: true);
         }
     }
 
@@ -616,7 +633,7 @@ public partial class Main
     {
         if (!_selectionPreview.HasSelection && _leftDrawerHost.IsOpen(InspectDrawerKey))
         {
-            _leftDrawerHost.Close(InspectDrawerKey, animated: true);
+            _leftDrawerHost.Close(InspectDrawerKey, animate: true);
         }
     }
 

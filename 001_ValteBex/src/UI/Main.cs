@@ -56,16 +56,16 @@ public partial class Main : Control
     private bool _quitScheduled;
     private double _secondsSinceUserActivity;
     private bool _isDemoMode;
-    private TrailerCaptureOptions _trailerCaptureOptions = TrailerCaptureOptions.Default;
+    private TrailerCaptureOptions? _trailerCaptureOptions;
     private double _trailerCaptureElapsed;
     private bool _trailerCaptureStarted;
     private bool _trailerScreenshotSaved;
     private bool _trailerActionTriggered;
-    private TrailerWorldShotSetup _trailerShotSetup = TrailerWorldShotSetup.Default;
+    private TrailerWorldShotSetup? _trailerShotSetup;
     private uint _configuredDemoAppId;
     private Guid? _selectedCompanyId;
     private HexCoordinate? _trackBuildStart;
-    private TrackConstructionMode _trackConstructionMode = TrackConstructionMode.SingleTrack;
+    private TrackConstructionMode _trackConstructionMode = TrackConstructionMode.LayTrack;
     private TrackWorksActionBar _trackWorksActionBar = null!;
     private MapRouteActionBar _mapRouteActionBar = null!;
     private int? _mapRouteDraggedStopIndex;
@@ -105,7 +105,7 @@ public partial class Main : Control
     private SelectionCameraPanel _selectionCameraPanel = null!;
     private SlidingDrawerHost _leftDrawerHost = null!;
     private Control _railcamFloatingHost = null!;
-    private Control _railcamResizeGrip = null!;
+    private Label _railcamResizeGrip = null!;
     private bool _railcamFloating;
     private bool _railcamResizeDragging;
     private string? _dismissedRailcamTarget;
@@ -404,6 +404,11 @@ public partial class Main : Control
     private const string ContractsDrawerKey = "contracts";
     private const string MailDrawerKey = "mail";
     private const string DispatchDrawerKey = "dispatch";
+    /// <summary>
+    /// Facility ids of the company card's construction menu, beside the track construction modes.
+    /// </summary>
+    private const int StationConstructionModeId = 100;
+    private const int WarehouseConstructionModeId = 101;
     private WorldView3D _worldView3D = null!;
     private Control _world3DContainer = null!;
     private Button _nextExhibitionTrainButton = null!;
@@ -702,7 +707,7 @@ public partial class Main : Control
             preview.IsValid,
             company is not null && company.Treasury >= preview.TotalCost,
             _trackConstructionMode.BuildsDoubleTrack(),
-            _trackConstructionMode.StructureMode() == TrackStructureMode.TunnelCut,
+            _trackConstructionMode.StructureMode() == TrackConstructionMode.BuildTunnel,
             warning);
     }
 
@@ -717,7 +722,8 @@ public partial class Main : Control
             _worldView3D.SetRouteDraftPreview(
                 _trainOverviewPanel.MapRouteLocations,
                 null,
-                false);
+                false,
+                null);
         }
         else if (_mode == InteractionMode.TrackWorks)
         {

@@ -23,7 +23,7 @@ namespace ValteBex.UI
             // Stop keeps clicks on the bar from reaching the map below.
             MouseFilter = MouseFilterEnum.Stop;
             CustomMinimumSize = new Vector2(780, 64);
-            var style = GameTheme.Panel(new Color(0.045f, 0.055f, 0.065f, 0.97f), GameTheme.Brass, cornerRadius: 6, borderWidth: 1);
+            var style = GameTheme.Panel(new Color(0.045f, 0.055f, 0.065f, 0.97f), GameTheme.Brass, radius: 6, borderWidth: 1);
             style.ShadowColor = new Color(0, 0, 0, 0.72f);
             style.ShadowSize = 5;
             style.ShadowOffset = new Vector2(0, 2);

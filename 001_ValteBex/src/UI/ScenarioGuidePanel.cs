@@ -30,7 +30,7 @@ public partial class ScenarioGuidePanel : PanelContainer
  {
  Name = nameof(ScenarioGuidePanel); Visible = false; ZIndex = 90; MouseFilter = MouseFilterEnum.Pass;
  CustomMinimumSize = new(350,0); SetAnchorsPreset(LayoutPreset.TopLeft,false); OffsetLeft = 400; OffsetTop = 52; OffsetRight = 759;
- AddThemeStyleboxOverride("panel", GameTheme.Panel(color: new Color(0.095f, 0.105f, 0.105f, 0.97f), border: new("#B88A38"), radius: 7, borderWidth: 1));
+ AddThemeStyleboxOverride("panel", GameTheme.Panel(background: new Color(0.095f, 0.105f, 0.105f, 0.97f), border: new("#B88A38"), radius: 7, borderWidth: 1));
  var margin = new MarginContainer(); margin.AddThemeConstantOverride("margin_left",14); margin.AddThemeConstantOverride("margin_top",11); margin.AddThemeConstantOverride("margin_right",14); margin.AddThemeConstantOverride("margin_bottom",12); AddChild(margin);
  var outer = new VBoxContainer(); outer.AddThemeConstantOverride("separation",7); margin.AddChild(outer);
  var header = new HBoxContainer { MouseFilter = MouseFilterEnum.Stop, MouseDefaultCursorShape = CursorShape.Move, SizeFlagsHorizontal = SizeFlags.ExpandFill };
@@ -117,7 +117,7 @@ public partial class ScenarioGuidePanel : PanelContainer
   }
   else if(!string.IsNullOrWhiteSpace(script.CompletionText))
   {
-   string header=state.VictoryCondition.Type==ScenarioVictoryConditionType.TutorialScript?GameLocalization.Text("SCENARIO_TUTORIAL_COMPLETE"):GameLocalization.Text("SCENARIO_READY_TO_RUN");
+   string header=state.VictoryCondition.Type==ScenarioVictoryConditionType.TutorialCompletion?GameLocalization.Text("SCENARIO_TUTORIAL_COMPLETE"):GameLocalization.Text("SCENARIO_READY_TO_RUN");
    parts.Add("[font_size=17][color=#F0CB73][b]"+header+"[/b][/color][/font_size]"); parts.Add("[font_size=12][color=#B7C0BB]"+GameLocalization.DomainText(script.CompletionText)+"[/color][/font_size]");
   }
   // Deferred so the rich text relays out before its height is measured.

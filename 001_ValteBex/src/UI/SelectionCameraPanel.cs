@@ -231,6 +231,23 @@ public partial class SelectionCameraPanel : PanelContainer
         }
     }
 
+    public void ViewLocation(HexCoordinate location)
+    {
+        // A location replaces any followed train. Looking at the same hex again keeps the
+        // smoothing and pan, as FollowTrain does for the same train.
+        bool changedTarget = _trainId is not null || _location != location;
+        _trainId = null;
+        _location = location;
+        _serviceAvailable = false;
+        _emptyLabel.Visible = false;
+        SetTrainControlsEnabled(false);
+        if (changedTarget)
+        {
+            _panOffset = Vector3.Zero;
+            ResetCameraSmoothing();
+        }
+    }
+
     public void ClearTarget()
     {
         _trainId = null;

@@ -264,19 +264,19 @@ public partial class SelectionPreview : Control
         _detail = string.IsNullOrWhiteSpace(direction) ? loadSummary : direction;
         var lifecycle = TrainLifecycleService.GetEffectiveStatus(state, train);
         // Priority order: a missing cargo buyer wins over a traffic stop, which wins over the run
-        // state. The lifecycle status is added only when it is not Available.
+        // state. The lifecycle status is added only when it is not Active.
         _status = train.HasCargoBuyerWarning
             ? GameLocalization.Text("Stopped - no cargo buyer")
             : train.IsStoppedByTraffic
                 ? GameLocalization.Text("SELECTION_PREVIEW_WAITING_CLEAR_TRACK")
-                : lifecycle == TrainStatus.Available ? $"{train.RunState}" : $"{train.RunState} | {lifecycle}";
+                : lifecycle == TrainStatus.Active ? $"{train.RunState}" : $"{train.RunState} | {lifecycle}";
         _status = GameLocalization.DomainText(_status);
         _loadSummary = string.IsNullOrWhiteSpace(loadSummary) ? GameLocalization.Text("SELECTION_EMPTY") : loadSummary;
         var service = train.AssignedServiceId is { } assignedServiceId ? state.TrainServices.FirstOrDefault(candidate => candidate.Id == assignedServiceId) : null;
         var route = service is null ? null : state.TrainRoutes.FirstOrDefault(candidate => candidate.Id == service.TrainRouteId);
         // Route running speed is used only when a route was found and the train is moving. Every
         // other case uses the effective speed.
-        var speed = route is not null && train.RunState is TrainRunState.MovingLoaded or TrainRunState.MovingEmpty
+        var speed = route is not null && train.RunState is TrainRunState.Running
             ? TrainStateMachine.GetCurrentRunningSpeedKph(state, train, route)
             : TrainStateMachine.GetEffectiveSpeedKph(state, train);
         _revenue = train.IsStoppedByTraffic
@@ -284,23 +284,24 @@ public partial class SelectionPreview : Control
             : GameLocalization.Format("SELECTION_PREVIEW_TRAIN_SPEED", train.LifetimeRevenue, speed);
         _warning = GameLocalization.DomainText(train.LastLoadWarning ?? "");
         _isSpecialTrain = train.IsSpecialEdition;
-        // When the train type is unknown, the locomotive is drawn as Regional.
-        _locomotiveEra = trainType?.Era ?? TrainEra.Regional;
+        // When the train type is unknown, the locomotive is drawn as Standard.
+        _locomotiveEra = trainType?.Era ?? TrainEra.Standard;
         _accent = company is null ? GameTheme.RailBlue : GameTheme.CompanyColor(company.Color);
         // Every carriage that is not a passenger carriage counts toward cargo capacity.
         _passengerCapacity = train.Carriages.Where(carriage => carriage.Kind == CarriageKind.Passenger).Sum(carriage => carriage.Capacity);
         _cargoCapacity = train.Carriages.Where(carriage => carriage.Kind != CarriageKind.Passenger).Sum(carriage => carriage.Capacity);
         // Seats reserved by requests count even before anyone boards. Taking the larger of the
-        // auction passenger load and the reservation counts them once, not twice: an auction load
+        // special passenger load and the reservation counts them once, not twice: a special load
         // of 3 with 5 reserved adds 5.
         _passengerLoad = SumLoad(train, CarriageLoadType.Passenger)
-            + Math.Max(SumLoad(train, CarriageLoadType.PassengerAuction), RailwayRequestService.GetReservedCapacity(state, train.Id, CarriageKind.Passenger));
-        // Loads with no type, passenger loads and water are left out here. Water is added below as
-        // the larger of the water carried and the reserved fuel-tank capacity.
+            + Math.Max(SumLoad(train, CarriageLoadType.SpecialPassengers), RailwayRequestService.GetReservedCapacity(state, train.Id, CarriageKind.Passenger));
+        // Loads with no type, passenger loads and special cargo are left out here. Special cargo
+        // is added below as the larger of the special cargo carried and the reserved special
+        // freight.
         _cargoLoad = train.LoadsByCarriageId.Values
-                .Where(load => load.LoadType is { } loadType && loadType is not (CarriageLoadType.Passenger or CarriageLoadType.PassengerAuction or CarriageLoadType.Water))
+                .Where(load => load.LoadType is { } loadType && loadType is not (CarriageLoadType.Passenger or CarriageLoadType.SpecialPassengers or CarriageLoadType.SpecialCargo))
                 .Sum(load => load.Quantity)
-            + Math.Max(SumLoad(train, CarriageLoadType.Water), RailwayRequestService.GetReservedCapacity(state, train.Id, CarriageKind.FuelTank));
+            + Math.Max(SumLoad(train, CarriageLoadType.SpecialCargo), RailwayRequestService.GetReservedCapacity(state, train.Id, CarriageKind.Freight));
         _resources.Clear();
         _consist.Clear();
         _consist.AddRange(TrainConsistDisplay.CreateCars(train));
@@ -443,24 +444,24 @@ public partial class SelectionPreview : Control
         decimal price = linkedCity is null
             ? 0
             : state.CargoMarket.GetProducerAskPrice(linkedCity, factory.OutputResource, factory.ProducerSupplyRate);
-        // Open freight-car maker: a prompt to pick a company when company service needs one,
+        // Open producer: a prompt to pick a company when company service needs one,
         // otherwise the stock line. Other open factory: a prompt when there is no company,
         // otherwise the company name. Closed factory: the proposed supply or proposed works.
-        _factoryCompany = _factoryIsOpen && factory.Kind == FactoryKind.FreightCarManufacturer
+        _factoryCompany = _factoryIsOpen && factory.Kind == FactoryKind.Producer
             ? company is null && usesCompanyService
             ? GameLocalization.Text("SELECTION_SELECT_COMPANY_FOR_STOCK")
             : GameLocalization.Format("SELECTION_PREVIEW_PRODUCER_STOCK", producerPool, producerCapacity, GameLocalization.ResourceName(factory.OutputResource)) : _factoryIsOpen
-            ? company is null ? GameLocalization.Text("SELECTION_SELECT_COMPANY_FOR_STOCK") : GameLocalization.DomainText(company.Name) : factory.Kind == FactoryKind.FreightCarManufacturer ? GameLocalization.Format("SELECTION_PREVIEW_PROPOSED_SUPPLY", factory.ProducerSupplyRate, GameLocalization.ResourceName(factory.OutputResource)) : GameLocalization.Format("SELECTION_PREVIEW_PROPOSED_WORKS", FormatFactoryRecipe(factory));
+            ? company is null ? GameLocalization.Text("SELECTION_SELECT_COMPANY_FOR_STOCK") : GameLocalization.DomainText(company.Name) : factory.Kind == FactoryKind.Producer ? GameLocalization.Format("SELECTION_PREVIEW_PROPOSED_SUPPLY", factory.ProducerSupplyRate, GameLocalization.ResourceName(factory.OutputResource)) : GameLocalization.Format("SELECTION_PREVIEW_PROPOSED_WORKS", FormatFactoryRecipe(factory));
         // An empty string here also hides the output line, because DrawFactoryPreview draws both
         // lines only when inputs are present.
-        _factoryInputs = _factoryIsOpen && factory.Kind == FactoryKind.FreightCarManufacturer
+        _factoryInputs = _factoryIsOpen && factory.Kind == FactoryKind.Producer
             ? GameLocalization.Format("SELECTION_PREVIEW_PRODUCER_RATE", companySupplyRate)
             : !_factoryIsOpen ? GameLocalization.Text("SELECTION_PREVIEW_FACTORY_CLOSED")
             : company is null ? ""
             : GameLocalization.Format("SELECTION_PREVIEW_INPUTS",
             GameLocalization.ResourceName(factory.PrimaryInput), inventory?.PrimaryInput ?? 0, factory.GetPrimaryCapacity(company.Id),
             GameLocalization.ResourceName(factory.SecondaryInput), inventory?.SecondaryInput ?? 0, factory.GetSecondaryCapacity(company.Id));
-        _factoryOutput = _factoryIsOpen && factory.Kind == FactoryKind.FreightCarManufacturer
+        _factoryOutput = _factoryIsOpen && factory.Kind == FactoryKind.Producer
             ? GameLocalization.Format("SELECTION_PREVIEW_PRODUCER_PRICE", price)
             : !_factoryIsOpen || company is null ? "" : GameLocalization.Format("SELECTION_PREVIEW_OUTPUT",
             GameLocalization.ResourceName(factory.OutputResource), inventory?.Products ?? 0, factory.GetProductCapacity(company.Id), inventory?.Level ?? 1);
@@ -474,8 +475,8 @@ public partial class SelectionPreview : Control
         return investment?.Status switch
         {
             FactoryFundingStatus.Funding => GameLocalization.Text("SELECTION_PREVIEW_FACTORY_FUNDING"),
-            FactoryFundingStatus.Constructing => GameLocalization.Text("SELECTION_PREVIEW_FACTORY_CONSTRUCTION"),
-            FactoryFundingStatus.Delayed => GameLocalization.Text("SELECTION_PREVIEW_FACTORY_DELAYED"),
+            FactoryFundingStatus.Construction => GameLocalization.Text("SELECTION_PREVIEW_FACTORY_CONSTRUCTION"),
+            FactoryFundingStatus.Failed => GameLocalization.Text("SELECTION_PREVIEW_FACTORY_DELAYED"),
             _ => GameLocalization.Text("SELECTION_PREVIEW_FACTORY_PROPOSED")
         };
     }
@@ -769,11 +770,11 @@ public partial class SelectionPreview : Control
         DrawCircle(center + new Vector2(0, 22), 28, new Color(0, 0, 0, .2f));
         switch (role)
         {
-            case EconomicRole.Mine: DrawMineGlyph(center, color); break;
-            case EconomicRole.OilField: DrawOilWorksGlyph(center, color); break;
-            case EconomicRole.SteelWorks: DrawSteelWorksGlyph(center, color); break;
-            // Farm and Industrial share the manufacturing glyph.
-            case EconomicRole.Farm:
+            case EconomicRole.Coalfield: DrawMineGlyph(center, color); break;
+            case EconomicRole.Oilfield: DrawOilWorksGlyph(center, color); break;
+            case EconomicRole.Steelworks: DrawSteelWorksGlyph(center, color); break;
+            // Agriculture and Industrial share the manufacturing glyph.
+            case EconomicRole.Agriculture:
             case EconomicRole.Industrial: DrawManufacturingGlyph(center, color); break;
             case EconomicRole.Port: DrawPortGlyph(center, color); break;
             default: DrawTownGlyph(center, color); break;
@@ -959,20 +960,20 @@ public partial class SelectionPreview : Control
 
     private static string FormatFactoryRecipe(Factory factory)
     {
-        return factory.Kind == FactoryKind.FreightCarManufacturer
+        return factory.Kind == FactoryKind.Producer
             ? GameLocalization.Format("SELECTION_RECIPE_PRODUCES", GameLocalization.ResourceName(factory.OutputResource))
             : GameLocalization.Format("SELECTION_RECIPE_CONVERTS", GameLocalization.ResourceName(factory.PrimaryInput), GameLocalization.ResourceName(factory.SecondaryInput), GameLocalization.ResourceName(factory.OutputResource));
     }
 
     private static Color GetCityRoleColor(EconomicRole role) => role switch
     {
-        EconomicRole.Capital => GameTheme.BrassBright,
-        EconomicRole.Farm => new Color("#D18B47"),
-        EconomicRole.Mine => new Color("#4F5254"),
-        EconomicRole.OilField => new Color("#8F78C8"),
+        EconomicRole.City => GameTheme.BrassBright,
+        EconomicRole.Agriculture => new Color("#D18B47"),
+        EconomicRole.Coalfield => new Color("#4F5254"),
+        EconomicRole.Oilfield => new Color("#8F78C8"),
         EconomicRole.Port => GameTheme.RailBlue,
         EconomicRole.Industrial => new Color("#8BC56A"),
-        EconomicRole.SteelWorks => new Color("#C0C8CE"),
+        EconomicRole.Steelworks => new Color("#C0C8CE"),
         _ => GameTheme.Brass,
     };
 
@@ -983,7 +984,6 @@ public partial class SelectionPreview : Control
         TerrainType.Hills => new Color("#4d694d"),
         TerrainType.Mountains => new Color("#8D9294"),
         TerrainType.Water => new Color("#4C91D9"),
-        TerrainType.Desert => new Color("#647542"),
         _ => GameTheme.SurfaceRaised
     };
 }

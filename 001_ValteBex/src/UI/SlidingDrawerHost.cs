@@ -256,8 +256,7 @@ public partial class SlidingDrawerHost : Control
 
         GameTheme.ApplyLabel(
             tabLabel,
-            bold: false,
-            size: 10);
+            fontSize: 10);
 
         tabLabel.AddThemeColorOverride(
             "font_color",

@@ -513,7 +513,7 @@ public partial class TopNavigationBlind : Control
 		UpdateDiscoveryPullPosition();
 	}
 
-	private void Toggle() => SetExpanded(!_expanded);
+	private void Toggle() => SetExpanded(!_expanded, animated: true);
 
 	private void SetExpanded(bool expanded, bool animated)
 	{
