@@ -693,67 +693,6 @@ public partial class Main
         }
     }
 
-    /// <summary>
-    /// A plain themed button for the end-of-game and Iron Road action rows; callers set its size,
-    /// font, accent and handler.
-    /// </summary>
-    private static Button CreateGameOverButton(string text)
-    {
-        var button = new Button
-        {
-            Text = text,
-            CustomMinimumSize = new Vector2(140f, 40f),
-            MouseDefaultCursorShape = Control.CursorShape.PointingHand
-        };
-        GameTheme.ApplyButton(button);
-        return button;
-    }
-
-    /// <summary>
-    /// BBCode result of the finished game: why it ended, who won and in which year, the human
-    /// player's net worth and score with the multipliers behind it, and on an Iron Road node the
-    /// Rail Fund banked from it.
-    /// </summary>
-    private string BuildGameOverText()
-    {
-        var state = _simulation.State;
-        var text = new System.Text.StringBuilder();
-        var reason = string.IsNullOrWhiteSpace(state.GameOverReason)
-            ? state.VictoryDescription
-            : state.GameOverReason;
-        text.Append($"[b]{GameLocalization.DomainText(reason)}[/b]\n");
-        var winner = state.Players.FirstOrDefault(player => player.Id == state.WinningPlayerId);
-        text.Append(winner is null
-            ? $"No winner  ·  Final year {state.CurrentYear}\n"
-            : $"Winner: [color=#D7A943]{GameLocalization.DomainText(winner.Name)}[/color]  ·  Final year {state.CurrentYear}\n");
-
-        var human = GetHumanPlayer();
-        if (human is not null)
-        {
-            var score = GameScoreCalculator.Calculate(state, human);
-            text.Append($"\nNet worth [b]{score.RawNetWorth:C0}[/b]  ·  Score [b]{score.Score:N0}[/b] (×{score.TotalMultiplier:0.00})\n");
-            text.Append($"Rivals ×{score.OpponentMultiplier:0.00}  ·  Scenario ×{score.ScenarioMultiplier:0.00}  ·  " +
-                $"Result ×{score.ResultMultiplier:0.00}  ·  Dominance ×{score.DominanceMultiplier:0.00}\n");
-            text.Append(score.AiSummary);
-        }
-
-        if (_campaignRun is not null
-            && string.Equals(_currentScoreMode, "Iron Road", StringComparison.OrdinalIgnoreCase))
-        {
-            text.Append($"\n\nRail Fund: +{_lastCampaignBanked:C0} from this stage, {_campaignRun.BankedFunds:C0} banked.");
-            if (_campaignRun.IsFailed)
-            {
-                text.Append("\nThe Iron Road run has ended.");
-            }
-            else if (_campaignRun.IsComplete)
-            {
-                text.Append("\nThe Iron Road is complete.");
-            }
-        }
-
-        return text.ToString();
-    }
-
     private RichTextLabel CreateLegacyGameOverSummary(bool humanBankrupt)
     {
         var summary = new RichTextLabel
