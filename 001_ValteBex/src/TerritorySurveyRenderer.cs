@@ -114,8 +114,8 @@ public partial class TerritorySurveyRenderer : Node3D
 
 	private static bool IsRequestTarget(GameState state, TerritorySlot slot)
 		=> state.Requests.Items.Any(request =>
-			request.Kind == RailwayRequestKind.ClaimTerritory
-			&& request.Status is RailwayRequestStatus.Available or RailwayRequestStatus.Active
+			request.Kind == RailwayRequestKind.SurveyTerritory
+			&& request.Status is RailwayRequestStatus.Offered or RailwayRequestStatus.Accepted
 			&& request.TerritoryX == slot.X
 			&& request.TerritoryY == slot.Y);
 

@@ -207,8 +207,7 @@ public partial class WorldView3D : Node3D
                 _structureRenderSignature = structureRenderSignature;
                 using (var renderScope = PerformanceDiagnostics.Measure("UI.World.Structures"))
                     _companyStructureRenderer.Render(
-                        _state,
-                        renderIdleAssets: true);
+                        _state);
             }
             int contractMarkerRenderSignature;
             using (var overheadScope = PerformanceDiagnostics.Measure("UI.World.Signatures"))
@@ -374,7 +373,7 @@ public partial class WorldView3D : Node3D
 
     private static int CalculateSettlementVisualStage(City city)
     {
-        if (city.Role != EconomicRole.Settlement)
+        if (city.Role != EconomicRole.City)
             return 0;
 
         int population = city.Population;
@@ -421,7 +420,7 @@ public partial class WorldView3D : Node3D
         // finishes its marker is removed by the redraw.
         foreach (var request in state.Requests.Items.Where(
             item => !item.IsFinished
-                && item.MarkerColour != RailwayRequestMarkerColour.None))
+                && item.MarkerColour != RailwayRequestMarkerColour.Off))
         {
             hash.Add(request.Id);
             hash.Add(request.MarkerColour);
@@ -438,7 +437,7 @@ public partial class WorldView3D : Node3D
         foreach (var hex in world.Hexes.Values)
         {
             // Only visible city hexes contribute, together with the city placed on each.
-            if (hex.Terrain == TerrainType.City && !hex.IsScenarioHidden)
+            if (hex.City != null && !hex.IsScenarioHidden)
             {
                 hash.Add(hex.Coordinate);
                 hash.Add(hex.City?.Id);
@@ -446,21 +445,12 @@ public partial class WorldView3D : Node3D
         }
         foreach (var edge in world.Edges)
         {
-            bool isRoadDecoration =
-                edge.Type == EdgeType.PaveRoad
-                    || edge.Type == EdgeType.Highway;
-            if (isRoadDecoration)
-            {
-                hash.Add(edge.Id);
-                hash.Add(edge.Type);
-            }
-
             bool hasCrossingDecorations =
                 edge.HasTrack
                     || edge.IsUnderConstruction
                     || edge.IsQueued
-                    || edge.Type == EdgeType.Canal
-                    || edge.TrackStructure == TrackStructureType.Bridge;
+                    || edge.Type == EdgeType.ExistingBridge
+                    || edge.TrackStructure == TrackStructureType.MajorBridge;
 
             if (hasCrossingDecorations)
             {
@@ -488,8 +478,8 @@ public partial class WorldView3D : Node3D
         foreach (var edge in world.Edges)
         {
             bool isBridgeCandidate =
-                edge.Type == EdgeType.Canal
-                || edge.TrackStructure == TrackStructureType.Bridge
+                edge.Type == EdgeType.ExistingBridge
+                || edge.TrackStructure == TrackStructureType.MajorBridge
                 || (edge.HasRiver && edge.HasTrack);
 
             if (!isBridgeCandidate)

@@ -59,7 +59,7 @@ public partial class WorldView3D
 
 	/// <summary>
 	/// Hash of territory state that decides when territory and survey plaques redraw; requests that
-	/// are neither pending nor proposed drop out, so resolving a survey changes the value.
+	/// are neither offered nor accepted drop out, so resolving a survey changes the value.
 	/// </summary>
 	private static int CalculateTerritoryRenderSignature(GameState state)
 	{
@@ -72,8 +72,8 @@ public partial class WorldView3D
 		// Active campaign requests add survey plaques. Track their state and
 		// terminal-region coordinates without making topology depend on GameState.
 		foreach (RailwayRequest request in state.Requests.Items.Where(request =>
-			request.Kind == RailwayRequestKind.TerritorySurvey &&
-			request.Status is RailwayRequestStatus.Pending or RailwayRequestStatus.Proposed))
+			request.Kind == RailwayRequestKind.SurveyTerritory &&
+			request.Status is RailwayRequestStatus.Offered or RailwayRequestStatus.Accepted))
 		{
 			hash.Add(request.Id);
 			hash.Add(request.Status);
@@ -97,7 +97,7 @@ public partial class WorldView3D
 		foreach (MapEdge edge in world.Edges)
 		{
 			bool visibleQueue =
-				edge.TrackStructure == TrackStructureType.Bridge &&
+				edge.TrackStructure == TrackStructureType.MajorBridge &&
 				(edge.HasTrack || edge.IsUnderConstruction || edge.IsQueued);
 			// Queued or under-construction bridges count even when the topology builder hides
 			// them, so their approach structures still redraw.

@@ -574,7 +574,6 @@ public partial class WorldView3D : Node3D
                 TonemapMode = Godot.Environment.ToneMapper.Agx,
                 TonemapExposure = 0.85f,
                 TonemapWhite = 1.15f,
-                TonemapAgxContrast = 1.16f,
                 AdjustmentEnabled = true,
                 AdjustmentBrightness = 1.0f,
                 AdjustmentContrast = 1.07f,
@@ -708,6 +707,33 @@ public partial class WorldView3D : Node3D
         // Fog distances depend on the camera size, so they are set here and must be updated
         // whenever zoom changes.
         UpdateLandscapeFog();
+    }
+
+    /// <summary>
+    /// The landscape surroundings grow out of the board's outer ring, so the sky and fog take the
+    /// colour of the land most common on that ring. Ties go to the lower terrain value; a board
+    /// with no land on its edge uses the plains colour, as the horizon countryside does.
+    /// </summary>
+    private Color ResolveHorizonTerrainColour()
+    {
+        if (_world == null || _world.Hexes.Count == 0)
+            return MapVisualPalette.Plains;
+        TerrainType? edgeTerrain = _world.Hexes.Values
+            .Where(hex => !hex.IsScenarioHidden && hex.Terrain != TerrainType.Water &&
+                HexCoordinate.GetNeighbours(hex.Coordinate).Any(neighbour => !_world.Hexes.ContainsKey(neighbour)))
+            .GroupBy(hex => hex.Terrain)
+            .OrderByDescending(group => group.Count())
+            .ThenBy(group => group.Key)
+            .Select(group => (TerrainType?)group.Key)
+            .FirstOrDefault();
+        return edgeTerrain switch
+        {
+            TerrainType.Forest => MapVisualPalette.Forest,
+            TerrainType.Hills => MapVisualPalette.Hills,
+            TerrainType.Mountains => MapVisualPalette.Mountains,
+            TerrainType.Marsh => MapVisualPalette.Marsh,
+            _ => MapVisualPalette.Plains,
+        };
     }
 
     private void UpdateLandscapeFog()

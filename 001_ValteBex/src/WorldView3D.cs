@@ -254,14 +254,14 @@ public partial class WorldView3D : Node3D
         // display is off or no world is set.
         if (!_moneyMarkersVisible || _world == null || !_world.Hexes.ContainsKey(marker.Location)) return;
         Vector3 position = HexGeometry.Centre(marker.Location);
-        float lift = marker.Kind switch { MoneyMarkerKind.OperatingProfit => 0.52f, MoneyMarkerKind.Wages => 0.62f, MoneyMarkerKind.Bonus or MoneyMarkerKind.MilestoneReward => 1.12f, _ => 0.9f };
-        float rise = marker.Kind switch { MoneyMarkerKind.OperatingProfit => 0.86f, MoneyMarkerKind.Wages => 0.88f, MoneyMarkerKind.Bonus or MoneyMarkerKind.MilestoneReward => 1.38f, _ => 1.05f };
+        float lift = marker.Kind switch { MoneyMarkerKind.OperatingExpense => 0.62f, _ => 0.9f };
+        float rise = marker.Kind switch { MoneyMarkerKind.OperatingExpense => 0.88f, _ => 1.05f };
         // Heights come from the terrain sampler so markers float above hills; without a sampler
         // the flat hex centre height is used.
         position.Y = (_cameraHeightSampler?.GetHeight(position) ?? position.Y) + lift;
-        // Wages and milestone costs always draw in the loss colour; other kinds use the company
+        // Operating expenses always draw in the loss colour; other kinds use the company
         // colour, falling back to gold when the company has none.
-        bool negative = marker.Kind is MoneyMarkerKind.Wages or MoneyMarkerKind.MilestoneCost;
+        bool negative = marker.Kind is MoneyMarkerKind.OperatingExpense;
         Color colour = negative ? new Color("#F06A63") : (ResolveCompanyColour(marker.CompanyId) ?? new Color("#E9C46A"));
         decimal amount = Math.Abs(marker.Amount);
 
@@ -394,7 +394,7 @@ public partial class WorldView3D : Node3D
         UpdateDepthOfField();
     }
 
-    public void SetTrackRoutePreview(IEnumerable<MapEdge> edges, decimal? cost, bool valid, bool affordable, bool doubleTrack = false, bool tunnel = false, string? validationMessage = null)
+    public void SetTrackRoutePreview(IEnumerable<MapEdge> edges, decimal? cost, bool valid, bool affordable = true, bool doubleTrack = false, bool tunnel = false, string? validationMessage = null)
     {
         if (_world == null) return;
         _trackPreviewRenderer.SetPreview(_world, edges, cost, valid, affordable, doubleTrack, tunnel, validationMessage);

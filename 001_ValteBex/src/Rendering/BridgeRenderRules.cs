@@ -15,15 +15,15 @@ internal static class BridgeRenderRules
     public static bool IsBridge(MapEdge edge)
     {
         // A river edge with track counts as a bridge even without bridge type or structure.
-        return edge.Type == EdgeType.Bridge ||
-               edge.TrackStructure == TrackStructureType.Bridge ||
+        return edge.Type == EdgeType.ExistingBridge ||
+               edge.TrackStructure == TrackStructureType.MajorBridge ||
                (edge.HasRiver && edge.HasTrack);
     }
 
     private static bool IsSuppressedUnusedExistingBridge(World.World world, MapEdge edge)
     {
         // Tracked bridges always render; only bridge-type edges can be suppressed.
-        if (edge.Type != EdgeType.Bridge || edge.HasTrack)
+        if (edge.Type != EdgeType.ExistingBridge || edge.HasTrack)
         {
             return false;
         }

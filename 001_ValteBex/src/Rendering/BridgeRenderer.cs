@@ -120,7 +120,7 @@ public partial class BridgeRenderer : Node3D
 		// Track beds are drawn only for finished bridge edges that have no track and no pending or
 		// queued work, so the bridge does not look empty.
 		foreach (var edge in bridgeEdges.Where(edge =>
-			edge.Type == Map.EdgeType.Bridge
+			edge.Type == Map.EdgeType.ExistingBridge
 			&& !edge.HasTrack
 			&& !edge.IsUnderConstruction
 			&& !edge.IsQueued))
@@ -137,9 +137,7 @@ public partial class BridgeRenderer : Node3D
 				trackHeightSampler,
 				_railMaterial,
 				_sleeperMaterial,
-				bedClearance: 0.01f,
-				casingOnlyWhenNotSelected: true,
-				casingThickness: 0.09f);
+				heightOffset: 0.01f);
 			trackBed.Name = "ExistingBridgeTrackBed";
 			AddChild(trackBed);
 			_bridges.Add(trackBed);
@@ -391,7 +389,7 @@ public partial class BridgeRenderer : Node3D
 		// A separate deck for this single edge is drawn only when the edge has no track or is a
 		// plain bridge structure.
 		if (!edge.HasTrack
-			|| edge.TrackStructure == Map.TrackStructureType.Bridge)
+			|| edge.TrackStructure == Map.TrackStructureType.MajorBridge)
 		{
 			AddDeck(
 				bridgeGroup,

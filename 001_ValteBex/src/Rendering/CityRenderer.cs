@@ -199,7 +199,7 @@ public partial class CityRenderer : Node3D
             factory.Location,
             0)
         {
-            Role = EconomicRole.PrimaryProducer
+            Role = EconomicRole.Industrial
         };
         AddCityLabel(root, labelCity);
     }
@@ -274,16 +274,16 @@ public partial class CityRenderer : Node3D
 
         // Only trade centres look at track, bridge and tunnel approaches; every other role always
         // uses the planner's economic site offset.
-        bool hasVisibleTrack = city.Role == EconomicRole.TradeCentre && StructureSitePlanner.HasVisibleTrack(world, city.Location);
-        bool hasBridgeApproach = city.Role == EconomicRole.TradeCentre && StructureSitePlanner.HasRenderedBridgeApproach(world, city.Location);
-        bool hasTunnelApproach = city.Role == EconomicRole.TradeCentre && StructureSitePlanner.HasRenderedTunnelApproach(world, city.Location);
+        bool hasVisibleTrack = city.Role == EconomicRole.City && StructureSitePlanner.HasVisibleTrack(world, city.Location);
+        bool hasBridgeApproach = city.Role == EconomicRole.City && StructureSitePlanner.HasRenderedBridgeApproach(world, city.Location);
+        bool hasTunnelApproach = city.Role == EconomicRole.City && StructureSitePlanner.HasRenderedTunnelApproach(world, city.Location);
         bool avoidTrack = hasVisibleTrack || hasBridgeApproach || hasTunnelApproach || hasStation;
         // A trade centre with no track nearby is drawn at the hex centre; otherwise it is shifted
         // so the houses clear the line.
-        var ordinaryCentre = city.Role == EconomicRole.TradeCentre && !avoidTrack;
+        var ordinaryCentre = city.Role == EconomicRole.City && !avoidTrack;
         var economicSite = ordinaryCentre ? Vector3.Zero : StructureSitePlanner.GetEconomicSiteOffset(world, city);
         economicSite.Y = terrainHeightSampler.GetHeight(centre + economicSite) - centre.Y + GroundHeight;
-        if (city.Role == EconomicRole.TradeCentre)
+        if (city.Role == EconomicRole.City)
         {
             // Settlements are set slightly lower so house bases do not show a gap on sloped
             // ground.
@@ -309,28 +309,28 @@ public partial class CityRenderer : Node3D
         {
             switch (city.Role)
             {
-                case EconomicRole.TradeCentre:
+                case EconomicRole.City:
                     RenderSettlement(root2, city, world, terrainHeightSampler, economicSite, avoidTrack);
                     break;
-                case EconomicRole.PrimaryProducer:
+                case EconomicRole.Industrial:
                     // With no factory on the hex the industry is drawn as running, so it shows
                     // smoke.
                     if (open) RenderIndustrial(root2, factory?.IsProductionRunning ?? true);
                     else RenderPlannedFactory(root2);
                     break;
-                case EconomicRole.CoalProducer:
+                case EconomicRole.Coalfield:
                     RenderCoalfield(root2);
                     break;
-                case EconomicRole.OilProducer:
+                case EconomicRole.Oilfield:
                     RenderOilfield(root2);
                     break;
-                case EconomicRole.ImportExportHub:
+                case EconomicRole.Port:
                     RenderPort(root2);
                     break;
-                case EconomicRole.AgriculturalProducer:
+                case EconomicRole.Agriculture:
                     RenderAgriculture(root2);
                     break;
-                case EconomicRole.SteelConsumer:
+                case EconomicRole.Steelworks:
                     RenderSteelworks(root2);
                     break;
                 default:
@@ -445,18 +445,18 @@ public partial class CityRenderer : Node3D
 
     private static Color GetRoleLabelColour(EconomicRole role) => role switch
     {
-        EconomicRole.PrimaryProducer => new Color("#E0B85A"),
-        EconomicRole.CoalProducer => new Color("#C4C9CC"),
-        EconomicRole.OilProducer => new Color("#C09BDD"),
-        EconomicRole.ImportExportHub => new Color("#73CADF"),
-        EconomicRole.AgriculturalProducer => new Color("#AFCE76"),
-        EconomicRole.SteelConsumer => new Color("#9FB9C7"),
+        EconomicRole.Industrial => new Color("#E0B85A"),
+        EconomicRole.Coalfield => new Color("#C4C9CC"),
+        EconomicRole.Oilfield => new Color("#C09BDD"),
+        EconomicRole.Port => new Color("#73CADF"),
+        EconomicRole.Agriculture => new Color("#AFCE76"),
+        EconomicRole.Steelworks => new Color("#9FB9C7"),
         _ => new Color("#F1EBDD")
     };
 
     private static float GetCityLabelHeight(City city)
     {
-        if (city.Role != EconomicRole.TradeCentre)
+        if (city.Role != EconomicRole.City)
         {
             return LabelHeight;
         }

@@ -460,7 +460,7 @@ void fragment() {
                 foreach (var neighbourCoordinate in HexCoordinate.GetNeighbours(hill.Coordinate))
                 {
                     if (!world.Hexes.TryGetValue(neighbourCoordinate, out var pasture) ||
-                        pasture.Terrain != TerrainType.Pasture ||
+                        pasture.Terrain != TerrainType.Plains ||
                         pasture.IsScenarioHidden ||
                         pasture.IsContext ||
                         pasture.City != null)
@@ -579,7 +579,7 @@ void fragment() {
                 edge.IsUnderConstruction ||
                 edge.IsQueued ||
                 edge.HasRiver ||
-                edge.TrackStructure != TrackStructure.None;
+                edge.TrackStructure != TrackStructureType.None;
         }
 
         private static Random CreateDetailRandom(HexCoordinate coordinate, int mapSeed)

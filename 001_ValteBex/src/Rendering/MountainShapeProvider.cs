@@ -35,7 +35,7 @@ public sealed class MountainShapeProvider
 
     public float GetHeightOffset(Hex hex, Vector3 localPosition, float hexRadius = 1f)
     {
-        if (hex.Terrain != TerrainType.Mountain)
+        if (hex.Terrain != TerrainType.Mountains)
         {
             return 0f;
         }
@@ -150,13 +150,13 @@ public sealed class MountainShapeProvider
 
             // Boundary is tested before terrain, so a mountain across a boundary edge lowers this
             // tile instead of merging with it.
-            if (edge.Type == Map.EdgeType.MapBoundary)
+            if (edge.Type == Map.EdgeType.Blocked)
             {
                 boundaryDirections.Add(direction);
                 continue;
             }
 
-            if (otherHex.Terrain == TerrainType.Mountain)
+            if (otherHex.Terrain == TerrainType.Mountains)
             {
                 mountainDirections.Add(direction);
                 interiorDirection += direction;

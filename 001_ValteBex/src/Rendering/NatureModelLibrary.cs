@@ -1,3 +1,4 @@
+using System.Linq;
 using Godot;
 
 namespace ValteBex.Rendering;
@@ -35,4 +36,33 @@ public static class NatureModelLibrary
 
     public static readonly PackedScene Rock02 =
         Load("res://Assets/Models/ValteBex/Nature/RC_Rock_02.glb");
+
+    /// <summary>
+    /// Reads the first mesh of a model together with its placement inside the model, so callers
+    /// can draw many copies in one MultiMesh. The temporary instance is freed before returning.
+    /// Returns null when the model holds no mesh.
+    /// </summary>
+    public static Mesh? ExtractMesh(PackedScene scene, out Transform3D meshTransform)
+    {
+        meshTransform = Transform3D.Identity;
+        Node root = scene.Instantiate();
+        MeshInstance3D? instance = root as MeshInstance3D
+            ?? root.FindChildren("*", "MeshInstance3D", true, false).OfType<MeshInstance3D>().FirstOrDefault();
+        Mesh? mesh = instance?.Mesh;
+        if (instance != null && !ReferenceEquals(instance, root))
+        {
+            // The chain up to (not including) the root gives the mesh's placement in the model;
+            // the root's own transform is replaced wherever the model is placed.
+            meshTransform = instance.Transform;
+            for (Node? parent = instance.GetParent(); parent != null && !ReferenceEquals(parent, root); parent = parent.GetParent())
+            {
+                if (parent is Node3D parent3D)
+                {
+                    meshTransform = parent3D.Transform * meshTransform;
+                }
+            }
+        }
+        root.Free();
+        return mesh;
+    }
 }

@@ -55,7 +55,7 @@ public partial class RequestWatchMarkerRenderer : Node3D
         foreach (RailwayRequest request in state.Requests.Items.Where(item =>
             companyIds.Contains(item.CompanyId)
             && !item.IsFinished
-            && item.MarkerColour != RailwayRequestMarkerColour.None))
+            && item.MarkerColour != RailwayRequestMarkerColour.Off))
         {
             AddWatchedSite(watched, request.OriginCityId, request.MarkerColour);
             AddWatchedSite(watched, request.DestinationCityId, request.MarkerColour);

@@ -139,7 +139,7 @@ float rolling_height(vec2 p) {
 					for (int dr = -3; dr <= 3; dr++)
 					{
 						var coordinate = new HexCoordinate(q, centreRow + dr);
-						if (!world.Hexes.TryGetValue(coordinate, out var candidate) || candidate.Terrain == TerrainType.Sea)
+						if (!world.Hexes.TryGetValue(coordinate, out var candidate) || candidate.Terrain == TerrainType.Water)
 						{
 							var centre = HexGeometry.Centre(coordinate);
 							distance = Mathf.Min(distance, p.DistanceTo(new Vector2(centre.X, centre.Z)));

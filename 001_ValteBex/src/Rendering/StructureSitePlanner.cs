@@ -64,9 +64,8 @@ public static class StructureSitePlanner
         // slot.
         var headquartersIndex = Math.Max(0, headquartersIds.IndexOf(companyId));
         var offsets = GetRankedSiteOffsets(world, city.Location);
-        // Both branches yield 1, so slot 0, the clearest spot used by economic buildings, is
-        // always left to them.
-        var firstPreferredSlot = city.Role == EconomicRole.Headquarters ? 1 : 1;
+        // Slot 0, the clearest spot used by economic buildings, is always left to them.
+        var firstPreferredSlot = 1;
         // The modulo wraps when a city has more headquarters than candidate spots, so later
         // companies reuse earlier spots.
         return offsets[(firstPreferredSlot + headquartersIndex) % offsets.Count];

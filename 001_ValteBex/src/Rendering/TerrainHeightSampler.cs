@@ -56,7 +56,7 @@ public sealed class TerrainHeightSampler
         _useSpatialIndex = useSpatialIndex;
 
         _hills = [.. world.Hexes.Values
-            .Where(hex => hex.Terrain == TerrainType.Hill && !hex.IsScenarioHidden)
+            .Where(hex => hex.Terrain == TerrainType.Hills && !hex.IsScenarioHidden)
             .SelectMany(hex => CreateHillDefinitions(hex.Coordinate))];
 
         foreach (HillDefinition hill in _hills)
@@ -503,9 +503,9 @@ public sealed class TerrainHeightSampler
 
     private static float GetBridgeTrackInfluenceHalfWidth(MapEdge edge)
     {
-        bool viaduct = edge.TrackStructure == TrackStructureType.Viaduct;
+        bool viaduct = edge.TrackStructure == TrackStructureType.MajorBridge;
         bool doubleTrack = edge.HasDoubleTrack
-            || edge.TargetTrackCapacity == TrackCapacity.DoubleTrack;
+            || edge.TargetTrackCapacity == TrackCapacity.Double;
 
         const float embankmentSupportCentreline = 0.7f;
         const float doubleTrackBridgeCentreline = 1.02f;

@@ -46,7 +46,7 @@ public partial class TerrainRenderer : Node3D
 			foreach (var (coordinate, terrain) in world.Hexes.Values
 				.Where(hex => !hex.IsScenarioHidden)
 				.Select(hex => (hex.Coordinate, hex.Terrain))
-				.Concat(decorativeSea.Select(coordinate => (coordinate, TerrainType.DeepWater))))
+				.Concat(decorativeSea.Select(coordinate => (coordinate, TerrainType.Water))))
 		{
 			var centre = HexGeometry.Centre(coordinate);
 			// Each wall top sits 0.12 above the terrain elevation, so the wall's upper edge meets
@@ -77,7 +77,7 @@ public partial class TerrainRenderer : Node3D
 				var second = boundaryCentre + tangent;
 				// Deep water gets one wall from its top straight down to -0.64, with no separate
 				// soil and rock layers.
-				if (terrain == TerrainType.DeepWater)
+				if (terrain == TerrainType.Water)
 				{
 					AddBoundaryWall(deepWaterTool, first, second, top, -0.64f);
 					continue;
@@ -102,7 +102,7 @@ public partial class TerrainRenderer : Node3D
 		}
 
 		AddBoundaryMesh("BoundaryRock", rockTool, _boundaryRockMaterial);
-		AddBoundaryMesh("DeepWaterBoundary", deepWaterTool, _boundaryMaterials[TerrainType.DeepWater]);
+		AddBoundaryMesh("DeepWaterBoundary", deepWaterTool, _boundaryMaterials[TerrainType.Water]);
 		// The table top is placed at -0.64, the same depth as the wall bottoms, so the walls stand
 		// on it.
 		AddExhibitionSurface(world, decorativeSea, -0.64f);
@@ -230,7 +230,7 @@ public partial class TerrainRenderer : Node3D
 		TerritoryExpansionState? expansion)
 	{
 		var landSeeds = boundary
-			.Where(hex => hex.Terrain != TerrainType.DeepWater)
+			.Where(hex => hex.Terrain != TerrainType.Water)
 			.Select(hex => HexGeometry.Centre(hex.Coordinate))
 			.ToList();
 		// Without any land on the boundary there is nothing to grow countryside from. Min over the
@@ -241,7 +241,7 @@ public partial class TerrainRenderer : Node3D
 		}
 
 		var waterSeeds = boundary
-			.Where(hex => hex.Terrain == TerrainType.DeepWater)
+			.Where(hex => hex.Terrain == TerrainType.Water)
 			.Select(hex => HexGeometry.Centre(hex.Coordinate))
 			.ToList();
 		var projectedLand = expansion?.Enabled == true
@@ -423,7 +423,7 @@ public partial class TerrainRenderer : Node3D
 		{
 			// Inside the original rectangle the live map decides; a coordinate missing from the
 			// map counts as water. Outside it, only land from purchased projections counts.
-			return world.Hexes.TryGetValue(coordinate, out var hex) && hex.Terrain != TerrainType.DeepWater;
+			return world.Hexes.TryGetValue(coordinate, out var hex) && hex.Terrain != TerrainType.Water;
 		}
 
 		return projectedLand.Contains(coordinate);
@@ -557,7 +557,7 @@ public partial class TerrainRenderer : Node3D
 				Rings = 1,
 			},
 			Position = new Vector3(centre.X, -0.035f, centre.Z),
-			MaterialOverride = _terrainMaterials[TerrainType.DeepWater][0],
+			MaterialOverride = _terrainMaterials[TerrainType.Water][0],
 			CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
 		};
 		AddChild(sea);

@@ -20,7 +20,7 @@ public partial class TerrainRenderer
             TerrainType.Hills => variation % 3 == 0 ? new Color("#AA712E") : new Color("#C18A38"),
             TerrainType.Mountains => variation % 2 == 0 ? new Color("#9DA7B0") : MapVisualPalette.Mountains,
             TerrainType.Marsh => variation % 2 == 0 ? MapVisualPalette.Marsh : new Color("#405A32"),
-            _ => variation % 11 switch
+            _ => (variation % 11) switch
             {
                 0 or 1 => MapVisualPalette.Grassland,
                 2 => new Color("#A06B32"),
@@ -42,7 +42,7 @@ public partial class TerrainRenderer
         if (source == TerrainType.Hills) return ring > 6 && variation % 6 == 0 ? TerrainType.Plains : TerrainType.Hills;
         // For plains and any other land, 1 in 17 hexes becomes forest and, beyond ring 3, another
         // 1 in 17 becomes hills. The rest stay plains.
-        return variation % 17 switch
+        return (variation % 17) switch
         {
             0 => TerrainType.Forest,
             1 when ring > 3 => TerrainType.Hills,

@@ -740,41 +740,41 @@ public partial class TerrainRenderer : Node3D
 			CreateShoreReedMesh(),
 			new Color("#89833B"),
 			reeds,
-			hazeFade: false,
-			wholeTone: false,
-			flat: false);
+			feathered: false,
+			useVertexColours: false,
+			unshaded: false);
 		AddShorelineBatch(
 			"ShoreStones",
 			CreateShoreStoneMesh(),
 			new Color("#8F8777"),
 			stones,
-			hazeFade: false,
-			wholeTone: false,
-			flat: false);
+			feathered: false,
+			useVertexColours: false,
+			unshaded: false);
 		AddShorelineBatch(
 			"ShoreDampGrass",
 			CreateGrassPatchMesh(),
 			new Color("#4E6938"),
 			damp,
-			hazeFade: false,
-			wholeTone: false,
-			flat: false);
+			feathered: false,
+			useVertexColours: false,
+			unshaded: false);
 		AddShorelineBatch(
 			"ShoreMud",
 			CreateFieldPatchMesh(new Color("#75553B")),
 			Colors.White,
 			muddy,
-			hazeFade: true,
-			wholeTone: true,
-			flat: true);
+			feathered: true,
+			useVertexColours: true,
+			unshaded: true);
 		AddShorelineBatch(
 			"ShoreBushes",
 			CreateShoreBushMesh(),
 			new Color("#3F5738"),
 			bushy,
-			hazeFade: false,
-			wholeTone: false,
-			flat: false);
+			feathered: false,
+			useVertexColours: false,
+			unshaded: false);
 	}
 
 	/// <summary>

@@ -10,10 +10,10 @@ public partial class TerrainRenderer : Node3D
 	private readonly List<Node3D> _tiles = new();
 	private readonly Dictionary<TerrainType, Godot.Material[]> _terrainMaterials = new();
 	/// <summary>
-	/// Instances are grouped by material, patch index and variant together, so tiles that differ in
-	/// any one of the three go into separate lists.
+	/// Instances are grouped by material and 12×12 chunk together, so tiles that differ in any one
+	/// of the three go into separate lists.
 	/// </summary>
-	private readonly Dictionary<(Godot.Material Material, int PatchIndex, int Variant), List<TerrainInstance>>
+	private readonly Dictionary<(Godot.Material Material, int ChunkQ, int ChunkR), List<TerrainInstance>>
 		_pendingTerrainBatches = new();
 	private readonly List<MultiMeshInstance3D> _meadowInstances = new();
 	private readonly List<MultiMeshInstance3D> _shorelineInstances = new();

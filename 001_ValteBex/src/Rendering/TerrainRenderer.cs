@@ -118,7 +118,7 @@ public partial class TerrainRenderer : Node3D
         {
             AddTerrainTile(
                 coordinate,
-                TerrainType.Sea,
+                TerrainType.Water,
                 $"DecorativeSea_{coordinate.Q}_{coordinate.R}");
         }
 
@@ -277,7 +277,7 @@ public partial class TerrainRenderer : Node3D
         // Only the ocean needs its own local elevation constant because
         // it is the only terrain mesh that is rendered below the shared
         // coastline/background plane.
-        if (terrain == TerrainType.Sea)
+        if (terrain == TerrainType.Water)
         {
             return -0.1f;
         }

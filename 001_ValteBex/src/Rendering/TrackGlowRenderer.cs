@@ -190,8 +190,7 @@ public partial class TrackGlowRenderer : Node3D
                     var chords = TrackRenderer.BuildJunctionConnections(
                         nodeGroup.Key,
                         incidentEdges[left],
-                        incidentEdges[right],
-                        includeSingle: false);
+                        incidentEdges[right]);
 
                     foreach (var chord in chords)
                     {
@@ -269,7 +268,7 @@ public partial class TrackGlowRenderer : Node3D
         var incidentCapacityPath = allDoubleEdges
             .Where(edge => edge.TrackStructure != TrackStructureType.Tunnel)
             .Where(edge => (edge.A == coordinate || edge.B == coordinate)
-                && (edge.HasDoubleTrack || edge.TargetTrackCapacity == TrackCapacity.DoubleTrack))
+                && (edge.HasDoubleTrack || edge.TargetTrackCapacity == TrackCapacity.Double))
             .Count();
 
         // At a node where three or more such edges meet, the strip is pulled back by 0.46 and not
@@ -313,7 +312,7 @@ public partial class TrackGlowRenderer : Node3D
         // branch, so no taper is drawn.
         return edges.Count(edge => !pathEdgeIds.Contains(edge.Id)
             && (edge.A == coordinate || edge.B == coordinate)
-            && (edge.HasDoubleTrack || edge.TargetTrackCapacity == TrackCapacity.DoubleTrack)) == 1;
+            && (edge.HasDoubleTrack || edge.TargetTrackCapacity == TrackCapacity.Double)) == 1;
     }
 
     private void AppendPath(

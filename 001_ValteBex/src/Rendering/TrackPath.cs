@@ -212,10 +212,10 @@ public static class TrackPathBuilder
         };
 
     /// <summary>
-    /// Every type other than Straight and Bend is a boundary, including types added later.
+    /// Every type other than Through and Bend is a boundary, including types added later.
     /// </summary>
     private static bool IsPathBoundary(TrackTopologyNode node) =>
-        node.Type is not TrackNodeType.Straight and not TrackNodeType.Bend;
+        node.Type is not TrackNodeType.Through and not TrackNodeType.Bend;
 
     private static HexCoordinate GetOtherCoordinate(MapEdge edge, HexCoordinate coordinate)
     {

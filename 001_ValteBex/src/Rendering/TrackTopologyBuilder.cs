@@ -55,7 +55,7 @@ public static class TrackTopologyBuilder
     // construction remain visible.
     public static bool IsVisibleTrackEdge(MapEdge edge)
     {
-        if (edge.TrackStructure == TrackStructureType.DedicatedBridge)
+        if (edge.TrackStructure == TrackStructureType.MajorBridge)
             return false;
 
         return edge.HasTrack || edge.IsUnderConstruction || edge.IsQueued;

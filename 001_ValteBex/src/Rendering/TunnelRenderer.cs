@@ -468,7 +468,7 @@ public partial class TunnelRenderer : Node3D
 		HexCoordinate otherCoordinate)
 	{
 		// Explicit portal segments always mark the boundary.
-		if (edge.Type == EdgeType.TunnelPortal)
+		if (edge.Type == EdgeType.MountainPass)
 		{
 			return true;
 		}
@@ -476,8 +476,8 @@ public partial class TunnelRenderer : Node3D
 		// Otherwise the edge must cross from surface terrain into tunnel terrain.
 		return world.Hexes.TryGetValue(coordinate, out Hex? from) &&
 			world.Hexes.TryGetValue(otherCoordinate, out Hex? to) &&
-			from.Terrain != TerrainType.Tunnel &&
-			to.Terrain == TerrainType.Tunnel;
+			from.Terrain != TerrainType.Mountains &&
+			to.Terrain == TerrainType.Mountains;
 	}
 
 	private TunnelPortalInfo CreateTunnelJunctionEndpoint(
@@ -547,10 +547,10 @@ public partial class TunnelRenderer : Node3D
 		// A TunnelPortal edge always treats the endpoint as outside; otherwise the surface side is
 		// whichever hex is not tunnel terrain.
 		HexCoordinate outsideCoordinate =
-			tunnelEdge.Type == EdgeType.TunnelPortal
+			tunnelEdge.Type == EdgeType.MountainPass
 				? endpointCoordinate
-				: endpointHex.Terrain != TerrainType.Tunnel &&
-				  otherHex.Terrain == TerrainType.Tunnel
+				: endpointHex.Terrain != TerrainType.Mountains &&
+				  otherHex.Terrain == TerrainType.Mountains
 					? endpointCoordinate
 					: otherCoordinate;
 
@@ -576,7 +576,7 @@ public partial class TunnelRenderer : Node3D
 
 		// Explicit portal edges set the portal 0.38 back toward the surface hex; terrain-boundary
 		// portals sit 0.10 into the mountain hex.
-		boundaryPosition += tunnelEdge.Type == EdgeType.TunnelPortal
+		boundaryPosition += tunnelEdge.Type == EdgeType.MountainPass
 			? -direction * 0.38f
 			: direction * PortalMountainInset;
 
@@ -795,9 +795,9 @@ public partial class TunnelRenderer : Node3D
 				{
 					TrackSample offsetSample = sample;
 
-					offsetSample.Position =
+					offsetSample = offsetSample with { Position =
 						sample.Position +
-						sample.Sideways * offset;
+						sample.Sideways * offset };
 
 					return offsetSample;
 				})
@@ -837,9 +837,9 @@ public partial class TunnelRenderer : Node3D
 				.Select(sample =>
 				{
 					TrackSample offsetSample = sample;
-					offsetSample.Position =
+					offsetSample = offsetSample with { Position =
 						sample.Position +
-						sample.Sideways * offset;
+						sample.Sideways * offset };
 					return offsetSample;
 				})
 				.ToList());
@@ -1892,8 +1892,8 @@ public partial class TunnelRenderer : Node3D
 				: samples.Select(sample =>
 				{
 					TrackSample offset = sample;
-					offset.Position = sample.Position +
-						sample.Sideways * laneOffset;
+					offset = offset with { Position = sample.Position +
+						sample.Sideways * laneOffset };
 					return offset;
 				}).ToList();
 			string suffix = laneOffset < 0
@@ -1957,10 +1957,10 @@ public partial class TunnelRenderer : Node3D
 		{
 			TrackSample startSample = samples[0];
 
-			startSample.Position =
+			startSample = startSample with { Position =
 				samples[0].Position +
 				samples[0].Direction *
-				TunnelEndCapInset;
+				TunnelEndCapInset };
 
 			AddTunnelEndCap(startSample, "TunnelStartCap_" + suffix);
 		}
@@ -1969,10 +1969,10 @@ public partial class TunnelRenderer : Node3D
 		{
 			TrackSample endSample = samples[^1];
 
-			endSample.Position =
+			endSample = endSample with { Position =
 				samples[^1].Position -
 				samples[^1].Direction *
-				TunnelEndCapInset;
+				TunnelEndCapInset };
 
 			AddTunnelEndCap(endSample, "TunnelEndCap_" + suffix);
 		}

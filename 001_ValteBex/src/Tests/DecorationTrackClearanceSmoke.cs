@@ -23,7 +23,7 @@ public partial class DecorationTrackClearanceSmoke: Node {
                 var world=new World.World{GenerationSeed=seed};
                 // q from -9 to 9 and r from -4 to 4 gives 19 × 9 = 171 hexes.
                 for(int q=-9;q<=9;q++) for(int r=-4;r<=4;r++) {
-                    var hex=new HexCoordinate(q,r); world.Hexes[hex]=new Hex(hex,TerrainType.Grass,false);
+                    var hex=new HexCoordinate(q,r); world.Hexes[hex]=new Hex(hex,TerrainType.Plains,false);
                 }
                 // Three rows, each with 18 edges from q=-9 to q=8, each joined to q+1.
                 foreach(int r in new[]{-3,0,3}) for(int q=-9;q<9;q++)

@@ -16,7 +16,7 @@ public partial class RollingLandscapeSmoke : Node3D
                 for (int z = -12; z <= 12; ++z)
                 {
                     var coordinate = new HexCoordinate(x, z);
-                    world.Hexes[coordinate] = new Hex(coordinate, x < -7 ? TerrainType.WaterOcean : TerrainType.Grassland, false);
+                    world.Hexes[coordinate] = new Hex(coordinate, x < -7 ? TerrainType.Water : TerrainType.Plains, false);
                 }
             var relief = new RollingLandscape();
             AddChild(relief);
@@ -32,7 +32,7 @@ public partial class RollingLandscapeSmoke : Node3D
             // triple the height at the origin.
             Check(Mathf.IsEqualApprox(relief.Height(Vector3.Zero), gentle * 3f), "Strength does not scale relief");
             foreach (var hex in world.Hexes.Values)
-                if (hex.Terrain == TerrainType.WaterOcean)
+                if (hex.Terrain == TerrainType.Water)
                 {
                     var centre = HexGeometry.Centre(hex.Coordinate);
                     for (int corner = 0; corner < 6; ++corner)

@@ -55,7 +55,7 @@ public partial class VistaOptimizationSmoke : Node
                 new HexCoordinate(2, 1), new HexCoordinate(3, 1)
             };
             foreach (var coordinate in coordinates)
-                world.Hexes[coordinate] = new Hex(coordinate, TerrainType.Plain);
+                world.Hexes[coordinate] = new Hex(coordinate, TerrainType.Plains);
             // Each consecutive pair of hexes gets an owned double-track edge, so the graded path
             // carries the capacity the renderer looks up.
             for (int i = 1; i < coordinates.Length; i++)
