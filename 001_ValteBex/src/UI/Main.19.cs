@@ -673,6 +673,6 @@ public partial class Main
 
 	private void FindSelectedTrainFromDepot()
 	{
-		FindSelectedTrain(rememberManualDismissal: true);
+		FindSelectedTrain(zoomIn: true);
 	}
 }
