@@ -75,10 +75,10 @@ public partial class Simulation
                 BuyBackPublicUnits(buyback);
                 break;
             case ProposeCompanyMergerCommand propose:
-                DebugMessage?.Invoke(CompanyMergerService.Propose(State, propose.PlayerId, propose.AcquiringCompanyId, propose.TargetCompanyId, propose.OfferPercent));
+                AddDebugMessage(CompanyMergerService.Propose(State, propose.PlayerId, propose.AcquiringCompanyId, propose.TargetCompanyId, propose.OfferPercent));
                 break;
             case VoteCompanyMergerCommand vote:
-                DebugMessage?.Invoke(CompanyMergerService.Vote(State, vote.PlayerId, vote.ProposalId, vote.Vote));
+                AddDebugMessage(CompanyMergerService.Vote(State, vote.PlayerId, vote.ProposalId, vote.Vote));
                 break;
             case ImproveOperationsCommand improve:
                 ImproveOperations(improve);
@@ -200,16 +200,16 @@ public partial class Simulation
                 // The pause is refused only when no human player exists; any human is enough, and
                 // the issuing player id is not checked.
                 if (!State.Players.Any(player => player.IsHuman)) throw new InvalidOperationException("Only a human player can pause the Auction House.");
-                DebugMessage?.Invoke(AuctionHouseService.SetPaused(State, pause.IsPaused));
+                AddDebugMessage(AuctionHouseService.SetPaused(State, pause.IsPaused));
                 break;
             case SetAuctionWatchingCommand watching:
-                DebugMessage?.Invoke(AuctionHouseService.SetWatching(State, watching.PlayerId, watching.IsWatching));
+                AddDebugMessage(AuctionHouseService.SetWatching(State, watching.PlayerId, watching.IsWatching));
                 break;
             case SetAuctionIgnoredCommand ignored:
-                DebugMessage?.Invoke(AuctionHouseService.SetIgnored(State, ignored.PlayerId, ignored.IsIgnored));
+                AddDebugMessage(AuctionHouseService.SetIgnored(State, ignored.PlayerId, ignored.IsIgnored));
                 break;
             case SetAuctionPopupWhenLiveCommand popup:
-                DebugMessage?.Invoke(AuctionHouseService.SetPopupWhenLive(State, popup.PlayerId, popup.IsEnabled));
+                AddDebugMessage(AuctionHouseService.SetPopupWhenLive(State, popup.PlayerId, popup.IsEnabled));
                 break;
             case SaveTrainRouteCommand saveRoute:
                 ApplySaveTrainRoute(saveRoute);
@@ -227,7 +227,7 @@ public partial class Simulation
                 ApplyReturnTrainToPreviousStop(returnToStop);
                 break;
             case ContinueTrainAfterCargoWarningCommand continueAfterWarning:
-                DebugMessage?.Invoke(TrainStateMachine.ContinueAfterCargoWarning(State, continueAfterWarning.CompanyId, continueAfterWarning.TrainId));
+                AddDebugMessage(TrainStateMachine.ContinueAfterCargoWarning(State, continueAfterWarning.CompanyId, continueAfterWarning.TrainId));
                 break;
             case RemoveTrainServiceCommand remove:
                 ApplyRemoveTrainService(remove);
@@ -236,7 +236,7 @@ public partial class Simulation
                 ApplyUpdateTrainService(update);
                 break;
             case ClearTrainCargoCommand clear:
-                DebugMessage?.Invoke(TrainStateMachine.ClearCargo(State, clear.CompanyId, clear.TrainId));
+                AddDebugMessage(TrainStateMachine.ClearCargo(State, clear.CompanyId, clear.TrainId));
                 break;
             case SecurePrivateContractCommand secure:
                 SecurePrivateContract(secure);
