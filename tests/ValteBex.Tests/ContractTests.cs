@@ -1,0 +1,58 @@
+using ValteBex.Commands;
+using ValteBex.Core;
+using ValteBex.Economy;
+using Xunit;
+using static ValteBex.Tests.CommandTestGame;
+
+namespace ValteBex.Tests;
+
+public class ContractTests
+{
+    private static PublicContract FirstOffer(Simulation sim)
+    {
+        RunUntil(sim, () => sim.State.PublicContracts.Any(contract => contract.IsAvailablePrivate(sim.State.CurrentYear)), 180, 2.5);
+        return sim.State.PublicContracts.First(contract => contract.IsAvailablePrivate(sim.State.CurrentYear));
+    }
+
+    [Fact]
+    public void PrivateContract_IsOfferedSecuredForItsCostAndAbandoned()
+    {
+        var (sim, _, company) = WithCompany();
+        var contract = FirstOffer(sim);
+        company.Treasury = contract.SecuringCost + 100m;
+
+        sim.Apply(new SecurePrivateContractCommand(company.Id, contract.Id));
+        Assert.Equal(100m, company.Treasury);
+        Assert.Equal(company.Id, contract.SecuredCompanyId);
+        Assert.True(contract.IsSecuredPrivate);
+
+        sim.Apply(new AbandonPrivateContractCommand(company.Id, contract.Id));
+        Assert.True(contract.IsAbandoned);
+        Assert.False(contract.IsSecuredPrivate);
+        Assert.False(contract.IsAvailablePrivate(sim.State.CurrentYear));
+        Assert.Equal(100m, company.Treasury);
+    }
+
+    [Fact]
+    public void PrivateContract_IsRefusedWithoutOperationsCapacityOrTreasuryOrOnceTaken()
+    {
+        var (sim, _, company) = WithCompany();
+        var alice = sim.State.Players[1];
+        sim.Apply(new FoundCompanyCommand(alice.Id, "Alice Line", City(sim, "Madison").Id, "#00aa00", 75m, 10));
+        var rival = sim.State.Companies.Single(candidate => candidate.Id != company.Id);
+        var contract = FirstOffer(sim);
+        company.Treasury = rival.Treasury = contract.SecuringCost;
+
+        company.Operations = 0;
+        AssertRefused(sim, new SecurePrivateContractCommand(company.Id, contract.Id));
+        company.Operations = 1;
+        company.Treasury -= 1m;
+        AssertRefused(sim, new SecurePrivateContractCommand(company.Id, contract.Id));
+        AssertRefused(sim, new SecurePrivateContractCommand(company.Id, Guid.NewGuid()));
+
+        sim.Apply(new SecurePrivateContractCommand(rival.Id, contract.Id));
+        company.Treasury += 1m;
+        AssertRefused(sim, new SecurePrivateContractCommand(company.Id, contract.Id));
+        AssertRefused(sim, new AbandonPrivateContractCommand(company.Id, contract.Id));
+    }
+}
