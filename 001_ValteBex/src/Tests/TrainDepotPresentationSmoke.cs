@@ -38,10 +38,10 @@ public partial class TrainDepotPresentationSmoke : Node
             for(int i=0;i<3;i++)
             {
                 // The trains are named "Train #3" down to "Train #1". Only the first has revenue
-                // 15,395; the middle one uses type "1T" and a boxcar.
-                var train=new CompanyTrain{CompanyId=owner.Id,TrainTypeId=i==1?"1T":"2T",Name=$"Train #{3-i}",Status=TrainStatus.InService,RunState=TrainRunState.InTransit,LifetimeRevenue=i==0?15395m:5048m,LifetimeOperatingCosts=170m};
+                // 15,395; the middle one uses type "1T" and a freight carriage.
+                var train=new CompanyTrain{CompanyId=owner.Id,TrainTypeId=i==1?"1T":"2T",Name=$"Train #{3-i}",Status=TrainStatus.Active,RunState=TrainRunState.Running,LifetimeRevenue=i==0?15395m:5048m,LifetimeOperatingCosts=170m};
                 if(!sim.State.TrainTypes.ContainsKey(train.TrainTypeId))throw new Exception("Fixture train type missing.");
-                train.Carriages.Add(new TrainCarriage{Kind=i==1?CarriageKind.Boxcar:CarriageKind.Engine,Capacity=20});
+                train.Carriages.Add(new TrainCarriage{Kind=i==1?CarriageKind.Freight:CarriageKind.Passenger,Capacity=20});
                 // Each route uses the map's first two cities as its stops.
                 var route=new TrainRoute{CompanyId=owner.Id,Name=names[i]};route.Stops.AddRange(sim.State.World.Cities.Take(2).Select(c=>new TrainScheduleStop{CityId=c.Id,Name=c.Name,Location=c.Location}));
                 var service=new TrainService{CompanyId=owner.Id,CompanyTrainId=train.Id,TrainRouteId=route.Id,IsEnabled=true,IsRunning=true};train.AssignedServiceId=service.Id;

@@ -35,11 +35,11 @@ public static class TrainConsistDisplay
     {
         var cars = new List<TrainConsistCar>();
         AddCapacityCars(cars, CarriageKind.Passenger, trainType.PassengerCapacity, CarriageLoadType.Passenger);
-        AddCapacityCars(cars, CarriageKind.Cargo, trainType.CargoCapacity, null);
+        AddCapacityCars(cars, CarriageKind.Freight, trainType.CargoCapacity, null);
         // Bonus capacity is split into its own cars, after the base passenger and cargo cars, and
         // is not merged into them.
         AddCapacityCars(cars, CarriageKind.Passenger, passengerCapacityBonus, CarriageLoadType.Passenger);
-        AddCapacityCars(cars, CarriageKind.Cargo, cargoCapacityBonus, null);
+        AddCapacityCars(cars, CarriageKind.Freight, cargoCapacityBonus, null);
         return cars;
     }
 

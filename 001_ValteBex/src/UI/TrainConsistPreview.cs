@@ -9,6 +9,20 @@ public partial class TrainConsistPreview : Control
 {
     public float IllustrationScale { get; set; } = 1f;
 
+    /// <summary>
+    /// A disabled preview is drawn dimmed, like the other controls of a section the viewer cannot
+    /// change.
+    /// </summary>
+    public bool Disabled
+    {
+        get => _disabled;
+        set
+        {
+            _disabled = value;
+            Modulate = value ? new Color(1f, 1f, 1f, 0.55f) : Colors.White;
+        }
+    }
+
     private readonly System.Collections.Generic.List<TrainConsistCar> _cars = [];
     private Color _accent = GameTheme.Brass;
     private bool _isSpecialEdition;
@@ -21,6 +35,7 @@ public partial class TrainConsistPreview : Control
     private TrainRunState _lastRunState;
     private float _animationElapsed;
     private float _departureAnimationElapsed = -1f;
+    private bool _disabled;
 
     public override void _Ready()
     {
@@ -236,12 +251,12 @@ public partial class TrainConsistPreview : Control
             else
             {
                 var isMoving = _serviceTrain.RunState is
-                    TrainRunState.EnRoute or
-                    TrainRunState.Returning;
+                    TrainRunState.Running or
+                    TrainRunState.PositioningToRouteStart;
                 DrawServiceTrack(baseline, departingTowardRight, isMoving);
             }
 
-            if (!_ambientStationPreview && (_serviceTrain.RunState == TrainRunState.Waiting ||
+            if (!_ambientStationPreview && (_serviceTrain.RunState == TrainRunState.LoadingUnloading ||
                 _departureAnimationElapsed >= 0f))
             {
                 var showingDepartureSign = _departureAnimationElapsed >= 0f;
@@ -307,10 +322,10 @@ public partial class TrainConsistPreview : Control
             return;
         }
 
-        // Only a change from Waiting to Returning plays the 2.2 s departure. Any other change
-        // cancels it, and the arrival timer restarts from 0.
-        _departureAnimationElapsed = _lastRunState == TrainRunState.Waiting &&
-            runState == TrainRunState.Returning
+        // Only a change from loading at a stop to running plays the 2.2 s departure. Any other
+        // change cancels it, and the arrival timer restarts from 0.
+        _departureAnimationElapsed = _lastRunState == TrainRunState.LoadingUnloading &&
+            runState == TrainRunState.Running
             ? 0f
             : -1f;
         _lastRunState = runState;
@@ -372,7 +387,7 @@ public partial class TrainConsistPreview : Control
         DrawRect(new Rect2(platformX, baseline + 7f, 64f, 9f), new Color("#7D8588"));
         switch (stopKind)
         {
-            case TrainScheduleStopKind.Town:
+            case TrainScheduleStopKind.City:
                 DrawRect(new Rect2(platformX + 7f, baseline - 34f, 48f, 34f), new Color("#76523D"));
                 DrawLine(
                     new Vector2(platformX + 3f, baseline - 34f),
@@ -380,7 +395,7 @@ public partial class TrainConsistPreview : Control
                     new Color("#293237"),
                     7f);
                 break;
-            case TrainScheduleStopKind.Industry:
+            case TrainScheduleStopKind.Factory:
                 DrawRect(new Rect2(platformX + 5f, baseline - 30f, 48f, 30f), new Color("#687379"));
                 DrawRect(new Rect2(platformX + 38f, baseline - 48f, 9f, 22f), new Color("#3C454A"));
                 break;

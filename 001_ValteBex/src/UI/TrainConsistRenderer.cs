@@ -358,9 +358,9 @@ public static class TrainConsistRenderer
             return;
         }
 
-        // Coach and Freight get their own wall colours. Any other non-passenger kind takes the
-        // dark wall, with accent-based detail like a coach.
-        Color wall = car.Kind == CarriageKind.Coach ? new Color("#556A8F") : new Color("#252A2D");
+        // Mail and Freight get their own wall colours. Any other non-passenger kind takes the
+        // dark wall, with accent-based detail like a mail van.
+        Color wall = car.Kind == CarriageKind.Mail ? new Color("#556A8F") : new Color("#252A2D");
         Color detail = car.Kind == CarriageKind.Freight
             ? GetLoadColor(car.LoadType)
             : accent.Lightened(0.1f);
@@ -368,7 +368,7 @@ public static class TrainConsistRenderer
         canvas.DrawRect(rect, wall, true);
         canvas.DrawRect(rect, detail, false, 1.5f);
 
-        if (car.Kind == CarriageKind.Coach)
+        if (car.Kind == CarriageKind.Mail)
         {
             canvas.DrawLine(
                 rect.Position + new Vector2(6, 6),
@@ -456,7 +456,7 @@ public static class TrainConsistRenderer
             return;
         }
 
-        // Passenger loads always read "P". Parcels use "P" as well, so the two share a letter.
+        // Passenger loads always read "P". Products use "P" as well, so the two share a letter.
         string label = car.LoadType == CarriageLoadType.Passenger ? "P" : GetLoadLabel(car.LoadType);
         // The string is drawn just above the car, within a 12-unit box roughly centred on it, at
         // font size 9.
@@ -535,11 +535,11 @@ public static class TrainConsistRenderer
         return loadType switch
         {
             CarriageLoadType.Coal => "C",
-            CarriageLoadType.Grain => "G",
+            CarriageLoadType.Goods => "G",
             CarriageLoadType.Oil => "O",
             CarriageLoadType.Steel => "S",
-            CarriageLoadType.Parcels => "P",
-            CarriageLoadType.Manufactured => "M",
+            CarriageLoadType.Mail => "M",
+            CarriageLoadType.Products => "P",
             _ => ""
         };
     }
@@ -549,11 +549,11 @@ public static class TrainConsistRenderer
         return loadType switch
         {
             CarriageLoadType.Coal => new Color("#777A7D"),
-            CarriageLoadType.Grain => new Color("#D18B47"),
+            CarriageLoadType.Goods => new Color("#D18B47"),
             CarriageLoadType.Oil => new Color("#8F78C8"),
             CarriageLoadType.Steel => new Color("#C0C8CE"),
-            CarriageLoadType.Parcels => new Color("#E8C45B"),
-            CarriageLoadType.Manufactured => new Color("#7EA1D8"),
+            CarriageLoadType.Mail => new Color("#E8C45B"),
+            CarriageLoadType.Products => new Color("#7EA1D8"),
             _ => GameTheme.RailBlue
         };
     }

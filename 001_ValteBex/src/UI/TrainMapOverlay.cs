@@ -423,8 +423,8 @@ public partial class TrainMapOverlay : Control
         var body = car.Kind == CarriageKind.Freight ? load : accent.Lightened(0.12f);
         var frame = car.Kind switch
         {
-            CarriageKind.HeadOfState => new Color("#A85F37"),
-            CarriageKind.Coach => new Color("#556A8F"),
+            CarriageKind.Passenger => new Color("#A85F37"),
+            CarriageKind.Mail => new Color("#556A8F"),
             _ => load.Darkened(0.58f)
         };
 
@@ -456,7 +456,7 @@ public partial class TrainMapOverlay : Control
             var destination = route.Stops[0].Location;
             // A positioning train drives from its start, or the company headquarters when none is
             // given, to the first stop of its route.
-            if (train.RunState == TrainRunState.Positioning)
+            if (train.RunState == TrainRunState.PositioningToRouteStart)
             {
                 var positioningStart = TrainStateMachine.GetPositioningStartLocation(_state, train) ?? headquarters;
                 var positioningDuration = TrainStateMachine.GetPositioningTravelSeconds(_state, train, route);
@@ -483,7 +483,7 @@ public partial class TrainMapOverlay : Control
             }
         }
 
-        if (train.RunState == TrainRunState.Moving && route.Legs.Count > 0)
+        if (train.RunState == TrainRunState.Running && route.Legs.Count > 0)
         {
             // The leg index is clamped so a stale index after a route edit cannot read past the
             // legs.
@@ -614,11 +614,11 @@ public partial class TrainMapOverlay : Control
     private static Color GetLoadColor(CarriageLoadType? loadType) => loadType switch
     {
         CarriageLoadType.Coal => new Color("#777A7D"),
-        CarriageLoadType.Ore => new Color("#D18B47"),
-        CarriageLoadType.Timber => new Color("#8F78C8"),
-        CarriageLoadType.Machinery => new Color("#C0C8CE"),
-        CarriageLoadType.Electronics => new Color("#E8C45B"),
-        CarriageLoadType.Food => new Color("#7EA1D8"),
+        CarriageLoadType.Goods => new Color("#D18B47"),
+        CarriageLoadType.Oil => new Color("#8F78C8"),
+        CarriageLoadType.Steel => new Color("#C0C8CE"),
+        CarriageLoadType.Mail => new Color("#E8C45B"),
+        CarriageLoadType.Products => new Color("#7EA1D8"),
         _ => GameTheme.RailBlue
     };
 

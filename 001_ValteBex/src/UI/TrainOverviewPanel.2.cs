@@ -2,6 +2,10 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ValteBex.Auctions;
+using ValteBex.Core;
+using ValteBex.Economy;
+using ValteBex.Localization;
 using ValteBex.Trains;
 using ValteBex.World;
 using static Godot.Control;
@@ -40,7 +44,7 @@ public partial class TrainOverviewPanel : Window
 	private string _draftOriginalName = "";
 	private Label? _servicesOperationsLabel;
 	private CheckBox? _tutorialIndividualCarriagesControl;
-	private CheckBox? _tutorialBlueprintBuildControl;
+	private Button? _tutorialBlueprintBuildControl;
 	private Control? _tutorialPassengerTrainPurchaseControl;
 	private Control? _tutorialCargoTrainPurchaseControl;
 	private Control? _tutorialServiceStartControl;
@@ -61,7 +65,7 @@ public partial class TrainOverviewPanel : Window
 	public bool IsBlueprintServiceSelected => _tabs?.CurrentTab == 3;
 	public bool IsIndividualCarriagesEnabled =>
 		_tutorialIndividualCarriagesControl?.ButtonPressed == true
-		|| _carriageOrders.Any(order => order != CarriageOrederType.Unavailable);
+		|| _carriageOrders.Any(order => order != null);
 	public Control? TutorialIndividualCarriagesControl => _tutorialIndividualCarriagesControl;
 	public Control? TutorialBlueprintBuildControl =>
 		_tutorialBlueprintBuildControl != null || _blueprintBuildControls.ContainsKey(Guid.Empty)
@@ -79,12 +83,12 @@ public partial class TrainOverviewPanel : Window
 	private void BlockIfNotPresident()
 	{
 		// Presidents (holders of _canManageCompany) keep every control enabled. Everyone else
-		// loses input only in tab 3.
+		// loses input in tab 3.
 		if (_canManageCompany) return;
 
-		// Find and disable every editable control in the technology tab — nothing inside
+		// Find and disable every editable control in the services tab — nothing inside
 		// this tab can change anything the president would not be able to change themselves.
-		// Other tabs (overview, blueprints, routes, services) are untouched.
+		// The other tabs disable their own action buttons when they are rendered.
 		DisableAllInputsInTab(3);
 	}
 
@@ -122,14 +126,15 @@ public partial class TrainOverviewPanel : Window
 		}
 	}
 	private readonly List<City> _cities = [];
-	private readonly Dictionary<Guid, (OptionButton originSelect, Control originContainer, OptionButton destinationSelect, Control destinationContainer, SpinBox priceSpin, Button createButton)> _routeBuilderControls = [];
-	private readonly Dictionary<Guid, CheckBox> _blueprintBuildControls = [];
+	private readonly Dictionary<Guid, (OptionButton originSelect, Control originContainer, OptionButton destinationSelect, Control destinationContainer, OptionButton patternSelect, Button createButton)> _routeBuilderControls = [];
+	private readonly Dictionary<Guid, Button> _blueprintBuildControls = [];
 	private readonly Dictionary<Guid, ScheduleDayGrid> _serviceScheduleGrids = [];
 	private readonly List<Control> _routeLiveValueControls = [];
-	private readonly List<(Label staff, Label cars, Train train, ProductionBlueprint blueprint)> _blueprintLiveValueControls = [];
+	private readonly List<(Label builds, Label cost, Button build, TrainBlueprint blueprint)> _blueprintLiveValueControls = [];
 	private ulong _structureSignature;
-	private readonly List<(Label remaining, Train train, Action refresh)> _serviceLiveValueControls = [];
-	// Service-card display state per train, cleared whenever the user switches Services tabs.
+	private readonly List<(Label remaining, CompanyTrain train, Action refresh)> _serviceLiveValueControls = [];
+	// Services-tab display state per train: the route preselected for its service assignment, and
+	// the tab its service is shown at, which is rebuilt whenever the Services tab is.
 	private readonly Dictionary<Guid, Guid> _serviceDisplayedRoute = [];
 	private readonly Dictionary<Guid, int> _serviceDisplayedTab = [];
 	private readonly Dictionary<Guid, ServiceLiveControls> _serviceCardControls = [];
@@ -143,8 +148,10 @@ public partial class TrainOverviewPanel : Window
 	private OptionButton? _reliabilityClassSelect;
 	private OptionButton? _safetyClassSelect;
 	private TrainConsistPreview? _consistPreview;
-	private readonly List<ConsistComponent> _previewConsistComponents = [];
-	private readonly CarriageOrederType[] _carriageOrders = Enumerable.Repeat(CarriageOrederType.Unavailable, CarriageLimit).ToArray();
+	private readonly List<TrainConsistCar> _previewConsistComponents = [];
+	// Orders set one carriage at a time in the service editor, by carriage position; null means
+	// the carriage follows its kind's order.
+	private readonly CarriageOrder?[] _carriageOrders = new CarriageOrder?[CarriageLimit];
 	private readonly int[] _carriageQuantities = Enumerable.Repeat(1, CarriageLimit).ToArray();
 	// Last signature rendered for each blueprint row.
 	private readonly Dictionary<Guid, string> _lastBlueprintRenderSignature = [];
@@ -165,6 +172,11 @@ public partial class TrainOverviewPanel : Window
 		// tree, and _title is set only by the first build.
 		if (_title != null) return;
 
+		Title = "Train Depot";
+		Size = PreferredSize;
+		MinSize = MinimumPanelSize;
+		Visible = false;
+		Unresizable = false;
 		CloseRequested += OnCloseRequested;
 		VisibilityChanged += OnVisibilityChanged;
 
@@ -184,7 +196,7 @@ public partial class TrainOverviewPanel : Window
 			var header = new HBoxContainer();
 			header.AddThemeConstantOverride("separation", 16);
 			root.AddChild(header);
-			_title = new Label { Text = "Train Overview", HorizontalAlignment = HorizontalAlignment.Center, SizeFlagsHorizontal = SizeFlags.ExpandFill };
+			_title = new Label { Text = "Train Depot", HorizontalAlignment = HorizontalAlignment.Center, SizeFlagsHorizontal = SizeFlags.ExpandFill };
 			_title.AddThemeFontSizeOverride("font_size", 25);
 			header.AddChild(_title);
 			_cashLabel = new Label { Text = "" };
@@ -194,11 +206,18 @@ public partial class TrainOverviewPanel : Window
 		_tabs = new TabContainer { SizeFlagsVertical = SizeFlags.ExpandFill };
 		_tabs.TabAlignment = TabBar.AlignmentMode.Left;
 		root.AddChild(_tabs);
-		_tabs.AddChild(CreateTab("Overview", new[] { ("Available", RenderAvailableTrains), ("Trains", RenderOwnedTrains) }, 0));
-		_tabs.AddChild(CreateTab("Routes", new[] { ("Routes", RenderRoutes), ("Services", RenderServices) }, 1));
-		_tabs.AddChild(CreateTab("Blueprints", new[] { ("Route Design", RenderRouteBuilder), ("Blueprints", RenderBlueprints) }, 2));
-		_tabs.AddChild(CreateTab("Technology", Array.Empty<(string, Action)>(), 3));
-		// Must run after all four tabs are added, so the group lookup finds the technology section
+		_tabs.AddChild(CreateTab("Available", new (string, Action)[] { ("New Trains", RenderAvailableTrains), ("Used Trains", RenderUsedTrains) }, 0));
+		_tabs.AddChild(CreateTab("Trains", new (string, Action)[] { ("Trains", RenderOwnedTrains) }, 1));
+		_tabs.AddChild(CreateTab("Routes", new (string, Action)[] { ("Route Design", RenderRouteBuilder), ("Routes", RenderRoutes) }, 2));
+		_tabs.AddChild(CreateTab("Services", new (string, Action)[] { ("Services", RenderServices) }, 3));
+		_tabs.AddChild(CreateTab("Blueprints", new (string, Action)[] { ("Blueprints", RenderBlueprints) }, 4));
+		_tabs.TabChanged += _ => TutorialNavigationChanged?.Invoke();
+		_tabs.GetTabBar().Resized += PlaceTutorialTabTargets;
+		if (_servicesScroll != null)
+		{
+			_servicesScroll.GuiInput += OnServicesScrollGuiInput;
+		}
+		// Must run after all five tabs are added, so the group lookup finds the services section
 		// bodies.
 		BlockIfNotPresident();
 		StyleDepotTabs();
@@ -217,7 +236,7 @@ public partial class TrainOverviewPanel : Window
 		// Eagerly render Services on first open. The panel is runtime-created and hidden
 		// by default, so the old "render when shown" path could leave the Services list
 		// blank until the first user tab switch after opening it.
-		if (_tabs != null && _tabs.CurrentTab == 1 && _serviceList != null
+		if (_tabs != null && _tabs.CurrentTab == 3 && _serviceList != null
 			&& _serviceList.GetChildCount() == 0)
 		{
 			RenderServices();
@@ -241,13 +260,13 @@ public partial class TrainOverviewPanel : Window
 			return;
 		}
 
-		// Each call may switch the current tab. After this method, the tab last requested (1) may
+		// Each call may switch the current tab. After this method, the tab last requested (3) may
 		// be left selected.
 		UpdateTutorialTabTarget(3, tab => _tutorialIndividualCarriagesControl = FindFirstCheckBox(tab));
-		UpdateTutorialTabTarget(2, tab => _tutorialBlueprintBuildControl = FindFirstButton(tab, t => t.Contains("Build"), t => t.Contains("Add") || t.Contains("Remove")));
+		UpdateTutorialTabTarget(4, tab => _tutorialBlueprintBuildControl = FindFirstButton(tab, t => t.Contains("Build"), t => t.Contains("Add") || t.Contains("Remove")));
 		UpdateTutorialTabTarget(0, tab => _tutorialPassengerTrainPurchaseControl = FindFirstVisibleButton(tab));
 		UpdateTutorialTabTarget(0, tab => _tutorialCargoTrainPurchaseControl = FindNthVisibleButton(tab, 1));
-		UpdateTutorialTabTarget(1, tab => _tutorialServiceStartControl = FindFirstButton(tab, t => t == "Add Service" || t.Contains("Manage")));
+		UpdateTutorialTabTarget(3, tab => _tutorialServiceStartControl = FindFirstButton(tab, t => t == "Add Service" || t.Contains("Manage")));
 	}
 
 	private void UpdateTutorialTabTarget(int index, Action<Control> assign)
@@ -309,11 +328,14 @@ public partial class TrainOverviewPanel : Window
 			tab.AddThemeConstantOverride("separation", 18);
 			var scroll = new ScrollContainer();
 			scroll.SizeFlagsVertical = SizeFlags.ExpandFill;
-			// Overview with exactly two sections takes this side-by-side layout and returns early.
+			// Cards wrap to the window width instead of scrolling sideways, so a narrow depot
+			// still shows every card whole.
+			scroll.HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled;
+			// Available with exactly two sections takes this side-by-side layout and returns early.
 			// Its lists are assigned here, and the generic loop below never runs for it.
 			if (destinationTab == 0 && sections.Length == 2)
 			{
-				// Overview has two separate vertical lists: parked trains and owned trains.
+				// Available has two separate vertical lists: new trains and used trains.
 				// Keep them side by side instead of making one consume the full height while
 				// the other waits below it.
 				var sectionRow = new HBoxContainer();
@@ -322,40 +344,34 @@ public partial class TrainOverviewPanel : Window
 				tab.AddChild(sectionRow);
 				scroll.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 				sectionRow.AddChild(scroll);
-				var content = new VBoxContainer();
+				var content = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
 				content.AddThemeConstantOverride("separation", 14);
 				scroll.AddChild(content);
 				content.AddChild(new Label { Text = sections[0].Title, AutowrapMode = TextServer.AutowrapMode.WordSmart });
-				var availableList = new VBoxContainer();
+				var availableList = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
 				availableList.AddThemeConstantOverride("separation", 12);
 				_availableList = availableList;
 				content.AddChild(availableList);
 
-				var ownedScroll = new ScrollContainer();
-				ownedScroll.SizeFlagsVertical = SizeFlags.ExpandFill;
-				ownedScroll.SizeFlagsHorizontal = SizeFlags.ExpandFill;
-				sectionRow.AddChild(ownedScroll);
-				var ownedContent = new VBoxContainer();
-				ownedContent.AddThemeConstantOverride("separation", 14);
-				ownedScroll.AddChild(ownedContent);
-				ownedContent.AddChild(new Label { Text = sections[1].Title, AutowrapMode = TextServer.AutowrapMode.WordSmart });
-				var ownedList = new VBoxContainer();
-				ownedList.AddThemeConstantOverride("separation", 12);
-				_ownedList = ownedList;
-				ownedContent.AddChild(ownedList);
+				var usedScroll = new ScrollContainer();
+				usedScroll.SizeFlagsVertical = SizeFlags.ExpandFill;
+				usedScroll.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+				usedScroll.HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled;
+				sectionRow.AddChild(usedScroll);
+				var usedContent = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+				usedContent.AddThemeConstantOverride("separation", 14);
+				usedScroll.AddChild(usedContent);
+				usedContent.AddChild(new Label { Text = sections[1].Title, AutowrapMode = TextServer.AutowrapMode.WordSmart });
+				var usedList = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+				usedList.AddThemeConstantOverride("separation", 12);
+				_usedList = usedList;
+				usedContent.AddChild(usedList);
 				return tab;
 			}
 			tab.AddChild(scroll);
-			var rootContent = new VBoxContainer();
-			// Tab 3 gets a "separation" of 28. Other tabs set "margin_left" to 0, a constant a
-			// VBoxContainer does not use.
-			rootContent.AddThemeConstantOverride(destinationTab == 3 ? "separation" : "margin_left", destinationTab == 3 ? 28 : 0);
-			// For non-managers the technology tab's content container is never attached to its
-			// scroll, so that tab renders empty.
-			if (_canManageCompany || destinationTab != 3)
-			{
-				scroll.AddChild(rootContent);
-			}
+			var rootContent = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+			rootContent.AddThemeConstantOverride("separation", 18);
+			scroll.AddChild(rootContent);
 			foreach (var section in sections)
 			{
 				Label heading = new() { Text = section.Title, AutowrapMode = TextServer.AutowrapMode.WordSmart };
@@ -367,13 +383,13 @@ public partial class TrainOverviewPanel : Window
 				sectionBody.AddThemeConstantOverride("separation", 18);
 				sectionBody.AddToGroup("ValteBex.TrainOverviewTab" + destinationTab);
 				rootContent.AddChild(sectionBody);
-				// For tab 0 in the generic path, both _availableList and _ownedList end up
-				// pointing at the last section body.
+				// Tab 0 only reaches this loop when it does not have exactly two sections; its
+				// list is then the new-train catalogue.
 				if (destinationTab == 0)
 				{
 					_availableList = sectionBody;
 				}
-				if (destinationTab == 1 && section.Title == "Services")
+				if (destinationTab == 3 && section.Title == "Services")
 				{
 					_servicesOperationsLabel = new Label
 					{
@@ -384,33 +400,30 @@ public partial class TrainOverviewPanel : Window
 					_servicesOperationsLabel.AddThemeColorOverride("font_color", new Color(0.95f, 0.48f, 0.38f));
 					rootContent.AddChild(_servicesOperationsLabel);
 				}
-				if (destinationTab == 0)
+				if (destinationTab == 1 && section.Title == "Trains")
 				{
 					_ownedList = sectionBody;
 				}
-				if (destinationTab == 1 && section.Title == "Routes")
+				if (destinationTab == 2 && section.Title == "Routes")
 				{
 					_routeList = sectionBody;
 				}
-				if (destinationTab == 1 && section.Title == "Services")
+				if (destinationTab == 3 && section.Title == "Services")
 				{
 					_serviceList = sectionBody;
 				}
-				if (destinationTab == 3 && section.Title == "Technology")
-				{
-					sectionBody.AddThemeConstantOverride("separation", 18);
-				}
 				if (destinationTab == 2 && section.Title == "Route Design")
 				{
-					// _routesScroll is the Blueprints tab's scroll (the Route Design section), not
-					// one inside the Routes tab.
+					// _routesScroll is the Routes tab's scroll, which holds the Route Design and
+					// Routes sections.
+					_routeBuilderList = sectionBody;
 					_routesScroll = scroll;
 				}
-				if (destinationTab == 1 && section.Title == "Services")
+				if (destinationTab == 3 && section.Title == "Services")
 				{
 					_servicesScroll = scroll;
 				}
-				if (destinationTab == 2 && section.Title == "Blueprints")
+				if (destinationTab == 4 && section.Title == "Blueprints")
 				{
 					_blueprintList = sectionBody;
 				}
@@ -442,6 +455,14 @@ public partial class TrainOverviewPanel : Window
 		{
 			if (!Visible)
 			{
+				return;
+			}
+			// A refresh asked for by the player's own action runs at once, without waiting for the
+			// pointer to leave the panel.
+			if (RefreshOnNextProcess)
+			{
+				RefreshOnNextProcess = false;
+				Refresh();
 				return;
 			}
 			RefreshLiveValues();
@@ -492,7 +513,7 @@ public partial class TrainOverviewPanel : Window
 		RefreshRouteLiveValues();
 
 		// Blueprint and service values are only refreshed while their tabs are shown.
-		if (_tabs == null || _tabs.CurrentTab == 2 || _tabs.CurrentTab == 1)
+		if (_tabs == null || _tabs.CurrentTab == 4 || _tabs.CurrentTab == 3)
 		{
 			RefreshBlueprintLiveValues();
 			RefreshServiceLiveValues();
@@ -501,44 +522,31 @@ public partial class TrainOverviewPanel : Window
 
 		private void RefreshHeaderValues()
 		{
-			if (_cashLabel != null && _tabs != null && _tabs.CurrentTab == 0)
+			if (_cashLabel != null && _tabs != null && _tabs.CurrentTab == 0 && _company != null)
 			{
-				_cashLabel.Text = $"Balance {FormatCurrencyForPanel(_gameState.Cash)}";
+				_cashLabel.Text = $"Balance {FormatCurrencyForPanel(_company.Treasury)}";
 			}
 		}
 
 		private void RefreshAvailableTrainLiveValues()
 		{
-			foreach ((Label cost, Label age, Label condition, Label fare, Label fareEffect, TrainConsistPreview preview, AvailableTrain available) in _availableTrainLiveValueControls)
+			if (_company == null)
 			{
-				// Rows whose cost label is already queued for deletion are skipped, so stale
-				// tuples from a prior render are never written to.
-				if (cost.IsQueuedForDeletion()) continue;
-				if (available.Claimed)
-				{
-					cost.Text = "Purchase closed";
-				}
-				else
-				{
-					// Fun counts double in the fare level. For example, comfort 1.0 and fun 0.5
-					// give a level of 2.0.
-					double fareLevel = preview.ComfortToClassOneRatio + preview.FunToClassOneRatio * 2;
-					int fare1 = TicketRules.TrainTicket(1, TicketRules.Fare.Peak, fareLevel);
-					int fare2 = TicketRules.TrainTicket(2, TicketRules.Fare.Peak, fareLevel);
-					int fare3 = TicketRules.TrainTicket(3, TicketRules.Fare.Peak, fareLevel);
-					string sellStars = ShopTruckCatalog.SellBonusLabel(_gameState, available.SellAmenities);
-					cost.Text = CurrencyAmountFormatter.Format(available.Cost)
-						+ (string.IsNullOrEmpty(sellStars) ? "" : $"  •  {sellStars} BONUS")
-						+ $"  •  {preview.CurrentTotalCapacity} seats";
-					cost.TooltipText = BuildTrainClaimTooltip(available);
-					age.Text = available.UsedAgeYears == 0 ? "New" : $"{available.UsedAgeYears}y used";
-					// Condition scales fares linearly from 65% to 100%. For example, condition 0.4
-					// gives a factor of 0.65 + 0.14 = 0.79.
-					double conditionFactor = 0.65 + available.UsedCondition * 0.35;
-					condition.Text = $"{Math.Round(available.UsedCondition * 100)}%";
-					fare.Text = $"{FormatCurrencyForPanel(fare1 * conditionFactor)} / {FormatCurrencyForPanel(fare2 * conditionFactor)} / {FormatCurrencyForPanel(fare3 * conditionFactor)}";
-					fareEffect.Text = FormatTrainModifierRates(available);
-				}
+				return;
+			}
+			foreach ((string trainTypeId, AvailableTrainLiveControls controls) in _availableTrainLiveValueControls)
+			{
+				// Cards whose controls are already queued for deletion are skipped, so stale
+				// entries from a prior render are never written to.
+				if (controls.Card.IsQueuedForDeletion() || !_gameState.TrainTypes.TryGetValue(trainTypeId, out TrainType? trainType)) continue;
+				UpdateAvailableTrainCard(trainType, controls);
+			}
+			foreach ((Guid trainId, UsedTrainLiveControls controls) in _usedTrainLiveControls)
+			{
+				if (controls.BuyButton.IsQueuedForDeletion()) continue;
+				string? reason = GetUsedTrainBlockReason(controls.Price);
+				controls.BuyButton.Disabled = reason != null;
+				controls.BuyButton.TooltipText = reason ?? $"Buy this train for {FormatCurrencyForPanel(controls.Price)}.";
 			}
 		}
 
@@ -555,12 +563,16 @@ public partial class TrainOverviewPanel : Window
 
 		private void RefreshOwnedTrainLiveValues()
 		{
-			foreach ((Label passengers, Label remaining, Train train) in _ownedTrainLiveValueControls)
+			if (_company == null)
 			{
-				if (train.Backer.IsQueuedForDeletion()) continue;
-				passengers.Text = FormatTrainCapacity(train);
-				remaining.Text = "Available now";
-				remaining.TooltipText = BuildTrainAppealTooltip(train.Loco, train.PassengerGrade, train.ComfortToClassOneRatio, train.FunToClassOneRatio);
+				return;
+			}
+			foreach ((Guid trainId, OwnedTrainLiveControls controls) in _ownedTrainLiveValueControls)
+			{
+				if (controls.Revenue.IsQueuedForDeletion()) continue;
+				CompanyTrain? train = _gameState.CompanyTrains.FirstOrDefault(candidate => candidate.Id == trainId);
+				if (train == null) continue;
+				UpdateOwnedTrainCard(train, controls);
 			}
 		}
 
@@ -587,60 +599,84 @@ public partial class TrainOverviewPanel : Window
 
 		private void RefreshBlueprintLiveValues()
 		{
-			foreach ((Label staff, Label cars, Train train, ProductionBlueprint blueprint) in _blueprintLiveValueControls)
+			foreach ((Label builds, Label cost, Button build, TrainBlueprint blueprint) in _blueprintLiveValueControls)
 			{
-				if (staff.IsQueuedForDeletion()) continue;
-				staff.Text = _gameState.GetCompanySupervisionLabel(_gameState.PlayerCompany) + ". " + _gameState.GetTrainStaffingLabel(train);
-				cars.Text = _gameState.GetCompanySupervisionLabel(_gameState.PlayerCompany) + ". " + _gameState.GetTrainStaffingLabel(train);
+				if (builds.IsQueuedForDeletion()) continue;
+				builds.Text = $"{blueprint.BuildsRemaining} of {blueprint.BuildAllowance} builds left";
+				cost.Text = $"Build cost {FormatCurrencyForPanel(blueprint.BuildCost)}";
+				string? reason = GetBlueprintBuildBlockReason(blueprint);
+				build.Disabled = reason != null;
+				build.TooltipText = reason ?? $"Build a {blueprint.Name} for {FormatCurrencyForPanel(blueprint.BuildCost)}.";
 			}
 		}
 
 		private ulong CalculateStructureSignature()
 		{
-			// Starts from zero. With no trains, offers, routes or services, the signature stays
-			// zero.
+			// Starts from zero. With no company, trains, offers, routes or services, the signature
+			// stays zero. Only what decides which cards and controls exist is hashed; figures that
+			// change every moment (treasury, revenue, loads) are updated in place instead.
 			ulong hash = 0;
-
-			foreach (Train train in _gameState.GetTrainsOwnedByPlayer())
+			if (_company == null || _gameState == null)
 			{
-				hash = CombineStructureHash(hash, train.Id);
-				hash = CombineStructureHash(hash, (ulong)train.TrainParkedQueueOrder);
-				hash = CombineStructureHash(hash, (ulong)train.Consist.Count);
-				hash = CombineStructureHash(hash, train.ServiceId);
-				hash = CombineStructureHash(hash, (ulong)_gameState.GetTrainStartDelayRemaining(train));
-				hash = CombineStructureHash(hash, train.TrainOwnerCompanyId);
+				return hash;
 			}
 
-			foreach (AvailableTrain train in _gameState.AvailableTrains)
+			hash = CombineStructureHash(hash, _company.Id);
+			hash = CombineStructureHash(hash, _canManageCompany ? 1UL : 0UL);
+			hash = CombineStructureHash(hash, _quickRouteReadyTrainId ?? Guid.Empty);
+
+			foreach (CompanyTrain train in GetOwnedTrains())
 			{
 				hash = CombineStructureHash(hash, train.Id);
-				hash = CombineStructureHash(hash, (ulong)(train.Claimed ? 1 : 0));
-				hash = CombineStructureHash(hash, train.OrderedCarriageCount);
+				hash = CombineStructureHash(hash, train.Name);
+				hash = CombineStructureHash(hash, (ulong)train.Carriages.Count);
+				hash = CombineStructureHash(hash, train.AssignedServiceId ?? Guid.Empty);
+				hash = CombineStructureHash(hash, (ulong)TrainLifecycleService.GetEffectiveStatus(_gameState, train));
+				hash = CombineStructureHash(hash, AuctionHouseService.IsTrainListed(_gameState, train.Id) ? 1UL : 0UL);
+				hash = CombineStructureHash(hash, train.HasCargoBuyerWarning ? 1UL : 0UL);
+			}
+
+			foreach (TrainType trainType in GetCatalogueTypes())
+			{
+				hash = CombineStructureHash(hash, trainType.Id);
+				hash = CombineStructureHash(hash, TrainCatalogue.IsReleasedForCompany(_gameState, _company, trainType) ? 1UL : 0UL);
+				hash = CombineStructureHash(hash, TrainCatalogue.CanUnlockEarly(_gameState, _company, trainType) ? 1UL : 0UL);
+			}
+
+			foreach (CompanyTrain train in _gameState.UsedTrainsForSale)
+			{
+				hash = CombineStructureHash(hash, train.Id);
 			}
 
 			// Routes are hashed sorted by name, ignoring case, so a change in the collection's own
 			// order alone does not alter the signature.
-			foreach (TrainRoute route in _gameState.Routes.OrderBy(route => route.Name, StringComparer.OrdinalIgnoreCase))
+			foreach (TrainRoute route in GetCompanyRoutes().OrderBy(route => route.Name, StringComparer.OrdinalIgnoreCase))
 			{
 				hash = CombineStructureHash(hash, route.Id);
-				hash = CombineStructureHash(hash, route.IsParked ? 1UL : 0UL);
-				hash = CombineStructureHash(hash, route.EffectiveTicketYield);
-				hash = CombineStructureHash(hash, route.Type);
-				hash = CombineStructureHash(hash, (ulong)route.Schedule.Count);
+				hash = CombineStructureHash(hash, route.Name);
+				hash = CombineStructureHash(hash, route.IsPendingDeletion ? 1UL : 0UL);
+				hash = CombineStructureHash(hash, route.Pattern);
+				hash = CombineStructureHash(hash, (ulong)route.Stops.Count);
 
-				foreach (TrainScheduleEntry entry in route.Schedule)
+				foreach (TrainScheduleStop stop in route.Stops)
 				{
-					hash = CombineStructureHash(hash, entry.Id);
-					hash = CombineStructureHash(hash, (ulong)entry.StopKind);
+					hash = CombineStructureHash(hash, StopKey(stop));
+					hash = CombineStructureHash(hash, (ulong)stop.Kind);
 				}
 			}
 
-			foreach (TrainService service in _gameState.GetPlayerServices())
+			foreach (TrainService service in GetCompanyServices())
 			{
 				hash = CombineStructureHash(hash, service.Id);
-				hash = CombineStructureHash(hash, service.CompanyId);
-				hash = CombineStructureHash(hash, service.RouteId);
-				hash = CombineStructureHash(hash, (ulong)_gameState.GetCompanyTrainIdsForService(service).Length);
+				hash = CombineStructureHash(hash, service.CompanyTrainId);
+				hash = CombineStructureHash(hash, service.TrainRouteId);
+				hash = CombineStructureHash(hash, service.IsStoppingAtNextStop ? 1UL : 0UL);
+				hash = CombineStructureHash(hash, service.IsRunning ? 1UL : 0UL);
+			}
+
+			foreach (TrainBlueprint blueprint in GetCompanyBlueprints())
+			{
+				hash = CombineStructureHash(hash, blueprint.Id);
 			}
 
 			return hash;
@@ -655,84 +691,146 @@ public partial class TrainOverviewPanel : Window
 
 				private void RefreshServiceLiveValues()
 		{
-			foreach ((Label remaining, Train train, Action refresh) in _serviceLiveValueControls)
+			foreach ((Label remaining, CompanyTrain train, Action refresh) in _serviceLiveValueControls)
 			{
-				if (train.Backer.IsQueuedForDeletion()) continue;
+				if (remaining.IsQueuedForDeletion()) continue;
 				refresh();
 			}
 		}
 	private void RenderOwnedTrains()
 	{
-		if (_ownedList == null) return;
+		if (_ownedList == null || _company == null) return;
 		FreeChildrenImmediately(_ownedList);
-		List<Train> trains = _gameState.GetTrainsOwnedByPlayer();
-		_ownedList.AddChild(CreateBadge($"{FormatCurrencyForPanel(_gameState.GetTrainServiceRevenue(_gameState.PlayerCompany))} train fare revenue", new Color(0.1f, 0.26f, 0.34f, 0.98f)));
-
-		foreach (Train train in trains)
+		_ownedTrainLiveValueControls.Clear();
+		_ownedTrainActionButtons.Clear();
+		List<CompanyTrain> trains = GetOwnedTrains();
+		Color accent = GetCompanyAccent();
+		if (trains.Count == 0)
 		{
-			ConsistAggregates aggregates = ConsistCalculator.Aggregate(train.Loco, train.Consist);
-			PanelContainer card = CreateTrainPanelCard(train.Loco, train.Consist);
+			_ownedList.AddChild(DepotLabel("No trains yet. Buy one from the Available tab.", 14, GameTheme.MutedText));
+			return;
+		}
+
+		foreach (CompanyTrain train in trains)
+		{
+			_gameState.TrainTypes.TryGetValue(train.TrainTypeId, out TrainType? trainType);
+			TrainService? service = GetAssignedService(train);
+			TrainRoute? route = service == null ? null : FindRoute(service.TrainRouteId);
+			PanelContainer card = CreateTrainPanelCard(train, trainType);
 			var root = (VBoxContainer)card.GetChild(0);
 			var headerRow = new HBoxContainer();
+			headerRow.AddThemeConstantOverride("separation", 10);
 			root.AddChild(headerRow);
-			headerRow.AddChild(new Label { Text = train.Backer.Name, SizeFlagsHorizontal = SizeFlags.ExpandFill });
-			headerRow.AddChild(new Label { Text = _gameState.GetTrainOperationalLabel(train), HorizontalAlignment = HorizontalAlignment.Right });
-			Label passengers = new() { Text = FormatTrainCapacity(train), AutowrapMode = TextServer.AutowrapMode.WordSmart };
-			root.AddChild(passengers);
-			Label condition = new() { Text = BuildTrainModifierSummary(train), AutowrapMode = TextServer.AutowrapMode.WordSmart };
-			root.AddChild(condition);
-			// This label is stored for live updates but never added to the card.
-			Label remaining = new() { Text = $"Pax {Math.Round(_gameState.TrainModifierRate(train.Loco, ModifierKind.Pax))}/hr   Comfort {Math.Round(_gameState.TrainModifierRate(train.Loco, ModifierKind.Comfort))}/hr   Fun {Math.Round(_gameState.TrainModifierRate(train.Loco, ModifierKind.Fun))}/hr   Edge {Math.Round(_gameState.TrainModifierRate(train.Loco, ModifierKind.Edge))}/hr   Nanny {Math.Round(_gameState.TrainModifierRate(train.Loco, ModifierKind.Nanny))}/hr", AutowrapMode = TextServer.AutowrapMode.WordSmart };
-			// The consist composer is offered only to managers.
-			if (_canManageCompany)
-				root.AddChild(CreateConsistComposer(train));
-			var summary = new HBoxContainer();
-			summary.AddThemeConstantOverride("separation", 18);
-			root.AddChild(summary);
-			summary.AddChild(new Label { Text = "Staff", SizeFlagsHorizontal = SizeFlags.ExpandFill });
-			Label passengerDemand = new()
+			LineEdit nameEditor = new()
 			{
-				AutowrapMode = TextServer.AutowrapMode.WordSmart,
+				Name = "TrainNameEditor",
+				Text = train.Name,
+				Editable = _canManageCompany,
 				SizeFlagsHorizontal = SizeFlags.ExpandFill,
-				SizeFlagsStretchRatio = 1.45f
+				CustomMinimumSize = new Vector2(120, 0),
+				TooltipText = _canManageCompany ? "Rename this train." : "Only the company president can rename trains."
 			};
-			summary.AddChild(passengerDemand);
-			Label maintenanceLoad = new()
+			nameEditor.AddThemeStyleboxOverride("normal", GameTheme.Panel(GameTheme.SurfaceSelected, GameTheme.Border, 4));
+			nameEditor.AddThemeStyleboxOverride("focus", GameTheme.Panel(GameTheme.SurfaceSelected, GameTheme.Brass, 4));
+			nameEditor.AddThemeStyleboxOverride("read_only", GameTheme.Panel(GameTheme.SurfaceSelected, GameTheme.Border, 4));
+			nameEditor.TextSubmitted += _ => CommitTrainName(train, nameEditor);
+			nameEditor.FocusExited += () => CommitTrainName(train, nameEditor);
+			headerRow.AddChild(nameEditor);
+			headerRow.AddChild(CreateTrainConditionLabel(train, trainType));
+			Button inspect = new() { Text = "Inspect", TooltipText = "Show this train on the map." };
+			StyleDepotAction(inspect, new Color(0.1f, 0.26f, 0.34f, 0.96f), new Color(0.6f, 0.9f, 1f, 0.95f));
+			inspect.Pressed += () => TrainViewRequested?.Invoke(train.Id);
+			headerRow.AddChild(inspect);
+			if (service != null)
 			{
-				AutowrapMode = TextServer.AutowrapMode.WordSmart,
-				SizeFlagsHorizontal = SizeFlags.ExpandFill,
-				SizeFlagsStretchRatio = 1f
-			};
-			summary.AddChild(maintenanceLoad);
-			_ownedTrainLiveValueControls.Add((passengers, remaining, train));
-			var actions = new HBoxContainer();
-			actions.AddThemeConstantOverride("separation", 12);
-			root.AddChild(actions);
-			Shop.EnforcementMode licenceMode = _gameState.GetTrainFamilyMode(
-				train.Loco, ShopTruckCatalog.EffectiveSellAmenities(_gameState, train.Loco));
-			if (_canManageCompany)
-			{
-				Color actionColor = licenceMode == Shop.EnforcementMode.Allowed ? new Color(0.1f, 0.26f, 0.14f, 0.96f) : new Color(0.1f, 0.26f, 0.34f, 0.96f);
-				Color borderColor = licenceMode == Shop.EnforcementMode.Allowed ? new Color(0.55f, 0.95f, 0.55f, 0.95f) : new Color(0.6f, 0.9f, 1f, 0.95f);
-				Button review = CreateTrainActionButton("Consist & Details", actionColor, borderColor);
-				// Only trains whose licence mode is allowed can be edited.
-				bool canEdit = licenceMode == Shop.EnforcementMode.Allowed;
-				// Shown but disabled unless the licence mode is Allowed, so non-allowed trains
-				// still display the button.
-				review.Disabled = !canEdit;
-				review.Pressed += () =>
-				{
-					// The panel hides before the edit event is raised, so the editor opens without
-					// this window on top.
-					Visible = false;
-					EditTrainRequested?.Invoke(train);
-				};
-				actions.AddChild(review);
+				Button editService = new() { Text = "Edit Service", TooltipText = "Open this train's service in the Services tab." };
+				StyleDepotAction(editService, new Color(0.1f, 0.26f, 0.14f, 0.96f), new Color(0.55f, 0.95f, 0.55f, 0.95f));
+				editService.Pressed += () => ShowServiceEditor(train.Id);
+				headerRow.AddChild(editService);
 			}
-			Button trainInfo = CreateTrainActionButton("Train Info", new Color(0.1f, 0.26f, 0.34f, 0.96f), new Color(0.6f, 0.9f, 1f, 0.95f));
-			trainInfo.Pressed += () => TrainInfoRequested?.Invoke(train);
-			actions.AddChild(trainInfo);
+			Button overflow = new() { Text = "…", TooltipText = "More actions" };
+			StyleDepotAction(overflow, new Color(0.08f, 0.12f, 0.12f, 0.96f), new Color(0.4f, 0.5f, 0.5f, 0.95f));
+			headerRow.AddChild(overflow);
+			PopupPanel menu = CreateOwnedTrainMenu(train, trainType);
+			root.AddChild(menu);
+			overflow.Pressed += () => menu.PopupOnParent(new Rect2I(
+				(Vector2I)(overflow.GlobalPosition + new Vector2(0, overflow.Size.Y + 4)),
+				new Vector2I(280, 0)));
+
+			var metrics = new HFlowContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+			metrics.AddThemeConstantOverride("h_separation", 18);
+			metrics.AddThemeConstantOverride("v_separation", 8);
+			root.AddChild(metrics);
+			TrainMetricValue state = new("State");
+			TrainMetricValue currentSpeed = new("Speed");
+			TrainMetricValue maintenance = new("Upkeep");
+			TrainMetricValue serviceMetric = new("Service");
+			TrainMetricValue load = new("Load");
+			TrainMetricValue revenue = new("Revenue");
+			TrainMetricValue profit = new("Profit");
+			TrainMetricValue routeCheck = new("Route check");
+			TrainMetricValue warning = new("Warning");
+			foreach (TrainMetricValue metric in new[] { state, currentSpeed, maintenance, serviceMetric, load, revenue, profit, routeCheck, warning })
+				metrics.AddChild(metric);
+
+			// The consist sits at the foot of the card, with the actions for its route beneath it.
+			var consistContent = new VBoxContainer
+			{
+				SizeFlagsHorizontal = SizeFlags.ExpandFill,
+				SizeFlagsVertical = SizeFlags.ShrinkEnd
+			};
+			consistContent.AddThemeConstantOverride("separation", 8);
+			root.AddChild(consistContent);
+			var preview = new TrainConsistPreview
+			{
+				CustomMinimumSize = new Vector2(260, 72),
+				SizeFlagsHorizontal = SizeFlags.ExpandFill
+			};
+			consistContent.AddChild(preview);
+			if (service != null && route != null)
+			{
+				consistContent.AddChild(CreateRouteCardActions(train, service, route));
+			}
+			else if (_quickRouteReadyTrainId == train.Id && _draftRouteStops.Count >= 2)
+			{
+				consistContent.AddChild(CreateQuickRouteOffer(train));
+			}
+			else
+			{
+				Button pickStart = new()
+				{
+					Text = GameLocalization.Text("TRAIN_QUICK_ROUTE_PICK_START"),
+					Disabled = !_canManageCompany,
+					TooltipText = "Pick this train's stops on the map."
+				};
+				StyleDepotAction(pickStart, new Color(0.1f, 0.26f, 0.14f, 0.96f), new Color(0.55f, 0.95f, 0.55f, 0.95f));
+				pickStart.Pressed += () => BeginQuickRoute(train.Id);
+				consistContent.AddChild(pickStart);
+				Button assign = new()
+				{
+					Text = "Assign to Route",
+					Disabled = !_canManageCompany || GetCompanyRoutes().All(candidate => candidate.IsPendingDeletion),
+					TooltipText = "Choose one of the company's saved routes for this train."
+				};
+				StyleDepotAction(assign, new Color(0.1f, 0.26f, 0.34f, 0.96f), new Color(0.6f, 0.9f, 1f, 0.95f));
+				assign.Pressed += () => ShowServiceAssignment(train.Id, null, emphasiseRoute: true);
+				consistContent.AddChild(assign);
+			}
 			_ownedList.AddChild(card);
+
+			// Previews are set up only once they are in the tree, because their _Ready turns
+			// processing off.
+			if (service != null && route != null && trainType != null)
+			{
+				SetServicePreview(preview, train, trainType, route);
+			}
+			else if (trainType != null)
+			{
+				preview.SetParkedTrain(train, accent, trainType);
+			}
+			var controls = new OwnedTrainLiveControls(preview, state, currentSpeed, maintenance, serviceMetric, load, revenue, profit, routeCheck, warning);
+			_ownedTrainLiveValueControls[train.Id] = controls;
+			UpdateOwnedTrainCard(train, controls);
 		}
 	}
 
@@ -758,23 +856,27 @@ public partial class TrainOverviewPanel : Window
 		return b;
 	}
 
-	private string GetLoadTypeLabel(LoadType loadType)
+	private string GetLoadTypeLabel(CarriageLoadType loadType)
 	{
 		return loadType switch
 		{
-			LoadType.Wood => "Wood",
-			LoadType.Metal => "Metal",
-			LoadType.Petroleum => "Petroleum",
-			LoadType.Chemicals => "Chemicals",
-			LoadType.Machines => "Machines",
-			LoadType.Glass => "Glass",
+			CarriageLoadType.Mail => "Mail",
+			CarriageLoadType.SpecialCargo => "Special cargo",
+			CarriageLoadType.SpecialPassengers => "Special passengers",
+			_ when TryGetLoadResource(loadType, out ResourceType resource) => GameLocalization.ResourceName(resource),
 			_ => loadType.ToString()
 		};
 	}
 
-	private string GetLoadTypeOptionLabel(LoadType loadType)
+	/// <summary>
+	/// Market goods show today's unit price beside their name; mail and special loads have no
+	/// market price.
+	/// </summary>
+	private string GetLoadTypeOptionLabel(CarriageLoadType loadType)
 	{
-		return $"{GetLoadTypeLabel(loadType)} {Glyphs.WeightKg}{Cargo.PricePerKgHour(loadType):N2}/hr";
+		return TryGetLoadResource(loadType, out ResourceType resource)
+			? $"{GetLoadTypeLabel(loadType)} {FormatCurrencyForPanel(_gameState.CargoMarket.GetUnitPrice(resource))}/unit"
+			: GetLoadTypeLabel(loadType);
 	}
 
 	private void ClearChildren(Node node)
@@ -812,7 +914,8 @@ public partial class TrainOverviewPanel : Window
 			// Walks backwards so RemoveAt does not shift entries that are still to be visited.
 			for (int i = _retiredRefreshNodes.Count - 1; i >= 0; i--)
 			{
-				if (_retiredRefreshNodes[i].Node.IsQueuedForDeletion()
+				if (!IsInstanceValid(_retiredRefreshNodes[i].Node)
+					|| _retiredRefreshNodes[i].Node.IsQueuedForDeletion()
 					|| (long)Time.GetTicksMsec() - _retiredRefreshNodes[i].AtMilliseconds >= 12000)
 				{
 					_retiredRefreshNodes.RemoveAt(i);
@@ -827,9 +930,9 @@ public partial class TrainOverviewPanel : Window
 			for (int i = _retiredRefreshNodes.Count - 1; i >= 0; i--)
 			{
 				Node node = _retiredRefreshNodes[i].Node;
-				// Nodes already queued for deletion are only forgotten here, never freed a second
-				// time.
-				if (node.IsQueuedForDeletion())
+				// Nodes already freed or queued for deletion are only forgotten here, never freed a
+				// second time.
+				if (!IsInstanceValid(node) || node.IsQueuedForDeletion())
 				{
 					_retiredRefreshNodes.RemoveAt(i);
 					continue;
@@ -844,58 +947,61 @@ public partial class TrainOverviewPanel : Window
 			}
 		}
 
-	private int OrderNeedsLoadType(CarriageOrederType order)
+	private int OrderNeedsLoadType(CarriageOrder order)
 	{
 		return order switch
 		{
-			CarriageOrederType.LoadCargoOf => 1,
-			CarriageOrederType.UnloadCargoAt => 2,
-			CarriageOrederType.LoadUnloadCargoAt => 3,
+			CarriageOrder.Load => 1,
+			CarriageOrder.Unload => 2,
+			CarriageOrder.UnloadAndLoad => 3,
 			_ => 0
 		};
 	}
 
-	private bool OrderUnloads(CarriageOrederType order)
+	private bool OrderUnloads(CarriageOrder order)
 	{
-		return order == CarriageOrederType.UnloadCargoAt || order == CarriageOrederType.LoadUnloadCargoAt;
+		return order == CarriageOrder.Unload || order == CarriageOrder.UnloadAndLoad;
 	}
 
 	private string GetCarriageKindLabel(CarriageKind kind)
 	{
-		return kind == CarriageKind.HighSpeedPassenger ? "HS pax carriage" : "Carriage";
+		return kind switch
+		{
+			CarriageKind.Passenger => "Passenger carriage",
+			CarriageKind.Freight => "Freight wagon",
+			CarriageKind.Mail => "Mail van",
+			_ => "Carriage"
+		};
 	}
 
-	private string GetCarriageOrderLabel(CarriageOrederType order)
+	private string GetCarriageOrderLabel(CarriageOrder order)
 	{
 		return order switch
 		{
-			CarriageOrederType.LoadDurableGoods => "Load durable goods",
-			CarriageOrederType.LoadPerishableGoods => "Load perishable goods",
-			CarriageOrederType.UnloadCargoAt => "Unload at stop",
-			CarriageOrederType.LoadUnloadCargoAt => "Load and unload at stop",
+			CarriageOrder.Keep => "Keep cargo",
+			CarriageOrder.Load => "Load at stop",
+			CarriageOrder.Unload => "Unload at stop",
+			CarriageOrder.UnloadAndLoad => "Unload and load at stop",
 			_ => order.ToString()
 		};
 	}
 
-	private string GetDeparturePolicyLabel(TrainDeparturePolicy policy, int waitMinutes)
+	private string GetDeparturePolicyLabel(ServiceDeparturePolicy policy, int waitSeconds)
 	{
 		return policy switch
 		{
-			TrainDeparturePolicy.DepartWhenFull => "Full then rest",
-			TrainDeparturePolicy.DepartWhenFull30 => "Full or 30 min",
-			TrainDeparturePolicy.DepartWhenPartFull => "75% then rest",
-			TrainDeparturePolicy.DepartWhenFair => "Standard then rest",
-			TrainDeparturePolicy.DepartWhenAgreementsAreMet => "All cargo agreements met",
-			TrainDeparturePolicy.WaitLimit => $"All cargo agreements met or {waitMinutes} min",
-			_ => $"Standard amenities then rest"
+			ServiceDeparturePolicy.WaitUntilFull => $"Full or {waitSeconds} s",
+			ServiceDeparturePolicy.WaitUntilHalfLoaded => $"Half full or {waitSeconds} s",
+			ServiceDeparturePolicy.WaitForAnyLoad => $"Any load or {waitSeconds} s",
+			_ => "After loading"
 		};
 	}
 
-	private int GetWaitLimitOptionIndex(int minutes)
+	private int GetWaitLimitOptionIndex(int seconds)
 	{
-		// Only 120 minutes maps to the second option. Every other value, including zero, maps to
+		// Only 120 seconds maps to the second option. Every other value, including zero, maps to
 		// index 0.
-		return minutes == 120 ? 1 : 0;
+		return seconds == 120 ? 1 : 0;
 	}
 
 	// ── Depot Manager styling helpers ────────────────────────────────────────
@@ -949,6 +1055,24 @@ public partial class TrainOverviewPanel : Window
 					sc.AddThemeStyleboxOverride("panel", panel);
 				}
 			}
+			// Every tab state shares one set of margins, so hovering or selecting a tab never
+			// shifts its text.
+			foreach ((string state, Color background, Color border) in new[]
+			{
+				("tab_selected", GameTheme.SurfaceSelected, GameTheme.Brass),
+				("tab_hovered", GameTheme.SurfaceRaised, GameTheme.BorderStrong),
+				("tab_unselected", GameTheme.Surface, GameTheme.Border),
+				("tab_disabled", GameTheme.SurfaceInset, GameTheme.Border)
+			})
+			{
+				StyleBoxFlat tabStyle = GameTheme.Panel(background, border, 4);
+				tabStyle.ShadowSize = 0;
+				tabStyle.ContentMarginLeft = 14;
+				tabStyle.ContentMarginRight = 14;
+				tabStyle.ContentMarginTop = 6;
+				tabStyle.ContentMarginBottom = 6;
+				_tabs.AddThemeStyleboxOverride(state, tabStyle);
+			}
 		}
 
 	private PanelContainer CreateDepotCard()
@@ -985,7 +1109,6 @@ public partial class TrainOverviewPanel : Window
 
 		private void StyleDepotAction(Button b, Color c, Color bc)
 		{
-			SetDepotButtonPadding(b);
 			var s = new StyleBoxFlat { BgColor = c };
 			s.SetCornerRadiusAll(4);
 			s.SetBorderWidthAll(1);
@@ -996,20 +1119,22 @@ public partial class TrainOverviewPanel : Window
 			p.BorderColor = new Color(1, 0.85f, 0.25f, 0.95f);
 			p.SetBorderWidthAll(1);
 			b.AddThemeStyleboxOverride("pressed", p);
+			// Padding goes on after the style boxes, since it is written into them.
+			SetDepotButtonPadding(b);
 		}
 
-		private PanelContainer CreateTrainPanelCard(RollingStock? loco, List<RollingStock>? consist)
+		private PanelContainer CreateTrainPanelCard(CompanyTrain? train, TrainType? trainType)
 	{
-		// A card needs both the loco and the consist to show weight and length. Otherwise the
-		// header reads "Freight".
-		bool hasLoco = loco != null && consist != null;
-		string number = hasLoco ? GetTrainNumber(loco!.Label) : "";
+		// A card needs a train type to show the consist's capacity. Otherwise the header reads
+		// only the name.
+		bool hasType = trainType != null;
+		string number = train?.Name ?? trainType?.Name ?? "";
 		number = number.Trim();
-		// An all-whitespace train number also falls back to "Freight", because of the Trim.
-		string name = number == "" ? "Freight" : number;
-		double totalWeight = hasLoco ? ConsistCalculator.Aggregate(loco!, consist!).TotalWeightTons : 0;
-		double totalLength = hasLoco ? ConsistCalculator.Aggregate(loco!, consist!).TotalLengthMeters : 0;
-		string header = hasLoco ? name + " — " + totalWeight.ToString("N2") + " t total  •  " + totalLength.ToString("N0") + " m" : name;
+		// An all-whitespace name falls back to "Train", because of the Trim.
+		string name = number == "" ? "Train" : number;
+		int passengers = train?.TotalPassengerCapacity ?? trainType?.PassengerCapacity ?? 0;
+		int cargo = train?.TotalCargoCapacity ?? trainType?.CargoCapacity ?? 0;
+		string header = hasType ? name + " — " + trainType!.Name + "  •  " + FormatCapacity(passengers, cargo) : name;
 		PanelContainer card = new() { SizeFlagsHorizontal = SizeFlags.ExpandFill };
 		var style = new StyleBoxFlat { BgColor = new Color(0.05f, 0.11f, 0.09f, 0.96f) };
 		style.SetCornerRadiusAll(6);
@@ -1042,7 +1167,7 @@ public partial class TrainOverviewPanel : Window
 		{
 			if (child is not PanelContainer) continue;
 
-			Train? ownerTrain = null;
+			CompanyTrain? ownerTrain = null;
 			foreach (Node node in child.GetChildren())
 			{
 				if (node is VBoxContainer vb)
@@ -1059,9 +1184,8 @@ public partial class TrainOverviewPanel : Window
 					if (tc != null && sc != null)
 					{
 						// Cards are matched to trains by comparing the VBox node name with the
-						// train's backer name. Duplicate names map to the first train found, and
-						// cards with no match are left out.
-						ownerTrain = _gameState.GetTrainsOwnedByPlayer().FirstOrDefault(train => train.Backer.Name == vb.Name);
+						// train's id. Cards with no match are left out.
+						ownerTrain = GetOwnedTrains().FirstOrDefault(train => train.Id.ToString("N") == vb.Name);
 						if (ownerTrain != null)
 						{
 							// Only the card's horizontal scroll is kept, along with its current
