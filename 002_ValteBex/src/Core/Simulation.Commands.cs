@@ -227,7 +227,8 @@ public partial class Simulation
                 ApplyReturnTrainToPreviousStop(returnToStop);
                 break;
             case ContinueTrainAfterCargoWarningCommand continueAfterWarning:
-                DebugMessage?.Invoke(TrainStateMachine.ContinueAfterCargoWarning(State, continueAfterWarning.CompanyId, continueAfterWarning.TrainId));
+                string continueMessage = TrainStateMachine.ContinueAfterCargoWarning(State, continueAfterWarning.CompanyId, continueAfterWarning.TrainId);
+                DebugMessage?.Invoke(continueMessage);
                 break;
             case RemoveTrainServiceCommand remove:
                 ApplyRemoveTrainService(remove);
@@ -236,7 +237,8 @@ public partial class Simulation
                 ApplyUpdateTrainService(update);
                 break;
             case ClearTrainCargoCommand clear:
-                DebugMessage?.Invoke(TrainStateMachine.ClearCargo(State, clear.CompanyId, clear.TrainId));
+                string clearMessage = TrainStateMachine.ClearCargo(State, clear.CompanyId, clear.TrainId);
+                DebugMessage?.Invoke(clearMessage);
                 break;
             case SecurePrivateContractCommand secure:
                 SecurePrivateContract(secure);

@@ -187,7 +187,7 @@ public partial class Simulation
         _queuedLegacyDecadeDraftYears.Clear();
 
         // A blank or whitespace name falls back to "Dave". Other names are trimmed.
-        State.Players.Add(new Player(string.IsNullOrWhiteSpace(humanPlayerName) ? "Dave" : humanPlayerName.Trim(), rules.StartingPlayerCash));
+        State.Players.Add(new Player(string.IsNullOrWhiteSpace(humanPlayerName) ? "Dave" : humanPlayerName.Trim(), rules.StartingPlayerCash, isHuman: true));
 
         var portraitIndex = 0;
         foreach (var opponent in GetScenarioAiOpponents(playerSetup))

@@ -205,6 +205,7 @@ public static class TrainSellService
         train.CurrentStopIndex = 0;
         train.IsLoadingOrUnloading = false;
         train.HasProcessedCurrentStop = false;
+        train.PositioningStartLocation = null;
         train.LoadsByCarriageId.Clear();
         train.ProblemMessage = null;
         train.LastLoadWarning = null;

@@ -1,0 +1,77 @@
+using ValteBex.Scenarios;
+using ValteBex.World;
+using Xunit;
+
+namespace ValteBex.Tests;
+
+public class WorldGenerationTests
+{
+    [Fact]
+    public void SmallWorldIsTheFixedFortyByThirtyMapWithTownsOnLand()
+    {
+        var world = WorldGenerator.GenerateSmall();
+
+        Assert.Equal(40 * 30, world.Hexes.Count);
+        Assert.Equal(10, world.Cities.Count);
+        Assert.All(world.Cities, city => Assert.Equal(TerrainType.Plains, world.Hexes[city.Location].Terrain));
+        Assert.Contains(world.Edges, edge => edge.HasRiver);
+        Assert.Equal(WorldMapJson.ToJson(world), WorldMapJson.ToJson(WorldGenerator.GenerateSmall()));
+    }
+
+    [Fact]
+    public void RandomWorldIsTheSameForTheSameSeedAndFollowsItsOptions()
+    {
+        WorldRandomGeneratorOptions Options(int seed) => new() { Seed = seed, Width = 32, Height = 22, CityCount = 8 };
+        var world = WorldRandomGenerator.Generate(Options(11));
+
+        Assert.Equal(WorldMapJson.ToJson(world), WorldMapJson.ToJson(WorldRandomGenerator.Generate(Options(11))));
+        Assert.NotEqual(WorldMapJson.ToJson(world), WorldMapJson.ToJson(WorldRandomGenerator.Generate(Options(12))));
+        Assert.Equal(11, world.GenerationSeed);
+        Assert.Equal(32 * 22, world.Hexes.Count);
+        Assert.InRange(world.Cities.Count, 1, 8);
+        Assert.Equal(world.Cities.Count, world.Cities.Select(city => city.Location).Distinct().Count());
+        Assert.All(world.Cities, city => Assert.NotEqual(TerrainType.Water, world.Hexes[city.Location].Terrain));
+        Assert.All(world.Cities, city => Assert.True(city.CharterFee > 0m));
+        Assert.Throws<ArgumentOutOfRangeException>(() => WorldRandomGenerator.Generate(new WorldRandomGeneratorOptions { Seed = 1, Width = 0 }));
+    }
+
+    [Fact]
+    public void DailyChallengeGivesEveryPlayerTheSameGameForADate()
+    {
+        var date = new DateTime(2025, 3, 14);
+        var first = DailyChallenge.Create(date, CityNameStyle.English);
+        var again = DailyChallenge.Create(date.AddHours(20), CityNameStyle.English);
+        var tomorrow = DailyChallenge.Create(date.AddDays(1), CityNameStyle.English);
+
+        Assert.Equal(GameScenarioJson.ToJson(first), GameScenarioJson.ToJson(again));
+        Assert.NotEqual(first.Map.Random.Seed, tomorrow.Map.Random.Seed);
+        Assert.Equal(WorldMapJson.ToJson(WorldRandomGenerator.Generate(first.Map.Random)), WorldMapJson.ToJson(WorldRandomGenerator.Generate(again.Map.Random)));
+        Assert.InRange(first.Players.AiOpponents.Count, 2, 4);
+        Assert.InRange(first.Rules.EndYear, 1870, 1890);
+    }
+
+    [Fact]
+    public void MapSavedToAFileLoadsBackTheSame()
+    {
+        var world = WorldRandomGenerator.Generate(new WorldRandomGeneratorOptions { Seed = 5, Width = 32, Height = 22 });
+        var path = Path.Combine(Path.GetTempPath(), $"map-{Guid.NewGuid():N}.json");
+        WorldMapJson.Save(world, path, "Test Lines", "Tester", 3);
+        var loaded = WorldMapJson.Load(path);
+        var metadata = WorldMapJson.LoadMetadata(path);
+        string name = WorldMapJson.LoadName(path);
+        File.Delete(path);
+        var before = WorldMapJson.ToDocument(world, name);
+        var after = WorldMapJson.ToDocument(loaded, name);
+
+        Assert.Equal(("Test Lines", "Tester", 3), (name, metadata.Author, metadata.Version));
+        Assert.Equal(before.Hexes, after.Hexes);
+        Assert.Equal(before.Edges, after.Edges);
+        Assert.Equal(before.Factories, after.Factories);
+        Assert.Equal(before.Cities.Select(Describe), after.Cities.Select(Describe));
+        Assert.Equal(WorldMapJson.ToJson(loaded), WorldMapJson.ToJson(WorldMapJson.FromJson(WorldMapJson.ToJson(loaded))));
+    }
+
+    private static string Describe(CityDocument city) =>
+        $"{city.Name} {city.Q},{city.R} {city.Population} {city.Role} {city.CharterFee} {city.AvailableFromYear} " +
+        string.Join(',', city.Supply.Where(pair => pair.Value > 0).Select(pair => $"{pair.Key}={pair.Value}"));
+}
