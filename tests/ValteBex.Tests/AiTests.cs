@@ -1,5 +1,8 @@
 using ValteBex.Ai;
+using ValteBex.Commands;
 using ValteBex.Core;
+using ValteBex.Map;
+using ValteBex.Scenarios;
 using ValteBex.World;
 using Xunit;
 
@@ -37,17 +40,38 @@ public class AiTests
         Assert.Equal(1500m, human.Cash);
     }
 
-    private static Simulation StartWithAi(int seconds)
+    [Fact]
+    public void RivalsWaitForTheHumansFirstTrackWhenTheScenarioDelaysThem()
+    {
+        var scenario = new GameScenario { Id = "delayed", Name = "Delayed", Rules = new ScenarioRules { AiStartDelayAfterHumanTrackMonths = 2 } };
+        var sim = StartWithAi(seconds: 40, scenario);
+        Assert.Empty(sim.State.Companies);
+
+        var chicago = sim.State.World.Cities.Single(city => city.Name == "Chicago");
+        sim.Apply(new FoundCompanyCommand(sim.State.Players[0].Id, "Lake Line", chicago.Id, "#aa3322", 100m, 12));
+        sim.Apply(new BuildTrackRouteCommand(sim.State.Companies[0].Id, chicago.Location, sim.State.World.Cities.Single(city => city.Name == "Rockford").Location, true, TrackConstructionMode.LayTrack));
+        Advance(sim, 9);
+        Assert.Single(sim.State.Companies);
+        Advance(sim, 30);
+        Assert.True(sim.State.Companies.Count > 1);
+    }
+
+    private static Simulation StartWithAi(int seconds, GameScenario? scenario = null)
     {
         var world = WorldGenerator.GenerateSmall();
         world.GenerationSeed = 20;
         var sim = new Simulation { EnableAiPlayers = true };
-        sim.StartNewGame(world, "Dave", null);
+        sim.StartNewGame(world, "Dave", scenario);
+        Advance(sim, seconds);
+        return sim;
+    }
+
+    private static void Advance(Simulation sim, int seconds)
+    {
         for (int second = 0; second < seconds; second++)
         {
             sim.Update(1);
             AiDirector.DrainPendingPlans(sim, TimeSpan.FromSeconds(10));
         }
-        return sim;
     }
 }

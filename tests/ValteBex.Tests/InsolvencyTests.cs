@@ -53,6 +53,23 @@ public class InsolvencyTests
     }
 
     [Fact]
+    public void RailwayThatRaisesCashAfterItsWarningLeavesDistress()
+    {
+        var (sim, company) = StartLossMakingRailway(null);
+        var notices = new List<CompanyInsolvencyNotice>();
+        sim.CompanyInsolvencyNoticeRaised += notices.Add;
+        RunWithAuctions(sim, 120, () => notices.Count > 0);
+        Assert.True(company.InsolvencyWarningIssued);
+
+        sim.Apply(new IssueCompanySharesCommand(sim.State.Players[0].Id, company.Id, 3));
+        RunWithAuctions(sim, 10, () => false);
+
+        Assert.True(company.Treasury > 0m);
+        Assert.Equal((0, false, false), (company.ConsecutiveInsolventMonths, company.InsolvencyWarningIssued, company.IsInReceivership));
+        Assert.Single(notices);
+    }
+
+    [Fact]
     public void PlayerInArrearsForAYearIsDeclaredBankruptAndTheGameEnds()
     {
         var (sim, dave) = YearEndTests.StartInArrears();

@@ -175,6 +175,50 @@ public class TrainMovementTests
         Assert.Equal((TrainRunState.Running, aboard), (train.RunState, TrainStateMachine.GetReleasableCargoQuantity(train)));
     }
 
+    [Fact]
+    public void RouteEditedUnderARunningTrainSendsItToTheNewStartAfterItsCurrentStretch()
+    {
+        var (sim, company) = NewGame("Chicago", "Madison", "Rockford");
+        var (train, route, _) = StartService(sim, company, "1T", "Chicago", "Madison");
+        Run(sim, 20, () => train.RunState == TrainRunState.Running);
+        sim.Update(1);
+        var (chicago, madison, rockford) = (City(sim, "Chicago"), City(sim, "Madison"), City(sim, "Rockford"));
+        double remaining = TrainStateMachine.GetLegTravelSeconds(sim.State, train, route) - train.StateElapsedSeconds;
+        var edited = new TrainRoute { CompanyId = company.Id, Id = route.Id, Name = route.Name };
+        edited.Stops.AddRange([TrainRouteBuilderService.CreateStop(rockford), TrainRouteBuilderService.CreateStop(chicago)]);
+        TrainRouteBuilderService.RebuildLegs(edited);
+
+        sim.Apply(new SaveTrainRouteCommand(company.Id, edited));
+
+        var segment = TrainStateMachine.GetCurrentPositioningSegment(sim.State, train, route)!;
+        Assert.Equal((chicago.Location, madison.Location), (segment.From, segment.To));
+        double onward = TrainStateMachine.GetLegTravelSecondsForPath(sim.State, train, TrackRouteFinder.FindPath(sim.State, company.Id, madison.Location, rockford.Location));
+        double taken = 0;
+        Run(sim, 40, () => train.RunState == TrainRunState.LoadingUnloading, () => taken += 0.25);
+        Assert.InRange(taken, remaining + onward, remaining + onward + 0.5);
+        Assert.Equal(0, train.CurrentStopIndex);
+        Assert.Equal(rockford.Location, TrainStateMachine.GetCurrentRouteLocation(sim.State, train, route));
+    }
+
+    [Fact]
+    public void DeletedRouteLetsItsRunningTrainFinishAtTheNextStopAndThenGoes()
+    {
+        var (sim, company) = NewGame("Chicago", "Madison");
+        var (train, route, _) = StartService(sim, company, "1T", "Chicago", "Madison");
+        Run(sim, 20, () => train.RunState == TrainRunState.Running);
+
+        sim.Apply(new DeleteTrainRouteCommand(company.Id, route.Id));
+        Assert.True(route.IsPendingDeletion);
+        Assert.Contains(route, sim.State.TrainRoutes);
+        Assert.Throws<InvalidOperationException>(() => sim.Apply(new DeleteTrainRouteCommand(company.Id, route.Id)));
+        Run(sim, 20, () => !sim.State.TrainRoutes.Contains(route));
+
+        Assert.DoesNotContain(route, sim.State.TrainRoutes);
+        Assert.Empty(sim.State.TrainServices);
+        Assert.Equal((TrainRunState.Idle, (Guid?)null), (train.RunState, train.AssignedServiceId));
+        Assert.True(train.LifetimeRevenue > 0m);
+    }
+
     internal static (Simulation Sim, Company Company) NewGame(string headquarters, params string[] connectedCities)
     {
         var sim = new Simulation();

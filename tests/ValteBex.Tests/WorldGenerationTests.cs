@@ -71,7 +71,28 @@ public class WorldGenerationTests
         Assert.Equal(WorldMapJson.ToJson(loaded), WorldMapJson.ToJson(WorldMapJson.FromJson(WorldMapJson.ToJson(loaded))));
     }
 
+    [Fact]
+    public void OldMapWithoutEdgesFactoriesOrFeesIsCompletedOnLoad()
+    {
+        var small = WorldGenerator.GenerateSmall();
+        var document = WorldMapJson.ToDocument(small, "Old Lines") with
+        {
+            SchemaVersion = 2,
+            Edges = [],
+            Factories = null,
+            Cities = WorldMapJson.ToDocument(small, "Old Lines").Cities.Select(city => city with { CharterFee = 0m }).ToList()
+        };
+
+        var world = WorldMapJson.FromDocument(document);
+
+        Assert.Equal(small.Edges.Select(edge => $"{edge.A}{edge.B}").Order(), world.Edges.Select(edge => $"{edge.A}{edge.B}").Order());
+        Assert.Equal(2, world.Factories.Count);
+        Assert.All(world.Factories, factory => Assert.True(world.Hexes[factory.Location].IsPlayable && world.Hexes[factory.Location].City is null));
+        Assert.All(world.Cities, city => Assert.True(city.CharterFee > 0m));
+        Assert.Throws<InvalidOperationException>(() => WorldMapJson.FromJson("null"));
+    }
+
     private static string Describe(CityDocument city) =>
         $"{city.Name} {city.Q},{city.R} {city.Population} {city.Role} {city.CharterFee} {city.AvailableFromYear} " +
-        string.Join(',', city.Supply.Where(pair => pair.Value > 0).Select(pair => $"{pair.Key}={pair.Value}"));
+        string.Join(',', city.Supply.Concat(city.Role == EconomicRole.Port ? [] : city.Demand).Where(pair => pair.Value > 0).Select(pair => $"{pair.Key}={pair.Value}"));
 }
