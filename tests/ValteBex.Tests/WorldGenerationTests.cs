@@ -1,3 +1,4 @@
+using System.Globalization;
 using ValteBex.Scenarios;
 using ValteBex.World;
 using Xunit;
@@ -48,6 +49,25 @@ public class WorldGenerationTests
         Assert.Equal(WorldMapJson.ToJson(WorldRandomGenerator.Generate(first.Map.Random)), WorldMapJson.ToJson(WorldRandomGenerator.Generate(again.Map.Random)));
         Assert.InRange(first.Players.AiOpponents.Count, 2, 4);
         Assert.InRange(first.Rules.EndYear, 1870, 1890);
+    }
+
+    [Fact]
+    public void DailyChallengeDoesNotDependOnThePlayersCalendar()
+    {
+        var date = new DateTime(2025, 3, 14);
+        var expected = DailyChallenge.Create(date, CityNameStyle.English);
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            var daily = DailyChallenge.Create(date, CityNameStyle.English);
+            Assert.Equal(("game-of-the-day-2025-03-14", expected.Map.Random.Seed, expected.Rules.EndYear), (daily.Id, daily.Map.Random.Seed, daily.Rules.EndYear));
+            Assert.Equal(expected.Players.AiOpponents.Select(opponent => opponent.Name), daily.Players.AiOpponents.Select(opponent => opponent.Name));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

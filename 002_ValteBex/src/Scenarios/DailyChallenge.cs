@@ -10,7 +10,7 @@ public static class DailyChallenge
     private static readonly AiPersonality[] Personalities = Enum.GetValues<AiPersonality>();
     private static readonly ResourceType[] DeliveryResources = [ResourceType.Coal, ResourceType.Oil, ResourceType.Steel, ResourceType.Goods];
 
-    public static string GetDateKey(DateTime date) => date.ToString("yyyy-MM-dd");
+    public static string GetDateKey(DateTime date) => date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Part of every seed's input; changing it changes every generated daily challenge.
