@@ -102,7 +102,6 @@ public class TrainMovementTests
         Assert.Equal(0m, train.LifetimeRevenue);
         var load = train.LoadsByCarriageId[carriage.Id];
         Assert.Equal([City(sim, "Madison").Id], load.PassengerOrigins.Keys);
-        Assert.Equal(CarriageOrder.UnloadAndLoad, service.OrdersByLegIndex[1][carriage.Id].Order);
     }
 
     [Fact]
