@@ -90,12 +90,12 @@ public partial class ControllerSupportSmoke : Node
                 TrainConsistRenderer.GetLocomotiveProfile(TrainEra.Electric) == TrainLocomotiveProfile.Electric,
             "2D train previews select distinct steam, diesel and electric locomotive profiles.");
 
-        // A single Mountains hex at the origin is enough terrain for the footprint and
+        // A single Hills hex at the origin is enough terrain for the footprint and
         // track-height samples below. Later it also gets track edges and a station.
         ValteBex.World.World topographyWorld = new();
-        topographyWorld.Hexes[new HexCoordinate(0, 0)] = new Hex(new HexCoordinate(0, 0), TerrainType.Mountains, false);
+        topographyWorld.Hexes[new HexCoordinate(0, 0)] = new Hex(new HexCoordinate(0, 0), TerrainType.Hills, false);
         TerrainHeightSampler topographySampler = new(topographyWorld);
-        // The 0.55 by 0.45 footprint is sampled around the origin. On a mountain hex the maximum
+        // The 0.55 by 0.45 footprint is sampled around the origin. On a hill hex the maximum
         // must exceed the minimum by more than 0.005, which a centre-only sample could not
         // produce.
         TerrainHeightSampler.FootprintHeights footprintHeights = topographySampler.GetFootprintHeights(
@@ -176,7 +176,7 @@ public partial class ControllerSupportSmoke : Node
         Expect(straightRail && roadsideTrack,
             "Hill track keeps a bounded formation lift while following the visible centreline topology.");
 
-        // Three mountain hexes in a row, joined by two bridge edges with the same owner, form one
+        // Three hill hexes in a row, joined by two bridge edges with the same owner, form one
         // continuous bridge.
         ValteBex.World.World bridgeWorld = new();
         HexCoordinate[] bridgeHexes =
@@ -187,7 +187,7 @@ public partial class ControllerSupportSmoke : Node
         ];
         foreach (HexCoordinate coordinate in bridgeHexes)
         {
-            bridgeWorld.Hexes[coordinate] = new Hex(coordinate, TerrainType.Mountains, false);
+            bridgeWorld.Hexes[coordinate] = new Hex(coordinate, TerrainType.Hills, false);
         }
         Guid bridgeOwner = Guid.NewGuid();
         MapEdge firstBridge = new(bridgeHexes[0], bridgeHexes[1]) { OwnerCompanyId = bridgeOwner, TrackStructure = TrackStructureType.MajorBridge };
@@ -220,9 +220,9 @@ public partial class ControllerSupportSmoke : Node
         MapEdge activeVistaBridge = vistaWorld.Edges.Single(edge => edge.HasTrack &&
             ((edge.A == new HexCoordinate(28, 10) && edge.B == sharedBridgeCoordinate) ||
              (edge.B == new HexCoordinate(28, 10) && edge.A == sharedBridgeCoordinate)));
-        // The suppressed bridge is picked out as a BridgeSite without track that shares a hex
+        // The suppressed bridge is picked out as an existing bridge without track that shares a hex
         // with the active crossing.
-        MapEdge suppressedVistaBridge = vistaWorld.Edges.Single(edge => !edge.HasTrack && edge.Type == EdgeType.BridgeSite &&
+        MapEdge suppressedVistaBridge = vistaWorld.Edges.Single(edge => !edge.HasTrack && edge.Type == EdgeType.ExistingBridge &&
             ((edge.A == sharedBridgeCoordinate && edge.B == new HexCoordinate(29, 10)) ||
              (edge.B == sharedBridgeCoordinate && edge.A == new HexCoordinate(29, 10))));
         TerrainHeightSampler vistaSampler = new(vistaWorld);
