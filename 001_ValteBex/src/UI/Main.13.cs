@@ -121,7 +121,7 @@ public partial class Main
         SelectCompany(companyId);
         switch (shot.Kind)
         {
-            case TrailerWorldShotKind.FactoryFunding:
+            case TrailerWorldShotKind.IndustryArrival:
                 if (shot.ActionId.HasValue)
                 {
                     Guid factoryId = shot.ActionId.Value;
@@ -179,6 +179,16 @@ public partial class Main
             case TrailerWorldShotKind.Request:
                 _factoryMailPanel.Rebind(_simulation.State, shot.PlayerId);
                 _leftDrawerHost.Open(MailDrawerKey);
+                break;
+            case TrailerWorldShotKind.FactoryFunding:
+                if (shot.ActionId is Guid factoryInvestmentId)
+                {
+                    FactoryInvestmentNotice? notice = _simulation.State.FactoryInvestments.PendingNotices
+                        .LastOrDefault(candidate => candidate.FactoryId == factoryInvestmentId);
+                    if (notice is not null)
+                        _factoryInvestmentNoticePanel.ShowNotice(
+                            notice, openedFromMail: true);
+                }
                 break;
             case TrailerWorldShotKind.Auction:
                 // The auction shot turns auction result notifications off.

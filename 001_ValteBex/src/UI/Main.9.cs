@@ -356,9 +356,9 @@ public partial class Main
         ApplySandboxInputButtonStyle(advancedSetupButton);
         GameTheme.ApplyBodyFont(advancedSetupButton, 15, true);
         GameTheme.ApplyButtonPadding(advancedSetupButton, 18, 9);
-        // The advanced setup button opens the same map configuration as the "customise map" source
-        // button.
-        advancedSetupButton.Pressed += OpenSandboxMapConfiguration;
+        // The advanced setup button opens the advanced setup panel (years, victory, auctions,
+        // requests and land surveys) with the current advanced configuration.
+        advancedSetupButton.Pressed += () => _sandboxAdvancedSetupPanel.ShowConfiguration(_sandboxAdvancedConfiguration);
         advancedRow.AddChild(advancedSetupButton);
         advancedRow.AddChild(new Control { SizeFlagsHorizontal = SizeFlags.ExpandFill });
         mapSection.AddChild(advancedRow);

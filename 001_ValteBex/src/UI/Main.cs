@@ -415,7 +415,7 @@ public partial class Main : Control
     private Button _cleanPresentationButton = null!;
     private bool _presentationCleanView;
     private bool _presentationUiHidden;
-    private IReadOnlyDictionary<string, GameScenario> _scoreScenariosByName = new Dictionary<string, GameScenario>();
+    private IReadOnlyDictionary<string, GameScenario>? _scoreScenariosByName;
     private InteractionMode _mode = InteractionMode.Inspect;
     private ScenarioPlaytestLog _scenarioPlaytestLog = null!;
     private bool _telemetryWasPlaying;
