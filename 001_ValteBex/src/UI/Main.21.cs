@@ -542,6 +542,7 @@ public partial class Main
         _selectionCameraPanel.Initialise(_worldView3D);
         _selectionCameraPanel.FloatingDragRequested += DragFloatingRailcam;
         _selectionCameraPanel.ServiceRequested += OpenTrainService;
+        _selectionCameraPanel.DockToggleRequested += ToggleRailcamDock;
         CreateFloatingRailcamHost();
         // The info scroll keeps its width but gets a 72 px minimum height and expands into the
         // vertical space the new panels leave.

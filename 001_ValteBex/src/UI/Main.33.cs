@@ -232,8 +232,10 @@ public partial class Main : Control
             closed = true;
             dialog.Hide();
             dialog.QueueFree();
-            // Clearing the field lets the guard at the top accept the next queued result.
+            // Clearing the field lets the guard at the top accept the next queued result, which is
+            // shown at once.
             _auctionResultDialog = null;
+            ShowNextAuctionResultNotification();
         }
         ok.Pressed += CloseDialog;
         createRoute.Pressed += () =>

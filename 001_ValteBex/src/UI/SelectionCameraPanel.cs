@@ -16,6 +16,8 @@ public partial class SelectionCameraPanel : PanelContainer
 
     public event Action<Vector2>? FloatingDragRequested;
     public event Action<Guid>? ServiceRequested;
+    /// <summary>Raised by the pop-out button: the owner floats a docked camera or docks a floating one.</summary>
+    public event Action? DockToggleRequested;
 
     private const float CameraSmoothing = 7.5f;
     private const float HeadingSmoothing = 2.4f;
@@ -106,6 +108,9 @@ public partial class SelectionCameraPanel : PanelContainer
         };
         _toolbar.AddChild(_serviceButton);
         _toolbar.AddChild(CreateToolbarSpacer());
+        var dockButton = CreateUtilityButton("⇱", "POP OUT\nFloat the railcam over the map, or dock it back in its drawer.");
+        dockButton.Pressed += () => DockToggleRequested?.Invoke();
+        _toolbar.AddChild(dockButton);
 
         var bezel = new PanelContainer
         {

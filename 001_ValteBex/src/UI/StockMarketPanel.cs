@@ -53,6 +53,112 @@ public partial class StockMarketPanel : Window
     ];
 
     /// <summary>
+    /// Builds the window once: a header with the portfolio line and the way to Sites, the Market
+    /// and Trading history tabs, and below them the filters and investment list on the left and
+    /// the detail of the selection on the right. Refresh fills the list and the detail.
+    /// </summary>
+    public override void _Ready()
+    {
+        Title = GameLocalization.Text("Stock Market");
+        Size = PreferredSize;
+        MinSize = MinimumPanelSize;
+        Visible = false;
+        Transient = true;
+        Exclusive = false;
+        Unresizable = false;
+        CloseRequested += Hide;
+
+        var background = new PanelContainer();
+        background.AddThemeStyleboxOverride("panel", GameTheme.Panel(GameTheme.Surface, GameTheme.Border, 0, 0));
+        AddChild(background);
+        background.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        var margin = new MarginContainer();
+        foreach (var side in new[] { "left", "top", "right", "bottom" })
+            margin.AddThemeConstantOverride("margin_" + side, 14);
+        background.AddChild(margin);
+        var root = new VBoxContainer
+        {
+            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsVertical = SizeFlags.ExpandFill
+        };
+        root.AddThemeConstantOverride("separation", 10);
+        margin.AddChild(root);
+
+        var header = new HBoxContainer();
+        header.AddThemeConstantOverride("separation", 12);
+        root.AddChild(header);
+        // The artwork is the navigation card's picture; Refresh keeps it hidden.
+        _marketArtwork = new TextureRect
+        {
+            Texture = GD.Load<Texture2D>("res://Images/NavigationBlind/stock_market_v1.png"),
+            ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+            StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+            CustomMinimumSize = new Vector2(72, 48),
+            Visible = false
+        };
+        header.AddChild(_marketArtwork);
+        var titles = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        titles.AddChild(CreateHeading("Stock Market"));
+        _portfolio = CreateLabel("", 14, GameTheme.MutedText);
+        titles.AddChild(_portfolio);
+        header.AddChild(titles);
+        var sitesButton = new Button
+        {
+            Text = GameLocalization.Text("Sites"),
+            CustomMinimumSize = new Vector2(130, 34),
+            SizeFlagsVertical = SizeFlags.ShrinkCenter
+        };
+        GameTheme.ApplyButton(sitesButton);
+        sitesButton.Pressed += () => SitesRequested?.Invoke();
+        header.AddChild(sitesButton);
+
+        var tabs = new HBoxContainer();
+        tabs.AddThemeConstantOverride("separation", 8);
+        root.AddChild(tabs);
+        _marketTab = new Button { Text = GameLocalization.Text("Market"), SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _marketTab.Pressed += OnMarketTabPressed;
+        tabs.AddChild(_marketTab);
+        _historyTab = new Button { Text = GameLocalization.Text("Trading history"), SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _historyTab.Pressed += OnHistoryTabPressed;
+        tabs.AddChild(_historyTab);
+        StyleMarketTab(_marketTab, true);
+        StyleMarketTab(_historyTab, false);
+
+        var columns = new HBoxContainer
+        {
+            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsVertical = SizeFlags.ExpandFill
+        };
+        columns.AddThemeConstantOverride("separation", 14);
+        root.AddChild(columns);
+        var listScroll = new ScrollContainer
+        {
+            CustomMinimumSize = new Vector2(280, 0),
+            SizeFlagsVertical = SizeFlags.ExpandFill,
+            HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled
+        };
+        columns.AddChild(listScroll);
+        var listColumn = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        listColumn.AddThemeConstantOverride("separation", 8);
+        listScroll.AddChild(listColumn);
+        BuildMarketFilters(listColumn);
+        _list = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _list.AddThemeConstantOverride("separation", 6);
+        listColumn.AddChild(_list);
+        // The detail box is the scroll container's direct child, which ShowLatestTrades relies on.
+        var detailScroll = new ScrollContainer
+        {
+            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsVertical = SizeFlags.ExpandFill,
+            HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled
+        };
+        columns.AddChild(detailScroll);
+        _detail = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _detail.AddThemeConstantOverride("separation", 12);
+        detailScroll.AddChild(_detail);
+    }
+
+    /// <summary>
     /// Resets the category, the owned-only filter and the history view, but keeps any selection
     /// made just before. OpenIndustry depends on this when it sets the selection and then calls
     /// Open. The industries argument is not read.
