@@ -542,7 +542,8 @@ public partial class Main
         _selectionCameraPanel.Initialise(_worldView3D);
         _selectionCameraPanel.FloatingDragRequested += DragFloatingRailcam;
         _selectionCameraPanel.ServiceRequested += OpenTrainService;
-        _selectionCameraPanel.DockToggleRequested += ToggleRailcamDock;
+        // Deferred, because docking or floating reparents the panel that holds the pressed button.
+        _selectionCameraPanel.DockToggleRequested += () => Callable.From(ToggleRailcamDock).CallDeferred();
         CreateFloatingRailcamHost();
         // The info scroll keeps its width but gets a 72 px minimum height and expands into the
         // vertical space the new panels leave.
