@@ -222,25 +222,7 @@ public partial class MountainRenderer : Node3D
         float size = Mathf.Max(0.0001f, Mathf.Max(bounds.Size.X, bounds.Size.Z));
         Transform3D normalise = new Transform3D(Basis.Identity.Scaled(Vector3.One * (0.12f / size)), Vector3.Zero) * meshTransform;
 
-        var multiMesh = new MultiMesh
-        {
-            TransformFormat = MultiMesh.TransformFormatEnum.Transform3D,
-            UseColors = false,
-            UseCustomData = false,
-            Mesh = mesh,
-            InstanceCount = placements.Count,
-            VisibleInstanceCount = placements.Count,
-        };
-        for (int index = 0; index < placements.Count; index++)
-        {
-            multiMesh.SetInstanceTransform(index, placements[index] * normalise);
-        }
-        var instance = new MultiMeshInstance3D
-        {
-            Name = name,
-            Multimesh = multiMesh,
-            CastShadow = GeometryInstance3D.ShadowCastingSetting.On,
-        };
+        MultiMeshInstance3D instance = MultiMeshBatch.Create(name, mesh, placements.Select(placement => placement * normalise).ToList(), null, true);
         AddChild(instance);
         _instances.Add(instance);
     }

@@ -196,9 +196,9 @@ public partial class TerrainDecorationRenderer : Node3D
             }
         }
 
-        AddModelBatch("ForestPines1", NatureModelLibrary.Pine01, pines[0]);
-        AddModelBatch("ForestPines2", NatureModelLibrary.Pine02, pines[1]);
-        AddModelBatch("ForestPines3", NatureModelLibrary.Pine03, pines[2]);
+        AddBatch(MultiMeshBatch.CreateStandingModel("ForestPines1", NatureModelLibrary.Pine01, pines[0]));
+        AddBatch(MultiMeshBatch.CreateStandingModel("ForestPines2", NatureModelLibrary.Pine02, pines[1]));
+        AddBatch(MultiMeshBatch.CreateStandingModel("ForestPines3", NatureModelLibrary.Pine03, pines[2]));
         AddMeshBatch("ForestUndergrowth", CreateUndergrowthMesh(), undergrowth, new Color("#35532F"));
     }
 
@@ -357,29 +357,12 @@ public partial class TerrainDecorationRenderer : Node3D
             hex.Terrain is not (TerrainType.Water or TerrainType.Mountains);
     }
 
-    private void AddModelBatch(string name, PackedScene model, IReadOnlyList<Transform3D> placements)
+    private void AddMeshBatch(string name, Mesh mesh, IReadOnlyList<Transform3D> placements, Color colour, bool useVertexColours = false)
     {
         if (placements.Count == 0)
         {
             return;
         }
-        Mesh? mesh = NatureModelLibrary.ExtractMesh(model, out Transform3D meshTransform);
-        if (mesh == null)
-        {
-            return;
-        }
-        // Placements carry the wanted height as their scale, so the model is first normalised to a
-        // height of one with its base on the ground.
-        Aabb bounds = meshTransform * mesh.GetAabb();
-        float height = Mathf.Max(0.0001f, bounds.Size.Y);
-        Transform3D normalise = new Transform3D(Basis.Identity.Scaled(Vector3.One / height), Vector3.Zero)
-            * new Transform3D(Basis.Identity, new Vector3(0f, -bounds.Position.Y, 0f))
-            * meshTransform;
-        AddBatch(name, mesh, placements.Select(placement => placement * normalise).ToList(), null, true);
-    }
-
-    private void AddMeshBatch(string name, Mesh mesh, IReadOnlyList<Transform3D> placements, Color colour, bool useVertexColours = false)
-    {
         var material = new StandardMaterial3D
         {
             AlbedoColor = colour,
@@ -388,35 +371,15 @@ public partial class TerrainDecorationRenderer : Node3D
             Metallic = 0.0f,
             CullMode = BaseMaterial3D.CullModeEnum.Disabled,
         };
-        AddBatch(name, mesh, placements, material, false);
+        AddBatch(MultiMeshBatch.Create(name, mesh, placements, material, false));
     }
 
-    private void AddBatch(string name, Mesh mesh, IReadOnlyList<Transform3D> placements, Material? material, bool castShadow)
+    private void AddBatch(MultiMeshInstance3D? instance)
     {
-        if (placements.Count == 0)
+        if (instance == null)
         {
             return;
         }
-        var multiMesh = new MultiMesh
-        {
-            TransformFormat = MultiMesh.TransformFormatEnum.Transform3D,
-            UseColors = false,
-            UseCustomData = false,
-            Mesh = mesh,
-            InstanceCount = placements.Count,
-            VisibleInstanceCount = placements.Count,
-        };
-        for (int index = 0; index < placements.Count; index++)
-        {
-            multiMesh.SetInstanceTransform(index, placements[index]);
-        }
-        var instance = new MultiMeshInstance3D
-        {
-            Name = name,
-            Multimesh = multiMesh,
-            MaterialOverride = material,
-            CastShadow = castShadow ? GeometryInstance3D.ShadowCastingSetting.On : GeometryInstance3D.ShadowCastingSetting.Off,
-        };
         AddChild(instance);
         _instances.Add(instance);
         // New batches get their visibility from the next tier update.

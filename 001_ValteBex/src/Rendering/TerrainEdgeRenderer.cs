@@ -201,43 +201,12 @@ public partial class TerrainEdgeRenderer : Node3D
 
     private void AddPineBatch(IReadOnlyList<Transform3D> placements)
     {
-        if (placements.Count == 0)
+        // Placements carry the wanted tree height as their scale.
+        if (MultiMeshBatch.CreateStandingModel("WoodsEdgePines", NatureModelLibrary.Pine02, placements) is { } instance)
         {
-            return;
+            AddChild(instance);
+            _instances.Add(instance);
         }
-        Mesh? mesh = NatureModelLibrary.ExtractMesh(NatureModelLibrary.Pine02, out Transform3D meshTransform);
-        if (mesh == null)
-        {
-            return;
-        }
-        // Placements carry the wanted tree height as their scale, so the model is normalised to a
-        // height of one with its base on the ground.
-        Aabb bounds = meshTransform * mesh.GetAabb();
-        float height = Mathf.Max(0.0001f, bounds.Size.Y);
-        Transform3D normalise = new Transform3D(Basis.Identity.Scaled(Vector3.One / height), Vector3.Zero)
-            * new Transform3D(Basis.Identity, new Vector3(0f, -bounds.Position.Y, 0f))
-            * meshTransform;
-        var multiMesh = new MultiMesh
-        {
-            TransformFormat = MultiMesh.TransformFormatEnum.Transform3D,
-            UseColors = false,
-            UseCustomData = false,
-            Mesh = mesh,
-            InstanceCount = placements.Count,
-            VisibleInstanceCount = placements.Count,
-        };
-        for (int index = 0; index < placements.Count; index++)
-        {
-            multiMesh.SetInstanceTransform(index, placements[index] * normalise);
-        }
-        var instance = new MultiMeshInstance3D
-        {
-            Name = "WoodsEdgePines",
-            Multimesh = multiMesh,
-            CastShadow = GeometryInstance3D.ShadowCastingSetting.On,
-        };
-        AddChild(instance);
-        _instances.Add(instance);
     }
 
     private void Clear()
