@@ -863,7 +863,7 @@ public partial class TrainOverviewPanel : Window
 			CarriageLoadType.Mail => "Mail",
 			CarriageLoadType.SpecialCargo => "Special cargo",
 			CarriageLoadType.SpecialPassengers => "Special passengers",
-			_ when TryGetLoadResource(loadType, out ResourceType resource) => GameLocalization.ResourceName(resource),
+			_ when TrainLoadoutService.TryGetResourceType(loadType, out ResourceType resource) => GameLocalization.ResourceName(resource),
 			_ => loadType.ToString()
 		};
 	}
@@ -874,7 +874,7 @@ public partial class TrainOverviewPanel : Window
 	/// </summary>
 	private string GetLoadTypeOptionLabel(CarriageLoadType loadType)
 	{
-		return TryGetLoadResource(loadType, out ResourceType resource)
+		return TrainLoadoutService.TryGetResourceType(loadType, out ResourceType resource)
 			? $"{GetLoadTypeLabel(loadType)} {FormatCurrencyForPanel(_gameState.CargoMarket.GetUnitPrice(resource))}/unit"
 			: GetLoadTypeLabel(loadType);
 	}

@@ -536,23 +536,4 @@ public partial class TrainOverviewPanel
 		DebugMessage?.Invoke($"Train renamed: {train.Name}.");
 		ScheduleFullRefresh();
 	}
-
-	/// <summary>
-	/// Maps a load onto the market good it is priced as. Mail and special loads have no market
-	/// good.
-	/// </summary>
-	private static bool TryGetLoadResource(CarriageLoadType loadType, out ResourceType resource)
-	{
-		resource = loadType switch
-		{
-			CarriageLoadType.Passenger => ResourceType.Passengers,
-			CarriageLoadType.Coal => ResourceType.Coal,
-			CarriageLoadType.Steel => ResourceType.Steel,
-			CarriageLoadType.Oil => ResourceType.Oil,
-			CarriageLoadType.Goods => ResourceType.Goods,
-			CarriageLoadType.Products => ResourceType.Products,
-			_ => ResourceType.Passengers
-		};
-		return loadType is not (CarriageLoadType.Mail or CarriageLoadType.SpecialCargo or CarriageLoadType.SpecialPassengers);
-	}
 }

@@ -293,7 +293,7 @@ namespace ValteBex.Trains
             }
         }
 
-        private static bool TryGetResourceType(CarriageLoadType loadType, out ResourceType resource)
+        internal static bool TryGetResourceType(CarriageLoadType loadType, out ResourceType resource)
         {
             resource = loadType switch
             {
