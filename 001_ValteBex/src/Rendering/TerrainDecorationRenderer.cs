@@ -130,21 +130,6 @@ public partial class TerrainDecorationRenderer : Node3D
         }
     }
 
-    private static Vector2 RandomInsideHex(Random random, float radius)
-    {
-        int sector = random.Next(6);
-        float u = (float)random.NextDouble();
-        float v = (float)random.NextDouble();
-        if (u + v > 1f)
-        {
-            u = 1f - u;
-            v = 1f - v;
-        }
-        Vector2 a = new Vector2(Mathf.Cos(sector * Mathf.Pi / 3f), Mathf.Sin(sector * Mathf.Pi / 3f)) * radius;
-        Vector2 b = new Vector2(Mathf.Cos((sector + 1) * Mathf.Pi / 3f), Mathf.Sin((sector + 1) * Mathf.Pi / 3f)) * radius;
-        return a * u + b * v;
-    }
-
     /// <summary>
     /// Nine to fourteen pines per forest hex, in three model variants, with low undergrowth
     /// between them. City hexes stay clear for the town.
@@ -165,7 +150,7 @@ public partial class TerrainDecorationRenderer : Node3D
             int treeCount = random.Next(9, 15);
             for (int index = 0; index < treeCount; index++)
             {
-                Vector2 local = RandomInsideHex(random, 0.88f);
+                Vector2 local = TerrainRenderer.RandomInsideHex(random, 0.88f);
                 int variant = random.Next(3);
                 float height = Mathf.Lerp(0.3f, 0.44f, (float)random.NextDouble());
                 float yaw = (float)random.NextDouble() * Mathf.Tau;
@@ -183,7 +168,7 @@ public partial class TerrainDecorationRenderer : Node3D
             int shrubCount = random.Next(2, 5);
             for (int index = 0; index < shrubCount; index++)
             {
-                Vector2 point = HexGeometry.ToHorizontal(centre) + RandomInsideHex(random, 0.8f);
+                Vector2 point = HexGeometry.ToHorizontal(centre) + TerrainRenderer.RandomInsideHex(random, 0.8f);
                 float yaw = (float)random.NextDouble() * Mathf.Tau;
                 float scale = Mathf.Lerp(0.8f, 1.2f, (float)random.NextDouble());
                 if (!IsClearOfTrack(point, 0.06f, trackBands) || !IsClearOfRivers(point, 0.06f, riverBanks))
@@ -220,7 +205,7 @@ public partial class TerrainDecorationRenderer : Node3D
             int count = random.Next(3, 6);
             for (int index = 0; index < count; index++)
             {
-                Vector2 point = HexGeometry.ToHorizontal(centre) + RandomInsideHex(random, 0.82f);
+                Vector2 point = HexGeometry.ToHorizontal(centre) + TerrainRenderer.RandomInsideHex(random, 0.82f);
                 float yaw = (float)random.NextDouble() * Mathf.Tau;
                 float scale = Mathf.Lerp(0.85f, 1.25f, (float)random.NextDouble());
                 if (!IsClearOfTrack(point, 0.08f, trackBands) || !IsClearOfRivers(point, 0.04f, riverBanks))

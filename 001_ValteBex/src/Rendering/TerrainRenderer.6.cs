@@ -249,7 +249,7 @@ public partial class TerrainRenderer
 	/// A uniformly spread point inside a flat-topped hexagon of the given corner radius, centred
 	/// on the origin. One of the six corner triangles is picked, then a point inside it.
 	/// </summary>
-	private static Vector2 RandomInsideHex(Random random, float radius)
+	internal static Vector2 RandomInsideHex(Random random, float radius)
 	{
 		int sector = random.Next(6);
 		float u = (float)random.NextDouble();
