@@ -660,7 +660,7 @@ public partial class TrainOverviewPanel : Window
 
 				foreach (TrainScheduleStop stop in route.Stops)
 				{
-					hash = CombineStructureHash(hash, StopKey(stop));
+					hash = CombineStructureHash(hash, TrainRouteEditingService.StopKey(stop));
 					hash = CombineStructureHash(hash, (ulong)stop.Kind);
 				}
 			}

@@ -551,17 +551,10 @@ public partial class TrainOverviewPanel
 	}
 
 	/// <summary>
-	/// A stop's identity is its kind plus the id of its place, as the rules match stops when a
-	/// route is edited.
+	/// Two stops are the same when the rules give them the same key: the same kind at the same place.
 	/// </summary>
-	private static string StopKey(TrainScheduleStop stop) => stop.Kind switch
-	{
-		TrainScheduleStopKind.Warehouse => $"warehouse:{stop.WarehouseId}",
-		TrainScheduleStopKind.Factory => $"factory:{stop.FactoryId}",
-		_ => $"city:{stop.CityId}"
-	};
-
-	private static bool SameStop(TrainScheduleStop a, TrainScheduleStop b) => StopKey(a) == StopKey(b);
+	private static bool SameStop(TrainScheduleStop a, TrainScheduleStop b) =>
+		TrainRouteEditingService.StopKey(a) == TrainRouteEditingService.StopKey(b);
 
 	private static TrainScheduleStop CloneStop(TrainScheduleStop stop) => new()
 	{

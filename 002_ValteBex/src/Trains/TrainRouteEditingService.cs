@@ -296,7 +296,7 @@ public static partial class TrainRouteEditingService
     /// a key. For example, a stop at city 7 becomes "city:7". Any kind that is neither a warehouse
     /// nor a factory is keyed as a city.
     /// </summary>
-    private static string StopKey(TrainScheduleStop stop) => stop.Kind switch
+    internal static string StopKey(TrainScheduleStop stop) => stop.Kind switch
     {
         TrainScheduleStopKind.Warehouse => $"warehouse:{stop.WarehouseId}",
         TrainScheduleStopKind.Factory => $"factory:{stop.FactoryId}",
