@@ -100,15 +100,9 @@ public static class TrainStateMachine
     /// </summary>
     public static double GetLegTravelSeconds(GameState state, CompanyTrain train, TrainRoute route)
     {
-        if (!TryGetCurrentLeg(route, train, out _, out TrainScheduleStop? from, out TrainScheduleStop? to))
-            return 0d;
-        if (from.Location == to.Location)
-            return 0d;
-
-        List<MapEdge>? path = TrackRouteFinder.FindPath(state, route.CompanyId, from.Location, to.Location);
-        return path is { Count: > 0 }
-            ? GetLegTravelSecondsForPath(state, train, path)
-            : GetTravelSecondsForEdges(state, train, HexDistance(from.Location, to.Location));
+        return TryGetCurrentLeg(route, train, out _, out TrainScheduleStop? from, out TrainScheduleStop? to)
+            ? GetTravelSecondsForEdges(state, train, GetTrackEdgeCount(state, route.CompanyId, from.Location, to.Location))
+            : 0d;
     }
 
     /// <summary>
@@ -211,13 +205,7 @@ public static class TrainStateMachine
         if (route.Stops.Count == 0 || GetPositioningStartLocation(state, train) is not { } start)
             return 0d;
 
-        HexCoordinate target = route.Stops[0].Location;
-        if (start == target)
-            return 0d;
-        List<MapEdge>? path = TrackRouteFinder.FindPath(state, route.CompanyId, start, target);
-        return path is { Count: > 0 }
-            ? GetLegTravelSecondsForPath(state, train, path)
-            : GetTravelSecondsForEdges(state, train, HexDistance(start, target));
+        return GetTravelSecondsForEdges(state, train, GetTrackEdgeCount(state, route.CompanyId, start, route.Stops[0].Location));
     }
 
     /// <summary>
@@ -617,10 +605,7 @@ public static class TrainStateMachine
             return SetProblem(train, "The route no longer has the leg this train was running.");
 
         TrainScheduleLeg leg = route.Legs[legIndex];
-        List<MapEdge>? path = from.Location == to.Location
-            ? []
-            : TrackRouteFinder.FindPath(state, route.CompanyId, from.Location, to.Location);
-        int edgeCount = path is { Count: > 0 } ? path.Count : HexDistance(from.Location, to.Location);
+        int edgeCount = GetTrackEdgeCount(state, route.CompanyId, from.Location, to.Location);
         double duration = GetTravelSecondsForEdges(state, train, edgeCount);
         double step = deltaSeconds * Math.Clamp(train.TrafficSpeedMultiplier, 0f, 1f);
 
@@ -1677,6 +1662,10 @@ public static class TrainStateMachine
         return Math.Clamp(factor, 0d, 1d);
     }
 
+    /// <summary>
+    /// Edges of the company's track path between the two hexes, or the straight hex distance when
+    /// there is no path.
+    /// </summary>
     private static int GetTrackEdgeCount(GameState state, Guid companyId, HexCoordinate from, HexCoordinate to)
     {
         if (from == to)
