@@ -1695,15 +1695,8 @@ public static class TrainStateMachine
     /// </summary>
     private static int HexDistance(HexCoordinate first, HexCoordinate second)
     {
-        static (int X, int Y, int Z) ToCube(HexCoordinate hex)
-        {
-            int x = hex.Q;
-            int z = hex.R - (hex.Q - (hex.Q & 1)) / 2;
-            return (x, -x - z, z);
-        }
-
-        (int x1, int y1, int z1) = ToCube(first);
-        (int x2, int y2, int z2) = ToCube(second);
+        (int x1, int y1, int z1) = WorldRandomGenerator.ToCube(first);
+        (int x2, int y2, int z2) = WorldRandomGenerator.ToCube(second);
         return Math.Max(Math.Abs(x1 - x2), Math.Max(Math.Abs(y1 - y2), Math.Abs(z1 - z2)));
     }
 
