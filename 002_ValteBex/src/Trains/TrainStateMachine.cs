@@ -53,7 +53,6 @@ public static class TrainStateMachine
     /// A train that cannot leave because of missing track or headquarters checks again this often.
     /// </summary>
     private const double ProblemRetrySeconds = 2.0;
-    private const int SecondsPerYear = 60;
     /// <summary>
     /// Full fare per passenger for each track edge travelled, the same passenger value per hex the
     /// AI planner uses when it estimates passenger revenue.
@@ -1574,7 +1573,7 @@ public static class TrainStateMachine
         {
             if (train.AssignedServiceId is not { } serviceId || !servicesById.TryGetValue(serviceId, out TrainService? service))
                 continue;
-            decimal cost = GetMaintenanceCostPerYear(state, train) * (decimal)(deltaSeconds / SecondsPerYear);
+            decimal cost = GetMaintenanceCostPerYear(state, train) * (decimal)(deltaSeconds / EconomyRules.RevenueCycleSeconds);
             if (cost <= 0m || state.Companies.FirstOrDefault(candidate => candidate.Id == train.CompanyId) is not { } company)
                 continue;
 
