@@ -101,7 +101,7 @@ public static partial class AiDirector
         // track budget for its resource and source; among those, the largest flow times margin
         // wins, regardless of track cost.
         var connectionBest = previews
-            .Where(item => item.Preview.IsValid && item.Preview.Edges.Any(edge => edge.OwnerCompanyId != snapshot.CompanyId)
+            .Where(item => item.Preview.IsValid && HasUsefulConnection(snapshot, item.Preview)
                 && item.Preview.TotalCost <= GetTrackConstructionBudget(snapshot, item.Candidate.Resource, item.Candidate.Source.Id))
             .OrderByDescending(item => (decimal)item.Candidate.Flow * item.Candidate.UnitGap)
             .FirstOrDefault();
@@ -162,7 +162,7 @@ public static partial class AiDirector
             .ThenBy(candidate => candidate.EndpointRankingDistance)
             .Take(snapshot.Profile.RouteCandidateLimit)
             .Select(candidate => new { Candidate = candidate, Preview = FindTrackRoute(snapshot, candidate.Start.Location, candidate.Target.Location) })
-            .Where(item => item.Preview.IsValid && item.Preview.Edges.Any(edge => edge.OwnerCompanyId != snapshot.CompanyId)
+            .Where(item => item.Preview.IsValid && HasUsefulConnection(snapshot, item.Preview)
                 && item.Preview.TotalCost <= GetTrackConstructionBudget(snapshot, resource, item.Candidate.Source.Id))
             .OrderByDescending(item => (decimal)item.Candidate.Flow / Math.Max(1m, item.Preview.TotalCost))
             .FirstOrDefault();
