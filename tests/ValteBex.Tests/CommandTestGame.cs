@@ -35,12 +35,20 @@ internal static class CommandTestGame
     {
         var (sim, me, company) = WithCompany();
         BuildTrack(sim, company, "Chicago", "Rockford");
-        sim.Apply(new BuyTrainCommand(company.Id, "1T"));
-        var route = TrainRouteBuilderService.CreateRoute(company, City(sim, "Chicago"), sim.State.TrainRoutes);
-        TrainRouteBuilderService.AddStop(route, City(sim, "Rockford"), sim.State.TrainRoutes);
+        return (sim, me, company, StartService(sim, company, "1T", "Chicago", "Rockford").Service);
+    }
+
+    /// <summary>Buys a train of the given type and starts it at once on a new route through the named cities.</summary>
+    public static (CompanyTrain Train, TrainRoute Route, TrainService Service) StartService(Simulation sim, Company company, string trainTypeId, params string[] stops)
+    {
+        sim.Apply(new BuyTrainCommand(company.Id, trainTypeId));
+        var train = sim.State.CompanyTrains.Last(candidate => candidate.CompanyId == company.Id);
+        var route = TrainRouteBuilderService.CreateRoute(company, City(sim, stops[0]), sim.State.TrainRoutes);
+        foreach (var stop in stops.Skip(1))
+            TrainRouteBuilderService.AddStop(route, City(sim, stop), sim.State.TrainRoutes);
         sim.Apply(new SaveTrainRouteCommand(company.Id, route));
-        sim.Apply(new AssignTrainServiceCommand(company.Id, sim.State.CompanyTrains.Single().Id, route.Id, true));
-        return (sim, me, company, sim.State.TrainServices.Single());
+        sim.Apply(new AssignTrainServiceCommand(company.Id, train.Id, route.Id, true));
+        return (train, route, sim.State.TrainServices.Single(service => service.CompanyTrainId == train.Id));
     }
 
     public static City City(Simulation sim, string name) => sim.State.World.Cities.Single(city => city.Name == name);

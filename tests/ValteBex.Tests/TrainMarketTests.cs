@@ -4,6 +4,7 @@ using ValteBex.Economy;
 using ValteBex.Map;
 using ValteBex.Trains;
 using Xunit;
+using static ValteBex.Tests.CommandTestGame;
 using static ValteBex.Tests.TrainMovementTests;
 
 namespace ValteBex.Tests;

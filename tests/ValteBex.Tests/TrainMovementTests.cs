@@ -6,6 +6,7 @@ using ValteBex.Map;
 using ValteBex.Trains;
 using ValteBex.World;
 using Xunit;
+using static ValteBex.Tests.CommandTestGame;
 
 namespace ValteBex.Tests;
 
@@ -235,20 +236,6 @@ public class TrainMovementTests
         }
         return (sim, company);
     }
-
-    internal static (CompanyTrain Train, TrainRoute Route, TrainService Service) StartService(Simulation sim, Company company, string trainTypeId, params string[] stops)
-    {
-        sim.Apply(new BuyTrainCommand(company.Id, trainTypeId));
-        var train = sim.State.CompanyTrains.Last(candidate => candidate.CompanyId == company.Id);
-        var route = TrainRouteBuilderService.CreateRoute(company, City(sim, stops[0]), sim.State.TrainRoutes);
-        foreach (var stop in stops.Skip(1))
-            TrainRouteBuilderService.AddStop(route, City(sim, stop), sim.State.TrainRoutes);
-        sim.Apply(new SaveTrainRouteCommand(company.Id, route));
-        sim.Apply(new AssignTrainServiceCommand(company.Id, train.Id, route.Id, true));
-        return (train, route, sim.State.TrainServices.Single(service => service.CompanyTrainId == train.Id));
-    }
-
-    internal static City City(Simulation sim, string name) => sim.State.World.Cities.Single(city => city.Name == name);
 
     internal static void Run(Simulation sim, double seconds, Func<bool>? until = null, Action? afterTick = null)
     {

@@ -6,6 +6,7 @@ using ValteBex.Scenarios;
 using ValteBex.Trains;
 using ValteBex.World;
 using Xunit;
+using static ValteBex.Tests.CommandTestGame;
 using static ValteBex.Tests.TrainMovementTests;
 
 namespace ValteBex.Tests;
