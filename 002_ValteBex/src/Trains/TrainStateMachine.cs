@@ -1223,28 +1223,26 @@ public static class TrainStateMachine
         if (context.City is { } haulageOrigin && context.NextStopCity is { } haulageDestination
             && (load.IsEmpty || load.OwnershipType == CargoOwnershipType.Contract))
         {
-            foreach (PublicContract contract in state.PublicContracts
-                         .Where(contract => contract.IsAuctionHaulage
-                             && contract.SecuredCompanyId == companyId
-                             && contract.OriginCityId == haulageOrigin.Id
-                             && contract.DestinationCityId == haulageDestination.Id
-                             && contract.Resource == resource
-                             && contract.HaulageCargoRemaining > 0
-                             && contract.IsActiveAt(state.CurrentYear, state.CurrentMonth)
-                             && (load.IsEmpty || load.ContractId == contract.Id))
-                         .OrderBy(contract => contract.ExpiresYear)
-                         .ThenBy(contract => contract.ExpiresMonth)
-                         .ToList())
+            // The carriage fills from the soonest-expiring contract only.
+            PublicContract? contract = state.PublicContracts
+                .Where(contract => contract.IsAuctionHaulage
+                    && contract.SecuredCompanyId == companyId
+                    && contract.OriginCityId == haulageOrigin.Id
+                    && contract.DestinationCityId == haulageDestination.Id
+                    && contract.Resource == resource
+                    && contract.HaulageCargoRemaining > 0
+                    && contract.IsActiveAt(state.CurrentYear, state.CurrentMonth)
+                    && (load.IsEmpty || load.ContractId == contract.Id))
+                .OrderBy(contract => contract.ExpiresYear)
+                .ThenBy(contract => contract.ExpiresMonth)
+                .FirstOrDefault();
+            if (contract is not null
+                && state.TakeAuctionHaulageCargo(companyId, haulageOrigin.Id, resource, free, contract.Id) is { Quantity: > 0 } transfer)
             {
-                if (loaded >= free || !load.IsEmpty && load.ContractId != contract.Id)
-                    break;
-                HaulageCargoTransfer transfer = state.TakeAuctionHaulageCargo(companyId, haulageOrigin.Id, resource, free - loaded, contract.Id);
-                if (transfer.Quantity <= 0)
-                    continue;
                 if (load.IsEmpty)
                     StartLoad(context, load, loadType, CargoOwnershipType.Contract, transfer.ContractId, haulageOrigin.Id);
                 AddToLoad(load, transfer.Quantity, 0m);
-                loaded += transfer.Quantity;
+                loaded = transfer.Quantity;
             }
 
             if (loaded > 0 || load.OwnershipType == CargoOwnershipType.Contract && !load.IsEmpty)
