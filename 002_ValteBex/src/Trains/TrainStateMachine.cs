@@ -53,7 +53,6 @@ public static class TrainStateMachine
     /// A train that cannot leave because of missing track or headquarters checks again this often.
     /// </summary>
     private const double ProblemRetrySeconds = 2.0;
-    private const int SecondsPerYear = 60;
     /// <summary>
     /// Full fare per passenger for each track edge travelled, the same passenger value per hex the
     /// AI planner uses when it estimates passenger revenue.
@@ -100,15 +99,9 @@ public static class TrainStateMachine
     /// </summary>
     public static double GetLegTravelSeconds(GameState state, CompanyTrain train, TrainRoute route)
     {
-        if (!TryGetCurrentLeg(route, train, out _, out TrainScheduleStop? from, out TrainScheduleStop? to))
-            return 0d;
-        if (from.Location == to.Location)
-            return 0d;
-
-        List<MapEdge>? path = TrackRouteFinder.FindPath(state, route.CompanyId, from.Location, to.Location);
-        return path is { Count: > 0 }
-            ? GetLegTravelSecondsForPath(state, train, path)
-            : GetTravelSecondsForEdges(state, train, HexDistance(from.Location, to.Location));
+        return TryGetCurrentLeg(route, train, out _, out TrainScheduleStop? from, out TrainScheduleStop? to)
+            ? GetTravelSecondsForEdges(state, train, GetTrackEdgeCount(state, route.CompanyId, from.Location, to.Location))
+            : 0d;
     }
 
     /// <summary>
@@ -211,13 +204,7 @@ public static class TrainStateMachine
         if (route.Stops.Count == 0 || GetPositioningStartLocation(state, train) is not { } start)
             return 0d;
 
-        HexCoordinate target = route.Stops[0].Location;
-        if (start == target)
-            return 0d;
-        List<MapEdge>? path = TrackRouteFinder.FindPath(state, route.CompanyId, start, target);
-        return path is { Count: > 0 }
-            ? GetLegTravelSecondsForPath(state, train, path)
-            : GetTravelSecondsForEdges(state, train, HexDistance(start, target));
+        return GetTravelSecondsForEdges(state, train, GetTrackEdgeCount(state, route.CompanyId, start, route.Stops[0].Location));
     }
 
     /// <summary>
@@ -617,10 +604,7 @@ public static class TrainStateMachine
             return SetProblem(train, "The route no longer has the leg this train was running.");
 
         TrainScheduleLeg leg = route.Legs[legIndex];
-        List<MapEdge>? path = from.Location == to.Location
-            ? []
-            : TrackRouteFinder.FindPath(state, route.CompanyId, from.Location, to.Location);
-        int edgeCount = path is { Count: > 0 } ? path.Count : HexDistance(from.Location, to.Location);
+        int edgeCount = GetTrackEdgeCount(state, route.CompanyId, from.Location, to.Location);
         double duration = GetTravelSecondsForEdges(state, train, edgeCount);
         double step = deltaSeconds * Math.Clamp(train.TrafficSpeedMultiplier, 0f, 1f);
 
@@ -1239,28 +1223,26 @@ public static class TrainStateMachine
         if (context.City is { } haulageOrigin && context.NextStopCity is { } haulageDestination
             && (load.IsEmpty || load.OwnershipType == CargoOwnershipType.Contract))
         {
-            foreach (PublicContract contract in state.PublicContracts
-                         .Where(contract => contract.IsAuctionHaulage
-                             && contract.SecuredCompanyId == companyId
-                             && contract.OriginCityId == haulageOrigin.Id
-                             && contract.DestinationCityId == haulageDestination.Id
-                             && contract.Resource == resource
-                             && contract.HaulageCargoRemaining > 0
-                             && contract.IsActiveAt(state.CurrentYear, state.CurrentMonth)
-                             && (load.IsEmpty || load.ContractId == contract.Id))
-                         .OrderBy(contract => contract.ExpiresYear)
-                         .ThenBy(contract => contract.ExpiresMonth)
-                         .ToList())
+            // The carriage fills from the soonest-expiring contract only.
+            PublicContract? contract = state.PublicContracts
+                .Where(contract => contract.IsAuctionHaulage
+                    && contract.SecuredCompanyId == companyId
+                    && contract.OriginCityId == haulageOrigin.Id
+                    && contract.DestinationCityId == haulageDestination.Id
+                    && contract.Resource == resource
+                    && contract.HaulageCargoRemaining > 0
+                    && contract.IsActiveAt(state.CurrentYear, state.CurrentMonth)
+                    && (load.IsEmpty || load.ContractId == contract.Id))
+                .OrderBy(contract => contract.ExpiresYear)
+                .ThenBy(contract => contract.ExpiresMonth)
+                .FirstOrDefault();
+            if (contract is not null
+                && state.TakeAuctionHaulageCargo(companyId, haulageOrigin.Id, resource, free, contract.Id) is { Quantity: > 0 } transfer)
             {
-                if (loaded >= free || !load.IsEmpty && load.ContractId != contract.Id)
-                    break;
-                HaulageCargoTransfer transfer = state.TakeAuctionHaulageCargo(companyId, haulageOrigin.Id, resource, free - loaded, contract.Id);
-                if (transfer.Quantity <= 0)
-                    continue;
                 if (load.IsEmpty)
                     StartLoad(context, load, loadType, CargoOwnershipType.Contract, transfer.ContractId, haulageOrigin.Id);
                 AddToLoad(load, transfer.Quantity, 0m);
-                loaded += transfer.Quantity;
+                loaded = transfer.Quantity;
             }
 
             if (loaded > 0 || load.OwnershipType == CargoOwnershipType.Contract && !load.IsEmpty)
@@ -1589,7 +1571,7 @@ public static class TrainStateMachine
         {
             if (train.AssignedServiceId is not { } serviceId || !servicesById.TryGetValue(serviceId, out TrainService? service))
                 continue;
-            decimal cost = GetMaintenanceCostPerYear(state, train) * (decimal)(deltaSeconds / SecondsPerYear);
+            decimal cost = GetMaintenanceCostPerYear(state, train) * (decimal)(deltaSeconds / EconomyRules.RevenueCycleSeconds);
             if (cost <= 0m || state.Companies.FirstOrDefault(candidate => candidate.Id == train.CompanyId) is not { } company)
                 continue;
 
@@ -1677,6 +1659,10 @@ public static class TrainStateMachine
         return Math.Clamp(factor, 0d, 1d);
     }
 
+    /// <summary>
+    /// Edges of the company's track path between the two hexes, or the straight hex distance when
+    /// there is no path.
+    /// </summary>
     private static int GetTrackEdgeCount(GameState state, Guid companyId, HexCoordinate from, HexCoordinate to)
     {
         if (from == to)
@@ -1706,15 +1692,8 @@ public static class TrainStateMachine
     /// </summary>
     private static int HexDistance(HexCoordinate first, HexCoordinate second)
     {
-        static (int X, int Y, int Z) ToCube(HexCoordinate hex)
-        {
-            int x = hex.Q;
-            int z = hex.R - (hex.Q - (hex.Q & 1)) / 2;
-            return (x, -x - z, z);
-        }
-
-        (int x1, int y1, int z1) = ToCube(first);
-        (int x2, int y2, int z2) = ToCube(second);
+        (int x1, int y1, int z1) = WorldRandomGenerator.ToCube(first);
+        (int x2, int y2, int z2) = WorldRandomGenerator.ToCube(second);
         return Math.Max(Math.Abs(x1 - x2), Math.Max(Math.Abs(y1 - y2), Math.Abs(z1 - z2)));
     }
 
