@@ -240,6 +240,7 @@ public partial class Main
             AssignTrainServiceCommand assign => IsPresident(assign.CompanyId, player.Id),
             SetTrainServiceRunningCommand running => IsPresident(running.CompanyId, player.Id),
             ContinueTrainAfterCargoWarningCommand continueAfterWarning => IsPresident(continueAfterWarning.CompanyId, player.Id),
+            ReturnTrainToPreviousStopCommand returnToStop => IsPresident(returnToStop.CompanyId, player.Id),
             RemoveTrainServiceCommand remove => IsPresident(remove.CompanyId, player.Id),
             UpdateTrainServiceCommand update => IsPresident(update.CompanyId, player.Id),
             ClearTrainCargoCommand clear => IsPresident(clear.CompanyId, player.Id),

@@ -32,9 +32,9 @@ public partial class Main
         Company? company = null;
         (train, company) = _simulation.State.CompanyTrains
             .Select(candidate => (Train: candidate, Company: _simulation.State.Companies.FirstOrDefault(item => item.Id == candidate.CompanyId)))
-            .FirstOrDefault(item => item.Train.HasCargoBuyerWarning && item.Company?.PresidentId == human.Id && !_suppressedCargoWarningTrainIds.Contains(item.Train.Id));
+            .FirstOrDefault(item => item.Train.HasCargoBuyerWarning && item.Company?.PresidentId == human.Id && !_suppressedCargoWarningTrainIds.Contains(item.Train.Id) && !_acknowledgedCargoWarningTrainIds.Contains(item.Train.Id));
         // No train owned by a company the human presides over is currently warning, or every such
-        // train is suppressed.
+        // train is suppressed or already acknowledged.
         if (train is null || company is null) return;
         // Quantities are summed per load type across carriages. For example, Goods carriages
         // holding 12 and 8.5 show as "Goods 20.5", with at most one decimal place.
@@ -117,12 +117,13 @@ public partial class Main
         // click before QueueFree takes effect, must not log or issue commands again.
         var closed = false;
 
-        // This is the single exit path. Suppression is recorded before the dialog is freed, so the
-        // next check already skips this train.
+        // This is the single exit path. The acknowledgement, and suppression if requested, are
+        // recorded before the dialog is freed, so the next check already skips this train.
         void CloseAndSuppressIfRequested()
         {
             if (closed) return;
             closed = true;
+            _acknowledgedCargoWarningTrainIds.Add(train.Id);
 
             if (suppressCheckBox.ButtonPressed)
             {
