@@ -128,8 +128,8 @@ public partial class GameSettingsPanel : Window
 		_tabs.SetTabHidden(_creditsTab, true);
 		_tabs.CurrentTab = _gameTab;
 		_displayStatus.Text = "";
-		RefreshView();
 		ResponsiveWindow.PopupCentered(this, PreferredSize, MinimumPanelSize);
+		RefreshView();
 	}
 
 	/// <summary>

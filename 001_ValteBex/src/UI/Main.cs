@@ -618,8 +618,8 @@ public partial class Main : Control
     /// <summary>
     /// Hover preview for two modes. In MapRoute mode it shows which route stops the hovered hex
     /// offers. In LayTrack mode it prices and checks a track route from _trackBuildStart to the
-    /// hovered hex. In any other mode, or before a start hex or company is chosen, it clears the
-    /// track preview.
+    /// hovered hex. In TrackWorks mode the selection preview is redrawn. In any other mode, or
+    /// before a start hex or company is chosen, it clears the track preview.
     /// </summary>
     private void OnTrackHexHovered(int q, int r)
     {
@@ -649,6 +649,12 @@ public partial class Main : Control
                 hovered,
                 candidates.Count > 0,
                 status);
+            return;
+        }
+
+        if (_mode == InteractionMode.TrackWorks)
+        {
+            UpdateTrackWorksPreview();
             return;
         }
 
