@@ -217,7 +217,7 @@ public partial class Main : Control
 		{
 			return world;
 		}
-		world = LoadScenarioWorld(node.Scenario);
+		world = LoadScenarioWorld(node.Scenario, node);
 		_campaignPreviewWorlds[node.Id] = world;
 		return world;
 	}

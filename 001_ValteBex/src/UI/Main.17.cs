@@ -24,7 +24,7 @@ namespace ValteBex.UI
             // The map overlay is torn down before the new game is configured.
             HideCampaignMap();
             StartConfiguredGame(
-                LoadScenarioWorld(node.Scenario),
+                LoadScenarioWorld(node.Scenario, node),
                 _campaignPlayerName,
                 WithAdvisorMode(node.Scenario, _campaignRun.IsGuided),
                 true,

@@ -148,7 +148,7 @@ namespace ValteBex.UI
             StartConfiguredGame(world, ActiveProfileName, selectedScenario, roguelikeCampaign, null, false, guidedStart);
         }
 
-        private World.World LoadScenarioWorld(GameScenario scenario)
+        private World.World LoadScenarioWorld(GameScenario scenario, RogueliteCampaignNode? campaignNode = null)
         {
             // Random maps in sandbox mode with no campaign run skip the selected city name style;
             // every other random map uses it.
@@ -159,9 +159,10 @@ namespace ValteBex.UI
                 ScenarioMapKind.Provider => ScenarioWorldProvider.Create(scenario.Map.Provider),
                 _ => LoadWorldFromPath(scenario.Map.Path)
             };
-            // Map modifiers apply only when a campaign run has a node for this scenario id. The
-            // first match wins.
-            var node = _campaignRun?.Nodes.FirstOrDefault(item => item.Scenario.Id == scenario.Id);
+            // Map modifiers come from the given campaign node. Without one they apply only when a
+            // campaign run has a node for this scenario id, and the first match wins; nodes share
+            // their template's id, so a node's own preview and game pass the node itself.
+            var node = campaignNode ?? _campaignRun?.Nodes.FirstOrDefault(item => item.Scenario.Id == scenario.Id);
             if (node is not null) RogueliteCampaignGenerator.ApplyMapModifiers(world, node);
             return world;
         }
