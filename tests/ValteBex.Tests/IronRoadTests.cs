@@ -57,6 +57,22 @@ public class IronRoadTests
     }
 
     [Fact]
+    public void NodeSharingItsTemplateStartsOnItsOwnModifiedWorld()
+    {
+        var map = RogueliteCampaignGenerator.Generate(42, Templates);
+        var node = map.First(candidate => candidate.MapModifiers.Contains(RogueliteMapModifier.PassengerBoom)
+            && map.Any(earlier => earlier.Stage < candidate.Stage && earlier.Scenario.Id == candidate.Scenario.Id));
+        var plain = WorldRandomGenerator.Generate(node.Scenario.Map.Random);
+        var world = WorldRandomGenerator.Generate(node.Scenario.Map.Random);
+        RogueliteCampaignGenerator.ApplyMapModifiers(world, node);
+        var sim = new Simulation();
+        sim.StartNewGame(world, "Dave", node.Scenario);
+
+        var city = plain.Cities.First(city => city.Supply[ResourceType.Passengers] > 0);
+        Assert.True(sim.State.World.Cities.Single(boosted => boosted.Location == city.Location).Supply[ResourceType.Passengers] > city.Supply[ResourceType.Passengers]);
+    }
+
+    [Fact]
     public void SameSeedChartsTheSameConnectedMap()
     {
         var map = RogueliteCampaignGenerator.Generate(7, Templates);
