@@ -23,13 +23,15 @@ public class NewsTests
         sim.Update(1);
 
         var issue = Assert.Single(issues);
-        Assert.Equal(sim.State.CurrentYear, issue.Year);
+        Assert.Equal(sim.State.StartingYear, issue.Year);
+        Assert.StartsWith($"{sim.State.StartingYear} closes", issue.Summary);
         Assert.Contains(company.Name, issue.Headline);
+        Assert.Contains("Share prices were broadly steady", issue.Articles[0].Body);
         Assert.Equal(issues, sim.State.NewsIssues);
 
         sim.Update(30);
         sim.Update(30);
-        Assert.Equal([1821, 1822], issues.Select(item => item.Year));
+        Assert.Equal([1820, 1821], issues.Select(item => item.Year));
     }
 
     [Fact]

@@ -15,9 +15,7 @@ public static class NewsSnapshotBuilder
         // With an empty history both samples are null; with one sample there is no previous year,
         // so every company's previous price is null.
         var latestHistory = state.FinancialHistory.LastOrDefault();
-        var previousHistory = state.FinancialHistory.Count >= 2
-            ? state.FinancialHistory[^2]
-            : null;
+        var previousHistory = state.FinancialHistory.SkipLast(1).LastOrDefault(sample => sample.Label is "Year end" or "Start");
 
         // Net worth is computed once for sorting and again for the snapshot. Name breaks ties so
         // equal fortunes order the same way every issue.
@@ -76,7 +74,7 @@ public static class NewsSnapshotBuilder
             .ToList();
 
         return new NewsSnapshot(
-            state.CurrentYear,
+            state.CurrentYear - 1,
             players,
             companies,
             cities,
