@@ -1,6 +1,8 @@
 using ValteBex.Commands;
 using ValteBex.Core;
 using ValteBex.Economy;
+using ValteBex.Trains;
+using ValteBex.World;
 using Xunit;
 using static ValteBex.Tests.CommandTestGame;
 
@@ -54,5 +56,23 @@ public class ContractTests
         company.Treasury += 1m;
         AssertRefused(sim, new SecurePrivateContractCommand(company.Id, contract.Id));
         AssertRefused(sim, new AbandonPrivateContractCommand(company.Id, contract.Id));
+    }
+
+    [Fact]
+    public void SecuredContract_ToATownThatDoesNotBuyItsCargo_IsDeliveredByAServiceThere()
+    {
+        var (sim, company) = TrainMovementTests.NewGame("Rockford", "Milwaukee");
+        var contract = new PublicContract
+        {
+            Resource = ResourceType.Goods, DestinationCityId = City(sim, "Milwaukee").Id, TargetQuantity = 10,
+            ExpiresYear = sim.State.CurrentYear + 1, IsPrivate = true, SecuredCompanyId = company.Id
+        };
+        sim.State.PublicContracts.Add(contract);
+        var (train, _, service) = StartService(sim, company, "2T", "Rockford", "Milwaukee");
+        var carriage = train.Carriages.Single().Id;
+        service.OrdersByLegIndex[0][carriage] = new CarriageLegOrder { Order = CarriageOrder.Load, LoadType = CarriageLoadType.Goods };
+        service.OrdersByLegIndex[1][carriage].Order = CarriageOrder.Unload;
+
+        RunUntil(sim, () => contract.GetProgress(company.Id) > 0, 60);
     }
 }

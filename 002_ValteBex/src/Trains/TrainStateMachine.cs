@@ -929,8 +929,8 @@ public static class TrainStateMachine
     /// <summary>
     /// Whether anyone at the stop takes this load at all, even if not right now: haulage cargo is
     /// taken at its contract's destination, and company freight by the company's own warehouse, a
-    /// works using it as an input, a town that demands it, or the headquarters yard. Passengers,
-    /// mail and special loads are never refused.
+    /// works using it as an input, a town that demands it, a contract still needing it there, or
+    /// the headquarters yard. Passengers, mail and special loads are never refused.
     /// </summary>
     private static bool HasBuyer(StopContext context, CarriageLoadState load)
     {
@@ -958,6 +958,7 @@ public static class TrainStateMachine
             _ => context.City is { } city
                 && (context.IsHeadquarters
                     || city.GetDemandRate(resource) > 0
+                    || state.GetContractAcceptableQuantity(context.Company, city, resource) > 0
                     || GetOpenFactoriesAt(state, city.Location).Any(candidate => candidate.Accepts(resource) && candidate.IsImportEnabled(companyId)))
         };
     }
@@ -999,7 +1000,8 @@ public static class TrainStateMachine
                     break;
 
                 // Works in the city take their inputs first, then the market buys what it
-                // demands, and the headquarters yard stores whatever is left.
+                // demands, and the headquarters yard stores whatever is left; elsewhere a contract
+                // takes what it still needs beyond that.
                 foreach (Factory cityFactory in GetOpenFactoriesAt(state, city.Location)
                              .Where(candidate => candidate.Accepts(resource) && candidate.IsImportEnabled(companyId)))
                 {
@@ -1019,6 +1021,8 @@ public static class TrainStateMachine
 
                 if (context.IsHeadquarters)
                     accepted += AuctionHouseService.StoreHeadquartersFreight(state, companyId, resource, quantity - accepted);
+                else
+                    accepted += Math.Clamp(state.GetContractAcceptableQuantity(context.Company, city, resource) - accepted, 0, quantity - accepted);
 
                 if (accepted > 0)
                     state.RecordContractDelivery(context.Company, city, resource, accepted);
@@ -1841,6 +1845,8 @@ public static class TrainStateMachine
                         .Sum(candidate => candidate.GetInputFreeCapacity(companyId, resource));
                     if (Company.HeadquartersCityId == city.Id)
                         acceptance += AuctionHouseService.GetHeadquartersFreightFreeCapacity(State, companyId, resource);
+                    else
+                        acceptance += State.GetContractAcceptableQuantity(Company, city, resource);
                     return (int)Math.Min(int.MaxValue, acceptance);
             }
         }
