@@ -1705,31 +1705,9 @@ public static class TrainStateMachine
         state.World.Factories.Where(factory => factory.Location == location
             && FactoryInvestmentService.IsOpen(state, factory, state.CurrentYear));
 
-    private static bool TryGetResource(CarriageLoadType loadType, out ResourceType resource)
-    {
-        switch (loadType)
-        {
-            case CarriageLoadType.Coal:
-                resource = ResourceType.Coal;
-                return true;
-            case CarriageLoadType.Steel:
-                resource = ResourceType.Steel;
-                return true;
-            case CarriageLoadType.Oil:
-                resource = ResourceType.Oil;
-                return true;
-            case CarriageLoadType.Goods:
-                resource = ResourceType.Goods;
-                return true;
-            case CarriageLoadType.Products:
-                resource = ResourceType.Products;
-                return true;
-            // Passengers are handled on their own; mail and special loads have no market.
-            default:
-                resource = ResourceType.Passengers;
-                return false;
-        }
-    }
+    // Passengers are handled on their own; mail and special loads have no market.
+    private static bool TryGetResource(CarriageLoadType loadType, out ResourceType resource) =>
+        TrainLoadoutService.TryGetResourceType(loadType, out resource) && resource != ResourceType.Passengers;
 
     private static CompanyTrain FindCompanyTrain(GameState state, Guid companyId, Guid trainId) =>
         state.CompanyTrains.FirstOrDefault(candidate => candidate.Id == trainId && candidate.CompanyId == companyId)
