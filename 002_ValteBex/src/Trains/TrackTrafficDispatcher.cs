@@ -716,7 +716,7 @@ public static class TrackTrafficDispatcher
     /// Walks the path from its start, crossing each edge to its other end. This gives the node
     /// where the edge at edgeIndex begins, at a cost that grows with the index.
     /// </summary>
-    private static HexCoordinate GetCoordinateAt(IReadOnlyList<MapEdge> path, HexCoordinate start, int edgeIndex)
+    internal static HexCoordinate GetCoordinateAt(IReadOnlyList<MapEdge> path, HexCoordinate start, int edgeIndex)
     {
         HexCoordinate current = start;
         for (int index = 0; index < edgeIndex; index++)

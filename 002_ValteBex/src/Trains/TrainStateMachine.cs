@@ -1684,10 +1684,7 @@ public static class TrainStateMachine
             return progress < 0.5d ? from : to;
 
         int steps = (int)Math.Round(GetPathEdgePosition(state, path, progress), MidpointRounding.AwayFromZero);
-        HexCoordinate current = from;
-        for (int index = 0; index < Math.Min(steps, path.Count); index++)
-            current = path[index].A == current ? path[index].B : path[index].A;
-        return current;
+        return TrackTrafficDispatcher.GetCoordinateAt(path, from, Math.Min(steps, path.Count));
     }
 
     /// <summary>
