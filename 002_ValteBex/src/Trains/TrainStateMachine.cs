@@ -1424,6 +1424,21 @@ public static class TrainStateMachine
             route.LifetimeRevenue += amount;
     }
 
+    /// <summary>
+    /// Charges the company an operating cost and books what it recorded, after its operating cost
+    /// modifiers, to the train, the service and the route, if there is one.
+    /// </summary>
+    private static void BookOperatingCost(Company company, CompanyTrain train, TrainService service, TrainRoute? route, decimal cost)
+    {
+        decimal before = company.OperatingCosts;
+        company.RecordOperatingCost(cost);
+        decimal recorded = company.OperatingCosts - before;
+        train.LifetimeOperatingCosts += recorded;
+        service.LifetimeOperatingCosts += recorded;
+        if (route is not null)
+            route.LifetimeOperatingCosts += recorded;
+    }
+
     private static void FlushMoneyMarkers(StopContext context)
     {
         HexCoordinate location = context.Stop.Location;
@@ -1502,12 +1517,7 @@ public static class TrainStateMachine
 
         // A visiting railway pays the owner the visit fee.
         decimal fee = StationRules.VisitFee;
-        decimal before = company.OperatingCosts;
-        company.RecordOperatingCost(fee);
-        decimal recorded = company.OperatingCosts - before;
-        train.LifetimeOperatingCosts += recorded;
-        service.LifetimeOperatingCosts += recorded;
-        route.LifetimeOperatingCosts += recorded;
+        BookOperatingCost(company, train, service, route, fee);
         if (state.Companies.FirstOrDefault(candidate => candidate.Id == station.OwnerCompanyId) is { } owner)
         {
             owner.ReceiveOperatingRevenue(fee);
@@ -1579,13 +1589,7 @@ public static class TrainStateMachine
             if (cost <= 0m || state.Companies.FirstOrDefault(candidate => candidate.Id == train.CompanyId) is not { } company)
                 continue;
 
-            decimal before = company.OperatingCosts;
-            company.RecordOperatingCost(cost);
-            decimal recorded = company.OperatingCosts - before;
-            train.LifetimeOperatingCosts += recorded;
-            service.LifetimeOperatingCosts += recorded;
-            if (state.TrainRoutes.FirstOrDefault(candidate => candidate.Id == service.TrainRouteId) is { } route)
-                route.LifetimeOperatingCosts += recorded;
+            BookOperatingCost(company, train, service, state.TrainRoutes.FirstOrDefault(candidate => candidate.Id == service.TrainRouteId), cost);
         }
     }
 
