@@ -807,7 +807,7 @@ public static class TrainStateMachine
             return true;
 
         // Only carriages told to load on this leg count towards how full the train is.
-        Dictionary<Guid, CarriageLegOrder> orders = service.OrdersByLegIndex.GetValueOrDefault(train.CurrentLegIndex) ?? [];
+        Dictionary<Guid, CarriageLegOrder> orders = GetLegOrders(service, train.CurrentLegIndex);
         List<TrainCarriage> loading = train.Carriages
             .Where(carriage => orders.TryGetValue(carriage.Id, out CarriageLegOrder? order)
                 && order.Order is CarriageOrder.Load or CarriageOrder.UnloadAndLoad
