@@ -807,7 +807,7 @@ public static class TrainStateMachine
             return true;
 
         // Only carriages told to load on this leg count towards how full the train is.
-        Dictionary<Guid, CarriageLegOrder> orders = service.OrdersByLegIndex.GetValueOrDefault(train.CurrentLegIndex) ?? [];
+        Dictionary<Guid, CarriageLegOrder> orders = GetLegOrders(service, train.CurrentLegIndex);
         List<TrainCarriage> loading = train.Carriages
             .Where(carriage => orders.TryGetValue(carriage.Id, out CarriageLegOrder? order)
                 && order.Order is CarriageOrder.Load or CarriageOrder.UnloadAndLoad
@@ -1424,6 +1424,21 @@ public static class TrainStateMachine
             route.LifetimeRevenue += amount;
     }
 
+    /// <summary>
+    /// Charges the company an operating cost and books what it recorded, after its operating cost
+    /// modifiers, to the train, the service and the route, if there is one.
+    /// </summary>
+    private static void BookOperatingCost(Company company, CompanyTrain train, TrainService service, TrainRoute? route, decimal cost)
+    {
+        decimal before = company.OperatingCosts;
+        company.RecordOperatingCost(cost);
+        decimal recorded = company.OperatingCosts - before;
+        train.LifetimeOperatingCosts += recorded;
+        service.LifetimeOperatingCosts += recorded;
+        if (route is not null)
+            route.LifetimeOperatingCosts += recorded;
+    }
+
     private static void FlushMoneyMarkers(StopContext context)
     {
         HexCoordinate location = context.Stop.Location;
@@ -1502,12 +1517,7 @@ public static class TrainStateMachine
 
         // A visiting railway pays the owner the visit fee.
         decimal fee = StationRules.VisitFee;
-        decimal before = company.OperatingCosts;
-        company.RecordOperatingCost(fee);
-        decimal recorded = company.OperatingCosts - before;
-        train.LifetimeOperatingCosts += recorded;
-        service.LifetimeOperatingCosts += recorded;
-        route.LifetimeOperatingCosts += recorded;
+        BookOperatingCost(company, train, service, route, fee);
         if (state.Companies.FirstOrDefault(candidate => candidate.Id == station.OwnerCompanyId) is { } owner)
         {
             owner.ReceiveOperatingRevenue(fee);
@@ -1579,13 +1589,7 @@ public static class TrainStateMachine
             if (cost <= 0m || state.Companies.FirstOrDefault(candidate => candidate.Id == train.CompanyId) is not { } company)
                 continue;
 
-            decimal before = company.OperatingCosts;
-            company.RecordOperatingCost(cost);
-            decimal recorded = company.OperatingCosts - before;
-            train.LifetimeOperatingCosts += recorded;
-            service.LifetimeOperatingCosts += recorded;
-            if (state.TrainRoutes.FirstOrDefault(candidate => candidate.Id == service.TrainRouteId) is { } route)
-                route.LifetimeOperatingCosts += recorded;
+            BookOperatingCost(company, train, service, state.TrainRoutes.FirstOrDefault(candidate => candidate.Id == service.TrainRouteId), cost);
         }
     }
 
@@ -1684,10 +1688,7 @@ public static class TrainStateMachine
             return progress < 0.5d ? from : to;
 
         int steps = (int)Math.Round(GetPathEdgePosition(state, path, progress), MidpointRounding.AwayFromZero);
-        HexCoordinate current = from;
-        for (int index = 0; index < Math.Min(steps, path.Count); index++)
-            current = path[index].A == current ? path[index].B : path[index].A;
-        return current;
+        return TrackTrafficDispatcher.GetCoordinateAt(path, from, Math.Min(steps, path.Count));
     }
 
     /// <summary>
@@ -1705,31 +1706,9 @@ public static class TrainStateMachine
         state.World.Factories.Where(factory => factory.Location == location
             && FactoryInvestmentService.IsOpen(state, factory, state.CurrentYear));
 
-    private static bool TryGetResource(CarriageLoadType loadType, out ResourceType resource)
-    {
-        switch (loadType)
-        {
-            case CarriageLoadType.Coal:
-                resource = ResourceType.Coal;
-                return true;
-            case CarriageLoadType.Steel:
-                resource = ResourceType.Steel;
-                return true;
-            case CarriageLoadType.Oil:
-                resource = ResourceType.Oil;
-                return true;
-            case CarriageLoadType.Goods:
-                resource = ResourceType.Goods;
-                return true;
-            case CarriageLoadType.Products:
-                resource = ResourceType.Products;
-                return true;
-            // Passengers are handled on their own; mail and special loads have no market.
-            default:
-                resource = ResourceType.Passengers;
-                return false;
-        }
-    }
+    // Passengers are handled on their own; mail and special loads have no market.
+    private static bool TryGetResource(CarriageLoadType loadType, out ResourceType resource) =>
+        TrainLoadoutService.TryGetResourceType(loadType, out resource) && resource != ResourceType.Passengers;
 
     private static CompanyTrain FindCompanyTrain(GameState state, Guid companyId, Guid trainId) =>
         state.CompanyTrains.FirstOrDefault(candidate => candidate.Id == trainId && candidate.CompanyId == companyId)
