@@ -41,6 +41,20 @@ namespace ValteBex.UI
             }
             // Panels are rebound after loading because the simulation state they were built
             // against may have been replaced.
+            RebindStatePanels();
+            // Auction results and presidency changes are checked only after the panels are
+            // rebound, and Refresh runs last so the screen shows the fully applied state.
+            QueueNewMultiplayerAuctionResults(previousLotStatuses);
+            CheckForLocalPresidencyChanges();
+            Refresh();
+        }
+
+        /// <summary>
+        /// Points the panels that keep a state of their own at the simulation's current state,
+        /// after a multiplayer snapshot or a loaded game has replaced it.
+        /// </summary>
+        private void RebindStatePanels()
+        {
             _trainOverviewPanel.Rebind(_simulation.State);
             _companyOverviewPanel.Rebind(_simulation.State);
             _shareTradingPanel.Rebind(_simulation.State);
@@ -48,11 +62,6 @@ namespace ValteBex.UI
             _playerOverviewPanel.Rebind(_simulation.State);
             _publicContractsPanel.Rebind(_simulation.State);
             _railwayExchangePanel.Rebind(_simulation.State);
-            // Auction results and presidency changes are checked only after the panels are
-            // rebound, and Refresh runs last so the screen shows the fully applied state.
-            QueueNewMultiplayerAuctionResults(previousLotStatuses);
-            CheckForLocalPresidencyChanges();
-            Refresh();
         }
 
         private void StartDailyChallenge()

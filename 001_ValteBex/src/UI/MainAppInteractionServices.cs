@@ -662,13 +662,7 @@ public partial class Main
 			_simulation.LoadGame(document.State);
 			// Panels that keep a state of their own are pointed at the loaded one, as after a
 			// multiplayer snapshot; one left open would otherwise go on showing the previous game.
-			_trainOverviewPanel.Rebind(_simulation.State);
-			_companyOverviewPanel.Rebind(_simulation.State);
-			_shareTradingPanel.Rebind(_simulation.State);
-			_stockMarketPanel.Rebind(_simulation.State);
-			_playerOverviewPanel.Rebind(_simulation.State);
-			_publicContractsPanel.Rebind(_simulation.State);
-			_railwayExchangePanel.Rebind(_simulation.State);
+			RebindStatePanels();
 			// Scheduled after loading so the next autosave is based on the loaded clock, not the
 			// previous game's.
 			ScheduleNextAutosave();
