@@ -472,17 +472,12 @@ public override void _Ready()
             {
                 // These lambdas write to the captured local languageCode, so later handlers read
                 // the newly applied code, not the startup value.
-                languageCode = GameLocalization.ApplyLanguage(selectedLanguage);
-                MainWindowPreferences.SaveLanguageCode(languageCode);
-                _gameSettingsPanel!.SetLanguage(languageCode);
+                languageCode = ApplyLanguageChoice(selectedLanguage);
                 // The autosave preference is pushed again after a language change, presumably so
                 // its controls show text in the new language.
-                _gameSettingsPanel.SetAutosavePreference(new AutosavePreference(
+                _gameSettingsPanel!.SetAutosavePreference(new AutosavePreference(
                     _autosaveEnabled,
                     _autosaveIntervalMonths));
-                RefreshPersistentHudLocalisation();
-                UpdateStartModeControls();
-                Refresh();
             };
             _gameSettingsPanel.CurrencySymbolChanged += selectedSymbol =>
             {

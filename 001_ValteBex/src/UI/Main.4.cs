@@ -387,12 +387,7 @@ public partial class Main : Control
 
             // As in the settings panel: the applied code is saved, which ends the first run, and
             // the screen already built under the overlay is redrawn in the new language.
-            string appliedLanguageCode = GameLocalization.ApplyLanguage(selectedLanguageCode);
-            MainWindowPreferences.SaveLanguageCode(appliedLanguageCode);
-            _gameSettingsPanel.SetLanguage(appliedLanguageCode);
-            RefreshPersistentHudLocalisation();
-            UpdateStartModeControls();
-            Refresh();
+            ApplyLanguageChoice(selectedLanguageCode);
 
             // The field is cleared before QueueFree. The instance check at the top of this method
             // also treats a freed overlay as absent, so a later call can build a new chooser.
@@ -436,6 +431,22 @@ public partial class Main : Control
                 .SetTrans(Tween.TransitionType.Sine)
                 .SetEase(Tween.EaseType.Out);
         }).CallDeferred();
+    }
+
+    /// <summary>
+    /// Applies the chosen language and saves the code it resolved to, shows it in the settings
+    /// panel, and redraws the HUD, the start screen and the game view in it. Returns the applied
+    /// code.
+    /// </summary>
+    private string ApplyLanguageChoice(string languageCode)
+    {
+        string appliedLanguageCode = GameLocalization.ApplyLanguage(languageCode);
+        MainWindowPreferences.SaveLanguageCode(appliedLanguageCode);
+        _gameSettingsPanel.SetLanguage(appliedLanguageCode);
+        RefreshPersistentHudLocalisation();
+        UpdateStartModeControls();
+        Refresh();
+        return appliedLanguageCode;
     }
 
     /// <summary>
