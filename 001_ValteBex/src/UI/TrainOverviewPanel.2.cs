@@ -578,6 +578,7 @@ public partial class TrainOverviewPanel : Window
 
 		private void RefreshRouteLiveValues()
 		{
+			ulong? signature = null;
 			foreach (Control value in _routeLiveValueControls)
 			{
 				if (value.IsQueuedForDeletion())
@@ -585,8 +586,9 @@ public partial class TrainOverviewPanel : Window
 					continue;
 				}
 				// The signature depends only on game state, so it is the same for every control in
-				// the loop. One mismatch queues a single deferred full Refresh and stops the scan.
-				ulong signature = CalculateStructureSignature();
+				// the loop and is worked out once. One mismatch queues a single deferred full Refresh
+				// and stops the scan.
+				signature ??= CalculateStructureSignature();
 				// Controls that carry no "rc_route_signature" meta never trigger a re-render. The
 				// stored value is read as Int64 and reinterpreted as ulong for the comparison.
 				if (value.HasMeta("rc_route_signature") && (ulong)value.GetMeta("rc_route_signature")!.AsInt64() != signature)
