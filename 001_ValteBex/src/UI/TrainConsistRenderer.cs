@@ -544,7 +544,10 @@ public static class TrainConsistRenderer
         };
     }
 
-    private static Color GetLoadColor(CarriageLoadType? loadType)
+    /// <summary>
+    /// The colour of a load, shared by the depot's consist drawings and the map's train markers.
+    /// </summary>
+    public static Color GetLoadColor(CarriageLoadType? loadType)
     {
         return loadType switch
         {

@@ -419,7 +419,7 @@ public partial class TrainMapOverlay : Control
         var key = $"{car.Kind}:{car.LoadType}:{fill}:{accent.ToHtml()}";
         if (_carriageTextures.TryGetValue(key, out var cached)) return cached;
 
-        var load = GetLoadColor(car.LoadType);
+        var load = TrainConsistRenderer.GetLoadColor(car.LoadType);
         var body = car.Kind == CarriageKind.Freight ? load : accent.Lightened(0.12f);
         var frame = car.Kind switch
         {
@@ -610,17 +610,6 @@ public partial class TrainMapOverlay : Control
             .Where(pair => pair.Value.LoadType.HasValue)
             .ToDictionary(pair => pair.Key, pair => pair.Value.LoadType!.Value);
     }
-
-    private static Color GetLoadColor(CarriageLoadType? loadType) => loadType switch
-    {
-        CarriageLoadType.Coal => new Color("#777A7D"),
-        CarriageLoadType.Goods => new Color("#D18B47"),
-        CarriageLoadType.Oil => new Color("#8F78C8"),
-        CarriageLoadType.Steel => new Color("#C0C8CE"),
-        CarriageLoadType.Mail => new Color("#E8C45B"),
-        CarriageLoadType.Products => new Color("#7EA1D8"),
-        _ => GameTheme.RailBlue
-    };
 
     private float GetMarkerScale()
     {
