@@ -544,9 +544,7 @@ public partial class TrainOverviewPanel : Window
 			foreach ((Guid trainId, UsedTrainLiveControls controls) in _usedTrainLiveControls)
 			{
 				if (controls.BuyButton.IsQueuedForDeletion()) continue;
-				string? reason = GetUsedTrainBlockReason(controls.Price);
-				controls.BuyButton.Disabled = reason != null;
-				controls.BuyButton.TooltipText = reason ?? $"Buy this train for {FormatCurrencyForPanel(controls.Price)}.";
+				UpdateUsedTrainBuyButton(controls);
 			}
 		}
 

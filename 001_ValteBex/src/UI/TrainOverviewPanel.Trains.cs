@@ -245,11 +245,17 @@ public partial class TrainOverviewPanel
 			root.AddChild(buy);
 			_usedList.AddChild(card);
 			preview.SetTrain(train, accent, trainType);
-			_usedTrainLiveControls[train.Id] = new UsedTrainLiveControls(buy, price);
-			string? reason = GetUsedTrainBlockReason(price);
-			buy.Disabled = reason != null;
-			buy.TooltipText = reason ?? $"Buy this train for {FormatCurrencyForPanel(price)}.";
+			var controls = new UsedTrainLiveControls(buy, price);
+			_usedTrainLiveControls[train.Id] = controls;
+			UpdateUsedTrainBuyButton(controls);
 		}
+	}
+
+	private void UpdateUsedTrainBuyButton(UsedTrainLiveControls controls)
+	{
+		string? reason = GetUsedTrainBlockReason(controls.Price);
+		controls.BuyButton.Disabled = reason != null;
+		controls.BuyButton.TooltipText = reason ?? $"Buy this train for {FormatCurrencyForPanel(controls.Price)}.";
 	}
 
 	private string? GetUsedTrainBlockReason(decimal price)
