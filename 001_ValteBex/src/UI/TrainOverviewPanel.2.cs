@@ -132,7 +132,6 @@ public partial class TrainOverviewPanel : Window
 	private readonly List<Control> _routeLiveValueControls = [];
 	private readonly List<(Label builds, Label cost, Button build, TrainBlueprint blueprint)> _blueprintLiveValueControls = [];
 	private ulong _structureSignature;
-	private readonly List<(Label remaining, CompanyTrain train, Action refresh)> _serviceLiveValueControls = [];
 	// Services-tab display state per train: the route preselected for its service assignment, and
 	// the tab its service is shown at, which is rebuilt whenever the Services tab is.
 	private readonly Dictionary<Guid, Guid> _serviceDisplayedRoute = [];
@@ -544,9 +543,7 @@ public partial class TrainOverviewPanel : Window
 			foreach ((Guid trainId, UsedTrainLiveControls controls) in _usedTrainLiveControls)
 			{
 				if (controls.BuyButton.IsQueuedForDeletion()) continue;
-				string? reason = GetUsedTrainBlockReason(controls.Price);
-				controls.BuyButton.Disabled = reason != null;
-				controls.BuyButton.TooltipText = reason ?? $"Buy this train for {FormatCurrencyForPanel(controls.Price)}.";
+				UpdateUsedTrainBuyButton(controls);
 			}
 		}
 
@@ -578,6 +575,7 @@ public partial class TrainOverviewPanel : Window
 
 		private void RefreshRouteLiveValues()
 		{
+			ulong? signature = null;
 			foreach (Control value in _routeLiveValueControls)
 			{
 				if (value.IsQueuedForDeletion())
@@ -585,8 +583,9 @@ public partial class TrainOverviewPanel : Window
 					continue;
 				}
 				// The signature depends only on game state, so it is the same for every control in
-				// the loop. One mismatch queues a single deferred full Refresh and stops the scan.
-				ulong signature = CalculateStructureSignature();
+				// the loop and is worked out once. One mismatch queues a single deferred full Refresh
+				// and stops the scan.
+				signature ??= CalculateStructureSignature();
 				// Controls that carry no "rc_route_signature" meta never trigger a re-render. The
 				// stored value is read as Int64 and reinterpreted as ulong for the comparison.
 				if (value.HasMeta("rc_route_signature") && (ulong)value.GetMeta("rc_route_signature")!.AsInt64() != signature)
@@ -691,10 +690,10 @@ public partial class TrainOverviewPanel : Window
 
 				private void RefreshServiceLiveValues()
 		{
-			foreach ((Label remaining, CompanyTrain train, Action refresh) in _serviceLiveValueControls)
+			foreach ((Guid serviceId, ServiceLiveControls controls) in _serviceCardControls)
 			{
-				if (remaining.IsQueuedForDeletion()) continue;
-				refresh();
+				if (controls.StatusLabel.IsQueuedForDeletion()) continue;
+				UpdateServicePage(serviceId, controls);
 			}
 		}
 	private void RenderOwnedTrains()
