@@ -132,6 +132,7 @@ public partial class TrainOverviewPanel : Window
 	private readonly List<Control> _routeLiveValueControls = [];
 	private readonly List<(Label builds, Label cost, Button build, TrainBlueprint blueprint)> _blueprintLiveValueControls = [];
 	private ulong _structureSignature;
+	private readonly List<(Label remaining, CompanyTrain train, Action refresh)> _serviceLiveValueControls = [];
 	// Services-tab display state per train: the route preselected for its service assignment, and
 	// the tab its service is shown at, which is rebuilt whenever the Services tab is.
 	private readonly Dictionary<Guid, Guid> _serviceDisplayedRoute = [];
@@ -690,10 +691,10 @@ public partial class TrainOverviewPanel : Window
 
 				private void RefreshServiceLiveValues()
 		{
-			foreach ((Guid serviceId, ServiceLiveControls controls) in _serviceCardControls)
+			foreach ((Label remaining, CompanyTrain train, Action refresh) in _serviceLiveValueControls)
 			{
-				if (controls.StatusLabel.IsQueuedForDeletion()) continue;
-				UpdateServicePage(serviceId, controls);
+				if (remaining.IsQueuedForDeletion()) continue;
+				refresh();
 			}
 		}
 	private void RenderOwnedTrains()

@@ -66,6 +66,7 @@ public partial class TrainOverviewPanel
 		_serviceCardControls.Clear();
 		_serviceScheduleGrids.Clear();
 		_serviceScheduleLists.Clear();
+		_serviceLiveValueControls.Clear();
 		_serviceDisplayedTab.Clear();
 		Array.Clear(_carriageOrders);
 
@@ -369,6 +370,7 @@ public partial class TrainOverviewPanel
 			toggle, returnButton, routeSelect, dumpCargo, _serviceTabs!, tabIndex);
 		_serviceCardControls[service.Id] = controls;
 		_serviceDisplayedTab[train.Id] = tabIndex;
+		_serviceLiveValueControls.Add((status, train, () => UpdateServicePage(serviceId, controls)));
 		return page;
 	}
 

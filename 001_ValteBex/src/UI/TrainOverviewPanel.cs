@@ -194,6 +194,7 @@ public partial class TrainOverviewPanel : Window
         _usedTrainLiveControls.Clear();
         _ownedTrainLiveValueControls.Clear();
         _ownedTrainActionButtons.Clear();
+        _serviceLiveValueControls.Clear();
         _serviceCardControls.Clear();
         _blueprintLiveValueControls.Clear();
         _routeLiveValueControls.Clear();
