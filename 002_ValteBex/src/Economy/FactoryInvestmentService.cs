@@ -503,8 +503,7 @@ public static class FactoryInvestmentService
         if (investment.ShareLedgerInitialized)
             return GetServiceFactorForShareCount(investment.CompanyShares.GetValueOrDefault(companyId));
 
-        var capital = Math.Max(investment.CompanyAllocatedCapital.GetValueOrDefault(companyId), investment.CompanyCapitalInvested.GetValueOrDefault(companyId));
-        return GetServiceFactorForCapital(investment, capital);
+        return GetServiceFactorForCapital(investment, GetCompanyCapitalSupport(investment, companyId));
     }
 
     /// <summary>
