@@ -720,7 +720,7 @@ public partial class WorldView3D : Node3D
             return MapVisualPalette.Plains;
         TerrainType? edgeTerrain = _world.Hexes.Values
             .Where(hex => !hex.IsScenarioHidden && hex.Terrain != TerrainType.Water &&
-                HexCoordinate.GetNeighbours(hex.Coordinate).Any(neighbour => !_world.Hexes.ContainsKey(neighbour)))
+                HasSharedBoundaryWithUnknownTerritory(hex))
             .GroupBy(hex => hex.Terrain)
             .OrderByDescending(group => group.Count())
             .ThenBy(group => group.Key)
