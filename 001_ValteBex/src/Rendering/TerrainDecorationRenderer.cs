@@ -318,25 +318,8 @@ public partial class TerrainDecorationRenderer : Node3D
     /// </summary>
     private static bool IsOnOpenLand(World.World world, Vector2 point)
     {
-        int approximateQ = Mathf.RoundToInt(point.X / 1.5f);
-        HexCoordinate? closest = null;
-        float bestDistance = float.MaxValue;
-        for (int q = approximateQ - 1; q <= approximateQ + 1; q++)
-        {
-            int approximateRow = Mathf.RoundToInt(point.Y / HexGeometry.CentreSpacing - 0.5f * (q & 1));
-            for (int r = approximateRow - 1; r <= approximateRow + 1; r++)
-            {
-                var coordinate = new HexCoordinate(q, r);
-                float distance = HexGeometry.ToHorizontal(HexGeometry.Centre(coordinate)).DistanceSquaredTo(point);
-                if (distance < bestDistance)
-                {
-                    bestDistance = distance;
-                    closest = coordinate;
-                }
-            }
-        }
-        return closest is HexCoordinate found &&
-            world.Hexes.TryGetValue(found, out Hex? hex) &&
+        HexCoordinate closest = TerrainRenderer.ClosestHexCoordinate(new Vector3(point.X, 0f, point.Y));
+        return world.Hexes.TryGetValue(closest, out Hex? hex) &&
             !hex.IsScenarioHidden &&
             hex.City == null &&
             hex.Terrain is not (TerrainType.Water or TerrainType.Mountains);

@@ -429,7 +429,7 @@ public partial class TerrainRenderer : Node3D
 		return projectedLand.Contains(coordinate);
 	}
 
-	private static HexCoordinate ClosestHexCoordinate(Vector3 position)
+	internal static HexCoordinate ClosestHexCoordinate(Vector3 position)
 	{
 		// The rough column estimate assumes 1.5 units between column centres. The 3 by 3 search
 		// corrects rounding near hex corners.
