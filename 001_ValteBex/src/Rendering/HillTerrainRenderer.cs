@@ -683,7 +683,7 @@ void fragment() {
             return new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * distance;
         }
 
-        private static Random CreateBoundaryRandom(
+        internal static Random CreateBoundaryRandom(
             HexCoordinate first,
             HexCoordinate second,
             int mapSeed,

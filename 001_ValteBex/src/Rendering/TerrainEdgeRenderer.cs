@@ -95,16 +95,7 @@ public partial class TerrainEdgeRenderer : Node3D
         // The two cells are ordered first, so an edge stored either way round looks the same.
         HexCoordinate low = edge.A.Q < edge.B.Q || (edge.A.Q == edge.B.Q && edge.A.R <= edge.B.R) ? edge.A : edge.B;
         HexCoordinate high = low == edge.A ? edge.B : edge.A;
-        unchecked
-        {
-            int seed = mapSeed;
-            seed = (seed * 397) ^ 18911;
-            seed = (seed * 397) ^ (low.Q * 73856093);
-            seed = (seed * 397) ^ (low.R * 19349663);
-            seed = (seed * 397) ^ (high.Q * 83492791);
-            seed = (seed * 397) ^ (high.R * 297121507);
-            return new Random(seed);
-        }
+        return HillTerrainRenderer.CreateBoundaryRandom(low, high, mapSeed, 18911);
     }
 
     /// <summary>
