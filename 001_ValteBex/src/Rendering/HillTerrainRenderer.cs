@@ -573,7 +573,7 @@ void fragment() {
             }
         }
 
-        private static bool IsInfrastructureEdge(MapEdge edge)
+        internal static bool IsInfrastructureEdge(MapEdge edge)
         {
             return edge.HasTrack ||
                 edge.IsUnderConstruction ||

@@ -282,16 +282,9 @@ public partial class TerrainRenderer
 
 	/// <summary>
 	/// Track, construction, queued work, rivers and track structures keep scattered details away
-	/// from an edge.
+	/// from an edge: the same rule as the hill details.
 	/// </summary>
-	private static bool IsInfrastructureEdge(MapEdge edge)
-	{
-		return edge.HasTrack ||
-			edge.IsUnderConstruction ||
-			edge.IsQueued ||
-			edge.HasRiver ||
-			edge.TrackStructure != TrackStructureType.None;
-	}
+	private static bool IsInfrastructureEdge(MapEdge edge) => HillTerrainRenderer.IsInfrastructureEdge(edge);
 
 	private static void AddMeshTriangle(SurfaceTool tool, Vector3 a, Vector3 b, Vector3 c)
 	{
