@@ -390,7 +390,7 @@ public partial class TerrainDecorationRenderer : Node3D
             float height = 0.09f + (index % 4) * 0.018f;
             Vector3 lean = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (height * 0.22f);
             Vector3 side = new Vector3(-Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * 0.004f;
-            AddTriangle(tool, root - side, root + Vector3.Up * height + lean, root + side);
+            TerrainRenderer.AddMeshTriangle(tool, root - side, root + Vector3.Up * height + lean, root + side);
         }
         tool.GenerateNormals();
         return tool.Commit();
@@ -402,9 +402,9 @@ public partial class TerrainDecorationRenderer : Node3D
         var tool = new SurfaceTool();
         tool.Begin(Mesh.PrimitiveType.Triangles);
         tool.SetColor(new Color("#E8E2D2"));
-        AddBox(tool, new Vector3(0f, 0.025f, 0f), new Vector3(0.014f, 0.05f, 0.014f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.025f, 0f), new Vector3(0.014f, 0.05f, 0.014f));
         tool.SetColor(new Color("#2F3336"));
-        AddBox(tool, new Vector3(0f, 0.046f, 0f), new Vector3(0.026f, 0.016f, 0.006f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.046f, 0f), new Vector3(0.026f, 0.016f, 0.006f));
         tool.GenerateNormals();
         return tool.Commit();
     }
@@ -415,12 +415,12 @@ public partial class TerrainDecorationRenderer : Node3D
         var tool = new SurfaceTool();
         tool.Begin(Mesh.PrimitiveType.Triangles);
         tool.SetColor(new Color("#6A5038"));
-        AddBox(tool, new Vector3(0f, 0.09f, 0f), new Vector3(0.009f, 0.18f, 0.009f));
-        AddBox(tool, new Vector3(0f, 0.165f, 0f), new Vector3(0.006f, 0.006f, 0.06f));
-        AddBox(tool, new Vector3(0f, 0.145f, 0f), new Vector3(0.006f, 0.006f, 0.05f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.09f, 0f), new Vector3(0.009f, 0.18f, 0.009f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.165f, 0f), new Vector3(0.006f, 0.006f, 0.06f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.145f, 0f), new Vector3(0.006f, 0.006f, 0.05f));
         tool.SetColor(new Color("#EDEBE4"));
         foreach (float z in new[] { -0.026f, -0.01f, 0.01f, 0.026f })
-            AddBox(tool, new Vector3(0f, 0.171f, z), new Vector3(0.005f, 0.007f, 0.005f));
+            TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.171f, z), new Vector3(0.005f, 0.007f, 0.005f));
         tool.GenerateNormals();
         return tool.Commit();
     }
@@ -432,14 +432,14 @@ public partial class TerrainDecorationRenderer : Node3D
         var tool = new SurfaceTool();
         tool.Begin(Mesh.PrimitiveType.Triangles);
         tool.SetColor(new Color("#8E9496"));
-        AddBox(tool, new Vector3(0f, 0.08f, 0f), new Vector3(0.01f, 0.16f, 0.01f));
-        AddBox(tool, new Vector3(0f, 0.004f, 0f), new Vector3(0.03f, 0.008f, 0.03f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.08f, 0f), new Vector3(0.01f, 0.16f, 0.01f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.004f, 0f), new Vector3(0.03f, 0.008f, 0.03f));
         tool.SetColor(new Color("#B8352C"));
-        AddBox(tool, new Vector3(0f, 0.142f, -0.022f), new Vector3(0.004f, 0.01f, 0.04f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.142f, -0.022f), new Vector3(0.004f, 0.01f, 0.04f));
         tool.SetColor(new Color("#F1EDE4"));
-        AddBox(tool, new Vector3(0.0025f, 0.142f, -0.03f), new Vector3(0.001f, 0.008f, 0.006f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0.0025f, 0.142f, -0.03f), new Vector3(0.001f, 0.008f, 0.006f));
         tool.SetColor(new Color("#2B2B2B"));
-        AddBox(tool, new Vector3(0f, 0.128f, 0.008f), new Vector3(0.008f, 0.012f, 0.008f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.128f, 0.008f), new Vector3(0.008f, 0.012f, 0.008f));
         tool.GenerateNormals();
         return tool.Commit();
     }
@@ -450,7 +450,7 @@ public partial class TerrainDecorationRenderer : Node3D
         var tool = new SurfaceTool();
         tool.Begin(Mesh.PrimitiveType.Triangles);
         tool.SetColor(new Color("#8E4E37"));
-        AddBox(tool, new Vector3(0f, 0.02f, 0f), new Vector3(0.06f, 0.04f, 0.045f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.02f, 0f), new Vector3(0.06f, 0.04f, 0.045f));
         tool.SetColor(new Color("#3B3B3D"));
         Vector3 ridgeA = new(-0.034f, 0.062f, 0f);
         Vector3 ridgeB = new(0.034f, 0.062f, 0f);
@@ -458,13 +458,13 @@ public partial class TerrainDecorationRenderer : Node3D
         {
             Vector3 eaveA = new(-0.034f, 0.04f, z);
             Vector3 eaveB = new(0.034f, 0.04f, z);
-            AddTriangle(tool, eaveA, ridgeA, ridgeB);
-            AddTriangle(tool, eaveA, ridgeB, eaveB);
+            TerrainRenderer.AddMeshTriangle(tool, eaveA, ridgeA, ridgeB);
+            TerrainRenderer.AddMeshTriangle(tool, eaveA, ridgeB, eaveB);
         }
         foreach (float x in new[] { -0.03f, 0.03f })
-            AddTriangle(tool, new Vector3(x, 0.04f, -0.0225f), new Vector3(x, 0.062f, 0f), new Vector3(x, 0.04f, 0.0225f));
+            TerrainRenderer.AddMeshTriangle(tool, new Vector3(x, 0.04f, -0.0225f), new Vector3(x, 0.062f, 0f), new Vector3(x, 0.04f, 0.0225f));
         tool.SetColor(new Color("#4A3A2C"));
-        AddBox(tool, new Vector3(0f, 0.016f, -0.023f), new Vector3(0.016f, 0.03f, 0.002f));
+        TerrainRenderer.AddMeshBox(tool, new Vector3(0f, 0.016f, -0.023f), new Vector3(0.016f, 0.03f, 0.002f));
         tool.GenerateNormals();
         return tool.Commit();
     }
@@ -481,36 +481,7 @@ public partial class TerrainDecorationRenderer : Node3D
             float s1 = 1f + Mathf.Sin(a1 * 3f + phase) * 0.12f;
             Vector3 p0 = centre + new Vector3(Mathf.Cos(a0) * radius * s0, 0f, Mathf.Sin(a0) * radius * s0);
             Vector3 p1 = centre + new Vector3(Mathf.Cos(a1) * radius * s1, 0f, Mathf.Sin(a1) * radius * s1);
-            AddTriangle(tool, p0, peak, p1);
+            TerrainRenderer.AddMeshTriangle(tool, p0, peak, p1);
         }
-    }
-
-    private static void AddBox(SurfaceTool tool, Vector3 centre, Vector3 size)
-    {
-        Vector3 h = size * 0.5f;
-        Vector3[] v =
-        {
-            centre + new Vector3(-h.X, -h.Y, -h.Z), centre + new Vector3(h.X, -h.Y, -h.Z),
-            centre + new Vector3(h.X, -h.Y, h.Z), centre + new Vector3(-h.X, -h.Y, h.Z),
-            centre + new Vector3(-h.X, h.Y, -h.Z), centre + new Vector3(h.X, h.Y, -h.Z),
-            centre + new Vector3(h.X, h.Y, h.Z), centre + new Vector3(-h.X, h.Y, h.Z),
-        };
-        int[][] faces =
-        {
-            new[] { 4, 5, 6, 7 }, new[] { 3, 2, 1, 0 }, new[] { 0, 1, 5, 4 },
-            new[] { 2, 3, 7, 6 }, new[] { 1, 2, 6, 5 }, new[] { 3, 0, 4, 7 },
-        };
-        foreach (int[] face in faces)
-        {
-            AddTriangle(tool, v[face[0]], v[face[1]], v[face[2]]);
-            AddTriangle(tool, v[face[0]], v[face[2]], v[face[3]]);
-        }
-    }
-
-    private static void AddTriangle(SurfaceTool tool, Vector3 a, Vector3 b, Vector3 c)
-    {
-        tool.AddVertex(a);
-        tool.AddVertex(b);
-        tool.AddVertex(c);
     }
 }

@@ -286,7 +286,7 @@ public partial class TerrainRenderer
 	/// </summary>
 	private static bool IsInfrastructureEdge(MapEdge edge) => HillTerrainRenderer.IsInfrastructureEdge(edge);
 
-	private static void AddMeshTriangle(SurfaceTool tool, Vector3 a, Vector3 b, Vector3 c)
+	internal static void AddMeshTriangle(SurfaceTool tool, Vector3 a, Vector3 b, Vector3 c)
 	{
 		tool.AddVertex(a);
 		tool.AddVertex(b);
@@ -373,7 +373,7 @@ public partial class TerrainRenderer
 	/// <summary>
 	/// An axis-aligned box around centre, turned about the vertical axis by yaw.
 	/// </summary>
-	private static void AddMeshBox(SurfaceTool tool, Vector3 centre, Vector3 size, float yaw = 0f)
+	internal static void AddMeshBox(SurfaceTool tool, Vector3 centre, Vector3 size, float yaw = 0f)
 	{
 		Basis basis = new(Vector3.Up, yaw);
 		Vector3 half = size * 0.5f;
