@@ -227,7 +227,7 @@ public partial class MountainRenderer : Node3D
         _instances.Add(instance);
     }
 
-    private static StandardMaterial3D CreateMassifMaterial()
+    internal static StandardMaterial3D CreateMassifMaterial()
     {
         return new StandardMaterial3D
         {

@@ -74,13 +74,7 @@ public partial class TerrainEdgeRenderer : Node3D
             {
                 Name = "MountainEdgeRidges",
                 Mesh = ridgeTool.Commit(),
-                MaterialOverride = new StandardMaterial3D
-                {
-                    VertexColorUseAsAlbedo = true,
-                    Roughness = 0.94f,
-                    Metallic = 0.0f,
-                    CullMode = BaseMaterial3D.CullModeEnum.Disabled,
-                },
+                MaterialOverride = MountainRenderer.CreateMassifMaterial(),
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.On,
             };
             AddChild(ridges);
