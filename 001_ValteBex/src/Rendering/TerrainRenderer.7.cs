@@ -313,20 +313,30 @@ public partial class TerrainRenderer
 			inner[index] = new Vector3(outer[index].X * 0.65f, 0.023f, outer[index].Z * 0.65f);
 		}
 		Vector3 middle = new(0f, 0.0232f, 0f);
-		for (int index = 0; index < sides; index++)
-		{
-			int next = (index + 1) % sides;
-			AddFieldVertex(tool, middle, core);
-			AddFieldVertex(tool, inner[next], core);
-			AddFieldVertex(tool, inner[index], core);
-			AddFieldVertex(tool, inner[index], core);
-			AddFieldVertex(tool, outer[next], rim);
-			AddFieldVertex(tool, inner[next], core);
-			AddFieldVertex(tool, inner[index], core);
-			AddFieldVertex(tool, outer[index], rim);
-			AddFieldVertex(tool, outer[next], rim);
-		}
+		AddFeatheredDisc(tool, middle, inner, outer, core, core, rim);
 		return tool.Commit()!;
+	}
+
+	/// <summary>
+	/// Fans the middle out to the inner ring, then feathers the band between the inner and outer
+	/// rings to the rim colour. The rings run the same way round and have the same length.
+	/// </summary>
+	private static void AddFeatheredDisc(SurfaceTool tool, Vector3 middle, Vector3[] inner, Vector3[] outer,
+		Color middleColour, Color innerColour, Color rimColour)
+	{
+		for (int index = 0; index < inner.Length; index++)
+		{
+			int next = (index + 1) % inner.Length;
+			AddFieldVertex(tool, middle, middleColour);
+			AddFieldVertex(tool, inner[next], innerColour);
+			AddFieldVertex(tool, inner[index], innerColour);
+			AddFieldVertex(tool, inner[index], innerColour);
+			AddFieldVertex(tool, outer[next], rimColour);
+			AddFieldVertex(tool, inner[next], innerColour);
+			AddFieldVertex(tool, inner[index], innerColour);
+			AddFieldVertex(tool, outer[index], rimColour);
+			AddFieldVertex(tool, outer[next], rimColour);
+		}
 	}
 
 	private static ArrayMesh CreateWildflowerMesh()
@@ -496,19 +506,7 @@ public partial class TerrainRenderer
 			inner[index] = new Vector3(outer[index].X * 0.78f, 0.0232f, outer[index].Z * 0.78f);
 		}
 		Vector3 middle = new(0f, 0.0234f, 0f);
-		for (int index = 0; index < sides; index++)
-		{
-			int next = (index + 1) % sides;
-			AddFieldVertex(tool, middle, deep);
-			AddFieldVertex(tool, inner[next], shallow);
-			AddFieldVertex(tool, inner[index], shallow);
-			AddFieldVertex(tool, inner[index], shallow);
-			AddFieldVertex(tool, outer[next], rim);
-			AddFieldVertex(tool, inner[next], shallow);
-			AddFieldVertex(tool, inner[index], shallow);
-			AddFieldVertex(tool, outer[index], rim);
-			AddFieldVertex(tool, outer[next], rim);
-		}
+		AddFeatheredDisc(tool, middle, inner, outer, deep, shallow, rim);
 		return tool.Commit()!;
 	}
 
