@@ -31,6 +31,18 @@ public class TrackTests
     }
 
     [Fact]
+    public void BuildTrackRoute_AlongTheFinishedLine_SpendsNothingAndDoesNotThrow()
+    {
+        var (sim, _, company) = WithCompany();
+        BuildTrack(sim, company, "Chicago", "Rockford");
+        var treasury = company.Treasury;
+
+        sim.Apply(new BuildTrackRouteCommand(company.Id, City(sim, "Chicago").Location, City(sim, "Rockford").Location, false, TrackConstructionMode.LayTrack));
+
+        Assert.Equal(treasury, company.Treasury);
+    }
+
+    [Fact]
     public void ModifyTrack_DoublesForThreeQuartersOfItsCostAndRemovalPaysSalvage()
     {
         var (sim, _, company) = WithCompany();

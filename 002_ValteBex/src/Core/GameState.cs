@@ -1158,7 +1158,7 @@ public class GameState
             return false;
         }
 
-        company.SpendTreasury(totalCost);
+        if (totalCost > 0) company.SpendTreasury(totalCost);
         // Corridors are fixed from the route before building starts, so stations without a
         // direction take it from the first route edge that touches them.
         CommitStationCorridors(route.Edges);
