@@ -1,6 +1,8 @@
 using ValteBex.Ai;
+using ValteBex.Campaign;
 using ValteBex.Commands;
 using ValteBex.Core;
+using ValteBex.Economy;
 using ValteBex.Map;
 using ValteBex.Scenarios;
 using ValteBex.World;
@@ -54,6 +56,29 @@ public class AiTests
         Assert.Single(sim.State.Companies);
         Advance(sim, 30);
         Assert.True(sim.State.Companies.Count > 1);
+    }
+
+    [Fact]
+    public void AContractAgentPresidentPicksTheContractRewardOverAnEqualPercent()
+    {
+        var sim = CommandTestGame.Start();
+        var agent = sim.State.Players[1];
+        agent.AiPersonality = AiPersonality.ContractAgent;
+        sim.Apply(new FoundCompanyCommand(agent.Id, "Agent Line", CommandTestGame.City(sim, "Madison").Id, "#00aa00", 75m, 10));
+        var company = sim.State.Companies.Single();
+        sim.State.PendingLegacyUpgradeDrafts.Add(new LegacyUpgradeDraft
+        {
+            CompanyId = company.Id,
+            Choices =
+            [
+                new LegacyUpgradeChoice("a-passengers", "Passengers", "", "", LegacyModifierKind.PassengerRevenue, 5m, false),
+                new LegacyUpgradeChoice("b-contracts", "Contracts", "", "", LegacyModifierKind.ContractReward, 5m, false),
+            ],
+        });
+
+        sim.Update(0.1);
+
+        Assert.Equal(LegacyModifierKind.ContractReward, Assert.Single(company.Modifiers).Kind);
     }
 
     private static Simulation StartWithAi(int seconds, GameScenario? scenario = null)

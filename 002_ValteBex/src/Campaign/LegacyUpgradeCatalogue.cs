@@ -1,5 +1,3 @@
-using ValteBex.Economy;
-
 namespace ValteBex.Campaign;
 
 public static class LegacyUpgradeCatalogue
@@ -107,34 +105,6 @@ public static class LegacyUpgradeCatalogue
             Source = source,
             Choices = choices,
         };
-    }
-
-    /// <summary>
-    /// How much a company gains from a choice, used when an AI president picks its reward. The
-    /// percent counts in the helpful direction (cost kinds help when negative) and is weighted by
-    /// the money it acts on: the larger of last and this year's gross operating revenue for
-    /// revenue, speed and capacity kinds (a quarter of it for a single cargo), operating costs for
-    /// running-cost kinds, and the treasury for building-cost kinds. With no money on record the
-    /// weight is 1, so the percent alone decides.
-    /// </summary>
-    public static decimal GetRewardScore(Company company, LegacyUpgradeChoice choice)
-    {
-        bool runningCost = choice.Kind is LegacyModifierKind.TrainMaintenance or LegacyModifierKind.AdministrationCost
-            or LegacyModifierKind.WarehouseMaintenance or LegacyModifierKind.OperatingCost;
-        bool buildingCost = choice.Kind is LegacyModifierKind.TrackBuildCost or LegacyModifierKind.CrossingBuildCost
-            or LegacyModifierKind.StationBuildCost or LegacyModifierKind.TrainPurchaseCost
-            or LegacyModifierKind.OperationsUpgradeCost;
-        decimal benefit = runningCost || buildingCost ? -choice.Percent : choice.Percent;
-        decimal revenue = Math.Max(company.PreviousYearGrossOperatingRevenue, company.GrossOperatingRevenue);
-        decimal weight = choice.Kind switch
-        {
-            LegacyModifierKind.GoodsRevenue or LegacyModifierKind.CoalRevenue
-                or LegacyModifierKind.OilRevenue or LegacyModifierKind.SteelRevenue => revenue / 4m,
-            _ when runningCost => Math.Max(company.PreviousYearOperatingCosts, company.OperatingCosts),
-            _ when buildingCost => company.Treasury,
-            _ => revenue
-        };
-        return benefit * Math.Max(1m, weight);
     }
 
     public static string FormatReason(LegacyUpgradeDraftReason reason) => reason switch

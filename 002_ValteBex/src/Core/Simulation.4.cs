@@ -29,7 +29,7 @@ public partial class Simulation
             // Ties in reward score are broken by choice Id so an AI company always picks the same
             // reward.
             var choice = draft.Choices
-                .OrderByDescending(candidate => LegacyUpgradeCatalogue.GetRewardScore(company, candidate))
+                .OrderByDescending(candidate => ValteBex.Ai.AiDirector.ScoreUpgradeChoice(State, company, candidate))
                 .ThenBy(candidate => candidate.Id)
                 .FirstOrDefault();
             if (choice is null)
