@@ -20,6 +20,7 @@ public partial class HexTile3D : Node3D
 
     private void BuildMesh()
     {
+        _meshInstance ??= GetNodeOrNull<MeshInstance3D>("HexMesh");
         RemoveExistingMesh();
 
         var mesh = CreateHexMesh();
@@ -217,8 +218,9 @@ public partial class HexTile3D : Node3D
             return;
         }
 
-        // QueueFree frees the node only at the end of the frame, so the old child is still present
-        // while the new one is added.
+        // QueueFree frees the node only at the end of the frame, so the old child is detached first
+        // to leave its name free for the new one.
+        RemoveChild(_meshInstance);
         _meshInstance.QueueFree();
         _meshInstance = null;
     }
