@@ -176,8 +176,8 @@ public partial class StockMarketSmoke : Node
                 Market = StockTradeMarket.Industry, Action = StockTradeAction.Sell, Shares = 1, UnitPrice = 50m, TotalValue = 50m });
             state.StockTradingHistory.Add(new StockTrade { PlayerId = player.Id, StockId = port.Id, StockName = "Personal port trade",
                 Market = StockTradeMarket.Port, Shares = 2, UnitPrice = 10m, TotalValue = 20m });
-            // The port's dividend is recorded under FactoryId. It is shown as £123.00 in the
-            // industry and port history below.
+            // The port's dividend is recorded under FactoryId. It is shown as 123 in the current
+            // culture's currency in the industry and port history below.
             state.PersonalDividendPayments.Add(new PersonalDividendPayment
             { PlayerId = player.Id, FactoryId = port.Id, Amount = 123m });
             state.PersonalDividendPayments.Add(new PersonalDividendPayment
@@ -231,8 +231,8 @@ public partial class StockMarketSmoke : Node
             var aiCard = historyPanels.First(card => card.FindChildren("*", "Label", true, false)
                 .OfType<Label>().Any(label => label.Text.Contains("Private rival trade")));
             var aiText = string.Join("\n", aiCard.FindChildren("*", "Label", true, false).OfType<Label>().Select(label => label.Text));
-            // The rival's 77 dividend is formatted with the current culture, while the check
-            // further down hard-codes "£123.00". Both depend on the panel's currency format.
+            // The panel formats money with the current culture, so the expected dividends are
+            // formatted the same way here and further down.
             if (!aiText.Contains("Trader's dividends") || !aiText.Contains(77m.ToString("C2")))
                 throw new InvalidOperationException("All-player history did not show the selected AI trader's dividends.");
             var personalToggle = panel.FindChildren("HistoryActivityScopeToggle", "CheckButton", true, false)
@@ -245,7 +245,7 @@ public partial class StockMarketSmoke : Node
             await Capture(panel, "history-compact");
             text = string.Join("\n", panel.FindChildren("*", "Label", true, false).OfType<Label>().Select(label => label.Text));
             if (text.Contains("Personal railway trade") || !text.Contains("Personal industry trade")
-                || !text.Contains("Personal port trade") || !text.Contains("£123.00")
+                || !text.Contains("Personal port trade") || !text.Contains(123m.ToString("C2"))
                 || detail.Size.X > ((ScrollContainer)detail.GetParent()!).Size.X)
                 throw new InvalidOperationException("Industry history filter or compact layout failed.");
             var sort = panel.FindChildren("*", "OptionButton", true, false).OfType<OptionButton>()
