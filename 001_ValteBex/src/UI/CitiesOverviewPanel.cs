@@ -178,6 +178,19 @@ public partial class CitiesOverviewPanel : Window
             signature.Add(_state.CargoMarket.GetUnitPrice(resource));
         }
 
+        // Trades move local asks and bids through the price pressures, so they are hashed in key
+        // order as well.
+        foreach (KeyValuePair<string, decimal> pair in _state.CargoMarket.ProducerPricePressure
+            .OrderBy(pair => pair.Key))
+        {
+            signature.Add(pair.Value);
+        }
+        foreach (KeyValuePair<string, decimal> pair in _state.CargoMarket.ConsumerPricePressure
+            .OrderBy(pair => pair.Key))
+        {
+            signature.Add(pair.Value);
+        }
+
         foreach (var city in _state.World.Cities.OrderBy(city => city.Id))
         {
             signature.Add(city.Id);
