@@ -1279,6 +1279,7 @@ public partial class CompanyOverviewPanel : Window
             TradeSharesRequested?.Invoke(company.Id);
             Refresh();
         };
+        actions.AddChild(trade);
         // Only a company with no issued shares offers floating.
         if (company.IssuedUnits == 0)
         {
