@@ -90,7 +90,6 @@ public partial class FactoryMailPanel : PanelContainer
             _unreadDividends = 0;
             RefreshView();
         }, selected: false);
-        _bankTab.ApplyButtonPadding(16, 6);
         tabs.AddChild(_bankTab);
 
         _showRead = new CheckBox { ButtonPressed = false };
@@ -238,6 +237,7 @@ public partial class FactoryMailPanel : PanelContainer
         GameTheme.ApplyButton(_requestsTab, !_showBank && _showRequests);
         GameTheme.ApplyButton(_noticesTab, !_showBank && !_showRequests);
         GameTheme.ApplyButton(_bankTab, _showBank);
+        _bankTab.ApplyButtonPadding(16, 6);
 
         if (_showBank)
         {

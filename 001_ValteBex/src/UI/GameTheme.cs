@@ -116,12 +116,17 @@ public static partial class GameTheme
 
 	public static void ApplyButtonPadding(this Button button, int horizontal = 12, int vertical = 5)
 	{
-		// The content_margin_* keys are set as constant overrides, not on a style box.
 		button.AddThemeConstantOverride("h_separation", horizontal);
-		button.AddThemeConstantOverride("content_margin_left", horizontal);
-		button.AddThemeConstantOverride("content_margin_right", horizontal);
-		button.AddThemeConstantOverride("content_margin_top", vertical);
-		button.AddThemeConstantOverride("content_margin_bottom", vertical);
+		// The content margins live on the style boxes, so each state gets a padded copy of its own.
+		foreach (string state in new[] { "normal", "hover", "pressed", "disabled" })
+		{
+			var style = (StyleBox)button.GetThemeStylebox(state).Duplicate();
+			style.ContentMarginLeft = horizontal;
+			style.ContentMarginRight = horizontal;
+			style.ContentMarginTop = vertical;
+			style.ContentMarginBottom = vertical;
+			button.AddThemeStyleboxOverride(state, style);
+		}
 	}
 
 	public static void ApplyAccentButton(Button button)
