@@ -28,6 +28,12 @@ public partial class Main : Control
         // programmatic resize apart from one the user makes by dragging.
         _recentlyAppliedWindowSize = size;
         _windowSizeAppliedAt = Time.GetTicksMsec();
+        if (_windowPreference.Mode != MainWindowMode.Windowed)
+        {
+            DisplayServer.WindowSetFlag(DisplayServer.WindowFlags.Borderless, false);
+            _windowPreference = _windowPreference with { Mode = MainWindowMode.Windowed };
+            _gameSettingsPanel?.SetWindowMode(MainWindowMode.Windowed);
+        }
         if (DisplayServer.WindowGetMode() != DisplayServer.WindowMode.Windowed)
             DisplayServer.WindowSetMode(DisplayServer.WindowMode.Windowed);
         DisplayServer.WindowSetSize(size);
@@ -283,8 +289,8 @@ public partial class Main : Control
         _recentlyAppliedWindowSize = null;
         _windowPreference = previous;
         GetWindow().ContentScaleFactor = previous.UiScale;
-        // Only windowed mode restores size and position here; other modes keep whatever window
-        // state they already have.
+        // Windowed mode restores size and position here; other modes are reapplied without
+        // saving.
         if (previous.Mode == MainWindowMode.Windowed)
         {
             DisplayServer.WindowSetMode(DisplayServer.WindowMode.Windowed);
@@ -292,6 +298,8 @@ public partial class Main : Control
             if (previous.Position is Vector2I position)
                 DisplayServer.WindowSetPosition(position);
         }
+        else
+            ApplyWindowMode(previous.Mode, false);
         MainWindowPreferences.Save(previous);
         _gameSettingsPanel.SetWindowSize(previous.Size, previous.IsCustom);
         _gameSettingsPanel.SetUiScale(previous.UiScale);
