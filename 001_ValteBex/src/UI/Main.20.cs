@@ -627,9 +627,9 @@ public partial class Main : Control
         GD.Print($"Selected hex {q},{r} terrain {hex.Terrain} city {city?.Name ?? "-"}");
         RefreshSelectedHex();
 
-        // The inspect drawer opens only when the hex holds something beyond terrain and the
-        // railcam is not floating.
-        if (_mode == InteractionMode.Inspect && !_railcamFloating
+        // The inspect drawer opens only when the hex holds something beyond terrain and no
+        // floating railcam is shown.
+        if (_mode == InteractionMode.Inspect && !(_railcamFloating && _railcamFloatingHost.Visible)
             && BuildSelectionItems(coordinate, hex, city).Any(item => item.Kind != HexSelectionKind.Hex))
         {
             _leftDrawerHost!.Open(InspectDrawerKey, true);

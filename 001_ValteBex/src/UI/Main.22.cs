@@ -112,7 +112,7 @@ private void TargetRailcamTrain(Guid trainId, bool revealDrawer = false)
         return;
     }
 
-    if (!revealDrawer && !_railcamFloating && !_leftDrawerHost.IsOpen(RailcamDrawerKey))
+    if (!revealDrawer && !(_railcamFloating && _railcamFloatingHost.Visible) && !_leftDrawerHost.IsOpen(RailcamDrawerKey))
     {
         return;
     }
@@ -136,7 +136,7 @@ private void TargetRailcamLocation(HexCoordinate location, bool revealDrawer = f
         return;
     }
 
-    if (!revealDrawer && !_railcamFloating && !_leftDrawerHost.IsOpen(RailcamDrawerKey))
+    if (!revealDrawer && !(_railcamFloating && _railcamFloatingHost.Visible) && !_leftDrawerHost.IsOpen(RailcamDrawerKey))
     {
         return;
     }
