@@ -47,7 +47,10 @@ public partial class Main : Control
 			_controllerMapNavigationActive = false;
 			_controllerPointerPosition = GetTree().Root.GetMousePosition();
 			_controllerPointerPositionValid = true;
-			return false;
+			// Real motion stops here, as the motion branch below would switch the controller
+			// pointer back on; buttons go on to the suppression and activation checks.
+			if (inputEvent is InputEventMouseMotion)
+				return false;
 		}
 		if (inputEvent is InputEventJoypadMotion axisMotion &&
 			axisMotion.Axis is JoyAxis.LeftX or JoyAxis.LeftY)
