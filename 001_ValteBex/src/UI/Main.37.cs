@@ -424,7 +424,7 @@ public partial class Main : Control
     private ulong _windowSizeAppliedAt;
     private ConfirmationDialog? _displayConfirmationDialog;
     private ConfirmationDialog? _scenarioVictoryDecisionDialog;
-    private Timer? _displayConfirmationTimer;
+    private Godot.Timer? _displayConfirmationTimer;
     private int _displayConfirmationSecondsRemaining;
     private bool _revertingDisplayChange;
     private bool _windowPositionSavePending;
