@@ -22,8 +22,9 @@ public partial class Main : Control
     private void OpenStartMenu()
     {
         // The handler is unsubscribed before it is added again, so reopening the start menu never
-        // leaves Android's back event with two handlers. Each button below sets the field to null
-        // before it leaves the menu.
+        // leaves Android's back event with two handlers. Each button that leaves the menu for a
+        // game or quits releases the handler; Load, Options and Credits open over the menu and
+        // keep it.
         if (_bootAndroidBackCallback is not null) AndroidLifecycle.OnBackPressed -= _bootAndroidBackCallback;
         _bootAndroidBackCallback = OnBootAndroidBackPressed;
         AndroidLifecycle.OnBackPressed += _bootAndroidBackCallback;
@@ -105,7 +106,7 @@ public partial class Main : Control
         {
             AddStartMenuButton(actions, GameLocalization.Text("START_CONTINUE_IRON_ROAD"), () =>
             {
-                _bootAndroidBackCallback = null;
+                ReleaseBootAndroidBack();
                 ContinueLegacyIronRoadCampaign();
             }, "Resume ValteBex, the Iron Road Challenge campaign.");
             AddStartMenuButton(actions, GameLocalization.Text("START_ABANDON_IRON_ROAD"), () =>
@@ -117,7 +118,7 @@ public partial class Main : Control
         {
             AddStartMenuButton(actions, GameLocalization.Text("START_RESUME_GAME"), () =>
             {
-                _bootAndroidBackCallback = null;
+                ReleaseBootAndroidBack();
                 if (SandboxSaveService.TryLoad("autosave", out var resumeState) && SetupData is { } currentSetup)
                     SandboxSaveService.RememberSuccessfulScoreRun(resumeState, currentSetup);
                 LoadGame();
@@ -126,7 +127,7 @@ public partial class Main : Control
 
         AddStartMenuButton(actions, GameLocalization.Text("START_SCENARIO_CAMPAIGN"), () =>
         {
-            _bootAndroidBackCallback = null;
+            ReleaseBootAndroidBack();
             // The autosave is deleted only when at least one complete, compatible manual save
             // exists, so the player still has a way back into an earlier game.
             if (Array.Exists(
@@ -140,7 +141,7 @@ public partial class Main : Control
         }, GameLocalization.Text("START_SCENARIO_CAMPAIGN_HINT"), showsIronRoadContinue, showsIronRoadContinue);
         AddStartMenuButton(actions, GameLocalization.Text("START_IRON_ROAD_CLASSIC"), () =>
         {
-            _bootAndroidBackCallback = null;
+            ReleaseBootAndroidBack();
             // Starting a classic or overworld Iron Road run always discards the scenario autosave
             // first, so Resume cannot later reopen an older game.
             SandboxSaveService.TryDelete("autosave");
@@ -150,7 +151,7 @@ public partial class Main : Control
         {
             AddStartMenuButton(actions, GameLocalization.Text("START_IRON_ROAD_OVERWORLD"), () =>
             {
-                _bootAndroidBackCallback = null;
+                ReleaseBootAndroidBack();
                 SandboxSaveService.TryDelete("autosave");
                 AcceptHardGame(LoadIronRoadOverworldCampaign);
             }, GameLocalization.Text("START_IRON_ROAD_OVERWORLD_HINT"));
@@ -166,24 +167,21 @@ public partial class Main : Control
         menu.AddChild(secondaryActions);
         AddStartMenuButton(secondaryActions, GameLocalization.Text("START_LOAD_GAME"), () =>
         {
-            _bootAndroidBackCallback = null;
             OpenLoadGame();
         });
         AddStartMenuButton(secondaryActions, GameLocalization.Text("START_OPTIONS"), () =>
         {
-            _bootAndroidBackCallback = null;
             OpenStartOptions();
         });
         // Credits goes into the primary column and not into the two-column grid; this changes the
         // count that the odd-count check below works on.
         AddStartMenuButton(actions, GameLocalization.Text("START_CREDITS"), () =>
         {
-            _bootAndroidBackCallback = null;
             CreditsMenu.Open(this);
         });
         var exitButton = AddStartMenuButton(secondaryActions, GameLocalization.Text("START_EXIT"), () =>
         {
-            _bootAndroidBackCallback = null;
+            ReleaseBootAndroidBack();
             GetTree().Quit();
         });
         exitButton.SizeFlagsHorizontal = SizeFlags.ExpandFill;
@@ -196,6 +194,12 @@ public partial class Main : Control
         }
 
         AddStartMenuProfileClocks(menu);
+    }
+
+    private void ReleaseBootAndroidBack()
+    {
+        if (_bootAndroidBackCallback is not null) AndroidLifecycle.OnBackPressed -= _bootAndroidBackCallback;
+        _bootAndroidBackCallback = null;
     }
 
     private void AddStartMenuProfileClocks(VBoxContainer menu)
