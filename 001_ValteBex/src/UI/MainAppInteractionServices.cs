@@ -628,8 +628,8 @@ public partial class Main
 		try
 		{
 			EnsureOpeningCompanyAuctionPanel();
-			// Gameplay navigation is disabled before loading; it is restored only by
-			// UpdateTopNavigationAvailability on success.
+			// Gameplay navigation is disabled before loading; it is restored by
+			// UpdateTopNavigationAvailability whether the load succeeds or fails.
 			_topNavigationBlind.SetGameplayAvailable(false);
 			GameSaveDocument document = GameSaveJson.Load(path);
 			if (IsDemoRestricted && !DemoContentPolicy.IsAllowedScenario(document.State.ScenarioId))
@@ -683,6 +683,7 @@ public partial class Main
 		}
 		catch (Exception exception) when (exception is System.IO.IOException or InvalidOperationException or System.Text.Json.JsonException)
 		{
+			UpdateTopNavigationAvailability();
 			ShowSaveLoadMessage("Could not load game", exception.Message);
 		}
 	}
