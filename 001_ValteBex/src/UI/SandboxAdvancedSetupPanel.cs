@@ -192,6 +192,7 @@ public partial class SandboxAdvancedSetupPanel : Window
         // Selection is by item id rather than index, so the order of AddVictory calls does not
         // have to match the enum order.
         _victory.Select(_victory.GetItemIndex((int)configuration.VictoryType));
+        _target.Step = 1;
         _target.Value = (double)configuration.TargetAmount;
         _cargo.Select(_cargo.GetItemIndex((int)configuration.Resource));
         _minimumTreasury.Value = (double)configuration.MinimumCompanyTreasury;
@@ -286,6 +287,7 @@ public partial class SandboxAdvancedSetupPanel : Window
             ScenarioVictoryConditionType.OwnCompanies => 2,
             _ => 25000
         };
+        _target.Step = 1;
         _target.Value = target;
     }
 
