@@ -168,7 +168,7 @@ public partial class StockMarketPanel : Window
         _state = state;
         _player = player;
         _categoryFilter!.Select(0);
-        _ownedFilter!.ButtonPressed = false;
+        _ownedFilter!.SetPressedNoSignal(false);
         _showHistory = false;
         _historyAllPlayers = false;
         _historyPlayerDetailId = null;
@@ -1796,11 +1796,11 @@ public partial class StockMarketPanel : Window
         {
             var buying = action.Selected == 0;
             // Buying is limited by the shares left on the public market and by affordable shares,
-            // capped at 100. A zero share price makes the division infinite, and the 100 cap keeps
+            // capped at 100. A zero share price allows the full 100, and the 100 cap keeps
             // the int cast in range.
             var maximum = buying
                 ? Math.Min(investment.PublicShares,
-                    (int)Math.Min(100, Math.Floor(_player.Cash
+                    investment.SharePrice == 0 ? 100 : (int)Math.Min(100, Math.Floor(_player.Cash
                         / investment.SharePrice)))
                 : investment.PlayerShares.GetValueOrDefault(_player.Id);
             trade.Disabled = maximum <= 0;
