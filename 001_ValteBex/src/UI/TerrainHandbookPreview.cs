@@ -69,9 +69,9 @@ public partial class TerrainHandbookPreview : PanelContainer
     {
         // Cleared first so that a hidden panel still lets a later ShowTerrain queue again.
         _renderPending = false;
-        // While hidden nothing is built; because _hasRendered stays unchanged, the next
-        // ShowTerrain rebuilds.
-        if (!Visible) return;
+        // While hidden nothing is built; clearing _hasRendered makes the next ShowTerrain
+        // rebuild.
+        if (!Visible) { _hasRendered = false; return; }
         var preview = BuildPreviewWorld(_terrain);
         _terrainRenderer.Render(preview);
         _terrainRenderer.RenderMeadowDetails(preview);
