@@ -619,7 +619,7 @@ public partial class WorldView : Control
 		uint jitterSeed = unchecked((uint)(hex.Coordinate.Q * 83_492_791 ^ hex.Coordinate.R * 297_657_976));
 		// Each axis shifts by -2 to 2 steps of 0.45 * detailZoom. That is at most about 1.5 px at
 		// the 1.65 cap.
-		Vector2 jitter = new Vector2((jitterSeed % 5) - 2, (jitterSeed / 7 % 5) - 2) * 0.45f * detailZoom;
+		Vector2 jitter = new Vector2((int)(jitterSeed % 5) - 2, (int)(jitterSeed / 7 % 5) - 2) * 0.45f * detailZoom;
 		float iconSize = 18f * detailZoom;
 		DrawTextureRect(texture, new Rect2(center + jitter - Vector2.One * iconSize / 2, new Vector2(iconSize, iconSize)), false);
 	}
