@@ -611,7 +611,7 @@ public partial class WorldView3D : Node3D
         // A brief, sinusoidal zoom-out partway through the move.
         var overviewPulse = Mathf.Sin(Mathf.Pi * linearProgress);
         var overviewBonus = Mathf.Max(0f, _focusTransitionOverviewSize - endpointSize);
-        _cameraSize = endpointSize + overviewBonus * overviewPulse * ControllerPanSpeedFactor;
+        _cameraSize = endpointSize + overviewBonus * overviewPulse;
 
         ClampCameraTarget();
         ApplyCameraTransform();
