@@ -205,15 +205,15 @@ public partial class WorldView3D : Node3D
     }
 
     /// <summary>
-    /// The preview is freed deferred and the field keeps its reference; ClearTrackRoutePreview
-    /// frees immediately and nulls the field, so prefer it when the node should not be reused.
+    /// Switching off clears the preview through ClearTrackRoutePreview, which frees the node and
+    /// nulls the field.
     /// </summary>
     public void SetTrackLayingActive(bool active)
     {
         _trackLayingActive = active;
 
         if (!active && _trackPreviewRenderer != null)
-            _trackPreviewRenderer.CallDeferred(Node.MethodName.QueueFree);
+            ClearTrackRoutePreview();
     }
 
     /// <summary>
