@@ -1,3 +1,4 @@
+using ValteBex.Advisors;
 using ValteBex.Commands;
 using ValteBex.Core;
 using ValteBex.Economy;
@@ -74,5 +75,32 @@ public class ContractTests
         service.OrdersByLegIndex[1][carriage].Order = CarriageOrder.Unload;
 
         RunUntil(sim, () => contract.GetProgress(company.Id) > 0, 60);
+    }
+
+    [Fact]
+    public void Advisor_SecuredPrivateContractOfTheSecondCompany_UsesThatCompanysRoute()
+    {
+        var sim = Start();
+        var (me, alice) = (sim.State.Players[0], sim.State.Players[1]);
+        sim.Apply(new FoundCompanyCommand(me.Id, "Lakeshore", City(sim, "Chicago").Id, "#aa0000", 75m, 8));
+        sim.Apply(new FoundCompanyCommand(alice.Id, "Prairie Line", City(sim, "Madison").Id, "#00aa00", 75m, 4));
+        var second = sim.State.Companies[1];
+        sim.Apply(new FloatCompanyCommand(second.Id, 6));
+        sim.Apply(new AcquireUnitsCommand(me.Id, second.Id, 6));
+        Assert.Equal(me.Id, second.PresidentId);
+        var route = TrainRouteBuilderService.CreateRoute(second, City(sim, "Madison"), sim.State.TrainRoutes);
+        TrainRouteBuilderService.AddStop(route, City(sim, "Rockford"), sim.State.TrainRoutes);
+        sim.State.TrainRoutes.Add(route);
+        sim.State.PublicContracts.Add(new PublicContract
+        {
+            Name = "Rockford Coal", Resource = ResourceType.Coal, DestinationCityId = City(sim, "Rockford").Id,
+            TargetQuantity = 10, CreatedYear = sim.State.CurrentYear, ExpiresYear = sim.State.CurrentYear + 5,
+            IsPrivate = true, SecuredCompanyId = second.Id, SecuredYear = sim.State.CurrentYear,
+        });
+
+        var advice = StrategicAdvisor.Build(sim.State, me.Id, AdvisorTopic.Contracts).Recommendations
+            .Single(item => item.Title == "Finish Rockford Coal");
+
+        Assert.StartsWith("The destination is on your network", advice.Detail);
     }
 }

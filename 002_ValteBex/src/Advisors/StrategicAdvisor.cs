@@ -599,9 +599,10 @@ public static class StrategicAdvisor
         {
             var destination = state.World.Cities.FirstOrDefault(city => city.Id == contract.DestinationCityId);
             // First is safe because ownedIds is known to be non-empty here; progress is taken from
-            // whichever managed company is furthest along.
+            // the securing company of a private contract, else whichever managed company is furthest along.
             var best = ownedIds.Select(companyId => new { companyId, progress = contract.GetProgress(companyId) })
-                .OrderByDescending(candidate => candidate.progress)
+                .OrderByDescending(candidate => contract.IsPrivate && candidate.companyId == contract.SecuredCompanyId)
+                .ThenByDescending(candidate => candidate.progress)
                 .First();
             var remaining = Math.Max(0, contract.TargetQuantity - best.progress);
             // int.MaxValue marks a contract with no expiry and is passed through unchanged so the
