@@ -85,10 +85,11 @@ public static partial class AiDirector
             : company.Treasury < reserve
                 ? 25
                 : company.Treasury < reserve * 2m ? 50 : 75;
-        // The personality adjustment keeps the payout within 25 to 100.
+        // The personality adjustment keeps the payout within 25 to 100, except that a track
+        // engineer's zero payout stays at zero.
         if (profile.Personality == AiPersonality.ShareMogul && company.OperatingRevenue > decimal.Zero)
             desiredPayout = Math.Min(100, desiredPayout + 25);
-        else if (profile.Personality == AiPersonality.TrackEngineer)
+        else if (profile.Personality == AiPersonality.TrackEngineer && desiredPayout > 0)
             desiredPayout = Math.Max(25, desiredPayout - 25);
         // This cap applies last, so it overrides the personality bonus.
         if (simulation.State.VictoryCondition.Type == ScenarioVictoryConditionType.ReachCompanySharePrice)
