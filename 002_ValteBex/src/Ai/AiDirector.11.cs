@@ -64,13 +64,13 @@ public static partial class AiDirector
 
         var profile = GetProfile(player);
         // Lower difficulty values give a wider random spread; difficulty 6 gives jitter 0, so the
-        // modulus falls back to 1 and adds nothing. For example, difficulty 2 gives jitter 16,
-        // adding seed % 17, a value from 0 to 16.
+        // roll has one value and adds nothing. For example, difficulty 2 gives jitter 16, adding a
+        // seeded per-city roll from 0 to 16.
         var jitter = (6 - profile.DifficultyValue) * 4;
         return usefulCandidates
             .OrderByDescending(candidate => VictoryHeadquartersScore(state, candidate.City)
                 + HeadquartersScore(candidate.City, profile)
-                + state.AiDecisionSeed % (jitter == 0 ? 1 : jitter + 1))
+                + SeededRoll(state.AiDecisionSeed, player.Name, "headquarters", state.CurrentYear, candidate.City.Location, jitter + 1))
             .ThenBy(candidate => candidate.SortCost)
             .ThenBy(candidate => candidate.City.Name)
             .Select(candidate => candidate.City)
