@@ -290,6 +290,7 @@ public static partial class AiDirector
             var train = state.CompanyTrains.FirstOrDefault(candidate => candidate.Id == service.CompanyTrainId);
             var route = state.TrainRoutes.FirstOrDefault(candidate => candidate.Id == service.TrainRouteId);
             if (train is null || route is null || !state.TrainTypes.TryGetValue(train.TrainTypeId, out var type)) continue;
+            if (service.OrdersByLegIndex.Values.Any(orders => orders.Values.Any(order => order.LoadType is not null and not CarriageLoadType.Passenger))) continue;
             // A RangeStops of zero means no stop limit; otherwise a full route is skipped.
             if (type.RangeStops > 0 && route.Stops.Count >= type.RangeStops) continue;
             // A track shortfall stops the search and reports true, meaning handled, so the caller
