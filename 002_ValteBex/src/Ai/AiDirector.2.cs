@@ -391,7 +391,8 @@ public static partial class AiDirector
                     "no_operations_slot", contract.Id);
                 continue;
             }
-            if (contract.Reward.CompanyRevenue < profile.MinimumContractReward)
+            if (contract.Reward.CompanyRevenue < profile.MinimumContractReward
+                && state.VictoryCondition.Type != ScenarioVictoryConditionType.CompleteContracts)
             {
                 AiStrategicEngagement.RecordContractAssessment(
                     simulation, company.Id, 0, 0, 0,
