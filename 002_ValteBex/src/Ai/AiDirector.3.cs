@@ -170,10 +170,9 @@ public static partial class AiDirector
 
         // Concentrate expensive construction on artery corridors: harder AI difficulties begin sooner.
         var threshold = MaxRouteTargetCities + profile.DifficultyValue * 8;
-        // The roll comes from a hash of the decision seed, company, year and a fixed tag, so the
-        // same game replays the same decision; Math.Abs keeps the remainder in 0..99 except for
-        // int.MinValue, whose Abs throws.
-        var roll = Math.Abs(HashCode.Combine(state.AiDecisionSeed, company.Id, state.CurrentYear, "double-track")) % 100;
+        // The roll comes from a seeded roll of the decision seed, company, year and a fixed tag, so
+        // the same game replays the same decision; it is in 0..99.
+        var roll = SeededRoll(state.AiDecisionSeed, company.Id.ToString(), "double-track", state.CurrentYear, default, 100);
         if (roll >= threshold) return;
         var preview = state.FindTrackRoute(company.Id, arteryLeg.FromStop.Location, arteryLeg.ToStop.Location, useShortestRoute: true,
             constructionMode: TrackConstructionMode.LayDoubleTrack);

@@ -394,15 +394,15 @@ public static partial class AiDirector
         var profile = GetProfile(player);
         // Example: difficulty value 2 gives an 8 + 6 = 14 percent chance.
         var chancePercent = 8 + (profile.DifficultyValue * 3);
-        // The draw is a hash of the seed, player, year and slot, so a replay with the same seed
-        // makes the same choice without touching a shared random source. Abs before the modulo
-        // keeps the draw in 0..99.
-        var draw = Math.Abs(HashCode.Combine(
+        // The draw is a seeded roll of the seed, player, year and slot, so a replay with the same
+        // seed makes the same choice without touching a shared random source. It is in 0..99.
+        var draw = SeededRoll(
             state.AiDecisionSeed,
-            player.Id,
+            player.Id.ToString(),
+            "territory-survey",
             state.CurrentYear,
-            frontier.Preview.Slot.X,
-            frontier.Preview.Slot.Y)) % 100;
+            new HexCoordinate(frontier.Preview.Slot.X, frontier.Preview.Slot.Y),
+            100);
         if (draw >= chancePercent)
             return;
 
