@@ -107,4 +107,31 @@ public class AuctionTests
         AssertRefused(sim, new ListTrainForAuctionCommand(seller.Id, second.Id, 200m, 150m));
         AssertRefused(sim, new ListTrainForAuctionCommand(seller.Id, second.Id, 4m, null));
     }
+
+    [Fact]
+    public void AnAiWithoutSpareOperationsLetsAHaulageLotCloseInsteadOfThrowing()
+    {
+        var sim = Start();
+        var rival = sim.State.Players[1];
+        sim.Apply(new FoundCompanyCommand(rival.Id, "Rival Line", City(sim, "Madison").Id, "#00aa00", 75m, 10));
+        var company = sim.State.Companies.Single();
+        sim.Apply(new BuyTrainCommand(company.Id, "2T"));
+        company.Treasury = 50_000m;
+        sim.State.PublicContracts.AddRange(Enumerable.Range(0, Math.Max(1, company.Operations)).Select(_ => new PublicContract
+        {
+            Name = "Held", IsPrivate = true, SecuredCompanyId = company.Id,
+            ExpiresYear = sim.State.CurrentYear + 5, TargetQuantity = 10,
+        }));
+        var lot = new AuctionLot { Kind = AuctionLotKind.HaulageContract, Name = "Haulage", HaulageReward = 2000m, OpeningBid = 100m, Status = AuctionLotStatus.Live };
+        sim.State.AuctionHouse.CurrentSession = new AuctionSession
+        {
+            Year = sim.State.CurrentYear, Status = AuctionSessionStatus.Live, Lots = [lot], CurrentLotIndex = 0,
+            SecondsRemaining = AuctionHouseService.LotDurationSeconds,
+        };
+
+        for (var second = 0; second < 40 && lot.Status == AuctionLotStatus.Live; second++)
+            sim.UpdateAuctionHouse(1);
+
+        Assert.Equal(AuctionLotStatus.Passed, lot.Status);
+    }
 }

@@ -1627,8 +1627,10 @@ public static class AuctionHouseService
             var needsOwnedFreight = state.CompanyTrains.Any(train =>
                 train.CompanyId == company.Id
                 && train.Carriages.Any(carriage => carriage.Kind == CarriageKind.Freight));
-            // Companies with no freight carriage never bid for a haulage commission.
-            if (!needsOwnedFreight) return 0m;
+            var securedContracts = state.PublicContracts.Count(contract =>
+                contract.IsSecuredPrivate && contract.SecuredCompanyId == company.Id);
+            // Companies with no freight carriage or no spare operations capacity never bid for a haulage commission.
+            if (!needsOwnedFreight || securedContracts >= Math.Max(0, company.Operations)) return 0m;
             var ambition = president.AiPersonality is AiPersonality.PassengerMagnate or AiPersonality.FreightBaron ? 1.15m : 0.90m;
             return LimitToPreServiceReserve(
                 Math.Min(Math.Max(0m, company.Treasury - reserve),
