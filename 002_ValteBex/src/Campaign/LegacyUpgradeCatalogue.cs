@@ -119,8 +119,8 @@ public static class LegacyUpgradeCatalogue
     };
 
     /// <summary>
-    /// HashCode.Combine is seeded per process, so the same seed, reason and year can pick different
-    /// templates in another run. If the pool holds fewer than count templates, all of them are
+    /// The order comes from a stable hash of the inputs, so the same seed, reason and year pick the
+    /// same templates in every run. If the pool holds fewer than count templates, all of them are
     /// returned.
     /// </summary>
     private static List<LegacyUpgradeTemplate> PickTemplates(
@@ -130,7 +130,7 @@ public static class LegacyUpgradeCatalogue
         int year,
         int count)
         => pool
-            .OrderBy(template => HashCode.Combine(seed, reason, year, template.Id))
+            .OrderBy(template => StableDisplayOrder(seed, reason, year, template.Id))
             .Take(Math.Min(count, pool.Count))
             .ToList();
 
