@@ -170,4 +170,39 @@ public class TrackTests
         sim.Apply(new UpgradeStationCommand(company.Id, hq.Id));
         AssertRefused(sim, new UpgradeStationCommand(company.Id, hq.Id));
     }
+
+    [Fact]
+    public void BuildTrackRoute_AgainWhileTheLineIsBeingBuilt_DoesNotQueueItsEdgesTwice()
+    {
+        var (sim, _, company) = WithCompany();
+        var (chicago, rockford) = (City(sim, "Chicago").Location, City(sim, "Rockford").Location);
+        sim.Apply(new BuildTrackRouteCommand(company.Id, chicago, rockford, false, TrackConstructionMode.LayTrack));
+        var queue = sim.State.World.Edges.Where(edge => edge.QueuedCompanyId == company.Id)
+            .ToDictionary(edge => edge.Id, edge => edge.QueueOrder);
+        var treasury = company.Treasury;
+
+        sim.Apply(new BuildTrackRouteCommand(company.Id, chicago, rockford, false, TrackConstructionMode.LayTrack));
+
+        Assert.Equal(treasury, company.Treasury);
+        Assert.DoesNotContain(sim.State.World.Edges, edge => edge.BuildingCompanyId == company.Id && edge.QueuedCompanyId == company.Id);
+        Assert.Equal(queue, sim.State.World.Edges.Where(edge => edge.QueuedCompanyId == company.Id)
+            .ToDictionary(edge => edge.Id, edge => edge.QueueOrder));
+    }
+
+    [Fact]
+    public void BuildTrackRoute_SingleOverOwnQueuedDoubleLine_ChargesNothingAndKeepsDouble()
+    {
+        var (sim, _, company) = WithCompany();
+        company.Treasury = 5000m;
+        var (chicago, rockford) = (City(sim, "Chicago").Location, City(sim, "Rockford").Location);
+        sim.Apply(new BuildTrackRouteCommand(company.Id, chicago, rockford, false, TrackConstructionMode.LayDoubleTrack));
+        var treasury = company.Treasury;
+        var planned = sim.State.World.Edges.Where(edge => edge.QueuedCompanyId == company.Id || edge.BuildingCompanyId == company.Id).ToList();
+
+        sim.Apply(new BuildTrackRouteCommand(company.Id, chicago, rockford, false, TrackConstructionMode.LayTrack));
+
+        Assert.NotEmpty(planned);
+        Assert.All(planned, edge => Assert.Equal(TrackCapacity.Double, edge.TargetTrackCapacity));
+        Assert.Equal(treasury, company.Treasury);
+    }
 }

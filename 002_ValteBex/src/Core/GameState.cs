@@ -1052,8 +1052,8 @@ public class GameState
         preview.Edges.AddRange(path);
         preview.SetTotalCost(CalculateConstructionRouteCost(path, companyId,
             constructionMode, automaticallyPlaceStructures));
-        // Edges that already carry the company's completed track at the wanted capacity are left
-        // out, so only new work is counted against the city connection limit.
+        // Edges the company already owns, is building or has queued at the wanted capacity are
+        // left out, so only new work is counted against the city connection limit.
         var buildEdges = path.Where(edge =>
             NeedsConstruction(edge, companyId,
                 ResolveConstructionMode(edge, constructionMode, automaticallyPlaceStructures))).ToList();
@@ -1447,10 +1447,10 @@ public class GameState
         if (edge.OwnerCompanyId == companyId &&
             (!buildingDoubleTrack || edge.TrackCapacity == TrackCapacity.Double))
             return 0m;
-        // An edge this company is already building or has queued at the same target capacity costs
-        // nothing, so overlapping plans are not charged twice.
+        // An edge this company is already building or has queued at the wanted capacity or more
+        // costs nothing, so overlapping plans are not charged twice.
         if ((edge.BuildingCompanyId == companyId || edge.QueuedCompanyId == companyId) &&
-            edge.TargetTrackCapacity == (buildingDoubleTrack ? TrackCapacity.Double : TrackCapacity.Single))
+            (!buildingDoubleTrack || edge.TargetTrackCapacity == TrackCapacity.Double))
             return 0m;
         decimal structureCost = structureMode switch
         {
@@ -1538,7 +1538,8 @@ public class GameState
 
     private static bool NeedsConstruction(MapEdge edge, Guid companyId,
         TrackConstructionMode constructionMode) =>
-        edge.OwnerCompanyId != companyId ||
+        (edge.OwnerCompanyId != companyId && edge.BuildingCompanyId != companyId &&
+         edge.QueuedCompanyId != companyId) ||
         (constructionMode.BuildsDoubleTrack() &&
          edge.TrackCapacity != TrackCapacity.Double &&
          edge.TargetTrackCapacity != TrackCapacity.Double);
