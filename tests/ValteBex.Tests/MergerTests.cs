@@ -1,6 +1,7 @@
 using ValteBex.Commands;
 using ValteBex.Core;
 using ValteBex.Economy;
+using ValteBex.World;
 using Xunit;
 using static ValteBex.Tests.CommandTestGame;
 
@@ -83,5 +84,37 @@ public class MergerTests
         Assert.Equal(MergerProposalStatus.Rejected, proposal.Status);
         Assert.Contains(target, sim.State.Companies);
         Assert.Equal(4, sim.State.GetPlayerHeldUnits(alice.Id, target.Id));
+    }
+
+    [Fact]
+    public void Merger_AbandonedTargetContracts_AreNotRecordedAsSecuredByTheAcquirer()
+    {
+        var sim = Start();
+        var (me, alice) = (sim.State.Players[0], sim.State.Players[1]);
+        sim.Apply(new FoundCompanyCommand(me.Id, "Lakeshore", City(sim, "Chicago").Id, "#aa0000", 75m, 8));
+        sim.Apply(new FoundCompanyCommand(alice.Id, "Prairie Line", City(sim, "Madison").Id, "#00aa00", 75m, 4));
+        var (acquirer, target) = (sim.State.Companies[0], sim.State.Companies[1]);
+        sim.Apply(new FloatCompanyCommand(target.Id, 6));
+        sim.Apply(new AcquireUnitsCommand(me.Id, target.Id, 6));
+        sim.Update(60);
+        var contracts = Enumerable.Range(0, 30).Select(index => new PublicContract
+        {
+            Name = $"Private {index}", Resource = ResourceType.Coal, DestinationCityId = City(sim, "Rockford").Id,
+            TargetQuantity = 10, CreatedYear = sim.State.CurrentYear, ExpiresYear = sim.State.CurrentYear + 5,
+            IsPrivate = true, SecuredCompanyId = target.Id, SecuredYear = sim.State.CurrentYear,
+        }).ToList();
+        sim.State.PublicContracts.AddRange(contracts);
+
+        sim.Apply(new ProposeCompanyMergerCommand(me.Id, acquirer.Id, target.Id, 115));
+        var proposal = sim.State.CompanyMerger.ActiveProposal!;
+        sim.Apply(new VoteCompanyMergerCommand(me.Id, proposal.Id, MergerVoteChoice.Approve));
+        sim.UpdateCompanyMerger(1);
+        sim.Apply(new VoteCompanyMergerCommand(me.Id, proposal.Id, MergerVoteChoice.Approve));
+        sim.UpdateCompanyMerger(0);
+
+        Assert.DoesNotContain(target, sim.State.Companies);
+        Assert.Contains(contracts, contract => contract.IsAbandoned);
+        Assert.All(contracts.Where(contract => contract.IsAbandoned), contract => Assert.Equal(target.Id, contract.SecuredCompanyId));
+        Assert.All(contracts.Where(contract => !contract.IsAbandoned), contract => Assert.Equal(acquirer.Id, contract.SecuredCompanyId));
     }
 }

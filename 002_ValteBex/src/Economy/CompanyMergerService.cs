@@ -554,6 +554,7 @@ public static class CompanyMergerService
                 // tied to a contract the survivor does not hold.
                 if (contract.IsAuctionHaulage)
                     state.RemoveContractCargo(contract.Id);
+                continue;
             }
             contract.SecuredCompanyId = acquirer.Id;
         }
