@@ -1,5 +1,6 @@
 using System.Globalization;
 using ValteBex.Scenarios;
+using ValteBex.Scores;
 using ValteBex.World;
 using Xunit;
 
@@ -115,4 +116,21 @@ public class WorldGenerationTests
     private static string Describe(CityDocument city) =>
         $"{city.Name} {city.Q},{city.R} {city.Population} {city.Role} {city.CharterFee} {city.AvailableFromYear} " +
         string.Join(',', city.Supply.Concat(city.Role == EconomicRole.Port ? [] : city.Demand).Where(pair => pair.Value > 0).Select(pair => $"{pair.Key}={pair.Value}"));
+
+    [Fact]
+    public void DailyBoardDoesNotDependOnThePlayersCalendar()
+    {
+        var score = new GameScoreEntry { Mode = "Game of the Day", DailyDate = "2025-03-14" };
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
+            Assert.True(GlobalLeaderboardCatalog.TryGetBoard(score, out var board));
+            Assert.Equal("rc.daily.20250314.unassisted.v1", board!.Name);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace ValteBex.Scores;
@@ -71,11 +72,11 @@ public static class GlobalLeaderboardCatalog
 
     private static bool TryDailyDate(string? value, out string result)
     {
-        if (DateOnly.TryParse(value, out var date))
+        if (DateOnly.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
         {
             // Dates are reduced to compact digits so the key holds no separators from the input
             // format.
-            result = date.ToString("yyyyMMdd");
+            result = date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
             return true;
         }
 
