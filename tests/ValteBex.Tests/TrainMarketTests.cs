@@ -3,6 +3,7 @@ using ValteBex.Core;
 using ValteBex.Economy;
 using ValteBex.Map;
 using ValteBex.Trains;
+using ValteBex.World;
 using Xunit;
 using static ValteBex.Tests.CommandTestGame;
 using static ValteBex.Tests.TrainMovementTests;
@@ -105,5 +106,20 @@ public class TrainMarketTests
         var alice = sim.State.Players.Single(player => player.Name == "Alice");
         sim.Apply(new FoundCompanyCommand(alice.Id, "Rock River", City(sim, "Rockford").Id, "#3355aa", 100m, units));
         return sim.State.Companies.Single(company => company.PresidentId == alice.Id);
+    }
+
+    [Fact]
+    public void ClosedMarketKeepsItsPoolsForWhenItOpens()
+    {
+        var city = new City("Harbour", new HexCoordinate(0, 0), 5) { Role = EconomicRole.Port }
+            .AddSupply(ResourceType.Coal, 10)
+            .AddDemand(ResourceType.Steel, 8);
+        city.IsMarketOpen = false;
+
+        city.RegenerateResourcePools(0.5m);
+        Assert.Equal((0, 0), (city.TakeSupply(ResourceType.Coal, 3), city.TakeDemand(ResourceType.Steel, 3)));
+        city.IsMarketOpen = true;
+
+        Assert.Equal((10m, 8m), (city.GetSupplyPool(ResourceType.Coal), city.GetDemandPool(ResourceType.Steel)));
     }
 }

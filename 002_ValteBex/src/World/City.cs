@@ -102,12 +102,12 @@ public class City
     {
         if (!SupplyPoolsInitialized.Contains(resource))
         {
-            SupplyPools[resource] = GetSupplyRate(resource);
+            SupplyPools[resource] = Supply[resource];
             SupplyPoolsInitialized.Add(resource);
         }
         if (!DemandPoolsInitialized.Contains(resource))
         {
-            DemandPools[resource] = GetDemandRate(resource);
+            DemandPools[resource] = Demand[resource];
             DemandPoolsInitialized.Add(resource);
         }
     }
@@ -116,7 +116,7 @@ public class City
 
     public void RegenerateResourcePools(decimal yearFraction, decimal infrastructureMultiplier = 1m)
     {
-        if (yearFraction <= 0) return;
+        if (yearFraction <= 0 || !IsMarketOpen) return;
         EnsureResourcePoolsInitialized();
         foreach (ResourceType resource in Enum.GetValues<ResourceType>())
         {
@@ -139,7 +139,7 @@ public class City
 
     public int TakeSupply(ResourceType resource, int requested)
     {
-        if (requested <= 0) return 0; EnsureResourcePoolsInitialized(resource);
+        if (requested <= 0 || !IsMarketOpen) return 0; EnsureResourcePoolsInitialized(resource);
         // Only whole units leave the pool; a pool of 2.7 yields at most 2 and keeps the fraction
         // for later refills.
         int taken = Math.Min(requested, (int)Math.Floor(GetSupplyPool(resource)));
@@ -147,7 +147,7 @@ public class City
     }
     public int TakeDemand(ResourceType resource, int requested)
     {
-        if (requested <= 0) return 0; EnsureResourcePoolsInitialized(resource);
+        if (requested <= 0 || !IsMarketOpen) return 0; EnsureResourcePoolsInitialized(resource);
         int taken = Math.Min(requested, (int)Math.Floor(GetDemandPool(resource)));
         DemandPools[resource] = GetDemandPool(resource) - taken; return taken;
     }
