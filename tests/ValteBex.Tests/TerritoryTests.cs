@@ -58,4 +58,16 @@ public class TerritoryTests
         var small = Start();
         AssertRefused(small, new SurveyTerritoryCommand(small.State.Players[0].Id, -1, 0));
     }
+
+    [Fact]
+    public void WorldWithoutPlayableHexesGetsNoTerritoryExpansion()
+    {
+        var world = new ValteBex.World.World();
+        var coordinate = new HexCoordinate(0, 0);
+        world.Hexes[coordinate] = new Hex(coordinate, TerrainType.Plains, isContext: true);
+
+        var expansion = TerritoryExpansionService.Create(world, 11, CityNameStyle.English);
+
+        Assert.False(expansion.Enabled);
+    }
 }

@@ -22,11 +22,11 @@ public static class TerritoryExpansionService
             Enabled = playable.Count > 0,
             RootSeed = seed,
             CityNameStyle = cityNameStyle,
-            OriginalMinQ = playable.Min(hex => hex.Coordinate.Q),
-            OriginalMaxQ = playable.Max(hex => hex.Coordinate.Q),
-            OriginalMinR = playable.Min(hex => hex.Coordinate.R),
-            OriginalMaxR = playable.Max(hex => hex.Coordinate.R),
-            OriginalCoastSides = DetectCoastSides(playable),
+            OriginalMinQ = playable.Select(hex => hex.Coordinate.Q).DefaultIfEmpty().Min(),
+            OriginalMaxQ = playable.Select(hex => hex.Coordinate.Q).DefaultIfEmpty().Max(),
+            OriginalMinR = playable.Select(hex => hex.Coordinate.R).DefaultIfEmpty().Min(),
+            OriginalMaxR = playable.Select(hex => hex.Coordinate.R).DefaultIfEmpty().Max(),
+            OriginalCoastSides = playable.Count > 0 ? DetectCoastSides(playable) : CoastOrientation.None,
             ProjectionVersion = 5
         };
 
