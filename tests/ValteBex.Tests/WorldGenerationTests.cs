@@ -118,6 +118,19 @@ public class WorldGenerationTests
         string.Join(',', city.Supply.Concat(city.Role == EconomicRole.Port ? [] : city.Demand).Where(pair => pair.Value > 0).Select(pair => $"{pair.Key}={pair.Value}"));
 
     [Fact]
+    public void SmallLakeStillGetsTheRequestedTowns()
+    {
+        var world = WorldRandomGenerator.Generate(new WorldRandomGeneratorOptions
+        {
+            Seed = 1, Width = 12, Height = 8, CityCount = 6, MinimumCitySpacing = 4,
+            WaterPercent = 2, RiverCount = 0, CoastSide = CoastOrientation.None
+        });
+
+        Assert.Equal(2, world.Hexes.Values.Count(hex => hex.Terrain == TerrainType.Water));
+        Assert.True(world.Cities.Count > 1);
+    }
+
+    [Fact]
     public void DailyBoardDoesNotDependOnThePlayersCalendar()
     {
         var score = new GameScoreEntry { Mode = "Game of the Day", DailyDate = "2025-03-14" };

@@ -1339,7 +1339,8 @@ public static class WorldRandomGenerator
     /// <summary>
     /// Candidates are shuffled once, and each round takes the first one far enough from all cities.
     /// While fewer ports exist than required, only water-side candidates are tried, with spacing
-    /// relaxed by one but not below 2. CityCount is an upper bound: the loop ends when no candidate
+    /// relaxed by one but not below 2; if none fits, placement goes on without the port
+    /// requirement. CityCount is an upper bound: the loop ends when no candidate
     /// fits.
     /// </summary>
     private static void AddCities(World world, ResolvedWorldRandomGeneratorOptions options, Random random)
@@ -1373,6 +1374,11 @@ public static class WorldRandomGenerator
 
                 selectedCoordinate = candidate;
                 break;
+            }
+            if (selectedCoordinate is null && needsPort)
+            {
+                requiredWaterCities = 0;
+                continue;
             }
             if (selectedCoordinate is null) break;
 
