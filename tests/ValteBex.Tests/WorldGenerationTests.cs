@@ -1,5 +1,6 @@
 using System.Globalization;
 using ValteBex.Scenarios;
+using ValteBex.Scores;
 using ValteBex.World;
 using Xunit;
 
@@ -115,4 +116,34 @@ public class WorldGenerationTests
     private static string Describe(CityDocument city) =>
         $"{city.Name} {city.Q},{city.R} {city.Population} {city.Role} {city.CharterFee} {city.AvailableFromYear} " +
         string.Join(',', city.Supply.Concat(city.Role == EconomicRole.Port ? [] : city.Demand).Where(pair => pair.Value > 0).Select(pair => $"{pair.Key}={pair.Value}"));
+
+    [Fact]
+    public void SmallLakeStillGetsTheRequestedTowns()
+    {
+        var world = WorldRandomGenerator.Generate(new WorldRandomGeneratorOptions
+        {
+            Seed = 1, Width = 12, Height = 8, CityCount = 6, MinimumCitySpacing = 4,
+            WaterPercent = 2, RiverCount = 0, CoastSide = CoastOrientation.None
+        });
+
+        Assert.Equal(2, world.Hexes.Values.Count(hex => hex.Terrain == TerrainType.Water));
+        Assert.True(world.Cities.Count > 1);
+    }
+
+    [Fact]
+    public void DailyBoardDoesNotDependOnThePlayersCalendar()
+    {
+        var score = new GameScoreEntry { Mode = "Game of the Day", DailyDate = "2025-03-14" };
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
+            Assert.True(GlobalLeaderboardCatalog.TryGetBoard(score, out var board));
+            Assert.Equal("rc.daily.20250314.unassisted.v1", board!.Name);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
 }

@@ -28,6 +28,12 @@ public partial class Main : Control
         // programmatic resize apart from one the user makes by dragging.
         _recentlyAppliedWindowSize = size;
         _windowSizeAppliedAt = Time.GetTicksMsec();
+        if (_windowPreference.Mode != MainWindowMode.Windowed)
+        {
+            DisplayServer.WindowSetFlag(DisplayServer.WindowFlags.Borderless, false);
+            _windowPreference = _windowPreference with { Mode = MainWindowMode.Windowed };
+            _gameSettingsPanel?.SetWindowMode(MainWindowMode.Windowed);
+        }
         if (DisplayServer.WindowGetMode() != DisplayServer.WindowMode.Windowed)
             DisplayServer.WindowSetMode(DisplayServer.WindowMode.Windowed);
         DisplayServer.WindowSetSize(size);
@@ -283,8 +289,8 @@ public partial class Main : Control
         _recentlyAppliedWindowSize = null;
         _windowPreference = previous;
         GetWindow().ContentScaleFactor = previous.UiScale;
-        // Only windowed mode restores size and position here; other modes keep whatever window
-        // state they already have.
+        // Windowed mode restores size and position here; other modes are reapplied without
+        // saving.
         if (previous.Mode == MainWindowMode.Windowed)
         {
             DisplayServer.WindowSetMode(DisplayServer.WindowMode.Windowed);
@@ -292,6 +298,8 @@ public partial class Main : Control
             if (previous.Position is Vector2I position)
                 DisplayServer.WindowSetPosition(position);
         }
+        else
+            ApplyWindowMode(previous.Mode, false);
         MainWindowPreferences.Save(previous);
         _gameSettingsPanel.SetWindowSize(previous.Size, previous.IsCustom);
         _gameSettingsPanel.SetUiScale(previous.UiScale);
@@ -619,9 +627,9 @@ public partial class Main : Control
         GD.Print($"Selected hex {q},{r} terrain {hex.Terrain} city {city?.Name ?? "-"}");
         RefreshSelectedHex();
 
-        // The inspect drawer opens only when the hex holds something beyond terrain and the
-        // railcam is not floating.
-        if (_mode == InteractionMode.Inspect && !_railcamFloating
+        // The inspect drawer opens only when the hex holds something beyond terrain and no
+        // floating railcam is shown.
+        if (_mode == InteractionMode.Inspect && !(_railcamFloating && _railcamFloatingHost.Visible)
             && BuildSelectionItems(coordinate, hex, city).Any(item => item.Kind != HexSelectionKind.Hex))
         {
             _leftDrawerHost!.Open(InspectDrawerKey, true);
