@@ -516,19 +516,19 @@ public partial class Simulation
     {
         var currentYear = State.CurrentYear;
         // Private offers are capped at 3 currently available ones, not at a yearly total.
-        var generatedThisYear = State.PublicContracts.Count(contract => contract.IsAvailablePrivate(currentYear));
-        if (generatedThisYear >= 3)
+        var availablePrivateContracts = State.PublicContracts.Count(contract => contract.IsAvailablePrivate(currentYear));
+        if (availablePrivateContracts >= 3)
         {
             return;
         }
 
-        var roll = Math.Abs(HashCode.Combine(State.ScenarioId, currentYear, monthIndex, generatedThisYear, "private-contract")) % 100;
+        var roll = Math.Abs(HashCode.Combine(State.ScenarioId, currentYear, monthIndex, availablePrivateContracts, "private-contract")) % 100;
         if (roll >= PrivateContractMonthlyAppearanceChancePercent)
         {
             return;
         }
 
-        var contract = CreatePrivateContract(currentYear, monthIndex, generatedThisYear);
+        var contract = CreatePrivateContract(currentYear, monthIndex, availablePrivateContracts);
         if (contract is null)
         {
             return;

@@ -290,12 +290,12 @@ public partial class CityRenderer : Node3D
             economicSite.Y += SettlementGroundInset;
         }
 
-        var root2 = new Node3D
+        var economicSiteRoot = new Node3D
         {
             Name = "EconomicSite",
             Position = economicSite
         };
-        root.AddChild(root2);
+        root.AddChild(economicSiteRoot);
 
         var factory = world.Factories.FirstOrDefault(candidate => candidate.Location == city.Location);
         bool open = factory is null || FactoryInvestmentService.IsOpen(state, factory, currentYear);
@@ -303,38 +303,38 @@ public partial class CityRenderer : Node3D
         // blueprint model.
         if (factory is not null && !open)
         {
-            RenderPlannedFactory(root2);
+            RenderPlannedFactory(economicSiteRoot);
         }
         else
         {
             switch (city.Role)
             {
                 case EconomicRole.City:
-                    RenderSettlement(root2, city, world, terrainHeightSampler, economicSite, avoidTrack);
+                    RenderSettlement(economicSiteRoot, city, world, terrainHeightSampler, economicSite, avoidTrack);
                     break;
                 case EconomicRole.Industrial:
                     // With no factory on the hex the industry is drawn as running, so it shows
                     // smoke.
-                    if (open) RenderIndustrial(root2, factory?.IsProductionRunning ?? true);
-                    else RenderPlannedFactory(root2);
+                    if (open) RenderIndustrial(economicSiteRoot, factory?.IsProductionRunning ?? true);
+                    else RenderPlannedFactory(economicSiteRoot);
                     break;
                 case EconomicRole.Coalfield:
-                    RenderCoalfield(root2);
+                    RenderCoalfield(economicSiteRoot);
                     break;
                 case EconomicRole.Oilfield:
-                    RenderOilfield(root2);
+                    RenderOilfield(economicSiteRoot);
                     break;
                 case EconomicRole.Port:
-                    RenderPort(root2);
+                    RenderPort(economicSiteRoot);
                     break;
                 case EconomicRole.Agriculture:
-                    RenderAgriculture(root2);
+                    RenderAgriculture(economicSiteRoot);
                     break;
                 case EconomicRole.Steelworks:
-                    RenderSteelworks(root2);
+                    RenderSteelworks(economicSiteRoot);
                     break;
                 default:
-                    RenderSettlement(root2, city, world, terrainHeightSampler, economicSite, avoidTrack);
+                    RenderSettlement(economicSiteRoot, city, world, terrainHeightSampler, economicSite, avoidTrack);
                     break;
             }
         }

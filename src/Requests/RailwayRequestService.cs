@@ -1091,15 +1091,15 @@ public static class RailwayRequestService
         Random random,
         City headquarters)
     {
-        var sites2 = FactorySites(
+        var processorSites = FactorySites(
                 state,
                 sites,
                 factory => factory.Kind == FactoryKind.Processor,
                 headquarters.Id)
             .ToList();
-        if (sites2.Count == 0)
+        if (processorSites.Count == 0)
             return null;
-        var worksCity = sites2[random.Next(sites2.Count)];
+        var worksCity = processorSites[random.Next(processorSites.Count)];
         var request = CreateCampaignShell(
             company,
             "Industrial Emergency",

@@ -148,7 +148,7 @@ public partial class Main
             // This is true only when the human can afford one unit and units are available, either
             // from the treasury or on the public market. Together with canSellPlayerShares it
             // enables the share-trading action.
-            var canAxisBuildTrack = !company.IsInReceivership
+            var canBuyPlayerShares = !company.IsInReceivership
                 && humanPlayer is not null
                 && humanPlayer.Cash >= company.UnitPrice
                 && (company.TreasuryUnits > 0 || _simulation.State.GetPublicMarketUnits(company) > 0);
@@ -167,7 +167,7 @@ public partial class Main
             card.SetCompany(
                 company,
                 hqName,
-                canAxisBuildTrack || canSellPlayerShares,
+                canBuyPlayerShares || canSellPlayerShares,
                 canLayTrack,
                 _simulation.State.CalculateCompanyAdministrationCost(company),
                 _simulation.State.CountActiveServices(company.Id),

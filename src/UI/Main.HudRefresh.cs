@@ -19,19 +19,19 @@ namespace ValteBex.UI
         {
             if (_mode == InteractionMode.LayTrack)
             {
-                Company? comp = _selectedCompanyId == null ? null : _simulation.State.Companies.FirstOrDefault(c => c.Id == _selectedCompanyId.Value);
-                string compName = comp?.Name ?? GameLocalization.Text("SELECTION_UNKNOWN_COMPANY");
-                compName = GameLocalization.DomainText(compName);
+                Company? company = _selectedCompanyId == null ? null : _simulation.State.Companies.FirstOrDefault(c => c.Id == _selectedCompanyId.Value);
+                string companyName = company?.Name ?? GameLocalization.Text("SELECTION_UNKNOWN_COMPANY");
+                companyName = GameLocalization.DomainText(companyName);
                 // Until a start hex is chosen the prompt asks for one. After that it shows the
                 // start coordinates and asks for a destination.
                 if (_trackBuildStart == null)
                 {
-                    return GameLocalization.Format("SELECTION_TRACK_MODE_START", compName);
+                    return GameLocalization.Format("SELECTION_TRACK_MODE_START", companyName);
                 }
                 else
                 {
                     HexCoordinate start = _trackBuildStart.Value;
-                    return GameLocalization.Format("SELECTION_TRACK_MODE_DESTINATION", compName, start.Q, start.R);
+                    return GameLocalization.Format("SELECTION_TRACK_MODE_DESTINATION", companyName, start.Q, start.R);
                 }
             }
 

@@ -262,8 +262,8 @@ public partial class Main : Control
 
             case HexSelectionKind.Factory when item.EntityId is Guid factoryId:
                 var factory = _simulation.State.World.Factories.FirstOrDefault(a => a.Id == factoryId);
-                var company2 = _selectedCompanyId is Guid companyId2
-                    ? _simulation.State.Companies.FirstOrDefault(company => company.Id == companyId2)
+                var selectedCompany = _selectedCompanyId is Guid selectedCompanyId
+                    ? _simulation.State.Companies.FirstOrDefault(company => company.Id == selectedCompanyId)
                     : null;
                 if (factory is not null)
                 {
@@ -274,8 +274,8 @@ public partial class Main : Control
                     }
                     // Both sides fall back to null, so with no selected company and no human
                     // player the comparison is true.
-                    _selectionPreview.SetFactory(factory, company2, hex, _simulation.State,
-                        (company2?.PresidentId ?? null) == (GetHumanPlayer()?.Id ?? null));
+                    _selectionPreview.SetFactory(factory, selectedCompany, hex, _simulation.State,
+                        (selectedCompany?.PresidentId ?? null) == (GetHumanPlayer()?.Id ?? null));
                     TargetRailcamLocation(factory.Location);
                     return;
                 }
@@ -284,12 +284,12 @@ public partial class Main : Control
 
             case HexSelectionKind.Station when item.EntityId is Guid stationId:
                 var station = _simulation.State.Stations.FirstOrDefault(s => s.Id == stationId);
-                var owner2 = station is null
+                var stationOwner = station is null
                     ? null
                     : _simulation.State.Companies.FirstOrDefault(company => company.Id == station.OwnerCompanyId);
                 if (station is not null)
                 {
-                    _selectionPreview.SetStation(station, owner2, hex, _simulation.State);
+                    _selectionPreview.SetStation(station, stationOwner, hex, _simulation.State);
                     TargetRailcamLocation(station.Location);
                     return;
                 }

@@ -336,13 +336,13 @@ public partial class TrainMapOverlay : Control
             var cyan = new Color("#60E0E5");
             for (var offset = 0; offset < 8; offset++)
                 image.FillRect(new Rect2I(5 + offset, 11 - offset, 2, 2), cyan);
-            var gold2 = new Color("#F0CB73");
-            image.FillRect(new Rect2I(29, 8, 5, 1), gold2);
-            image.FillRect(new Rect2I(31, 6, 1, 5), gold2);
-            image.SetPixel(30, 7, gold2);
-            image.SetPixel(32, 7, gold2);
-            image.SetPixel(30, 9, gold2);
-            image.SetPixel(32, 9, gold2);
+            var gold = new Color("#F0CB73");
+            image.FillRect(new Rect2I(29, 8, 5, 1), gold);
+            image.FillRect(new Rect2I(31, 6, 1, 5), gold);
+            image.SetPixel(30, 7, gold);
+            image.SetPixel(32, 7, gold);
+            image.SetPixel(30, 9, gold);
+            image.SetPixel(32, 9, gold);
         }
 
         var texture = ImageTexture.CreateFromImage(image);
