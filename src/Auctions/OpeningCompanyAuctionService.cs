@@ -29,7 +29,7 @@ public static class OpeningCompanyAuctionService
     public static OpeningCompanyAuctionState Create(GameState state, int seed)
     {
         // Each founder auction purchase is mandatory and can be at most 90 × 10.
-        var maximumFounderPurchase = (decimal)MaximumSharePrice * FounderUnits;
+        var maximumFounderPurchase = MaximumSharePrice * FounderUnits;
         // Every player must cover the worst case: a 100 fallback assignment plus ten founder
         // shares at 90, so at least 1000.
         if (state.Players.Any(player => player.Cash < FallbackPrice + maximumFounderPurchase))

@@ -287,7 +287,7 @@ public partial class Main : Godot.Control
             _pendingCapitalCelebration = CaptureCapitalCelebration(CapitalCelebrationKind.TreasuryIssue, company, player, units);
             ApplyGameCommand(new FloatCompanyCommand(companyId, units));
             TryShowPendingCapitalCelebration();
-            AddGameMessage((string)($"{company.Name} issued {units} treasury share {(units == 1 ? "unit" : "units")} for direct subscription."));
+            AddGameMessage($"{company.Name} issued {units} treasury share {(units == 1 ? "unit" : "units")} for direct subscription.");
         }
         catch (InvalidOperationException ex)
         {

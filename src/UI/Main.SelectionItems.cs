@@ -275,7 +275,7 @@ public partial class Main : Control
                     // Both sides fall back to null, so with no selected company and no human
                     // player the comparison is true.
                     _selectionPreview.SetFactory(factory, selectedCompany, hex, _simulation.State,
-                        (selectedCompany?.PresidentId ?? null) == (GetHumanPlayer()?.Id ?? null));
+                        selectedCompany?.PresidentId == GetHumanPlayer()?.Id);
                     TargetRailcamLocation(factory.Location);
                     return;
                 }

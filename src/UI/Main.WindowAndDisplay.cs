@@ -43,7 +43,6 @@ public partial class Main : Control
 
     private void ApplyWindowMode(MainWindowMode mode, bool savePreference)
     {
-        var window = GetWindow();
         // The borderless flag is cleared first so windowed and fullscreen never inherit it from a
         // previous borderless mode.
         DisplayServer.WindowSetFlag(DisplayServer.WindowFlags.Borderless, false);

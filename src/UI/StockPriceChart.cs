@@ -64,7 +64,7 @@ public partial class StockPriceChart : Control
 			DrawLine(new Vector2(chart.Position.X, y), new Vector2(chart.End.X, y), new Color(1, 1, 1, 0.09f));
 			decimal value = maximum - range * row / 4;
 			// Narrow ranges (under 8) keep cents so the five gridline labels stay distinguishable.
-			DrawString((Font)GameTheme.BodyFont, new Vector2(7, y + 4), value.ToString(range < 8 ? "C2" : "C0"), HorizontalAlignment.Right, 54, 12, GameTheme.MutedText);
+			DrawString(GameTheme.BodyFont, new Vector2(7, y + 4), value.ToString(range < 8 ? "C2" : "C0"), HorizontalAlignment.Right, 54, 12, GameTheme.MutedText);
 		}
 
 		foreach (var item in _series)
@@ -106,7 +106,7 @@ public partial class StockPriceChart : Control
 		foreach (var item in _series)
 		{
 			string label = $"{item.Name}  {item.Points.Last().Value:C2}";
-			float width = Math.Min(Size.X - 32, 32 + ((Font)GameTheme.BodyFont).GetStringSize(label, HorizontalAlignment.Left, -1, 13).X);
+			float width = Math.Min(Size.X - 32, 32 + GameTheme.BodyFont.GetStringSize(label, HorizontalAlignment.Left, -1, 13).X);
 			// Wraps to a new legend row only when the row already holds an entry, so an over-wide
 			// label still gets drawn.
 			if (x > 16 && x + width > Size.X - 12)
@@ -116,7 +116,7 @@ public partial class StockPriceChart : Control
 			}
 
 			DrawLine(new Vector2(x, y), new Vector2(x + 14, y), item.Color, 3);
-			DrawString((Font)GameTheme.BodyFont, new Vector2(x + 20, y + 4), label, HorizontalAlignment.Left, width - 20, 13, GameTheme.Text);
+			DrawString(GameTheme.BodyFont, new Vector2(x + 20, y + 4), label, HorizontalAlignment.Left, width - 20, 13, GameTheme.Text);
 			x += width;
 		}
 
@@ -127,6 +127,6 @@ public partial class StockPriceChart : Control
 	private void DrawDateLabel(string label, float x, HorizontalAlignment alignment)
 	{
 		float left = alignment == HorizontalAlignment.Center ? x - 50 : alignment == HorizontalAlignment.Right ? x - 100 : x;
-		DrawString((Font)GameTheme.BodyFont, new Vector2(left, Size.Y - 10), label, alignment, 100, 12, GameTheme.MutedText);
+		DrawString(GameTheme.BodyFont, new Vector2(left, Size.Y - 10), label, alignment, 100, 12, GameTheme.MutedText);
 	}
 }
