@@ -117,14 +117,14 @@ public partial class WorldView3D : Node3D
         };
         // The presentation zoom factor scales every shot size, then the result is kept between 3
         // and the map's overview limit.
-        targetSize = Mathf.Clamp(targetSize * _presentationZoomFactor, 3f, _maximumOverviewSize);
+        targetSize = Mathf.Clamp(targetSize * _presentationZoomFactor, MinimumCameraSize, _maximumOverviewSize);
         // The first 20% of a shot (about 5.6 s of 28) eases from the pose captured at shot start
         // to the shot's framing; after that the blend stays at 1.
         var blend = SmoothStep(localTime / 0.2f);
         var frameTarget = _exhibitionShotStartTarget.Lerp(target, blend);
         var frameSize = Mathf.Lerp(_exhibitionShotStartSize, targetSize, blend);
         var framePitch = Mathf.Lerp(_exhibitionShotStartPitch,
-            Mathf.Clamp(targetPitch + _presentationPitchOffset, -80f, -8f), blend);
+            Mathf.Clamp(targetPitch + _presentationPitchOffset, -80f, ShallowestCameraPitch), blend);
         // Frame-rate independent smoothing: at 60 fps, 1 - e^(-1.5/60) gives about 0.025 of the
         // remaining gap per frame, and the same fraction per second at any rate.
         var response = 1f - Mathf.Exp(-delta * 1.5f);
@@ -329,7 +329,7 @@ public partial class WorldView3D : Node3D
             _cameraPitchAngle = Mathf.Clamp(
                 _cameraPitchAngle - look.Y * ControllerPitchDegreesPerSecond * delta,
                 -80f,
-                -8f);
+                ShallowestCameraPitch);
             changedView = true;
         }
 
@@ -416,7 +416,7 @@ public partial class WorldView3D : Node3D
         {
             var previousPitch = _cameraPitchAngle;
             _cameraPitchAngle = Mathf.Clamp(
-                _cameraPitchAngle + tilt * 32f * delta, -80f, -8f);
+                _cameraPitchAngle + tilt * 32f * delta, -80f, ShallowestCameraPitch);
             // The pitch offset gains only the change left after clamping, so pushing past a limit
             // does not build up a hidden offset.
             if (_exhibitionMode)
@@ -524,7 +524,7 @@ public partial class WorldView3D : Node3D
         _focusTransitionOverviewSize = preserveInspectionZoom && _cameraSize <= 26f
             ? _cameraSize
             : Mathf.Min(_maximumOverviewSize, 52f);
-        _focusTransitionCloseSize = Mathf.Clamp(closeSize, 3f, _maximumOverviewSize);
+        _focusTransitionCloseSize = Mathf.Clamp(closeSize, MinimumCameraSize, _maximumOverviewSize);
         _focusTransitionIsDirectSwoop = false;
         _isPanning = false;
         _isRotating = false;
@@ -646,7 +646,7 @@ public partial class WorldView3D : Node3D
         if (!_smoothZoomActive)
             _smoothZoomTargetSize = _cameraSize;
         _smoothZoomTargetSize = Mathf.Clamp(
-            _smoothZoomTargetSize * factor, 3f, _maximumOverviewSize);
+            _smoothZoomTargetSize * factor, MinimumCameraSize, _maximumOverviewSize);
         _smoothZoomAnchor = mousePosition;
         // Smooth zoom only stays active if the clamped target differs from the current size, for
         // example when scrolling at a zoom limit.
@@ -677,7 +677,7 @@ public partial class WorldView3D : Node3D
         // shifted by the difference so that point stays under the cursor. If either projection
         // fails, the zoom still applies, just without the anchor.
         var hadAnchor = TryProjectToMapPlane(screenPosition, out var anchoredPosition);
-        _cameraSize = Mathf.Clamp(cameraSize, 3f, _maximumOverviewSize);
+        _cameraSize = Mathf.Clamp(cameraSize, MinimumCameraSize, _maximumOverviewSize);
         ApplyCameraTransform();
         if (!hadAnchor || !TryProjectToMapPlane(screenPosition, out var resizedPosition))
         {

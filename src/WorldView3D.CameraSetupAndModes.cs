@@ -665,8 +665,8 @@ public partial class WorldView3D
 		_cameraRig.GlobalPosition = _trailerFocus;
 		// Size, pitch and yaw are clamped as in UpdateTrailerCamera so the first frame already
 		// matches the eased target.
-		_cameraSize = Mathf.Clamp(shot.CameraSize, 3f, _maximumOverviewSize);
-		_cameraPitchAngle = Mathf.Clamp(shot.CameraPitch, -80f, -8f);
+		_cameraSize = Mathf.Clamp(shot.CameraSize, MinimumCameraSize, _maximumOverviewSize);
+		_cameraPitchAngle = Mathf.Clamp(shot.CameraPitch, -80f, ShallowestCameraPitch);
 		_cameraYaw = Mathf.PosMod(shot.CameraYaw, 360f);
 		ClampCameraTarget();
 		ApplyCameraTransform();
@@ -750,11 +750,11 @@ public partial class WorldView3D
 
 		_cameraSize = Mathf.Lerp(
 			_cameraSize,
-			Mathf.Clamp(_trailerShot.CameraSize, 3f, _maximumOverviewSize),
+			Mathf.Clamp(_trailerShot.CameraSize, MinimumCameraSize, _maximumOverviewSize),
 			lerp);
 		_cameraPitchAngle = Mathf.Lerp(
 			_cameraPitchAngle,
-			Mathf.Clamp(_trailerShot.CameraPitch, -80f, -8f),
+			Mathf.Clamp(_trailerShot.CameraPitch, -80f, ShallowestCameraPitch),
 			lerp);
 
 		ClampCameraTarget();

@@ -294,7 +294,7 @@ public static partial class AiDirector
         var candidates = new List<(string Purpose, decimal Cost, decimal Budget, decimal ProjectReserve)>();
         // Once the company owns any track, passenger links must show twice the flow to be listed.
         int minimumPassengerFlow = snapshot.Edges.Any(edge =>
-            edge.OwnerCompanyId == snapshot.CompanyId) ? 4 : 2;
+            edge.OwnerCompanyId == snapshot.CompanyId) ? MinimumPassengerRouteFlow : MinimumFirstPassengerRouteFlow;
         foreach ((AiCitySnapshot first, AiCitySnapshot second) in companyCities
             .Where(city => city.SupportsPassenger)
             .SelectMany(start => snapshot.Cities

@@ -67,7 +67,7 @@ namespace ValteBex.Ai; public static partial class AiDirector {
   if(source is null||destination is null){CommittedFreightProjects.TryRemove(company.Id,out _);return;}var hasTrackWork=simulation.State.World.Edges.Any(edge=>edge.BuildingCompanyId==company.Id||edge.QueuedCompanyId==company.Id);
   // After 8 or more years with no connecting path and no track being built or queued by this
   // company, the project counts as stalled.
-  if(simulation.State.CurrentYear-project.CommittedYear>=8&&!network.HasPath(source.Location,destination.Location)&&!hasTrackWork){CommittedFreightProjects.TryRemove(company.Id,out _);RecordFinancingDecision(company.Id,$"Abandoned stalled {project.Resource} project from {project.SourceName} to {project.DestinationName}; replanning the network.");return;}
+  if(simulation.State.CurrentYear-project.CommittedYear>=MaxUnfinishedFreightProjectYears&&!network.HasPath(source.Location,destination.Location)&&!hasTrackWork){CommittedFreightProjects.TryRemove(company.Id,out _);RecordFinancingDecision(company.Id,$"Abandoned stalled {project.Resource} project from {project.SourceName} to {project.DestinationName}; replanning the network.");return;}
   var hasActiveContract=simulation.State.PublicContracts.Any(contract=>contract.IsActive(simulation.State.CurrentYear)&&(!contract.IsPrivate||contract.SecuredCompanyId==company.Id)&&contract.Resource==project.Resource&&contract.DestinationCityId==destination.Id);
   // The project is kept only while there is cargo to move: an active contract, or source supply
   // plus destination demand. An active contract stands in for both checks.

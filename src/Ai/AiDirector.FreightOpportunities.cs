@@ -445,7 +445,7 @@ public static partial class AiDirector
 
         // Five or more years without new service or delivery counts as timed out; e.g. last
         // touched in year 10 is timed out from year 15.
-        return state.CurrentYear - touchedYear >= 5;
+        return state.CurrentYear - touchedYear >= MaxStalledFactoryProjectYears;
     }
 
     private static bool HasCompleteFactoryServiceChain(GameState state, Company company, Factory factory)

@@ -13,14 +13,14 @@ public static partial class AiDirector
     {
         // Once the company owns any track, a new link must carry a flow of at least 4 instead of
         // 2.
-        var minimumFlow = snapshot.Edges.Any(edge => edge.OwnerCompanyId == snapshot.CompanyId) ? 4 : 2;
+        var minimumFlow = snapshot.Edges.Any(edge => edge.OwnerCompanyId == snapshot.CompanyId) ? MinimumPassengerRouteFlow : MinimumFirstPassengerRouteFlow;
         // Start points are at most the three highest-scoring passenger cities that already touch
         // the network or are the headquarters.
         var networkCities = (snapshot.Cities
                 .Where(city => city.SupportsPassenger)
                 .Where(city => IsCompanyNetworkHex(snapshot, city.Location))
                 .OrderByDescending(PassengerScore)
-                .Take(3))
+                .Take(MaxRouteStartCities))
             .ToList();
 
         if (networkCities.Count == 0)

@@ -278,7 +278,7 @@ public static partial class AiDirector
             from service in state.TrainServices
             where service.CompanyId == company.Id
                   && service.CreatedYear > 0
-                  && state.CurrentYear - Math.Max(service.CreatedYear, service.LastDeliveryYear) >= 5
+                  && state.CurrentYear - Math.Max(service.CreatedYear, service.LastDeliveryYear) >= MatureZeroRevenueServiceYears
                   && service.LifetimeRevenue == 0
             let train = state.CompanyTrains.FirstOrDefault(item => item.Id == service.CompanyTrainId)
             let route = state.TrainRoutes.FirstOrDefault(item => item.Id == service.TrainRouteId)

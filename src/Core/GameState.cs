@@ -163,7 +163,7 @@ public class GameState
         VictoryDescription = string.IsNullOrWhiteSpace(VictoryCondition.Description)
             ? "Highest net worth at the end year wins."
             : VictoryCondition.Description;
-        StartingYear = Math.Max(1820, startingYear);
+        StartingYear = Math.Max(EconomyRules.StartingYear, startingYear);
         // The end year is always at least a year after the start; a start before 1820 is raised to
         // 1820.
         EndYear = Math.Max(StartingYear + 1, endYear);

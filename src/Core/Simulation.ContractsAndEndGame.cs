@@ -105,11 +105,11 @@ public partial class Simulation
             TargetQuantity = Math.Min(Math.Clamp(selected.Demand * 6, 8, 60), selected.FeasibleQuantity),
             CreatedYear = currentYear,
             ExpiresYear = currentYear + 3,
-            SecuringCost = Math.Max(50m, RoundCurrency(ScaleContractRevenue(Math.Min(Math.Clamp(selected.Demand * 6, 8, 60), selected.FeasibleQuantity) * State.CargoMarket.GetUnitPrice(selected.Resource) * 3m, currentYear) * 0.25m)),
+            SecuringCost = Math.Max(50m, RoundCurrency(ScaleContractRevenue(Math.Min(Math.Clamp(selected.Demand * 6, 8, 60), selected.FeasibleQuantity) * State.CargoMarket.GetUnitPrice(selected.Resource) * PrivateContractRewardMultiplier, currentYear) * PrivateContractSecuringCostRatio)),
             Reward = new PublicContractReward
             {
-                CompanyRevenue = ScaleContractRevenue(Math.Min(Math.Clamp(selected.Demand * 6, 8, 60), selected.FeasibleQuantity) * State.CargoMarket.GetUnitPrice(selected.Resource) * 3m, currentYear),
-                PresidentBonus = Math.Max(25m, Math.Round(ScaleContractRevenue(Math.Min(Math.Clamp(selected.Demand * 6, 8, 60), selected.FeasibleQuantity) * State.CargoMarket.GetUnitPrice(selected.Resource) * 3m, currentYear) * 0.06m, 0, MidpointRounding.AwayFromZero)),
+                CompanyRevenue = ScaleContractRevenue(Math.Min(Math.Clamp(selected.Demand * 6, 8, 60), selected.FeasibleQuantity) * State.CargoMarket.GetUnitPrice(selected.Resource) * PrivateContractRewardMultiplier, currentYear),
+                PresidentBonus = Math.Max(25m, Math.Round(ScaleContractRevenue(Math.Min(Math.Clamp(selected.Demand * 6, 8, 60), selected.FeasibleQuantity) * State.CargoMarket.GetUnitPrice(selected.Resource) * PrivateContractRewardMultiplier, currentYear) * 0.06m, 0, MidpointRounding.AwayFromZero)),
                 SharePricePercent = 3m
             }
         };

@@ -44,7 +44,7 @@ public partial class Simulation
             // A candidate must be at least 3 rings from the origin and must not sit on a town,
             // another factory, a warehouse or a station. It must also be at least 3 hexes from
             // every town and allow track through it.
-            if (distance >= 3 && !cityHexes.Contains(candidate) && State.World.Cities.All(city => GetGeneratedIndustryHexDistance(city.Location, candidate) >= 3) && State.World.CanBuildTrackThrough(hex))
+            if (distance >= 3 && !cityHexes.Contains(candidate) && State.World.Cities.All(city => GetGeneratedIndustryHexDistance(city.Location, candidate) >= MinimumGeneratedIndustryCityDistance) && State.World.CanBuildTrackThrough(hex))
                 candidates.Add((candidate, distance));
 
             // Stops expanding after ring 6, so every candidate lies 3 to 6 rings out.

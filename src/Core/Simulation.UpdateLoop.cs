@@ -412,7 +412,7 @@ public partial class Simulation
         _insolvencySecondsUntilCheck -= deltaSeconds;
         while (_insolvencySecondsUntilCheck <= 0d)
         {
-            _insolvencySecondsUntilCheck += 5d;
+            _insolvencySecondsUntilCheck += ContractCadenceSeconds;
             // When receivership is disabled, counters are reset each month, so no company can
             // build up insolvent months in the meantime.
             if (State.ScenarioDisableCompanyReceivership)
@@ -619,7 +619,7 @@ public partial class Simulation
         if (delayMonths <= 0) return false;
         RecordScenarioAiDelayStartIfHumanTrackExists();
         return State.ScenarioAiStartDelayBeganAtElapsedSeconds is not { } delayStart ||
-            State.Clock.ElapsedSeconds < delayStart + delayMonths * 5d;
+            State.Clock.ElapsedSeconds < delayStart + delayMonths * AiMonthSeconds;
     }
 
     private void RecordScenarioAiDelayStartIfHumanTrackExists()

@@ -331,7 +331,7 @@ public partial class Simulation
         _contractSecondsUntilCheck -= deltaSeconds;
         while (_contractSecondsUntilCheck <= 0d)
         {
-            _contractSecondsUntilCheck += 5d;
+            _contractSecondsUntilCheck += ContractCadenceSeconds;
             // The month cycles through 1 to 12. A starting value of 0 yields month 1.
             _contractMonthIndex = (_contractMonthIndex % 12) + 1;
             RepostExpiredPublicContracts();
@@ -517,7 +517,7 @@ public partial class Simulation
         var currentYear = State.CurrentYear;
         // Private offers are capped at 3 currently available ones, not at a yearly total.
         var availablePrivateContracts = State.PublicContracts.Count(contract => contract.IsAvailablePrivate(currentYear));
-        if (availablePrivateContracts >= 3)
+        if (availablePrivateContracts >= PrivateContractMaxAvailable)
         {
             return;
         }

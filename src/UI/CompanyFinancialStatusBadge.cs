@@ -20,14 +20,14 @@ public partial class CompanyFinancialStatusBadge : PanelContainer
 
 		// Clamping keeps the count in 0 to 12, so the remaining months never go negative. Example:
 		// 8 insolvent months gives 4 months remaining.
-		int months = Math.Clamp(company.ConsecutiveInsolventMonths, 0, 12);
-		int remaining = Math.Max(0, 12 - months);
+		int months = Math.Clamp(company.ConsecutiveInsolventMonths, 0, CompanyReceivershipService.ReceivershipMonth);
+		int remaining = Math.Max(0, CompanyReceivershipService.ReceivershipMonth - months);
 		// From six insolvent months on, the text shows a countdown. Before that it states the 6
 		// and 12 month thresholds.
-		string bankruptcyRule = months >= 6
+		string bankruptcyRule = months >= CompanyReceivershipService.WarningMonth
 			? Localization.GameLocalization.Format("COMPANY_FINANCE_WARNING_ACTIVE", remaining)
 			: Localization.GameLocalization.Format("COMPANY_FINANCE_WARNING_SCHEDULE",
-				6, 12);
+				CompanyReceivershipService.WarningMonth, CompanyReceivershipService.ReceivershipMonth);
 		return Localization.GameLocalization.Format("COMPANY_FINANCE_DISTRESS",
 			company.Name, company.Treasury, months, bankruptcyRule);
 	}

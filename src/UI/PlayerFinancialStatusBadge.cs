@@ -44,13 +44,14 @@ public partial class PlayerFinancialStatusBadge : Control
         if (player.IsBankrupt) return GameLocalization.Format("PLAYER_FINANCE_BANKRUPT", player.Name);
         // Arrears months are clamped to 0..12 so the months left stays between 0 and 12. For
         // example, 8 months in arrears leaves 4 months.
-        int consecutive = Math.Clamp(player.ConsecutiveArrearsMonths, 0, 12);
-        int monthsLeft = Math.Max(0, 12 - consecutive);
+        int consecutive = Math.Clamp(player.ConsecutiveArrearsMonths, 0, PlayerBankruptcyService.BankruptcyMonth);
+        int monthsLeft = Math.Max(0, PlayerBankruptcyService.BankruptcyMonth - consecutive);
         // From 6 months on, the tooltip counts down the months left. Before that, it shows the 6
         // and 12 month thresholds instead.
-        string warning = consecutive >= 6
+        string warning = consecutive >= PlayerBankruptcyService.WarningMonth
             ? GameLocalization.Format("PLAYER_FINANCE_WARNING_ACTIVE", monthsLeft)
-            : GameLocalization.Format("PLAYER_FINANCE_WARNING_SCHEDULE", 6, 12);
+            : GameLocalization.Format("PLAYER_FINANCE_WARNING_SCHEDULE",
+                PlayerBankruptcyService.WarningMonth, PlayerBankruptcyService.BankruptcyMonth);
         return GameLocalization.Format("PLAYER_FINANCE_DEBT", player.Name, player.OutstandingLoanBalance, consecutive, warning);
     }
 

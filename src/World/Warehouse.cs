@@ -1,3 +1,5 @@
+using ValteBex.Economy;
+
 namespace ValteBex.World;
 
 public sealed class Warehouse
@@ -12,7 +14,7 @@ public sealed class Warehouse
     /// <summary>
     /// Levels below 1 are treated as 1, so capacity is never under 40.
     /// </summary>
-    public decimal CapacityPerCargo => (decimal)(Math.Max(1, Level) * 40);
+    public decimal CapacityPerCargo => Math.Max(1, Level) * EconomyRules.WarehouseCapacityPerLevel;
     public decimal MaintenancePerYear => Math.Max(1, Level) * 100m;
     public decimal GetStock(ResourceType resource) => Stock.GetValueOrDefault(resource);
     public int GetReservedForAuction(ResourceType resource) => Math.Max(0, ReservedForAuction.GetValueOrDefault(resource));
