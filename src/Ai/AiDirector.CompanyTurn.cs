@@ -50,7 +50,7 @@ public static partial class AiDirector
         RecordPublicContractAssessments(
             simulation, company, ownedNetwork, opportunities.Contracts);
 
-        using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyRecovery"))
+        using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyRecovery"))
         {
         RecoverStoppedFreightServices(simulation, company);
         ReplaceMissingServiceTrains(simulation, company);
@@ -60,7 +60,7 @@ public static partial class AiDirector
 
         if (debtTriage)
         {
-            using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyServices"))
+            using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyServices"))
             {
             MakeRoomForPriorityFreightService(simulation, company, opportunities);
             CreateAndStartContractServices(
@@ -68,11 +68,11 @@ public static partial class AiDirector
             CreateAndStartSimpleServices(simulation, company, opportunities);
             ManageUnusedSpecialTrains(simulation, company, opportunities);
             }
-            using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyDividend")) SetDividendPolicy(simulation, company);
+            using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyDividend")) SetDividendPolicy(simulation, company);
             return;
         }
 
-        using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyFinance"))
+        using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyFinance"))
         {
         EnsureTreasuryShares(simulation, company);
         BuyOwnTreasuryShare(simulation, president, company);
@@ -86,7 +86,7 @@ public static partial class AiDirector
 
         if (requiresHeadquartersStation)
         {
-            using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyStations"))
+            using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyStations"))
             {
             ManageScenarioWarehouse(simulation, company);
             }
@@ -100,21 +100,21 @@ public static partial class AiDirector
                 warehouse => warehouse.CompanyId == company.Id);
             if (!hasHeadquartersStation && !requiresHeadquartersStation)
             {
-                using var company_phase = PerformanceDiagnostics.Measure("AI.CompanyDividend");
+                using var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyDividend");
                 SetDividendPolicy(simulation, company);
                 return;
             }
 
             if (requiresHeadquartersStation)
             {
-                using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyServices"))
+                using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyServices"))
                 {
                 MakeRoomForPriorityFreightService(simulation, company, opportunities);
                 CreateAndStartContractServices(
                     simulation, company, ownedNetwork, opportunities);
                 CreateAndStartSimpleServices(simulation, company, opportunities);
                 }
-                using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyDividend"))
+                using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyDividend"))
                 {
                 SetDividendPolicy(simulation, company);
                 }
@@ -122,12 +122,12 @@ public static partial class AiDirector
             }
         }
 
-        using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyNetwork"))
+        using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyNetwork"))
         {
         PlanUsefulConnection(simulation, president, company);
         }
 
-        using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyFleet"))
+        using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyFleet"))
         {
         // Trains are bought twice: the operations improvement in between may free capacity for
         // more trains.
@@ -135,7 +135,7 @@ public static partial class AiDirector
         ImproveOperationsForUsefulCapacity(simulation, company, opportunities);
         BuyUsefulTrains(simulation, company, opportunities);
         }
-        using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyServices"))
+        using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyServices"))
         {
         // Room for priority freight is made before contract services start, so that those services
         // can take the freed slot.
@@ -144,16 +144,16 @@ public static partial class AiDirector
         CreateAndStartSimpleServices(simulation, company, opportunities);
         ManageUnusedSpecialTrains(simulation, company, opportunities);
         }
-        using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyStations"))
+        using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyStations"))
         {
         ManageScenarioWarehouse(simulation, company);
         ManageStations(simulation, company);
         }
-        using (var company_phase = PerformanceDiagnostics.Measure("AI.CompanyDoubleTrack"))
+        using (var phaseScope = PerformanceDiagnostics.Measure("AI.CompanyDoubleTrack"))
         {
         ConsiderDoubleTrackUpgrade(simulation, president, company);
         }
-        using var dividend_phase = PerformanceDiagnostics.Measure("AI.CompanyDividend");
+        using var dividendScope = PerformanceDiagnostics.Measure("AI.CompanyDividend");
         SetDividendPolicy(simulation, company);
     }
 

@@ -272,9 +272,9 @@ public static partial class AiDirector
         // Each existing service on either end adds 0.5 to the divisor. For example, 2 services
         // give 2.0, which halves the result.
         var competition = 1m + (first.PassengerServiceCount + second.PassengerServiceCount) * 0.5m;
-        var unitsPerMonth = flow * distance * 3;
-        var monthlyRevenue = unitsPerMonth * 4m / competition;
-        return monthlyRevenue;
+        var unitsPerYear = flow * distance * 3;
+        var annualRevenue = unitsPerYear * 4m / competition;
+        return annualRevenue;
     }
 
     private static decimal EstimateContractAnnualRevenue(

@@ -324,7 +324,7 @@ public static partial class AiDirector
         // not reached within 1..5.
         var minimumTreasury = Math.Max(150m, 500m - (difficultyValue - 3) * 80m);
         var minimumProjectBiddingCash = Math.Max(50m, 200m - (difficultyValue - 3) * ContractChaseChancePercent * 1m);
-        var prefersFreight = player.AiPersonality is AiPersonality.ContractAgent or AiPersonality.TrackEngineer;
+        var hasOperationsAmbition = player.AiPersonality is AiPersonality.ContractAgent or AiPersonality.TrackEngineer;
 
         return new AiProfile(
             personality,
@@ -337,7 +337,7 @@ public static partial class AiDirector
             minimumCash,
             minimumTreasury,
             minimumProjectBiddingCash,
-            prefersFreight ? 1 : 0);
+            hasOperationsAmbition ? 1 : 0);
     }
 
     private static int ContractChaseChance(AiPersonality personality, int difficultyValue)

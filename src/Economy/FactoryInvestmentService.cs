@@ -1158,7 +1158,7 @@ public static class FactoryInvestmentService
         }
 
         return state.Companies.Count > 0 && !state.ScenarioDisableAuctions && !state.ScenarioDisableAnnualAuctions
-            && state.CurrentYear >= state.AuctionHouse.LastPreparedYear + MinimumOpeningIntervalYears;
+            && state.CurrentYear >= state.AuctionHouse.LastPreparedYear + AuctionHouseService.AuctionIntervalYears;
     }
 
     /// <summary>
