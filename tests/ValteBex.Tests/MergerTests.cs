@@ -89,13 +89,7 @@ public class MergerTests
     [Fact]
     public void Merger_AbandonedTargetContracts_AreNotRecordedAsSecuredByTheAcquirer()
     {
-        var sim = Start();
-        var (me, alice) = (sim.State.Players[0], sim.State.Players[1]);
-        sim.Apply(new FoundCompanyCommand(me.Id, "Lakeshore", City(sim, "Chicago").Id, "#aa0000", 75m, 8));
-        sim.Apply(new FoundCompanyCommand(alice.Id, "Prairie Line", City(sim, "Madison").Id, "#00aa00", 75m, 4));
-        var (acquirer, target) = (sim.State.Companies[0], sim.State.Companies[1]);
-        sim.Apply(new FloatCompanyCommand(target.Id, 6));
-        sim.Apply(new AcquireUnitsCommand(me.Id, target.Id, 6));
+        var (sim, me, _, acquirer, target) = TwoPresidencies();
         sim.Update(60);
         var contracts = Enumerable.Range(0, 30).Select(index => new PublicContract
         {
