@@ -170,8 +170,8 @@ public static partial class AiDirector
 
         // Concentrate expensive construction on artery corridors: harder AI difficulties begin sooner.
         var threshold = MaxRouteTargetCities + profile.DifficultyValue * 8;
-        // The roll comes from a seeded roll of the decision seed, company, year and a fixed tag, so
-        // the same game replays the same decision; it is in 0..99.
+        // The roll is seeded by the decision seed, company, year and a fixed tag, so the same game
+        // replays the same decision; it is in 0..99.
         var roll = SeededRoll(state.AiDecisionSeed, company.Id.ToString(), "double-track", state.CurrentYear, default, 100);
         if (roll >= threshold) return;
         var preview = state.FindTrackRoute(company.Id, arteryLeg.FromStop.Location, arteryLeg.ToStop.Location, useShortestRoute: true,
