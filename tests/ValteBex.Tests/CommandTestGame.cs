@@ -21,6 +21,22 @@ internal static class CommandTestGame
         return simulation;
     }
 
+    /// <summary>
+    /// The human presides over Lakeshore and, holding 6 of its 10 shares since 1820, over Alice's
+    /// Prairie Line, whose other 4 shares Alice keeps.
+    /// </summary>
+    public static (Simulation Sim, Player Me, Player Alice, Company Acquirer, Company Target) TwoPresidencies()
+    {
+        var sim = Start();
+        var (me, alice) = (sim.State.Players[0], sim.State.Players[1]);
+        sim.Apply(new FoundCompanyCommand(me.Id, "Lakeshore", City(sim, "Chicago").Id, "#aa0000", 75m, 8));
+        sim.Apply(new FoundCompanyCommand(alice.Id, "Prairie Line", City(sim, "Madison").Id, "#00aa00", 75m, 4));
+        var (acquirer, target) = (sim.State.Companies[0], sim.State.Companies[1]);
+        sim.Apply(new FloatCompanyCommand(target.Id, 6));
+        sim.Apply(new AcquireUnitsCommand(me.Id, target.Id, 6));
+        return (sim, me, alice, acquirer, target);
+    }
+
     /// <summary>A started game in which the human has founded Lakeshore in Chicago with 10 founder shares.</summary>
     public static (Simulation Sim, Player Me, Company Co) WithCompany()
     {

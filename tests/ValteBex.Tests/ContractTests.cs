@@ -80,13 +80,7 @@ public class ContractTests
     [Fact]
     public void Advisor_SecuredPrivateContractOfTheSecondCompany_UsesThatCompanysRoute()
     {
-        var sim = Start();
-        var (me, alice) = (sim.State.Players[0], sim.State.Players[1]);
-        sim.Apply(new FoundCompanyCommand(me.Id, "Lakeshore", City(sim, "Chicago").Id, "#aa0000", 75m, 8));
-        sim.Apply(new FoundCompanyCommand(alice.Id, "Prairie Line", City(sim, "Madison").Id, "#00aa00", 75m, 4));
-        var second = sim.State.Companies[1];
-        sim.Apply(new FloatCompanyCommand(second.Id, 6));
-        sim.Apply(new AcquireUnitsCommand(me.Id, second.Id, 6));
+        var (sim, me, _, _, second) = TwoPresidencies();
         Assert.Equal(me.Id, second.PresidentId);
         var route = TrainRouteBuilderService.CreateRoute(second, City(sim, "Madison"), sim.State.TrainRoutes);
         TrainRouteBuilderService.AddStop(route, City(sim, "Rockford"), sim.State.TrainRoutes);
