@@ -277,8 +277,8 @@ public static class RiverMeshBuilder
             float angle0 = Mathf.Tau * index / CapSegments;
             float angle1 = Mathf.Tau * (index + 1) / CapSegments;
             AddVertex(tool, centre, new Vector2(0.5f, 0.5f), centreHeight);
-            AddVertex(tool, centre + new Vector3(Mathf.Cos(angle1) * radius, 0f, Mathf.Sin(angle1) * radius), new Vector2(1f, 1f), centreHeight);
             AddVertex(tool, centre + new Vector3(Mathf.Cos(angle0) * radius, 0f, Mathf.Sin(angle0) * radius), Vector2.Zero, centreHeight);
+            AddVertex(tool, centre + new Vector3(Mathf.Cos(angle1) * radius, 0f, Mathf.Sin(angle1) * radius), new Vector2(1f, 1f), centreHeight);
             triangleCount++;
         }
     }
