@@ -80,8 +80,8 @@ public partial class HexTile3D : Node3D
                 topNormals,
                 topUvs,
                 topCentre,
-                innerTop1,
                 innerTop0,
+                innerTop1,
                 Vector3.Up);
 
             // The normal leans outward from the corner, lifted by BevelSize. For a corner at (1,
@@ -90,11 +90,11 @@ public partial class HexTile3D : Node3D
             var bevelNormal1 = new Vector3(outerTop1.X, BevelSize, outerTop1.Z).Normalized();
 
             AddTriangle(topVertices, topNormals, topUvs,
-                innerTop0, innerTop1, outerTop0,
-                bevelNormal0, bevelNormal1, bevelNormal0);
+                innerTop0, outerTop0, innerTop1,
+                bevelNormal0, bevelNormal0, bevelNormal1);
 
             AddTriangle(topVertices, topNormals, topUvs,
-                outerTop0, innerTop1, outerTop1,
+                outerTop0, outerTop1, innerTop1,
                 bevelNormal0, bevelNormal1, bevelNormal1);
 
             var outerBottom0 = GetHexPoint(i, Radius, bottomTop);
@@ -105,11 +105,11 @@ public partial class HexTile3D : Node3D
             var sideNormal = new Vector3(outerTop0.X + outerTop1.X, 0f, outerTop0.Z + outerTop1.Z).Normalized();
 
             AddTriangle(sideVertices, sideNormals, sideUvs,
-                outerTop0, outerTop1, outerBottom0,
+                outerTop0, outerBottom0, outerTop1,
                 sideNormal);
 
             AddTriangle(sideVertices, sideNormals, sideUvs,
-                outerBottom0, outerTop1, outerBottom1,
+                outerBottom0, outerBottom1, outerTop1,
                 sideNormal);
         }
 
