@@ -467,10 +467,13 @@ public partial class TunnelRenderer : Node3D
 		HexCoordinate coordinate,
 		HexCoordinate otherCoordinate)
 	{
-		// Explicit portal segments always mark the boundary.
+		// Explicit portal segments always mark the boundary, but on one side only: the surface end
+		// when just one end is tunnel terrain, otherwise end A.
 		if (edge.Type == EdgeType.MountainPass)
 		{
-			return true;
+			bool nearIsTunnel = world.Hexes.TryGetValue(coordinate, out Hex? near) && near.Terrain == TerrainType.Mountains;
+			bool farIsTunnel = world.Hexes.TryGetValue(otherCoordinate, out Hex? far) && far.Terrain == TerrainType.Mountains;
+			return nearIsTunnel == farIsTunnel ? coordinate.Equals(edge.A) : farIsTunnel;
 		}
 
 		// Otherwise the edge must cross from surface terrain into tunnel terrain.
