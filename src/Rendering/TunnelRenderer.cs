@@ -2334,11 +2334,20 @@ public partial class TunnelRenderer : Node3D
 		// one run starting and ending at the first edge's first coordinate.
 		if (unvisited.Count > 0)
 		{
-			List<MapEdge> loopEdges = edges
-				.Where(edge => unvisited.Contains(edge.Id))
-				.ToList();
+			MapEdge? next = edges.First(edge => unvisited.Contains(edge.Id));
+			HexCoordinate loopStart = next.A;
+			HexCoordinate current = loopStart;
+			var loopEdges = new List<MapEdge>();
 
-			HexCoordinate loopStart = loopEdges[0].A;
+			// The loop is walked edge by edge, so the last edge comes back to loopStart.
+			while (next is not null)
+			{
+				unvisited.Remove(next.Id);
+				loopEdges.Add(next);
+				current = GetOtherCoordinate(next, current);
+				next = lookup[current].FirstOrDefault(candidate => unvisited.Contains(candidate.Id));
+			}
+
 			runs.Add(new TunnelRun(loopEdges, loopStart, loopStart));
 		}
 
