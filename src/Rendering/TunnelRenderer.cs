@@ -467,10 +467,13 @@ public partial class TunnelRenderer : Node3D
 		HexCoordinate coordinate,
 		HexCoordinate otherCoordinate)
 	{
-		// Explicit portal segments always mark the boundary.
+		// Explicit portal segments always mark the boundary, but on one side only: the surface end
+		// when just one end is tunnel terrain, otherwise end A.
 		if (edge.Type == EdgeType.MountainPass)
 		{
-			return true;
+			bool nearIsTunnel = world.Hexes.TryGetValue(coordinate, out Hex? near) && near.Terrain == TerrainType.Mountains;
+			bool farIsTunnel = world.Hexes.TryGetValue(otherCoordinate, out Hex? far) && far.Terrain == TerrainType.Mountains;
+			return nearIsTunnel == farIsTunnel ? coordinate.Equals(edge.A) : farIsTunnel;
 		}
 
 		// Otherwise the edge must cross from surface terrain into tunnel terrain.
@@ -2331,11 +2334,20 @@ public partial class TunnelRenderer : Node3D
 		// one run starting and ending at the first edge's first coordinate.
 		if (unvisited.Count > 0)
 		{
-			List<MapEdge> loopEdges = edges
-				.Where(edge => unvisited.Contains(edge.Id))
-				.ToList();
+			MapEdge? next = edges.First(edge => unvisited.Contains(edge.Id));
+			HexCoordinate loopStart = next.A;
+			HexCoordinate current = loopStart;
+			var loopEdges = new List<MapEdge>();
 
-			HexCoordinate loopStart = loopEdges[0].A;
+			// The loop is walked edge by edge, so the last edge comes back to loopStart.
+			while (next is not null)
+			{
+				unvisited.Remove(next.Id);
+				loopEdges.Add(next);
+				current = GetOtherCoordinate(next, current);
+				next = lookup[current].FirstOrDefault(candidate => unvisited.Contains(candidate.Id));
+			}
+
 			runs.Add(new TunnelRun(loopEdges, loopStart, loopStart));
 		}
 
