@@ -59,9 +59,10 @@ public partial class CityNameOverlay : Control
     public void SetGameState(GameState state)
     {
         _state = state;
-        // The year goes through SetCurrentYear, so a new state with the same year queues no
-        // redraw.
-        SetCurrentYear(state.CurrentYear);
+        // Visibility and open status are read from the state, so a new state redraws even when
+        // the year is unchanged.
+        _currentYear = state.CurrentYear;
+        QueueRedraw();
     }
 
     public override void _Draw()
