@@ -23,6 +23,7 @@ public static class ControllerSupport
 	public const string ResetCameraAction = "controller_reset_camera";
 	private const float StickDeadzone = 0.22f;
 	public const ulong PointerMotionPriorityMilliseconds = 450;
+	private static bool _leftPressReachedViewport;
 	/// <summary>
 	/// LocalPosition is in Viewport's coordinate space and RootPosition in the root window's.
 	/// Window is null when the pointer is over no embedded window.
@@ -159,11 +160,13 @@ public static class ControllerSupport
 	public static void DispatchPointerButton(PointerTarget target, bool pressed, MouseButton button = MouseButton.Left)
 	{
 		if (pressed && target.Window != null) target.Window.GrabFocus();
-		if (button == MouseButton.Left)
+		if (button == MouseButton.Left && (pressed || !_leftPressReachedViewport))
 		{
 			// Order matters: the close box, then spin-box arrows, then buttons are handled
 			// directly. Only a click that hits none of them reaches the viewport as a raw mouse
-			// event. A release over one of them is swallowed so no stray release is delivered.
+			// event. A release over one of them is swallowed so no stray release is delivered,
+			// unless its press reached the viewport: that release always follows it there.
+			_leftPressReachedViewport = false;
 			if (TryCloseWindowAtPointer(target, pressed)) return;
 			if (TryAdjustSpinBoxAtPointer(target, pressed)) return;
 			var clickedButton = FindButtonAtPointer(target);
@@ -176,6 +179,7 @@ public static class ControllerSupport
 		// A motion event at the click point goes first so the viewport's hover state matches the
 		// press location.
 		if (pressed) DispatchPointerMotion(target, Vector2.Zero);
+		if (button == MouseButton.Left) _leftPressReachedViewport = pressed;
 		var mask = pressed
 			? button switch
 			{
