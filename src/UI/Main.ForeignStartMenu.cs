@@ -403,22 +403,27 @@ public partial class Main : Control
             return panel;
         }
 
+        // Each open builds fresh toggles that mirror the kept ones, since the kept toggles cannot
+        // be added to a second dialog.
+        var auctionToggle = new CheckBox { Text = _startCompanyAuctionToggle.Text, TooltipText = _startCompanyAuctionToggle.TooltipText, ButtonPressed = _startCompanyAuctionToggle.ButtonPressed };
         AddStartToggle(
-            _startCompanyAuctionToggle,
+            auctionToggle,
             GameLocalization.Text("GAME_SETUP_COMPANY_AUCTION_HINT"),
             "res://Assets/Art/Icons/auctions.svg",
             accented: true);
-        // This handler writes the toggle's own new state back to it. The auction choice is read
-        // later from the control itself.
-        _startCompanyAuctionToggle.Toggled += pressed => _startCompanyAuctionToggle.ButtonPressed = pressed;
+        // This handler writes the new state back to the kept toggle. The auction choice is read
+        // later from that control.
+        auctionToggle.Toggled += pressed => _startCompanyAuctionToggle.ButtonPressed = pressed;
 
+        var advisorToggle = new CheckBox { Text = _startAdvisorModeToggle.Text, TooltipText = _startAdvisorModeToggle.TooltipText, ButtonPressed = _startAdvisorModeToggle.ButtonPressed };
         AddStartToggle(
-            _startAdvisorModeToggle,
+            advisorToggle,
             GameLocalization.Text("GAME_SETUP_ADVISOR_MODE_HINT"),
             "res://Assets/Art/cnw_logo.png",
             accented: false);
-        _startAdvisorModeToggle.Toggled += _ =>
+        advisorToggle.Toggled += pressed =>
         {
+            _startAdvisorModeToggle.ButtonPressed = pressed;
             UpdateStartModeControls();
         };
 
