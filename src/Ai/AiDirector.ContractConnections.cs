@@ -21,10 +21,9 @@ public static partial class AiDirector
         if (networkCities.Count == 0)
             return null;
 
-        // Ranking runs twice. The first pass uses only contract priority, revenue and supply, and
-        // it trims the list to RouteCandidateLimit before any preview is checked. Invalid or
-        // useless previews are dropped only after that cap, so a capped list can end up empty even
-        // when a valid route exists further down.
+        // Ranking runs twice. Every candidate already carries its preview, so invalid or useless
+        // previews are dropped first; the first pass then ranks by contract priority, revenue and
+        // supply and trims the list to RouteCandidateLimit.
         var candidates = snapshot.Contracts
             .Join(
                 snapshot.Cities,
@@ -32,6 +31,8 @@ public static partial class AiDirector
                 destinationCity => destinationCity.Id,
                 (contract, destination) => new { contract, destination })
             .SelectMany(node => CreateContractConnectionCandidates(snapshot, networkCities, node.contract, node.destination))
+            .Where(candidate => candidate.Preview.IsValid)
+            .Where(candidate => HasUsefulConnection(snapshot, candidate.Preview))
             .OrderByDescending(candidate => candidate.Contract.IsSecuredPrivate)
             .ThenByDescending(candidate => EstimateContractAnnualRevenue(snapshot, candidate.Contract, candidate.Source, snapshot.Cities.First(city => city.Id == candidate.Contract.DestinationCityId)))
             .ThenByDescending(candidate => candidate.Source.Supply.GetValueOrDefault(candidate.Contract.Resource))
@@ -44,8 +45,6 @@ public static partial class AiDirector
                 candidate.Contract,
                 candidate.Preview
             })
-            .Where(candidate => candidate.Preview.IsValid)
-            .Where(candidate => HasUsefulConnection(snapshot, candidate.Preview))
             .OrderByDescending(candidate => candidate.Contract.IsSecuredPrivate)
             .ThenByDescending(candidate => EstimateContractAnnualRevenue(snapshot, candidate.Contract, candidate.Source, snapshot.Cities.First(city => city.Id == candidate.Contract.DestinationCityId)))
             .ThenBy(candidate => candidate.Preview.TotalCost)

@@ -1,3 +1,4 @@
+using System.Reflection;
 using ValteBex.Ai;
 using ValteBex.Campaign;
 using ValteBex.Commands;
@@ -79,6 +80,30 @@ public class AiTests
         sim.Update(0.1);
 
         Assert.Equal(LegacyModifierKind.ContractReward, Assert.Single(company.Modifiers).Kind);
+    }
+
+    [Fact]
+    public void AContractRouteIsPlannedWhenTheBestRankedContractsCannotBeReached()
+    {
+        var (sim, _, company) = CommandTestGame.WithCompany();
+        var (peoria, springfield) = (CommandTestGame.City(sim, "Peoria"), CommandTestGame.City(sim, "Springfield"));
+        foreach (var edge in sim.State.World.Edges.Where(edge => new[] { edge.A, edge.B }.Any(hex => hex == peoria.Location || hex == springfield.Location)))
+            edge.Type = EdgeType.Blocked;
+        PublicContract Goods(City destination, City origin, decimal revenue) => new()
+        {
+            Resource = ResourceType.Goods, DestinationCityId = destination.Id, OriginCityId = origin.Id, TargetQuantity = 10,
+            ExpiresYear = sim.State.CurrentYear + 20, Reward = new PublicContractReward { CompanyRevenue = revenue },
+        };
+        // Five walled-off contracts give ten unreachable candidates, more than the cap of eight.
+        for (int i = 0; i < 5; i++) sim.State.PublicContracts.Add(Goods(peoria, springfield, 9000m));
+        sim.State.PublicContracts.Add(Goods(CommandTestGame.City(sim, "Madison"), CommandTestGame.City(sim, "Rockford"), 1000m));
+
+        const BindingFlags privateStatic = BindingFlags.NonPublic | BindingFlags.Static;
+        var snapshot = typeof(AiDirector).GetMethod("CreateRoutePlanningSnapshot", privateStatic)!.Invoke(null, [sim.State, company]);
+        var plan = typeof(AiDirector).GetMethod("FindBestContractConnection", privateStatic)!.Invoke(null, [snapshot]);
+
+        Assert.NotNull(plan);
+        Assert.Equal(CommandTestGame.City(sim, "Madison").Id, plan.GetType().GetProperty("DestinationCityId")!.GetValue(plan));
     }
 
     private static Simulation StartWithAi(int seconds, GameScenario? scenario = null)
