@@ -61,7 +61,7 @@ public partial class CityNameOverlay : Control
         _state = state;
         // Visibility and open status are read from the state, so a new state redraws even when
         // the year is unchanged.
-        _currentYear = state.CurrentYear;
+        SetCurrentYear(state.CurrentYear);
         QueueRedraw();
     }
 
